@@ -1,0 +1,3 @@
+namespace MelveLin;
+
+internal enum StackSplitMode { Percentage, FixedAmount }
