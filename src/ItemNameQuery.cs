@@ -6,8 +6,6 @@ using System.Text.RegularExpressions;
 
 namespace MelveLin;
 
-internal enum ItemNameQueryIssue { None, DanglingQuote, IncompleteRegex, InvalidRegex, RegexTooSlow, IncompleteAttribute, InvalidAttributeNumber }
-
 /// <summary>
 /// Filters items by name and attribute terms, and every term must hold. Plain mode splits on
 /// whitespace. Extended mode adds "!" exclusion, quoted phrases, /regex/ and quoted "field:value"
@@ -125,7 +123,7 @@ internal sealed class ItemNameQuery
                 int end = ClosingIndex(query, index, opening);
                 if (end < 0)
                 {
-                    Issue = opening == '/' ? ItemNameQueryIssue.IncompleteRegex : ItemNameQueryIssue.DanglingQuote;
+                    Issue = opening == '/' ? ItemNameQueryIssue.IncompleteRegex : ItemNameQueryIssue.IncompleteQuote;
                     return;
                 }
                 if (opening == '/')
@@ -190,7 +188,7 @@ internal sealed class ItemNameQuery
         bool price = IsPrice(field);
         if (text.Length == 0)
         {
-            Issue = price ? ItemNameQueryIssue.IncompleteAttribute : ItemNameQueryIssue.InvalidAttributeNumber;
+            Issue = price ? ItemNameQueryIssue.InvalidSellPrice : ItemNameQueryIssue.InvalidAttribute;
             return;
         }
         var condition = new AttributeCondition { Field = field, Text = text, Excluded = excluded };
@@ -213,7 +211,7 @@ internal sealed class ItemNameQuery
         }
         else if (operatorLength != 0 || price && text != "*")
         {
-            Issue = price ? ItemNameQueryIssue.IncompleteAttribute : ItemNameQueryIssue.InvalidAttributeNumber;
+            Issue = price ? ItemNameQueryIssue.InvalidSellPrice : ItemNameQueryIssue.InvalidAttribute;
             return;
         }
         if (Issue != ItemNameQueryIssue.None)
