@@ -5,7 +5,7 @@ using BepInEx;
 using HarmonyLib;
 using I2.Loc;
 using Mirror;
-using PSS.Database;
+
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.SceneManagement;
