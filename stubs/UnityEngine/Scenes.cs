@@ -1,0 +1,124 @@
+// Stand-in for the game engine's scene management (UnityEngine.SceneManagement); not the engine's code.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine.SceneManagement
+{
+    public enum LoadSceneMode { Single, Additive }
+
+    public struct Scene : IEquatable<Scene>
+    {
+        readonly int _handle;
+        internal Scene(int handle) { _handle = handle; }
+        public int handle => _handle;
+        public string name => SceneManager.NameOf(_handle);
+        public string path => _handle > 0 ? "Assets/Scenes/" + name + ".unity" : "";
+        public int buildIndex => _handle > 0 ? SceneManager.s_build.IndexOf(name) : -1;
+        public bool IsValid() => _handle != 0;
+        public bool isLoaded => _handle != 0 && (SceneManager.s_loaded.Contains(_handle) || _handle == SceneManager.DontDestroyHandle);
+        public bool isDirty => false;
+        public int rootCount => GetRootGameObjects().Length;
+        public GameObject[] GetRootGameObjects()
+        {
+            Scene self = this;
+            return Lifecycle.Find(typeof(GameObject), true).Cast<GameObject>().Where(g => g.transform.parent == null && g.scene == self).ToArray();
+        }
+        public void GetRootGameObjects(List<GameObject> rootGameObjects) { rootGameObjects.Clear(); rootGameObjects.AddRange(GetRootGameObjects()); }
+        public static bool operator ==(Scene a, Scene b) => a._handle == b._handle;
+        public static bool operator !=(Scene a, Scene b) => a._handle != b._handle;
+        public bool Equals(Scene o) => _handle == o._handle;
+        public override bool Equals(object o) => o is Scene s && Equals(s);
+        public override int GetHashCode() => _handle;
+        public override string ToString() => name;
+    }
+
+    public static class SceneManager
+    {
+        internal const int DontDestroyHandle = -1;
+        internal static readonly List<string> s_build = new List<string>();
+        internal static readonly HashSet<int> s_loaded = new HashSet<int>();
+        static readonly Dictionary<int, string> s_names = new Dictionary<int, string>();
+        static int s_next = 1, s_active;
+
+        static SceneManager() => Reset();
+        internal static void Reset()
+        {
+            s_build.Clear(); s_loaded.Clear(); s_names.Clear(); s_next = 1;
+            s_active = NewScene("SampleScene");
+        }
+        static int NewScene(string name)
+        {
+            int h = s_next++;
+            s_names[h] = name; s_loaded.Add(h);
+            if (!s_build.Contains(name)) s_build.Add(name);
+            return h;
+        }
+        internal static string NameOf(int handle) => handle == DontDestroyHandle ? "DontDestroyOnLoad" : s_names.TryGetValue(handle, out string n) ? n : null;
+        internal static bool Known(string name) => s_build.Contains(name);
+        internal static Scene DontDestroyScene => new Scene(DontDestroyHandle);
+        internal static void AddToBuild(string name) { if (!s_build.Contains(name)) s_build.Add(name); }
+
+        public static event Action<Scene, LoadSceneMode> sceneLoaded;
+        public static event Action<Scene> sceneUnloaded;
+        public static event Action<Scene, Scene> activeSceneChanged;
+
+        public static int sceneCount => s_loaded.Count;
+        public static int sceneCountInBuildSettings => s_build.Count;
+        public static Scene GetActiveScene() => new Scene(s_active);
+        public static Scene GetSceneAt(int index) => new Scene(s_loaded.OrderBy(h => h).ElementAt(index));
+        public static Scene GetSceneByName(string name) => new Scene(s_loaded.FirstOrDefault(h => s_names[h] == name));
+        public static Scene GetSceneByBuildIndex(int buildIndex) => buildIndex >= 0 && buildIndex < s_build.Count ? GetSceneByName(s_build[buildIndex]) : default;
+        public static bool SetActiveScene(Scene scene)
+        {
+            if (!scene.isLoaded || scene.handle == DontDestroyHandle) return false;
+            Scene old = GetActiveScene();
+            s_active = scene.handle;
+            if (old != scene) activeSceneChanged?.Invoke(old, scene);
+            return true;
+        }
+
+        // Loads at once: a single load unloads the other scenes with their objects (kept: DontDestroyOnLoad).
+        internal static Scene Load(string name, LoadSceneMode mode, bool unloadOthers)
+        {
+            if (mode == LoadSceneMode.Single && unloadOthers)
+                foreach (int h in s_loaded.ToArray())
+                {
+                    var s = new Scene(h);
+                    foreach (GameObject root in s.GetRootGameObjects()) Object.Destroy(root);
+                    s_loaded.Remove(h);
+                    sceneUnloaded?.Invoke(s);
+                }
+            Scene scene = new Scene(NewScene(name));
+            Time.LevelLoaded();
+            Scene old = GetActiveScene();
+            if (mode == LoadSceneMode.Single) s_active = scene.handle;
+            sceneLoaded?.Invoke(scene, mode);
+            if (mode == LoadSceneMode.Single && old != scene) activeSceneChanged?.Invoke(old, scene);
+            return scene;
+        }
+        public static void LoadScene(string sceneName) => Load(sceneName, LoadSceneMode.Single, true);
+        public static void LoadScene(string sceneName, LoadSceneMode mode) => Load(sceneName, mode, true);
+        public static void LoadScene(int sceneBuildIndex) => Load(s_build[sceneBuildIndex], LoadSceneMode.Single, true);
+        public static AsyncOperation LoadSceneAsync(string sceneName) { Load(sceneName, LoadSceneMode.Single, true); return new AsyncOperation(); }
+        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) { Load(sceneName, mode, true); return new AsyncOperation(); }
+        public static AsyncOperation UnloadSceneAsync(string sceneName)
+        {
+            Scene s = GetSceneByName(sceneName);
+            if (s.IsValid())
+            {
+                foreach (GameObject root in s.GetRootGameObjects()) Object.Destroy(root);
+                s_loaded.Remove(s.handle);
+                sceneUnloaded?.Invoke(s);
+            }
+            return new AsyncOperation();
+        }
+    }
+
+    public static class SceneUtility
+    {
+        public static string GetScenePathByBuildIndex(int buildIndex) =>
+            buildIndex >= 0 && buildIndex < SceneManager.s_build.Count ? "Assets/Scenes/" + SceneManager.s_build[buildIndex] + ".unity" : "";
+        public static int GetBuildIndexByScenePath(string scenePath) => SceneManager.s_build.IndexOf(System.IO.Path.GetFileNameWithoutExtension(scenePath));
+    }
+}
