@@ -277,6 +277,7 @@ namespace UnityEngine
                     SendMessage(inv.Owner, inv.Method);
                 }
                 Tick(false);
+                Animator.StepAll(Time.deltaTime);
                 Run(order, "LateUpdate");
                 MonoBehaviour[] gui = order.Where(b => HasMessage(b, "OnGUI")).ToArray();
                 foreach (Event e in Event.FrameEvents())

@@ -10,7 +10,7 @@ namespace UnityEngine
         // LateUpdate, OnGUI (one call per event of the frame) and end-of-frame coroutines, in DefaultExecutionOrder order.
         public static void Step(float deltaSeconds = 1f / 60f) => Lifecycle.Step(deltaSeconds);
 
-        // Destroys every object and resets time, input, scenes, screen (1920x1080) and GUI state.
+        // Destroys every object and resets time, input, scenes, screen (1920x1080), GUI state, addressables and PlayerPrefs.
         public static void Reset()
         {
             Lifecycle.Reset();
@@ -19,6 +19,8 @@ namespace UnityEngine
             SceneManager.Reset();
             Physics2D.Reset();
             GUI.Reset();
+            AddressableAssets.Addressables.Reset();
+            PlayerPrefs.DeleteAll();
             Screen.s_width = 1920; Screen.s_height = 1080;
             PointerOverGameObject = false;
         }
