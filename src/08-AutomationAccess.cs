@@ -129,6 +129,10 @@ namespace MelveLin {
     /// </summary>
     internal struct AutomationPacket : NetworkMessage {
         internal byte Kind; internal string World, Id, Name;
+        // Shared chest kinds, as AutomationRuntime's stash handlers dispatch on them.
+        internal const byte StashOpen = 19, StashOpenBase = 22, StashCommit = 23, StashOpenRejected = 24, StashPing = 27,
+            StashCancel = 28, StashRecover = 29, StashCraftOpen = 31, StashCraftOpenBase = 32, StashCraft = 33,
+            StashSessionOpen = 34, StashNativeEdit = 35, StashSessionCancel = 36, StashNativeClose = 37;
         internal AutomationAnchor Source, Target;
         internal int Slots; internal bool Flag; internal byte[] Data, Extra;
         internal byte[] Encode() {

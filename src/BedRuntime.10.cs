@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace MelveLin {
 public sealed partial class BedRuntime : MonoBehaviour {
-	void TickNpcHost() { WeddingNpcHost host = _npcWeddingHost;
+	void TickNpcHost() { NpcWeddingHost host = _npcWeddingHost;
 		if (host == null) return; NpcWeddingPlan plan = host.Plan;
 		int owner=NpcActor(plan.Owner); string question;
 		// A first wedding matches the pending spouse, but once vows start the game may already
@@ -119,11 +119,11 @@ public sealed partial class BedRuntime : MonoBehaviour {
 				if (!_wire.InReportedArea(actor, packet.Flag?WeddingNative.TownScene:WeddingNative.HallScene)||host==null||(host.transform.position-(packet.Flag?WeddingNative.TownAt:WeddingNative.HallAt)).sqrMagnitude>64) throw new InvalidOperationException(packet.Flag?"Talk to Bernard at the dragon statue.":"Talk to Bernard at his Town Hall desk.");
 				if (_npcWeddingHost!=null||_weddingHost!=null) throw new InvalidOperationException("Another wedding is already waiting or in progress.");
 				NpcWeddingPlan plan=new NpcWeddingPlan { Id=packet.Id, Owner=owner, Spouse=snapshot, First=packet.Flag, Name=BirthdayCinema.Limit(actor==-1?"You":PropertyActorName(actor), 160) }; plan.Members.Add(new WeddingMember { Owner=owner, Player=NpcPlayer(actor) });
-				WeddingNpcHost created=new WeddingNpcHost { Plan=plan, Until=Time.unscaledTime+90, Shared=packet.Slots==1&&Wish.GameManager.Multiplayer&&_settings.OnlineEventsSyncEnabled&&_settings.WeddingEventsEnabled }; created.Invited.Add(owner); created.Accepted.Add(owner); created.Answered.Add(owner);
+				NpcWeddingHost created=new NpcWeddingHost { Plan=plan, Until=Time.unscaledTime+90, Shared=packet.Slots==1&&Wish.GameManager.Multiplayer&&_settings.OnlineEventsSyncEnabled&&_settings.WeddingEventsEnabled }; created.Invited.Add(owner); created.Accepted.Add(owner); created.Answered.Add(owner);
 				// The owner counts toward the cap of 32 invited.
 				if (created.Shared) foreach (int candidate in _wire.Actors()) if (created.Invited.Count<32&&NpcActorLive(candidate)&&_wire.ActorFeatures(candidate, 1<<8)) created.Invited.Add(NpcOwner(candidate));
 				_npcWeddingHost=created; PublishNpcWedding(); WeddingInvitationNotice(actor, packet.Slots==1, created.Shared, created.Invited.Count-1, true);
-			} else { WeddingNpcHost host=_npcWeddingHost;
+			} else { NpcWeddingHost host=_npcWeddingHost;
 				if (host==null||host.Plan.Id!=packet.Id) return true;
 				NpcWeddingPlan plan=host.Plan;
 				// An answer counts only during Waiting and only once per guest. A guest who has
@@ -198,4 +198,6 @@ public sealed partial class BedRuntime : MonoBehaviour {
 	/// </summary>
 	void HousingHello(int actor, string known, byte[] nonce) { string owner=_wire.PeerOwner(actor)+":"+(nonce==null?"":Encoding.ASCII.GetString(nonce)); string previous; if (known==_session&&_housingSnapshots.TryGetValue(actor,out previous)&&previous==owner) return; _housingSnapshots[actor]=owner; foreach (PropertyHousingEntry entry in _housing.Entries) PublishHousing(entry, actor); }
 }
+// NpcWeddingPlan.Phase, 0 to 2 in the order the host runs them.
+internal static class NpcWeddingPhase { internal const int Waiting = 0, Arriving = 1, Vows = 2; }
 }

@@ -230,7 +230,7 @@ namespace MelveLin
             if(_weddingOffer!=null)ClearWeddingPrompt();
             if(_npcWeddingOffer!=null)ClearNpcPrompt();
         }
-        private void WeddingInvitationNotice(int actor,bool requested,bool shared,int count,bool npc) {
+        private void WeddingInvitationNotice(int actor,bool requested,bool shared,int count,bool npc=false) {
             string message=!requested?"Wedding: starting a private ceremony.":!shared?"Wedding: the host has disabled guest invitations. Starting privately.":count==0?"Wedding: no compatible guests are connected. Starting privately.":"Wedding: invitations sent to "+count+" guest"+(count==1?".":"s.")+" Waiting for Join / Decline responses.";
             // An NPC wedding sends kind 179 with the NPC host plan, otherwise kind 138. The
             // matching host must be set.
@@ -367,4 +367,7 @@ namespace MelveLin
             host.Until=Time.unscaledTime+(phase==1?60f:300f); WeddingPublish(phase==1?(byte)133:(byte)136);
         }
     }
+
+    // Capability bits of BedWire; 2048 is set while spouse time off installed (BedRuntime.2.cs).
+    internal static class GameplayFeatures { internal const int SpouseTimeOff = 2048; }
 }

@@ -513,4 +513,7 @@ namespace MelveLin
             }
         }
     }
+
+    // Role(owner) gives 0 for anyone but the two partners (1 wife, 2 husband).
+    internal static class WeddingRole { internal const int Guest = 0, Audience = 0; }
 }

@@ -607,4 +607,7 @@ namespace MelveLin
 
       #endregion
    }
+
+   // GoodnightScene.Mode 0: the preview only, which needs no partnership.
+   internal static class StageMode { internal const int Idle = 0; }
 }

@@ -516,8 +516,8 @@ namespace MelveLin
                 {
                     PlayerInteractions ui = local.Interactions;
                     IInteractable visibleUi = ui == null ? null : ui.FirstInteractable;
-                    Transform target = visibleUi == null ? null : visibleUi.InteractionPoint.transform;
-                    if (target != null && target.GetComponent<Player>() != null && Native != null)
+                    Transform shown = visibleUi == null ? null : visibleUi.InteractionPoint.transform;
+                    if (shown != null && shown.GetComponent<Player>() != null && Native != null)
                     {
                         MeshGenerator generator = Native.GetValue(ui) as MeshGenerator;
                         if (generator != null)

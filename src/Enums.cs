@@ -46,6 +46,7 @@ internal enum NpcReturnPhase : byte
     Talking = 3,
     Arrived = 4,
     Cancelled = 5,
+    NoRoute = 6,
 }
 
 [Flags]
@@ -108,6 +109,8 @@ internal enum StashSort : byte
     RarityAscending = 4,
     Oldest = 5,
     Newest = 6,
+    // "Game default": no tab sort of its own; the sort button runs the game's sort.
+    Manual = Default,
 }
 
 internal enum StoragePhase : byte

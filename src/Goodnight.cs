@@ -531,6 +531,13 @@ internal sealed class GoodnightPrompt : IDisposable {
         _routine = Routine.GetValue(_controller);
     }
 
+    /// <summary>
+    /// A Yes/No prompt. With noByDefault, closing it without a pick answers No.
+    /// </summary>
+    internal GoodnightPrompt(string text, bool noByDefault, Action<bool> answer)
+        : this(text, new[] { "Yes", "No" }, choice => answer(choice == 0),
+            null, noByDefault ? 1 : 0) { }
+
     private void RestoreActionBar() {
         // Never restore this Player or UI after the prompt has changed.
         var save = GameSave.Instance;

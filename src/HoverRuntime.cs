@@ -354,7 +354,7 @@ namespace MelveLin
             // Input.mousePosition can lie outside the window, so coordinates off screen, including
             // x == Screen.width, hide the tooltip.
             if (!_visibility.IsVisible ||
-                ((_settings.EffectiveCategories == ObjectCategory.None && !totemRange && !outlineHover) ||
+                ((_settings.EffectiveCategories == TooltipCategory.None && !totemRange && !outlineHover) ||
                 !Application.isFocused ||
                 mousePosition.x < 0.0f || mousePosition.y < 0.0f ||
                 mousePosition.x >= Screen.width || mousePosition.y >= Screen.height ||

@@ -35,7 +35,7 @@ namespace MelveLin {
                 Vector2 point = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
                 if (CloseRect().Contains(point)) _closeGesture = true;
             }
-            if (_closeGesture && (Input.GetMouseButton(0) || Input.GetMouseButtonUp(0))) { _input.Acquire(consumeClicks: true); return; }
+            if (_closeGesture && (Input.GetMouseButton(0) || Input.GetMouseButtonUp(0))) { _input.Acquire(blockMouse: true); return; }
             _closeGesture = false;
             _input.Release();
         }

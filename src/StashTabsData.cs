@@ -36,6 +36,30 @@ namespace MelveLin
         /// </summary>
         internal static string Key(AutomationAnchor at) { return string.Format(CultureInfo.InvariantCulture, "MelveLin.StashTabs.v1.{0}.{1}.{2}.{3}.{4}", at.Scene, at.X, at.Y, at.Z, at.Item); }
         internal static bool CanMove(string record) { return string.IsNullOrEmpty(record) || record[0] == '0'; }
+        /// <summary>
+        /// The inverse of Key: the key must be the one Key writes for the anchor read from it.
+        /// </summary>
+        internal static bool TryAnchor(string key, out AutomationAnchor at)
+        {
+            at = default(AutomationAnchor);
+            string[] parts = key != null && key.StartsWith("MelveLin.StashTabs.v1.", StringComparison.Ordinal) ? key.Substring(22).Split('.') : null;
+            if (parts == null || parts.Length != 5) return false;
+            int[] values = new int[5];
+            for (int n = 0; n < 5; n++) if (!int.TryParse(parts[n], NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out values[n])) return false;
+            at = new AutomationAnchor { Scene = values[0], X = values[1], Y = values[2], Z = values[3], Item = values[4] };
+            return Key(at) == key;
+        }
+        /// <summary>
+        /// The shapes Encode writes: "" for an all-default stash, or '0'/'1' and Base64 of at least
+        /// the header, within MaxRecordChars. The contents are left to Decode.
+        /// </summary>
+        internal static bool LooksLikeRecord(string record)
+        {
+            if (record == null || record.Length > MaxRecordChars) return false;
+            if (record.Length == 0) return true;
+            if (record.Length < 2 || record[0] != '0' && record[0] != '1') return false;
+            try { return Convert.FromBase64String(record.Substring(1)).Length > 0; } catch (FormatException) { return false; }
+        }
         internal static string DefaultName(int index) { return "Tab " + (index + 1).ToString(CultureInfo.InvariantCulture); }
         internal bool Add()
         {
