@@ -16,7 +16,15 @@ namespace MelveLin
         /// </summary>
         internal static string Read(Wish.Scarecrow totem)
         {
-            Wish.ItemData item = ObjectNames.PlacedItem(totem);
+            return Describe(ObjectNames.PlacedItem(totem));
+        }
+
+        /// <summary>
+        /// An item's help description as plain text; null for no item or nothing left after
+        /// cleanup. CropDetails, FruitTreeDetails, DestructibleDetails and ChestDetails share it.
+        /// </summary>
+        internal static string Describe(Wish.ItemData item)
+        {
             if (item == null)
             {
                 return null;
