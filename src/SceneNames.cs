@@ -18,17 +18,18 @@ internal static class SceneNames
 
     /// <summary>
     /// Returns null for a blank raw name and for one that is only a number or a technical name.
-    /// Otherwise the name is formatted and passed through WorldNames.Clean, so known objects get
-    /// their fixed names ("Building2_3" gives "Town House"). A copy number such as " (2)" and a
-    /// trailing "Exterior" are dropped, so "AnneExterior (1)" gives "Anne".
+    /// Otherwise the name is formatted, and a known object gets its fixed name from
+    /// WorldNames.Clean, whose patterns are lower case ("Building2_3" gives "Town House"). A copy
+    /// number such as " (2)" and a trailing "Exterior" are dropped, so "AnneExterior (1)" gives
+    /// "Anne".
     /// </summary>
     internal static string Clean(string raw)
     {
         if (string.IsNullOrWhiteSpace(raw))
             return null;
-        string name = WorldNames.Clean(NameFallback.Format(raw));
-        if (name == null)
-            return null;
+        string name = NameFallback.Format(raw), lower = name.ToLowerInvariant(), known = WorldNames.Clean(lower);
+        if (known != lower)
+            name = known;
         name = NamePatterns.Replace(name, @"(?:\s*\(\d+\))+$", "").Trim();
         name = NamePatterns.Replace(name, @"(?<=\S)\s+Exterior$", "", RegexOptions.IgnoreCase);
         if (name.Length == 0 || !NamePatterns.IsMatch(name, @"[^\W\d_]") || NamePatterns.IsMatch(name, Technical, RegexOptions.IgnoreCase))
