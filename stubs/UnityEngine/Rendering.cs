@@ -210,6 +210,8 @@ namespace UnityEngine
         }
     }
 
+    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+
     public sealed class Mesh : Object
     {
         Vector3[] _vertices = new Vector3[0], _normals = new Vector3[0];
@@ -234,6 +236,15 @@ namespace UnityEngine
         public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
         public void SetTriangles(int[] t, int submesh) => triangles = t;
         public int[] GetTriangles(int submesh) => triangles;
+        public void GetVertices(List<Vector3> into) { into.Clear(); into.AddRange(_vertices); }
+        public void GetNormals(List<Vector3> into) { into.Clear(); into.AddRange(_normals); }
+        public void GetUVs(int channel, List<Vector2> into) { into.Clear(); if (channel == 0) into.AddRange(_uv); }
+        public void GetColors(List<Color> into) { into.Clear(); into.AddRange(_colors); }
+        public void GetColors(List<Color32> into) { into.Clear(); into.AddRange(_colors32); }
+        public void GetTriangles(List<int> into, int submesh) { into.Clear(); into.AddRange(_triangles); }
+        public int[] GetIndices(int submesh) => triangles;
+        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => triangles = indices;
+        public void SetNormals(List<Vector3> n) => normals = n.ToArray();
         public void Clear() => Clear(true);
         public void Clear(bool keepVertexLayout)
         {
