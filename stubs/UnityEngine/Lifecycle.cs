@@ -218,7 +218,7 @@ namespace UnityEngine
                 {
                     if (t == typeof(Behaviour)) { if (fi.Name == nameof(Behaviour.m_Enabled)) list.Add(fi); continue; }
                     bool engineType = t.Assembly == engine || t.Namespace?.StartsWith("UnityEngine") == true || t.Namespace == "TMPro";
-                    if (fi.IsNotSerialized || fi.IsInitOnly && !engineType) continue;
+                    if (fi.IsDefined(typeof(NonSerializedAttribute), false) || fi.IsInitOnly && !engineType) continue;
                     if (engineType || fi.IsPublic || fi.IsDefined(typeof(SerializeField), true)) list.Add(fi);
                 }
             return s_fields[type] = list.ToArray();
