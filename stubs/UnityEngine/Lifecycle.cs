@@ -9,7 +9,6 @@ namespace UnityEngine
 {
     internal static class Lifecycle
     {
-        static readonly List<Object> s_objects = new List<Object>();
         static readonly HashSet<Object> s_live = new HashSet<Object>();
         static readonly List<MonoBehaviour> s_behaviours = new List<MonoBehaviour>();
         static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
@@ -22,30 +21,45 @@ namespace UnityEngine
 
         sealed class Invocation { public MonoBehaviour Owner; public string Method; public float Due, Repeat; }
 
-        // ---- registry ----
+        // ---- registry: live objects in buckets by exact type, each in creation order ----
         internal static void Register(Object o)
         {
-            if (s_live.Add(o)) s_objects.Add(o);
+            if (!s_live.Add(o)) return;
+            Type t = o.GetType();
+            if (!s_byType.TryGetValue(t, out List<Object> bucket)) { s_byType[t] = bucket = new List<Object>(); s_matches.Clear(); }
+            bucket.Add(o);
             if (o is MonoBehaviour mb) s_behaviours.Add(mb);
         }
         static void Unregister(Object o)
         {
-            if (s_live.Remove(o)) s_objects.Remove(o);
+            if (s_live.Remove(o) && s_byType.TryGetValue(o.GetType(), out List<Object> bucket)) bucket.Remove(o);
             if (o is MonoBehaviour mb) s_behaviours.Remove(mb);
         }
+        static readonly Dictionary<Type, List<Object>> s_byType = new Dictionary<Type, List<Object>>();
+        static readonly Dictionary<Type, List<Object>[]> s_matches = new Dictionary<Type, List<Object>[]>();
+        // Every live object of the type (or derived, or implementing it), in creation order.
+        static List<Object> Snapshot(Type type)
+        {
+            if (!s_matches.TryGetValue(type, out List<Object>[] buckets))
+                s_matches[type] = buckets = s_byType.Where(p => type.IsAssignableFrom(p.Key)).Select(p => p.Value).ToArray();
+            var all = new List<Object>();
+            foreach (List<Object> b in buckets) all.AddRange(b);
+            if (buckets.Length > 1) all.Sort((a, b) => a.GetInstanceID().CompareTo(b.GetInstanceID()));
+            return all;
+        }
         internal static void RootAdded(GameObject go) { }
-        internal static IEnumerable<GameObject> Roots() => s_objects.OfType<GameObject>().Where(g => !g.m_Destroyed && g.transform.parent == null).ToArray();
+        internal static IEnumerable<GameObject> Roots() => Snapshot(typeof(GameObject)).Cast<GameObject>().Where(g => !g.m_Destroyed && g.transform.parent == null).ToArray();
         internal static IEnumerable<Object> Find(Type type, bool includeInactive)
         {
-            foreach (Object o in s_objects.ToArray())
+            foreach (Object o in Snapshot(type))
             {
-                if (o.m_Destroyed || !type.IsInstanceOfType(o)) continue;
+                if (o.m_Destroyed) continue;
                 if (o is GameObject g && !includeInactive && !g.activeInHierarchy) continue;
                 if (o is Component c && (c.m_GameObject == null || (!includeInactive && !c.m_GameObject.activeInHierarchy))) continue;
                 yield return o;
             }
         }
-        internal static IEnumerable<Object> All(Type type) => s_objects.Where(o => !o.m_Destroyed && type.IsInstanceOfType(o)).ToArray();
+        internal static IEnumerable<Object> All(Type type) => Snapshot(type).Where(o => !o.m_Destroyed).ToArray();
 
         // ---- messages (plain methods found by name, cached per type) ----
         static MethodInfo Message(Type type, string name)
@@ -370,8 +384,8 @@ namespace UnityEngine
         internal static void Reset()
         {
             foreach (GameObject root in Roots()) Destroy(root);
-            foreach (Object o in s_objects.ToArray()) Destroy(o);
-            s_objects.Clear(); s_live.Clear(); s_behaviours.Clear(); s_coroutines.Clear(); s_delayed.Clear(); s_invokes.Clear();
+            foreach (Object o in Snapshot(typeof(Object))) Destroy(o);
+            s_byType.Clear(); s_matches.Clear(); s_live.Clear(); s_behaviours.Clear(); s_coroutines.Clear(); s_delayed.Clear(); s_invokes.Clear();
         }
     }
 }
