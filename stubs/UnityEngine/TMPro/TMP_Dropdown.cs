@@ -33,12 +33,11 @@ namespace TMPro
 
         protected TMP_Dropdown() { }
 
-        // An Instantiate copy has its own options, no open list and keeps the persistent listeners only.
+        // An Instantiate copy has its own options and no open list.
         internal override void OnCloned(UnityEngine.Object original)
         {
             base.OnCloned(original);
             m_Options = m_Options.ConvertAll(o => o == null ? null : new OptionData(o.text, o.image));
-            m_OnValueChanged = m_OnValueChanged?.CopyPersistent<DropdownEvent>();
             m_Dropdown = null; m_Items.Clear();
         }
 

@@ -46,15 +46,8 @@ namespace TMPro
 
         protected TMP_InputField() { }
 
-        // An Instantiate copy is not focused, has no caret mesh yet and keeps the persistent listeners only.
-        internal override void OnCloned(UnityEngine.Object original)
-        {
-            base.OnCloned(original);
-            m_Mesh = null; m_AllowInput = false;
-            m_OnEndEdit = m_OnEndEdit?.CopyPersistent<SubmitEvent>(); m_OnSubmit = m_OnSubmit?.CopyPersistent<SubmitEvent>();
-            m_OnValueChanged = m_OnValueChanged?.CopyPersistent<OnChangeEvent>();
-            m_OnSelect = m_OnSelect?.CopyPersistent<SelectionEvent>(); m_OnDeselect = m_OnDeselect?.CopyPersistent<SelectionEvent>();
-        }
+        // An Instantiate copy is not focused and has no caret mesh yet.
+        internal override void OnCloned(UnityEngine.Object original) { base.OnCloned(original); m_Mesh = null; m_AllowInput = false; }
 
         public TMP_Text textComponent { get => m_TextComponent; set { m_TextComponent = value; UpdateLabel(); } }
         public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; UpdateLabel(); } }

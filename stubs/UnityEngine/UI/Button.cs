@@ -16,9 +16,6 @@ namespace UnityEngine.UI
 
         public ButtonClickedEvent onClick { get => m_OnClick; set => m_OnClick = value; }
 
-        // An Instantiate copy keeps the persistent listeners only.
-        internal override void OnCloned(Object original) { base.OnCloned(original); m_OnClick = m_OnClick?.CopyPersistent<ButtonClickedEvent>(); }
-
         void Press()
         {
             if (!IsActive() || !IsInteractable()) return;

@@ -26,8 +26,6 @@ namespace UnityEngine.UI
         public Vector2 velocity { get; set; }
         public ScrollRectEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
 
-        internal override void OnCloned(Object original) { base.OnCloned(original); m_OnValueChanged = m_OnValueChanged?.CopyPersistent<ScrollRectEvent>(); }
-
         RectTransform ViewRect => viewport != null ? viewport : transform as RectTransform;
 
         public void StopMovement() => velocity = Vector2.zero;

@@ -53,8 +53,6 @@ namespace UnityEngine.UI
             if (sendCallback) m_OnValueChanged?.Invoke(m_IsOn);
         }
 
-        internal override void OnCloned(Object original) { base.OnCloned(original); m_OnValueChanged = m_OnValueChanged?.CopyPersistent<ToggleEvent>(); }
-
         void PlayEffect()
         {
             if (graphic != null) graphic.canvasRenderer.SetAlpha(m_IsOn ? 1f : 0f);
