@@ -41,8 +41,8 @@ namespace UnityEngine.UI
         public void Dispose() => Clear();
     }
 
-    // A UI element with a colour and a rectangle. Rebuild(PreRender) runs OnPopulateMesh and hands the mesh to the
-    // CanvasRenderer when the geometry is dirty.
+    // A UI element with a colour and a rectangle. Marking it dirty queues it in the CanvasUpdateRegistry; its
+    // Rebuild(PreRender) runs OnPopulateMesh and hands the mesh to the CanvasRenderer when the geometry is dirty.
     [RequireComponent(typeof(CanvasRenderer))]
     public abstract class Graphic : UIBehaviour, ICanvasElement
     {
@@ -77,9 +77,9 @@ namespace UnityEngine.UI
         internal override void OnCloned(Object original) { base.OnCloned(original); m_WorkerMesh = null; m_VertsDirty = m_MaterialDirty = m_LayoutDirty = true; }
 
         public virtual void SetAllDirty() { SetLayoutDirty(); SetVerticesDirty(); SetMaterialDirty(); }
-        public virtual void SetLayoutDirty() => m_LayoutDirty = true;
-        public virtual void SetVerticesDirty() => m_VertsDirty = true;
-        public virtual void SetMaterialDirty() => m_MaterialDirty = true;
+        public virtual void SetLayoutDirty() { m_LayoutDirty = true; if (IsActive()) CanvasUpdateRegistry.RegisterCanvasElementForLayoutRebuild(this); }
+        public virtual void SetVerticesDirty() { m_VertsDirty = true; if (IsActive()) CanvasUpdateRegistry.RegisterCanvasElementForGraphicRebuild(this); }
+        public virtual void SetMaterialDirty() { m_MaterialDirty = true; if (IsActive()) CanvasUpdateRegistry.RegisterCanvasElementForGraphicRebuild(this); }
         public virtual void SetNativeSize() { }
 
         public virtual void Rebuild(CanvasUpdate update)
@@ -117,6 +117,7 @@ namespace UnityEngine.UI
         }
 
         protected override void OnEnable() { base.OnEnable(); SetAllDirty(); }
+        protected override void OnDisable() { CanvasUpdateRegistry.UnRegisterCanvasElementForRebuild(this); base.OnDisable(); }
     }
 
     public abstract class MaskableGraphic : Graphic
