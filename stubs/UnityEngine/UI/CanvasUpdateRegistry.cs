@@ -4,8 +4,8 @@ using System.Collections.Generic;
 namespace UnityEngine.UI
 {
     // Elements marked dirty wait here until the canvases are about to render (Canvas.willRenderCanvases, raised by
-    // Canvas.ForceUpdateCanvases): then the layout ones run Prelayout, Layout and PostLayout, and the graphic ones
-    // PreRender and LatePreRender, each element once.
+    // Canvas.ForceUpdateCanvases): then the layout groups arrange their children, the layout elements run Prelayout,
+    // Layout and PostLayout, and the graphic ones PreRender and LatePreRender, each element once.
     public class CanvasUpdateRegistry
     {
         static CanvasUpdateRegistry s_Instance;
@@ -43,6 +43,7 @@ namespace UnityEngine.UI
             m_Performing = true;
             try
             {
+                LayoutGroup.ArrangeAll();
                 ICanvasElement[] layout = m_Layout.ToArray(); m_Layout.Clear();
                 for (int u = (int)CanvasUpdate.Prelayout; u <= (int)CanvasUpdate.PostLayout; u++)
                     foreach (ICanvasElement e in layout) if (Alive(e)) Run(e, (CanvasUpdate)u);
