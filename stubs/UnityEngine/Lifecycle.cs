@@ -277,7 +277,6 @@ namespace UnityEngine
                 Input.BeginFrame();
                 foreach (var d in s_delayed.ToArray())
                     if (Time.time >= d.at) { s_delayed.Remove(d); Destroy(d.obj); }
-                Canvas.PlaceAll();
                 MonoBehaviour[] order = s_behaviours.Where(b => !b.m_Destroyed).OrderBy(b => Order(b.GetType())).ToArray();
                 foreach (MonoBehaviour b in order)
                     if (!b.m_Started && b.isActiveAndEnabled) { b.m_Started = true; SendMessage(b, "Start"); }
@@ -294,6 +293,7 @@ namespace UnityEngine
                 Tick(false);
                 Animator.StepAll(Time.deltaTime);
                 Run(order, "LateUpdate");
+                Canvas.ForceUpdateCanvases();
                 MonoBehaviour[] gui = order.Where(b => HasMessage(b, "OnGUI")).ToArray();
                 foreach (Event e in Event.FrameEvents())
                 {

@@ -7,7 +7,7 @@ namespace UnityEngine
     public static class StandIn
     {
         // Runs one frame: time advances, input rolls over, then Start (once), FixedUpdate, Update, coroutines,
-        // LateUpdate, OnGUI (one call per event of the frame) and end-of-frame coroutines, in DefaultExecutionOrder order.
+        // LateUpdate, the canvas update (Canvas.willRenderCanvases), OnGUI (one call per event of the frame) and end-of-frame coroutines, in DefaultExecutionOrder order.
         public static void Step(float deltaSeconds = 1f / 60f) => Lifecycle.Step(deltaSeconds);
 
         // Destroys every object and resets time, input, scenes, screen (1920x1080), GUI state, addressables and PlayerPrefs.
