@@ -191,7 +191,7 @@ namespace Mirror
     public static class NetworkTime
     {
         /// <summary>Seconds on the engine's unscaled clock, which the frame step advances.</summary>
-        public static double time => Time.unscaledTime;
+        public static double time => Time.unscaledTimeAsDouble;
     }
 
     public abstract class Transport
