@@ -35,7 +35,14 @@ namespace I2.Loc
     {
         public string Term { get; set; }
 
-        public void SetTerm(string primary) { Term = primary; }
+        /// <summary>Sets the term; a known term also puts its text on the GameObject's text component, an unknown one leaves the text.</summary>
+        public void SetTerm(string primary)
+        {
+            Term = primary;
+            TermData data = LocalizationManager.GetTermData(primary);
+            TMPro.TMP_Text label = GetComponent<TMPro.TMP_Text>();
+            if (data != null && label != null) label.text = data.Text ?? primary;
+        }
     }
 
     /// <summary>The terms the plug-in reads, each answering its text (or its key).</summary>
