@@ -321,13 +321,13 @@ namespace Wish
         public void GetWeddingAnimator() { if (animator != null && _weddingController != null) animator.runtimeAnimatorController = _weddingController; }
     }
 
-    public class NPCInteractable : MonoBehaviour
+    public class NPCInteractable : Entity
     {
         public string NPCName;
         public string KeyNPCName;
     }
 
-    public class Inspectable : MonoBehaviour
+    public class Inspectable : Entity
     {
         public bool isNPC;
     }
@@ -353,6 +353,14 @@ namespace Wish
             if (name == null) return null;
             foreach (NPCAI npc in _npcsList) if (npc != null && (npc.NPCName == name || npc.OriginalName == name)) return npc;
             return null;
+        }
+
+        public void DestroyTemporaryNPC(NPCAI npc)
+        {
+            if (npc == null || !npc.temporary) return;
+            _npcsList.Remove(npc);
+            _priority.Remove(npc);
+            Destroy(npc.gameObject);
         }
 
         public NPCAI GetRealNPC(string name) => name != null && _npcs.TryGetValue(name, out NPCAI npc) ? npc : null;

@@ -69,6 +69,7 @@ namespace Wish
         {
             if (IsOwner && !IsMainMenuPlayer) Instance = this;
             if (Graphics == null) Graphics = transform;
+            if (Camera == null) Camera = Camera.main;
         }
 
         void OnDestroy() { if (Instance == this) Instance = null; }
@@ -198,7 +199,7 @@ namespace Wish
 
         // Keeps the face layers in line with the head each frame.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void LateUpdate()
+        public void LateUpdate()
         {
             if (_head == null) return;
             foreach (MeshGenerator part in new[] { _eye, _eyeGlow, _mouth })

@@ -210,7 +210,8 @@ namespace Wish
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void LateUpdate()
         {
-            Vector2 mouse = (Vector2)Input.mousePosition + previewOffset;
+            Camera cam = Player != null && Player.Camera != null ? Player.Camera : Camera.main;
+            Vector2 mouse = (Vector2)(cam != null ? cam.ScreenToWorldPoint(Input.mousePosition) : Input.mousePosition) + previewOffset;
             roundedMousePos = new Vector2Int(Mathf.FloorToInt(mouse.x), Mathf.FloorToInt(mouse.y));
             Vector2 from = Player != null ? Player.ExactPosition : (Vector2)transform.position;
             canBePlaced = Decoration != null && (new Vector2(roundedMousePos.x, roundedMousePos.y) - from).magnitude <= range;

@@ -72,10 +72,7 @@ namespace Wish
         public static float GetAxis(string axis, bool ignoreAllowInput = false)
         {
             if (!ignoreAllowInput && (!AllowInput || !AllowMovement)) return 0f;
-            float v = 0f;
-            if (axis == "Horizontal") v = (Input.GetKey(KeyCode.D) || Input.GetKey(KeyCode.RightArrow) ? 1f : 0f) - (Input.GetKey(KeyCode.A) || Input.GetKey(KeyCode.LeftArrow) ? 1f : 0f);
-            else if (axis == "Vertical") v = (Input.GetKey(KeyCode.W) || Input.GetKey(KeyCode.UpArrow) ? 1f : 0f) - (Input.GetKey(KeyCode.S) || Input.GetKey(KeyCode.DownArrow) ? 1f : 0f);
-            return v;
+            return axis == "Horizontal" || axis == "Vertical" ? Input.GetAxisRaw(axis) : 0f;
         }
     }
 }
