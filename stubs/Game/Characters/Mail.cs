@@ -1,6 +1,7 @@
 // Stand-in for the game's mail (MailAsset, MailData, MailManager, Mailbox); not the game's code.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using MemoryPack;
 using UnityEngine;
 
 namespace Wish
@@ -16,7 +17,8 @@ namespace Wish
         public string keyPostScript;
     }
 
-    public class MailData
+    [MemoryPackable]
+    public partial class MailData
     {
         public List<ItemAmount> items = new List<ItemAmount>();
         public bool read;
@@ -79,6 +81,9 @@ namespace Wish
         private void FinishOpeningMail()
         {
             if (currentMail == null || currentMailName == null) return;
+            Inventory inventory = Player.Instance != null ? Player.Instance.Inventory : null;
+            if (inventory != null && currentMail.items != null)
+                foreach (ItemAmount gift in currentMail.items) if (gift != null && gift.item != null && gift.amount > 0) inventory.AddItem(gift.item, gift.amount, true);
             CharacterData character = GameSave.CurrentCharacter;
             if (character != null && character.Mail != null) character.Mail.Remove(currentMailName);
             currentMail = null;

@@ -376,7 +376,7 @@ namespace Wish
             if (current != null) SetNPCPath(npc, current, hour);
         }
 
-        static float CurrentHour() => 6f;
+        static float CurrentHour() { DayCycle day = DayCycle.Instance; return day != null ? day.Time.Hour + day.Time.Minute / 60f : 6f; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetNPCPath(NPCAI npc, NPCPathDescription path, float hour)

@@ -1,5 +1,6 @@
 // Stand-in for the game's player character (Player and its parts); not the game's code.
 using System.Collections.Generic;
+using PSS;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.Events;
@@ -24,7 +25,7 @@ namespace Wish
 
         public bool IsOwner = true;
         public bool IsMainMenuPlayer;
-        public int ID;
+        public ulong ID;
         public Camera Camera;
         public Transform Graphics;
         public Transform UseItemTransform;
@@ -76,7 +77,21 @@ namespace Wish
 
         void Update()
         {
-            if (IsOwner) HandleInput();
+            if (!IsOwner) return;
+            HandleInput();
+            UseHeldItem();
+        }
+
+        // The held item gets the use buttons: UseTool1 is its primary use, Tool2 its secondary.
+        void UseHeldItem()
+        {
+            if (UseItem == null || !CanUseUseItem || !PlayerInput.AllowInput) return;
+            if (PlayerInput.GetButtonDown(Button.UseTool1, false)) UseItem.UseDown1();
+            if (PlayerInput.GetButton(Button.UseTool1, false)) UseItem.Use1();
+            if (PlayerInput.GetButtonUp(Button.UseTool1, false)) UseItem.UseUp1();
+            if (PlayerInput.GetButtonDown(Button.Tool2, false)) UseItem.UseDown2();
+            if (PlayerInput.GetButton(Button.Tool2, false)) UseItem.Use2();
+            if (PlayerInput.GetButtonUp(Button.Tool2, false)) UseItem.UseUp2();
         }
 
         public void AddPauseObject(string pauseObject) { if (pauseObject != null) _pauseObjects.Add(pauseObject); }
@@ -105,12 +120,20 @@ namespace Wish
             if (!force && Item == id && ItemIndex == slot) return;
             Item = id;
             ItemIndex = slot;
-            ItemData = id == 0 ? null : ItemDataFor(id);
-            UseItem = id == 0 ? null : GetComponentInChildren<UseItem>();
+            ItemData data = null;
+            if (id != 0) Database.GetData<ItemData>(id, d => data = d);
+            ItemData = data;
+            if (UseItem != null) Destroy(UseItem.gameObject);
+            UseItem = null;
+            // The definition's use item is copied into the player's hand.
+            if (data != null && data.useItem != null)
+            {
+                UseItem = Instantiate(data.useItem, UseItemTransform != null ? UseItemTransform : transform, false);
+                UseItem.itemData = data;
+                UseItem.SetPlayer(this);
+            }
             onSetUseItem?.Invoke(id);
         }
-
-        static ItemData ItemDataFor(int id) => null;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Emote(byte emoteId) { emote = emoteId; }

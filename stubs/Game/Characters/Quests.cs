@@ -1,5 +1,6 @@
 // Stand-in for the game's quests (QuestAsset, Quest, QuestList, QuestManager, QuestTracker); not the game's code.
 using System.Collections.Generic;
+using PSS;
 using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
@@ -21,7 +22,6 @@ namespace Wish
 
     public class QuestAsset : ScriptableObject
     {
-        public string questName;
         public string npcToTurnInTo;
         public List<SerializedItemDataAmount> giveItemsOnComplete2 = new List<SerializedItemDataAmount>();
         public List<SerializedItemDataAmount> choiceRewards2 = new List<SerializedItemDataAmount>();
@@ -130,7 +130,11 @@ namespace Wish
             RefreshTracking();
         }
 
-        static void GiveReward(Player player, SerializedItemDataAmount reward) { }
+        static void GiveReward(Player player, SerializedItemDataAmount reward)
+        {
+            if (reward == null || reward.amount <= 0 || player.Inventory == null || !Database.ValidID(reward.id)) return;
+            player.Inventory.AddItem(reward.id, reward.amount, true);
+        }
 
         void RefreshTracking()
         {

@@ -223,11 +223,16 @@ namespace Wish
         {
             if (!canBePlaced || Decoration == null) return;
             Vector3Int position = new Vector3Int(roundedMousePos.x, roundedMousePos.y, 0);
+            GameManager manager = GameManager.Instance;
+            if (manager == null) return;
+            bool valid = true;
+            manager.InvalidDecorationPlacement(ref position, Decoration, variation, false, false, ref valid, true);
+            if (!valid) return;
+            manager.SetDecorationSubTile(position, Decoration, variation, out int height);
             Uses++;
-            LastPlaced = position;
+            // One of the held stack is used up.
+            if (Player != null && Player.Inventory != null && Player.ItemIndex >= 0) Player.Inventory.RemoveItemAt(Player.ItemIndex, 1);
         }
-
-        public Vector3Int? LastPlaced { get; private set; }
     }
 
     public class TilePlaceable : Placeable { }

@@ -1,6 +1,7 @@
 // Stand-in for the game's shops (Shop, ShopUI, BuyableItem, MerchantTable); not the game's code.
 using System.Collections;
 using System.Collections.Generic;
+using PSS;
 using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
@@ -103,6 +104,6 @@ namespace Wish
             }
         }
 
-        static string ItemName(int id) => id.ToString();
+        static string ItemName(int id) { string name = id.ToString(); Database.GetData<ItemData>(id, d => name = d.UnformattedDisplayName); return name; }
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the game's HUD and window handling (UIHandler, interactables, tooltips, notifications, settings); not the game's code.
 using System.Collections.Generic;
+using PSS;
 using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
@@ -277,6 +278,7 @@ namespace Wish
             GameObject o = new GameObject("Notification");
             Notification n = o.AddComponent<Notification>();
             Sprite icon = null;
+            if (id > 0) Database.GetData<ItemData>(id, d => icon = d.icon);
             n.SetupNotification(transform, text, icon, amount, duration);
             Notifications.Add(n);
         }
@@ -303,12 +305,12 @@ namespace Wish
         public Transform[] panels;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void Start() { EnablePanel(0); }
+        private void Start() { if (panels != null && panels.Length > 0) EnablePanel(panels[0]); }
 
-        public void EnablePanel(int index)
+        public void EnablePanel(Transform panel)
         {
             if (panels == null) return;
-            for (int i = 0; i < panels.Length; i++) if (panels[i] != null) panels[i].gameObject.SetActive(i == index);
+            foreach (Transform p in panels) if (p != null) p.gameObject.SetActive(p == panel);
         }
     }
 
