@@ -36,7 +36,7 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public bool isStatic { get; set; }
         public bool CompareTag(string tag) => this.tag == tag;
-        public Scene scene => m_DontDestroy ? SceneManager.DontDestroyScene : m_Scene;
+        public Scene scene { get { GameObject r = _transform.root.gameObject; return r.m_DontDestroy ? SceneManager.DontDestroyScene : r.m_Scene; } }
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && !m_Destroyed && (_transform.parent == null || _transform.parent.gameObject.activeInHierarchy);
 

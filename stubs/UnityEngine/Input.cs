@@ -42,7 +42,7 @@ namespace UnityEngine
             else if (!held && s_held.Remove(key)) s_released.Add(key);
         }
         internal static void Type(string text) => s_typed += text;
-        internal static void Scroll(Vector2 delta) => s_scroll += delta;
+        internal static Vector2 PendingScroll { get => s_scroll; set => s_scroll = value; }
         // Rolls the state set since the last frame into this frame's "down" and "up".
         internal static void BeginFrame()
         {

@@ -178,6 +178,11 @@ namespace UnityEngine
             {
                 Object copy = original.CloneShallow();
                 copy.ResetIdentity();
+                if (!(copy is Texture || copy is Mesh || copy is Material))
+                    for (Type t = copy.GetType(); t != null && t != typeof(Object); t = t.BaseType)
+                        foreach (FieldInfo fi in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                            if (!fi.IsInitOnly && (fi.FieldType.IsArray || fi.FieldType.IsGenericType && fi.FieldType.GetGenericTypeDefinition() == typeof(List<>)))
+                                fi.SetValue(copy, Remap(fi.GetValue(copy), new Dictionary<Object, Object>()));
                 copy.name = original.name + "(Clone)";
                 copy.OnCloned(original);
                 return copy;

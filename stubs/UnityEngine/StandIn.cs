@@ -31,8 +31,8 @@ namespace UnityEngine
         public static void SetMouseButton(int button, bool held) => Input.SetKey(KeyCode.Mouse0 + button, held);
         // The mouse in screen pixels, origin bottom-left, y up (what Input.mousePosition reports).
         public static Vector3 MousePosition { get => Input.s_mouse; set => Input.s_mouse = value; }
-        // Scroll added here is reported by Input.mouseScrollDelta during the next frame.
-        public static Vector2 ScrollDelta { set => Input.Scroll(value); }
+        // The scroll that Input.mouseScrollDelta reports during the next frame (then it is zero again).
+        public static Vector2 ScrollDelta { get => Input.PendingScroll; set => Input.PendingScroll = value; }
         // Text reported by Input.inputString during the next frame.
         public static void TypeText(string text) => Input.Type(text ?? "");
         public static void SetScreen(int width, int height) { Screen.s_width = width; Screen.s_height = height; Canvas.PlaceAll(); }

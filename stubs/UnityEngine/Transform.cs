@@ -102,8 +102,10 @@ namespace UnityEngine
             bool was = gameObject.activeInHierarchy;
             Vector3 pos = position, scale = lossyScale;
             Quaternion rot = rotation;
+            GameObject oldRoot = root.gameObject;
             DetachFromParent();
-            if (p != null) AttachTo(p); else gameObject.m_Scene = SceneManagement.SceneManager.GetActiveScene();
+            if (p != null) AttachTo(p);
+            else if (oldRoot != gameObject) { gameObject.m_Scene = oldRoot.m_Scene; gameObject.m_DontDestroy = oldRoot.m_DontDestroy; }
             if (worldPositionStays)
             {
                 position = pos; rotation = rot;
