@@ -244,7 +244,15 @@ namespace UnityEngine
         }
         static void CopyFields(Object from, Component to, Dictionary<Object, Object> map)
         {
-            foreach (FieldInfo fi in CopiedFields(from.GetType())) fi.SetValue(to, Remap(fi.GetValue(from), map));
+            foreach (FieldInfo fi in CopiedFields(from.GetType()))
+            {
+                object v = fi.GetValue(from);
+                if (!fi.IsInitOnly || fi.FieldType.IsValueType || v is null || v is string || v is Object) { fi.SetValue(to, Remap(v, map)); continue; }
+                // A read-only collection of the new component gets the original's entries; other read-only objects stay its own.
+                object mine = fi.GetValue(to);
+                if (mine is IList ml && !(mine is Array) && v is IList vl) { ml.Clear(); foreach (object e in vl) ml.Add(Remap(e, map)); }
+                else if (mine is IDictionary md && v is IDictionary vd) { md.Clear(); foreach (DictionaryEntry e in vd) md[e.Key] = Remap(e.Value, map); }
+            }
             to.OnCloned(from);
         }
         static object Remap(object v, Dictionary<Object, Object> map)

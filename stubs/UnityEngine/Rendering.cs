@@ -137,8 +137,8 @@ namespace UnityEngine
         public bool receiveShadows { get; set; } = true;
         public int rendererPriority { get; set; }
         public uint renderingLayerMask { get; set; } = 1;
-        public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null; set => _materials = value == null ? new Material[0] : new[] { value }; }
-        public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = (Material[])(value ?? new Material[0]).Clone(); }
+        public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null; set { _materials = value == null ? new Material[0] : new[] { value }; _instanced = false; } }
+        public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set { _materials = (Material[])(value ?? new Material[0]).Clone(); _instanced = false; } }
         // Like the engine, reading .material gives this renderer its own copy of the shared one.
         public Material material
         {
