@@ -40,12 +40,12 @@ namespace Wish
 
         public int maxSlots = 30;
         [SerializeField] private RectTransform _inventoryPanel;
-        private readonly List<SlotItemData> _items = new List<SlotItemData>();
+        private IList<SlotItemData> _items = new List<SlotItemData>();
         private readonly Dictionary<int, ItemIcon> _icons = new Dictionary<int, ItemIcon>();
         private readonly Dictionary<int, int> _amounts = new Dictionary<int, int>();
         private bool _amountsDirty = true;
 
-        public IList<SlotItemData> Items => _items;
+        public IList<SlotItemData> Items { get => _items; set => _items = value ?? new List<SlotItemData>(); }
         public event UnityAction OnInventoryUpdated;
         public event UnityAction<ItemIcon> onItemIconInitialized;
 

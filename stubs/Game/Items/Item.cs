@@ -157,6 +157,7 @@ namespace Wish
     [Serializable]
     public class SerializedItemDataAmount
     {
+        public string name = "";
         public int id;
         public int amount;
     }

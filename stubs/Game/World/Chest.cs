@@ -38,8 +38,9 @@ namespace Wish
         public override bool Breakable => !IsPrePlaced && !interacting && (data == null || !data.inUse) && (sellingInventory == null || AllEmpty());
         private bool AllEmpty() { foreach (SlotItemData s in sellingInventory.Items) if (!s.Empty) return false; return true; }
 
-        protected virtual void Awake()
+        protected override void Awake()
         {
+            base.Awake();
             if (ui == null)
             {
                 ui = new GameObject(name + " UI", typeof(RectTransform));

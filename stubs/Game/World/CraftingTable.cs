@@ -74,8 +74,9 @@ namespace Wish
             }
         }
 
-        protected virtual void Awake()
+        protected override void Awake()
         {
+            base.Awake();
             if (ui == null) { ui = new GameObject(name + " UI", typeof(RectTransform)); ui.SetActive(false); ui.transform.SetParent(transform, false); }
         }
 

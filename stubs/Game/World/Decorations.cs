@@ -8,7 +8,7 @@ using UnityEngine;
 namespace Wish
 {
     // Something placed on the world's tile grid of a scene, kept in the save by position.
-    public class Decoration : MonoBehaviour
+    public class Decoration : Entity
     {
         public int id;
         public string decorationName = "";
@@ -21,14 +21,12 @@ namespace Wish
         public Vector2Int size = new Vector2Int(1, 1);
         public List<Vector2Int> variationSizes = new List<Vector2Int>();
         [SerializeField] private bool _isPrePlaced;
-        private Renderer _renderer;
 
         public bool Placed { get; internal set; }
         public bool IsPrePlaced { get => _isPrePlaced; set => _isPrePlaced = value; }
         public Vector3Int Position { get; internal set; }
         public Vector2Int Size => VariationSize(variation);
         public virtual bool Breakable => !IsPrePlaced;
-        public Renderer Renderer => _renderer != null ? _renderer : (_renderer = GetComponentInChildren<Renderer>());
 
         public Vector2Int VariationSize(int variation)
             => variation >= 0 && variation < variationSizes.Count ? variationSizes[variation] : size;

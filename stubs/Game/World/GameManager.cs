@@ -31,6 +31,17 @@ namespace Wish
         public void SetWater(Vector2Int tile, bool water) { if (water) _water.Add(tile); else _water.Remove(tile); }
         public void SetFarmable(Vector2Int tile, bool farmable) { if (farmable) _farmable.Add(tile); else _farmable.Remove(tile); }
 
+        // The height (z, world units) to draw something at this point: the top of the highest decoration under it.
+        public float Depth(Vector2 position, bool ignoreDecorations)
+        {
+            if (ignoreDecorations) return 0f;
+            int x = Mathf.FloorToInt(position.x * 6f), y = Mathf.FloorToInt(position.y / 1.41421354f * 6f);
+            int top = int.MinValue;
+            foreach (KeyValuePair<Vector3Int, Decoration> pair in _subTiles)
+                if (pair.Key.x == x && pair.Key.y == y && pair.Value != null) top = Math.Max(top, pair.Key.z);
+            return top == int.MinValue ? 0f : top / 6f;
+        }
+
         public bool HasWater(Vector2Int tile) => _water.Contains(tile);
         public bool IsFarmableDataTile(Vector2Int tile) => _farmable.Contains(tile);
 

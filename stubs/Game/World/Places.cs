@@ -44,7 +44,7 @@ namespace Wish
     // Moves the player between scenes with a fade; the change takes place over frames.
     public class ScenePortalManager : SingletonBehaviour<ScenePortalManager>
     {
-        public static int ActiveSceneIndex;
+        public static short ActiveSceneIndex;
         public static string ActiveSceneName = "";
         public static bool LoadingScenes;
         public Image screenFade;
@@ -52,14 +52,14 @@ namespace Wish
         private static readonly Dictionary<string, int> knownScenes = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
         // Host/test helper: names the active scene without a transition.
-        public static void SetActiveScene(int index, string name) { ActiveSceneIndex = index; ActiveSceneName = name ?? ""; knownScenes[ActiveSceneName] = index; }
+        public static void SetActiveScene(short index, string name) { ActiveSceneIndex = index; ActiveSceneName = name ?? ""; knownScenes[ActiveSceneName] = index; }
 
-        private static int IndexOf(string scene)
+        private static short IndexOf(string scene)
         {
             int index = SceneSettingsManager.Instance != null ? SceneSettingsManager.Instance.IndexOf(scene) : -1;
-            if (index >= 0) return index;
+            if (index >= 0) return (short)index;
             if (!knownScenes.TryGetValue(scene, out index)) knownScenes[scene] = index = 1000 + knownScenes.Count;
-            return index;
+            return (short)index;
         }
 
         // onStart runs once the screen is dark, onSceneChanged right after the switch (player placed), onLoad last.
@@ -160,8 +160,8 @@ namespace Wish
         public bool hasMarriageRequirement;
         public Vector3 sleepOffset = new Vector3(0f, 0.5f, 0f);
         [SerializeField] private MarriageOvernightCutscene marriageOvernightCutscene;
-        // The NPC sleeping in this bed, if any.
-        public NPCAI NPC;
+        // The name of the NPC sleeping in this bed, if any.
+        public string NPC = "";
         private bool _inRange;
 
         public Vector3 SleepingSpot => transform.position + sleepOffset;

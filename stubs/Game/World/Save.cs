@@ -135,7 +135,9 @@ namespace Wish
     {
         private const string CHARACTER_FOLDER = "Characters";
 
-        public static string Folder => Path.Combine(Application.persistentDataPath, CHARACTER_FOLDER);
+        // Host/test helper: the folder the save folder sits in (Application.persistentDataPath when not set).
+        public static string SaveRoot;
+        public static string Folder => Path.Combine(SaveRoot ?? Application.persistentDataPath, CHARACTER_FOLDER);
 
         public static string SanitizeFileName(string name)
         {
@@ -245,7 +247,7 @@ namespace Wish
             => ItemInfoDatabase.Instance != null ? ItemInfoDatabase.Instance.allItemSellInfos : _sellInfos;
         private readonly Dictionary<int, ItemSellInfo> _sellInfos = new Dictionary<int, ItemSellInfo>();
 
-        public void AddCoins(ulong playerID, int amount, int currencyItem, int count, MoneySource source)
+        public void AddCoins(int playerID, int amount, int currencyItem, int count, MoneySource source)
         {
             if (LobbySettings.SharedMoney) CurrentWorld.coins += amount;
             else CurrentSave.characterData.coins += amount;
