@@ -117,6 +117,7 @@ namespace Wish
             base.ReceiveMeta(bytes);
             if (bytes != null && bytes.Length > 0) data = MemoryPackSerializer.Deserialize<CropData>(bytes) ?? data;
             if (data != null && data.seedId != 0) SeedData = PSS.Database.Peek<SeedData>(data.seedId);
+            if (SeedData != null && SeedData.cropId != 0) _cropItem = PSS.Database.Peek<ItemData>(SeedData.cropId);
         }
     }
 
