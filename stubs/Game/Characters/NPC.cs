@@ -321,13 +321,13 @@ namespace Wish
         public void GetWeddingAnimator() { if (animator != null && _weddingController != null) animator.runtimeAnimatorController = _weddingController; }
     }
 
-    public class NPCInteractable : MonoBehaviour
+    public class NPCInteractable : Entity
     {
         public string NPCName;
         public string KeyNPCName;
     }
 
-    public class Inspectable : MonoBehaviour
+    public class Inspectable : Entity
     {
         public bool isNPC;
     }
@@ -355,6 +355,14 @@ namespace Wish
             return null;
         }
 
+        public void DestroyTemporaryNPC(NPCAI npc)
+        {
+            if (npc == null || !npc.temporary) return;
+            _npcsList.Remove(npc);
+            _priority.Remove(npc);
+            Destroy(npc.gameObject);
+        }
+
         public NPCAI GetRealNPC(string name) => name != null && _npcs.TryGetValue(name, out NPCAI npc) ? npc : null;
 
         public void PrioritizeNPCUpdate(NPCAI npc) { if (npc != null && !_priority.Contains(npc)) _priority.Insert(0, npc); }
@@ -368,7 +376,7 @@ namespace Wish
             if (current != null) SetNPCPath(npc, current, hour);
         }
 
-        static float CurrentHour() => 6f;
+        static float CurrentHour() { DayCycle day = DayCycle.Instance; return day != null ? day.Time.Hour + day.Time.Minute / 60f : 6f; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetNPCPath(NPCAI npc, NPCPathDescription path, float hour)

@@ -210,7 +210,8 @@ namespace Wish
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void LateUpdate()
         {
-            Vector2 mouse = (Vector2)Input.mousePosition + previewOffset;
+            Camera cam = Player != null && Player.Camera != null ? Player.Camera : Camera.main;
+            Vector2 mouse = (Vector2)(cam != null ? cam.ScreenToWorldPoint(Input.mousePosition) : Input.mousePosition) + previewOffset;
             roundedMousePos = new Vector2Int(Mathf.FloorToInt(mouse.x), Mathf.FloorToInt(mouse.y));
             Vector2 from = Player != null ? Player.ExactPosition : (Vector2)transform.position;
             canBePlaced = Decoration != null && (new Vector2(roundedMousePos.x, roundedMousePos.y) - from).magnitude <= range;
@@ -222,11 +223,16 @@ namespace Wish
         {
             if (!canBePlaced || Decoration == null) return;
             Vector3Int position = new Vector3Int(roundedMousePos.x, roundedMousePos.y, 0);
+            GameManager manager = GameManager.Instance;
+            if (manager == null) return;
+            bool valid = true;
+            manager.InvalidDecorationPlacement(ref position, Decoration, variation, false, false, ref valid, true);
+            if (!valid) return;
+            manager.SetDecorationSubTile(position, Decoration, variation, out int height);
             Uses++;
-            LastPlaced = position;
+            // One of the held stack is used up.
+            if (Player != null && Player.Inventory != null && Player.ItemIndex >= 0) Player.Inventory.RemoveItemAt(Player.ItemIndex, 1);
         }
-
-        public Vector3Int? LastPlaced { get; private set; }
     }
 
     public class TilePlaceable : Placeable { }
