@@ -107,7 +107,7 @@ namespace Wish
 
         static GameObject Child(string name, Transform parent)
         {
-            GameObject o = new GameObject(name);
+            GameObject o = new GameObject(name, typeof(RectTransform));
             o.transform.SetParent(parent, false);
             return o;
         }

@@ -86,19 +86,19 @@ namespace Wish
 
         void Awake()
         {
-            GameObject panel = new GameObject("QuestTrackingPanel");
+            GameObject panel = new GameObject("QuestTrackingPanel", typeof(RectTransform));
             panel.transform.SetParent(transform, false);
-            questTrackingPanel = panel.AddComponent<RectTransform>();
-            GameObject prefab = new GameObject("QuestTrackingDescription");
+            questTrackingPanel = (RectTransform)panel.transform;
+            GameObject prefab = new GameObject("QuestTrackingDescription", typeof(RectTransform));
             prefab.transform.SetParent(transform, false);
             prefab.SetActive(false);
             questTrackingDescriptionPrefab = prefab.AddComponent<QuestTrackingDescription>();
-            GameObject title = new GameObject("Name"); title.transform.SetParent(prefab.transform, false);
+            GameObject title = new GameObject("Name", typeof(RectTransform)); title.transform.SetParent(prefab.transform, false);
             questTrackingDescriptionPrefab.questName = title.AddComponent<TextMeshProUGUI>();
-            GameObject frame = new GameObject("DescriptionFrame"); frame.transform.SetParent(prefab.transform, false); frame.AddComponent<RectTransform>();
-            GameObject body = new GameObject("Description"); body.transform.SetParent(frame.transform, false);
+            GameObject frame = new GameObject("DescriptionFrame", typeof(RectTransform)); frame.transform.SetParent(prefab.transform, false);
+            GameObject body = new GameObject("Description", typeof(RectTransform)); body.transform.SetParent(frame.transform, false);
             questTrackingDescriptionPrefab.questDescription = body.AddComponent<TextMeshProUGUI>();
-            GameObject image = new GameObject("Image"); image.transform.SetParent(prefab.transform, false);
+            GameObject image = new GameObject("Image", typeof(RectTransform)); image.transform.SetParent(prefab.transform, false);
             questTrackingDescriptionPrefab.questImage = image.AddComponent<Image>();
         }
 

@@ -35,14 +35,14 @@ namespace Wish
 
         void Awake()
         {
-            GameObject close = new GameObject("CloseDescription"); close.transform.SetParent(transform, false);
+            GameObject close = new GameObject("CloseDescription", typeof(RectTransform)); close.transform.SetParent(transform, false);
             closeMapDescriptionButton = close.AddComponent<UnityEngine.UI.Button>();
             closeMapDescriptionButton.onClick.AddListener(CloseLocation);
-            GameObject nelvari = new GameObject("NelvariMap"); nelvari.transform.SetParent(transform, false);
+            GameObject nelvari = new GameObject("NelvariMap", typeof(RectTransform)); nelvari.transform.SetParent(transform, false);
             nelvari.AddComponent<UnityEngine.UI.Image>();
             nelvariMapButton = nelvari.AddComponent<UnityEngine.UI.Button>();
             nelvariMapButton.onClick.AddListener(() => SetTownType(TownType.Nelvari));
-            GameObject text = new GameObject("LocationDescription"); text.transform.SetParent(transform, false);
+            GameObject text = new GameObject("LocationDescription", typeof(RectTransform)); text.transform.SetParent(transform, false);
             locationDescriptionTMP = text.AddComponent<TextMeshProUGUI>();
         }
 

@@ -52,20 +52,20 @@ namespace Wish
 
         void Awake()
         {
-            GameObject ui = new GameObject("ShopUI");
+            GameObject ui = new GameObject("ShopUI", typeof(RectTransform));
             ui.transform.SetParent(transform, false);
             ui.SetActive(false);
             _ui = ui.AddComponent<ShopUI>();
-            GameObject panel = new GameObject("ShopPanel");
+            GameObject panel = new GameObject("ShopPanel", typeof(RectTransform));
             panel.transform.SetParent(ui.transform, false);
-            _shopPanel = panel.AddComponent<RectTransform>();
-            GameObject prefab = new GameObject("BuyableItem");
+            _shopPanel = (RectTransform)panel.transform;
+            GameObject prefab = new GameObject("BuyableItem", typeof(RectTransform));
             prefab.transform.SetParent(transform, false);
             prefab.SetActive(false);
             _buyableItemPrefab = prefab.AddComponent<BuyableItem>();
-            GameObject label = new GameObject("Name"); label.transform.SetParent(prefab.transform, false);
+            GameObject label = new GameObject("Name", typeof(RectTransform)); label.transform.SetParent(prefab.transform, false);
             _buyableItemPrefab.itemNameTMP = label.AddComponent<TextMeshProUGUI>();
-            GameObject button = new GameObject("Buy"); button.transform.SetParent(prefab.transform, false);
+            GameObject button = new GameObject("Buy", typeof(RectTransform)); button.transform.SetParent(prefab.transform, false);
             _buyableItemPrefab.buyButton = button.AddComponent<UnityEngine.UI.Button>();
         }
 

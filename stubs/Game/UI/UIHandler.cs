@@ -70,7 +70,7 @@ namespace Wish
         void Awake()
         {
             Instance = this;
-            _actionBar = Panel("ActionBar").AddComponent<RectTransform>();
+            _actionBar = (RectTransform)Panel("ActionBar").transform;
             _inventoryPanel = Panel("Inventory");
             _inventoryPanel.SetActive(false);
             itemIconsPanel = Panel("ItemIcons");
@@ -81,7 +81,7 @@ namespace Wish
 
         GameObject Panel(string name)
         {
-            GameObject o = new GameObject(name);
+            GameObject o = new GameObject(name, typeof(RectTransform));
             o.transform.SetParent(transform, false);
             return o;
         }
@@ -201,8 +201,8 @@ namespace Wish
         void Awake()
         {
             Instance = this;
-            GameObject t = new GameObject("Title"); t.transform.SetParent(transform, false); _title = t.AddComponent<TextMeshProUGUI>();
-            GameObject b = new GameObject("Body"); b.transform.SetParent(transform, false); _body = b.AddComponent<TextMeshProUGUI>();
+            GameObject t = new GameObject("Title", typeof(RectTransform)); t.transform.SetParent(transform, false); _title = t.AddComponent<TextMeshProUGUI>();
+            GameObject b = new GameObject("Body", typeof(RectTransform)); b.transform.SetParent(transform, false); _body = b.AddComponent<TextMeshProUGUI>();
             gameObject.SetActive(false);
         }
         void OnDestroy() { if (Instance == this) Instance = null; }
@@ -243,11 +243,11 @@ namespace Wish
 
         void Awake()
         {
-            notificationImageGameObject = new GameObject("Image");
+            notificationImageGameObject = new GameObject("Image", typeof(RectTransform));
             notificationImageGameObject.transform.SetParent(transform, false);
             notificationImage = notificationImageGameObject.AddComponent<Image>();
-            GameObject t = new GameObject("Text"); t.transform.SetParent(transform, false); notificationTextTMP = t.AddComponent<TextMeshProUGUI>();
-            GameObject a = new GameObject("Amount"); a.transform.SetParent(transform, false); amountTMP = a.AddComponent<TextMeshProUGUI>();
+            GameObject t = new GameObject("Text", typeof(RectTransform)); t.transform.SetParent(transform, false); notificationTextTMP = t.AddComponent<TextMeshProUGUI>();
+            GameObject a = new GameObject("Amount", typeof(RectTransform)); a.transform.SetParent(transform, false); amountTMP = a.AddComponent<TextMeshProUGUI>();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -275,7 +275,7 @@ namespace Wish
         {
             Notifications.RemoveAll(n => n == null);
             if (unique && Notifications.Exists(n => n.Text == text)) return;
-            GameObject o = new GameObject("Notification");
+            GameObject o = new GameObject("Notification", typeof(RectTransform));
             Notification n = o.AddComponent<Notification>();
             Sprite icon = null;
             if (id > 0) Database.GetData<ItemData>(id, d => icon = d.icon);
@@ -292,8 +292,8 @@ namespace Wish
         void Awake()
         {
             Instance = this;
-            if (homeMenu == null) { homeMenu = new GameObject("HomeMenu"); homeMenu.transform.SetParent(transform, false); }
-            if (BlackOut == null) { GameObject b = new GameObject("BlackOut"); b.transform.SetParent(transform, false); BlackOut = b.AddComponent<Image>(); b.SetActive(false); }
+            if (homeMenu == null) { homeMenu = new GameObject("HomeMenu", typeof(RectTransform)); homeMenu.transform.SetParent(transform, false); }
+            if (BlackOut == null) { GameObject b = new GameObject("BlackOut", typeof(RectTransform)); b.transform.SetParent(transform, false); BlackOut = b.AddComponent<Image>(); b.SetActive(false); }
         }
         void OnDestroy() { if (Instance == this) Instance = null; }
     }
