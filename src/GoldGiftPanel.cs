@@ -9,6 +9,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using Wish;
+using Button = UnityEngine.UI.Button;
 
 namespace MelveLin
 {

@@ -10,6 +10,7 @@ using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Wish;
+using Button = UnityEngine.UI.Button;
 using I2.Loc;
 
 namespace MelveLin

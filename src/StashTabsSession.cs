@@ -11,6 +11,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using Wish;
+using Button = UnityEngine.UI.Button;
 namespace MelveLin {
 internal sealed class StashTabsSession : IDisposable {
 	private const string SearchPreference = "MelveLin.ChestTabs.Search";
