@@ -8,6 +8,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using Wish;
+using Button = UnityEngine.UI.Button;
 
 namespace MelveLin
 {

@@ -84,7 +84,7 @@ namespace MelveLin
                     // Refuses to start if any real action is bound to F10, since the same press
                     // would also fire that action.
                     foreach (HotkeyAction action in Enum.GetValues(typeof(HotkeyAction)))
-                        if (action != HotkeyAction.None && _settings.KeyFor(action) == KeyCode.F10)
+                        if (action != HotkeyAction.None && _settings.KeyFor(action) == (int)KeyCode.F10)
                         {
                             Notice("F10 is assigned to a mod action. Rebind it before using Ctrl+F10 capture.");
                             return;
