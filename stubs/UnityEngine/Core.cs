@@ -70,9 +70,16 @@ namespace UnityEngine
         public static bool CanStreamedLevelBeLoaded(string levelName) => Levels.Contains(levelName) || SceneManagement.SceneManager.Known(levelName);
         public static bool CanStreamedLevelBeLoaded(int levelIndex) => levelIndex >= 0 && levelIndex < SceneManagement.SceneManager.sceneCountInBuildSettings;
         public static void OpenURL(string url) { }
-        public static void Quit() { quitting?.Invoke(); }
-        public static void Quit(int exitCode) { quitting?.Invoke(); }
-        internal static void SetFocus(bool f) { if (isFocused == f) return; isFocused = f; focusChanged?.Invoke(f); }
+        // Nothing exits: behaviours get OnApplicationQuit and the quitting event is raised.
+        public static void Quit() => Quit(0);
+        public static void Quit(int exitCode) { Lifecycle.Broadcast("OnApplicationQuit"); quitting?.Invoke(); }
+        internal static void SetFocus(bool f)
+        {
+            if (isFocused == f) return;
+            isFocused = f;
+            Lifecycle.Broadcast("OnApplicationFocus", f);
+            focusChanged?.Invoke(f);
+        }
     }
 
     public struct Resolution

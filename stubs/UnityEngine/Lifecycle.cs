@@ -84,6 +84,12 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
         }
 
+        // Sends a message to every active, enabled behaviour (focus changes, quitting).
+        internal static void Broadcast(string name, object arg = null)
+        {
+            foreach (MonoBehaviour b in s_behaviours.ToArray()) if (b.isActiveAndEnabled) SendMessage(b, name, arg);
+        }
+
         // ---- activation ----
         internal static void ComponentAdded(Component c)
         {

@@ -23,6 +23,7 @@ namespace UnityEngine
             PlayerPrefs.DeleteAll();
             Screen.s_width = 1920; Screen.s_height = 1080;
             PointerOverGameObject = false;
+            Application.isFocused = true;
         }
 
         // Holds or releases a key; GetKeyDown/GetKeyUp report the change during the next frame only.
@@ -38,6 +39,8 @@ namespace UnityEngine
         public static void SetScreen(int width, int height) { Screen.s_width = width; Screen.s_height = height; Canvas.PlaceAll(); }
         // Makes a scene of that name active (objects stay), raising sceneLoaded and activeSceneChanged.
         public static void LoadScene(string name) => SceneManager.Load(name, LoadSceneMode.Single, false);
+        // Gives or takes the window focus: Application.isFocused, OnApplicationFocus(bool) on active behaviours, Application.focusChanged.
+        public static void SetFocus(bool focused) => Application.SetFocus(focused);
         // What EventSystem.IsPointerOverGameObject reports.
         public static bool PointerOverGameObject { get; set; }
     }
