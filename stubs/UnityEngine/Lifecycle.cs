@@ -62,13 +62,14 @@ namespace UnityEngine
         internal static IEnumerable<Object> All(Type type) => Snapshot(type).Where(o => !o.m_Destroyed).ToArray();
 
         // ---- messages (plain methods found by name, cached per type) ----
+        static readonly HashSet<string> s_noArgs = new HashSet<string> { "Awake", "OnEnable", "Start", "FixedUpdate", "Update", "LateUpdate", "OnGUI", "OnDisable", "OnDestroy", "OnApplicationQuit" };
         static MethodInfo Message(Type type, string name)
         {
             if (s_messages.TryGetValue((type, name), out MethodInfo m)) return m;
             for (Type t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(Object); t = t.BaseType)
             {
                 m = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                     .Where(x => x.Name == name && x.GetParameters().Length <= 1 && !x.IsGenericMethodDefinition)
+                     .Where(x => x.Name == name && x.GetParameters().Length <= (s_noArgs.Contains(name) ? 0 : 1) && !x.IsGenericMethodDefinition)
                      .OrderBy(x => x.GetParameters().Length).FirstOrDefault();
                 if (m != null) break;
             }
