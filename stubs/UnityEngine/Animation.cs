@@ -198,14 +198,4 @@ namespace UnityEngine
             foreach (Animator a in Lifecycle.Find(typeof(Animator), false).Cast<Animator>()) if (a.isActiveAndEnabled) a.Update(dt);
         }
     }
-
-    public sealed class Animation : Behaviour
-    {
-        public Animation() { }
-        public AnimationClip clip { get; set; }
-        public bool isPlaying { get; private set; }
-        public bool playAutomatically { get; set; } = true;
-        public bool Play() { isPlaying = clip != null; return isPlaying; }
-        public void Stop() => isPlaying = false;
-    }
 }

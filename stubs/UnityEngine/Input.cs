@@ -71,8 +71,7 @@ namespace UnityEngine
             if (name.Length == 1 && char.IsLetter(name[0])) { k = (KeyCode)char.ToLowerInvariant(name[0]); return true; }
             if (name.Length == 1 && char.IsDigit(name[0])) { k = KeyCode.Alpha0 + (name[0] - '0'); return true; }
             if (name.Equals("enter", StringComparison.OrdinalIgnoreCase)) { k = KeyCode.Return; return true; }
-            if (name.EndsWith("shift") || name.EndsWith("ctrl") || name.EndsWith("alt"))
-                name = name.Replace("ctrl", "Control");
+            name = name.Replace("ctrl", "Control");
             return Enum.TryParse(name, true, out k) || Enum.TryParse(name + "Arrow", true, out k);
         }
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
