@@ -57,7 +57,7 @@ namespace UnityEngine.SceneManagement
         internal static string NameOf(int handle) => handle == DontDestroyHandle ? "DontDestroyOnLoad" : s_names.TryGetValue(handle, out string n) ? n : null;
         internal static bool Known(string name) => s_build.Contains(name);
         internal static Scene DontDestroyScene => new Scene(DontDestroyHandle);
-        internal static void AddToBuild(string name) { if (!s_build.Contains(name)) s_build.Add(name); }
+        internal static void SetBuild(string[] names) { s_build.Clear(); foreach (string n in names) if (!string.IsNullOrEmpty(n) && !s_build.Contains(n)) s_build.Add(n); }
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene> sceneUnloaded;
