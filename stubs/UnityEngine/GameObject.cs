@@ -24,7 +24,6 @@ namespace UnityEngine
             _transform = rect ? new RectTransform() : new Transform();
             _transform.m_GameObject = this;
             m_Components.Add(_transform);
-            Lifecycle.RootAdded(this);
             if (components != null)
                 foreach (Type t in components)
                     if (!typeof(Transform).IsAssignableFrom(t)) AddComponent(t);

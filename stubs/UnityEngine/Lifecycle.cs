@@ -9,7 +9,9 @@ namespace UnityEngine
 {
     internal static class Lifecycle
     {
-        static readonly HashSet<Object> s_live = new HashSet<Object>();
+        static readonly HashSet<Object> s_live = new HashSet<Object>(ReferenceEqualityComparer.Instance);
+        static readonly Dictionary<Type, List<Object>> s_byType = new Dictionary<Type, List<Object>>();
+        static readonly Dictionary<Type, List<Object>[]> s_matches = new Dictionary<Type, List<Object>[]>();
         static readonly List<MonoBehaviour> s_behaviours = new List<MonoBehaviour>();
         static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
         static readonly List<(Object obj, float at)> s_delayed = new List<(Object, float)>();
@@ -17,7 +19,6 @@ namespace UnityEngine
         static readonly Dictionary<(Type, string), MethodInfo> s_messages = new Dictionary<(Type, string), MethodInfo>();
         static readonly Dictionary<Type, int> s_order = new Dictionary<Type, int>();
         static int s_suspend;
-        internal static bool InFrame;
 
         sealed class Invocation { public MonoBehaviour Owner; public string Method; public float Due, Repeat; }
 
@@ -32,11 +33,10 @@ namespace UnityEngine
         }
         static void Unregister(Object o)
         {
-            if (s_live.Remove(o) && s_byType.TryGetValue(o.GetType(), out List<Object> bucket)) bucket.Remove(o);
-            if (o is MonoBehaviour mb) s_behaviours.Remove(mb);
+            // By reference: destroyed objects all compare equal to null, and so to each other.
+            if (s_live.Remove(o) && s_byType.TryGetValue(o.GetType(), out List<Object> bucket)) bucket.RemoveAt(bucket.FindIndex(x => ReferenceEquals(x, o)));
+            if (o is MonoBehaviour mb) { int i = s_behaviours.FindIndex(x => ReferenceEquals(x, mb)); if (i >= 0) s_behaviours.RemoveAt(i); }
         }
-        static readonly Dictionary<Type, List<Object>> s_byType = new Dictionary<Type, List<Object>>();
-        static readonly Dictionary<Type, List<Object>[]> s_matches = new Dictionary<Type, List<Object>[]>();
         // Every live object of the type (or derived, or implementing it), in creation order.
         static List<Object> Snapshot(Type type)
         {
@@ -47,7 +47,6 @@ namespace UnityEngine
             if (buckets.Length > 1) all.Sort((a, b) => a.GetInstanceID().CompareTo(b.GetInstanceID()));
             return all;
         }
-        internal static void RootAdded(GameObject go) { }
         internal static IEnumerable<GameObject> Roots() => Snapshot(typeof(GameObject)).Cast<GameObject>().Where(g => !g.m_Destroyed && g.transform.parent == null).ToArray();
         internal static IEnumerable<Object> Find(Type type, bool includeInactive)
         {
@@ -194,7 +193,7 @@ namespace UnityEngine
                 copy.OnCloned(original);
                 return copy;
             }
-            var map = new Dictionary<Object, Object>();
+            var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
             GameObject root;
             s_suspend++;
             try
@@ -290,41 +289,36 @@ namespace UnityEngine
         }
         internal static void Step(float dt)
         {
-            InFrame = true;
-            try
+            Time.Advance(dt);
+            Input.BeginFrame();
+            foreach (var d in s_delayed.ToArray())
+                if (Time.time >= d.at) { s_delayed.Remove(d); Destroy(d.obj); }
+            MonoBehaviour[] order = s_behaviours.Where(b => !b.m_Destroyed).OrderBy(b => Order(b.GetType())).ToArray();
+            foreach (MonoBehaviour b in order)
+                if (!b.m_Started && b.isActiveAndEnabled) { b.m_Started = true; SendMessage(b, "Start"); }
+            Run(order, "FixedUpdate");
+            if (Physics2D.autoSimulation) Physics2D.Simulate(Time.deltaTime);
+            Run(order, "Update");
+            foreach (Invocation inv in s_invokes.ToArray())
             {
-                Time.Advance(dt);
-                Input.BeginFrame();
-                foreach (var d in s_delayed.ToArray())
-                    if (Time.time >= d.at) { s_delayed.Remove(d); Destroy(d.obj); }
-                MonoBehaviour[] order = s_behaviours.Where(b => !b.m_Destroyed).OrderBy(b => Order(b.GetType())).ToArray();
-                foreach (MonoBehaviour b in order)
-                    if (!b.m_Started && b.isActiveAndEnabled) { b.m_Started = true; SendMessage(b, "Start"); }
-                Run(order, "FixedUpdate");
-                if (Physics2D.autoSimulation) Physics2D.Simulate(Time.deltaTime);
-                Run(order, "Update");
-                foreach (Invocation inv in s_invokes.ToArray())
-                {
-                    if (inv.Owner.m_Destroyed) { s_invokes.Remove(inv); continue; }
-                    if (Time.time < inv.Due) continue;
-                    if (inv.Repeat < 0f) s_invokes.Remove(inv); else inv.Due += Math.Max(inv.Repeat, 1e-5f);
-                    SendMessage(inv.Owner, inv.Method);
-                }
-                Tick(false);
-                Animator.StepAll(Time.deltaTime);
-                Run(order, "LateUpdate");
-                Canvas.ForceUpdateCanvases();
-                MonoBehaviour[] gui = order.Where(b => HasMessage(b, "OnGUI")).ToArray();
-                foreach (Event e in Event.FrameEvents())
-                {
-                    Event.current = e;
-                    GUIUtility.BeginEvent();
-                    foreach (MonoBehaviour b in gui) if (b.isActiveAndEnabled) SendMessage(b, "OnGUI");
-                }
-                Event.current = null;
-                Tick(true);
+                if (inv.Owner.m_Destroyed) { s_invokes.Remove(inv); continue; }
+                if (Time.time < inv.Due) continue;
+                if (inv.Repeat < 0f) s_invokes.Remove(inv); else inv.Due += Math.Max(inv.Repeat, 1e-5f);
+                SendMessage(inv.Owner, inv.Method);
             }
-            finally { InFrame = false; }
+            Tick(false);
+            Animator.StepAll(Time.deltaTime);
+            Run(order, "LateUpdate");
+            Canvas.ForceUpdateCanvases();
+            MonoBehaviour[] gui = order.Where(b => HasMessage(b, "OnGUI")).ToArray();
+            foreach (Event e in Event.FrameEvents())
+            {
+                Event.current = e;
+                GUIUtility.BeginEvent();
+                foreach (MonoBehaviour b in gui) if (b.isActiveAndEnabled) SendMessage(b, "OnGUI");
+            }
+            Event.current = null;
+            Tick(true);
         }
         static void Run(MonoBehaviour[] order, string message)
         {
