@@ -311,6 +311,37 @@ namespace UnityEngine
             }
             return true;
         }
-        internal static void Reset() { s_ignored.Clear(); s_ignoredLayers.Clear(); queriesHitTriggers = true; queriesStartInColliders = true; }
+        internal static void Reset() { s_ignored.Clear(); s_ignoredLayers.Clear(); s_touching.Clear(); queriesHitTriggers = true; queriesStartInColliders = true; }
+
+        // Trigger messages: a collider with a simulated Rigidbody2D overlapping a trigger collider (bounds against bounds)
+        // gets OnTriggerEnter2D once, and OnTriggerExit2D when they part or one is disabled; both sides are told.
+        static readonly Dictionary<(Collider2D, Collider2D), bool> s_touching = new Dictionary<(Collider2D, Collider2D), bool>();
+        internal static void UpdateTriggers()
+        {
+            var live = Lifecycle.Find(typeof(Collider2D), false).Cast<Collider2D>().Where(c => c.isActiveAndEnabled).ToArray();
+            var triggers = live.Where(c => c.isTrigger).ToArray();
+            var now = new HashSet<(Collider2D, Collider2D)>();
+            foreach (Collider2D body in live)
+            {
+                Rigidbody2D rb = body.attachedRigidbody;
+                if (rb == null || !rb.simulated) continue;
+                Bounds bb = body.bounds;
+                foreach (Collider2D t in triggers)
+                    if (t != body && !GetIgnoreCollision(body, t) && Overlaps(bb, t.bounds)) now.Add((body, t));
+            }
+            foreach (var pair in s_touching.Keys.ToArray())
+                if (!now.Contains(pair))
+                {
+                    s_touching.Remove(pair);
+                    if (pair.Item1 != null && pair.Item2 != null) Tell(pair.Item1, pair.Item2, "OnTriggerExit2D");
+                }
+            foreach (var pair in now)
+                if (!s_touching.ContainsKey(pair)) { s_touching[pair] = true; Tell(pair.Item1, pair.Item2, "OnTriggerEnter2D"); }
+        }
+        static void Tell(Collider2D a, Collider2D b, string message)
+        {
+            foreach (Component c in a.gameObject.GetComponents<MonoBehaviour>()) Lifecycle.SendMessage(c, message, b);
+            foreach (Component c in b.gameObject.GetComponents<MonoBehaviour>()) Lifecycle.SendMessage(c, message, a);
+        }
     }
 }
