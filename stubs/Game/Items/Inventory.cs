@@ -75,7 +75,7 @@ namespace Wish
         private void SetUpInventoryData()
         {
             foreach (ItemIcon icon in _icons.Values) if (icon != null) Destroy(icon.gameObject);
-            _icons.Clear(); _items.Clear();
+            _icons.Clear(); _items = new List<SlotItemData>();
             Slot[] slots = _inventoryPanel != null ? _inventoryPanel.GetComponentsInChildren<Slot>(true) : new Slot[0];
             int count = slots.Length > 0 ? slots.Length : maxSlots;
             for (int i = 0; i < count; i++)

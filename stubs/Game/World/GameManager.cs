@@ -31,26 +31,25 @@ namespace Wish
         public void SetWater(Vector2Int tile, bool water) { if (water) _water.Add(tile); else _water.Remove(tile); }
         public void SetFarmable(Vector2Int tile, bool farmable) { if (farmable) _farmable.Add(tile); else _farmable.Remove(tile); }
 
-        // The height (z, world units) to draw something at this point: the top of the highest decoration under it.
+        // The height (z, world units) to draw something at this point: that of the highest decoration placed there.
         public float Depth(Vector2 position, bool ignoreDecorations)
         {
             if (ignoreDecorations) return 0f;
             int x = Mathf.FloorToInt(position.x * 6f), y = Mathf.FloorToInt(position.y / 1.41421354f * 6f);
-            int top = int.MinValue;
-            foreach (KeyValuePair<Vector3Int, Decoration> pair in _subTiles)
-                if (pair.Key.x == x && pair.Key.y == y && pair.Value != null) top = Math.Max(top, pair.Key.z);
-            return top == int.MinValue ? 0f : top / 6f;
+            for (int z = sbyte.MaxValue; z >= sbyte.MinValue; z--)
+                if (_subTiles.TryGetValue(new Vector3Int(x, y, z), out Decoration d) && d != null) return z / 6f;
+            return 0f;
         }
 
         public bool HasWater(Vector2Int tile) => _water.Contains(tile);
         public bool IsFarmableDataTile(Vector2Int tile) => _farmable.Contains(tile);
 
-        // The decoration that covers this sub-tile (any height first at z, then any z).
+        // The decoration that covers this sub-tile: at its height z, else the highest one there.
         public Decoration GetObjectSubTile(Vector3Int position)
         {
             if (_subTiles.TryGetValue(position, out Decoration d) && d != null) return d;
-            foreach (KeyValuePair<Vector3Int, Decoration> pair in _subTiles)
-                if (pair.Key.x == position.x && pair.Key.y == position.y && pair.Value != null) return pair.Value;
+            for (int z = sbyte.MaxValue; z >= sbyte.MinValue; z--)
+                if (_subTiles.TryGetValue(new Vector3Int(position.x, position.y, z), out d) && d != null) return d;
             return null;
         }
 

@@ -145,6 +145,7 @@ namespace Wish
         private readonly Dictionary<Vector2Int, byte> _tiles = new Dictionary<Vector2Int, byte>();
         public const byte Farmable = 1, Hoed = 2, Watered = 3;
 
+        // Host/test helper: sets a tile's state (0 plain, or Farmable, Hoed, Watered).
         public void SetTile(Vector2Int tile, byte state) { if (state == 0) _tiles.Remove(tile); else _tiles[tile] = state; }
         public byte GetTile(Vector2Int tile) => _tiles.TryGetValue(tile, out byte s) ? s : (byte)0;
         public bool IsFarmOrHoedOrWatered(Vector2Int tile) => GetTile(tile) != 0;

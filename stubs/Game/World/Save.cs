@@ -107,7 +107,6 @@ namespace Wish
             { ProfessionType.Combat, new Profession() }, { ProfessionType.Fishing, new Profession() },
             { ProfessionType.Mining, new Profession() },
         };
-        [MemoryPackAllowSerialize]
         public Dictionary<string, MailData> Mail = new Dictionary<string, MailData>();
     }
 
