@@ -168,7 +168,7 @@ namespace Wish
             Vector3 at = transform.position;
             foreach (ItemAmount stack in finished)
             {
-                Pickup.Spawn(at.x + Size.x / 12f, at.y, at.z, stack.item, stack.amount, true, 0.5f, Pickup.BounceAnimation.Normal, 1f, 0.25f, false);
+                Pickup.Spawn(at.x + Size.x / 12f - 0.125f, at.y, at.z, stack.item, stack.amount, true, 0.5f, Pickup.BounceAnimation.Normal, 1f, 0.25f, false);
                 yield return null;
             }
             opening = false;
