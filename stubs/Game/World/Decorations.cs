@@ -38,7 +38,8 @@ namespace Wish
         internal void PlaceAt(Vector3Int position, int scene, int variation, byte[] meta)
         {
             Position = position; sceneID = scene; this.variation = variation;
-            transform.position = new Vector3(position.x / 6f, position.y / 6f, 0f);
+            // Six sub-tiles to a tile; world y runs √2 longer than tile y; z is the height.
+            transform.position = new Vector3(position.x / 6f, position.y / 6f * 1.41421354f, position.z / 6f);
             if (meta != null) ReceiveMeta(meta);
             OnPlaced();
         }

@@ -6,6 +6,7 @@ using System.Runtime.CompilerServices;
 using MemoryPack;
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 namespace Wish
@@ -82,6 +83,10 @@ namespace Wish
             SetFade(1f);
             onStart?.Invoke();
             UnloadScene();
+            // The engine's active scene follows (loaded beside the others on the first visit).
+            Scene target = SceneManager.GetSceneByName(scene);
+            if (!target.IsValid()) { SceneManager.LoadScene(scene, LoadSceneMode.Additive); target = SceneManager.GetSceneByName(scene); }
+            if (target.IsValid()) SceneManager.SetActiveScene(target);
             ActiveSceneName = scene;
             ActiveSceneIndex = IndexOf(scene);
             if (Player.Instance != null) Player.Instance.transform.position = new Vector3(position.x, position.y, 0f);
