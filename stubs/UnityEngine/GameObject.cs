@@ -36,7 +36,7 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public bool isStatic { get; set; }
         public bool CompareTag(string tag) => this.tag == tag;
-        public Scene scene => m_DontDestroy ? SceneManager.DontDestroyScene : m_Scene;
+        public Scene scene { get { GameObject r = _transform.root.gameObject; return r.m_DontDestroy ? SceneManager.DontDestroyScene : r.m_Scene; } }
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && !m_Destroyed && (_transform.parent == null || _transform.parent.gameObject.activeInHierarchy);
 
@@ -54,6 +54,9 @@ namespace UnityEngine
         public Component AddComponent(Type componentType)
         {
             if (typeof(Transform).IsAssignableFrom(componentType)) return _transform;
+            foreach (RequireComponent r in componentType.GetCustomAttributes(typeof(RequireComponent), true))
+                foreach (Type need in new[] { r.m_Type0, r.m_Type1, r.m_Type2 })
+                    if (need != null && !need.IsAbstract && GetComponent(need) == null) AddComponent(need);
             var c = (Component)Activator.CreateInstance(componentType, true);
             c.m_GameObject = this;
             m_Components.Add(c);

@@ -23,6 +23,7 @@ namespace UnityEngine
             PlayerPrefs.DeleteAll();
             Screen.s_width = 1920; Screen.s_height = 1080;
             PointerOverGameObject = false;
+            Application.isFocused = true;
         }
 
         // Holds or releases a key; GetKeyDown/GetKeyUp report the change during the next frame only.
@@ -31,13 +32,15 @@ namespace UnityEngine
         public static void SetMouseButton(int button, bool held) => Input.SetKey(KeyCode.Mouse0 + button, held);
         // The mouse in screen pixels, origin bottom-left, y up (what Input.mousePosition reports).
         public static Vector3 MousePosition { get => Input.s_mouse; set => Input.s_mouse = value; }
-        // Scroll added here is reported by Input.mouseScrollDelta during the next frame.
-        public static Vector2 ScrollDelta { set => Input.Scroll(value); }
+        // The scroll that Input.mouseScrollDelta reports during the next frame (then it is zero again).
+        public static Vector2 ScrollDelta { get => Input.PendingScroll; set => Input.PendingScroll = value; }
         // Text reported by Input.inputString during the next frame.
         public static void TypeText(string text) => Input.Type(text ?? "");
         public static void SetScreen(int width, int height) { Screen.s_width = width; Screen.s_height = height; Canvas.PlaceAll(); }
         // Makes a scene of that name active (objects stay), raising sceneLoaded and activeSceneChanged.
         public static void LoadScene(string name) => SceneManager.Load(name, LoadSceneMode.Single, false);
+        // Gives or takes the window focus: Application.isFocused, OnApplicationFocus(bool) on active behaviours, Application.focusChanged.
+        public static void SetFocus(bool focused) => Application.SetFocus(focused);
         // What EventSystem.IsPointerOverGameObject reports.
         public static bool PointerOverGameObject { get; set; }
     }
