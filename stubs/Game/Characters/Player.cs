@@ -25,7 +25,7 @@ namespace Wish
 
         public bool IsOwner = true;
         public bool IsMainMenuPlayer;
-        public ulong ID;
+        public int ID;
         public Camera Camera;
         public Transform Graphics;
         public Transform UseItemTransform;
