@@ -84,6 +84,8 @@ namespace Wish
             NPCManager manager = NPCManager.Instance;
             if (manager != null && npcToMarry != null) marriedNPC = manager.GetRealNPC(npcToMarry);
             if (manager != null) bernard = manager.GetRealNPC("Bernard");
+            _guests.Clear();
+            foreach (NPCAI guest in GetComponentsInChildren<NPCAI>(true)) if (guest != marriedNPC && guest != bernard) _guests.Add(guest);
             _initialized = true;
             Begin();
         }

@@ -83,6 +83,7 @@ namespace Wish
         private readonly Queue<(DialogueNode, UnityAction)> _queue = new Queue<(DialogueNode, UnityAction)>();
 
         public bool DialogueOnGoing { get; private set; }
+        // Host/test helpers: what is shown.
         public DialogueNode CurrentNode => _current;
         public string CurrentText => _bustTMP != null ? _bustTMP.text : null;
 

@@ -42,6 +42,7 @@ namespace Wish
         public Quest(QuestAsset asset) { questAsset = asset; name = asset != null ? asset.name : null; }
 
         public float GetProgress(string progressName) => progressName != null && _progress.TryGetValue(progressName, out float v) ? v : 0f;
+        // Host/test helper: sets a progress value.
         public void SetProgress(string progressName, float value) { if (progressName != null) _progress[progressName] = value; }
 
         // Complete when every progress requirement has reached its amount.
@@ -105,6 +106,7 @@ namespace Wish
         public bool HasQuest(string questName) => GetQuest(questName) != null;
         public Quest GetQuest(string questName) => questName == null ? null : questLog.Find(q => q != null && q.name == questName);
 
+        // Host/test helper: gives the player a quest.
         public Quest StartQuest(QuestAsset asset)
         {
             if (asset == null || HasQuest(asset.name)) return GetQuest(asset?.name);
@@ -173,6 +175,7 @@ namespace Wish
 
         public bool Visible => _visible || _tempVisible;
 
+        // Host/test helper: the player's tracker setting.
         public void SetVisible(bool visible) { _visible = visible; }
         public void SetTempVisible(bool visible) { _tempVisible = visible; }
 
