@@ -75,6 +75,12 @@ namespace Wish
 
         void OnDestroy() { if (Instance == this) Instance = null; }
 
+        void OnEnable() { DayCycle.onDayEnd += OnDayEnd; }
+        void OnDisable() { DayCycle.onDayEnd -= OnDayEnd; }
+
+        // A day that ends while the player is still up makes them pass out.
+        void OnDayEnd() { if (IsOwner && !IsMainMenuPlayer && !Sleeping) PassOut(); }
+
         void Update()
         {
             if (!IsOwner) return;
@@ -173,6 +179,8 @@ namespace Wish
         {
             Sleeping = true;
             CompleteOvernight = false;
+            DayCycle day = DayCycle.Instance;
+            if (day != null && !day.TransitioningDays) day.EndDay();
             if (UIHandler.Instance != null) UIHandler.Instance.ShowOvernightUI();
         }
 
