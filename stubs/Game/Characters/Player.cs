@@ -25,7 +25,7 @@ namespace Wish
 
         public bool IsOwner = true;
         public bool IsMainMenuPlayer;
-        public ulong ID;
+        public int ID;
         public Camera Camera;
         public Transform Graphics;
         public Transform UseItemTransform;
@@ -74,6 +74,12 @@ namespace Wish
         }
 
         void OnDestroy() { if (Instance == this) Instance = null; }
+
+        void OnEnable() { DayCycle.onDayEnd += OnDayEnd; }
+        void OnDisable() { DayCycle.onDayEnd -= OnDayEnd; }
+
+        // A day that ends while the player is still up makes them pass out.
+        void OnDayEnd() { if (IsOwner && !IsMainMenuPlayer && !Sleeping) PassOut(); }
 
         void Update()
         {
@@ -173,6 +179,8 @@ namespace Wish
         {
             Sleeping = true;
             CompleteOvernight = false;
+            DayCycle day = DayCycle.Instance;
+            if (day != null && !day.TransitioningDays) day.EndDay();
             if (UIHandler.Instance != null) UIHandler.Instance.ShowOvernightUI();
         }
 
