@@ -246,7 +246,7 @@ namespace Wish
             => ItemInfoDatabase.Instance != null ? ItemInfoDatabase.Instance.allItemSellInfos : _sellInfos;
         private readonly Dictionary<int, ItemSellInfo> _sellInfos = new Dictionary<int, ItemSellInfo>();
 
-        public void AddCoins(ulong playerID, int amount, int currencyItem, int count, MoneySource source)
+        public void AddCoins(int playerID, int amount, int currencyItem, int count, MoneySource source)
         {
             if (LobbySettings.SharedMoney) CurrentWorld.coins += amount;
             else CurrentSave.characterData.coins += amount;
