@@ -12,8 +12,8 @@ namespace Wish
     public enum ItemRarity { Common, Uncommon, Rare, Epic, Legendary }
     public enum ArmorMaterial { None, Cloth, Leather, Metal }
 
-    // Well-known item ids that the game names.
-    public static class ItemID { public const int Coins = 60000, Orbs = 60001, Tickets = 60002; }
+    // The game's item id table (the plug-in names the type only).
+    public static class ItemID { }
 
     [MemoryPackable]
     public partial class Stat

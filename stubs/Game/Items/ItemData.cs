@@ -5,10 +5,7 @@ using UnityEngine;
 namespace Wish
 {
     // Marks assets that the item database hands out by id.
-    public interface IDatabaseData
-    {
-        int DatabaseID { get; }
-    }
+    public interface IDatabaseData { }
 
     public enum ProfessionType { None, Farming, Exploration, Combat, Fishing, Mining, Farmer = Farming, Scavenger = Exploration, Fisher = Fishing, Miner = Mining }
 
@@ -27,7 +24,6 @@ namespace Wish
         public bool isAnimalProduct, isForageable, isGem;
         public UseItem useItem;
 
-        public int DatabaseID => id;
         public string UnformattedDisplayName => string.IsNullOrEmpty(keyDisplayName) ? name : keyDisplayName;
         public string HelpDescription() => helpDescription ?? "";
 

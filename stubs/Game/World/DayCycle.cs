@@ -29,8 +29,6 @@ namespace Wish
         // From the 2:00 end of the day until the next day has begun.
         public bool DayEnding { get; private set; }
         public bool MiddleOfNight => _time.Hour < 6;
-        public int Year => _time.Year;
-        public int Season => _time.Month;
 
         private void Update()
         {

@@ -154,8 +154,6 @@ namespace Wish
         public void SetTile(Vector2Int tile, byte state) { if (state == 0) _tiles.Remove(tile); else _tiles[tile] = state; }
         public byte GetTile(Vector2Int tile) => _tiles.TryGetValue(tile, out byte s) ? s : (byte)0;
         public bool IsFarmOrHoedOrWatered(Vector2Int tile) => GetTile(tile) != 0;
-        public bool IsHoed(Vector2Int tile) => GetTile(tile) >= Hoed;
-        public bool IsWatered(Vector2Int tile) => GetTile(tile) == Watered;
     }
 
     // A bed: the player sleeps in it to end the day.

@@ -221,9 +221,6 @@ namespace Wish
 
         public static Profession Farming => Skill(ProfessionType.Farming);
         public static Profession Exploration => Skill(ProfessionType.Exploration);
-        public static Profession Combat => Skill(ProfessionType.Combat);
-        public static Profession Fishing => Skill(ProfessionType.Fishing);
-        public static Profession Mining => Skill(ProfessionType.Mining);
         private static Profession Skill(ProfessionType type)
         {
             CharacterData c = CurrentCharacter;
@@ -279,8 +276,6 @@ namespace Wish
         // Character progress.
         public bool GetProgressBoolCharacter(string key) { byte[] v = Read(CurrentSave.characterData.Progress, key); return v != null && v.Length > 0 && v[0] != 0; }
         public void SetProgressBoolCharacter(string key, bool value) => Write(CurrentSave.characterData.Progress, key, new[] { value ? (byte)1 : (byte)0 });
-        public int GetProgressIntCharacter(string key) { byte[] v = Read(CurrentSave.characterData.Progress, key); return v != null && v.Length >= 4 ? BitConverter.ToInt32(v, 0) : 0; }
-        public void SetProgressIntCharacter(string key, int value) => Write(CurrentSave.characterData.Progress, key, BitConverter.GetBytes(value));
         public string GetProgressStringCharacter(string key) { byte[] v = Read(CurrentSave.characterData.Progress, key); return v == null ? "" : Encoding.UTF8.GetString(v); }
         public void SetProgressStringCharacter(string key, string value) => Write(CurrentSave.characterData.Progress, key, Encoding.UTF8.GetBytes(value ?? ""));
 
