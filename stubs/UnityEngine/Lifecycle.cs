@@ -62,13 +62,14 @@ namespace UnityEngine
         internal static IEnumerable<Object> All(Type type) => Snapshot(type).Where(o => !o.m_Destroyed).ToArray();
 
         // ---- messages (plain methods found by name, cached per type) ----
+        static readonly HashSet<string> s_noArgs = new HashSet<string> { "Awake", "OnEnable", "Start", "FixedUpdate", "Update", "LateUpdate", "OnGUI", "OnDisable", "OnDestroy", "OnApplicationQuit" };
         static MethodInfo Message(Type type, string name)
         {
             if (s_messages.TryGetValue((type, name), out MethodInfo m)) return m;
             for (Type t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(Object); t = t.BaseType)
             {
                 m = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                     .Where(x => x.Name == name && x.GetParameters().Length <= 1 && !x.IsGenericMethodDefinition)
+                     .Where(x => x.Name == name && x.GetParameters().Length <= (s_noArgs.Contains(name) ? 0 : 1) && !x.IsGenericMethodDefinition)
                      .OrderBy(x => x.GetParameters().Length).FirstOrDefault();
                 if (m != null) break;
             }
@@ -82,6 +83,12 @@ namespace UnityEngine
             if (m == null) return;
             try { m.Invoke(target, m.GetParameters().Length == 0 ? null : new[] { arg }); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+        }
+
+        // Sends a message to every active, enabled behaviour (focus changes, quitting).
+        internal static void Broadcast(string name, object arg = null)
+        {
+            foreach (MonoBehaviour b in s_behaviours.ToArray()) if (b.isActiveAndEnabled) SendMessage(b, name, arg);
         }
 
         // ---- activation ----
@@ -244,7 +251,15 @@ namespace UnityEngine
         }
         static void CopyFields(Object from, Component to, Dictionary<Object, Object> map)
         {
-            foreach (FieldInfo fi in CopiedFields(from.GetType())) fi.SetValue(to, Remap(fi.GetValue(from), map));
+            foreach (FieldInfo fi in CopiedFields(from.GetType()))
+            {
+                object v = fi.GetValue(from);
+                if (!fi.IsInitOnly || fi.FieldType.IsValueType || v is null || v is string || v is Object) { fi.SetValue(to, Remap(v, map)); continue; }
+                // A read-only collection of the new component gets the original's entries; other read-only objects stay its own.
+                object mine = fi.GetValue(to);
+                if (mine is IList ml && !(mine is Array) && v is IList vl) { ml.Clear(); foreach (object e in vl) ml.Add(Remap(e, map)); }
+                else if (mine is IDictionary md && v is IDictionary vd) { md.Clear(); foreach (DictionaryEntry e in vd) md[e.Key] = Remap(e.Value, map); }
+            }
             to.OnCloned(from);
         }
         static object Remap(object v, Dictionary<Object, Object> map)
