@@ -25,6 +25,9 @@ namespace MelveLin
         private static readonly FieldInfo CanUse = typeof(FishingRod).GetField("_canUseFishingRod", Hidden);
         private static readonly MethodInfo CancelAnimation = typeof(FishingRod).GetMethod("CancelFishingAnimation", Hidden, null, Type.EmptyTypes, null);
         private static readonly MethodInfo HidePower = typeof(FishingRod).GetMethod("DisableFishingPowerSlider", Hidden, null, Type.EmptyTypes, null);
+        private static readonly bool Bound = Flag(Charging) && Flag(Fishing) && Flag(Collecting) && Flag(CanUse)
+            && CancelAnimation != null && HidePower != null
+            && Declared("UseDown1") && Declared("Use1") && Declared("UseUp1");
         /// <summary>
         /// The rod the running flow holds. One flow runs at a time, like the session that owns it.
         /// </summary>
@@ -46,17 +49,10 @@ namespace MelveLin
 
         /// <summary>
         /// True only when every reflected rod member was found with the expected type and the three
-        /// public input methods are declared on FishingRod itself.
+        /// public input methods are declared on FishingRod itself. Checked once, when the class is
+        /// first used.
         /// </summary>
-        internal static bool BindingsAvailable
-        {
-            get
-            {
-                return Flag(Charging) && Flag(Fishing) && Flag(Collecting) && Flag(CanUse)
-                    && CancelAnimation != null && HidePower != null
-                    && Declared("UseDown1") && Declared("Use1") && Declared("UseUp1");
-            }
-        }
+        internal static bool BindingsAvailable { get { return Bound; } }
 
         private static bool Flag(FieldInfo field) { return field != null && field.FieldType == typeof(bool); }
 
