@@ -103,7 +103,7 @@ namespace MelveLin
                 GUI.color = PointerOver ? new Color(1f, 1f, 1f, 1f) : new Color(1f, 1f, 1f, .92f);
                 GUI.DrawTexture(drawn, _envelope);
                 float dot = 22f * scale;
-                Rect count = new Rect(drawn.xMax - dot * .7f, drawn.y - dot * .3f, dot, dot);
+                Rect count = new Rect(drawn.x + drawn.width - dot * .7f, drawn.y - dot * .3f, dot, dot);
                 GUI.color = Color.white;
                 GUI.DrawTexture(count, _dot);
                 _count.fontSize = Math.Max(8, Mathf.RoundToInt((_unread > 99 ? 9f : 12f) * scale));
