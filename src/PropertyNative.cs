@@ -18,6 +18,9 @@ namespace MelveLin
         /// housing tick, so the name is parsed once per item.
         /// </summary>
         private static readonly Dictionary<int, int> Tiers = new Dictionary<int, int>();
+        private static PlayerHouse[] _houses;
+        private static Shed[] _sheds;
+        private static int _listedFrame = -1;
 
         /// <summary>
         /// The house tier of a record's item, read from the digits after "Tier" in the item's name
@@ -113,8 +116,15 @@ namespace MelveLin
         {
             AutomationAnchor own = AutomationNative.Anchor(root);
             int number = 0;
-            foreach (Decoration other in kind == 1 ? (IEnumerable)UnityEngine.Object.FindObjectsOfType<PlayerHouse>()
-                : UnityEngine.Object.FindObjectsOfType<Shed>())
+            // The door label asks for a door every frame the prompt shows, so the scene is
+            // searched at most once a frame.
+            if (_listedFrame != Time.frameCount)
+            {
+                _houses = UnityEngine.Object.FindObjectsOfType<PlayerHouse>();
+                _sheds = UnityEngine.Object.FindObjectsOfType<Shed>();
+                _listedFrame = Time.frameCount;
+            }
+            foreach (Decoration other in kind == 1 ? (IEnumerable)_houses : _sheds)
             {
                 if (other == null || other == root || other.sceneID != root.sceneID) continue;
                 AutomationAnchor at = AutomationNative.Anchor(other);
