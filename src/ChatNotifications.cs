@@ -20,6 +20,8 @@ namespace MelveLin
         private bool _failed;
         private Texture2D _envelope, _dot;
         private GUIStyle _count;
+        private AudioClip _sound;
+        private float _nextSoundScan;
 
         /// <summary>
         /// True while the badge is shown and the mouse is over it, so the tooltip, outline and plot
@@ -51,10 +53,9 @@ namespace MelveLin
         }
 
         /// <summary>
-        /// Counts one new message: the count grows, the badge bumps, and the Chat Bubble sound would
-        /// play at UnreadChatVolume. The listed game surface has neither a chat message event to
-        /// call this nor a Chat Bubble sound to play, so nothing calls it yet and no sound is
-        /// played.
+        /// Counts one new message: the count grows, the badge bumps and the Chat Bubble sound plays
+        /// at UnreadChatVolume. The listed game surface has no chat message event to call this, so
+        /// nothing calls it yet.
         /// </summary>
         private void MessageArrived()
         {
@@ -63,6 +64,36 @@ namespace MelveLin
             if (GameplayGate.TextInput) return;
             _unread = Math.Min(_unread + 1, 999);
             _bump.Restart(Time.realtimeSinceStartup);
+            try { PlaySound(); }
+            catch (Exception error) { Fail(error); }
+        }
+
+        /// <summary>
+        /// Plays the game's Chat Bubble clip through the game's audio manager, at the set volume
+        /// (60 plays at 0.6; 0 mutes it). The clip is found among the loaded clips by name, as the
+        /// plug-in finds the game's sprites; a scan that finds nothing is repeated at most every
+        /// ten seconds.
+        /// </summary>
+        private void PlaySound()
+        {
+            AudioManager audio = AudioManager.Instance;
+            if (!_settings.UnreadChatSoundEnabled || _settings.UnreadChatVolume <= 0 || audio == null) return;
+            if (_sound == null && Time.realtimeSinceStartup >= _nextSoundScan)
+            {
+                _nextSoundScan = Time.realtimeSinceStartup + 10f;
+                foreach (AudioClip clip in Resources.FindObjectsOfTypeAll<AudioClip>())
+                    if (clip != null && SoundName(clip.name)) { _sound = clip; break; }
+            }
+            if (_sound != null) audio.PlayAudio(_sound, _settings.UnreadChatVolume / 100f, 0f, 1f, 1f);
+        }
+
+        /// <summary>
+        /// "Chat Bubble", "ChatBubble" and "chat_bubble" all match; case, spaces and underscores
+        /// are ignored.
+        /// </summary>
+        private static bool SoundName(string name)
+        {
+            return name != null && string.Equals(name.Replace(" ", "").Replace("_", ""), "ChatBubble", StringComparison.OrdinalIgnoreCase);
         }
 
         private void Clear()
