@@ -940,6 +940,20 @@ internal sealed partial class SettingsMenu
             new DearGui.Vec2(0f, 0f)) != 0;
     }
 
+    /// <summary>
+    /// A colour square followed by its label. Clicking the square opens ImGui's colour picker
+    /// with an alpha bar; the picked colour comes back quantised by BorderTint, and an untouched
+    /// square returns current. Flags: NoInputs (32) leaves only the square, AlphaBar (65536) and
+    /// AlphaPreviewHalf (262144) show the tint's opacity.
+    /// </summary>
+    internal static BorderTint BorderColor(string label, BorderTint current)
+    {
+        var color = new DearGui.Vec4(current.R, current.G, current.B, current.A);
+        if (DearGui.igColorEdit4(DearGui.Utf8(label), ref color,
+            32 | 65536 | 262144) == 0) return current;
+        return new BorderTint(color.X, color.Y, color.Z, color.W);
+    }
+
     private static void Text(string text)
     {
         DearGui.igTextUnformatted(DearGui.Utf8(text), IntPtr.Zero);
