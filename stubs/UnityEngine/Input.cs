@@ -42,7 +42,7 @@ namespace UnityEngine
             else if (!held && s_held.Remove(key)) s_released.Add(key);
         }
         internal static void Type(string text) => s_typed += text;
-        internal static void Scroll(Vector2 delta) => s_scroll += delta;
+        internal static Vector2 PendingScroll { get => s_scroll; set => s_scroll = value; }
         // Rolls the state set since the last frame into this frame's "down" and "up".
         internal static void BeginFrame()
         {
@@ -71,8 +71,7 @@ namespace UnityEngine
             if (name.Length == 1 && char.IsLetter(name[0])) { k = (KeyCode)char.ToLowerInvariant(name[0]); return true; }
             if (name.Length == 1 && char.IsDigit(name[0])) { k = KeyCode.Alpha0 + (name[0] - '0'); return true; }
             if (name.Equals("enter", StringComparison.OrdinalIgnoreCase)) { k = KeyCode.Return; return true; }
-            if (name.EndsWith("shift") || name.EndsWith("ctrl") || name.EndsWith("alt"))
-                name = name.Replace("ctrl", "Control");
+            name = name.Replace("ctrl", "Control");
             return Enum.TryParse(name, true, out k) || Enum.TryParse(name + "Arrow", true, out k);
         }
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);

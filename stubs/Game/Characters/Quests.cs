@@ -42,6 +42,7 @@ namespace Wish
         public Quest(QuestAsset asset) { questAsset = asset; name = asset != null ? asset.name : null; }
 
         public float GetProgress(string progressName) => progressName != null && _progress.TryGetValue(progressName, out float v) ? v : 0f;
+        // Host/test helper: sets a progress value.
         public void SetProgress(string progressName, float value) { if (progressName != null) _progress[progressName] = value; }
 
         // Complete when every progress requirement has reached its amount.
@@ -86,25 +87,26 @@ namespace Wish
 
         void Awake()
         {
-            GameObject panel = new GameObject("QuestTrackingPanel");
+            GameObject panel = new GameObject("QuestTrackingPanel", typeof(RectTransform));
             panel.transform.SetParent(transform, false);
-            questTrackingPanel = panel.AddComponent<RectTransform>();
-            GameObject prefab = new GameObject("QuestTrackingDescription");
+            questTrackingPanel = (RectTransform)panel.transform;
+            GameObject prefab = new GameObject("QuestTrackingDescription", typeof(RectTransform));
             prefab.transform.SetParent(transform, false);
             prefab.SetActive(false);
             questTrackingDescriptionPrefab = prefab.AddComponent<QuestTrackingDescription>();
-            GameObject title = new GameObject("Name"); title.transform.SetParent(prefab.transform, false);
+            GameObject title = new GameObject("Name", typeof(RectTransform)); title.transform.SetParent(prefab.transform, false);
             questTrackingDescriptionPrefab.questName = title.AddComponent<TextMeshProUGUI>();
-            GameObject frame = new GameObject("DescriptionFrame"); frame.transform.SetParent(prefab.transform, false); frame.AddComponent<RectTransform>();
-            GameObject body = new GameObject("Description"); body.transform.SetParent(frame.transform, false);
+            GameObject frame = new GameObject("DescriptionFrame", typeof(RectTransform)); frame.transform.SetParent(prefab.transform, false);
+            GameObject body = new GameObject("Description", typeof(RectTransform)); body.transform.SetParent(frame.transform, false);
             questTrackingDescriptionPrefab.questDescription = body.AddComponent<TextMeshProUGUI>();
-            GameObject image = new GameObject("Image"); image.transform.SetParent(prefab.transform, false);
+            GameObject image = new GameObject("Image", typeof(RectTransform)); image.transform.SetParent(prefab.transform, false);
             questTrackingDescriptionPrefab.questImage = image.AddComponent<Image>();
         }
 
         public bool HasQuest(string questName) => GetQuest(questName) != null;
         public Quest GetQuest(string questName) => questName == null ? null : questLog.Find(q => q != null && q.name == questName);
 
+        // Host/test helper: gives the player a quest.
         public Quest StartQuest(QuestAsset asset)
         {
             if (asset == null || HasQuest(asset.name)) return GetQuest(asset?.name);
@@ -173,6 +175,7 @@ namespace Wish
 
         public bool Visible => _visible || _tempVisible;
 
+        // Host/test helper: the player's tracker setting.
         public void SetVisible(bool visible) { _visible = visible; }
         public void SetTempVisible(bool visible) { _tempVisible = visible; }
 

@@ -74,8 +74,9 @@ namespace Wish
             }
         }
 
-        protected virtual void Awake()
+        protected override void Awake()
         {
+            base.Awake();
             if (ui == null) { ui = new GameObject(name + " UI", typeof(RectTransform)); ui.SetActive(false); ui.transform.SetParent(transform, false); }
         }
 
@@ -167,7 +168,7 @@ namespace Wish
             Vector3 at = transform.position;
             foreach (ItemAmount stack in finished)
             {
-                Pickup.Spawn(at.x + Size.x / 12f, at.y, at.z, stack.item, stack.amount, true, 0.5f, Pickup.BounceAnimation.Normal, 1f, 0.25f, false);
+                Pickup.Spawn(at.x + Size.x / 12f - 0.125f, at.y, at.z, stack.item, stack.amount, true, 0.5f, Pickup.BounceAnimation.Normal, 1f, 0.25f, false);
                 yield return null;
             }
             opening = false;

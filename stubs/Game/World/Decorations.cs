@@ -8,7 +8,7 @@ using UnityEngine;
 namespace Wish
 {
     // Something placed on the world's tile grid of a scene, kept in the save by position.
-    public class Decoration : MonoBehaviour
+    public class Decoration : Entity
     {
         public int id;
         public string decorationName = "";
@@ -21,14 +21,12 @@ namespace Wish
         public Vector2Int size = new Vector2Int(1, 1);
         public List<Vector2Int> variationSizes = new List<Vector2Int>();
         [SerializeField] private bool _isPrePlaced;
-        private Renderer _renderer;
 
         public bool Placed { get; internal set; }
         public bool IsPrePlaced { get => _isPrePlaced; set => _isPrePlaced = value; }
         public Vector3Int Position { get; internal set; }
         public Vector2Int Size => VariationSize(variation);
         public virtual bool Breakable => !IsPrePlaced;
-        public Renderer Renderer => _renderer != null ? _renderer : (_renderer = GetComponentInChildren<Renderer>());
 
         public Vector2Int VariationSize(int variation)
             => variation >= 0 && variation < variationSizes.Count ? variationSizes[variation] : size;
@@ -40,7 +38,8 @@ namespace Wish
         internal void PlaceAt(Vector3Int position, int scene, int variation, byte[] meta)
         {
             Position = position; sceneID = scene; this.variation = variation;
-            transform.position = new Vector3(position.x / 6f, position.y / 6f, 0f);
+            // Six sub-tiles to a tile; world y runs √2 longer than tile y; z is the height.
+            transform.position = new Vector3(position.x / 6f, position.y / 6f * 1.41421354f, position.z / 6f);
             if (meta != null) ReceiveMeta(meta);
             OnPlaced();
         }
@@ -119,6 +118,7 @@ namespace Wish
             base.ReceiveMeta(bytes);
             if (bytes != null && bytes.Length > 0) data = MemoryPackSerializer.Deserialize<CropData>(bytes) ?? data;
             if (data != null && data.seedId != 0) SeedData = PSS.Database.Peek<SeedData>(data.seedId);
+            if (SeedData != null && SeedData.cropId != 0) _cropItem = PSS.Database.Peek<ItemData>(SeedData.cropId);
         }
     }
 

@@ -6,6 +6,7 @@ using System.Runtime.CompilerServices;
 using MemoryPack;
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 namespace Wish
@@ -44,7 +45,7 @@ namespace Wish
     // Moves the player between scenes with a fade; the change takes place over frames.
     public class ScenePortalManager : SingletonBehaviour<ScenePortalManager>
     {
-        public static int ActiveSceneIndex;
+        public static short ActiveSceneIndex;
         public static string ActiveSceneName = "";
         public static bool LoadingScenes;
         public Image screenFade;
@@ -52,14 +53,14 @@ namespace Wish
         private static readonly Dictionary<string, int> knownScenes = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
         // Host/test helper: names the active scene without a transition.
-        public static void SetActiveScene(int index, string name) { ActiveSceneIndex = index; ActiveSceneName = name ?? ""; knownScenes[ActiveSceneName] = index; }
+        public static void SetActiveScene(short index, string name) { ActiveSceneIndex = index; ActiveSceneName = name ?? ""; knownScenes[ActiveSceneName] = index; }
 
-        private static int IndexOf(string scene)
+        private static short IndexOf(string scene)
         {
             int index = SceneSettingsManager.Instance != null ? SceneSettingsManager.Instance.IndexOf(scene) : -1;
-            if (index >= 0) return index;
+            if (index >= 0) return (short)index;
             if (!knownScenes.TryGetValue(scene, out index)) knownScenes[scene] = index = 1000 + knownScenes.Count;
-            return index;
+            return (short)index;
         }
 
         // onStart runs once the screen is dark, onSceneChanged right after the switch (player placed), onLoad last.
@@ -82,6 +83,10 @@ namespace Wish
             SetFade(1f);
             onStart?.Invoke();
             UnloadScene();
+            // The engine's active scene follows (loaded beside the others on the first visit).
+            Scene target = SceneManager.GetSceneByName(scene);
+            if (!target.IsValid()) { SceneManager.LoadScene(scene, LoadSceneMode.Additive); target = SceneManager.GetSceneByName(scene); }
+            if (target.IsValid()) SceneManager.SetActiveScene(target);
             ActiveSceneName = scene;
             ActiveSceneIndex = IndexOf(scene);
             if (Player.Instance != null) Player.Instance.transform.position = new Vector3(position.x, position.y, 0f);
@@ -145,6 +150,7 @@ namespace Wish
         private readonly Dictionary<Vector2Int, byte> _tiles = new Dictionary<Vector2Int, byte>();
         public const byte Farmable = 1, Hoed = 2, Watered = 3;
 
+        // Host/test helper: sets a tile's state (0 plain, or Farmable, Hoed, Watered).
         public void SetTile(Vector2Int tile, byte state) { if (state == 0) _tiles.Remove(tile); else _tiles[tile] = state; }
         public byte GetTile(Vector2Int tile) => _tiles.TryGetValue(tile, out byte s) ? s : (byte)0;
         public bool IsFarmOrHoedOrWatered(Vector2Int tile) => GetTile(tile) != 0;
@@ -160,8 +166,8 @@ namespace Wish
         public bool hasMarriageRequirement;
         public Vector3 sleepOffset = new Vector3(0f, 0.5f, 0f);
         [SerializeField] private MarriageOvernightCutscene marriageOvernightCutscene;
-        // The NPC sleeping in this bed, if any.
-        public NPCAI NPC;
+        // The name of the NPC sleeping in this bed, if any.
+        public string NPC = "";
         private bool _inRange;
 
         public Vector3 SleepingSpot => transform.position + sleepOffset;

@@ -107,7 +107,6 @@ namespace Wish
             { ProfessionType.Combat, new Profession() }, { ProfessionType.Fishing, new Profession() },
             { ProfessionType.Mining, new Profession() },
         };
-        [MemoryPackAllowSerialize]
         public Dictionary<string, MailData> Mail = new Dictionary<string, MailData>();
     }
 
@@ -135,7 +134,9 @@ namespace Wish
     {
         private const string CHARACTER_FOLDER = "Characters";
 
-        public static string Folder => Path.Combine(Application.persistentDataPath, CHARACTER_FOLDER);
+        // Host/test helper: the folder the save folder sits in (Application.persistentDataPath when not set).
+        public static string SaveRoot;
+        public static string Folder => Path.Combine(SaveRoot ?? Application.persistentDataPath, CHARACTER_FOLDER);
 
         public static string SanitizeFileName(string name)
         {
