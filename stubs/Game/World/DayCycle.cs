@@ -34,7 +34,7 @@ namespace Wish
         {
             if (_transitionPending) { FinishDayEnd(); return; }
             if (paused || TransitioningDays) return;
-            DateTime next = _time.AddSeconds(UnityEngine.Time.deltaTime * minutesPerSecond * 60f);
+            DateTime next = _time.AddSeconds(UnityEngine.Time.deltaTime * minutesPerSecond * Settings.DaySpeedMultiplier * 60f);
             DateTime end = _dayStart.AddHours(20);
             if (next >= end) { _time = end; DayEnding = true; DayEnd(); return; }
             _time = next;
