@@ -1,13 +1,65 @@
 using System;
+using System.IO;
+using BepInEx;
+using PSS;
+using UnityEngine;
+using Wish;
 
 namespace MelveLin.Host;
 
-// Does the loader's part: stands up the stand-in game and loads the plug-in (body comes with the start).
+/// <summary>
+/// Does the loader's part: stands up the stand-in game (a scene with a player, the game's managers and its
+/// item database), then loads the plug-in the way the loader does, and runs frames.
+/// </summary>
 public static class Program
 {
-    public static int Main()
+    public static int Main(string[] args)
     {
-        Console.WriteLine("Host: the start is not in the build yet.");
+        string folder = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "melvelin-host");
+        StartGame(folder);
+        LoadPlugin();
+        // Five seconds of game time at 60 frames a second.
+        for (int frame = 0; frame < 300; frame++) StandIn.Step();
+        Console.WriteLine("Host: ran 300 frames in scene '" + UnityEngine.SceneManagement.SceneManager.GetActiveScene().name + "'.");
         return 0;
+    }
+
+    /// <summary>The stand-in game as the plug-in finds it: a farm scene, the managers, a player and a camera.</summary>
+    public static Player StartGame(string folder)
+    {
+        StandIn.Reset();
+        Directory.CreateDirectory(folder);
+        Paths.SetConfigPath(Path.Combine(folder, "config"));
+        SaveLoadingSystem.SaveRoot = Path.Combine(folder, "saves");
+        StandIn.LoadScene("2playerfarm");
+        var game = new GameObject("Game");
+        UnityEngine.Object.DontDestroyOnLoad(game);
+        game.AddComponent<Database>();
+        game.AddComponent<GameManager>();
+        game.AddComponent<GameSave>();
+        game.AddComponent<DayCycle>();
+        game.AddComponent<TileManager>();
+        game.AddComponent<ScenePortalManager>();
+        game.AddComponent<NPCManager>();
+        game.AddComponent<UIHandler>();
+        game.AddComponent<NotificationStack>();
+        game.AddComponent<ItemInfoDatabase>();
+        game.AddComponent<QuestTracker>();
+        var camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+        camera.orthographic = true;
+        var player = new GameObject("Player").AddComponent<Player>();
+        var axe = ScriptableObject.CreateInstance<ItemData>();
+        axe.id = 3000;
+        axe.name = "Axe";
+        Database.Register(axe);
+        return player;
+    }
+
+    /// <summary>What the loader does: an object with the plug-in component, so its Awake runs.</summary>
+    public static Plugin LoadPlugin()
+    {
+        var loader = new GameObject("BepInEx_Manager");
+        UnityEngine.Object.DontDestroyOnLoad(loader);
+        return loader.AddComponent<Plugin>();
     }
 }
