@@ -23,7 +23,7 @@ namespace MelveLin
         /// </summary>
         internal static bool Mutating;
         static readonly Harmony Hooks = new Harmony("local.welmebex.sunhaven.melvelin.storage-pickup");
-        static readonly FieldInfo DatabaseTypes = typeof(PSS.Database).GetField("types", BindingFlags.Instance | BindingFlags.NonPublic);
+        static readonly FieldInfo DatabaseTypes = typeof(PSS.Database).GetField("types", BindingFlags.Static | BindingFlags.NonPublic);
         static readonly FieldInfo Spot = typeof(Placeable).GetField("roundedMousePos", BindingFlags.Instance | BindingFlags.NonPublic);
         static readonly FieldInfo Rotation = typeof(Placeable).GetField("variation", BindingFlags.Instance | BindingFlags.NonPublic);
         static readonly FieldInfo CanPlace = typeof(Placeable).GetField("canBePlaced", BindingFlags.Instance | BindingFlags.NonPublic);

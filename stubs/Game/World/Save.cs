@@ -261,7 +261,7 @@ namespace Wish
 
         // World progress.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool GetProgressBoolWorld(string key) { byte[] v = Read(CurrentWorld.Progress, key); return v != null && v.Length > 0 && v[0] != 0; }
+        public bool GetProgressBoolWorld(string progressID) { byte[] v = Read(CurrentWorld.Progress, progressID); return v != null && v.Length > 0 && v[0] != 0; }
         public void SetProgressBoolWorld(string key, bool value, bool send = true) => Write(CurrentWorld.Progress, key, new[] { value ? (byte)1 : (byte)0 });
         public int GetProgressIntWorld(string key) { byte[] v = Read(CurrentWorld.Progress, key); return v != null && v.Length >= 4 ? BitConverter.ToInt32(v, 0) : 0; }
         public void SetProgressIntWorld(string key, int value, bool send = true)
