@@ -31,12 +31,13 @@ public static class Program
         Directory.CreateDirectory(folder);
         Paths.SetConfigPath(Path.Combine(folder, "config"));
         SaveLoadingSystem.SaveRoot = Path.Combine(folder, "saves");
+        StandIn.SetBuildScenes("MainMenu", "2playerfarm", "Town10", "Townhall", "EventCenter", "BirthdayTavern", "Tier3House");
         StandIn.LoadScene("2playerfarm");
         var game = new GameObject("Game");
         UnityEngine.Object.DontDestroyOnLoad(game);
         game.AddComponent<Database>();
         game.AddComponent<GameManager>();
-        game.AddComponent<GameSave>();
+        game.AddComponent<GameSave>().CurrentSave = new GameSaveData { fileName = "Host.save" };
         game.AddComponent<DayCycle>();
         game.AddComponent<TileManager>();
         game.AddComponent<ScenePortalManager>();
