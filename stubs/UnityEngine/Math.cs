@@ -120,28 +120,23 @@ namespace UnityEngine
         // Z, then X, then Y rotation, the engine's documented order for Euler angles.
         public static Quaternion Euler(float x, float y, float z) => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
         public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
+        // Inverse of Euler: from the rotation matrix of qy * qx * qz.
         public Vector3 eulerAngles
         {
             get
             {
-                Vector3 f = this * Vector3.forward, u = this * Vector3.up;
-                float ex = MathF.Asin(Mathf.Clamp(-f.y, -1f, 1f)) * Mathf.Rad2Deg, ey, ez;
-                if (MathF.Abs(f.y) < 0.9999f)
-                {
-                    ey = MathF.Atan2(f.x, f.z) * Mathf.Rad2Deg;
-                    Vector3 r = this * Vector3.right;
-                    ez = MathF.Atan2(r.y, u.y) * Mathf.Rad2Deg;
-                }
-                else
-                {
-                    Vector3 r = this * Vector3.right;
-                    ey = MathF.Atan2(-r.z, r.x) * Mathf.Rad2Deg; ez = 0f;
-                }
-                return new Vector3(Norm(ex), Norm(ey), Norm(ez));
+                Quaternion q = normalized;
+                float r02 = 2f * (q.x * q.z + q.w * q.y), r10 = 2f * (q.x * q.y + q.w * q.z), r11 = 1f - 2f * (q.x * q.x + q.z * q.z);
+                float r12 = 2f * (q.y * q.z - q.w * q.x), r22 = 1f - 2f * (q.x * q.x + q.y * q.y), r20 = 2f * (q.x * q.z - q.w * q.y), r00 = 1f - 2f * (q.y * q.y + q.z * q.z);
+                float cx = MathF.Sqrt(r10 * r10 + r11 * r11);
+                float ex = MathF.Atan2(-r12, cx), ey, ez;
+                if (cx > 1e-5f) { ey = MathF.Atan2(r02, r22); ez = MathF.Atan2(r10, r11); }
+                else { ey = MathF.Atan2(-r20, r00); ez = 0f; }
+                return new Vector3(Norm(ex * Mathf.Rad2Deg), Norm(ey * Mathf.Rad2Deg), Norm(ez * Mathf.Rad2Deg));
             }
             set => this = Euler(value);
         }
-        static float Norm(float a) { a %= 360f; if (a < 0f) a += 360f; return MathF.Abs(a - 360f) < 1e-4f ? 0f : a; }
+        static float Norm(float a) { a %= 360f; if (a < 0f) a += 360f; return MathF.Abs(a - 360f) < 1e-4f ? 0f : a + 0f; }
         public Quaternion normalized { get { float m = MathF.Sqrt(Dot(this, this)); return m < 1e-15f ? identity : new Quaternion(x / m, y / m, z / m, w / m); } }
         public static Quaternion Normalize(Quaternion q) => q.normalized;
         public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
