@@ -269,13 +269,13 @@ namespace UnityEngine
         public static int depth { get; set; }
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static string tooltip { get; set; } = "";
-        internal static void Reset() { s_skin = null; color = backgroundColor = contentColor = Color.white; enabled = true; changed = false; depth = 0; matrix = Matrix4x4.identity; tooltip = ""; }
+        internal static void Reset() { s_groups.Clear(); s_groupOffset = Vector2.zero; s_skin = null; color = backgroundColor = contentColor = Color.white; enabled = true; changed = false; depth = 0; matrix = Matrix4x4.identity; tooltip = ""; }
 
         internal static bool Clicked(Rect position)
         {
             Event e = Event.current;
             if (e == null || !enabled || e.type != EventType.MouseDown || e.button != 0) return false;
-            Vector2 local = matrix.inverse.MultiplyPoint3x4(e.mousePosition);
+            Vector2 local = (Vector2)matrix.inverse.MultiplyPoint3x4(e.mousePosition) - s_groupOffset;
             if (!position.Contains(local)) return false;
             e.Use();
             return true;
@@ -313,10 +313,13 @@ namespace UnityEngine
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius) { }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { }
-        static readonly Stack<Matrix4x4> s_groups = new Stack<Matrix4x4>();
-        public static void BeginGroup(Rect position) { s_groups.Push(matrix); matrix = matrix * Matrix4x4.Translate(new Vector3(position.x, position.y, 0f)); }
+        internal static void BeginEvent() { s_groups.Clear(); s_groupOffset = Vector2.zero; }
+        // Groups move the origin of the controls inside them.
+        static readonly Stack<Vector2> s_groups = new Stack<Vector2>();
+        static Vector2 s_groupOffset;
+        public static void BeginGroup(Rect position) { s_groups.Push(s_groupOffset); s_groupOffset += position.position; }
         public static void BeginGroup(Rect position, GUIStyle style) => BeginGroup(position);
-        public static void EndGroup() { if (s_groups.Count > 0) matrix = s_groups.Pop(); }
+        public static void EndGroup() { if (s_groups.Count > 0) s_groupOffset = s_groups.Pop(); }
         public static void BeginClip(Rect position) => BeginGroup(position);
         public static void EndClip() => EndGroup();
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) { BeginGroup(position); return scrollPosition; }

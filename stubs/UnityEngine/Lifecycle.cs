@@ -315,6 +315,7 @@ namespace UnityEngine
             {
                 Event.current = e;
                 GUIUtility.BeginEvent();
+                GUI.BeginEvent();
                 foreach (MonoBehaviour b in gui) if (b.isActiveAndEnabled) SendMessage(b, "OnGUI");
             }
             Event.current = null;
