@@ -6,6 +6,7 @@ using System.Runtime.CompilerServices;
 using MemoryPack;
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 namespace Wish
@@ -82,6 +83,10 @@ namespace Wish
             SetFade(1f);
             onStart?.Invoke();
             UnloadScene();
+            // The engine's active scene follows (loaded beside the others on the first visit).
+            Scene target = SceneManager.GetSceneByName(scene);
+            if (!target.IsValid()) { SceneManager.LoadScene(scene, LoadSceneMode.Additive); target = SceneManager.GetSceneByName(scene); }
+            if (target.IsValid()) SceneManager.SetActiveScene(target);
             ActiveSceneName = scene;
             ActiveSceneIndex = IndexOf(scene);
             if (Player.Instance != null) Player.Instance.transform.position = new Vector3(position.x, position.y, 0f);
@@ -145,11 +150,10 @@ namespace Wish
         private readonly Dictionary<Vector2Int, byte> _tiles = new Dictionary<Vector2Int, byte>();
         public const byte Farmable = 1, Hoed = 2, Watered = 3;
 
+        // Host/test helper: sets a tile's state (0 plain, or Farmable, Hoed, Watered).
         public void SetTile(Vector2Int tile, byte state) { if (state == 0) _tiles.Remove(tile); else _tiles[tile] = state; }
         public byte GetTile(Vector2Int tile) => _tiles.TryGetValue(tile, out byte s) ? s : (byte)0;
         public bool IsFarmOrHoedOrWatered(Vector2Int tile) => GetTile(tile) != 0;
-        public bool IsHoed(Vector2Int tile) => GetTile(tile) >= Hoed;
-        public bool IsWatered(Vector2Int tile) => GetTile(tile) == Watered;
     }
 
     // A bed: the player sleeps in it to end the day.
