@@ -32,38 +32,39 @@ namespace Wish
         protected Vector2? _target;
         protected Direction _facing = Direction.Down;
 
-        protected virtual void Update() { HandleAI(); }
+        protected virtual void Update()
+        {
+            HandleAI();
+            Move();
+            UpdateDepth();
+        }
 
+        // Path following: aims targetVelocity at the next point; reaching the last one ends the path.
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void HandleAI()
         {
             if (currentpath == null && queuedPath != null) { currentpath = queuedPath; queuedPath = null; }
             if (_target == null && currentpath != null && currentpath.Count > 0) { _target = currentpath[0]; currentpath.RemoveAt(0); }
-            if (_target != null)
-            {
-                Vector2 delta = _target.Value - (Vector2)transform.position;
-                float step = moveSpeed * SpeedMultiplier() * Time.deltaTime;
-                if (delta.magnitude <= step)
-                {
-                    transform.position = new Vector3(_target.Value.x, _target.Value.y, transform.position.z);
-                    _target = null;
-                    targetVelocity = Vector2.zero;
-                    if (currentpath != null && currentpath.Count == 0)
-                    {
-                        currentpath = null;
-                        UnityAction done = onFinishedQueuedPath; onFinishedQueuedPath = null;
-                        done?.Invoke();
-                        ReachedDestination();
-                    }
-                }
-                else targetVelocity = delta.normalized * moveSpeed * SpeedMultiplier();
-            }
-            if (targetVelocity != Vector2.zero)
-            {
-                transform.position = transform.position + (Vector3)(targetVelocity * Time.deltaTime);
-                if (!OverrideFacingDirection) UpdateFacingDirection(targetVelocity);
-            }
-            UpdateDepth();
+            if (_target == null) return;
+            Vector2 delta = _target.Value - (Vector2)transform.position;
+            float speed = moveSpeed * SpeedMultiplier();
+            if (delta.magnitude > speed * Time.deltaTime) { targetVelocity = delta.normalized * speed; return; }
+            transform.position = new Vector3(_target.Value.x, _target.Value.y, transform.position.z);
+            _target = null;
+            targetVelocity = Vector2.zero;
+            if (currentpath != null && currentpath.Count > 0) return;
+            currentpath = null;
+            UnityAction done = onFinishedQueuedPath; onFinishedQueuedPath = null;
+            done?.Invoke();
+            ReachedDestination();
+        }
+
+        // Applies targetVelocity and turns to face the way it moves.
+        void Move()
+        {
+            if (targetVelocity == Vector2.zero) return;
+            transform.position = transform.position + (Vector3)(targetVelocity * Time.deltaTime);
+            if (!OverrideFacingDirection) UpdateFacingDirection(targetVelocity);
         }
 
         protected virtual float SpeedMultiplier() => 1f;
