@@ -52,7 +52,12 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type componentType)
         {
-            if (typeof(Transform).IsAssignableFrom(componentType)) return _transform;
+            if (typeof(Transform).IsAssignableFrom(componentType))
+            {
+                // Like the engine, asking for a RectTransform turns the plain Transform into one, in place.
+                if (componentType == typeof(RectTransform) && !(_transform is RectTransform)) _transform = _transform.BecomeRect();
+                return _transform;
+            }
             foreach (RequireComponent r in componentType.GetCustomAttributes(typeof(RequireComponent), true))
                 foreach (Type need in new[] { r.m_Type0, r.m_Type1, r.m_Type2 })
                     if (need != null && !need.IsAbstract && GetComponent(need) == null) AddComponent(need);

@@ -31,6 +31,7 @@ namespace UnityEngine
             bucket.Add(o);
             if (o is MonoBehaviour mb) s_behaviours.Add(mb);
         }
+        internal static void Forget(Object o) { o.m_Destroyed = true; Unregister(o); }
         static void Unregister(Object o)
         {
             // By reference: destroyed objects all compare equal to null, and so to each other.

@@ -19,6 +19,19 @@ namespace UnityEngine
             _localPosition = src._localPosition; _localRotation = src._localRotation; _localScale = src._localScale;
             if (this is RectTransform r && src is RectTransform s) r.CopyRectFrom(s);
         }
+        internal RectTransform BecomeRect()
+        {
+            var r = new RectTransform { m_GameObject = m_GameObject };
+            r._localPosition = _localPosition; r._localRotation = _localRotation; r._localScale = _localScale;
+            r._parent = _parent;
+            if (_parent != null) _parent.m_Children[_parent.m_Children.IndexOf(this)] = r;
+            foreach (Transform c in m_Children) { c._parent = r; r.m_Children.Add(c); }
+            m_Children.Clear(); _parent = null;
+            int i = m_GameObject.m_Components.IndexOf(this);
+            m_GameObject.m_Components[i] = r;
+            Lifecycle.Forget(this);
+            return r;
+        }
         internal void AttachTo(Transform parent) { _parent = parent; parent.m_Children.Add(this); }
         internal void DetachFromParent() { _parent?.m_Children.Remove(this); _parent = null; }
 
