@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace Wish
@@ -182,12 +183,16 @@ namespace Wish
         }
     }
 
-    // A hover-tooltip source with text.
-    public class Popup : MonoBehaviour
+    // A hover-tooltip source: pointing at it shows its text in the Tooltip.
+    public class Popup : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
     {
         public string text;
         public string keyText;
         public string Text => LocalizeText.TranslateText(keyText, text);
+
+        public void OnPointerEnter(PointerEventData eventData) { if (Tooltip.Instance != null) Tooltip.Instance.EnableTooltip(this); }
+        public void OnPointerExit(PointerEventData eventData) { if (Tooltip.Instance != null) Tooltip.Instance.DisableTooltip(this); }
+        void OnDisable() { if (Tooltip.Instance != null) Tooltip.Instance.DisableTooltip(this); }
     }
 
     public class Tooltip : MonoBehaviour
