@@ -68,10 +68,13 @@ namespace Wish
 
         void Awake()
         {
-            if (IsOwner && !IsMainMenuPlayer) Instance = this;
+            if (Instance == null) Instance = this;
             if (Graphics == null) Graphics = transform;
             if (Camera == null) Camera = Camera.main;
         }
+
+        // A remote or main-menu player made before the local one gives Instance back once its flags are set.
+        void Start() { if (Instance == this && (!IsOwner || IsMainMenuPlayer)) Instance = null; }
 
         void OnDestroy() { if (Instance == this) Instance = null; }
 
