@@ -73,8 +73,8 @@ namespace Wish
             if (Camera == null) Camera = Camera.main;
         }
 
-        // A remote or main-menu player made before the local one gives Instance back once its flags are set.
-        void Start() { if (Instance == this && (!IsOwner || IsMainMenuPlayer)) Instance = null; }
+        // A remote player made before the local one gives Instance back once its flags are set.
+        void Start() { if (Instance == this && !IsOwner) Instance = null; }
 
         void OnDestroy() { if (Instance == this) Instance = null; }
 
