@@ -74,7 +74,12 @@ namespace Wish
         }
 
         // A remote player made before the local one gives Instance back once its flags are set.
-        void Start() { if (Instance == this && !IsOwner) Instance = null; }
+        void Start()
+        {
+            if (Instance != this || IsOwner) return;
+            Instance = null;
+            foreach (Player p in FindObjectsOfType<Player>()) if (p.IsOwner) { Instance = p; break; }
+        }
 
         void OnDestroy() { if (Instance == this) Instance = null; }
 
