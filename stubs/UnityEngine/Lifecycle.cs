@@ -31,6 +31,7 @@ namespace UnityEngine
             bucket.Add(o);
             if (o is MonoBehaviour mb) s_behaviours.Add(mb);
         }
+        internal static void Forget(Object o) { o.m_Destroyed = true; Unregister(o); }
         static void Unregister(Object o)
         {
             // By reference: destroyed objects all compare equal to null, and so to each other.
@@ -315,6 +316,7 @@ namespace UnityEngine
             {
                 Event.current = e;
                 GUIUtility.BeginEvent();
+                GUI.BeginEvent();
                 foreach (MonoBehaviour b in gui) if (b.isActiveAndEnabled) SendMessage(b, "OnGUI");
             }
             Event.current = null;

@@ -68,9 +68,17 @@ namespace Wish
 
         void Awake()
         {
-            if (IsOwner && !IsMainMenuPlayer) Instance = this;
+            if (Instance == null) Instance = this;
             if (Graphics == null) Graphics = transform;
             if (Camera == null) Camera = Camera.main;
+        }
+
+        // A remote player made before the local one gives Instance back once its flags are set.
+        void Start()
+        {
+            if (Instance != this || IsOwner) return;
+            Instance = null;
+            foreach (Player p in FindObjectsOfType<Player>()) if (p.IsOwner) { Instance = p; break; }
         }
 
         void OnDestroy() { if (Instance == this) Instance = null; }
