@@ -37,7 +37,7 @@ namespace Wish
         public bool LeftBed;
         public bool CompleteOvernight;
         public bool Sleeping;
-        public bool ReadyToSleep;
+        public bool ReadyToSleep = true;
         public bool PassedOut { get; private set; }
         public bool Dying;
         public bool Grounded = true;
@@ -203,7 +203,6 @@ namespace Wish
         public void FinishSleeping()
         {
             Sleeping = false;
-            ReadyToSleep = false;
             PassedOut = false;
             EyesClosed = false;
             CompleteOvernight = true;

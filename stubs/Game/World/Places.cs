@@ -176,13 +176,12 @@ namespace Wish
             get => new InteractionInfo { transform = transform, interactionPoint = SleepingSpot, canInteract = Placed || IsPrePlaced, interactionText = new List<string> { "Sleep" } };
         }
 
-        // 0 sleeps (ends the day).
+        // 0 puts the player to sleep in this bed (which ends the day).
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Interact(int interactType)
         {
-            if (interactType != 0) return;
-            DayCycle day = DayCycle.Instance;
-            if (day != null && !day.TransitioningDays) day.EndDay();
+            if (interactType != 0 || Player.Instance == null) return;
+            Player.Instance.RequestSleep(this);
         }
 
         public void EndInteract(int interactType) { }
