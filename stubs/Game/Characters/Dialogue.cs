@@ -192,7 +192,8 @@ namespace Wish
         {
             if (!_scrolling) return;
             _scrolling = false;
-            if (_dialogueRoutine != null) { StopCoroutine(_dialogueRoutine); _dialogueRoutine = null; }
+            // The page's routine stays the dialogue's own until the dialogue ends.
+            if (_dialogueRoutine != null) StopCoroutine(_dialogueRoutine);
             if (_current != null && _current.dialogueText != null && _page < _current.dialogueText.Count) _bustTMP.text = DialogueHelper.Replace(_current.dialogueText[_page]);
             ShowOptions();
         }
