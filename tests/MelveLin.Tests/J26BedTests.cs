@@ -1,5 +1,7 @@
 using System.Linq;
+using System.Collections.Generic;
 using MelveLin;
+using Mirror;
 using UnityEngine;
 using Wish;
 using Xunit;
@@ -7,14 +9,49 @@ using Xunit;
 namespace MelveLin.Tests;
 
 // J26-J28: the beach hammock, shared beds and AFK bed rest.
-public class J26BedTests
+public class J26BedTests : System.IDisposable
 {
+    public void Dispose() { NetworkServer.StopHost(); GameManager.Multiplayer = false; }
+
+    // Co-op: the host and one peer whose own plug-in answers through the packets it would send.
+    sealed class Peer
+    {
+        internal NetworkConnectionToClient Connection;
+        internal Player Player;
+        internal readonly List<BedPacket> Received = new List<BedPacket>();
+        internal string Session => Received.FindLast(p => p.Kind == 2).World;
+        internal void Hello() => Connection.SendAsPeer(new BedPacket { Kind = 1, Name = "0.0.152", Id = new string('a', 32), Flag = true, Slots = -1,
+            Source = new AutomationAnchor { Scene = ScenePortalManager.ActiveSceneIndex } });
+    }
+
+    static Peer CoOp(Player host)
+    {
+        GameManager.Multiplayer = true;
+        NetworkServer.StartHost();
+        host.gameObject.AddComponent<NetworkGamePlayer>();
+        NetworkServer.AddPlayerForConnection(NetworkServer.localConnection, host.gameObject);
+        var body = new GameObject("Peer");
+        var graphics = new GameObject("Graphics");
+        graphics.transform.SetParent(body.transform, false);
+        Player other = body.AddComponent<Player>();
+        other.IsOwner = false;
+        other.Graphics = graphics.transform;
+        body.AddComponent<NetworkGamePlayer>().scene = ScenePortalManager.ActiveSceneIndex;
+        var peer = new Peer { Connection = NetworkServer.AddRemoteConnection(), Player = other };
+        peer.Connection.RegisterPeerHandler<BedPacket>(p => peer.Received.Add(p));
+        NetworkServer.AddPlayerForConnection(peer.Connection, body);
+        // The host's own greeting goes round through the save; the peer greets every second.
+        for (int i = 0; i < 300; i++) { if (i % 60 == 0) peer.Hello(); StandIn.Step(); }
+        return peer;
+    }
+
     static Player Ready()
     {
         PluginStartTests.Start();
         Player player = Player.Instance;
         new GameObject("Interactions").AddComponent<PlayerInteractions>().transform.SetParent(player.transform, false);
         new GameObject("Body").AddComponent<PlayerAnimationLayers>().transform.SetParent(player.transform, false);
+        new GameObject("Dialogue").AddComponent<DialogueController>();
         return player;
     }
 
@@ -71,7 +108,6 @@ public class J26BedTests
         mesh.sprite = Sprite.Create(new Texture2D(81, 38), new Rect(0, 0, 81, 38), Vector2.zero);
         mesh.sprite.name = "beach_furniture_set_9";
         mesh.Squares.Add(new Square { BotLeft = Vector3.zero, BotRight = new Vector3(81, 0, 0), TopLeft = new Vector3(0, 38, 38), TopRight = new Vector3(81, 38, 38) });
-        new GameObject("Dialogue").AddComponent<DialogueController>();
         player.transform.position = new Vector3(5 + 40.5f / 24, 5, 0);
         return hammock;
     }
@@ -127,4 +163,40 @@ public class J26BedTests
         StandIn.SetKey(KeyCode.Escape, true); StandIn.Step(); StandIn.SetKey(KeyCode.Escape, false); StandIn.Step();
         Assert.False(player.pause);
     }
+
+    [Fact]
+    public void TwoPlayersShareAWideBedOnePerPillowAndTheRemoteSleeperIsPinnedAndShown()
+    {
+        Player host = Ready();
+        RuntimeHost.GetSettings(null).SharedBedsEnabled = true;
+        Bed bed = BedBeside(host, true);
+        DayCycle.Instance.Time = new System.DateTime(1, 1, 2, 1, 0, 0);
+        Peer peer = CoOp(host);
+        BedGeometry geometry = BedNative.Geometry(bed, true);
+
+        // The host picks Sleep in the wide bed's Sleep Options from the right-hand side and takes the right pillow.
+        host.transform.position = geometry.Center + new Vector3(.3f, -1, 0);
+        Press(KeyCode.F);
+        for (int i = 0; i < 20; i++) StandIn.Step();
+        Assert.StartsWith("Sleep Options", DialogueController.Instance.CurrentText);
+        Press(KeyCode.Return);
+        for (int i = 0; i < 5; i++) StandIn.Step();
+        Assert.True(host.Sleeping);
+        Assert.Equal(geometry.Spot(1), host.transform.position);
+
+        // The peer asks for the same pillow and is given the other; its sleeping avatar is pinned there and kept shown.
+        peer.Player.transform.position = geometry.Spot(0) + new Vector3(.5f, 0, 0);
+        peer.Connection.SendAsPeer(new BedPacket { Kind = 3, World = peer.Session, Id = new string('b', 32), Source = BedNative.Anchor(bed),
+            Slots = 1, Flag = true, Name = "", Data = geometry.Encode() });
+        BedPacket grant = peer.Received.FindLast(p => p.Kind == 4);
+        Assert.True(grant.Flag);
+        Assert.Equal(0, grant.Slots);
+        peer.Player.Sleeping = true;
+        peer.Player.GetComponent<NetworkGamePlayer>().sleeping = true;
+        StandIn.Step();
+        Assert.Equal(geometry.Spot(0), peer.Player.transform.position);
+        peer.Player.SetGraphicsActive(false);
+        Assert.True(peer.Player.Graphics.gameObject.activeSelf);
+    }
 }
+

@@ -187,6 +187,8 @@ namespace Wish
         {
             Sleeping = true;
             CompleteOvernight = false;
+            // In co-op the night falls once every player sleeps.
+            if (GameManager.Multiplayer && System.Array.Exists(FindObjectsOfType<Player>(), p => !p.Sleeping)) return;
             DayCycle day = DayCycle.Instance;
             if (day != null && !day.TransitioningDays) day.EndDay();
             if (UIHandler.Instance != null) UIHandler.Instance.ShowOvernightUI();
