@@ -198,5 +198,31 @@ public class J26BedTests : System.IDisposable
         peer.Player.SetGraphicsActive(false);
         Assert.True(peer.Player.Graphics.gameObject.activeSelf);
     }
-}
 
+    [Fact]
+    public void InCoOpTheRestingPlayerJoinsSleepOnceTheOtherSleepsSkipsTheSummaryAndKeepsResting()
+    {
+        Player host = Ready();
+        RuntimeHost.GetSettings(null).AfkBedRestEnabled = true;
+        Bed bed = BedBeside(host, false);
+        DayCycle.Instance.Time = new System.DateTime(1, 1, 2, 1, 0, 0);
+        Peer peer = CoOp(host);
+        Click(1);
+        StandIn.Step();
+        Assert.True(host.pause && !host.Sleeping);
+
+        // The other player goes to sleep in their own bed.
+        peer.Player.Sleeping = true;
+        peer.Player.GetComponent<NetworkGamePlayer>().sleeping = true;
+        int day = DayCycle.Day;
+        for (int i = 0; i < 480; i++) { if (i % 60 == 0) peer.Hello(); StandIn.Step(); }
+        Assert.Equal(day + 1, DayCycle.Day);
+        Assert.False(UIHandler.Instance.IsEndofDayScreenOpen);
+        Assert.True(host.pause && host.EyesClosed && !host.Sleeping);
+        Assert.Equal(bed.SleepingSpot, host.transform.position);
+
+        // Moving gets up.
+        StandIn.SetKey(KeyCode.RightArrow, true); StandIn.Step(); StandIn.SetKey(KeyCode.RightArrow, false); StandIn.Step();
+        Assert.False(host.pause || host.EyesClosed);
+    }
+}
