@@ -56,7 +56,7 @@ namespace Wish
 
         public bool pause => _pauseObjects.Count > 0;
         public bool Mounted => mount != null;
-        public bool CanUseUseItem => !pause && !Sleeping && !Dying && !PassedOut;
+        public bool CanUseUseItem => !Sleeping && !Dying && !PassedOut;
         public Vector2 ExactPosition => transform.position;
         public Vector3 GraphicsPosition => Graphics != null ? Graphics.position : transform.position;
         public bool PetGraphicsHidden => _petGraphicsHidden;
@@ -99,7 +99,7 @@ namespace Wish
         // The held item gets the use buttons: UseTool1 is its primary use, Tool2 its secondary.
         void UseHeldItem()
         {
-            if (UseItem == null || !CanUseUseItem || !PlayerInput.AllowInput) return;
+            if (UseItem == null || pause || !CanUseUseItem || !PlayerInput.AllowInput) return;
             if (PlayerInput.GetButtonDown(Button.UseTool1, false)) UseItem.UseDown1();
             if (PlayerInput.GetButton(Button.UseTool1, false)) UseItem.Use1();
             if (PlayerInput.GetButtonUp(Button.UseTool1, false)) UseItem.UseUp1();
