@@ -5,11 +5,11 @@ namespace MelveLin;
 internal static class FruitTreeDetails
 {
     /// <summary>
-    /// The help description of the item the fruit tree was planted from, as plain text; the tree
-    /// wording "Growth time unknown" when there is none.
+    /// A fruit tree's growth estimate from its stage, with the two growth rolls a night that
+    /// TreeGrowth gives fruit trees.
     /// </summary>
     internal static string Read(ForageTree tree)
     {
-        return (tree == null ? null : TotemDetails.Describe(ObjectNames.PlacedItem(tree))) ?? "Growth time unknown";
+        return tree == null || tree.data == null ? "Growth time unknown" : TreeGrowth.Format(tree.data.stage, true, tree.data.fallen);
     }
 }

@@ -97,7 +97,16 @@ namespace Wish
             if (bytes != null && bytes.Length > 0) data = MemoryPackSerializer.Deserialize<TreeData>(bytes) ?? data;
         }
     }
-    public class ForageTree : Tree { }
+    // A fruit tree: not a Tree (the plug-in tells the two apart), with the same growth data.
+    public class ForageTree : Decoration
+    {
+        public TreeData data = new TreeData();
+        internal override void ReceiveMeta(byte[] bytes)
+        {
+            base.ReceiveMeta(bytes);
+            if (bytes != null && bytes.Length > 0) data = MemoryPackSerializer.Deserialize<TreeData>(bytes) ?? data;
+        }
+    }
 
     [MemoryPackable]
     public partial class CropData
