@@ -14,6 +14,8 @@ public class J05HoverTooltipTests
     internal static void StartFarm()
     {
         PluginStartTests.Start();
+        // A fresh game has no item names cached from an earlier test's database.
+        ObjectReader.InvalidateCache();
         Player.Instance.Camera.transform.position = new Vector3(0f, 0f, -10f);
     }
 

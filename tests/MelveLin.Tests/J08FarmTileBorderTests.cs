@@ -1,0 +1,91 @@
+using System.Reflection;
+using MelveLin;
+using UnityEngine;
+using Wish;
+using Xunit;
+using static MelveLin.Tests.J05HoverTooltipTests;
+
+namespace MelveLin.Tests;
+
+// J8: the farm tile under the mouse is outlined at any distance and the held tool's marker tinted.
+public class J08FarmTileBorderTests
+{
+    static readonly BorderTint Red = new BorderTint(1f, 0f, 0f, 1f);
+
+    // The game's selection prefab, a player holding a hoe, and the border on with red tints.
+    static SettingsState Farm()
+    {
+        StartFarm();
+        var selection = new GameObject("Selection");
+        selection.AddComponent<SpriteRenderer>();
+        new GameObject("Prefabs").AddComponent<Prefabs>().Selection = selection;
+        var hoe = ScriptableObject.CreateInstance<ItemData>();
+        hoe.id = 3001; hoe.name = "Hoe"; hoe.useItem = new GameObject("Hoe").AddComponent<Hoe>();
+        PSS.Database.Register(hoe);
+        Player.Instance.SetUseItem(3001, 0, true);
+        SettingsState settings = RuntimeHost.GetSettings(null);
+        settings.BorderEnabled = true;
+        settings.MouseBorderTint = Red;
+        settings.ToolBorderTint = Red;
+        return settings;
+    }
+
+    static Transform Marker() => Object.FindObjectOfType<PlotBorderRuntime>().transform.Find("Brivaria QoL Native Plot Selection");
+
+    // The marker the held tool draws at its target (a private field of the tool, as the plug-in reads it).
+    static SpriteRenderer ToolMarker() => ((GameObject)typeof(Tool).GetField("_selection", BindingFlags.NonPublic | BindingFlags.Instance)
+        .GetValue(Player.Instance.UseItem)).GetComponent<SpriteRenderer>();
+
+    [Fact]
+    public void AFarmableTileFarFromThePlayerIsOutlinedAndTheToolMarkerTinted()
+    {
+        Farm();
+        GameManager.Instance.SetFarmable(new Vector2Int(6, 3), true);
+        PointAt(new Vector3(6.5f, 3.75f + 0.5f, 0f));
+        Frames(1);
+        Transform marker = Marker();
+        Assert.True(marker.gameObject.activeSelf);
+        Assert.Equal(new Vector3(6.5f, 3.5f * 1.41421354f - 0.25f, -0.25f), marker.position);
+        Assert.Equal(Color.red, marker.GetComponent<SpriteRenderer>().color);
+        Assert.Equal(Color.red, ToolMarker().color);
+
+        // Off the farm plot the marker goes; the tool keeps its tint.
+        PointAt(new Vector3(1.5f, 3.75f + 0.5f, 0f));
+        Frames(1);
+        Assert.False(marker.gameObject.activeSelf);
+        Assert.Equal(Color.red, ToolMarker().color);
+    }
+
+    [Fact]
+    public void HoedTilesAndCropsAreOutlinedOtherObjectsAndTheTogglesHideIt()
+    {
+        SettingsState settings = Farm();
+        TileManager.Instance.SetTile(new Vector2Int(2, 1), 2);
+        PointAt(new Vector3(2.5f, 1.75f + 0.5f, 0f));
+        Frames(1);
+        Assert.True(Marker().gameObject.activeSelf);
+
+        PlantCarrot(new Vector3Int(30, 12, 0));
+        PointAt(new Vector3Int(30, 12, 0));
+        Frames(1);
+        Assert.True(Marker().gameObject.activeSelf);
+
+        // The tooltip toggle hides the border and restores the tool's own colour.
+        Press(KeyCode.Backslash);
+        Assert.False(Marker().gameObject.activeSelf);
+        Assert.Equal(Color.white, ToolMarker().color);
+        Press(KeyCode.Backslash);
+        Assert.True(Marker().gameObject.activeSelf);
+        settings.BorderEnabled = false;
+        Frames(1);
+        Assert.False(Marker().gameObject.activeSelf);
+
+        // A placed object other than a crop on a farmable tile is not a plot.
+        settings.BorderEnabled = true;
+        GameManager.Instance.SetFarmable(new Vector2Int(4, 0), true);
+        Place<Rock>(602, new Vector3Int(24, 0, 0));
+        PointAt(new Vector3Int(24, 0, 0));
+        Frames(1);
+        Assert.False(Marker().gameObject.activeSelf);
+    }
+}
