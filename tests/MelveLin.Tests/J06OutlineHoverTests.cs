@@ -84,4 +84,40 @@ public class J06OutlineHoverTests
         Frames(6);
         Assert.False(silhouette.gameObject.activeSelf);
     }
+
+    [Fact]
+    public void AnotherPlayerOnThePartnershipRosterUnderTheMouseIsOutlined()
+    {
+        Outlines();
+        var other = new GameObject("Other Player");
+        other.transform.position = new Vector3(3f, -2f, 0f);
+        var remote = other.AddComponent<Player>();
+        remote.IsOwner = false;
+        var layers = new GameObject("Layers");
+        layers.transform.SetParent(other.transform, false);
+        layers.AddComponent<PlayerAnimationLayers>();
+        layers.AddComponent<SpriteRenderer>().sprite = Art();
+        Mesh(layers.transform);
+        var net = other.AddComponent<NetworkGamePlayer>();
+        net.player = remote;
+        net.scene = ScenePortalManager.ActiveSceneIndex;
+        Mirror.NetworkServer.StartHost();
+        try
+        {
+            Mirror.NetworkServer.AddPlayerForConnection(Mirror.NetworkServer.AddRemoteConnection(), other);
+            Frames(1);
+            // The roster the host's partnership packet gives every player (not sent here).
+            var roster = (System.Collections.Generic.List<LifePlayerRow>)typeof(BedRuntime)
+                .GetField("_lifeRoster", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(BedRuntime.Instance);
+            roster.Add(new LifePlayerRow { Owner = "peer", Name = "Bo", NetId = other.GetComponent<Mirror.NetworkIdentity>().netId });
+
+            PointAt(new Vector3(3f, -2f, 0f));
+            Frames(6);
+            Assert.True(Outline("MelveLin Character Silhouette").gameObject.activeSelf);
+            PointAt(new Vector3(-6f, 4f, 0f));
+            Frames(6);
+            Assert.False(Outline("MelveLin Character Silhouette").gameObject.activeSelf);
+        }
+        finally { Mirror.NetworkServer.StopHost(); }
+    }
 }
