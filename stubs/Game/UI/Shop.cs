@@ -56,16 +56,22 @@ namespace Wish
             ui.transform.SetParent(transform, false);
             ui.SetActive(false);
             _ui = ui.AddComponent<ShopUI>();
+            GameObject scroll = new GameObject("Scroll View", typeof(RectTransform));
+            scroll.transform.SetParent(ui.transform, false);
             GameObject panel = new GameObject("ShopPanel", typeof(RectTransform));
-            panel.transform.SetParent(ui.transform, false);
+            panel.transform.SetParent(scroll.transform, false);
+            panel.AddComponent<UnityEngine.UI.GridLayoutGroup>();
             _shopPanel = (RectTransform)panel.transform;
+            scroll.AddComponent<UnityEngine.UI.ScrollRect>().content = _shopPanel;
             GameObject prefab = new GameObject("BuyableItem", typeof(RectTransform));
             prefab.transform.SetParent(transform, false);
             prefab.SetActive(false);
             _buyableItemPrefab = prefab.AddComponent<BuyableItem>();
             GameObject label = new GameObject("Name", typeof(RectTransform)); label.transform.SetParent(prefab.transform, false);
             _buyableItemPrefab.itemNameTMP = label.AddComponent<TextMeshProUGUI>();
+            _buyableItemPrefab.itemNameTMP.font = ScriptableObject.CreateInstance<TMP_FontAsset>();
             GameObject button = new GameObject("Buy", typeof(RectTransform)); button.transform.SetParent(prefab.transform, false);
+            button.AddComponent<UnityEngine.UI.Image>().sprite = Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), new Vector2(.5f, .5f));
             _buyableItemPrefab.buyButton = button.AddComponent<UnityEngine.UI.Button>();
         }
 

@@ -105,10 +105,11 @@ namespace TMPro
             }
         }
 
+        // The label ends in a zero-width space, so even an empty field lays out one character for its caret.
         void UpdateLabel()
         {
             if (m_TextComponent != null)
-                m_TextComponent.text = m_ContentType == ContentType.Password || m_ContentType == ContentType.Pin ? new string('*', m_Text.Length) : m_Text;
+                m_TextComponent.text = (m_ContentType == ContentType.Password || m_ContentType == ContentType.Pin ? new string('*', m_Text.Length) : m_Text) + "\u200B";
             if (m_Placeholder != null) m_Placeholder.enabled = m_Text.Length == 0;
         }
 
