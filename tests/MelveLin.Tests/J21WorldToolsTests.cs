@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using MelveLin;
@@ -77,5 +78,111 @@ public class J21StoreSearchTests
         Assert.False(gameHidden.Visible);
         Assert.False(HardwareSearchFilter.IsHardwareStore("CustomizationShop", "FarmingMerchantTable"));
         Assert.Equal(340f, HardwareSearchFilter.Height(7, 3, 100f, 10f, 20));
+    }
+}
+
+// J22: fast travel from a selected place on the map.
+public class J22MapFastTravelTests
+{
+    static Map OpenMapAt(string key, out UnityEngine.UI.Button travel)
+    {
+        var map = new GameObject("Map").AddComponent<Map>();
+        var place = new GameObject(key).AddComponent<LocationName>();
+        place.mapImage = place.gameObject.AddComponent<MapImage>();
+        place.mapImage.locationKey = key; place.mapImage.locationName = place;
+        map.OpenLocation(key, place);
+        StandIn.Step();
+        travel = map.GetComponentsInChildren<UnityEngine.UI.Button>().FirstOrDefault(b => b.name == "BrivariaMapFastTravel");
+        return map;
+    }
+
+    static string Price(Map map) =>
+        map.GetComponentsInChildren<TMPro.TMP_Text>().First(t => t.transform.parent.name == "BrivariaMapFastTravel" && t.name != "Fast Travel").text;
+
+    [Fact]
+    public void FastTravelChargesTheSharedWalletAndMovesThePlayer()
+    {
+        PluginStartTests.Start();
+        RuntimeHost.GetSettings(null).MapFastTravelEnabled = true;
+        LobbySettings.SharedMoney = true;
+        try
+        {
+            GameSave.Instance.CurrentWorld.coins = 499;
+            Map map = OpenMapAt("FarmingStore", out var travel);
+            Assert.Equal("Need 500 gold", Price(map));
+            Assert.False(travel.interactable);
+
+            GameSave.Instance.CurrentWorld.coins = 600;
+            for (int i = 0; i < 15; i++) StandIn.Step();
+            Assert.True(travel.interactable);
+            travel.onClick.Invoke();
+            for (int i = 0; i < 120; i++) StandIn.Step();
+            Assert.Equal(100, GameSave.Coins);
+            Assert.Equal("Town10", ScenePortalManager.ActiveSceneName);
+            Assert.Equal(new Vector3(261.125f, 249.7265f, 0f), Player.Instance.transform.position);
+        }
+        finally { LobbySettings.SharedMoney = false; }
+    }
+
+    [Fact]
+    public void LockedAndRepairPlacesAreRefusedByTheWorld()
+    {
+        PluginStartTests.Start();
+        StandIn.SetBuildScenes("2playerfarm", "NelVari6");
+        var world = new MapTravelNative(null, null);
+        MapTravelPlace nelvari = MapTravelCatalog.Find("Nelvari", "CapeStore");
+        Assert.False(world.Allows(nelvari));
+        GameSave.Instance.SetProgressBoolCharacter("UnlockedNelvari", true);
+        Assert.True(world.Allows(nelvari));
+        Assert.True(world.NeedsRepair(MapTravelCatalog.Find("SunHaven", "Cafe")));
+        Assert.Null(MapTravelCatalog.Find("NelVari", "CapeStore"));
+        Assert.Null(MapTravelCatalog.Find(null, "Cafe"));
+    }
+
+    sealed class World : IMapTravelWorld
+    {
+        public object Account { get; } = new object();
+        public int Gold { get; set; } = 500;
+        public bool Ready => true;
+        public MapTravelPlace Origin { get; } = new MapTravelPlace { Key = "__return" };
+        public bool Allows(MapTravelPlace place) => true;
+        public void Coins(int delta) => Gold += delta;
+        public void CloseMap() { }
+        public Func<MapTravelPlace, bool> Lands = p => true;
+        public bool Starts = true;
+        public bool Begin(MapTravelPlace place, Action<bool> arrived) { if (Starts) arrived(Lands(place)); return Starts; }
+        public List<string> Notices = new List<string>();
+        public void Notice(string text) => Notices.Add(text);
+    }
+
+    [Fact]
+    public void FailedTripsRefundOnceAndShortGoldIsNotCharged()
+    {
+        var place = new MapTravelPlace { Key = "Far" };
+        var world = new World { Gold = 499 };
+        var trip = new MapTravelTrip(world);
+        Assert.False(trip.Go(place));
+        Assert.Equal(499, world.Gold);
+
+        world.Gold = 500; world.Starts = false;
+        Assert.False(trip.Go(place));
+        Assert.Equal((500, "Fast travel could not start. Your 500 gold was returned."), (world.Gold, world.Notices.Last()));
+
+        world.Starts = true; world.Lands = p => p.Key == "__return";
+        Assert.True(trip.Go(place));
+        Assert.Equal(500, world.Gold);
+        Assert.Equal(2, world.Notices.Count);
+        Assert.StartsWith("No clear arrival point", world.Notices.Last());
+        Assert.False(trip.Busy);
+    }
+
+    [Fact]
+    public void ArrivalTakesTheNearestClearSpotInsideTheBounds()
+    {
+        var place = new MapTravelPlace { TargetX = 10, TargetY = 10, MinX = 0, MaxX = 20, MinY = 0, MaxY = 20 };
+        Assert.True(MapTravelArrival.Find(place, (x, y) => x != 10f, out float x, out float y));
+        Assert.Equal((9f, 10f), (x, y));
+        Assert.False(MapTravelArrival.Find(place, (_, _) => false, out x, out y));
+        Assert.Equal((10f, 10f), (x, y));
     }
 }

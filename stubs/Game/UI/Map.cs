@@ -39,11 +39,12 @@ namespace Wish
             closeMapDescriptionButton = close.AddComponent<UnityEngine.UI.Button>();
             closeMapDescriptionButton.onClick.AddListener(CloseLocation);
             GameObject nelvari = new GameObject("NelvariMap", typeof(RectTransform)); nelvari.transform.SetParent(transform, false);
-            nelvari.AddComponent<UnityEngine.UI.Image>();
+            nelvari.AddComponent<UnityEngine.UI.Image>().sprite = Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), new Vector2(.5f, .5f));
             nelvariMapButton = nelvari.AddComponent<UnityEngine.UI.Button>();
             nelvariMapButton.onClick.AddListener(() => SetTownType(TownType.Nelvari));
             GameObject text = new GameObject("LocationDescription", typeof(RectTransform)); text.transform.SetParent(transform, false);
             locationDescriptionTMP = text.AddComponent<TextMeshProUGUI>();
+            locationDescriptionTMP.font = ScriptableObject.CreateInstance<TMP_FontAsset>();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
