@@ -186,3 +186,105 @@ public class J22MapFastTravelTests
         Assert.Equal((10f, 10f), (x, y));
     }
 }
+
+// J23: flooring laid in a barn, kept per barn across a save and load.
+public class J23BarnFlooringTests
+{
+    static Sprite Art(int width, int height, Color32 color)
+    {
+        var texture = new Texture2D(width, height);
+        texture.SetPixels32(Enumerable.Repeat(color, width * height).ToArray());
+        texture.Apply();
+        return Sprite.Create(texture, new Rect(0, 0, width, height), Vector2.zero, 24f);
+    }
+
+    // The barn scene as the game loads it: three tier roots and the floor artwork.
+    static MeshGenerator EnterBarn(Sprite floorArt)
+    {
+        var barn = new GameObject("Barn");
+        barn.SetActive(false);
+        var interior = barn.AddComponent<BarnInterior>();
+        var tiers = new GameObject[3];
+        for (int i = 0; i < 3; i++) { tiers[i] = new GameObject("Tier" + i); tiers[i].transform.SetParent(barn.transform, false); }
+        HarmonyLib.AccessTools.Field(typeof(BarnInterior), "barnObjects").SetValue(interior, tiers);
+        var floor = new GameObject("Graphics").AddComponent<MeshGenerator>();
+        floor.transform.SetParent(new GameObject("floortier3").transform, false);
+        floor.transform.parent.SetParent(new GameObject("PermanentObjects").transform, false);
+        floor.transform.parent.parent.SetParent(barn.transform, false);
+        floor.sprite = floorArt;
+        barn.SetActive(true);
+        for (int i = 0; i < 15; i++) StandIn.Step();
+        return floor;
+    }
+
+    [Fact]
+    public void SetFlooringLaysItKeepsItThroughSaveAndLoadAndRestoreBringsBackTheBarnFloor()
+    {
+        PluginStartTests.Start();
+        RuntimeHost.GetSettings(null).BarnFlooringEnabled = true;
+        Player player = Player.Instance;
+        new GameObject("Interactions").AddComponent<PlayerInteractions>().transform.SetParent(player.transform, false);
+        var flooring = ScriptableObject.CreateInstance<FloorpaperData>();
+        flooring.id = 9100; flooring.name = "Brick Flooring";
+        flooring.floorpaperTier1 = Art(288, 144, new Color32(200, 30, 30, 255));
+        Database.Register(flooring);
+        player.SetUseItem(9100, 0, true);
+        ScenePortalManager.Instance.ChangeScene(Vector2.zero, "Tier1Barn2", null, null, null);
+        for (int i = 0; i < 120; i++) StandIn.Step();
+        Sprite barnFloor = Art(792, 288, new Color32(90, 60, 30, 255));
+        MeshGenerator floor = EnterBarn(barnFloor);
+
+        Assert.Equal(new List<string> { "Set Flooring", "Restore Barn Floor" }, player.Interactions.FirstInteractable.InteractionPoint.interactionText);
+        StandIn.SetKey(KeyCode.F, true); StandIn.Step(); StandIn.SetKey(KeyCode.F, false); StandIn.Step();
+        Assert.Equal("MelveLin.BarnFloor", floor.sprite.name);
+
+        GameSave.Instance.SaveGame();
+        GameSave.Instance.LoadGame();
+        StandIn.Step();
+        Assert.Same(barnFloor, floor.sprite);
+        floor = EnterBarn(barnFloor);
+        Assert.Equal("MelveLin.BarnFloor", floor.sprite.name);
+
+        StandIn.SetMouseButton(1, true); StandIn.Step(); StandIn.SetMouseButton(1, false); StandIn.Step();
+        Assert.Same(barnFloor, floor.sprite);
+        Assert.Equal(0, GameSave.Instance.GetProgressIntWorld(BarnFlooringData.Key(2)));
+    }
+
+    sealed class Port : IBarnFlooringPort
+    {
+        public object World { get; } = new object();
+        public bool Alive => true;
+        public bool Enabled => true;
+        public bool CanEdit => true;
+        public int HeldItem { get; set; }
+        public int Stored, Restores;
+        public string Applied;
+        public int Read() => Stored;
+        public void Write(int item) => Stored = item;
+        public void Load(int item, Action<object> ready, Action missing) { if (item == 404) missing(); else ready("art " + item); }
+        public bool Apply(object art) { Applied = (string)art; return true; }
+        public void Restore() { Applied = null; Restores++; }
+    }
+
+    [Fact]
+    public void SessionLaysOnlyHeldFlooringThatLoadsAndBarnNamesAreChecked()
+    {
+        var port = new Port();
+        var session = new BarnFlooringSession(port);
+        session.Select();
+        Assert.Equal((0, null), (port.Stored, port.Applied));
+        port.HeldItem = 404;
+        session.Select();
+        Assert.Equal((0, null), (port.Stored, port.Applied));
+        port.HeldItem = 9100;
+        session.Select();
+        Assert.Equal((9100, "art 9100"), (port.Stored, port.Applied));
+        session.Reset();
+        Assert.Equal((0, null), (port.Stored, port.Applied));
+
+        Assert.True(BarnFlooringData.Number("Tier1Barn3", out int number) && number == 3);
+        Assert.False(BarnFlooringData.Number("Tier1Barn4", out _));
+        Assert.True(BarnFlooringData.Removed("Barn1", 0, out number) && number == 1);
+        Assert.False(BarnFlooringData.Removed("Barn1", 2, out _));
+    }
+}
