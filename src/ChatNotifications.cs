@@ -34,6 +34,7 @@ namespace MelveLin
             _settings = settings;
             _blocked = blocked;
             _error = error;
+            ChatWindow.onMessage += MessageArrived;
         }
 
         /// <summary>
@@ -54,14 +55,13 @@ namespace MelveLin
 
         /// <summary>
         /// Counts one new message: the count grows, the badge bumps and the Chat Bubble sound plays
-        /// at UnreadChatVolume. The listed game surface has no chat message event to call this, so
-        /// nothing calls it yet.
+        /// at UnreadChatVolume. The game's chat raises it for each message.
         /// </summary>
-        private void MessageArrived()
+        private void MessageArrived(string sender, string text)
         {
             if (_failed || _settings == null || !_settings.UnreadChatBadgeEnabled || !GameManager.Multiplayer) return;
             // A message arriving while chat is open is read at once.
-            if (GameplayGate.TextInput) return;
+            if (ChatOpen) return;
             _unread = Math.Min(_unread + 1, 999);
             _bump.Restart(Time.realtimeSinceStartup);
             try { PlaySound(); }
@@ -96,6 +96,8 @@ namespace MelveLin
             return name != null && string.Equals(name.Replace(" ", "").Replace("_", ""), "ChatBubble", StringComparison.OrdinalIgnoreCase);
         }
 
+        private static bool ChatOpen { get { return ChatWindow.Instance != null && ChatWindow.Instance.IsOpen; } }
+
         private void Clear()
         {
             _unread = 0;
@@ -109,8 +111,8 @@ namespace MelveLin
             {
                 // Turning the badge off, or leaving multiplayer, drops the count.
                 if (!_settings.UnreadChatBadgeEnabled || !GameManager.Multiplayer) { Clear(); PointerOver = false; return; }
-                // Chat takes typing focus when it opens, which reads the messages.
-                if (_unread > 0 && GameplayGate.TextInput) Clear();
+                // Opening chat reads the messages.
+                if (_unread > 0 && ChatOpen) Clear();
                 Vector3 mouse = Input.mousePosition;
                 PointerOver = Shown && Badge.Contains(new Vector2(mouse.x, Screen.height - mouse.y));
                 if (PointerOver && Input.GetMouseButtonDown(0) && (_blocked == null || !_blocked())) Clear();
@@ -204,6 +206,7 @@ namespace MelveLin
 
         private void OnDestroy()
         {
+            ChatWindow.onMessage -= MessageArrived;
             PointerOver = false;
             if (_envelope != null) Destroy(_envelope);
             if (_dot != null) Destroy(_dot);

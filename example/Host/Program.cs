@@ -46,6 +46,8 @@ public static class Program
         game.AddComponent<NotificationStack>();
         game.AddComponent<ItemInfoDatabase>();
         game.AddComponent<QuestTracker>();
+        game.AddComponent<AudioManager>();
+        game.AddComponent<ChatWindow>();
         var camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
         camera.orthographic = true;
         var player = new GameObject("Player").AddComponent<Player>();

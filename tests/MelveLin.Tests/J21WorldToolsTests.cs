@@ -288,3 +288,74 @@ public class J23BarnFlooringTests
         Assert.False(BarnFlooringData.Removed("Barn1", 2, out _));
     }
 }
+
+// J24: the unread chat badge and its sound.
+public class J24UnreadChatTests
+{
+    static ChatNotifications Badge() => UnityEngine.Object.FindObjectOfType<ChatNotifications>();
+    static int Unread() => (int)HarmonyLib.AccessTools.Field(typeof(ChatNotifications), "_unread").GetValue(Badge());
+
+    [Fact]
+    public void MessagesWhileChatIsClosedRaiseTheBadgeAndOpeningChatOrClickingItClearsIt()
+    {
+        PluginStartTests.Start();
+        GameManager.Multiplayer = true;
+        try
+        {
+            AudioClip bubble = AudioClip.Create("Chat Bubble", 4410, 1, 44100, false);
+            ChatWindow.Instance.ReceiveMessage("Ann", "hi");
+            ChatWindow.Instance.ReceiveMessage("Ann", "are you there?");
+            StandIn.Step();
+            Assert.Equal(2, Unread());
+            Assert.Equal(new[] { bubble, bubble }, AudioManager.Instance.Played);
+            Assert.Equal(new[] { .6f, .6f }, AudioManager.Instance.Volumes);
+
+            StandIn.SetKey(KeyCode.Return, true); StandIn.Step(); StandIn.Step();
+            Assert.Equal(0, Unread());
+            ChatWindow.Instance.ReceiveMessage("Ann", "read at once");
+            Assert.Equal(0, Unread());
+            StandIn.SetKey(KeyCode.Return, false);
+            StandIn.SetKey(KeyCode.Escape, true); StandIn.Step(); StandIn.SetKey(KeyCode.Escape, false);
+
+            ChatWindow.Instance.ReceiveMessage("Ann", "bye");
+            StandIn.MousePosition = new Vector3(1874f, 968f, 0f);
+            StandIn.Step();
+            Assert.True(Badge().PointerOver);
+            StandIn.SetMouseButton(0, true); StandIn.Step(); StandIn.SetMouseButton(0, false);
+            Assert.Equal(0, Unread());
+        }
+        finally { GameManager.Multiplayer = false; }
+    }
+
+    [Fact]
+    public void VolumeZeroIsSilentAndBadgeOffCountsNothing()
+    {
+        PluginStartTests.Start();
+        GameManager.Multiplayer = true;
+        try
+        {
+            AudioClip.Create("chat_bubble", 4410, 1, 44100, false);
+            SettingsState settings = RuntimeHost.GetSettings(null);
+            settings.UnreadChatVolume = 0;
+            ChatWindow.Instance.ReceiveMessage("Ann", "hi");
+            Assert.Equal(1, Unread());
+            Assert.Empty(AudioManager.Instance.Played);
+            settings.UnreadChatBadgeEnabled = false;
+            ChatWindow.Instance.ReceiveMessage("Ann", "hi");
+            StandIn.Step();
+            Assert.Equal(0, Unread());
+        }
+        finally { GameManager.Multiplayer = false; }
+    }
+
+    [Fact]
+    public void BumpCrestsHoldsThenSettlesToOne()
+    {
+        var bump = new ChatNotificationBump();
+        bump.Restart(10);
+        Assert.Equal(ChatNotificationBump.PeakScale, bump.ScaleAt(10.05));
+        Assert.Equal(1.09f, bump.ScaleAt(10.13), 3);
+        Assert.Equal(1f, bump.ScaleAt(10.25));
+        Assert.False(bump.Active);
+    }
+}

@@ -380,17 +380,18 @@ namespace Wish
     {
         public static AudioManager Instance { get; private set; }
         public readonly List<AudioClip> Played = new List<AudioClip>();
+        public readonly List<float> Volumes = new List<float>();
         void Awake() { Instance = this; }
         void OnDestroy() { if (Instance == this) Instance = null; }
 
         public void PlayAudio(AudioClip clip, float volume, float pitchVariance, float minPitch, float maxPitch)
         {
-            if (clip != null) Played.Add(clip);
+            if (clip != null) { Played.Add(clip); Volumes.Add(volume); }
         }
 
         public void PlayOneShot(AudioClip clip, Vector3 position, float volume, float pitchVariance, float minPitch, float maxPitch, float minDistance, float maxDistance, int priority)
         {
-            if (clip != null) Played.Add(clip);
+            if (clip != null) { Played.Add(clip); Volumes.Add(volume); }
         }
     }
 
