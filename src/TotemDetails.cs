@@ -21,7 +21,7 @@ namespace MelveLin
 
         /// <summary>
         /// An item's help description as plain text; null for no item or nothing left after
-        /// cleanup. CropDetails, FruitTreeDetails, DestructibleDetails and ChestDetails share it.
+        /// cleanup. DestructibleDetails and ChestDetails share it.
         /// </summary>
         internal static string Describe(Wish.ItemData item)
         {
