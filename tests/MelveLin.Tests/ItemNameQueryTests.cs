@@ -27,8 +27,11 @@ public class ItemNameQueryTests
     {
         Query("/^c.*r$/").Matches("warm up the regex engine");
         var query = Query("/^c.*r$/ !/^cop/");
+        // Each check gets a fresh time budget, as each refresh of the search does.
         Assert.True(query.Matches("Cedar"));
+        query.BeginRefresh();
         Assert.False(query.Matches("Copper"));
+        query.BeginRefresh();
         Assert.False(query.Matches("Cedar Log"));
         Assert.Equal("None", query.Issue.ToString());
     }
