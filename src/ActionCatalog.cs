@@ -10,10 +10,10 @@ namespace MelveLin
 
         internal static bool IsShortcut(HotkeyAction action) { return IsAction(action) || action == HotkeyAction.PlannerPoint || action == HotkeyAction.PlannerClear || action == HotkeyAction.AutomationLink || action == HotkeyAction.AutomationUnlink; }
         /// <summary>
-        /// Depends on the enum order: every value from Mine through Mount counts as an action, so
-        /// reordering HotkeyAction changes this test.
+        /// Depends on the enum order: every value from Mine through Mount counts as an action, and
+        /// Attack, which comes after Mount, so reordering HotkeyAction changes this test.
         /// </summary>
-        internal static bool IsAction(HotkeyAction action) { return action >= HotkeyAction.Mine && action <= HotkeyAction.Mount; }
+        internal static bool IsAction(HotkeyAction action) { return (action >= HotkeyAction.Mine && action <= HotkeyAction.Mount) || action == HotkeyAction.Attack; }
         /// <summary>
         /// Fishing and Mount run once per press and never repeat while the key is held.
         /// </summary>
