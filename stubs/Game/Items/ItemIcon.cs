@@ -272,8 +272,9 @@ namespace Wish
             if (_pointerHovering && !Dragging && held != null && held != this && Input.GetMouseButton(1)
                 && held.item != null && item != null && held.item.EquivalentItem(item))
             {
-                addItemTimer -= Time.unscaledDeltaTime;
-                if (addItemTimer <= 0f)
+                // The timer runs down over frames; the add comes on a frame that finds it run out.
+                if (addItemTimer > 0f) addItemTimer -= Time.unscaledDeltaTime;
+                else
                 {
                     held.AddToIcon(1, this);
                     addItemTimer = 0.075f * addMultiplier;
