@@ -225,4 +225,26 @@ public class J26BedTests : System.IDisposable
         StandIn.SetKey(KeyCode.RightArrow, true); StandIn.Step(); StandIn.SetKey(KeyCode.RightArrow, false); StandIn.Step();
         Assert.False(host.pause || host.EyesClosed);
     }
+
+    [Fact]
+    public void ASingleBedTakesOneSleeperAndRefusesTheSecond()
+    {
+        Player host = Ready();
+        RuntimeHost.GetSettings(null).SharedBedsEnabled = true;
+        Bed bed = BedBeside(host, false);
+        DayCycle.Instance.Time = new System.DateTime(1, 1, 2, 1, 0, 0);
+        Peer peer = CoOp(host);
+        Press(KeyCode.F);
+        Assert.True(host.Sleeping);
+        Assert.Equal(bed.SleepingSpot, host.transform.position);
+
+        BedGeometry geometry = BedNative.Geometry(bed, true);
+        Assert.Equal(1, geometry.Spaces);
+        peer.Player.transform.position = bed.SleepingSpot;
+        peer.Connection.SendAsPeer(new BedPacket { Kind = 3, World = peer.Session, Id = new string('b', 32), Source = BedNative.Anchor(bed),
+            Slots = 0, Flag = true, Name = "", Data = geometry.Encode() });
+        BedPacket answer = peer.Received.FindLast(p => p.Kind == 4);
+        Assert.False(answer.Flag);
+        Assert.Equal("This single bed is occupied. Use another bed.", answer.Name);
+    }
 }
