@@ -155,4 +155,39 @@ public class J29PartnerTests : System.IDisposable
         var labels = DialogueController.Instance.CurrentNode.responses.Values.Where(r => r.enabled).Select(r => r.responseText()).ToArray();
         Assert.Equal(new[] { "Sleep", "Sleep with partner", "Cuddle with partner", "Cancel" }, labels);
     }
+
+    [Fact]
+    public void GoodnightPreviewAsksBothPlayersToConfirmAndDoesNotSkipTheDay()
+    {
+        var (host, other, peer) = CoOp();
+        RuntimeHost.GetSettings(null).GoodnightPreviewEnabled = true;
+        var bed = new GameObject("Bed").AddComponent<Bed>();
+        bed.size = new Vector2Int(20, 12);
+        bed.IsPrePlaced = true;
+        bed.transform.position = new Vector3(4, 4, 0);
+        host.transform.position = new Vector3(3, 4, 0);
+        other.transform.position = new Vector3(6, 4, 0);
+        for (int i = 0; i < 90; i++) { if (i % 60 == 0) Hello(peer); StandIn.Step(); }
+        int day = DayCycle.Day;
+
+        // The other player's plug-in asks for a kiss preview at this bed, with itself as wife.
+        string session = Received.Last(p => p.Kind == 2).World;
+        uint hostId = host.GetComponent<NetworkIdentity>().netId, otherId = other.GetComponent<NetworkIdentity>().netId;
+        GoodnightScene scene = GoodnightNative.Read(bed).Scene(ScenePortalManager.ActiveSceneIndex);
+        scene.Mode = 0; scene.Wife = otherId; scene.Husband = hostId;
+        string id = System.Guid.NewGuid().ToString("N");
+        peer.SendAsPeer(new BedPacket { Kind = 10, World = session, Id = id, Name = hostId.ToString(), Slots = 1, Source = scene.Bed, Data = scene.Encode() });
+        for (int i = 0; i < 30; i++) StandIn.Step();
+        Assert.StartsWith("Robin requests a kiss preview with you.\nNo day skip.", DialogueController.Instance.CurrentText);
+
+        // Both confirm: the host accepts in the dialogue, the other player's plug-in answers; the preview then begins for both.
+        StandIn.SetKey(KeyCode.Return, true); StandIn.Step(); StandIn.SetKey(KeyCode.Return, false);
+        for (int i = 0; i < 5; i++) StandIn.Step();
+        Assert.DoesNotContain(Received, p => p.Kind == 13);
+        peer.SendAsPeer(new BedPacket { Kind = 12, World = session, Id = id, Flag = true });
+        Assert.Contains(Received, p => p.Kind == 13 && p.Id == id);
+        for (int i = 0; i < 120; i++) StandIn.Step();
+        Assert.Equal(day, DayCycle.Day);
+        Assert.False(host.Sleeping);
+    }
 }
