@@ -74,7 +74,7 @@ public class J25SittingTests : System.IDisposable
         Decoration chair = Furniture(3791, new Vector3(5, 5, 0));
         GameManager.Multiplayer = true;
         NetworkServer.StartHost();
-        host.gameObject.AddComponent<NetworkGamePlayer>();
+        host.gameObject.AddComponent<NetworkGamePlayer>().scene = ScenePortalManager.ActiveSceneIndex;
         NetworkServer.AddPlayerForConnection(NetworkServer.localConnection, host.gameObject);
         var body = new GameObject("Peer");
         Player other = body.AddComponent<Player>();

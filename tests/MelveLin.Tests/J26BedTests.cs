@@ -28,7 +28,7 @@ public class J26BedTests : System.IDisposable
     {
         GameManager.Multiplayer = true;
         NetworkServer.StartHost();
-        host.gameObject.AddComponent<NetworkGamePlayer>();
+        host.gameObject.AddComponent<NetworkGamePlayer>().scene = ScenePortalManager.ActiveSceneIndex;
         NetworkServer.AddPlayerForConnection(NetworkServer.localConnection, host.gameObject);
         var body = new GameObject("Peer");
         var graphics = new GameObject("Graphics");

@@ -45,7 +45,9 @@ public class J29PartnerTests : System.IDisposable
         new GameObject("EventSystem").AddComponent<EventSystem>();
         GameManager.Multiplayer = true;
         NetworkServer.StartHost();
-        host.gameObject.AddComponent<NetworkGamePlayer>().playerName = "Sam";
+        var own = host.gameObject.AddComponent<NetworkGamePlayer>();
+        own.playerName = "Sam";
+        own.scene = ScenePortalManager.ActiveSceneIndex;
         NetworkServer.AddPlayerForConnection(NetworkServer.localConnection, host.gameObject);
         var body = new GameObject("Peer");
         Player other = body.AddComponent<Player>();
