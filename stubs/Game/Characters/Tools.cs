@@ -184,7 +184,7 @@ namespace Wish
         private Vector2Int roundedMousePos;
         private byte variation;
         private bool canBePlaced;
-        private Sprite _previewSprite;
+        [SerializeField] private Sprite _previewSprite;
         private GameObject _preview;
 
         private Sprite PreviewSprite => _previewSprite;

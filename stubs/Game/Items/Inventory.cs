@@ -324,7 +324,14 @@ namespace Wish
 
         protected override void Awake() { if (maxSlots < 65) maxSlots = 65; base.Awake(); }
 
-        public void SetIndex(int index) { if (index >= 0 && index < ActionBarSlots) CurrentSlot = index; }
+        // Selects an action bar slot; its player then holds that slot's item.
+        public void SetIndex(int index)
+        {
+            if (index < 0 || index >= ActionBarSlots) return;
+            CurrentSlot = index;
+            Player player = GetComponentInParent<Player>();
+            if (player != null && index < Items.Count) player.SetUseItem((ushort)Items[index].id, index, false);
+        }
 
         public void SetGiftingMode(bool on, NPCAI npc)
         {
