@@ -72,7 +72,7 @@ namespace Wish
         }
 
         // One slot record per Slot under the panel (numbered in order), or maxSlots bare records without a panel.
-        private void SetUpInventoryData()
+        internal void SetUpInventoryData()
         {
             foreach (ItemIcon icon in _icons.Values) if (icon != null) Destroy(icon.gameObject);
             _icons.Clear(); _items = new List<SlotItemData>();

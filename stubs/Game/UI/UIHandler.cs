@@ -243,6 +243,7 @@ namespace Wish
         private TextMeshProUGUI notificationTextTMP;
         private TextMeshProUGUI amountTMP;
         private float _until;
+        public float duration = 4f;
 
         public string Text => notificationTextTMP != null ? notificationTextTMP.text : null;
 
@@ -256,13 +257,13 @@ namespace Wish
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SetupNotification(Transform parent, string text, Sprite sprite, int amount, float duration)
+        public void SetupNotification(Transform parent, string text, Sprite sprite, int id, float amount)
         {
             if (parent != null) transform.SetParent(parent, false);
             notificationTextTMP.text = text ?? "";
             notificationImage.sprite = sprite;
             notificationImageGameObject.SetActive(sprite != null);
-            amountTMP.text = amount > 0 ? amount.ToString() : "";
+            amountTMP.text = amount > 0 ? amount.ToString("0") : "";
             _until = Time.time + duration;
         }
 
@@ -284,7 +285,8 @@ namespace Wish
             Notification n = o.AddComponent<Notification>();
             Sprite icon = null;
             if (id > 0) Database.GetData<ItemData>(id, d => icon = d.icon);
-            n.SetupNotification(transform, text, icon, amount, duration);
+            n.duration = duration;
+            n.SetupNotification(transform, text, icon, id, amount);
             Notifications.Add(n);
         }
     }

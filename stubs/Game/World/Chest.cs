@@ -48,6 +48,8 @@ namespace Wish
                 ui.transform.SetParent(transform, false);
             }
             if (sellingInventory == null) sellingInventory = Inventory.CreateWithGrid<Inventory>(ui.transform, "ChestInventory", slots);
+            // A copy's inventory sits under the hidden UI, so the chest sets up its slots as for the original.
+            else if (sellingInventory.Items.Count == 0) sellingInventory.SetUpInventoryData();
             AddInventoryToChestManager();
             SetupIconEvent();
         }
