@@ -109,4 +109,55 @@ public class J18StorageMoveTests
         Assert.Equal(-1, Axes(new Vector3Int(12, 6, 0)));
         Assert.IsType<Chest>(GameManager.Instance.GetObjectSubTile(new Vector3Int(4, 1, 0)));
     }
+
+    [Fact]
+    public void PackingIsRefusedFromAfarWithAFullHotbarAndWhileCarryingOne()
+    {
+        Scene();
+        Player player = Player.Instance;
+        Inventory inventory = player.Inventory;
+        player.transform.position = new Vector3(9f, 0f, 0f);
+        PressPack();
+        Assert.Equal("Move closer to the storage.", LastNotice());
+
+        player.transform.position = new Vector3(2f, 0f, 0f);
+        for (int i = 0; i < 10; i++) inventory.AddItemToSpecificSlot(new NormalItem(3000), 1, i);
+        PressPack();
+        Assert.Equal("Free one hotbar slot before picking up storage.", LastNotice());
+        Assert.NotNull(GameManager.Instance.GetObjectSubTile(new Vector3Int(12, 6, 0)));
+
+        inventory.RemoveItemAt(4);
+        PressPack();
+        Assert.Equal("Storage packed. Select its hotbar slot to place it.", LastNotice());
+        GameManager.Instance.SetDecorationSubTile(new Vector3Int(12, 6, 0), ChestId, ScenePortalManager.ActiveSceneIndex, null, false, true, false, false, false, 0, false, null);
+        PressPack();
+        Assert.Equal("Place your packed storage first.", LastNotice());
+    }
+
+    [Fact]
+    public void APlacementInterruptedByAReloadIsFinishedFromTheSavedRecord()
+    {
+        Scene();
+        PressPack();
+        Inventory inventory = Player.Instance.Inventory;
+        int slot = Enumerable.Range(0, 10).Single(i => StoragePickupData.Reserved(inventory.Items[i].id));
+        Assert.True(StoragePickupNative.Catalog.Entries.ContainsKey(inventory.Items[slot].id));
+
+        // The game stopped after the host saved the Placing record and wrote the chest at its new spot.
+        GameSave save = GameSave.Instance;
+        var book = StoragePickupData.Decode(System.Convert.FromBase64String(save.GetProgressStringWorld(StoragePickupData.Key)));
+        StorageParcel parcel = book.Parcels.Single();
+        parcel.Target = new AutomationAnchor { Scene = parcel.Source.Scene, X = 4, Y = 1, Z = 0, Item = ChestId };
+        parcel.Phase = StoragePhase.Placing;
+        save.SetProgressStringWorld(StoragePickupData.Key, System.Convert.ToBase64String(book.Encode(true)), false);
+        GameManager.Instance.SetDecorationSubTile(new Vector3Int(4, 1, 0), ChestId, parcel.Source.Scene, parcel.Contents, false, true, false, false, false, 0, false, null);
+
+        // The world is loaded again.
+        save.CurrentSave = new GameSaveData { fileName = save.CurrentSave.fileName, characterData = save.CurrentSave.characterData,
+            worldData = MemoryPackSerializer.Deserialize<WorldData>(MemoryPackSerializer.Serialize(save.CurrentWorld)) };
+        for (int i = 0; i < 120; i++) StandIn.Step();
+        Assert.Equal(StoragePhase.Placed, StoragePickupData.Decode(System.Convert.FromBase64String(save.GetProgressStringWorld(StoragePickupData.Key))).Parcels.Single().Phase);
+        Assert.Equal(7, Axes(new Vector3Int(4, 1, 0)));
+        Assert.False(StoragePickupData.Reserved(inventory.Items[slot].id));
+    }
 }

@@ -34,6 +34,9 @@ public class J19AutomationTests
         player.transform.position = new Vector3(3f, 0f, 0f);
         Inventory.CreateWithGrid<PlayerInventory>(player.transform, "Inventory", 65).transform.SetParent(player.transform, false);
         SettingsState settings = RuntimeHost.GetSettings(null);
+        // The settings window that opened at start is closed.
+        var hover = Object.FindObjectOfType<HoverRuntime>();
+        ((SettingsPanel)typeof(HoverRuntime).GetField("_settingsPanel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(hover)).Close();
         settings.BeginCapture(HotkeyAction.AutomationLink); settings.TryBind((int)KeyCode.L, out _);
         settings.BeginCapture(HotkeyAction.AutomationUnlink); settings.TryBind((int)KeyCode.K, out _);
         var station = Place<CraftingTable>(StationId, "Workbench", new Vector3Int(12, 6, 0));
@@ -137,5 +140,22 @@ public class J19AutomationTests
         Steps(120);
         Assert.Equal(1, station.ReadyBubbles);
         Assert.EndsWith("Storage full — output waiting for space.", AutomationRuntime.Instance.GetLinks()[0].Details);
+    }
+
+    [Fact]
+    public void LinkOverNothingIsRefusedAndEscapeOrRightClickCancelsALinkInProgress()
+    {
+        Scene();
+        Press(KeyCode.L, new Vector3(6.02f, 1.8f, 0f));
+        Assert.Equal("Automation: Hover a placed crafting/cooking station first.", LastNotice());
+        Press(KeyCode.L, OverStation);
+        Press(KeyCode.Escape, OverChest);
+        Assert.Equal("Automation: Linking cancelled.", LastNotice());
+        Press(KeyCode.L, OverStation);
+        Press(KeyCode.Mouse1, OverChest);
+        Assert.Equal("Automation: Linking cancelled.", LastNotice());
+        Press(KeyCode.L, OverChest);
+        Assert.Equal("Automation: Hover a placed crafting/cooking station first.", LastNotice());
+        Assert.Empty(AutomationRuntime.Instance.GetLinks());
     }
 }
