@@ -51,10 +51,7 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public TObject Result => m_Op?.Result is TObject t ? t : default;
         public AsyncOperationStatus Status => m_Op?.Status ?? AsyncOperationStatus.None;
         public Exception OperationException => m_Op?.Error;
-        public float PercentComplete => IsDone ? 1f : 0f;
-        public string DebugName => m_Op?.Location?.PrimaryKey ?? "";
         public Task<TObject> Task => System.Threading.Tasks.Task.FromResult(Result);
-        public TObject WaitForCompletion() => Result;
         public event Action<AsyncOperationHandle<TObject>> Completed
         {
             add { var self = this; if (IsDone) value?.Invoke(self); else m_Op?.Completed.Add(() => value?.Invoke(self)); }
@@ -78,8 +75,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public object Result => m_Op?.Result;
         public AsyncOperationStatus Status => m_Op?.Status ?? AsyncOperationStatus.None;
         public Exception OperationException => m_Op?.Error;
-        public float PercentComplete => IsDone ? 1f : 0f;
-        public object WaitForCompletion() => Result;
         public AsyncOperationHandle<T> Convert<T>() => new AsyncOperationHandle<T>(m_Op);
         public event Action<AsyncOperationHandle> Completed
         {
@@ -132,7 +127,6 @@ namespace UnityEngine.ResourceManagement.ResourceLocations
         string _primaryKey;
         public Type ResourceType => _type;
         public int Hash(Type resultType) => HashCode.Combine(_id, _provider, resultType);
-        public void ComputeDependencyHash() { }
         public override string ToString() => _id;
     }
 }
@@ -176,10 +170,7 @@ namespace UnityEngine.ResourceManagement.ResourceProviders
         public ResourceManager ResourceManager => AddressableAssets.Addressables.ResourceManager;
         public object GetDependency(int index) => _op.Dependencies[index].Result;
         public T GetDependency<T>(int index) => _op.Dependencies[index].Result is T t ? t : default;
-        public void GetDependencies(IList<object> list) { list.Clear(); foreach (Operation d in _op.Dependencies) list.Add(d.Result); }
         public void Complete<T>(T result, bool status, Exception exception) => _op.Complete(result, status, exception);
-        public void SetProgressCallback(Func<float> callback) { }
-        public void SetWaitForCompletionCallback(Func<bool> callback) { }
     }
 }
 
@@ -189,7 +180,6 @@ namespace UnityEngine.ResourceManagement
     {
         public ResourceManager() { }
         public IList<IResourceProvider> ResourceProviders { get; } = new List<IResourceProvider>();
-        public Func<IResourceLocation, string> InternalIdTransformFunc { get; set; }
         public IResourceProvider GetResourceProvider(Type t, IResourceLocation location) =>
             ResourceProviders.FirstOrDefault(p => p.ProviderId == location.ProviderId && (t == null || p.CanProvide(t, location)))
             ?? ResourceProviders.FirstOrDefault(p => p.ProviderId == location.ProviderId);
@@ -265,14 +255,11 @@ namespace UnityEngine.AddressableAssets
         static readonly List<IResourceLocator> s_locators = new List<IResourceLocator>();
         public static ResourceManager ResourceManager { get; private set; } = new ResourceManager();
         public static IEnumerable<IResourceLocator> ResourceLocators => s_locators;
-        public static string RuntimePath => Application.streamingAssetsPath;
         public static void AddResourceLocator(IResourceLocator locator, string localCatalogHash = null, IResourceLocation remoteCatalogLocation = null)
         {
             if (locator == null) throw new ArgumentNullException(nameof(locator));
             s_locators.Add(locator);
         }
-        public static void RemoveResourceLocator(IResourceLocator locator) => s_locators.Remove(locator);
-        public static void ClearResourceLocators() => s_locators.Clear();
         internal static void Reset() { s_locators.Clear(); ResourceManager = new ResourceManager(); }
 
         public static IResourceLocation Locate(object key, Type type)
@@ -304,7 +291,6 @@ namespace UnityEngine.AddressableAssets
         public static void Release<TObject>(AsyncOperationHandle<TObject> handle) => handle.m_Op?.Release();
         public static void Release(AsyncOperationHandle handle) => handle.m_Op?.Release();
         public static void Release<TObject>(TObject obj) { }
-        public static bool ReleaseInstance(GameObject instance) { if (instance == null) return false; Object.Destroy(instance); return true; }
         public static AsyncOperationHandle<IList<IResourceLocation>> LoadResourceLocationsAsync(object key, Type type = null)
         {
             var found = new List<IResourceLocation>();
@@ -323,8 +309,6 @@ namespace UnityEngine.AddressableAssets
         public AssetReference() { }
         public AssetReference(string guid) { m_AssetGUID = guid ?? ""; }
         public virtual object RuntimeKey => string.IsNullOrEmpty(m_SubObjectName) ? m_AssetGUID : m_AssetGUID + "[" + m_SubObjectName + "]";
-        public virtual string AssetGUID => m_AssetGUID;
-        public virtual string SubObjectName { get => m_SubObjectName; set => m_SubObjectName = value; }
         public AsyncOperationHandle OperationHandle { get => _handle; internal set => _handle = value; }
         public virtual Object Asset => _handle.IsValid() ? _handle.Result as Object : null;
         public bool IsDone => _handle.IsDone;
@@ -337,7 +321,6 @@ namespace UnityEngine.AddressableAssets
             _handle = h;
             return h;
         }
-        public virtual void ReleaseAsset() { if (_handle.IsValid()) Addressables.Release(_handle); _handle = default; }
         object IKeyEvaluator.RuntimeKey => RuntimeKey;
         bool IKeyEvaluator.RuntimeKeyIsValid() => RuntimeKeyIsValid();
         public override string ToString() => "[" + m_AssetGUID + "]";
@@ -354,7 +337,6 @@ namespace UnityEngine.AddressableAssets
     {
         public AssetReferenceT(string guid) : base(guid) { }
         public virtual AsyncOperationHandle<TObject> LoadAssetAsync() => LoadAssetAsync<TObject>();
-        public virtual bool ValidateAsset(Object obj) => obj is TObject;
         public new TObject Asset => base.Asset as TObject;
     }
 

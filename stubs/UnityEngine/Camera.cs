@@ -16,7 +16,6 @@ namespace UnityEngine
         public static Camera main => Lifecycle.Find(typeof(Camera), false).Cast<Camera>().FirstOrDefault(c => c.isActiveAndEnabled && c.CompareTag("MainCamera"));
         public static Camera current => null;
         public static Camera[] allCameras => Lifecycle.Find(typeof(Camera), false).Cast<Camera>().Where(c => c.isActiveAndEnabled).ToArray();
-        public static int allCamerasCount => allCameras.Length;
 
         // A new camera here is orthographic (size 5), as a 2D project's camera is.
         public bool orthographic { get; set; } = true;
@@ -26,12 +25,9 @@ namespace UnityEngine
         public float farClipPlane { get; set; } = 1000f;
         public float depth { get; set; } = -1f;
         public int cullingMask { get; set; } = -1;
-        public int eventMask { get; set; } = -1;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
         public RenderTexture targetTexture { get; set; }
-        public bool allowHDR { get; set; }
-        public bool allowMSAA { get; set; }
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
         public Rect pixelRect
         {
@@ -40,14 +36,10 @@ namespace UnityEngine
         }
         float FullWidth => targetTexture != null ? targetTexture.width : Screen.width;
         float FullHeight => targetTexture != null ? targetTexture.height : Screen.height;
-        public int pixelWidth => (int)pixelRect.width;
-        public int pixelHeight => (int)pixelRect.height;
         public float aspect { get => _aspect ?? (pixelRect.height > 0 ? pixelRect.width / pixelRect.height : 1f); set => _aspect = value; }
         float? _aspect;
-        public void ResetAspect() => _aspect = null;
 
         public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1, 1, -1)) * transform.worldToLocalMatrix;
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
         public Matrix4x4 projectionMatrix
         {
             get
@@ -61,7 +53,6 @@ namespace UnityEngine
             set => _projection = value;
         }
         Matrix4x4? _projection;
-        public void ResetProjectionMatrix() => _projection = null;
 
         // Viewport: (0,0) bottom-left to (1,1) top-right of this camera's rect; z is the distance in front of the camera.
         public Vector3 WorldToViewportPoint(Vector3 position)
@@ -99,10 +90,5 @@ namespace UnityEngine
             transform.position = other.transform.position; transform.rotation = other.transform.rotation;
         }
         public void Render() { foreach (var (_, b) in _buffers) b.Execute(); }
-        public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer) => _buffers.Add((evt, buffer));
-        public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) => _buffers.RemoveAll(x => x.Item1 == evt && x.Item2 == buffer);
-        public void RemoveCommandBuffers(CameraEvent evt) => _buffers.RemoveAll(x => x.Item1 == evt);
-        public void RemoveAllCommandBuffers() => _buffers.Clear();
-        public CommandBuffer[] GetCommandBuffers(CameraEvent evt) => _buffers.Where(x => x.Item1 == evt).Select(x => x.Item2).ToArray();
     }
 }

@@ -26,12 +26,8 @@ namespace UnityEngine
         public Camera worldCamera { get; set; }
         public float planeDistance { get; set; } = 100f;
         public bool overrideSorting { get; set; }
-        public bool pixelPerfect { get; set; }
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
-        public string sortingLayerName { get => SortingLayer.IDToName(sortingLayerID); set => sortingLayerID = SortingLayer.NameToID(value); }
-        public int targetDisplay { get; set; }
-        public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
         public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
         public Canvas rootCanvas
         {
@@ -95,18 +91,13 @@ namespace UnityEngine
         Material[] _materials = new Material[1];
         Texture _texture;
         public CanvasRenderer() { }
-        public bool cull { get; set; }
-        public bool hasMoved => false;
-        public int absoluteDepth => transform.GetSiblingIndex();
         public bool cullTransparentMesh { get; set; }
         public int materialCount { get => _materials.Length; set => Array.Resize(ref _materials, Math.Max(0, value)); }
         public void SetMesh(Mesh mesh) => _mesh = mesh;
-        public Mesh GetMesh() => _mesh;
         public void Clear() { _mesh = null; _texture = null; }
         public void SetColor(Color color) => _color = color;
         public Color GetColor() => _color;
         public void SetAlpha(float alpha) => _color.a = alpha;
-        public float GetAlpha() => _color.a;
         public float GetInheritedAlpha()
         {
             float a = _color.a;
@@ -115,11 +106,7 @@ namespace UnityEngine
         }
         public void SetMaterial(Material material, int index) { if (index >= _materials.Length) materialCount = index + 1; _materials[index] = material; }
         public void SetMaterial(Material material, Texture texture) { SetMaterial(material, 0); _texture = texture; }
-        public Material GetMaterial() => _materials.Length > 0 ? _materials[0] : null;
-        public Material GetMaterial(int index) => index < _materials.Length ? _materials[index] : null;
         public void SetTexture(Texture texture) => _texture = texture;
-        public void EnableRectClipping(Rect rect) { }
-        public void DisableRectClipping() { }
     }
 
     public static class RectTransformUtility
@@ -150,8 +137,6 @@ namespace UnityEngine
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam) =>
             ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out Vector2 local) && rect.rect.Contains(local);
         public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => cam == null ? new Vector2(worldPoint.x, worldPoint.y) : (Vector2)cam.WorldToScreenPoint(worldPoint);
-        public static Vector2 PixelAdjustPoint(Vector2 point, Transform elementTransform, Canvas canvas) => point;
-        public static Rect PixelAdjustRect(RectTransform rectTransform, Canvas canvas) => rectTransform.rect;
         public static Bounds CalculateRelativeRectTransformBounds(Transform root, Transform child)
         {
             var corners = new Vector3[4];

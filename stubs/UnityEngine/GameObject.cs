@@ -33,7 +33,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isStatic { get; set; }
         public bool CompareTag(string tag) => this.tag == tag;
         public Scene scene { get { GameObject r = _transform.root.gameObject; return r.m_DontDestroy ? SceneManager.DontDestroyScene : r.m_Scene; } }
         public bool activeSelf => _activeSelf;
@@ -131,7 +130,6 @@ namespace UnityEngine
             return Lifecycle.Find(typeof(GameObject), false).Cast<GameObject>().FirstOrDefault(g => g.name == name);
         }
         public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
         public static GameObject[] FindGameObjectsWithTag(string tag) => Lifecycle.Find(typeof(GameObject), false).Cast<GameObject>().Where(g => g.tag == tag).ToArray();
 
         public void SendMessage(string methodName) => SendMessage(methodName, null);

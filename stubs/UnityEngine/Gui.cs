@@ -31,16 +31,10 @@ namespace UnityEngine
         public char character { get; set; }
         public int clickCount { get; set; }
         public EventModifiers modifiers { get; set; }
-        public string commandName { get; set; } = "";
         public bool shift => (modifiers & EventModifiers.Shift) != 0;
         public bool control => (modifiers & EventModifiers.Control) != 0;
-        public bool alt => (modifiers & EventModifiers.Alt) != 0;
         public bool command => (modifiers & EventModifiers.Command) != 0;
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag;
-        public bool isScrollWheel => type == EventType.ScrollWheel;
         public void Use() => type = EventType.Used;
-        public static Event KeyboardEvent(string key) => new Event { type = EventType.KeyDown, keyCode = Enum.TryParse(key, true, out KeyCode k) ? k : KeyCode.None };
 
         static Event Make(EventType t, EventModifiers mods)
         {
@@ -74,18 +68,11 @@ namespace UnityEngine
         static int s_nextId;
         public static int hotControl { get; set; }
         public static int keyboardControl { get; set; }
-        public static string systemCopyBuffer { get; set; } = "";
         internal static void BeginEvent() => s_nextId = 0;
-        public static int GetControlID(FocusType focus) => ++s_nextId;
-        public static int GetControlID(int hint, FocusType focus) => ++s_nextId;
-        public static int GetControlID(int hint, FocusType focus, Rect position) => ++s_nextId;
-        public static Vector2 GUIToScreenPoint(Vector2 guiPoint) => GUI.matrix.MultiplyPoint3x4(guiPoint);
-        public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) => GUI.matrix.inverse.MultiplyPoint3x4(screenPoint);
         public static void ScaleAroundPivot(Vector2 scale, Vector2 pivot) =>
             GUI.matrix = Matrix4x4.Translate(pivot) * Matrix4x4.Scale(new Vector3(scale.x, scale.y, 1f)) * Matrix4x4.Translate(-pivot) * GUI.matrix;
         public static void RotateAroundPivot(float angle, Vector2 pivot) =>
             GUI.matrix = Matrix4x4.Translate(pivot) * Matrix4x4.Rotate(Quaternion.Euler(0, 0, angle)) * Matrix4x4.Translate(-pivot) * GUI.matrix;
-        public static void ExitGUI() { }
     }
 
     public sealed class Font : Object
@@ -94,13 +81,9 @@ namespace UnityEngine
         public Font(string name) { this.name = name; }
         public string[] fontNames { get; set; } = new string[0];
         public int fontSize { get; private set; }
-        public bool dynamic => true;
         public Material material { get; set; }
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontNames = new[] { fontname }, fontSize = size };
         public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font(fontnames.Length > 0 ? fontnames[0] : "") { fontNames = fontnames, fontSize = size };
-        public static string[] GetOSInstalledFontNames() => new[] { "Arial" };
-        public bool HasCharacter(char c) => true;
-        public void RequestCharactersInTexture(string characters) { }
     }
 
     public sealed class RectOffset
@@ -216,7 +199,6 @@ namespace UnityEngine
             foreach (string l in lines) count += wordWrap ? Math.Max(1, (int)MathF.Ceiling(Width(l) / inner)) : 1;
             return count * lineHeight + padding.vertical;
         }
-        public void CalcMinMaxWidth(GUIContent content, out float minWidth, out float maxWidth) { maxWidth = CalcSize(content).x; minWidth = MathF.Min(maxWidth, Em * 4); }
         public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { }
         public void Draw(Rect position, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { }
         public override string ToString() => "GUIStyle '" + name + "'";
@@ -224,9 +206,6 @@ namespace UnityEngine
 
     public sealed class GUISettings
     {
-        public Color cursorColor { get; set; } = Color.white;
-        public Color selectionColor { get; set; } = new Color(0.5f, 0.5f, 1f);
-        public bool doubleClickSelectsWord { get; set; } = true;
     }
 
     public sealed class GUISkin : ScriptableObject
@@ -296,23 +275,15 @@ namespace UnityEngine
         public static bool Button(Rect position, GUIContent content, GUIStyle style) => Clicked(position);
         public static bool Button(Rect position, Texture image) => Clicked(position);
         public static bool Button(Rect position, Texture image, GUIStyle style) => Clicked(position);
-        public static bool RepeatButton(Rect position, string text) => Clicked(position);
         public static bool Toggle(Rect position, bool value, string text) => Clicked(position) ? !value : value;
         public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => Clicked(position) ? !value : value;
         public static bool Toggle(Rect position, bool value, GUIContent content) => Clicked(position) ? !value : value;
         public static bool Toggle(Rect position, bool value, GUIContent content, GUIStyle style) => Clicked(position) ? !value : value;
-        public static string TextField(Rect position, string text) => text;
-        public static string TextField(Rect position, string text, GUIStyle style) => text;
-        public static string TextField(Rect position, string text, int maxLength) => text;
-        public static string TextArea(Rect position, string text) => text;
-        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) => value;
         public static void DrawTexture(Rect position, Texture image) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius) { }
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { }
         internal static void BeginEvent() { s_groups.Clear(); s_groupOffset = Vector2.zero; }
         // Groups move the origin of the controls inside them.
         static readonly Stack<Vector2> s_groups = new Stack<Vector2>();
@@ -320,17 +291,8 @@ namespace UnityEngine
         public static void BeginGroup(Rect position) { s_groups.Push(s_groupOffset); s_groupOffset += position.position; }
         public static void BeginGroup(Rect position, GUIStyle style) => BeginGroup(position);
         public static void EndGroup() { if (s_groups.Count > 0) s_groupOffset = s_groups.Pop(); }
-        public static void BeginClip(Rect position) => BeginGroup(position);
-        public static void EndClip() => EndGroup();
-        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) { BeginGroup(position); return scrollPosition; }
-        public static void EndScrollView() => EndGroup();
-        public static void FocusControl(string name) { }
-        public static void SetNextControlName(string name) { }
-        public static string GetNameOfFocusedControl() => "";
         public delegate void WindowFunction(int id);
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) { func?.Invoke(id); return clientRect; }
-        public static void DragWindow() { }
-        public static void DragWindow(Rect position) { }
     }
 
     public sealed class GUILayoutOption { internal GUILayoutOption() { } }
@@ -340,12 +302,6 @@ namespace UnityEngine
     {
         public static GUILayoutOption Width(float width) => new GUILayoutOption();
         public static GUILayoutOption Height(float height) => new GUILayoutOption();
-        public static GUILayoutOption MinWidth(float w) => new GUILayoutOption();
-        public static GUILayoutOption MaxWidth(float w) => new GUILayoutOption();
-        public static GUILayoutOption MinHeight(float h) => new GUILayoutOption();
-        public static GUILayoutOption MaxHeight(float h) => new GUILayoutOption();
-        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption();
-        public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption();
         public static void Label(string text, params GUILayoutOption[] options) { }
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
         public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) { }
@@ -353,20 +309,6 @@ namespace UnityEngine
         public static bool Button(string text, params GUILayoutOption[] options) => false;
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => false;
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => value;
-        public static string TextField(string text, params GUILayoutOption[] options) => text;
-        public static float HorizontalSlider(float value, float left, float right, params GUILayoutOption[] options) => value;
         public static void Space(float pixels) { }
-        public static void FlexibleSpace() { }
-        public static void BeginHorizontal(params GUILayoutOption[] options) { }
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { }
-        public static void EndHorizontal() { }
-        public static void BeginVertical(params GUILayoutOption[] options) { }
-        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
-        public static void EndVertical() { }
-        public static void BeginArea(Rect screenRect) { }
-        public static void BeginArea(Rect screenRect, GUIStyle style) { }
-        public static void EndArea() { }
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
-        public static void EndScrollView() { }
     }
 }

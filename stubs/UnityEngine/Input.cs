@@ -78,16 +78,9 @@ namespace UnityEngine
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
         public static bool anyKey => s_held.Count > 0;
-        public static bool anyKeyDown => s_down.Count > 0;
         public static string inputString => s_inputString;
         public static Vector3 mousePosition => s_mouse;
         public static Vector2 mouseScrollDelta => s_frameScroll;
-        public static bool mousePresent => true;
-        public static bool touchSupported => false;
-        public static int touchCount => 0;
-        public static string compositionString => "";
-        public static IMECompositionMode imeCompositionMode { get; set; }
-        public static Vector2 compositionCursorPos { get; set; }
         public static float GetAxis(string axisName) => GetAxisRaw(axisName);
         public static float GetAxisRaw(string axisName) => axisName switch
         {
@@ -112,17 +105,12 @@ namespace UnityEngine
         public static float unscaledTime => s_unscaled;
         public static float deltaTime => s_dt;
         public static float unscaledDeltaTime => s_udt;
-        public static float smoothDeltaTime => s_dt;
-        public static float timeSinceLevelLoad => s_time - s_levelStart;
         public static float fixedTime => s_time;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount => s_frames;
         public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
-        public static double realtimeSinceStartupAsDouble => s_clock.Elapsed.TotalSeconds;
-        public static double timeAsDouble => s_time;
         public static double unscaledTimeAsDouble => s_unscaled;
         static float s_levelStart;
 

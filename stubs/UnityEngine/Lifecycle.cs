@@ -298,7 +298,8 @@ namespace UnityEngine
             foreach (MonoBehaviour b in order)
                 if (!b.m_Started && b.isActiveAndEnabled) { b.m_Started = true; SendMessage(b, "Start"); }
             Run(order, "FixedUpdate");
-            if (Physics2D.autoSimulation) { Physics2D.Simulate(Time.deltaTime); Physics2D.UpdateTriggers(); }
+            Physics2D.Simulate(Time.deltaTime);
+            Physics2D.UpdateTriggers();
             Run(order, "Update");
             foreach (Invocation inv in s_invokes.ToArray())
             {

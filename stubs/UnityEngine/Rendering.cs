@@ -24,13 +24,9 @@ namespace UnityEngine
             return id;
         }
         internal static string IdToName(int id) => id > 0 && id <= s_names.Count ? s_names[id - 1] : "#" + id;
-        public bool isSupported => true;
         public int renderQueue => (int)RenderQueue.Geometry;
         public static void EnableKeyword(string keyword) { }
         public static void DisableKeyword(string keyword) { }
-        public static void SetGlobalFloat(string name, float value) { }
-        public static void SetGlobalColor(string name, Color value) { }
-        public static void SetGlobalTexture(string name, Texture value) { }
     }
 
     public class Material : Object
@@ -47,7 +43,6 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public int renderQueue { get => _queue >= 0 ? _queue : shader?.renderQueue ?? (int)RenderQueue.Geometry; set => _queue = value; }
         public int passCount => 1;
-        public string[] shaderKeywords { get => _keywords.ToArray(); set { _keywords.Clear(); foreach (string k in value ?? new string[0]) _keywords.Add(k); } }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
@@ -69,7 +64,6 @@ namespace UnityEngine
         public void SetInteger(string n, int v) => SetInt(n, v);
         public void SetVector(string n, Vector4 v) => _props[n] = v;
         public void SetVector(int id, Vector4 v) => SetVector(Shader.IdToName(id), v);
-        public Vector4 GetVector(string n) => Get(n, Vector4.zero);
         public void SetTexture(string n, Texture t) => _props[n] = t;
         public void SetTexture(int id, Texture t) => SetTexture(Shader.IdToName(id), t);
         public Texture GetTexture(string n) => Get<Texture>(n, null);
@@ -78,10 +72,8 @@ namespace UnityEngine
         public Vector2 GetTextureOffset(string n) => Get(n + "_ST.offset", Vector2.zero);
         public void SetTextureScale(string n, Vector2 v) => _props[n + "_ST.scale"] = v;
         public Vector2 GetTextureScale(string n) => Get(n + "_ST.scale", Vector2.one);
-        public void SetMatrix(string n, Matrix4x4 m) => _props[n] = m;
         public void EnableKeyword(string k) => _keywords.Add(k);
         public void DisableKeyword(string k) => _keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
         public void SetOverrideTag(string tag, string value) => _tags[tag] = value;
         public string GetTag(string tag, bool searchFallbacks) => GetTag(tag, searchFallbacks, "");
         public string GetTag(string tag, bool searchFallbacks, string defaultValue) => _tags.TryGetValue(tag, out string v) ? v : defaultValue;
@@ -111,15 +103,12 @@ namespace UnityEngine
         public void SetFloat(int id, float v) => SetFloat(Shader.IdToName(id), v);
         public float GetFloat(string n) => _props.TryGetValue(n, out object v) && v is float f ? f : 0f;
         public float GetFloat(int id) => GetFloat(Shader.IdToName(id));
-        public bool HasFloat(string n) => _props.TryGetValue(n, out object v) && v is float;
         public void SetVector(string n, Vector4 v) => _props[n] = v;
         public void SetVector(int id, Vector4 v) => SetVector(Shader.IdToName(id), v);
-        public Vector4 GetVector(string n) => _props.TryGetValue(n, out object v) && v is Vector4 x ? x : default;
         public void SetTexture(string n, Texture t) => _props[n] = t;
         public void SetTexture(int id, Texture t) => SetTexture(Shader.IdToName(id), t);
         public Texture GetTexture(string n) => _props.TryGetValue(n, out object v) ? v as Texture : null;
         public Texture GetTexture(int id) => GetTexture(Shader.IdToName(id));
-        public bool HasTexture(string n) => _props.TryGetValue(n, out object v) && v is Texture;
         internal void CopyTo(MaterialPropertyBlock other) { other._props.Clear(); foreach (var p in _props) other._props[p.Key] = p.Value; }
     }
 
@@ -132,11 +121,8 @@ namespace UnityEngine
         public bool isVisible => enabled && !forceRenderingOff && gameObject.activeInHierarchy;
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
-        public string sortingLayerName { get => SortingLayer.IDToName(sortingLayerID); set => sortingLayerID = SortingLayer.NameToID(value); }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public int rendererPriority { get; set; }
-        public uint renderingLayerMask { get; set; } = 1;
         public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null; set { _materials = value == null ? new Material[0] : new[] { value }; _instanced = false; } }
         public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set { _materials = (Material[])(value ?? new Material[0]).Clone(); _instanced = false; } }
         // Like the engine, reading .material gives this renderer its own copy of the shared one.
@@ -154,9 +140,7 @@ namespace UnityEngine
         public Material[] materials { get { _ = material; return sharedMaterials; } set => sharedMaterials = value; }
         public void GetPropertyBlock(MaterialPropertyBlock properties) => _block.CopyTo(properties);
         public void SetPropertyBlock(MaterialPropertyBlock properties) { if (properties == null) _block.Clear(); else properties.CopyTo(_block); }
-        public bool HasPropertyBlock() => !_block.isEmpty;
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
-        public Bounds localBounds => new Bounds(Vector3.zero, bounds.size);
     }
 
     public static class SortingLayer
@@ -164,7 +148,6 @@ namespace UnityEngine
         internal static readonly List<string> Names = new List<string> { "Default" };
         public static string IDToName(int id) => id >= 0 && id < Names.Count ? Names[id] : "";
         public static int NameToID(string name) { int i = Names.IndexOf(name); if (i < 0) { Names.Add(name); i = Names.Count - 1; } return i; }
-        public static int GetLayerValueFromID(int id) => id;
     }
 
     public sealed class SpriteRenderer : Renderer
@@ -177,7 +160,6 @@ namespace UnityEngine
         public bool flipY { get; set; }
         public SpriteDrawMode drawMode { get; set; }
         public Vector2 size { get => _size; set => _size = value; }
-        public SpriteMaskInteraction maskInteraction { get; set; }
         public override Bounds bounds
         {
             get
@@ -227,24 +209,11 @@ namespace UnityEngine
         public Color32[] colors32 { get => (Color32[])_colors32.Clone(); set => _colors32 = (Color32[])(value ?? new Color32[0]).Clone(); }
         public int[] triangles { get => (int[])_triangles.Clone(); set => _triangles = (int[])(value ?? new int[0]).Clone(); }
         public int vertexCount => _vertices.Length;
-        public int subMeshCount => 1;
         public Bounds bounds { get; set; }
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
-        public void SetUVs(int channel, List<Vector2> v) { if (channel == 0) uv = v.ToArray(); }
-        public void SetColors(List<Color> c) => colors = c.ToArray();
-        public void SetColors(List<Color32> c) => colors32 = c.ToArray();
         public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
         public void SetTriangles(int[] t, int submesh) => triangles = t;
-        public int[] GetTriangles(int submesh) => triangles;
         public void GetVertices(List<Vector3> into) { into.Clear(); into.AddRange(_vertices); }
-        public void GetNormals(List<Vector3> into) { into.Clear(); into.AddRange(_normals); }
-        public void GetUVs(int channel, List<Vector2> into) { into.Clear(); if (channel == 0) into.AddRange(_uv); }
-        public void GetColors(List<Color> into) { into.Clear(); into.AddRange(_colors); }
-        public void GetColors(List<Color32> into) { into.Clear(); into.AddRange(_colors32); }
-        public void GetTriangles(List<int> into, int submesh) { into.Clear(); into.AddRange(_triangles); }
-        public int[] GetIndices(int submesh) => triangles;
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => triangles = indices;
-        public void SetNormals(List<Vector3> n) => normals = n.ToArray();
         public void Clear() => Clear(true);
         public void Clear(bool keepVertexLayout)
         {
@@ -258,9 +227,6 @@ namespace UnityEngine
             foreach (Vector3 v in _vertices) { min = Vector3.Min(min, v); max = Vector3.Max(max, v); }
             var b = new Bounds(); b.SetMinMax(min, max); bounds = b;
         }
-        public void RecalculateNormals() { _normals = Enumerable.Repeat(Vector3.back, _vertices.Length).ToArray(); }
-        public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
         internal override Object CloneShallow()
         {
             var m = new Mesh { _vertices = _vertices, _normals = _normals, _uv = _uv, _colors = _colors, _colors32 = _colors32, _triangles = _triangles, bounds = bounds };
@@ -286,7 +252,6 @@ namespace UnityEngine
         public static void DrawTexture(Rect screenRect, Texture texture) { }
         public static void DrawTexture(Rect screenRect, Texture texture, Material mat) { }
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
-        public static void DrawMeshNow(Mesh mesh, Matrix4x4 matrix) { }
     }
 
     // Immediate-mode drawing: calls are checked for pairing and otherwise draw nothing.
@@ -297,18 +262,10 @@ namespace UnityEngine
         static Matrix4x4 s_matrix = Matrix4x4.identity;
         static readonly Stack<Matrix4x4> s_stack = new Stack<Matrix4x4>();
         internal static int VerticesThisFrame;
-        public static Matrix4x4 modelview { get => s_matrix; set => s_matrix = value; }
-        public static bool sRGBWrite { get; set; }
-        public static bool invertCulling { get; set; }
-        public static bool wireframe { get; set; }
         public static void PushMatrix() { s_stack.Push(s_matrix); s_depth++; }
         public static void PopMatrix() { if (s_stack.Count > 0) s_matrix = s_stack.Pop(); s_depth--; }
-        public static void LoadIdentity() => s_matrix = Matrix4x4.identity;
-        public static void LoadOrtho() => s_matrix = Matrix4x4.Ortho(0, 1, 0, 1, -1, 100);
         public static void LoadPixelMatrix() => LoadPixelMatrix(0, Screen.width, 0, Screen.height);
         public static void LoadPixelMatrix(float left, float right, float bottom, float top) => s_matrix = Matrix4x4.Ortho(left, right, bottom, top, -1, 100);
-        public static void LoadProjectionMatrix(Matrix4x4 mat) => s_matrix = mat;
-        public static void MultMatrix(Matrix4x4 m) => s_matrix = s_matrix * m;
         public static void Viewport(Rect pixelRect) { }
         public static void Begin(int mode) => s_mode = mode;
         public static void End() => s_mode = -1;
@@ -316,10 +273,8 @@ namespace UnityEngine
         public static void Vertex(Vector3 v) => Vertex3(v.x, v.y, v.z);
         public static void Color(Color c) { }
         public static void TexCoord2(float x, float y) { }
-        public static void TexCoord(Vector3 v) { }
         public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) { }
         public static void Flush() { }
-        public static void IssuePluginEvent(IntPtr callback, int eventID) { }
     }
 }
 
@@ -345,7 +300,6 @@ namespace UnityEngine.Rendering
     {
         readonly List<(string op, object arg)> _commands = new List<(string, object)>();
         public string name { get; set; } = "";
-        public int sizeInBytes => _commands.Count * 16;
         public void Clear() => _commands.Clear();
         public void Release() => _commands.Clear();
         public void Dispose() => Release();
@@ -357,7 +311,6 @@ namespace UnityEngine.Rendering
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex) => DrawMesh(mesh, matrix, material, submeshIndex, -1, null);
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex, int shaderPass) => DrawMesh(mesh, matrix, material, submeshIndex, shaderPass, null);
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex, int shaderPass, MaterialPropertyBlock properties) => _commands.Add(("mesh", mesh));
-        public void DrawRenderer(Renderer renderer, Material material) => _commands.Add(("renderer", renderer));
         public void Blit(Texture source, RenderTargetIdentifier dest) => _commands.Add(("blit", (source, dest.Texture)));
         internal int Count => _commands.Count;
         internal void Execute()

@@ -17,7 +17,6 @@ namespace UnityEngine.SceneManagement
         public int buildIndex => _handle > 0 ? SceneManager.s_build.IndexOf(name) : -1;
         public bool IsValid() => _handle != 0;
         public bool isLoaded => _handle != 0 && (SceneManager.s_loaded.Contains(_handle) || _handle == SceneManager.DontDestroyHandle);
-        public bool isDirty => false;
         public int rootCount => GetRootGameObjects().Length;
         public GameObject[] GetRootGameObjects()
         {
@@ -63,12 +62,9 @@ namespace UnityEngine.SceneManagement
         public static event Action<Scene> sceneUnloaded;
         public static event Action<Scene, Scene> activeSceneChanged;
 
-        public static int sceneCount => s_loaded.Count;
         public static int sceneCountInBuildSettings => s_build.Count;
         public static Scene GetActiveScene() => new Scene(s_active);
-        public static Scene GetSceneAt(int index) => new Scene(s_loaded.OrderBy(h => h).ElementAt(index));
         public static Scene GetSceneByName(string name) => new Scene(s_loaded.FirstOrDefault(h => s_names[h] == name));
-        public static Scene GetSceneByBuildIndex(int buildIndex) => buildIndex >= 0 && buildIndex < s_build.Count ? GetSceneByName(s_build[buildIndex]) : default;
         public static bool SetActiveScene(Scene scene)
         {
             if (!scene.isLoaded || scene.handle == DontDestroyHandle) return false;
@@ -100,8 +96,6 @@ namespace UnityEngine.SceneManagement
         public static void LoadScene(string sceneName) => Load(sceneName, LoadSceneMode.Single, true);
         public static void LoadScene(string sceneName, LoadSceneMode mode) => Load(sceneName, mode, true);
         public static void LoadScene(int sceneBuildIndex) => Load(s_build[sceneBuildIndex], LoadSceneMode.Single, true);
-        public static AsyncOperation LoadSceneAsync(string sceneName) { Load(sceneName, LoadSceneMode.Single, true); return new AsyncOperation(); }
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) { Load(sceneName, mode, true); return new AsyncOperation(); }
         public static AsyncOperation UnloadSceneAsync(string sceneName)
         {
             Scene s = GetSceneByName(sceneName);
@@ -119,6 +113,5 @@ namespace UnityEngine.SceneManagement
     {
         public static string GetScenePathByBuildIndex(int buildIndex) =>
             buildIndex >= 0 && buildIndex < SceneManager.s_build.Count ? "Assets/Scenes/" + SceneManager.s_build[buildIndex] + ".unity" : "";
-        public static int GetBuildIndexByScenePath(string scenePath) => SceneManager.s_build.IndexOf(System.IO.Path.GetFileNameWithoutExtension(scenePath));
     }
 }

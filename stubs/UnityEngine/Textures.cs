@@ -23,10 +23,6 @@ namespace UnityEngine
         public virtual int height { get => m_Height; set => Resize(m_Width, value); }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
-        public Vector2 texelSize => new Vector2(m_Width == 0 ? 0 : 1f / m_Width, m_Height == 0 ? 0 : 1f / m_Height);
-        public IntPtr GetNativeTexturePtr() => new IntPtr(GetInstanceID());
         internal void Resize(int w, int h)
         {
             var old = m_Pixels; int ow = m_Width, oh = m_Height;
@@ -53,7 +49,6 @@ namespace UnityEngine
         }
         public TextureFormat format { get; private set; }
         public int mipmapCount { get; private set; }
-        public bool isReadable => true;
         static Texture2D s_white, s_black, s_clear;
         static Texture2D Filled(ref Texture2D cache, Color32 c)
         {
@@ -63,13 +58,9 @@ namespace UnityEngine
             return cache;
         }
         public static Texture2D whiteTexture => Filled(ref s_white, new Color32(255, 255, 255, 255));
-        public static Texture2D blackTexture => Filled(ref s_black, new Color32(0, 0, 0, 255));
-        public static Texture2D linearGrayTexture => Filled(ref s_clear, new Color32(128, 128, 128, 255));
 
         public Color GetPixel(int x, int y) => m_Pixels.Length == 0 ? default : m_Pixels[Math.Clamp(y, 0, m_Height - 1) * m_Width + Math.Clamp(x, 0, m_Width - 1)];
-        public Color GetPixelBilinear(float u, float v) => Sample(u, v);
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < m_Width && y < m_Height) m_Pixels[y * m_Width + x] = color; }
-        public Color[] GetPixels() => Array.ConvertAll(m_Pixels, c => (Color)c);
         public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
         {
             var r = new Color[blockWidth * blockHeight];
@@ -102,7 +93,6 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
         public bool Resize(int width, int height, TextureFormat format, bool hasMipMap) { Resize(width, height); this.format = format; return true; }
-        public bool Reinitialize(int width, int height) { Resize(width, height); return true; }
         // Copies from RenderTexture.active (its kept pixels) into this texture at (destX, destY).
         public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
@@ -132,13 +122,11 @@ namespace UnityEngine
         public RenderTextureReadWrite readWrite { get; }
         public bool autoGenerateMips { get; set; } = true;
         public bool useMipMap { get; set; }
-        public int antiAliasing { get; set; } = 1;
         bool _created;
         internal bool m_Temporary;
         public bool Create() { _created = true; return true; }
         public bool IsCreated() => _created;
         public void Release() => _created = false;
-        public void DiscardContents() { }
         public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => GetTemporary(width, height, depthBuffer, format, RenderTextureReadWrite.Default);
@@ -180,13 +168,11 @@ namespace UnityEngine
         public Texture2D texture => _texture;
         public Rect rect => _rect;
         public Rect textureRect => _rect;
-        public Vector2 textureRectOffset => Vector2.zero;
         public Vector2 pivot => _pivot;
         public float pixelsPerUnit => _ppu;
         public Vector4 border => _border;
         public bool packed => false;
         public SpritePackingRotation packingRotation => SpritePackingRotation.None;
-        public SpritePackingMode packingMode => SpritePackingMode.Rectangle;
         public Bounds bounds
         {
             get
