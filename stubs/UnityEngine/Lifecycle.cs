@@ -316,8 +316,6 @@ namespace UnityEngine
             foreach (Event e in Event.FrameEvents())
             {
                 Event.current = e;
-                GUIUtility.BeginEvent();
-                GUI.BeginEvent();
                 foreach (MonoBehaviour b in gui) if (b.isActiveAndEnabled) SendMessage(b, "OnGUI");
             }
             Event.current = null;
