@@ -228,7 +228,7 @@ namespace UnityEngine
             {
                 Vector2 size;
                 if (!(parent is RectTransform) && GetComponent<Canvas>() is Canvas c && c != null && c.renderMode != RenderMode.WorldSpace)
-                    size = new Vector2(Screen.width, Screen.height) / Mathf.Max(c.scaleFactor, 1e-6f);
+                    size = new Vector2(Screen.width, Screen.height);
                 else size = Vector2.Scale(ParentRect.size, _anchorMax - _anchorMin) + _sizeDelta;
                 return new Rect(-_pivot.x * size.x, -_pivot.y * size.y, size.x, size.y);
             }
