@@ -62,18 +62,6 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
-        public static bool GetKey(string name) => TryKey(name, out KeyCode k) && GetKey(k);
-        public static bool GetKeyDown(string name) => TryKey(name, out KeyCode k) && GetKeyDown(k);
-        public static bool GetKeyUp(string name) => TryKey(name, out KeyCode k) && GetKeyUp(k);
-        static bool TryKey(string name, out KeyCode k)
-        {
-            name = name?.Replace(" ", "") ?? "";
-            if (name.Length == 1 && char.IsLetter(name[0])) { k = (KeyCode)char.ToLowerInvariant(name[0]); return true; }
-            if (name.Length == 1 && char.IsDigit(name[0])) { k = KeyCode.Alpha0 + (name[0] - '0'); return true; }
-            if (name.Equals("enter", StringComparison.OrdinalIgnoreCase)) { k = KeyCode.Return; return true; }
-            name = name.Replace("ctrl", "Control");
-            return Enum.TryParse(name, true, out k) || Enum.TryParse(name + "Arrow", true, out k);
-        }
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
@@ -81,20 +69,15 @@ namespace UnityEngine
         public static string inputString => s_inputString;
         public static Vector3 mousePosition => s_mouse;
         public static Vector2 mouseScrollDelta => s_frameScroll;
-        public static float GetAxis(string axisName) => GetAxisRaw(axisName);
+        // The two movement axes from the held keys: WASD or the arrows.
         public static float GetAxisRaw(string axisName) => axisName switch
         {
             "Horizontal" => (GetKey(KeyCode.D) || GetKey(KeyCode.RightArrow) ? 1f : 0f) - (GetKey(KeyCode.A) || GetKey(KeyCode.LeftArrow) ? 1f : 0f),
             "Vertical" => (GetKey(KeyCode.W) || GetKey(KeyCode.UpArrow) ? 1f : 0f) - (GetKey(KeyCode.S) || GetKey(KeyCode.DownArrow) ? 1f : 0f),
-            "Mouse ScrollWheel" => s_frameScroll.y,
             _ => 0f
         };
-        public static bool GetButton(string buttonName) => false;
-        public static bool GetButtonDown(string buttonName) => false;
-        public static bool GetButtonUp(string buttonName) => false;
     }
 
-    public enum IMECompositionMode { Auto, On, Off }
 
     public static class Time
     {
@@ -105,14 +88,12 @@ namespace UnityEngine
         public static float unscaledTime => s_unscaled;
         public static float deltaTime => s_dt;
         public static float unscaledDeltaTime => s_udt;
-        public static float fixedTime => s_time;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount => s_frames;
         public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
         public static double unscaledTimeAsDouble => s_unscaled;
-        static float s_levelStart;
 
         internal static void Advance(float dt)
         {
@@ -120,10 +101,9 @@ namespace UnityEngine
             s_udt = dt; s_unscaled += dt;
             s_dt = MathF.Min(dt, maximumDeltaTime) * timeScale; s_time += s_dt;
         }
-        internal static void LevelLoaded() => s_levelStart = s_time;
         internal static void Reset()
         {
-            s_time = s_unscaled = s_dt = s_udt = s_levelStart = 0f; s_frames = 0; timeScale = 1f; fixedDeltaTime = 0.02f;
+            s_time = s_unscaled = s_dt = s_udt = 0f; s_frames = 0; timeScale = 1f; fixedDeltaTime = 0.02f;
             s_clock.Restart();
         }
     }

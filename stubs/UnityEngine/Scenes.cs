@@ -13,7 +13,6 @@ namespace UnityEngine.SceneManagement
         internal Scene(int handle) { _handle = handle; }
         public int handle => _handle;
         public string name => SceneManager.NameOf(_handle);
-        public string path => _handle > 0 ? "Assets/Scenes/" + name + ".unity" : "";
         public int buildIndex => _handle > 0 ? SceneManager.s_build.IndexOf(name) : -1;
         public bool IsValid() => _handle != 0;
         public bool isLoaded => _handle != 0 && (SceneManager.s_loaded.Contains(_handle) || _handle == SceneManager.DontDestroyHandle);
@@ -59,11 +58,11 @@ namespace UnityEngine.SceneManagement
         internal static void SetBuild(string[] names) { s_build.Clear(); foreach (string n in names) if (!string.IsNullOrEmpty(n) && !s_build.Contains(n)) s_build.Add(n); }
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
         public static event Action<Scene, Scene> activeSceneChanged;
 
         public static int sceneCountInBuildSettings => s_build.Count;
         public static Scene GetActiveScene() => new Scene(s_active);
+
         public static Scene GetSceneByName(string name) => new Scene(s_loaded.FirstOrDefault(h => s_names[h] == name));
         public static bool SetActiveScene(Scene scene)
         {
@@ -73,39 +72,25 @@ namespace UnityEngine.SceneManagement
             if (old != scene) activeSceneChanged?.Invoke(old, scene);
             return true;
         }
-
-        // Loads at once: a single load unloads the other scenes with their objects (kept: DontDestroyOnLoad).
-        internal static Scene Load(string name, LoadSceneMode mode, bool unloadOthers)
+        // Loads at once. Single: the other scenes are unloaded with their objects (DontDestroyOnLoad ones stay) and the new one is active.
+        public static void LoadScene(string sceneName, LoadSceneMode mode)
         {
-            if (mode == LoadSceneMode.Single && unloadOthers)
+            if (mode == LoadSceneMode.Single)
                 foreach (int h in s_loaded.ToArray())
                 {
-                    var s = new Scene(h);
-                    foreach (GameObject root in s.GetRootGameObjects()) Object.Destroy(root);
+                    foreach (GameObject root in new Scene(h).GetRootGameObjects()) Object.Destroy(root);
                     s_loaded.Remove(h);
-                    sceneUnloaded?.Invoke(s);
                 }
-            Scene scene = new Scene(NewScene(name));
-            Time.LevelLoaded();
-            Scene old = GetActiveScene();
-            if (mode == LoadSceneMode.Single) s_active = scene.handle;
-            sceneLoaded?.Invoke(scene, mode);
-            if (mode == LoadSceneMode.Single && old != scene) activeSceneChanged?.Invoke(old, scene);
-            return scene;
+            Load(sceneName, mode == LoadSceneMode.Single);
         }
-        public static void LoadScene(string sceneName) => Load(sceneName, LoadSceneMode.Single, true);
-        public static void LoadScene(string sceneName, LoadSceneMode mode) => Load(sceneName, mode, true);
-        public static void LoadScene(int sceneBuildIndex) => Load(s_build[sceneBuildIndex], LoadSceneMode.Single, true);
-        public static AsyncOperation UnloadSceneAsync(string sceneName)
+        // A new scene of that name is loaded (made active when asked; objects of the other scenes stay), then the events are raised.
+        internal static void Load(string name, bool activate)
         {
-            Scene s = GetSceneByName(sceneName);
-            if (s.IsValid())
-            {
-                foreach (GameObject root in s.GetRootGameObjects()) Object.Destroy(root);
-                s_loaded.Remove(s.handle);
-                sceneUnloaded?.Invoke(s);
-            }
-            return new AsyncOperation();
+            var scene = new Scene(NewScene(name));
+            Scene old = GetActiveScene();
+            if (activate) s_active = scene.handle;
+            sceneLoaded?.Invoke(scene, activate ? LoadSceneMode.Single : LoadSceneMode.Additive);
+            if (activate) activeSceneChanged?.Invoke(old, scene);
         }
     }
 

@@ -38,10 +38,10 @@ namespace UnityEngine
         public static void TypeText(string text) => Input.Type(text ?? "");
         public static void SetScreen(int width, int height) { Screen.s_width = width; Screen.s_height = height; Canvas.PlaceAll(); }
         // Makes a scene of that name active (objects stay), raising sceneLoaded and activeSceneChanged.
-        public static void LoadScene(string name) => SceneManager.Load(name, LoadSceneMode.Single, false);
+        public static void LoadScene(string name) => SceneManager.Load(name, true);
         // The scenes of the build settings, in build-index order (sceneCountInBuildSettings, SceneUtility paths); a loaded name is added if missing.
         public static void SetBuildScenes(params string[] names) => SceneManager.SetBuild(names ?? new string[0]);
-        // Gives or takes the window focus: Application.isFocused, OnApplicationFocus(bool) on active behaviours, Application.focusChanged.
+        // Gives or takes the window focus: Application.isFocused, and OnApplicationFocus(bool) on active behaviours.
         public static void SetFocus(bool focused) => Application.SetFocus(focused);
         // What EventSystem.IsPointerOverGameObject reports.
         public static bool PointerOverGameObject { get; set; }
