@@ -218,26 +218,6 @@ namespace UnityEngine.AddressableAssets.ResourceLocators
         bool Locate(object key, Type type, out IList<IResourceLocation> locations);
     }
 
-    public class ResourceLocationMap : IResourceLocator
-    {
-        public ResourceLocationMap(string id, int capacity = 0) { LocatorId = id; }
-        public string LocatorId { get; }
-        public Dictionary<object, IList<IResourceLocation>> Locations { get; } = new Dictionary<object, IList<IResourceLocation>>();
-        public IEnumerable<object> Keys => Locations.Keys;
-        public void Add(object key, IResourceLocation location)
-        {
-            if (!Locations.TryGetValue(key, out IList<IResourceLocation> list)) Locations[key] = list = new List<IResourceLocation>();
-            list.Add(location);
-        }
-        public void Add(object key, IList<IResourceLocation> locations) => Locations[key] = locations;
-        public bool Locate(object key, Type type, out IList<IResourceLocation> locations)
-        {
-            locations = null;
-            if (key == null || !Locations.TryGetValue(key, out IList<IResourceLocation> all)) return false;
-            locations = type == null || type == typeof(object) ? all : all.Where(l => l.ResourceType == null || type.IsAssignableFrom(l.ResourceType)).ToList();
-            return locations.Count > 0;
-        }
-    }
 }
 
 namespace UnityEngine.AddressableAssets
@@ -291,17 +271,10 @@ namespace UnityEngine.AddressableAssets
         public static void Release<TObject>(AsyncOperationHandle<TObject> handle) => handle.m_Op?.Release();
         public static void Release(AsyncOperationHandle handle) => handle.m_Op?.Release();
         public static void Release<TObject>(TObject obj) { }
-        public static AsyncOperationHandle<IList<IResourceLocation>> LoadResourceLocationsAsync(object key, Type type = null)
-        {
-            var found = new List<IResourceLocation>();
-            foreach (IResourceLocator l in s_locators.ToArray()) if (l.Locate(key, type, out IList<IResourceLocation> locs) && locs != null) found.AddRange(locs);
-            var op = new Operation(); op.Complete(found, true, null);
-            return new AsyncOperationHandle<IList<IResourceLocation>>(op);
-        }
     }
 
     [Serializable]
-    public class AssetReference : IKeyEvaluator
+    public class AssetReference
     {
         [SerializeField] protected string m_AssetGUID = "";
         [SerializeField] string m_SubObjectName;
@@ -310,10 +283,8 @@ namespace UnityEngine.AddressableAssets
         public AssetReference(string guid) { m_AssetGUID = guid ?? ""; }
         public virtual object RuntimeKey => string.IsNullOrEmpty(m_SubObjectName) ? m_AssetGUID : m_AssetGUID + "[" + m_SubObjectName + "]";
         public AsyncOperationHandle OperationHandle { get => _handle; internal set => _handle = value; }
-        public virtual Object Asset => _handle.IsValid() ? _handle.Result as Object : null;
         public bool IsDone => _handle.IsDone;
         public bool IsValid() => _handle.IsValid();
-        public virtual bool RuntimeKeyIsValid() => Guid.TryParse(m_AssetGUID, out _);
         public virtual AsyncOperationHandle<TObject> LoadAssetAsync<TObject>()
         {
             if (_handle.IsValid()) throw new InvalidOperationException("Attempting to load AssetReference that has already been loaded.");
@@ -321,15 +292,7 @@ namespace UnityEngine.AddressableAssets
             _handle = h;
             return h;
         }
-        object IKeyEvaluator.RuntimeKey => RuntimeKey;
-        bool IKeyEvaluator.RuntimeKeyIsValid() => RuntimeKeyIsValid();
         public override string ToString() => "[" + m_AssetGUID + "]";
-    }
-
-    public interface IKeyEvaluator
-    {
-        object RuntimeKey { get; }
-        bool RuntimeKeyIsValid();
     }
 
     [Serializable]
@@ -337,10 +300,7 @@ namespace UnityEngine.AddressableAssets
     {
         public AssetReferenceT(string guid) : base(guid) { }
         public virtual AsyncOperationHandle<TObject> LoadAssetAsync() => LoadAssetAsync<TObject>();
-        public new TObject Asset => base.Asset as TObject;
     }
 
     [Serializable] public class AssetReferenceSprite : AssetReferenceT<Sprite> { public AssetReferenceSprite(string guid) : base(guid) { } }
-    [Serializable] public class AssetReferenceTexture2D : AssetReferenceT<Texture2D> { public AssetReferenceTexture2D(string guid) : base(guid) { } }
-    [Serializable] public class AssetReferenceGameObject : AssetReferenceT<GameObject> { public AssetReferenceGameObject(string guid) : base(guid) { } }
 }

@@ -20,20 +20,11 @@ namespace UnityEngine
         public MonoBehaviour() { }
 
         public Coroutine StartCoroutine(IEnumerator routine) => Lifecycle.StartCoroutine(this, routine);
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            var m = GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-            return StartCoroutine((IEnumerator)m.Invoke(this, m.GetParameters().Length == 0 ? null : new[] { value }));
-        }
         public void StopCoroutine(Coroutine routine) => Lifecycle.StopCoroutine(this, routine);
         public void StopCoroutine(IEnumerator routine) => Lifecycle.StopCoroutine(this, routine);
         public void StopAllCoroutines() => Lifecycle.StopAllCoroutines(this);
 
         public void Invoke(string methodName, float time) => Lifecycle.AddInvoke(this, methodName, time, -1f);
-        public void CancelInvoke() => Lifecycle.CancelInvoke(this, null);
-        public void CancelInvoke(string methodName) => Lifecycle.CancelInvoke(this, methodName);
-        public bool IsInvoking(string methodName) => Lifecycle.IsInvoking(this, methodName);
     }
 
     [AttributeUsage(AttributeTargets.Class)]

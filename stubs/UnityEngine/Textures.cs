@@ -10,9 +10,6 @@ namespace UnityEngine
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
     public enum SpriteMeshType { FullRect, Tight }
     public enum SpritePackingRotation { None = 0, FlipHorizontal = 1, FlipVertical = 2, Rotate180 = 3, Any = 15 }
-    public enum SpritePackingMode { Tight, Rectangle }
-    public enum SpriteDrawMode { Simple, Sliced, Tiled }
-    public enum SpriteMaskInteraction { None, VisibleInsideMask, VisibleOutsideMask }
     public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
 
     public class Texture : Object
@@ -44,11 +41,10 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
-            Resize(width, height); format = textureFormat; mipmapCount = mipChain ? 1 + (int)MathF.Log2(Math.Max(1, Math.Max(width, height))) : 1;
+            Resize(width, height); format = textureFormat;
             var blank = new Color32(205, 205, 205, 255); for (int i = 0; i < m_Pixels.Length; i++) m_Pixels[i] = blank;
         }
         public TextureFormat format { get; private set; }
-        public int mipmapCount { get; private set; }
         static Texture2D s_white, s_black, s_clear;
         static Texture2D Filled(ref Texture2D cache, Color32 c)
         {
@@ -61,12 +57,6 @@ namespace UnityEngine
 
         public Color GetPixel(int x, int y) => m_Pixels.Length == 0 ? default : m_Pixels[Math.Clamp(y, 0, m_Height - 1) * m_Width + Math.Clamp(x, 0, m_Width - 1)];
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < m_Width && y < m_Height) m_Pixels[y * m_Width + x] = color; }
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            var r = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) r[j * blockWidth + i] = GetPixel(x + i, y + j);
-            return r;
-        }
         public Color32[] GetPixels32() => (Color32[])m_Pixels.Clone();
         public void SetPixels(Color[] colors) { for (int i = 0; i < Math.Min(colors.Length, m_Pixels.Length); i++) m_Pixels[i] = colors[i]; }
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
@@ -82,12 +72,6 @@ namespace UnityEngine
         {
             for (int i = 0; i < m_Pixels.Length && i * 4 + 3 < data.Length; i++)
                 m_Pixels[i] = new Color32(data[i * 4], data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3]);
-        }
-        public byte[] GetRawTextureData()
-        {
-            var data = new byte[m_Pixels.Length * 4];
-            for (int i = 0; i < m_Pixels.Length; i++) { data[i * 4] = m_Pixels[i].r; data[i * 4 + 1] = m_Pixels[i].g; data[i * 4 + 2] = m_Pixels[i].b; data[i * 4 + 3] = m_Pixels[i].a; }
-            return data;
         }
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
@@ -114,12 +98,11 @@ namespace UnityEngine
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
         {
-            Resize(width, height); this.depth = depth; this.format = format; this.readWrite = readWrite;
+            Resize(width, height); this.depth = depth; this.format = format;
         }
         public static RenderTexture active { get; set; }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public RenderTextureReadWrite readWrite { get; }
         public bool autoGenerateMips { get; set; } = true;
         public bool useMipMap { get; set; }
         bool _created;
@@ -179,19 +162,6 @@ namespace UnityEngine
             {
                 Vector2 size = _rect.size / _ppu, center = (_rect.size * 0.5f - _pivot) / _ppu;
                 return new Bounds(center, new Vector3(size.x, size.y, 0.2f));
-            }
-        }
-        public Vector2[] vertices
-        {
-            get { Bounds b = bounds; return new[] { new Vector2(b.min.x, b.min.y), new Vector2(b.min.x, b.max.y), new Vector2(b.max.x, b.max.y), new Vector2(b.max.x, b.min.y) }; }
-        }
-        public ushort[] triangles => new ushort[] { 0, 1, 2, 2, 3, 0 };
-        public Vector2[] uv
-        {
-            get
-            {
-                float w = Math.Max(1, _texture.width), h = Math.Max(1, _texture.height);
-                return new[] { new Vector2(_rect.xMin / w, _rect.yMin / h), new Vector2(_rect.xMin / w, _rect.yMax / h), new Vector2(_rect.xMax / w, _rect.yMax / h), new Vector2(_rect.xMax / w, _rect.yMin / h) };
             }
         }
     }
