@@ -5,6 +5,8 @@ namespace UnityEngine
     {
         public AudioClip() { }
         public float length { get; set; }
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
+            new AudioClip { name = name, length = frequency > 0 ? lengthSamples / (float)frequency : 0f };
     }
 
     // Keeps its clip and volume; "playing" lasts the clip's length in unscaled time, and nothing is heard.
