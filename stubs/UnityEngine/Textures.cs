@@ -10,9 +10,6 @@ namespace UnityEngine
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
     public enum SpriteMeshType { FullRect, Tight }
     public enum SpritePackingRotation { None = 0, FlipHorizontal = 1, FlipVertical = 2, Rotate180 = 3, Any = 15 }
-    public enum SpritePackingMode { Tight, Rectangle }
-    public enum SpriteDrawMode { Simple, Sliced, Tiled }
-    public enum SpriteMaskInteraction { None, VisibleInsideMask, VisibleOutsideMask }
     public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
 
     public class Texture : Object
@@ -23,10 +20,6 @@ namespace UnityEngine
         public virtual int height { get => m_Height; set => Resize(m_Width, value); }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
-        public Vector2 texelSize => new Vector2(m_Width == 0 ? 0 : 1f / m_Width, m_Height == 0 ? 0 : 1f / m_Height);
-        public IntPtr GetNativeTexturePtr() => new IntPtr(GetInstanceID());
         internal void Resize(int w, int h)
         {
             var old = m_Pixels; int ow = m_Width, oh = m_Height;
@@ -48,12 +41,10 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
-            Resize(width, height); format = textureFormat; mipmapCount = mipChain ? 1 + (int)MathF.Log2(Math.Max(1, Math.Max(width, height))) : 1;
+            Resize(width, height); format = textureFormat;
             var blank = new Color32(205, 205, 205, 255); for (int i = 0; i < m_Pixels.Length; i++) m_Pixels[i] = blank;
         }
         public TextureFormat format { get; private set; }
-        public int mipmapCount { get; private set; }
-        public bool isReadable => true;
         static Texture2D s_white, s_black, s_clear;
         static Texture2D Filled(ref Texture2D cache, Color32 c)
         {
@@ -63,19 +54,9 @@ namespace UnityEngine
             return cache;
         }
         public static Texture2D whiteTexture => Filled(ref s_white, new Color32(255, 255, 255, 255));
-        public static Texture2D blackTexture => Filled(ref s_black, new Color32(0, 0, 0, 255));
-        public static Texture2D linearGrayTexture => Filled(ref s_clear, new Color32(128, 128, 128, 255));
 
         public Color GetPixel(int x, int y) => m_Pixels.Length == 0 ? default : m_Pixels[Math.Clamp(y, 0, m_Height - 1) * m_Width + Math.Clamp(x, 0, m_Width - 1)];
-        public Color GetPixelBilinear(float u, float v) => Sample(u, v);
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < m_Width && y < m_Height) m_Pixels[y * m_Width + x] = color; }
-        public Color[] GetPixels() => Array.ConvertAll(m_Pixels, c => (Color)c);
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            var r = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) r[j * blockWidth + i] = GetPixel(x + i, y + j);
-            return r;
-        }
         public Color32[] GetPixels32() => (Color32[])m_Pixels.Clone();
         public void SetPixels(Color[] colors) { for (int i = 0; i < Math.Min(colors.Length, m_Pixels.Length); i++) m_Pixels[i] = colors[i]; }
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
@@ -92,17 +73,10 @@ namespace UnityEngine
             for (int i = 0; i < m_Pixels.Length && i * 4 + 3 < data.Length; i++)
                 m_Pixels[i] = new Color32(data[i * 4], data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3]);
         }
-        public byte[] GetRawTextureData()
-        {
-            var data = new byte[m_Pixels.Length * 4];
-            for (int i = 0; i < m_Pixels.Length; i++) { data[i * 4] = m_Pixels[i].r; data[i * 4 + 1] = m_Pixels[i].g; data[i * 4 + 2] = m_Pixels[i].b; data[i * 4 + 3] = m_Pixels[i].a; }
-            return data;
-        }
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
         public bool Resize(int width, int height, TextureFormat format, bool hasMipMap) { Resize(width, height); this.format = format; return true; }
-        public bool Reinitialize(int width, int height) { Resize(width, height); return true; }
         // Copies from RenderTexture.active (its kept pixels) into this texture at (destX, destY).
         public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
@@ -124,21 +98,18 @@ namespace UnityEngine
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
         {
-            Resize(width, height); this.depth = depth; this.format = format; this.readWrite = readWrite;
+            Resize(width, height); this.depth = depth; this.format = format;
         }
         public static RenderTexture active { get; set; }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public RenderTextureReadWrite readWrite { get; }
         public bool autoGenerateMips { get; set; } = true;
         public bool useMipMap { get; set; }
-        public int antiAliasing { get; set; } = 1;
         bool _created;
         internal bool m_Temporary;
         public bool Create() { _created = true; return true; }
         public bool IsCreated() => _created;
         public void Release() => _created = false;
-        public void DiscardContents() { }
         public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => GetTemporary(width, height, depthBuffer, format, RenderTextureReadWrite.Default);
@@ -180,32 +151,17 @@ namespace UnityEngine
         public Texture2D texture => _texture;
         public Rect rect => _rect;
         public Rect textureRect => _rect;
-        public Vector2 textureRectOffset => Vector2.zero;
         public Vector2 pivot => _pivot;
         public float pixelsPerUnit => _ppu;
         public Vector4 border => _border;
         public bool packed => false;
         public SpritePackingRotation packingRotation => SpritePackingRotation.None;
-        public SpritePackingMode packingMode => SpritePackingMode.Rectangle;
         public Bounds bounds
         {
             get
             {
                 Vector2 size = _rect.size / _ppu, center = (_rect.size * 0.5f - _pivot) / _ppu;
                 return new Bounds(center, new Vector3(size.x, size.y, 0.2f));
-            }
-        }
-        public Vector2[] vertices
-        {
-            get { Bounds b = bounds; return new[] { new Vector2(b.min.x, b.min.y), new Vector2(b.min.x, b.max.y), new Vector2(b.max.x, b.max.y), new Vector2(b.max.x, b.min.y) }; }
-        }
-        public ushort[] triangles => new ushort[] { 0, 1, 2, 2, 3, 0 };
-        public Vector2[] uv
-        {
-            get
-            {
-                float w = Math.Max(1, _texture.width), h = Math.Max(1, _texture.height);
-                return new[] { new Vector2(_rect.xMin / w, _rect.yMin / h), new Vector2(_rect.xMin / w, _rect.yMax / h), new Vector2(_rect.xMax / w, _rect.yMax / h), new Vector2(_rect.xMax / w, _rect.yMin / h) };
             }
         }
     }

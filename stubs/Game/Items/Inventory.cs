@@ -72,7 +72,7 @@ namespace Wish
         }
 
         // One slot record per Slot under the panel (numbered in order), or maxSlots bare records without a panel.
-        private void SetUpInventoryData()
+        internal void SetUpInventoryData()
         {
             foreach (ItemIcon icon in _icons.Values) if (icon != null) Destroy(icon.gameObject);
             _icons.Clear(); _items = new List<SlotItemData>();
@@ -324,7 +324,14 @@ namespace Wish
 
         protected override void Awake() { if (maxSlots < 65) maxSlots = 65; base.Awake(); }
 
-        public void SetIndex(int index) { if (index >= 0 && index < ActionBarSlots) CurrentSlot = index; }
+        // Selects an action bar slot; its player then holds that slot's item.
+        public void SetIndex(int index)
+        {
+            if (index < 0 || index >= ActionBarSlots) return;
+            CurrentSlot = index;
+            Player player = GetComponentInParent<Player>();
+            if (player != null && index < Items.Count) player.SetUseItem((ushort)Items[index].id, index, false);
+        }
 
         public void SetGiftingMode(bool on, NPCAI npc)
         {
