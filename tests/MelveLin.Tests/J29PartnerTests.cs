@@ -107,7 +107,7 @@ public class J29PartnerTests : System.IDisposable
             Control<TextMeshProUGUI>(tab);
         }
         Control<TMP_Dropdown>(Row("Setting_Language", panels[0], 10));
-        Control<Button>(Row("Setting_Keybinds", panels[0], 40));
+        Control<TextMeshProUGUI>(Control<Button>(Row("Setting_Keybinds", panels[0], 40)).gameObject);
         Control<Toggle>(Row("Setting_Bosses", panels[0], 70));
         ui.panels = panels.ToArray();
         ui.buttons = buttons.ToArray();
@@ -191,5 +191,34 @@ public class J29PartnerTests : System.IDisposable
         for (int i = 0; i < 120; i++) StandIn.Step();
         Assert.Equal(day, DayCycle.Day);
         Assert.False(host.Sleeping);
+    }
+
+    [Fact]
+    public void RequestNeedsARoleAndEndingAPartnershipTakesAConfirmingSecondClick()
+    {
+        var (host, other, peer) = CoOp();
+        SettingsUI ui = SettingsScreen();
+        StandIn.Step();
+        Click(ui.buttons.First(b => b.name == "PartnersButton").GetComponent<Button>());
+        StandIn.Step();
+        Transform partners = Partners(ui);
+        TMP_Dropdown[] rows = partners.GetComponentsInChildren<TMP_Dropdown>(true);
+        Button send = partners.Find("Partners_Request").GetComponentInChildren<Button>(true);
+        rows[0].value = 1;
+        Click(send);
+        Assert.False(send.interactable);
+        Assert.DoesNotContain(Received, p => p.Kind == 42);
+
+        rows[1].value = 2;
+        Click(send);
+        BedPacket offer = Received.Last(p => p.Kind == 42);
+        peer.SendAsPeer(new BedPacket { Kind = 43, World = offer.World, Id = offer.Id, Flag = true });
+        for (int i = 0; i < 20; i++) StandIn.Step();
+        Assert.Equal("Husband", BedRuntime.Instance.GetLifeUi().OwnRole);
+        Button end = partners.GetComponentsInChildren<Button>(true).First(b => b.GetComponentInChildren<TMP_Text>(true)?.text == "End partnership");
+        Click(end);
+        Assert.StartsWith("End partnership with Robin?", partners.GetComponentsInChildren<TMP_Text>(true)[0].text);
+        Click(end);
+        Assert.False(BedRuntime.Instance.GetLifeUi().Paired);
     }
 }
