@@ -5,7 +5,6 @@ using BepInEx;
 using HarmonyLib;
 using I2.Loc;
 using Mirror;
-
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.SceneManagement;
