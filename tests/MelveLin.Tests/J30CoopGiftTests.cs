@@ -1,0 +1,117 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Mirror;
+using PSS;
+using UnityEngine;
+using Wish;
+using Xunit;
+
+namespace MelveLin.Tests;
+
+// J30: gifts between players.
+public class J30CoopGiftTests
+{
+    // Bob: a second player on a remote connection whose plug-in greets the host and keeps saying hello.
+    sealed class Peer
+    {
+        internal NetworkConnectionToClient Conn;
+        internal Player Player;
+        internal NetworkGamePlayer Net;
+        internal string Owner = Guid.NewGuid().ToString("N");
+        internal readonly List<BedPacket> Got = new List<BedPacket>();
+        internal int Caps = 32 | 64 | 8 | 512;
+        float _next;
+
+        internal void Hello()
+        {
+            if (Time.unscaledTime < _next) return;
+            _next = Time.unscaledTime + 1;
+            GameSave save = GameSave.Instance;
+            string[] advert = save.GetProgressStringWorld("MelveLin.Beds.Host.v1").Split('|');
+            if (advert.Length != 2) return;
+            save.SetProgressStringWorld("MelveLin.Beds.Hello.v1." + Net.netId, advert[1] + "|0.0.152|" + Net.netId + "|" + Owner + "|" + Owner);
+            var profile = new MemoryStream();
+            using (var w = new BinaryWriter(profile)) { w.Write((byte)1); w.Write(""); w.Write(false); }
+            Conn.SendAsPeer(new BedPacket { Kind = 1, Id = Owner, Name = "0.0.152", Flag = true, Slots = Caps, Data = profile.ToArray(),
+                Extra = Encoding.ASCII.GetBytes(Owner), Source = new AutomationAnchor { Scene = ScenePortalManager.ActiveSceneIndex } });
+        }
+        internal void Send(BedPacket p) => Conn.SendAsPeer(p);
+    }
+
+    static Peer _bob;
+    static void Run(float seconds) { for (int i = 0; i < seconds * 60; i++) { _bob?.Hello(); StandIn.Step(); } }
+
+    // Ann hosts; Bob joins and stands next to her.
+    static Peer Coop()
+    {
+        PluginStartTests.Start();
+        Player ann = Player.Instance;
+        RuntimeHost.GetSettings(null).StartupMenuHandled = true; // the settings window stays closed
+        new GameObject("Interactions").AddComponent<PlayerInteractions>().transform.SetParent(ann.transform, false);
+        _ = ann.Interactions;
+        new GameObject("Dialogue").AddComponent<DialogueController>();
+        Inventory.CreateWithGrid<PlayerInventory>(ann.transform, "Inventory", 65);
+        GameManager.Multiplayer = true;
+        NetworkServer.StartHost();
+        new GameObject("Lobby").AddComponent<NetworkLobbyManager>();
+        NetworkServer.AddPlayerForConnection(NetworkServer.localConnection, ann.gameObject);
+        ann.gameObject.AddComponent<NetworkGamePlayer>().playerName = "Ann";
+        var bob = new Peer { Conn = NetworkServer.AddRemoteConnection() };
+        var body = new GameObject("Bob");
+        bob.Player = body.AddComponent<Player>(); bob.Player.IsOwner = false;
+        body.transform.position = ann.transform.position + new Vector3(1, 0, 0);
+        NetworkServer.AddPlayerForConnection(bob.Conn, body);
+        bob.Net = body.AddComponent<NetworkGamePlayer>(); bob.Net.playerName = "Bob";
+        bob.Conn.RegisterPeerHandler<BedPacket>(p => bob.Got.Add(p));
+        _bob = bob;
+        Run(4);
+        return bob;
+    }
+
+    static void End() { _bob = null; NetworkServer.StopHost(); GameManager.Multiplayer = false; }
+
+    static void Press(KeyCode key) { StandIn.SetKey(key, true); StandIn.Step(); StandIn.SetKey(key, false); StandIn.Step(); }
+
+    const int FishId = 3001;
+    static IEnumerable<string> Notices() => NotificationStack.Instance.Notifications.Where(n => n != null).Select(n => n.Text);
+
+    [Fact]
+    public void GiveGiftHandsTheChosenStackToBobAndASecondGiftThatDayIsRefused()
+    {
+        Peer bob = Coop();
+        try
+        {
+            Player ann = Player.Instance;
+            var fish = ScriptableObject.CreateInstance<ItemData>(); fish.id = FishId; Database.Register(fish);
+            var social = bob.Player.GetComponent<PlayerSocialInteractable>();
+            Assert.NotNull(social);
+            Assert.Equal(new[] { "Bob", "Give Gift" }, social.InteractionPoint.interactionText);
+
+            // Right-click on Bob opens the inventory to choose the gift; Ann drops three fish into the gift slot and closes it.
+            StandIn.SetMouseButton(1, true); StandIn.Step(); StandIn.SetMouseButton(1, false); Run(0.5f);
+            Assert.True(UIHandler.InventoryOpen && ann.PlayerInventory.GiftMode);
+            ann.PlayerInventory.AddItemToSpecificSlot(new FishItem(FishId), 3, 64);
+            Press(KeyCode.Tab);
+            Run(0.5f);
+            Assert.Contains("to Bob?", DialogueController.Instance.CurrentText);
+            Press(KeyCode.F); Press(KeyCode.F);
+            Run(1);
+            Assert.Equal(0, ann.PlayerInventory.Items[64].amount);
+            // Bob's plug-in gets the delivery and reports it received into his inventory.
+            BedPacket delivery = bob.Got.Last(p => p.Kind == 94);
+            bob.Send(new BedPacket { Kind = 95, World = delivery.World, Id = delivery.Id, Flag = true, Name = "inventory" });
+            Run(3);
+            Assert.Contains(Notices(), n => n.StartsWith("You have given Bob x3 ") && n.EndsWith(" Fishing XP."));
+            Assert.True(GameSave.CurrentCharacter.Professions[ProfessionType.Fishing].experience > 0);
+
+            // A second gift to Bob the same day is refused.
+            StandIn.SetMouseButton(1, true); StandIn.Step(); StandIn.SetMouseButton(1, false); Run(0.5f);
+            Assert.False(UIHandler.InventoryOpen);
+            Assert.Contains("You have already given this player a gift today.", Notices());
+        }
+        finally { End(); }
+    }
+}
