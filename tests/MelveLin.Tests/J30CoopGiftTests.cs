@@ -22,7 +22,7 @@ public class J30CoopGiftTests
         internal NetworkGamePlayer Net;
         internal string Owner = Guid.NewGuid().ToString("N");
         internal readonly List<BedPacket> Got = new List<BedPacket>();
-        internal int Caps = 32 | 64 | 8 | 512;
+        internal int Caps;
         float _next;
 
         internal void Hello()
@@ -45,7 +45,7 @@ public class J30CoopGiftTests
     static void Run(float seconds) { for (int i = 0; i < seconds * 60; i++) { _bob?.Hello(); StandIn.Step(); } }
 
     // Ann hosts; Bob joins and stands next to her.
-    static Peer Coop()
+    static Peer Coop(int caps = 32 | 64 | 8 | 512)
     {
         PluginStartTests.Start();
         Player ann = Player.Instance;
@@ -59,7 +59,7 @@ public class J30CoopGiftTests
         new GameObject("Lobby").AddComponent<NetworkLobbyManager>();
         NetworkServer.AddPlayerForConnection(NetworkServer.localConnection, ann.gameObject);
         ann.gameObject.AddComponent<NetworkGamePlayer>().playerName = "Ann";
-        var bob = new Peer { Conn = NetworkServer.AddRemoteConnection() };
+        var bob = new Peer { Conn = NetworkServer.AddRemoteConnection(), Caps = caps };
         var body = new GameObject("Bob");
         bob.Player = body.AddComponent<Player>(); bob.Player.IsOwner = false;
         body.transform.position = ann.transform.position + new Vector3(1, 0, 0);
@@ -113,5 +113,49 @@ public class J30CoopGiftTests
             Assert.Contains("You have already given this player a gift today.", Notices());
         }
         finally { End(); }
+    }
+
+    [Fact]
+    public void AFullInventoryGetsTheGiftAsALetterAndAParcelOfTwoItemTypesIsRefused()
+    {
+        PluginStartTests.Start();
+        var inventory = Inventory.CreateWithGrid<PlayerInventory>(Player.Instance.transform, "Inventory", 65);
+        for (int i = 0; i < 50; i++) inventory.AddItemToSpecificSlot(new NormalItem(4000 + i), 1, i);
+        new GameObject("Mail").AddComponent<MailManager>();
+        var parcel = new GiftParcel { Id = Guid.NewGuid().ToString("N"), FromName = "Bob",
+            Items = AutomationNative.Items(new List<ItemAmount> { new ItemAmount { item = new FishItem(FishId), amount = 2 } }) };
+        bool saved = false;
+
+        Assert.True(GiftNative.Deliver(parcel, () => saved = true));
+        Assert.True(saved);
+        string letter = GameSave.CurrentCharacter.Mail.Keys.Single(k => k.Contains(parcel.Id));
+        Assert.Equal(2, GameSave.CurrentCharacter.Mail[letter].items[0].amount);
+        Assert.Equal("Bob", MailManager.Instance.GetMail(letter).senderName);
+
+        byte[] two = AutomationNative.Items(new List<ItemAmount> { new ItemAmount { item = new FishItem(FishId), amount = 1 }, new ItemAmount { item = new NormalItem(4000), amount = 1 } });
+        Assert.Equal("Choose one item type and a valid quantity.", Assert.Throws<InvalidOperationException>(() => GiftNative.Read(two)).Message);
+    }
+
+    static string[] MenuFor(Peer bob)
+    {
+        Press(KeyCode.F); Run(0.5f);
+        string[] menu = DialogueController.Instance.CurrentNode.responses.Values.Select(r => r.responseText()).ToArray();
+        DialogueController.Instance.CancelDialogue(); Run(0.5f);
+        return menu;
+    }
+
+    [Fact]
+    public void GiveGoldIsOfferedInASplitMoneyGameAndNotWhereMoneyIsShared()
+    {
+        Peer bob = Coop(32 | 64 | 8 | 512 | 262144);
+        try
+        {
+            RuntimeHost.GetSettings(null).GoldGiftingEnabled = true;
+            Assert.Equal(new[] { "Give Gift", "Give Gold", "Close" }, MenuFor(bob));
+            LobbySettings.SharedMoney = true;
+            Run(2);
+            Assert.Equal(new[] { "Give Gift", "Close" }, MenuFor(bob));
+        }
+        finally { LobbySettings.SharedMoney = false; End(); }
     }
 }
