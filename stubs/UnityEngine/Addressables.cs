@@ -51,10 +51,7 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public TObject Result => m_Op?.Result is TObject t ? t : default;
         public AsyncOperationStatus Status => m_Op?.Status ?? AsyncOperationStatus.None;
         public Exception OperationException => m_Op?.Error;
-        public float PercentComplete => IsDone ? 1f : 0f;
-        public string DebugName => m_Op?.Location?.PrimaryKey ?? "";
         public Task<TObject> Task => System.Threading.Tasks.Task.FromResult(Result);
-        public TObject WaitForCompletion() => Result;
         public event Action<AsyncOperationHandle<TObject>> Completed
         {
             add { var self = this; if (IsDone) value?.Invoke(self); else m_Op?.Completed.Add(() => value?.Invoke(self)); }
@@ -78,8 +75,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public object Result => m_Op?.Result;
         public AsyncOperationStatus Status => m_Op?.Status ?? AsyncOperationStatus.None;
         public Exception OperationException => m_Op?.Error;
-        public float PercentComplete => IsDone ? 1f : 0f;
-        public object WaitForCompletion() => Result;
         public AsyncOperationHandle<T> Convert<T>() => new AsyncOperationHandle<T>(m_Op);
         public event Action<AsyncOperationHandle> Completed
         {
@@ -132,7 +127,6 @@ namespace UnityEngine.ResourceManagement.ResourceLocations
         string _primaryKey;
         public Type ResourceType => _type;
         public int Hash(Type resultType) => HashCode.Combine(_id, _provider, resultType);
-        public void ComputeDependencyHash() { }
         public override string ToString() => _id;
     }
 }
@@ -176,10 +170,7 @@ namespace UnityEngine.ResourceManagement.ResourceProviders
         public ResourceManager ResourceManager => AddressableAssets.Addressables.ResourceManager;
         public object GetDependency(int index) => _op.Dependencies[index].Result;
         public T GetDependency<T>(int index) => _op.Dependencies[index].Result is T t ? t : default;
-        public void GetDependencies(IList<object> list) { list.Clear(); foreach (Operation d in _op.Dependencies) list.Add(d.Result); }
         public void Complete<T>(T result, bool status, Exception exception) => _op.Complete(result, status, exception);
-        public void SetProgressCallback(Func<float> callback) { }
-        public void SetWaitForCompletionCallback(Func<bool> callback) { }
     }
 }
 
@@ -189,7 +180,6 @@ namespace UnityEngine.ResourceManagement
     {
         public ResourceManager() { }
         public IList<IResourceProvider> ResourceProviders { get; } = new List<IResourceProvider>();
-        public Func<IResourceLocation, string> InternalIdTransformFunc { get; set; }
         public IResourceProvider GetResourceProvider(Type t, IResourceLocation location) =>
             ResourceProviders.FirstOrDefault(p => p.ProviderId == location.ProviderId && (t == null || p.CanProvide(t, location)))
             ?? ResourceProviders.FirstOrDefault(p => p.ProviderId == location.ProviderId);
@@ -228,26 +218,6 @@ namespace UnityEngine.AddressableAssets.ResourceLocators
         bool Locate(object key, Type type, out IList<IResourceLocation> locations);
     }
 
-    public class ResourceLocationMap : IResourceLocator
-    {
-        public ResourceLocationMap(string id, int capacity = 0) { LocatorId = id; }
-        public string LocatorId { get; }
-        public Dictionary<object, IList<IResourceLocation>> Locations { get; } = new Dictionary<object, IList<IResourceLocation>>();
-        public IEnumerable<object> Keys => Locations.Keys;
-        public void Add(object key, IResourceLocation location)
-        {
-            if (!Locations.TryGetValue(key, out IList<IResourceLocation> list)) Locations[key] = list = new List<IResourceLocation>();
-            list.Add(location);
-        }
-        public void Add(object key, IList<IResourceLocation> locations) => Locations[key] = locations;
-        public bool Locate(object key, Type type, out IList<IResourceLocation> locations)
-        {
-            locations = null;
-            if (key == null || !Locations.TryGetValue(key, out IList<IResourceLocation> all)) return false;
-            locations = type == null || type == typeof(object) ? all : all.Where(l => l.ResourceType == null || type.IsAssignableFrom(l.ResourceType)).ToList();
-            return locations.Count > 0;
-        }
-    }
 }
 
 namespace UnityEngine.AddressableAssets
@@ -265,14 +235,11 @@ namespace UnityEngine.AddressableAssets
         static readonly List<IResourceLocator> s_locators = new List<IResourceLocator>();
         public static ResourceManager ResourceManager { get; private set; } = new ResourceManager();
         public static IEnumerable<IResourceLocator> ResourceLocators => s_locators;
-        public static string RuntimePath => Application.streamingAssetsPath;
         public static void AddResourceLocator(IResourceLocator locator, string localCatalogHash = null, IResourceLocation remoteCatalogLocation = null)
         {
             if (locator == null) throw new ArgumentNullException(nameof(locator));
             s_locators.Add(locator);
         }
-        public static void RemoveResourceLocator(IResourceLocator locator) => s_locators.Remove(locator);
-        public static void ClearResourceLocators() => s_locators.Clear();
         internal static void Reset() { s_locators.Clear(); ResourceManager = new ResourceManager(); }
 
         public static IResourceLocation Locate(object key, Type type)
@@ -304,18 +271,10 @@ namespace UnityEngine.AddressableAssets
         public static void Release<TObject>(AsyncOperationHandle<TObject> handle) => handle.m_Op?.Release();
         public static void Release(AsyncOperationHandle handle) => handle.m_Op?.Release();
         public static void Release<TObject>(TObject obj) { }
-        public static bool ReleaseInstance(GameObject instance) { if (instance == null) return false; Object.Destroy(instance); return true; }
-        public static AsyncOperationHandle<IList<IResourceLocation>> LoadResourceLocationsAsync(object key, Type type = null)
-        {
-            var found = new List<IResourceLocation>();
-            foreach (IResourceLocator l in s_locators.ToArray()) if (l.Locate(key, type, out IList<IResourceLocation> locs) && locs != null) found.AddRange(locs);
-            var op = new Operation(); op.Complete(found, true, null);
-            return new AsyncOperationHandle<IList<IResourceLocation>>(op);
-        }
     }
 
     [Serializable]
-    public class AssetReference : IKeyEvaluator
+    public class AssetReference
     {
         [SerializeField] protected string m_AssetGUID = "";
         [SerializeField] string m_SubObjectName;
@@ -323,13 +282,9 @@ namespace UnityEngine.AddressableAssets
         public AssetReference() { }
         public AssetReference(string guid) { m_AssetGUID = guid ?? ""; }
         public virtual object RuntimeKey => string.IsNullOrEmpty(m_SubObjectName) ? m_AssetGUID : m_AssetGUID + "[" + m_SubObjectName + "]";
-        public virtual string AssetGUID => m_AssetGUID;
-        public virtual string SubObjectName { get => m_SubObjectName; set => m_SubObjectName = value; }
         public AsyncOperationHandle OperationHandle { get => _handle; internal set => _handle = value; }
-        public virtual Object Asset => _handle.IsValid() ? _handle.Result as Object : null;
         public bool IsDone => _handle.IsDone;
         public bool IsValid() => _handle.IsValid();
-        public virtual bool RuntimeKeyIsValid() => Guid.TryParse(m_AssetGUID, out _);
         public virtual AsyncOperationHandle<TObject> LoadAssetAsync<TObject>()
         {
             if (_handle.IsValid()) throw new InvalidOperationException("Attempting to load AssetReference that has already been loaded.");
@@ -337,16 +292,7 @@ namespace UnityEngine.AddressableAssets
             _handle = h;
             return h;
         }
-        public virtual void ReleaseAsset() { if (_handle.IsValid()) Addressables.Release(_handle); _handle = default; }
-        object IKeyEvaluator.RuntimeKey => RuntimeKey;
-        bool IKeyEvaluator.RuntimeKeyIsValid() => RuntimeKeyIsValid();
         public override string ToString() => "[" + m_AssetGUID + "]";
-    }
-
-    public interface IKeyEvaluator
-    {
-        object RuntimeKey { get; }
-        bool RuntimeKeyIsValid();
     }
 
     [Serializable]
@@ -354,11 +300,7 @@ namespace UnityEngine.AddressableAssets
     {
         public AssetReferenceT(string guid) : base(guid) { }
         public virtual AsyncOperationHandle<TObject> LoadAssetAsync() => LoadAssetAsync<TObject>();
-        public virtual bool ValidateAsset(Object obj) => obj is TObject;
-        public new TObject Asset => base.Asset as TObject;
     }
 
     [Serializable] public class AssetReferenceSprite : AssetReferenceT<Sprite> { public AssetReferenceSprite(string guid) : base(guid) { } }
-    [Serializable] public class AssetReferenceTexture2D : AssetReferenceT<Texture2D> { public AssetReferenceTexture2D(string guid) : base(guid) { } }
-    [Serializable] public class AssetReferenceGameObject : AssetReferenceT<GameObject> { public AssetReferenceGameObject(string guid) : base(guid) { } }
 }
