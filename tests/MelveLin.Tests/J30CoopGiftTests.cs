@@ -58,13 +58,14 @@ public class J30CoopGiftTests
         NetworkServer.StartHost();
         new GameObject("Lobby").AddComponent<NetworkLobbyManager>();
         NetworkServer.AddPlayerForConnection(NetworkServer.localConnection, ann.gameObject);
-        ann.gameObject.AddComponent<NetworkGamePlayer>().playerName = "Ann";
+        NetworkGamePlayer annNet = ann.gameObject.AddComponent<NetworkGamePlayer>();
+        annNet.playerName = "Ann"; annNet.scene = ScenePortalManager.ActiveSceneIndex;
         var bob = new Peer { Conn = NetworkServer.AddRemoteConnection(), Caps = caps };
         var body = new GameObject("Bob");
         bob.Player = body.AddComponent<Player>(); bob.Player.IsOwner = false;
         body.transform.position = ann.transform.position + new Vector3(1, 0, 0);
         NetworkServer.AddPlayerForConnection(bob.Conn, body);
-        bob.Net = body.AddComponent<NetworkGamePlayer>(); bob.Net.playerName = "Bob";
+        bob.Net = body.AddComponent<NetworkGamePlayer>(); bob.Net.playerName = "Bob"; bob.Net.scene = ScenePortalManager.ActiveSceneIndex;
         bob.Conn.RegisterPeerHandler<BedPacket>(p => bob.Got.Add(p));
         _bob = bob;
         Run(4);
@@ -147,6 +148,7 @@ public class J30CoopGiftTests
     [Fact]
     public void GiveGoldIsOfferedInASplitMoneyGameAndNotWhereMoneyIsShared()
     {
+        LobbySettings.SharedMoney = false;
         Peer bob = Coop(32 | 64 | 8 | 512 | 262144);
         try
         {
