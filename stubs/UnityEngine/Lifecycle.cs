@@ -267,7 +267,7 @@ namespace UnityEngine
             switch (v)
             {
                 case Object o: return map.TryGetValue(o, out Object n) ? n : o;
-                case Events.UnityEventBase ev: return ev.CopyPersistent<Events.UnityEventBase>();
+                case Events.UnityEventBase ev: return ev.CopyPersistent<Events.UnityEventBase>(map);
                 case Array a when !a.GetType().GetElementType().IsValueType:
                     var arr = (Array)a.Clone();
                     for (int i = 0; i < arr.Length; i++) arr.SetValue(Remap(arr.GetValue(i), map), i);

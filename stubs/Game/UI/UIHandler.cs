@@ -13,7 +13,7 @@ namespace Wish
     public enum UIMoveType { MoveItem, MoveStack, MoveHalf, QuickMove }
 
     // A window opened through UIHandler.OpenUI; told when it is closed.
-    public interface IExternalUIHandler { }
+    public interface IExternalUIHandler { internal void ExternalUIClosed() { } }
 
     public interface IInteractable
     {
@@ -138,9 +138,11 @@ namespace Wish
         public void CloseExternalUI(GameObject ui, bool closeInventory)
         {
             if (ui == null || ui != externalUI) return;
+            IExternalUIHandler handler = _externalHandler;
             externalUI = null;
             _externalHandler = null;
             ui.SetActive(false);
+            handler?.ExternalUIClosed();
             if (closeInventory && InventoryOpen) CloseInventory();
         }
 

@@ -15,7 +15,7 @@ namespace Wish
     }
 
     // A placed storage box: its items live in `sellingInventory` while loaded and in `meta` (ChestData bytes) in the save.
-    public class Chest : Decoration, IInteractable
+    public class Chest : Decoration, IInteractable, IExternalUIHandler
     {
         public Inventory sellingInventory;
         public Inventory playerInventory;
@@ -47,9 +47,56 @@ namespace Wish
                 ui.SetActive(false);
                 ui.transform.SetParent(transform, false);
             }
-            if (sellingInventory == null) sellingInventory = Inventory.CreateWithGrid<Inventory>(ui.transform, "ChestInventory", slots);
+            if (sellingInventory == null)
+            {
+                sellingInventory = Inventory.CreateWithGrid<Inventory>(ui.transform, "ChestInventory", slots);
+                BuildWindow();
+            }
             AddInventoryToChestManager();
             SetupIconEvent();
+        }
+
+        // The chest window as the prefab holds it: a framed panel with the slot grid (10 to a row) and a titled header,
+        // the header picture, and the transfer and sort buttons wired (as persistent calls) to the inventories.
+        private void BuildWindow()
+        {
+            var art = new Texture2D(267, 290);
+            Sprite Art(string name, float width, float height) { Sprite sprite = Sprite.Create(art, new Rect(0f, 0f, width, height), new Vector2(0.5f, 0.5f)); sprite.name = name; return sprite; }
+            RectTransform Part(Transform parent, string name, Vector2 size, Vector2 position)
+            {
+                var rect = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
+                rect.SetParent(parent, false); rect.sizeDelta = size; rect.anchoredPosition = position;
+                return rect;
+            }
+            var panel = (RectTransform)sellingInventory.transform;
+            panel.sizeDelta = new Vector2(267f, 290f);
+            panel.gameObject.AddComponent<UnityEngine.UI.Image>().sprite = Art("Chest frame", 267f, 290f);
+            var grid = (RectTransform)panel.Find("Grid");
+            grid.sizeDelta = new Vector2(240f, 22f * ((slots + 9) / 10));
+            grid.anchoredPosition = new Vector2(0f, -20f);
+            for (int i = 0; i < grid.childCount; i++)
+            {
+                var cell = (RectTransform)grid.GetChild(i);
+                cell.anchorMin = cell.anchorMax = new Vector2(0f, 1f);
+                cell.sizeDelta = new Vector2(22f, 22f);
+                cell.anchoredPosition = new Vector2(11f + 24f * (i % 10), -11f - 22f * (i / 10));
+            }
+            RectTransform title = Part(panel, "ExternalInventoryTitle", new Vector2(100f, 22f), new Vector2(0f, 130f));
+            title.gameObject.AddComponent<UnityEngine.UI.Image>().sprite = Art("Chest title", 100f, 22f);
+            var text = Part(title, "Title", new Vector2(100f, 22f), Vector2.zero).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+            text.font = ScriptableObject.CreateInstance<TMPro.TMP_FontAsset>();
+            text.text = "Chest";
+            Part(ui.transform, "ExternalInventoryImage", new Vector2(32f, 32f), new Vector2(0f, 170f)).gameObject.AddComponent<UnityEngine.UI.Image>();
+            var calls = ui.AddComponent<ChestWindowCalls>();
+            calls.chest = this;
+            RectTransform strip = Part(ui.transform, "TransferButtons", new Vector2(24f, 200f), new Vector2(150f, 0f));
+            void Button(Transform parent, string name, float y, UnityEngine.Events.UnityAction call)
+                => Part(parent, name, new Vector2(20f, 20f), new Vector2(0f, y)).gameObject.AddComponent<UnityEngine.UI.Button>().onClick.AddPersistentListener(call);
+            Button(strip, "TransferSimilarToChestButton", 45f, calls.TransferPlayerSimilarToOtherInventory);
+            Button(strip, "TransferSimilarToInventoryButton", 20f, calls.TransferSimilarToOtherInventorySimple);
+            Button(strip, "TransferAllToChestButton", -20f, calls.TransferPlayerAllToOtherInventory);
+            Button(strip, "TransferAllToInventoryButton", -45f, calls.TransferAllToOtherInventory);
+            Button(ui.transform, "SortChestButton", 130f, calls.Sort);
         }
 
         private void AddInventoryToChestManager()
@@ -85,7 +132,8 @@ namespace Wish
             data.inUse = true;
             if (playerInventory == null && Player.Instance != null) playerInventory = Player.Instance.PlayerInventory;
             LoadItems();
-            ui.SetActive(true);
+            if (UIHandler.Instance != null) UIHandler.Instance.OpenUI(ui, null, true, true, this);
+            else ui.SetActive(true);
             ItemIcon.PrimaryInventory = playerInventory;
             ItemIcon.ExternalInventory = sellingInventory;
             SendNewMeta(Serialize());
@@ -100,6 +148,7 @@ namespace Wish
             if (data != null) data.inUse = false;
             SaveMeta();
             ui.SetActive(false);
+            if (UIHandler.Instance != null && UIHandler.Instance.ExternalUI == ui) UIHandler.Instance.CloseExternalUI(ui, false);
             if (ItemIcon.ExternalInventory == sellingInventory) ItemIcon.ExternalInventory = null;
             SendNewMeta(meta);
         }
@@ -107,6 +156,9 @@ namespace Wish
         // Closes without the player's own close (the chest was taken away or the scene changed).
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void CancelInteract() => EndInteract(0);
+
+        // Closing the window ends the interaction.
+        void IExternalUIHandler.ExternalUIClosed() => EndInteract(0);
 
         public void Target() { }
         public void UnTarget() { }
@@ -149,6 +201,17 @@ namespace Wish
         }
 
         internal override void ReceiveMeta(byte[] bytes) => ReceiveNewMeta(bytes);
+    }
+
+    // What the chest window's buttons call: the player's and the chest's inventories, by the inventory methods' names.
+    internal sealed class ChestWindowCalls : MonoBehaviour
+    {
+        public Chest chest;
+        internal void TransferPlayerSimilarToOtherInventory() => chest.playerInventory?.TransferPlayerSimilarToOtherInventory(chest.sellingInventory);
+        internal void TransferSimilarToOtherInventorySimple() => chest.sellingInventory.TransferSimilarToOtherInventorySimple(chest.playerInventory);
+        internal void TransferPlayerAllToOtherInventory() => chest.playerInventory?.TransferPlayerAllToOtherInventory(chest.sellingInventory);
+        internal void TransferAllToOtherInventory() => chest.sellingInventory.TransferAllToOtherInventory(chest.playerInventory);
+        internal void Sort() => chest.sellingInventory.Sort();
     }
 
     public class AutoCollector : Chest { }

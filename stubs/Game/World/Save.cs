@@ -332,13 +332,12 @@ namespace Wish
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void WriteCharacterToFile(bool characterOnly) => SaveLoadingSystem.WriteCharacterToFile(CurrentSave, characterOnly);
 
-        // Reads the current save's file back in place of the one in memory.
+        // Starts the game from the loaded save (LoadCharacter): the active scene's decorations and the backpack.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void LoadGame()
         {
-            string name = string.IsNullOrEmpty(CurrentSave.fileName) ? SaveLoadingSystem.FileNameFor(CurrentSave.characterData) : CurrentSave.fileName;
-            GameSaveData loaded = SaveLoadingSystem.Read(Path.Combine(SaveLoadingSystem.Folder, name));
-            if (loaded != null) CurrentSave = loaded;
+            if (GameManager.Instance != null) GameManager.Instance.LoadSceneDecorations(ScenePortalManager.ActiveSceneIndex);
+            LoadPlayerInventory();
         }
 
         // Makes the saved character with this index the current one.

@@ -35,11 +35,13 @@ namespace UnityEngine.Events
             m_Persistent.CopyTo(all, 0); m_Runtime.CopyTo(all, m_Persistent.Count);
             return all;
         }
-        // A copy as Instantiate makes it: persistent calls are kept, runtime listeners are not.
-        internal T CopyPersistent<T>() where T : UnityEventBase
+        // A copy as Instantiate makes it: persistent calls are kept, runtime listeners are not; a call on an object
+        // of the copied hierarchy (in `map`) calls that object's copy.
+        internal T CopyPersistent<T>(Dictionary<Object, Object> map = null) where T : UnityEventBase
         {
             var copy = (T)Activator.CreateInstance(GetType(), true);
-            copy.m_Persistent.AddRange(m_Persistent);
+            foreach (Delegate d in m_Persistent)
+                copy.m_Persistent.Add(map != null && d.Target is Object o && map.TryGetValue(o, out Object n) ? Delegate.CreateDelegate(d.GetType(), n, d.Method) : d);
             return copy;
         }
         public override string ToString() => base.ToString() + " " + GetType().FullName;

@@ -1,0 +1,105 @@
+using System;
+using System.Linq;
+using MelveLin;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Wish;
+using Xunit;
+using Button = UnityEngine.UI.Button;
+
+namespace MelveLin.Tests;
+
+// J13-J17: chest tabs, chest search, affinity routing, crafting from tabs and the recovery copy.
+public class J13ChestTabsTests
+{
+    const int Ore = 2001, Wood = 2002;
+
+    // The start, a player with a backpack beside a placed chest, and two items the database knows.
+    static Chest PlacedChest()
+    {
+        PluginStartTests.Start();
+        var player = Player.Instance;
+        Inventory.CreateWithGrid<PlayerInventory>(player.transform, "Backpack", 65);
+        player.gameObject.AddComponent<PlayerInteractions>();
+        Item(Ore, "Copper Ore", ItemCategory.Resource);
+        Item(Wood, "Oak Log", ItemCategory.Resource);
+        var prefab = new GameObject("Chest prefab").AddComponent<Chest>();
+        prefab.id = 1000;
+        GameManager.RegisterDecorationPrefab(1000, prefab);
+        var chest = (Chest)GameManager.Instance.SetDecorationSubTile(new Vector3Int(12, 12, 0), prefab, 0, out _);
+        player.Interactions.AddInteractable(chest);
+        for (int i = 0; i < 3; i++) StandIn.Step();
+        // The settings window may open at the start; it takes the navigation keys while open.
+        if (RuntimeHost.GetSettings(null).MenuWasOpen) Press(KeyCode.Insert);
+        return chest;
+    }
+
+    static void Item(int id, string name, ItemCategory category)
+    {
+        var data = ScriptableObject.CreateInstance<ItemData>();
+        data.id = id; data.name = name; data.category = category;
+        PSS.Database.Register(data);
+    }
+
+    static void Press(KeyCode key) { StandIn.SetKey(key, true); StandIn.Step(); StandIn.SetKey(key, false); StandIn.Step(); }
+
+    static T Part<T>(Component root, string name) where T : Component =>
+        root.GetComponentsInChildren<T>(true).Last(part => part.name == name);
+
+    static void Click(Component target)
+    {
+        var click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+        foreach (var handler in target.GetComponents<IPointerClickHandler>()) handler.OnPointerClick(click);
+        StandIn.Step();
+    }
+
+    static void Type(Component field, string text) { Click(field); StandIn.TypeText(text); StandIn.Step(); }
+
+    [Fact]
+    public void J13TabsAreAddedSetUpAndKeepTheirItemsThroughASaveAndLoad()
+    {
+        var chest = PlacedChest();
+        var backpack = Player.Instance.PlayerInventory;
+        backpack.AddItemToSpecificSlot(new NormalItem(Wood), 3, 12);
+        backpack.AddItemToSpecificSlot(new NormalItem(Ore), 7, 13);
+        Press(KeyCode.F);
+        var tabs = chest.GetComponentsInChildren<StashTabButton>(true);
+        Assert.Equal(4, tabs.Count(tab => tab.gameObject.activeSelf));
+
+        // "+" adds a fifth tab and opens its settings: name, colour, expanded grid, sort by name, auto-sort.
+        Click(Part<Button>(chest, "+"));
+        Assert.Equal(5, tabs.Count(tab => tab.gameObject.activeSelf));
+        var editor = Part<RectTransform>(chest, "Stash tab settings");
+        Assert.True(editor.gameObject.activeSelf);
+        Type(Part<PropertyNameField>(editor, "Tab name"), "\b\b\b\b\bOres\n");
+        Click(editor.GetComponentsInChildren<Button>(true).Where(b => b.name == "").ElementAt(1));
+        Click(Part<Toggle>(editor, "Use Expanded Chest"));
+        Click(editor.GetComponentsInChildren<Button>(true).Single(b => b.GetComponentInChildren<TMPro.TMP_Text>(true).text.EndsWith("▾")));
+        Click(Part<Button>(editor, "Name (A–Z)"));
+        Click(Part<Toggle>(editor, "Auto Sort"));
+        Click(Part<Button>(editor, "Save"));
+        Assert.False(editor.gameObject.activeSelf);
+        Assert.Equal("Ores", tabs[4].GetComponentInChildren<TMPro.TMP_Text>().text);
+        Assert.Equal("RGBA(0.795, 0.224, 0.189, 1.000)", Part<Image>(tabs[4], "Tab face").color.ToString()); // red, lit as the shown tab
+
+        // The backpack goes into the shown tab, sorted by name, and stays there through closing, saving and loading.
+        Click(Part<Button>(chest, "TransferAllToChestButton"));
+        var page = ItemIcon.ExternalInventory;
+        Assert.Equal(new[] { Ore, Wood }, page.Items.Take(2).Select(slot => slot.id));
+        Assert.Equal(180, page.Items.Count);
+        Assert.Equal(0, backpack.GetAmount(Ore) + chest.sellingInventory.GetAmount(Ore));
+        Press(KeyCode.Escape);
+        Assert.Null(UIHandler.Instance.ExternalUI);
+        GameSave.Instance.SaveGame();
+        GameSave.Instance.LoadCharacter(0);
+        GameSave.Instance.LoadGame();
+        chest = (Chest)GameManager.Instance.GetObjectSubTile(new Vector3Int(12, 12, 0));
+        Player.Instance.Interactions.AddInteractable(chest);
+        Press(KeyCode.F);
+        tabs = chest.GetComponentsInChildren<StashTabButton>(true);
+        Assert.Equal("Ores", tabs[4].GetComponentInChildren<TMPro.TMP_Text>().text);
+        Click(tabs[4]);
+        Assert.Equal(new[] { 7, 3 }, ItemIcon.ExternalInventory.Items.Take(2).Select(slot => slot.amount));
+    }
+}
