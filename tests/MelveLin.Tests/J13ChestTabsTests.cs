@@ -102,4 +102,55 @@ public class J13ChestTabsTests
         Click(tabs[4]);
         Assert.Equal(new[] { 7, 3 }, ItemIcon.ExternalInventory.Items.Take(2).Select(slot => slot.amount));
     }
+
+    // The picture of the stack in slot `index` of the shown tab is dimmed when its alpha is below one.
+    static bool Dimmed(int index) =>
+        ItemIcon.ExternalInventory.Items[index].slot.GetComponentInChildren<ItemIcon>().transform.Find("Image").GetComponent<Image>().color.a < 1f;
+
+    [Fact]
+    public void J14SearchDimsWhatDoesNotMatchMarksTabsWithMatchesAndIsRemembered()
+    {
+        var chest = PlacedChest();
+        var backpack = Player.Instance.PlayerInventory;
+        backpack.AddItemToSpecificSlot(new NormalItem(Wood), 3, 12);
+        Press(KeyCode.F);
+        Click(Part<Button>(chest, "TransferAllToChestButton"));
+        var tabs = chest.GetComponentsInChildren<StashTabButton>(true);
+        Click(tabs[1]);
+        backpack.AddItemToSpecificSlot(new NormalItem(Ore), 7, 12);
+        Click(Part<Button>(chest, "TransferAllToChestButton"));
+        Click(tabs[0]);
+
+        var search = Part<StashSearchInput>(chest, "Search items");
+        string Face(int tab) => Part<Image>(tabs[tab], "Tab face").color.ToString();
+        string grey = ((Color)new Color32(86, 86, 86, 255)).ToString();
+        Type(search, "ore");
+        Assert.True(Dimmed(0));
+        Assert.Equal(grey, Face(0));
+        Assert.NotEqual(grey, Face(1));
+        foreach (string query in new[] { "!ore", "\"oak log\"", "/^oak/", "\"affinity: Woods\"" })
+        {
+            Type(search, new string('\b', search.text.Length) + query);
+            Assert.False(Dimmed(0), query);
+            Assert.Equal(grey, Face(1));
+        }
+
+        // A bad query shows what is wrong and dims nothing.
+        Type(search, new string('\b', search.text.Length) + "\"oak");
+        var issue = search.transform.Find("Label").GetComponent<TMPro.TMP_Text>();
+        Assert.Equal("Close the quoted search term.", issue.text);
+        Assert.True(issue.gameObject.activeSelf);
+        Type(search, "\b\b\b\b/[/");
+        Assert.Equal("Invalid search pattern.", issue.text);
+        Assert.False(Dimmed(0));
+        Assert.NotEqual(grey, Face(1));
+
+        // The text is remembered when the chest is opened again.
+        Type(search, "\b\b\bore\n");
+        Press(KeyCode.Escape);
+        Assert.Null(UIHandler.Instance.ExternalUI);
+        Press(KeyCode.F);
+        Assert.Equal("ore", Part<StashSearchInput>(chest, "Search items").text);
+        Assert.True(Dimmed(0));
+    }
 }

@@ -239,6 +239,7 @@ public class J23BarnFlooringTests
         Assert.Equal("MelveLin.BarnFloor", floor.sprite.name);
 
         GameSave.Instance.SaveGame();
+        GameSave.Instance.LoadCharacter(0);
         GameSave.Instance.LoadGame();
         StandIn.Step();
         Assert.Same(barnFloor, floor.sprite);

@@ -77,6 +77,19 @@ namespace Wish
         public bool Dragging { get; private set; }
         public Inventory inventory => _inventory;
 
+        // An icon made without the prefab gets the prefab's two pictures: the rarity backdrop and the item's image.
+        private void Awake()
+        {
+            if (_rarityBackground == null) _rarityBackground = Picture("Rarity");
+            if (_image == null) _image = Picture("Image");
+        }
+        private Image Picture(string name)
+        {
+            var picture = new GameObject(name, typeof(RectTransform));
+            picture.transform.SetParent(transform, false);
+            return picture.AddComponent<Image>();
+        }
+
         // The item's definition, from the database once it is loaded there.
         public ItemData itemData
         {
