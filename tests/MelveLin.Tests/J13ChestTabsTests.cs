@@ -40,6 +40,7 @@ public class J13ChestTabsTests
         var data = ScriptableObject.CreateInstance<ItemData>();
         data.id = id; data.name = name; data.category = category;
         PSS.Database.Register(data);
+        ItemInfoDatabase.Instance.allItemSellInfos[id] = new ItemSellInfo { name = name, stackSize = 999 };
     }
 
     static void Press(KeyCode key) { StandIn.SetKey(key, true); StandIn.Step(); StandIn.SetKey(key, false); StandIn.Step(); }
@@ -152,5 +153,78 @@ public class J13ChestTabsTests
         Press(KeyCode.F);
         Assert.Equal("ore", Part<StashSearchInput>(chest, "Search items").text);
         Assert.True(Dimmed(0));
+    }
+
+    // Opens the tab's settings, picks the affinity and saves.
+    static void GiveAffinity(Chest chest, int tab, string affinity)
+    {
+        Click(chest.GetComponentsInChildren<StashTabButton>(true)[tab]);
+        Click(Part<Button>(chest, "Tab Settings"));
+        var editor = Part<RectTransform>(chest, "Stash tab settings");
+        Click(Part<Button>(editor, "None"));
+        Click(Part<Toggle>(editor, affinity));
+        Click(Part<Button>(editor, "Done"));
+        Click(Part<Button>(editor, "Save"));
+    }
+
+    static void ShiftClick(Inventory inventory, int slot)
+    {
+        StandIn.SetKey(KeyCode.LeftShift, true);
+        StandIn.Step();
+        inventory.Items[slot].slot.GetComponentInChildren<ItemIcon>().OnPointerDown(new PointerEventData(EventSystem.current));
+        StandIn.SetKey(KeyCode.LeftShift, false);
+        StandIn.Step();
+    }
+
+    [Fact]
+    public void J15AffinityTabTakesMatchingItemsOnQuickMoveAndSameAndCollectorOverflow()
+    {
+        var chest = PlacedChest();
+        var backpack = Player.Instance.PlayerInventory;
+        backpack.AddItemToSpecificSlot(new NormalItem(Ore), 7, 12);
+        backpack.AddItemToSpecificSlot(new NormalItem(Ore), 2, 13);
+        backpack.AddItemToSpecificSlot(new NormalItem(Wood), 3, 14);
+        Press(KeyCode.F);
+        GiveAffinity(chest, 1, "Ores");
+        Click(chest.GetComponentsInChildren<StashTabButton>(true)[0]);
+
+        // Quick-move sends ore to the Ores tab while the first tab is shown; wood, with no tab of its own, to the shown tab.
+        ShiftClick(backpack, 12);
+        ShiftClick(backpack, 14);
+        Assert.Equal(2, backpack.GetAmount(Ore));
+        Assert.Equal(0, chest.sellingInventory.GetAmount(Ore));
+        Assert.Equal(3, chest.sellingInventory.GetAmount(Wood));
+        // SAME moves the rest of the ore to its tab, merged into the stack there, and more wood onto the shown stack.
+        backpack.AddItemToSpecificSlot(new NormalItem(Wood), 1, 15);
+        Click(Part<Button>(chest, "TransferSimilarToChestButton"));
+        Assert.Equal(0, backpack.GetAmount(Ore) + backpack.GetAmount(Wood));
+        Assert.Equal(4, chest.sellingInventory.Items[0].amount);
+        Click(chest.GetComponentsInChildren<StashTabButton>(true)[1]);
+        Assert.Equal(new[] { 9, 0 }, ItemIcon.ExternalInventory.Items.Take(2).Select(slot => slot.amount));
+        Press(KeyCode.Escape);
+
+        // A full Automatic Collector puts the ore it cannot hold into its Ores tab overnight.
+        var prefab = new GameObject("Collector prefab").AddComponent<AutoCollector>();
+        prefab.id = 10598;
+        GameManager.RegisterDecorationPrefab(10598, prefab);
+        var collector = (Chest)GameManager.Instance.SetDecorationSubTile(new Vector3Int(30, 30, 0), prefab, 0, out _);
+        Player.Instance.Interactions.AddInteractable(collector);
+        Player.Instance.Interactions.RemoveInteractable(chest);
+        ItemInfoDatabase.Instance.allItemSellInfos[Ore].stackSize = 10;
+        Press(KeyCode.F);
+        GiveAffinity(collector, 2, "Ores");
+        Press(KeyCode.Escape);
+        new GameObject("Updater").AddComponent<DecorationUpdater>();
+        DecorationUpdater.AddProduce(ScenePortalManager.ActiveSceneIndex, new NormalItem(Ore), 305);
+        DayCycle.Instance.EndDay();
+        StandIn.Step();
+        // Morning: the scene is built again from the save.
+        GameManager.Instance.LoadSceneDecorations(ScenePortalManager.ActiveSceneIndex);
+        collector = (Chest)GameManager.Instance.GetObjectSubTile(new Vector3Int(30, 30, 0));
+        Player.Instance.Interactions.AddInteractable(collector);
+        Press(KeyCode.F);
+        Assert.Equal(300, collector.sellingInventory.GetAmount(Ore));
+        Click(collector.GetComponentsInChildren<StashTabButton>(true)[2]);
+        Assert.Equal(5, ItemIcon.ExternalInventory.GetAmount(Ore));
     }
 }

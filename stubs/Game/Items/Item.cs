@@ -53,6 +53,10 @@ namespace Wish
             return MemoryPackSerializer.Serialize<Item>(this).AsSpan().SequenceEqual(MemoryPackSerializer.Serialize<Item>(other));
         }
 
+        // Equal when of the same kind and id; the rest of the saved state may differ (EquivalentItem compares it all).
+        public override bool Equals(object obj) => obj is Item other && other.GetType() == GetType() && other.id == id;
+        public override int GetHashCode() => HashCode.Combine(GetType(), id);
+
         public virtual int SellPrice(int amount) => Price(i => i.sellPrice, amount);
         public virtual int OrbSellPrice(int amount) => Price(i => i.orbSellPrice, amount);
         public virtual int TicketSellPrice(int amount) => Price(i => i.ticketSellPrice, amount);

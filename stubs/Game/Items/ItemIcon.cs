@@ -272,7 +272,9 @@ namespace Wish
 
         public void OnPointerEnter(PointerEventData eventData) { _pointerHovering = true; if (slot != null) Slot.Hovered = slot; }
         public void OnPointerExit(PointerEventData eventData) { _pointerHovering = false; Deselect(); }
-        public void OnPointerDown(PointerEventData eventData) => ClickIcon(UIMoveType.MoveItem);
+        // A click picks up or puts down; with Shift held a left click quick-moves the stack.
+        public void OnPointerDown(PointerEventData eventData) =>
+            ClickIcon(eventData.button == PointerEventData.InputButton.Left && (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift)) ? UIMoveType.QuickMove : UIMoveType.MoveItem);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Deselect() { addItemTimer = 0f; addMultiplier = 1f; }

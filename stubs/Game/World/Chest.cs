@@ -131,9 +131,10 @@ namespace Wish
             interacting = true;
             data.inUse = true;
             if (playerInventory == null && Player.Instance != null) playerInventory = Player.Instance.PlayerInventory;
-            LoadItems();
+            // The window opens first: its inventory sets up its slots when it first becomes active.
             if (UIHandler.Instance != null) UIHandler.Instance.OpenUI(ui, null, true, true, this);
             else ui.SetActive(true);
+            LoadItems();
             ItemIcon.PrimaryInventory = playerInventory;
             ItemIcon.ExternalInventory = sellingInventory;
             SendNewMeta(Serialize());

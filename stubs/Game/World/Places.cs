@@ -323,27 +323,28 @@ namespace Wish
         }
 
         // Adds to the collector's stacks (up to the stack size), then to its empty slots; what does not fit is lost.
+        // The amount asked for stays as given (what is left is counted apart), as hooks on this method read it.
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void AddItem(Item item, ItemSellInfo info, int amount)
         {
             if (autoCollectorData == null || item == null || amount <= 0) return;
-            int stack = info != null && info.stackSize > 0 ? info.stackSize : 999;
+            int stack = info != null && info.stackSize > 0 ? info.stackSize : 999, left = amount;
             foreach (InventoryItemData slot in autoCollectorData.items.Values)
             {
-                if (amount <= 0) return;
+                if (left <= 0) return;
                 if (slot.Amount <= 0 || slot.Item == null || !slot.Item.EquivalentItem(item)) continue;
-                int add = Math.Min(stack - slot.Amount, amount);
-                if (add > 0) { slot.Amount += add; amount -= add; }
+                int add = Math.Min(stack - slot.Amount, left);
+                if (add > 0) { slot.Amount += add; left -= add; }
             }
             var keys = new List<short>(autoCollectorData.items.Keys); keys.Sort();
             foreach (short key in keys)
             {
-                if (amount <= 0) return;
+                if (left <= 0) return;
                 InventoryItemData slot = autoCollectorData.items[key];
                 if (slot.Amount > 0 && slot.Item != null && slot.Item.ID() != 0) continue;
-                int add = Math.Min(stack, amount);
+                int add = Math.Min(stack, left);
                 autoCollectorData.items[key] = new InventoryItemData { Item = item.DeepCloneItem(), Amount = add };
-                amount -= add;
+                left -= add;
             }
         }
     }
