@@ -227,4 +227,36 @@ public class J13ChestTabsTests
         Click(collector.GetComponentsInChildren<StashTabButton>(true)[2]);
         Assert.Equal(5, ItemIcon.ExternalInventory.GetAmount(Ore));
     }
+
+    [Fact]
+    public void J16CraftingCountsAndTakesItemsInATabOnlyWhenItsToggleAllowsIt()
+    {
+        var chest = PlacedChest();
+        Player.Instance.PlayerInventory.AddItemToSpecificSlot(new NormalItem(Ore), 5, 12);
+        Press(KeyCode.F);
+        Click(chest.GetComponentsInChildren<StashTabButton>(true)[1]);
+        Click(Part<Button>(chest, "TransferAllToChestButton"));
+        Press(KeyCode.Escape);
+        var prefab = new GameObject("Table prefab").AddComponent<CraftingTable>();
+        prefab.id = 1500;
+        var table = (CraftingTable)GameManager.Instance.SetDecorationSubTile(new Vector3Int(18, 12, 0), prefab, 0, out _);
+        var recipe = ScriptableObject.CreateInstance<Recipe>();
+        recipe.Input.Add(new SerializedItemDataAmount { id = Ore, amount = 3 });
+        recipe.output2 = new SerializedItemDataAmount { id = Wood, amount = 1 };
+        // An extra tab's "Use for crafting" starts off: its ore is not counted.
+        Assert.False(table.CanCraft(recipe, 1));
+
+        Press(KeyCode.F);
+        Click(chest.GetComponentsInChildren<StashTabButton>(true)[1]);
+        Click(Part<Button>(chest, "Tab Settings"));
+        Click(Part<Toggle>(chest, "Use for crafting"));
+        Click(Part<Button>(chest, "Save"));
+        Press(KeyCode.Escape);
+        Assert.True(table.CanCraft(recipe, 1));
+        table.Craft(recipe, 1);
+        Assert.Equal(1, recipe.timesCrafted);
+        Press(KeyCode.F);
+        Click(chest.GetComponentsInChildren<StashTabButton>(true)[1]);
+        Assert.Equal(2, ItemIcon.ExternalInventory.GetAmount(Ore));
+    }
 }
