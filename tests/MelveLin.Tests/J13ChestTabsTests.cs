@@ -259,4 +259,44 @@ public class J13ChestTabsTests
         Click(chest.GetComponentsInChildren<StashTabButton>(true)[1]);
         Assert.Equal(2, ItemIcon.ExternalInventory.GetAmount(Ore));
     }
+
+    // Loads the save from disk as the game does, and opens the chest's second tab.
+    static Inventory LoadAndOpenSecondTab()
+    {
+        GameSave.Instance.LoadCharacter(0);
+        GameSave.Instance.LoadGame();
+        var chest = (Chest)GameManager.Instance.GetObjectSubTile(new Vector3Int(12, 12, 0));
+        Player.Instance.Interactions.AddInteractable(chest);
+        Press(KeyCode.F);
+        Click(chest.GetComponentsInChildren<StashTabButton>(true)[1]);
+        var page = ItemIcon.ExternalInventory;
+        Press(KeyCode.Escape);
+        return page;
+    }
+
+    [Fact]
+    public void J17ASaveLosingItsTabRecordsGetsThemBackFromTheRecoveryCopyWhoseReceiptMatches()
+    {
+        var chest = PlacedChest();
+        Player.Instance.PlayerInventory.AddItemToSpecificSlot(new NormalItem(Ore), 5, 12);
+        Press(KeyCode.F);
+        Click(chest.GetComponentsInChildren<StashTabButton>(true)[1]);
+        Click(Part<Button>(chest, "TransferAllToChestButton"));
+        Press(KeyCode.Escape);
+        GameSave.Instance.SaveGame();
+        string copy = System.IO.Directory.GetFiles(System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "MelveLin", "chest-tabs-recovery"), "*.stash", System.IO.SearchOption.AllDirectories).Single();
+        byte[] staged = System.IO.File.ReadAllBytes(copy);
+
+        // The save on disk loses the chest's tab record.
+        string file = System.IO.Path.Combine(SaveLoadingSystem.Folder, "Host.save");
+        var save = SaveLoadingSystem.Read(file);
+        Assert.True(save.worldData.Progress.Remove(Utilities.GetStableHashCode(StashTabsData.Key(AutomationNative.Anchor(chest)))));
+        System.IO.File.WriteAllBytes(file, MemoryPack.MemoryPackSerializer.Serialize(save));
+
+        // A copy that does not match its receipt is not replayed.
+        System.IO.File.WriteAllBytes(copy, staged.Concat(new byte[] { 0 }).ToArray());
+        Assert.Equal(0, LoadAndOpenSecondTab().GetAmount(Ore));
+        System.IO.File.WriteAllBytes(copy, staged);
+        Assert.Equal(5, LoadAndOpenSecondTab().GetAmount(Ore));
+    }
 }

@@ -180,7 +180,12 @@ namespace Wish
         public void SaveMeta()
         {
             if (data == null) data = new ChestData();
-            if (sellingInventory != null) data.items = sellingInventory.SaveInventory();
+            // The data lists every slot; an empty one holds item 0.
+            if (sellingInventory != null)
+            {
+                data.items = new Dictionary<short, InventoryItemData>();
+                foreach (SlotItemData slot in sellingInventory.Items) data.items[(short)slot.slotNumber] = new InventoryItemData { Item = slot.item, Amount = slot.amount };
+            }
             meta = Serialize();
         }
 
