@@ -299,4 +299,70 @@ public class J13ChestTabsTests
         System.IO.File.WriteAllBytes(copy, staged);
         Assert.Equal(5, LoadAndOpenSecondTab().GetAmount(Ore));
     }
+
+    [Fact]
+    public void TabsStopAtEightAndOnlyAnEmptyExtraTabCanBeDeleted()
+    {
+        var chest = PlacedChest();
+        Player.Instance.PlayerInventory.AddItemToSpecificSlot(new NormalItem(Ore), 5, 12);
+        Press(KeyCode.F);
+        var add = Part<Button>(chest, "+");
+        for (int i = 0; i < 5; i++) Click(add);
+        var tabs = chest.GetComponentsInChildren<StashTabButton>(true);
+        Assert.Equal(8, tabs.Count(tab => tab.gameObject.activeSelf));
+        Assert.False(add.interactable);
+
+        // The shown (eighth) tab holds ore: it cannot be deleted and says why.
+        Click(Part<Button>(chest, "TransferAllToChestButton"));
+        Click(Part<Button>(chest, "Tab Settings"));
+        var delete = Part<Button>(chest, "Delete Tab");
+        Assert.False(delete.interactable);
+        Assert.Contains("Empty this tab to delete it", Part<RectTransform>(chest, "Stash tab settings").GetComponentsInChildren<TMPro.TMP_Text>(true).Select(label => label.text));
+        Click(Part<Button>(chest, "Cancel"));
+        Click(tabs[6]);
+        Click(Part<Button>(chest, "Tab Settings"));
+        Click(delete);
+        Assert.Equal(7, tabs.Count(tab => tab.gameObject.activeSelf));
+        Click(tabs[6]); // the ore tab moved down into the freed place
+        Assert.Equal(5, ItemIcon.ExternalInventory.GetAmount(Ore));
+    }
+
+    [Fact]
+    public void TabRecordsKeepTheirSettingsAndRefuseBadEdits()
+    {
+        var data = StashTabsData.Decode("", 30);
+        Assert.Equal(4, data.Tabs.Count);
+        Assert.False(data.DeleteEmpty(0));
+        data.Edit(1, "  Ores ", 3, StashAffinity.Ores);
+        data.Tabs[1].Sort = StashSort.RarityDescending;
+        data.Tabs[1].Items[4] = new InventoryItemData { Item = new NormalItem(Ore), Amount = 6 };
+        Assert.False(data.DeleteEmpty(1));
+        Assert.Throws<ArgumentException>(() => data.Edit(2, "two\nlines", 0, StashAffinity.None));
+
+        var read = StashTabsData.Decode(data.Encode(30), 30);
+        Assert.Equal(("Ores", 3, StashAffinity.Ores, StashSort.RarityDescending, 6), (read.Tabs[1].Name, read.Tabs[1].Color, read.Tabs[1].Affinities, read.Tabs[1].Sort, read.Tabs[1].Items[4].Amount));
+        Assert.Equal(1, read.AffinityIndex(StashAffinity.Ores));
+        Assert.True(StashTabsData.TryAnchor(StashTabsData.Key(new AutomationAnchor { Scene = 2, X = 5, Y = 6, Z = -1, Item = 1000 }), out var at));
+        Assert.Equal(-1, at.Z);
+        Assert.False(StashTabsData.LooksLikeRecord("2AAAA"));
+    }
+
+    [Fact]
+    public void StackTransferTopsUpEqualStacksBeforeFillingEmptySlots()
+    {
+        var target = new System.Collections.Generic.Dictionary<short, InventoryItemData>
+        {
+            [1] = new InventoryItemData { Item = new NormalItem(Ore), Amount = 8 },
+            [2] = new InventoryItemData { Item = new NormalItem(Wood), Amount = 1 },
+        };
+        var plan = StashStackTransfer.Plan(new NormalItem(Ore), 15, 10, 4, target, out int moved);
+        Assert.Equal(15, moved);
+        Assert.Equal(new short[] { 1, 0, 3 }, plan.Keys);
+        Assert.Equal(new[] { 10, 10, 3 }, plan.Values.Select(stack => stack.Amount));
+        StashStackTransfer.Plan(new NormalItem(Ore), 50, 10, 4, target, out moved);
+        Assert.Equal(22, moved);
+        Assert.Equal(1, StashStackTransfer.Destination(new NormalItem(Wood), 1, 0, target.Values));
+        Assert.Equal(0, StashStackTransfer.Destination(new NormalItem(Wood), -1, 0, target.Values));
+        Assert.Equal(-1, StashStackTransfer.Destination(new NormalItem(Ore + 5), -1, 0, target.Values));
+    }
 }
