@@ -37,7 +37,7 @@ namespace Wish
         public bool LeftBed;
         public bool CompleteOvernight;
         public bool Sleeping;
-        public bool ReadyToSleep;
+        public bool ReadyToSleep = true;
         public bool PassedOut { get; private set; }
         public bool Dying;
         public bool Grounded = true;
@@ -56,7 +56,7 @@ namespace Wish
 
         public bool pause => _pauseObjects.Count > 0;
         public bool Mounted => mount != null;
-        public bool CanUseUseItem => !pause && !Sleeping && !Dying && !PassedOut;
+        public bool CanUseUseItem => !Sleeping && !Dying && !PassedOut;
         public Vector2 ExactPosition => transform.position;
         public Vector3 GraphicsPosition => Graphics != null ? Graphics.position : transform.position;
         public bool PetGraphicsHidden => _petGraphicsHidden;
@@ -99,7 +99,7 @@ namespace Wish
         // The held item gets the use buttons: UseTool1 is its primary use, Tool2 its secondary.
         void UseHeldItem()
         {
-            if (UseItem == null || !CanUseUseItem || !PlayerInput.AllowInput) return;
+            if (UseItem == null || pause || !CanUseUseItem || !PlayerInput.AllowInput) return;
             if (PlayerInput.GetButtonDown(Button.UseTool1, false)) UseItem.UseDown1();
             if (PlayerInput.GetButton(Button.UseTool1, false)) UseItem.Use1();
             if (PlayerInput.GetButtonUp(Button.UseTool1, false)) UseItem.UseUp1();
@@ -187,6 +187,8 @@ namespace Wish
         {
             Sleeping = true;
             CompleteOvernight = false;
+            // In co-op the night falls once every player sleeps.
+            if (GameManager.Multiplayer && System.Array.Exists(FindObjectsOfType<Player>(), p => !p.Sleeping)) return;
             DayCycle day = DayCycle.Instance;
             if (day != null && !day.TransitioningDays) day.EndDay();
             if (UIHandler.Instance != null) UIHandler.Instance.ShowOvernightUI();
@@ -203,7 +205,6 @@ namespace Wish
         public void FinishSleeping()
         {
             Sleeping = false;
-            ReadyToSleep = false;
             PassedOut = false;
             EyesClosed = false;
             CompleteOvernight = true;

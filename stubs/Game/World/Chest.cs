@@ -52,6 +52,8 @@ namespace Wish
                 sellingInventory = Inventory.CreateWithGrid<Inventory>(ui.transform, "ChestInventory", slots);
                 BuildWindow();
             }
+            // A copy's inventory sits under the hidden UI, so the chest sets up its slots as for the original.
+            else if (sellingInventory.Items.Count == 0) sellingInventory.SetUpInventoryData();
             AddInventoryToChestManager();
             SetupIconEvent();
         }
@@ -149,7 +151,7 @@ namespace Wish
             if (data != null) data.inUse = false;
             SaveMeta();
             ui.SetActive(false);
-            if (UIHandler.Instance != null && UIHandler.Instance.ExternalUI == ui) UIHandler.Instance.CloseExternalUI(ui, false);
+            if (UIHandler.Instance != null && UIHandler.Instance.ExternalUI == ui) UIHandler.Instance.CloseExternalUI(ui, true);
             if (ItemIcon.ExternalInventory == sellingInventory) ItemIcon.ExternalInventory = null;
             SendNewMeta(meta);
         }
