@@ -80,7 +80,7 @@ public class J03PerformanceCaptureTests
         try
         {
             CtrlF10();
-            RunFor(1.2);
+            RunFor(1.5);
             // The player walks through a portal into town.
             ScenePortalManager.Instance.ChangeScene(Vector2.zero, "Town10", null, null, null);
             Assert.Contains("Stop reason: scene transition", Report());
