@@ -77,6 +77,19 @@ namespace Wish
         public bool Dragging { get; private set; }
         public Inventory inventory => _inventory;
 
+        // An icon made without the prefab gets the prefab's two pictures: the rarity backdrop and the item's image.
+        private void Awake()
+        {
+            if (_rarityBackground == null) _rarityBackground = Picture("Rarity");
+            if (_image == null) _image = Picture("Image");
+        }
+        private Image Picture(string name)
+        {
+            var picture = new GameObject(name, typeof(RectTransform));
+            picture.transform.SetParent(transform, false);
+            return picture.AddComponent<Image>();
+        }
+
         // The item's definition, from the database once it is loaded there.
         public ItemData itemData
         {
@@ -259,7 +272,9 @@ namespace Wish
 
         public void OnPointerEnter(PointerEventData eventData) { _pointerHovering = true; if (slot != null) Slot.Hovered = slot; }
         public void OnPointerExit(PointerEventData eventData) { _pointerHovering = false; Deselect(); }
-        public void OnPointerDown(PointerEventData eventData) => ClickIcon(UIMoveType.MoveItem);
+        // A click picks up or puts down; with Shift held a left click quick-moves the stack.
+        public void OnPointerDown(PointerEventData eventData) =>
+            ClickIcon(eventData.button == PointerEventData.InputButton.Left && (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift)) ? UIMoveType.QuickMove : UIMoveType.MoveItem);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Deselect() { addItemTimer = 0f; addMultiplier = 1f; }
