@@ -15,7 +15,7 @@ namespace MelveLin.Tests;
 public class J30CoopGiftTests
 {
     // Bob: a second player on a remote connection whose plug-in greets the host and keeps saying hello.
-    sealed class Peer
+    internal sealed class Peer
     {
         internal NetworkConnectionToClient Conn;
         internal Player Player;
@@ -42,10 +42,10 @@ public class J30CoopGiftTests
     }
 
     static Peer _bob;
-    static void Run(float seconds) { for (int i = 0; i < seconds * 60; i++) { _bob?.Hello(); StandIn.Step(); } }
+    internal static void Run(float seconds) { for (int i = 0; i < seconds * 60; i++) { _bob?.Hello(); StandIn.Step(); } }
 
-    // Ann hosts; Bob joins and stands next to her.
-    static Peer Coop(int caps = 32 | 64 | 8 | 512)
+    // Ann hosts; Bob joins and stands next to her (or further off).
+    internal static Peer Coop(int caps = 32 | 64 | 8 | 512, float bobDistance = 1)
     {
         PluginStartTests.Start();
         Player ann = Player.Instance;
@@ -63,7 +63,7 @@ public class J30CoopGiftTests
         var bob = new Peer { Conn = NetworkServer.AddRemoteConnection(), Caps = caps };
         var body = new GameObject("Bob");
         bob.Player = body.AddComponent<Player>(); bob.Player.IsOwner = false;
-        body.transform.position = ann.transform.position + new Vector3(1, 0, 0);
+        body.transform.position = ann.transform.position + new Vector3(bobDistance, 0, 0);
         NetworkServer.AddPlayerForConnection(bob.Conn, body);
         bob.Net = body.AddComponent<NetworkGamePlayer>(); bob.Net.playerName = "Bob"; bob.Net.scene = ScenePortalManager.ActiveSceneIndex;
         bob.Conn.RegisterPeerHandler<BedPacket>(p => bob.Got.Add(p));
@@ -72,9 +72,9 @@ public class J30CoopGiftTests
         return bob;
     }
 
-    static void End() { _bob = null; NetworkServer.StopHost(); GameManager.Multiplayer = false; }
+    internal static void End() { _bob = null; NetworkServer.StopHost(); GameManager.Multiplayer = false; }
 
-    static void Press(KeyCode key) { StandIn.SetKey(key, true); StandIn.Step(); StandIn.SetKey(key, false); StandIn.Step(); }
+    internal static void Press(KeyCode key) { StandIn.SetKey(key, true); StandIn.Step(); StandIn.SetKey(key, false); StandIn.Step(); }
 
     const int FishId = 3001;
     static IEnumerable<string> Notices() => NotificationStack.Instance.Notifications.Where(n => n != null).Select(n => n.Text);

@@ -13,65 +13,13 @@ namespace MelveLin.Tests;
 // J34: player properties. A guest at a locked door waits while the owner is asked.
 public class J34PropertyKnockTests
 {
-    // Bob: a second player on a remote connection whose plug-in greets the host and keeps saying hello.
-    sealed class Peer
-    {
-        internal NetworkConnectionToClient Conn;
-        internal Player Player;
-        internal NetworkGamePlayer Net;
-        internal string Owner = Guid.NewGuid().ToString("N");
-        internal readonly List<BedPacket> Got = new List<BedPacket>();
-        float _next;
-
-        internal void Hello()
-        {
-            if (Time.unscaledTime < _next) return;
-            _next = Time.unscaledTime + 1;
-            GameSave save = GameSave.Instance;
-            string[] advert = save.GetProgressStringWorld("MelveLin.Beds.Host.v1").Split('|');
-            if (advert.Length != 2) return;
-            save.SetProgressStringWorld("MelveLin.Beds.Hello.v1." + Net.netId, advert[1] + "|0.0.152|" + Net.netId + "|" + Owner + "|" + Owner);
-            var profile = new MemoryStream();
-            using (var w = new BinaryWriter(profile)) { w.Write((byte)1); w.Write(""); w.Write(false); }
-            Conn.SendAsPeer(new BedPacket { Kind = 1, Id = Owner, Name = "0.0.152", Flag = true, Slots = int.MaxValue, Data = profile.ToArray(),
-                Extra = Encoding.ASCII.GetBytes(Owner), Source = new AutomationAnchor { Scene = ScenePortalManager.ActiveSceneIndex } });
-        }
-    }
-
-    static Peer _bob;
-    static void Run(float seconds) { for (int i = 0; i < seconds * 60; i++) { _bob?.Hello(); StandIn.Step(); } }
-    static void Press(KeyCode key) { StandIn.SetKey(key, true); StandIn.Step(); StandIn.SetKey(key, false); StandIn.Step(); }
-
-    // Ann hosts; Bob joins, further off.
-    static Peer Coop()
-    {
-        PluginStartTests.Start();
-        Player ann = Player.Instance;
-        RuntimeHost.GetSettings(null).StartupMenuHandled = true;
-        new GameObject("Interactions").AddComponent<PlayerInteractions>().transform.SetParent(ann.transform, false);
-        new GameObject("Dialogue").AddComponent<DialogueController>();
-        GameManager.Multiplayer = true;
-        NetworkServer.StartHost();
-        new GameObject("Lobby").AddComponent<NetworkLobbyManager>();
-        NetworkServer.AddPlayerForConnection(NetworkServer.localConnection, ann.gameObject);
-        NetworkGamePlayer annNet = ann.gameObject.AddComponent<NetworkGamePlayer>();
-        annNet.playerName = "Ann"; annNet.scene = ScenePortalManager.ActiveSceneIndex;
-        var bob = new Peer { Conn = NetworkServer.AddRemoteConnection() };
-        var body = new GameObject("Bob");
-        bob.Player = body.AddComponent<Player>(); bob.Player.IsOwner = false;
-        body.transform.position = ann.transform.position + new Vector3(10, 0, 0);
-        NetworkServer.AddPlayerForConnection(bob.Conn, body);
-        bob.Net = body.AddComponent<NetworkGamePlayer>(); bob.Net.playerName = "Bob"; bob.Net.scene = ScenePortalManager.ActiveSceneIndex;
-        bob.Conn.RegisterPeerHandler<BedPacket>(p => bob.Got.Add(p));
-        _bob = bob;
-        Run(4);
-        return bob;
-    }
+    static void Run(float seconds) => J30CoopGiftTests.Run(seconds);
+    static void Press(KeyCode key) => J30CoopGiftTests.Press(key);
 
     [Fact]
     public void BobAtAnnsLockedDoorWaitsForHerAndEntersOnceSheAllows()
     {
-        Peer bob = Coop();
+        J30CoopGiftTests.Peer bob = J30CoopGiftTests.Coop(int.MaxValue, 10);
         try
         {
             BedRuntime runtime = BedRuntime.Instance;
@@ -113,6 +61,6 @@ public class J34PropertyKnockTests
             Run(2);
             Assert.Equal(2, bob.Got.Last(p => p.Kind == 56).Slots);
         }
-        finally { _bob = null; NetworkServer.StopHost(); GameManager.Multiplayer = false; }
+        finally { J30CoopGiftTests.End(); }
     }
 }
