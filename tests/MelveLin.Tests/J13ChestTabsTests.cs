@@ -228,15 +228,21 @@ public class J13ChestTabsTests
         Assert.Equal(5, ItemIcon.ExternalInventory.GetAmount(Ore));
     }
 
-    [Fact]
-    public void J16CraftingCountsAndTakesItemsInATabOnlyWhenItsToggleAllowsIt()
+    // Five ore from the bag go into the chest's second tab, and the chest is closed.
+    static void StoreOreInSecondTab(Chest chest)
     {
-        var chest = PlacedChest();
         Player.Instance.PlayerInventory.AddItemToSpecificSlot(new NormalItem(Ore), 5, 12);
         Press(KeyCode.F);
         Click(chest.GetComponentsInChildren<StashTabButton>(true)[1]);
         Click(Part<Button>(chest, "TransferAllToChestButton"));
         Press(KeyCode.Escape);
+    }
+
+    [Fact]
+    public void J16CraftingCountsAndTakesItemsInATabOnlyWhenItsToggleAllowsIt()
+    {
+        var chest = PlacedChest();
+        StoreOreInSecondTab(chest);
         var prefab = new GameObject("Table prefab").AddComponent<CraftingTable>();
         prefab.id = 1500;
         var table = (CraftingTable)GameManager.Instance.SetDecorationSubTile(new Vector3Int(18, 12, 0), prefab, 0, out _);
@@ -278,11 +284,7 @@ public class J13ChestTabsTests
     public void J17ASaveLosingItsTabRecordsGetsThemBackFromTheRecoveryCopyWhoseReceiptMatches()
     {
         var chest = PlacedChest();
-        Player.Instance.PlayerInventory.AddItemToSpecificSlot(new NormalItem(Ore), 5, 12);
-        Press(KeyCode.F);
-        Click(chest.GetComponentsInChildren<StashTabButton>(true)[1]);
-        Click(Part<Button>(chest, "TransferAllToChestButton"));
-        Press(KeyCode.Escape);
+        StoreOreInSecondTab(chest);
         GameSave.Instance.SaveGame();
         string copy = System.IO.Directory.GetFiles(System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "MelveLin", "chest-tabs-recovery"), "*.stash", System.IO.SearchOption.AllDirectories).Single();
         byte[] staged = System.IO.File.ReadAllBytes(copy);

@@ -116,17 +116,21 @@ public class J29PartnerTests : System.IDisposable
 
     static void Click(Button button) => button.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
 
-    static Transform Partners(SettingsUI ui) => ui.panels.First(p => p.name == "Partners");
+    // The game's settings screen, opened on its Partners tab.
+    static Transform OpenPartners()
+    {
+        SettingsUI ui = SettingsScreen();
+        StandIn.Step();
+        Click(ui.buttons.First(b => b.name == "PartnersButton").GetComponent<Button>());
+        StandIn.Step();
+        return ui.panels.First(p => p.name == "Partners");
+    }
 
     [Fact]
     public void PartnersTabRequestsAPartnerWhoAcceptsAndADoubleBedThenOffersPartnerSleepAndCuddle()
     {
         var (host, other, peer) = CoOp();
-        SettingsUI ui = SettingsScreen();
-        StandIn.Step();
-        Click(ui.buttons.First(b => b.name == "PartnersButton").GetComponent<Button>());
-        StandIn.Step();
-        Transform partners = Partners(ui);
+        Transform partners = OpenPartners();
         Assert.True(partners.gameObject.activeSelf);
         TMP_Dropdown[] rows = partners.GetComponentsInChildren<TMP_Dropdown>(true);
         Assert.Equal("Robin", rows[0].options[1].text);
@@ -143,7 +147,7 @@ public class J29PartnerTests : System.IDisposable
         Assert.Equal("Partner: Robin (Online)\nYou: Wife  |  Partner: Husband", status.text);
 
         // At a double bed with the partner beside it, Sleep Options offers sleeping and cuddling with the partner.
-        ui.gameObject.SetActive(false);
+        UnityEngine.Object.FindObjectOfType<SettingsUI>().gameObject.SetActive(false);
         var bed = new GameObject("Bed").AddComponent<Bed>();
         bed.size = new Vector2Int(20, 12);
         bed.IsPrePlaced = true;
@@ -197,11 +201,7 @@ public class J29PartnerTests : System.IDisposable
     public void RequestNeedsARoleAndEndingAPartnershipTakesAConfirmingSecondClick()
     {
         var (host, other, peer) = CoOp();
-        SettingsUI ui = SettingsScreen();
-        StandIn.Step();
-        Click(ui.buttons.First(b => b.name == "PartnersButton").GetComponent<Button>());
-        StandIn.Step();
-        Transform partners = Partners(ui);
+        Transform partners = OpenPartners();
         TMP_Dropdown[] rows = partners.GetComponentsInChildren<TMP_Dropdown>(true);
         Button send = partners.Find("Partners_Request").GetComponentInChildren<Button>(true);
         rows[0].value = 1;
