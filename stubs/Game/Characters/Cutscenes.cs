@@ -61,18 +61,31 @@ namespace Wish
         private string npcTitle;
         private string npcSpeech;
         private string npcVows;
-        private bool _initialized;
+        // The villagers standing in the set (its NPC children), one field each as the scene holds them.
+        private NPCAI villager1, villager2, villager3, villager4;
         private readonly List<NPCAI> _guests = new List<NPCAI>();
 
         public bool Completed { get; private set; }
 
-        // Host/test helper: who is being married and where the two stand.
+        // The set, its cameras and its villagers are part of the scene from the start.
+        private void Awake()
+        {
+            if (weddingObjects == null) { weddingObjects = new GameObject("WeddingObjects"); weddingObjects.transform.SetParent(transform, false); weddingObjects.SetActive(false); }
+            if (cinCam01 == null) cinCam01 = MakeCamera("cinCam01");
+            if (cinCam02 == null) cinCam02 = MakeCamera("cinCam02");
+            NPCAI[] villagers = GetComponentsInChildren<NPCAI>(true);
+            villager1 = villagers.Length > 0 ? villagers[0] : null; villager2 = villagers.Length > 1 ? villagers[1] : null;
+            villager3 = villagers.Length > 2 ? villagers[2] : null; villager4 = villagers.Length > 3 ? villagers[3] : null;
+        }
+
+        // Host/test helper: who is being married and where the two stand (marks in the set's own scene).
         public void Setup(string npcName, Vector2 playerSpot, Vector2 npcSpot)
         {
             npcToMarry = npcName;
             marriageQuest = npcName + "MarriageQuest";
             playerLocation.location = playerSpot;
             marriedNPCLocation.location = npcSpot;
+            playerLocation.sceneToLoadString = marriedNPCLocation.sceneToLoadString = gameObject.scene.name;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -86,7 +99,6 @@ namespace Wish
             if (manager != null) bernard = manager.GetRealNPC("Bernard");
             _guests.Clear();
             foreach (NPCAI guest in GetComponentsInChildren<NPCAI>(true)) if (guest != marriedNPC && guest != bernard) _guests.Add(guest);
-            _initialized = true;
             Begin();
         }
 
@@ -101,13 +113,19 @@ namespace Wish
 
         protected override IEnumerator SceneRoutine()
         {
-            if (!_initialized) yield break;
             weddingObjects.SetActive(true);
+            // The spouse is the set's villager of that name when the set holds one.
+            foreach (NPCAI villager in new[] { villager1, villager2, villager3, villager4 }) if (villager != null && villager.OriginalName == npcToMarry) marriedNPC = villager;
             if (Player.Instance != null) Player.Instance.SetPosition(playerLocation.location, true);
             if (marriedNPC != null) marriedNPC.transform.position = new Vector3(marriedNPCLocation.location.x, marriedNPCLocation.location.y, 0f);
             SetNPCOneLiners();
             while (!ContinuePressed()) yield return null;
             acceptedMarriage = true;
+            // The kiss: the spouse's kiss animation (7), the player's kiss emote (5) and a heart between the two.
+            if (marriedNPC != null) marriedNPC.animation = 7;
+            if (Player.Instance != null) Player.Instance.Emote(5);
+            if (ParticleManager.Instance != null && Prefabs.Instance != null) ParticleManager.Instance.InstantiateAnimation(Prefabs.Instance.WeddingHeart, (playerLocation.location + marriedNPCLocation.location) / 2f);
+            yield return new WaitForSeconds(1f);
             HideNPCS();
             Complete();
         }
