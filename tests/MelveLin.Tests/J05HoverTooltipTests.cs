@@ -56,7 +56,7 @@ public class J05HoverTooltipTests
 
     internal static void Press(KeyCode key) { StandIn.SetKey(key, true); StandIn.Step(); StandIn.SetKey(key, false); StandIn.Step(); }
 
-    static string Chip(string field) => (string)typeof(HoverRuntime).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)
+    internal static string Chip(string field) => (string)typeof(HoverRuntime).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)
         .GetValue(Object.FindObjectOfType<HoverRuntime>());
 
     static (string, string) Read()

@@ -85,7 +85,7 @@ public class J29PartnerTests : System.IDisposable
     }
 
     // The game's settings screen: General, Audio and Video tabs; General holds the language, keybinds and bosses rows.
-    static SettingsUI SettingsScreen()
+    internal static SettingsUI SettingsScreen()
     {
         var canvas = new GameObject("Settings", typeof(RectTransform)).AddComponent<Canvas>();
         var ui = canvas.gameObject.AddComponent<SettingsUI>();
@@ -106,15 +106,18 @@ public class J29PartnerTests : System.IDisposable
             tab.AddComponent<Button>();
             Control<TextMeshProUGUI>(tab);
         }
-        Control<TMP_Dropdown>(Row("Setting_Language", panels[0], 10));
-        Control<TextMeshProUGUI>(Control<Button>(Row("Setting_Keybinds", panels[0], 40)).gameObject);
+        var language = Control<TMP_Dropdown>(Row("Setting_Language", panels[0], 10));
+        language.captionText = Control<TextMeshProUGUI>(language.gameObject);
+        var keybinds = Control<Button>(Row("Setting_Keybinds", panels[0], 40));
+        keybinds.targetGraphic = keybinds.gameObject.AddComponent<Image>();
+        Control<TextMeshProUGUI>(keybinds.gameObject);
         Control<Toggle>(Row("Setting_Bosses", panels[0], 70));
         ui.panels = panels.ToArray();
         ui.buttons = buttons.ToArray();
         return ui;
     }
 
-    static void Click(Button button) => button.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+    internal static void Click(Button button) => button.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
 
     // The game's settings screen, opened on its Partners tab.
     static Transform OpenPartners()

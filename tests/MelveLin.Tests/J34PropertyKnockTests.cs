@@ -16,6 +16,23 @@ public class J34PropertyKnockTests
     static void Run(float seconds) => J30CoopGiftTests.Run(seconds);
     static void Press(KeyCode key) => J30CoopGiftTests.Press(key);
 
+    // Ann places a house where she stands and claims it at its door (F, then F on the confirming choice).
+    internal static (PlayerHouse, ScenePortalSpot) ClaimHouse()
+    {
+        var prefab = new GameObject("House").AddComponent<PlayerHouse>();
+        prefab.id = 7100;
+        new GameObject("Door").AddComponent<ScenePortalSpot>().transform.SetParent(prefab.transform, false);
+        Vector3 at = Player.Instance.transform.position;
+        var house = (PlayerHouse)GameManager.Instance.SetDecorationSubTile(new Vector3Int((int)(at.x * 6), (int)(at.y * 6 / 1.41421354f), 0), prefab, 0, out _);
+        UnityEngine.Object.DestroyImmediate(prefab.gameObject);
+        ScenePortalSpot door = house.GetComponentInChildren<ScenePortalSpot>();
+        Player.Instance.Interactions.AddInteractable(door);
+        Press(KeyCode.F); Run(0.5f);
+        Press(KeyCode.F); Run(2);
+        Player.Instance.Interactions.RemoveInteractable(door);
+        return (house, door);
+    }
+
     [Fact]
     public void BobAtAnnsLockedDoorWaitsForHerAndEntersOnceSheAllows()
     {
@@ -26,17 +43,7 @@ public class J34PropertyKnockTests
             // The host turns privacy on in the Properties tab and claims the house she stands at.
             runtime.SetPropertyMode(true);
             Run(1);
-            var prefab = new GameObject("House").AddComponent<PlayerHouse>();
-            prefab.id = 7100;
-            new GameObject("Door").AddComponent<ScenePortalSpot>().transform.SetParent(prefab.transform, false);
-            Vector3 at = Player.Instance.transform.position;
-            var house = GameManager.Instance.SetDecorationSubTile(new Vector3Int((int)(at.x * 6), (int)(at.y * 6 / 1.41421354f), 0), prefab, 0, out _);
-            UnityEngine.Object.DestroyImmediate(prefab.gameObject);
-            ScenePortalSpot door = house.GetComponentInChildren<ScenePortalSpot>();
-            Player.Instance.Interactions.AddInteractable(door);
-            Press(KeyCode.F); Run(0.5f);
-            Press(KeyCode.F); Run(2);
-            Player.Instance.Interactions.RemoveInteractable(door);
+            var (house, door) = ClaimHouse();
             Assert.Equal("You now own Ann's House.", runtime.GetPropertyUi().Status);
             string session = bob.Got.Last(p => p.Kind == 50).World;
             AutomationAnchor source = AutomationNative.Anchor(house);

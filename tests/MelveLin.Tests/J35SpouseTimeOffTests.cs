@@ -17,7 +17,7 @@ public class J35SpouseTimeOffTests
     static void RightClick() { StandIn.SetMouseButton(1, true); StandIn.Step(); StandIn.SetMouseButton(1, false); Run(1); }
 
     // Married to Lynn, on a morning, with Lynn beside the player.
-    static NPCAI Ready()
+    internal static NPCAI Ready()
     {
         PluginStartTests.Start();
         RuntimeHost.GetSettings(null).StartupMenuHandled = true;

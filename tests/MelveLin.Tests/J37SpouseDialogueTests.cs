@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Wish;
@@ -36,5 +37,130 @@ public class J37SpouseDialogueTests
 
         DialogueController.Instance.CancelDialogue();
         Assert.Equal("Goodnight.", Bedtime("Anne"));
+    }
+
+    static void Run(float seconds) { for (int i = 0; i < seconds * 60; i++) StandIn.Step(); }
+    static void Press(KeyCode key) { StandIn.SetKey(key, true); StandIn.Step(); StandIn.SetKey(key, false); StandIn.Step(); }
+
+    // The game's dialogue for an NPC: a greeting "00" with its own reply.
+    static void Greeting(NPCAI npc, string line)
+    {
+        npc.dialogueTree = new LocalizedDialogueTree(npc);
+        npc.dialogueTree.SetSource(DialogueDataType.Default, new Dictionary<string, DialogueNode>
+        {
+            ["00"] = new DialogueNode { dialogueText = { line }, responses = { [0] = new Response { responseText = () => "Goodbye." } } },
+        });
+    }
+
+    static string[] Options() => DialogueController.Instance.CurrentNode.responses.Values.Select(r => r.responseText()).ToArray();
+
+    // Married to Lynn, who stands beside the player with her greeting; her four gift quests are in the game.
+    static NPCAI MarriedToLynn()
+    {
+        NPCAI lynn = J35SpouseTimeOffTests.Ready();
+        Player player = Player.Instance;
+        GameSave.Instance.SetProgressBoolCharacter("MarriedToLynn", true);
+        Greeting(lynn, "Hi, love.");
+        Inventory.CreateWithGrid<PlayerInventory>(player.transform, "Inventory", 65);
+        new GameObject("QuestLog").AddComponent<QuestList>().transform.SetParent(player.transform, false);
+        var quests = new GameObject("Quests").AddComponent<QuestManager>();
+        for (int n = 1; n <= 4; n++)
+        {
+            var gift = ScriptableObject.CreateInstance<QuestAsset>();
+            gift.name = "LynnMarriageGiftQuest" + n; gift.npcToTurnInTo = "Lynn";
+            gift.farewellMessages.Add(new FarewellMessage { farewellText = "Thank you, Lynn." });
+            quests.AddQuest(gift);
+        }
+        foreach (LynnLine line in LynnDialogueCatalog.Morning) J05HoverTooltipTests.Item(line.Item, "Gift " + line.Item);
+        return lynn;
+    }
+
+    // The player holds Lynn's gift quest n, ready to turn in, and talks to her: what she says.
+    static string TalkWithGiftQuest(NPCAI lynn, int n)
+    {
+        string quest = "LynnMarriageGiftQuest" + n;
+        Player.Instance.QuestList.StartQuest(QuestManager.Instance.GetQuest(quest));
+        lynn.dialogueTree.questToTurnIn = quest;
+        lynn.dialogueTree.readyToTurnInQuest = true;
+        Press(KeyCode.F);
+        Run(1);
+        return DialogueController.Instance.CurrentText;
+    }
+
+    // Takes the first reply until the dialogue ends.
+    static void Answer() { for (int i = 0; i < 6 && DialogueController.Instance.DialogueOnGoing; i++) { Press(KeyCode.F); Run(0.5f); } }
+
+    [Fact]
+    public void MarriedToLynnHerGiftQuestGreetingGivesARotatingLineAndItsGift()
+    {
+        NPCAI lynn = MarriedToLynn();
+        Player player = Player.Instance;
+        string first = TalkWithGiftQuest(lynn, 1);
+        LynnLine picked = LynnDialogueCatalog.Morning.Single(l => l.Text == first);
+        Answer();
+        Assert.Equal(picked.Amount, player.Inventory.GetAmount(picked.Item));
+        Assert.False(player.QuestList.HasQuest("LynnMarriageGiftQuest1"));
+
+        // Her next gift comes with another of her lines.
+        string second = TalkWithGiftQuest(lynn, 2);
+        Assert.NotEqual(first, second);
+        Assert.Contains(second, LynnDialogueCatalog.Morning.Select(l => l.Text));
+    }
+
+    [Fact]
+    public void AGiftQuestWhoseGiftSheAlreadyGaveIsClearedWithoutASecondGift()
+    {
+        NPCAI lynn = MarriedToLynn();
+        string line = TalkWithGiftQuest(lynn, 1);
+        LynnLine picked = LynnDialogueCatalog.Morning.Single(l => l.Text == line);
+        Answer();
+        // The same quest turns up again, with the same progress.
+        Assert.Equal("I've already given you this gift, my love.", TalkWithGiftQuest(lynn, 1));
+        Answer();
+        Assert.Equal(picked.Amount, Player.Instance.Inventory.GetAmount(picked.Item));
+        Assert.False(Player.Instance.QuestList.HasQuest("LynnMarriageGiftQuest1"));
+    }
+
+    static NPCAI Npc(string name, Vector3 at)
+    {
+        NPCAI npc = new GameObject(name).AddComponent<NPCAI>();
+        npc.transform.position = at;
+        Greeting(npc, "Hello, farmer.");
+        return npc;
+    }
+
+    static string[] Talk(NPCAI npc)
+    {
+        Player.Instance.Interactions.AddInteractable(npc);
+        J30CoopGiftTests.Press(KeyCode.F);
+        J30CoopGiftTests.Run(1);
+        Player.Instance.Interactions.RemoveInteractable(npc);
+        return Options();
+    }
+
+    [Fact]
+    public void WithBobMarriedToLynnAnnTalkingToHerMayAskAboutHisLifeAndOtherNpcsKeepTheirGreeting()
+    {
+        J30CoopGiftTests.Peer bob = J30CoopGiftTests.Coop(int.MaxValue, 10);
+        try
+        {
+            // Bob's plug-in tells the host he is married to Lynn.
+            bob.Send(new BedPacket { Kind = 207, World = bob.Got.Last(p => p.Kind == 2).World, Name = "Lynn" });
+            J30CoopGiftTests.Run(3);
+            Vector3 at = Player.Instance.transform.position;
+            NPCAI lynn = Npc("Lynn", at + new Vector3(1, 0, 0)), anne = Npc("Anne", at + new Vector3(-1, 0, 0));
+
+            Assert.Equal(new[] { "Goodbye.", "How's life with Bob?" }, Talk(lynn));
+            J30CoopGiftTests.Press(KeyCode.DownArrow);
+            J30CoopGiftTests.Press(KeyCode.F);
+            J30CoopGiftTests.Run(1);
+            Assert.Contains(DialogueController.Instance.CurrentText, LynnDialogueCatalog.Visitor.Select(l => l.Text.Replace("{spouseName}", "Bob")));
+            Assert.Equal(new[] { "See you, Lynn.", "Let's talk about something else." }, Options());
+            J30CoopGiftTests.Press(KeyCode.F);
+
+            Assert.Equal(new[] { "Goodbye." }, Talk(anne));
+            Assert.Equal("Hello, farmer.", DialogueController.Instance.CurrentText);
+        }
+        finally { J30CoopGiftTests.End(); }
     }
 }

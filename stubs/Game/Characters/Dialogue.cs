@@ -286,7 +286,8 @@ namespace Wish
         public bool readyToTurnInQuest;
         public UnityAction OnEnd;
 
-        public LocalizedDialogueTree(NPCAI npc = null) { this.npc = npc; }
+        // Ending the tree's dialogue ends the NPC's talk.
+        public LocalizedDialogueTree(NPCAI npc = null) { this.npc = npc; OnEnd = () => { if (this.npc != null) this.npc.EndInteract(0); }; }
 
         public DialogueNode this[string key]
         {
@@ -316,11 +317,7 @@ namespace Wish
             controller.PushDialogue(node, () => { onComplete?.Invoke(); End(); }, ignoreDialogueOnGoing, false);
         }
 
-        void End()
-        {
-            OnEnd?.Invoke();
-            if (npc != null) npc.EndInteract(0);
-        }
+        void End() { OnEnd?.Invoke(); }
 
         public void CompleteQuest(Quest quest)
         {

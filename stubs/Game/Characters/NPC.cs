@@ -219,7 +219,7 @@ namespace Wish
             get => new InteractionInfo { transform = transform, interactionPoint = transform.position + new Vector3(0f, 1f, 0f), canInteract = canInteract && !_talking, interactionText = new List<string>(_interactionText) };
         }
 
-        // Talking: the NPC stops and its dialogue tree opens.
+        // Talking: the NPC stops, its dialogue tree is read in and opens at the greeting node "00".
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Interact(int interactType)
         {
@@ -227,7 +227,9 @@ namespace Wish
             _talking = true;
             targetVelocity = Vector2.zero;
             SetAIState(AIState.Talking);
-            if (dialogueTree != null) dialogueTree.Talk(_oneLinersOnly ? "OneLiner" : "Default", false, null);
+            if (dialogueTree == null) return;
+            dialogueTree.ParseTextAsset(_oneLinersOnly ? DialogueDataType.OneLiner : DialogueDataType.Default);
+            dialogueTree.Talk("00", false, null);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
