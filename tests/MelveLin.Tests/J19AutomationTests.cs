@@ -11,7 +11,7 @@ namespace MelveLin.Tests;
 public class J19AutomationTests
 {
     const int StationId = 1600, ChestId = 1601, Plank = 1602, Log = 1603;
-    static readonly Vector3 OverStation = new Vector3(2.02f, 1.8f, 0f), OverChest = new Vector3(4.02f, 1.8f, 0f);
+    internal static readonly Vector3 OverStation = new Vector3(2.02f, 1.8f, 0f), OverChest = new Vector3(4.02f, 1.8f, 0f);
 
     static T Place<T>(int id, string name, Vector3Int at) where T : Decoration
     {
@@ -25,18 +25,24 @@ public class J19AutomationTests
         return (T)GameManager.Instance.GetObjectSubTile(at);
     }
 
-    // A workbench at sub-tile (12, 6) and a chest at (24, 6), the player beside them, Link on L and Unlink on K.
     static (CraftingTable, Chest) Scene()
     {
         PluginStartTests.Start();
         Player player = Player.Instance;
-        player.Camera.transform.position = new Vector3(0, 0, -10);
-        player.transform.position = new Vector3(3f, 0f, 0f);
         Inventory.CreateWithGrid<PlayerInventory>(player.transform, "Inventory", 65).transform.SetParent(player.transform, false);
-        SettingsState settings = RuntimeHost.GetSettings(null);
         // The settings window that opened at start is closed.
         var hover = Object.FindObjectOfType<HoverRuntime>();
         ((SettingsPanel)typeof(HoverRuntime).GetField("_settingsPanel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(hover)).Close();
+        return Stations();
+    }
+
+    // A workbench at sub-tile (12, 6) and a chest at (24, 6), the player beside them, Link on L and Unlink on K.
+    internal static (CraftingTable, Chest) Stations()
+    {
+        Player player = Player.Instance;
+        player.Camera.transform.position = new Vector3(0, 0, -10);
+        player.transform.position = new Vector3(3f, 0f, 0f);
+        SettingsState settings = RuntimeHost.GetSettings(null);
         settings.BeginCapture(HotkeyAction.AutomationLink); settings.TryBind((int)KeyCode.L, out _);
         settings.BeginCapture(HotkeyAction.AutomationUnlink); settings.TryBind((int)KeyCode.K, out _);
         var station = Place<CraftingTable>(StationId, "Workbench", new Vector3Int(12, 6, 0));
@@ -47,7 +53,7 @@ public class J19AutomationTests
 
     static void Steps(int n) { for (int i = 0; i < n; i++) StandIn.Step(); }
 
-    static void Press(KeyCode key, Vector3 over)
+    internal static void Press(KeyCode key, Vector3 over)
     {
         StandIn.MousePosition = Player.Instance.Camera.WorldToScreenPoint(over);
         Steps(2);
@@ -55,7 +61,7 @@ public class J19AutomationTests
         Steps(10);
     }
 
-    static string LastNotice() => NotificationStack.Instance.Notifications.Where(n => n != null).Select(n => n.Text).LastOrDefault();
+    internal static string LastNotice() => NotificationStack.Instance.Notifications.Where(n => n != null).Select(n => n.Text).LastOrDefault();
 
     [Fact]
     public void LinkOnAStationThenOnAChestLinksThemAndTheSettingsListUnlinksIt()
@@ -81,14 +87,14 @@ public class J19AutomationTests
         Assert.Empty(automation.GetLinks());
     }
 
-    static int Planks(Chest chest)
+    internal static int Planks(Chest chest)
     {
         byte[] meta = AutomationNative.Saved(AutomationNative.Anchor(chest)).meta;
         return meta == null ? 0 : MemoryPack.MemoryPackSerializer.Deserialize<ChestData>(meta).items.Values.Where(d => d.Item.ID() == Plank).Sum(d => d.Amount);
     }
 
     // The player crafts a plank from two logs; it is done at once.
-    static void CraftPlank(CraftingTable station)
+    internal static void CraftPlank(CraftingTable station)
     {
         var log = ScriptableObject.CreateInstance<ItemData>(); log.id = Log; log.name = "Log";
         var plank = ScriptableObject.CreateInstance<ItemData>(); plank.id = Plank; plank.name = "Plank";
