@@ -22,6 +22,7 @@ public class J32NpcWeddingTests
         Peer bob = Coop(32 | 64 | 8 | 512 | 256);
         foreach (Player body in new[] { Player.Instance, bob.Player })
             new GameObject("Body").AddComponent<PlayerAnimationLayers>().transform.SetParent(body.transform, false);
+        new GameObject("Quests").AddComponent<QuestList>().transform.SetParent(Player.Instance.transform, false);
         GameSave.Instance.SetProgressBoolCharacter("Married", true);
         GameSave.Instance.SetProgressStringCharacter("MarriedWith", "Lynn");
         var scenes = new GameObject("Scenes").AddComponent<SceneSettingsManager>();
@@ -138,9 +139,8 @@ public class J32NpcWeddingTests
             // Engaged to Lynn for a day, not yet married; Ann stands by the statue in town.
             GameSave.Instance.SetProgressBoolCharacter("Married", false);
             GameSave.Instance.SetProgressStringCharacter("MarriedWith", "");
-            var quests = new GameObject("Quests").AddComponent<QuestList>(); quests.transform.SetParent(Player.Instance.transform, false);
             var quest = ScriptableObject.CreateInstance<QuestAsset>(); quest.name = "LynnMarriageQuest";
-            quests.StartQuest(quest).SetProgress("Days", 1);
+            Player.Instance.QuestList.StartQuest(quest).SetProgress("Days", 1);
             StandIn.LoadScene("Town10"); ScenePortalManager.SetActiveScene((short)WeddingNative.TownScene, "Town10");
             Player.Instance.transform.position = WeddingNative.TownAt;
             new GameObject("Town").AddComponent<SunHavenTownQuestManager>().Spawn(267, 300);
@@ -209,5 +209,26 @@ public class J32NpcWeddingTests
             Assert.Contains("The wedding ceremony is complete.", Notices());
         }
         finally { RuntimeHost.GetSettings(null).WeddingEventsEnabled = true; End(); }
+    }
+
+    [Fact]
+    public void ALateGuestIsDroppedWhenTheVowsStart()
+    {
+        Peer bob = Ready(out MarriageCutscene cutscene);
+        try
+        {
+            AskBernard();
+            BedPacket invite = bob.Got.Last(p => p.Kind == 172);
+            bob.Send(new BedPacket { Kind = 173, World = invite.World, Id = invite.Id, Flag = true, Source = Here() });
+            // Bob never arrives; Ann waits for him up to a minute in the event hall.
+            Run(59);
+            Assert.Empty(Said(bob, 178));
+            Run(2);
+            Assert.Equal("The ceremony started before you arrived.", Said(bob, 178).Single());
+            Assert.DoesNotContain(bob.Got, p => p.Kind == 176);
+            cutscene.ContinueScene(); Run(3);
+            Assert.Contains("The wedding ceremony is complete.", Notices());
+        }
+        finally { End(); }
     }
 }
