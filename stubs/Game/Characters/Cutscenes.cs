@@ -165,6 +165,43 @@ namespace Wish
         }
     }
 
+    // The birthday surprise: the player is taken to the tavern, where the party is set up, and is greeted there.
+    public class PlayerBirthdaySurpriseCutscene : Cutscene
+    {
+        private CinematicCamera cinCam1;
+        private CinematicCamera cinCam2;
+        private PlayerBirthdayController party;
+
+        protected override IEnumerator SceneRoutine()
+        {
+            bool arrived = false;
+            if (cinCam1 == null)
+            {
+                GameObject o = new GameObject("cinCam1");
+                o.transform.position = new Vector3(271.38f, 327f, -10f);
+                o.AddComponent<UnityEngine.Camera>().depth = 1f;
+                cinCam1 = o.AddComponent<CinematicCamera>();
+                o.SetActive(false);
+            }
+            yield return null;
+            ScenePortalManager.Instance.ChangeScene(new Vector2(271.38f, 325.92f), "BirthdayTavern", () => arrived = true, null, () =>
+            {
+                if (party == null) party = new GameObject("BirthdayParty").AddComponent<PlayerBirthdayController>();
+                party.Initialize();
+            }, SceneFadeType.Fade, 1f);
+            while (!arrived) yield return null;
+            // The greeting is seen through the scene's camera, over the room.
+            cinCam1.gameObject.SetActive(true);
+            DialogueController dialogue = DialogueController.Instance;
+            if (dialogue != null)
+            {
+                dialogue.PushDialogue(new DialogueNode { dialogueText = new List<string> { "Surprise! Happy birthday!" } });
+                while (dialogue.DialogueOnGoing) yield return null;
+            }
+            cinCam1.gameObject.SetActive(false);
+        }
+    }
+
     // The birthday party at the tavern.
     public class PlayerBirthdayController : MonoBehaviour
     {

@@ -99,9 +99,11 @@ namespace Wish
             _bust = Child("Bust", _dialoguePanel.transform).AddComponent<Image>();
             _bustEmoteImage = Child("BustEmote", _bust.transform).AddComponent<Image>();
             _datingButton = Child("DatingButton", _dialoguePanel.transform);
-            _optionPrefab = Child("OptionPrefab", transform);
+            // A prefab lies outside the scene: it is active itself, kept under a holder that shows nothing.
+            GameObject prefabs = Child("Prefabs", transform);
+            prefabs.SetActive(false);
+            _optionPrefab = Child("OptionPrefab", prefabs.transform);
             _optionPrefab.AddComponent<TextMeshProUGUI>();
-            _optionPrefab.SetActive(false);
         }
 
         void OnDestroy() { if (Instance == this) Instance = null; }

@@ -58,6 +58,7 @@ namespace Wish
         private static short IndexOf(string scene)
         {
             int index = SceneSettingsManager.Instance != null ? SceneSettingsManager.Instance.IndexOf(scene) : -1;
+            if (index < 0) index = SceneManager.GetSceneByName(scene).buildIndex;
             if (index >= 0) return (short)index;
             if (!knownScenes.TryGetValue(scene, out index)) knownScenes[scene] = index = 1000 + knownScenes.Count;
             return (short)index;
