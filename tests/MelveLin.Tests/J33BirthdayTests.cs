@@ -35,13 +35,21 @@ public class J33BirthdayTests
         return party;
     }
 
-    static void Leave(short scene, string name) { J30CoopGiftTests.End(); ScenePortalManager.SetActiveScene(scene, name); }
+    // Ann hosts, Bob (far enough off that F is not for him) joins; the scene Ann's game names is put back at the end.
+    static short _scene;
+    static string _sceneName;
+    static Peer Coop()
+    {
+        Peer bob = J30CoopGiftTests.Coop(int.MaxValue, 10);
+        _scene = ScenePortalManager.ActiveSceneIndex; _sceneName = ScenePortalManager.ActiveSceneName;
+        return bob;
+    }
+    static void Leave() { J30CoopGiftTests.End(); ScenePortalManager.SetActiveScene(_scene, _sceneName); }
 
     [Fact]
     public void AnnJoinsBobsPartyIsTakenToTheTavernAndWatchesHisDialogueWithoutAnswering()
     {
-        Peer bob = J30CoopGiftTests.Coop(int.MaxValue, 10);
-        short scene = ScenePortalManager.ActiveSceneIndex; string sceneName = ScenePortalManager.ActiveSceneName;
+        Peer bob = Coop();
         try
         {
             string party = Join(bob);
@@ -72,13 +80,13 @@ public class J33BirthdayTests
             Assert.False(DialogueController.Instance.DialogueOnGoing);
             Assert.True(BirthdayCinemaNative.Watching);
         }
-        finally { Leave(scene, sceneName); }
+        finally { Leave(); }
     }
+
     [Fact]
     public void AnnsSurpriseWaitsForBobToJoinAndOnlyHerViewReachesHim()
     {
-        Peer bob = J30CoopGiftTests.Coop(int.MaxValue, 10);
-        short scene = ScenePortalManager.ActiveSceneIndex; string sceneName = ScenePortalManager.ActiveSceneName;
+        Peer bob = Coop();
         try
         {
             string session = bob.Got.Last(p => p.Kind == 2).World;
@@ -102,6 +110,7 @@ public class J33BirthdayTests
             BirthdayCinema seen = BirthdayCinema.Decode(bob.Got.Last(p => p.Kind == 81).Data);
             Assert.Equal("Surprise! Happy birthday!", seen.Text);
             Assert.Equal(new Vector3(271.38f, 327f, -10f), seen.CameraAt);
+            Assert.Equal("Lucia", seen.Extras.Single().Name);
 
             // Bob, a guest, can neither put his own view on the party nor close it.
             var own = new BirthdayCinema { Watching = true, Dialogue = true, Text = "Bob's own words" };
@@ -116,13 +125,13 @@ public class J33BirthdayTests
             Assert.False(Cutscene.Active);
             Assert.False(BirthdayCinema.Decode(bob.Got.Last(p => p.Kind == 81).Data).Watching);
         }
-        finally { Leave(scene, sceneName); }
+        finally { Leave(); }
     }
 
     [Fact]
     public void APartyOpenedOutsideTheTavernIsRefusedAndAnnCanDecline()
     {
-        Peer bob = J30CoopGiftTests.Coop(int.MaxValue, 10);
+        Peer bob = Coop();
         try
         {
             Open(bob, ScenePortalManager.ActiveSceneIndex);
@@ -136,13 +145,13 @@ public class J33BirthdayTests
             Assert.DoesNotContain(bob.Got, p => p.Kind == 73);
             Assert.NotEqual("BirthdayTavern", ScenePortalManager.ActiveSceneName);
         }
-        finally { J30CoopGiftTests.End(); }
+        finally { Leave(); }
     }
+
     [Fact]
     public void AGuestWalkingOutOfTheTavernIsAskedAndTakenBackToWhereSheWas()
     {
-        Peer bob = J30CoopGiftTests.Coop(int.MaxValue, 10);
-        short scene = ScenePortalManager.ActiveSceneIndex; string sceneName = ScenePortalManager.ActiveSceneName;
+        Peer bob = Coop();
         try
         {
             var home = new Vector3(3, 4, 0);
@@ -161,6 +170,6 @@ public class J33BirthdayTests
             Assert.False(door.Exited);
             Assert.Equal(8, bob.Got.Last(p => p.Kind == 79).Data.Length); // Bob's party lists only Bob again
         }
-        finally { Leave(scene, sceneName); }
+        finally { Leave(); }
     }
 }

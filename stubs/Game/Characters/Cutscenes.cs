@@ -171,6 +171,7 @@ namespace Wish
         private CinematicCamera cinCam1;
         private CinematicCamera cinCam2;
         private PlayerBirthdayController party;
+        private NPCAI lucia;
 
         protected override IEnumerator SceneRoutine()
         {
@@ -188,6 +189,8 @@ namespace Wish
             {
                 if (party == null) party = new GameObject("BirthdayParty").AddComponent<PlayerBirthdayController>();
                 party.Initialize();
+                if (lucia == null) { lucia = new GameObject("Lucia").AddComponent<NPCAI>(); lucia.Scene = "BirthdayTavern"; }
+                lucia.transform.position = new Vector3(272f, 326.5f, 0f);
             }, SceneFadeType.Fade, 1f);
             while (!arrived) yield return null;
             // The greeting is seen through the scene's camera, over the room.
