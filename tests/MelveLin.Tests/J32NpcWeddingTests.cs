@@ -120,7 +120,7 @@ public class J32NpcWeddingTests
             NPCAI spouse = GameObject.Find("MelveLin Ceremony Lynn").GetComponent<NPCAI>();
             Assert.Equal(new Vector2(101.5f, 105), (Vector2)spouse.transform.position);
             Assert.Equal(7, spouse.animation);
-            Assert.Equal(2, GameObject.FindObjectsOfType<GameObject>().Count(g => g.name.StartsWith("Heart")));
+            Assert.Equal(2, GameObject.FindObjectsOfType<GameObject>().Count(g => g.name.StartsWith("Heart"))); // the prefab and the frame's heart
 
             bob.Send(new BedPacket { Kind = 178, World = world, Id = id, Flag = true, Source = Here() });
             Run(3);
