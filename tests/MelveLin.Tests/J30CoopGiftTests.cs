@@ -41,8 +41,8 @@ public class J30CoopGiftTests
         internal void Send(BedPacket p) => Conn.SendAsPeer(p);
     }
 
-    static Peer _bob;
-    internal static void Run(float seconds) { for (int i = 0; i < seconds * 60; i++) { _bob?.Hello(); StandIn.Step(); } }
+    static readonly List<Peer> _peers = new List<Peer>();
+    internal static void Run(float seconds) { for (int i = 0; i < seconds * 60; i++) { foreach (Peer peer in _peers) peer.Hello(); StandIn.Step(); } }
 
     // Ann hosts; Bob joins and stands next to her (or further off).
     internal static Peer Coop(int caps = 32 | 64 | 8 | 512, float bobDistance = 1)
@@ -60,24 +60,32 @@ public class J30CoopGiftTests
         NetworkServer.AddPlayerForConnection(NetworkServer.localConnection, ann.gameObject);
         NetworkGamePlayer annNet = ann.gameObject.AddComponent<NetworkGamePlayer>();
         annNet.playerName = "Ann"; annNet.scene = ScenePortalManager.ActiveSceneIndex;
-        var bob = new Peer { Conn = NetworkServer.AddRemoteConnection(), Caps = caps };
-        var body = new GameObject("Bob");
-        bob.Player = body.AddComponent<Player>(); bob.Player.IsOwner = false;
-        body.transform.position = ann.transform.position + new Vector3(bobDistance, 0, 0);
-        NetworkServer.AddPlayerForConnection(bob.Conn, body);
-        bob.Net = body.AddComponent<NetworkGamePlayer>(); bob.Net.playerName = "Bob"; bob.Net.scene = ScenePortalManager.ActiveSceneIndex;
-        bob.Conn.RegisterPeerHandler<BedPacket>(p => bob.Got.Add(p));
-        _bob = bob;
+        _peers.Clear();
+        Peer bob = Join("Bob", caps, ann.transform.position + new Vector3(bobDistance, 0, 0));
         Run(4);
         return bob;
     }
 
-    internal static void End() { _bob = null; NetworkServer.StopHost(); GameManager.Multiplayer = false; }
+    // Another player joins the host's game, standing at the given spot.
+    internal static Peer Join(string name, int caps, Vector3 at)
+    {
+        var peer = new Peer { Conn = NetworkServer.AddRemoteConnection(), Caps = caps };
+        var body = new GameObject(name);
+        peer.Player = body.AddComponent<Player>(); peer.Player.IsOwner = false;
+        body.transform.position = at;
+        NetworkServer.AddPlayerForConnection(peer.Conn, body);
+        peer.Net = body.AddComponent<NetworkGamePlayer>(); peer.Net.playerName = name; peer.Net.scene = ScenePortalManager.ActiveSceneIndex;
+        peer.Conn.RegisterPeerHandler<BedPacket>(p => peer.Got.Add(p));
+        _peers.Add(peer);
+        return peer;
+    }
+
+    internal static void End() { _peers.Clear(); NetworkServer.StopHost(); GameManager.Multiplayer = false; }
 
     internal static void Press(KeyCode key) { StandIn.SetKey(key, true); StandIn.Step(); StandIn.SetKey(key, false); StandIn.Step(); }
 
     const int FishId = 3001;
-    static IEnumerable<string> Notices() => NotificationStack.Instance.Notifications.Where(n => n != null).Select(n => n.Text);
+    internal static IEnumerable<string> Notices() => NotificationStack.Instance.Notifications.Where(n => n != null).Select(n => n.Text);
 
     [Fact]
     public void GiveGiftHandsTheChosenStackToBobAndASecondGiftThatDayIsRefused()
@@ -137,7 +145,7 @@ public class J30CoopGiftTests
         Assert.Equal("Choose one item type and a valid quantity.", Assert.Throws<InvalidOperationException>(() => GiftNative.Read(two)).Message);
     }
 
-    static string[] MenuFor(Peer bob)
+    internal static string[] MenuFor(Peer bob)
     {
         Press(KeyCode.F); Run(0.5f);
         string[] menu = DialogueController.Instance.CurrentNode.responses.Values.Select(r => r.responseText()).ToArray();

@@ -66,13 +66,22 @@ namespace Wish
 
         public bool Completed { get; private set; }
 
-        // Host/test helper: who is being married and where the two stand.
+        // The set and the cameras are objects of the event room, there from its start.
+        void Awake()
+        {
+            weddingObjects = new GameObject("WeddingObjects"); weddingObjects.transform.SetParent(transform, false); weddingObjects.SetActive(false);
+            cinCam01 = MakeCamera("cinCam01");
+            cinCam02 = MakeCamera("cinCam02");
+        }
+
+        // Host/test helper: who is being married and where the two stand (marks in this cutscene's scene).
         public void Setup(string npcName, Vector2 playerSpot, Vector2 npcSpot)
         {
             npcToMarry = npcName;
             marriageQuest = npcName + "MarriageQuest";
             playerLocation.location = playerSpot;
             marriedNPCLocation.location = npcSpot;
+            playerLocation.sceneToLoadString = marriedNPCLocation.sceneToLoadString = gameObject.scene.name;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

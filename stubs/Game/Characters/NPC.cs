@@ -341,6 +341,9 @@ namespace Wish
         private readonly List<NPCAI> _priority = new List<NPCAI>();
         public bool ShowNPCs = true;
 
+        // Host/test helper: lists an NPC prefab, as the game's NPC catalogue holds it.
+        public void AddPrefab(NPCAI prefab) { if (prefab != null && !_npcPrefabs.Contains(prefab)) _npcPrefabs.Add(prefab); }
+
         // Host/test helper: registers a spawned NPC under its original name.
         public void AddNPC(NPCAI npc)
         {
