@@ -48,8 +48,8 @@ public class J31PlayerWeddingTests
     }
 
     // The game around a wedding: its scene list, Bernard among the NPCs, the event room with the wedding set, bodies for
-    // both partners. The next day Ann is at the dragon statue with Bob beside it; Cara joins the game there.
-    static Peer Venue(Peer bob)
+    // the players. The next day Ann is at the dragon statue, the others nearby.
+    static void Venue(params Peer[] others)
     {
         var scenes = new GameObject("Scenes").AddComponent<SceneSettingsManager>();
         string[] build = { "MainMenu", "2playerfarm", "Town10", "Townhall", "EventCenter", "BirthdayTavern", "Tier3House" };
@@ -58,16 +58,20 @@ public class J31PlayerWeddingTests
         NPCManager.Instance.AddPrefab(bernard);
         new GameObject("Particles").AddComponent<ParticleManager>();
         new GameObject("Prefabs").AddComponent<Prefabs>().WeddingHeart = new GameObject("Heart");
-        foreach (Player body in new[] { Player.Instance, bob.Player }) new GameObject("Body").AddComponent<PlayerAnimationLayers>().transform.SetParent(body.transform, false);
         StandIn.LoadScene("EventCenter");
         new GameObject("Wedding").AddComponent<MarriageCutscene>().Setup("", new Vector2(100.7f, 105.7f), new Vector2(102.3f, 105.7f));
 
+        // Outside the event room the plug-in looks for no wedding set (this also drops the search delay an earlier test's visit left behind).
+        Assert.False(WeddingNative.Ready);
         DayCycle.Instance.Time = DayCycle.Instance.Time.AddDays(1);
         ScenePortalManager.Instance.ChangeScene(WeddingNative.TownAt, "Town10", null, null, null);
-        bob.Player.transform.position = WeddingNative.TownAt + new Vector3(3, 0, 0);
-        Peer cara = Join("Cara", Caps, WeddingNative.TownAt + new Vector3(-4, 0, 0));
+        new GameObject("Body").AddComponent<PlayerAnimationLayers>().transform.SetParent(Player.Instance.transform, false);
+        for (int i = 0; i < others.Length; i++)
+        {
+            new GameObject("Body").AddComponent<PlayerAnimationLayers>().transform.SetParent(others[i].Player.transform, false);
+            others[i].Player.transform.position = WeddingNative.TownAt + new Vector3(3 + i, 0, 0);
+        }
         Run(3);
-        return cara;
     }
 
     // Ann talks to Bernard, starts the wedding and answers whether to invite guests; gives the invitation Bob receives.
@@ -111,7 +115,8 @@ public class J31PlayerWeddingTests
             Assert.Equal("- Meet Bernard at the dragon statue tomorrow.", task.questDescription.text);
 
             // The next day Ann asks Bernard for the wedding and invites guests; Bob starts it and Cara joins.
-            Peer cara = Venue(bob);
+            Venue(bob);
+            Peer cara = Join("Cara", Caps, WeddingNative.TownAt + new Vector3(-4, 0, 0));
             BedPacket invite = AskBernard(bob, "Yes");
             Assert.Contains("Wedding: invitations sent to 1 guest. Waiting for Join / Decline responses.", Notices());
             Assert.Contains(cara.Got, p => p.Kind == 131 && p.Id == invite.Id);
@@ -142,6 +147,19 @@ public class J31PlayerWeddingTests
             Assert.Contains(cara.Got, p => p.Kind == 136 && WeddingPlan.Read(p.Data) is var plan && plan.Phase == 7 && plan.For(cara.Owner) != null);
             Assert.Contains(bob.Got, p => p.Kind == 139);
             Assert.True(task == null);
+
+            // Married, Ann may ask Bernard at his Town Hall desk for another ceremony.
+            ScenePortalManager.Instance.ChangeScene(WeddingNative.HallAt, "Townhall", null, null, null);
+            var desk = new GameObject("Bernard").AddComponent<NPCAI>(); desk.NPCName = "Bernard"; desk.Scene = "Townhall";
+            desk.transform.position = WeddingNative.HallAt + new Vector3(1, 0, 0);
+            Run(1);
+            ann.Interactions.AddInteractable(desk);
+            Assert.Contains("Request Wedding Ceremony", desk.InteractionPoint.interactionText);
+            Press(KeyCode.F); Run(1);
+            Assert.Equal("Bernard: Would you and Bob like a wedding ceremony now?", DialogueController.Instance.CurrentText);
+            Choose("Request Wedding Ceremony"); Run(1);
+            Choose("No"); Run(1);
+            Assert.Contains(bob.Got, p => p.Kind == 131 && WeddingPlan.Read(p.Data).Repeat);
         }
         finally { End(); }
     }
@@ -191,7 +209,8 @@ public class J31PlayerWeddingTests
         try
         {
             Engage(bob);
-            Peer cara = Venue(bob);
+            Venue(bob);
+            Peer cara = Join("Cara", Caps, WeddingNative.TownAt + new Vector3(-4, 0, 0));
             BedPacket invite = AskBernard(bob, "Yes");
             Answer(cara, invite, 132, flag: false);
             Answer(bob, invite, 132, flag: false);
@@ -221,6 +240,43 @@ public class J31PlayerWeddingTests
             Assert.Equal("Town10", ScenePortalManager.ActiveSceneName);
             Assert.Contains(bob.Got, p => p.Kind == 137 && p.Name == "The wedding was cancelled. Your relationship is unchanged; try again with Bernard.");
             Assert.True(BedRuntime.Instance.WeddingAvailable);
+        }
+        finally { End(); }
+    }
+
+    [Fact]
+    public void AnInvitedPlayerJoinsAndWatchesTheOtherCouplesCeremonyFromTheAudience()
+    {
+        Peer bob = Coop(Caps);
+        try
+        {
+            Peer cara = Join("Cara", Caps, Player.Instance.transform.position + new Vector3(2, 0, 0));
+            Run(3);
+            // Bob and Cara become partners and get engaged through their plug-ins.
+            string session = bob.Got.Last().World, pair = Guid.NewGuid().ToString("N");
+            bob.Send(new BedPacket { Kind = 41, World = session, Id = pair, Name = cara.Owner, Slots = 2 });
+            cara.Send(new BedPacket { Kind = 43, World = session, Id = pair, Flag = true });
+            var engagement = new Engagement { Id = Guid.NewGuid().ToString("N"), World = bob.Got.Last(p => p.Kind == 90).Name, Proposer = bob.Owner,
+                Pair = LifePair.Decode(bob.Got.Last(p => p.Kind == 44).Data), Day = DayCycle.Instance.Time.Date.Ticks, Scene = ScenePortalManager.ActiveSceneIndex };
+            foreach ((Peer from, byte kind) in new[] { (bob, (byte)110), (cara, (byte)112), (bob, (byte)114) })
+                from.Send(new BedPacket { Kind = kind, World = session, Id = engagement.Id, Data = engagement.Encode(), Flag = true });
+
+            // The next day Bob asks Bernard for a wedding with guests; Ann joins and is seated in the audience.
+            Venue(bob, cara);
+            bob.Send(new BedPacket { Kind = 130, World = session, Id = engagement.Id, Data = engagement.Encode(), Slots = 1 });
+            Run(1);
+            Assert.Equal("Cara and Bob invite you to their wedding. Attend as a spectator?", DialogueController.Instance.CurrentText);
+            Choose("Join"); Run(0.5f);
+            BedPacket invite = cara.Got.Last(p => p.Kind == 131);
+            Arrive(invite, cara, bob);
+            Assert.Equal(WeddingAudience.At(0), Player.Instance.transform.position);
+            Assert.StartsWith("Today we celebrate Cara and Bob", DialogueController.Instance.CurrentText);
+            Assert.Empty(Options());
+
+            foreach (int phase in new[] { 2, 3, 4, 5 }) { Answer(bob, invite, 135, phase); Answer(cara, invite, 135, phase); Run(1); }
+            Run(5);
+            Assert.Equal("Town10", ScenePortalManager.ActiveSceneName);
+            Assert.Contains("The wedding is complete. Congratulations to the newlyweds!", Notices());
         }
         finally { End(); }
     }
