@@ -67,18 +67,18 @@ namespace Wish
 
         public bool Completed { get; private set; }
 
-        // The set, its cameras and its villagers are part of the scene from the start.
-        private void Awake()
+        // The set, the cameras and the villagers standing in it are objects of the event room, there from its start.
+        void Awake()
         {
-            if (weddingObjects == null) { weddingObjects = new GameObject("WeddingObjects"); weddingObjects.transform.SetParent(transform, false); weddingObjects.SetActive(false); }
-            if (cinCam01 == null) cinCam01 = MakeCamera("cinCam01");
-            if (cinCam02 == null) cinCam02 = MakeCamera("cinCam02");
+            weddingObjects = new GameObject("WeddingObjects"); weddingObjects.transform.SetParent(transform, false); weddingObjects.SetActive(false);
+            cinCam01 = MakeCamera("cinCam01");
+            cinCam02 = MakeCamera("cinCam02");
             NPCAI[] villagers = GetComponentsInChildren<NPCAI>(true);
             villager1 = villagers.Length > 0 ? villagers[0] : null; villager2 = villagers.Length > 1 ? villagers[1] : null;
             villager3 = villagers.Length > 2 ? villagers[2] : null; villager4 = villagers.Length > 3 ? villagers[3] : null;
         }
 
-        // Host/test helper: who is being married and where the two stand (marks in the set's own scene).
+        // Host/test helper: who is being married and where the two stand (marks in this cutscene's scene).
         public void Setup(string npcName, Vector2 playerSpot, Vector2 npcSpot)
         {
             npcToMarry = npcName;
