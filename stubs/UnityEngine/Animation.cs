@@ -20,6 +20,8 @@ namespace UnityEngine
     {
         public RuntimeAnimatorController() { }
         public AnimationClip[] animationClips { get; set; } = new AnimationClip[0];
+        // Stand-in note: the names of the layers after the base layer are given directly too.
+        public string[] layerNames { get; set; } = new string[0];
     }
 
     public sealed class AnimatorControllerParameter
@@ -80,7 +82,12 @@ namespace UnityEngine
         public void SetBool(string name, bool value) => Get(name, AnimatorControllerParameterType.Bool).B = value;
         public bool GetBool(string name) => Find(StringToHash(name))?.B ?? false;
         public void SetInteger(string name, int value) => Get(name, AnimatorControllerParameterType.Int).I = value;
-        public int GetLayerIndex(string layerName) => layerName == "Base Layer" ? 0 : -1;
+        public int GetLayerIndex(string layerName)
+        {
+            if (layerName == "Base Layer") return 0;
+            int index = Array.IndexOf(_controller?.layerNames ?? new string[0], layerName);
+            return index < 0 ? -1 : index + 1;
+        }
 
         AnimationClip ClipFor(string fullPath)
         {

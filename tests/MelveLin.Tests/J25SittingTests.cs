@@ -25,7 +25,7 @@ public class J25SittingTests : System.IDisposable
     }
 
     // A placed decoration: a collider and a 24-pixel wide mesh of one square.
-    static Decoration Furniture(int id, Vector3 at, float width = 24, string art = "chair")
+    internal static Decoration Furniture(int id, Vector3 at, float width = 24, string art = "chair")
     {
         var root = new GameObject("Furniture " + id);
         root.transform.position = at;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using Wish;
 using Xunit;
@@ -15,6 +16,9 @@ public class J35SpouseTimeOffTests
     static IEnumerable<string> Notices() => NotificationStack.Instance.Notifications.Where(n => n != null).Select(n => n.Text);
 
     static void RightClick() { StandIn.SetMouseButton(1, true); StandIn.Step(); StandIn.SetMouseButton(1, false); Run(1); }
+
+    // Her place in the house: on its floor (NpcIndoorLayout).
+    static readonly Vector2 Spot = new Vector2(104.5f, 61.51829f);
 
     // Married to Lynn, on a morning, with Lynn beside the player.
     static NPCAI Ready()
@@ -32,11 +36,19 @@ public class J35SpouseTimeOffTests
         var body = new GameObject("Lynn");
         var married = ScriptableObject.CreateInstance<NPCPath>();
         married.worldProgressTokens.Add(new Progress { progressID = "LynnMarriedWalkPath" });
-        married.paths.Add(new NPCPathDescription { hour = 6, path = { new PathDescription { location = new Vector2(2, 3), sceneToLoadString = "Tier3House0" } } });
+        married.paths.Add(new NPCPathDescription { hour = 6, path = { new PathDescription { location = Spot, sceneToLoadString = "Tier3House0" } } });
         body.AddComponent<NPCWalkCycle>().npcPaths.Add(married);
         var lynn = body.AddComponent<NPCAI>();
         new GameObject("NPCs").AddComponent<NPCManager>().AddNPC(lynn);
         lynn.transform.position = player.transform.position + new Vector3(1, 0, 0);
+        // The game's prefab of Lynn: a body, a footprint and an animator that knows how she sits.
+        var prefab = new GameObject("Lynn");
+        prefab.SetActive(false);
+        prefab.AddComponent<Rigidbody2D>(); prefab.AddComponent<BoxCollider2D>().size = new Vector2(0.75f, 0.5f);
+        var sits = new RuntimeAnimatorController { layerNames = new[] { "Sitting" } };
+        sits.animationClips = new[] { new AnimationClip { name = "Sitting.Lynn_SittingEastIdle" } };
+        prefab.AddComponent<Animator>().runtimeAnimatorController = sits;
+        ((List<NPCAI>)typeof(NPCManager).GetField("_npcPrefabs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(NPCManager.Instance)).Add(prefab.AddComponent<NPCAI>());
         player.Interactions.AddInteractable(lynn);
         Run(2);
         return lynn;
@@ -51,14 +63,12 @@ public class J35SpouseTimeOffTests
         Assert.Contains("Properties: Choose your spouse's Tier 3 home in Properties first (privacy enabled).", Notices());
     }
 
-    [Fact]
-    public void WithATier3HomeAssignedTalkingToTheSpouseTogglesSpendTimeOffAndWorkTomorrow()
+    // A tier-3 house stands where the player is; at its door she claims it and names it Lynn's home.
+    static string AssignHome(NPCAI lynn)
     {
-        NPCAI lynn = Ready();
         BedRuntime runtime = BedRuntime.Instance;
         runtime.SetPropertyMode(true);
         Run(1);
-        // A tier-3 house stands where the player is; at its door she claims it.
         var prefab = new GameObject("House").AddComponent<PlayerHouse>();
         prefab.id = 7100;
         ItemInfoDatabase.Instance.allItemSellInfos[7100] = new ItemSellInfo { name = "Tier 3 House" };
@@ -78,10 +88,81 @@ public class J35SpouseTimeOffTests
         runtime.ChooseNpcSpouseHome(home);
         Run(2);
         Assert.Equal(home, runtime.GetPropertyUi().NpcHome);
+        return home;
+    }
+
+    // The player walks into the house by its door, inside near her place.
+    static void EnterHome()
+    {
+        StandIn.SetBuildScenes("Farm", "Tier3House0");
+        (SceneSettingsManager.Instance ?? new GameObject("Scenes").AddComponent<SceneSettingsManager>()).sceneDictionary[1] = new SceneSettings { sceneName = "Tier3House0" };
+        ScenePortalSpot door = UnityEngine.Object.FindObjectOfType<ScenePortalSpot>();
+        door.targetScene = "Tier3House0"; door.targetPosition = Spot + new Vector2(0, -2);
+        PlayerInteractions hands = Player.Instance.Interactions;
+        hands.AddInteractable(door);
+        Press(KeyCode.F); Run(2);
+        hands.RemoveInteractable(door);
+    }
+
+    [Fact]
+    public void WithATier3HomeAssignedTalkingToTheSpouseTogglesSpendTimeOffAndWorkTomorrow()
+    {
+        NPCAI lynn = Ready();
+        AssignHome(lynn);
         Assert.Equal(new[] { "Talk", "Spend time off" }, lynn.InteractionPoint.interactionText);
         RightClick();
         Assert.Equal(new[] { "Talk", "Work tomorrow" }, lynn.InteractionPoint.interactionText);
         RightClick();
         Assert.Equal(new[] { "Talk", "Spend time off" }, lynn.InteractionPoint.interactionText);
+    }
+
+    // Asked on day 3 to spend time off, on day 4 she keeps to her home; the player goes in by its
+    // door, and a couch stands beside her place. Returns her copy shown in the house.
+    static NPCAI DayOff(out NPCAI lynn, out Decoration couch)
+    {
+        lynn = Ready();
+        AssignHome(lynn);
+        DayCycle.Instance.Time = new DateTime(1, 1, 3, 9, 0, 0);
+        RightClick();
+        Assert.Contains("Properties: Time off starts tomorrow and continues until changed.", Notices());
+        DayCycle.Instance.Time = new DateTime(1, 1, 4, 9, 0, 0);
+        Run(2);
+        Player.Instance.Interactions.RemoveInteractable(lynn);
+        EnterHome();
+        couch = J25SittingTests.Furniture(10420, new Vector3(Spot.x + 8, Spot.y, 0), art: "furniture_directional_couch_side_0");
+        Run(1);
+        return GameObject.Find("MelveLin Goodnight Lynn").GetComponent<NPCAI>();
+    }
+
+    [Fact]
+    public void OnTheDayOffTheSpouseStaysAtHerHomeAndSitsOnItsCouch()
+    {
+        NPCAI shown = DayOff(out NPCAI lynn, out Decoration couch);
+        Assert.Equal("Tier3House0", lynn.Scene);
+        Assert.Equal(Spot, (Vector2)lynn.transform.position);
+        Assert.Equal("Tier3House0", ScenePortalManager.ActiveSceneName);
+        Assert.False(shown.animator.GetBool("Sitting"));
+        Run(15);
+        // She has walked over and sits on it.
+        Assert.True(shown.animator.GetBool("Sitting"));
+        Assert.True(Vector2.Distance(shown.Graphics.position, couch.transform.position) < 1f);
+    }
+
+    [Fact]
+    public void InTheWalkDiagnosticsF8TogglesTheOverlayAndF9SavesAReportInTheConfigFolder()
+    {
+        NPCAI shown = DayOff(out _, out _);
+        Run(8);
+        var view = shown.GetComponent<SpouseWalkDebugView>();
+        FieldInfo visible = typeof(SpouseWalkDebugView).GetField("_visible", BindingFlags.NonPublic | BindingFlags.Instance);
+        Assert.False((bool)visible.GetValue(view));
+        Press(KeyCode.F8);
+        Assert.True((bool)visible.GetValue(view));
+        string folder = System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "MelveLin", "diagnostics");
+        Press(KeyCode.F9);
+        string report = Assert.Single(System.IO.Directory.GetFiles(folder, "spouse-navigation-*.txt"));
+        Assert.Contains("Route points", System.IO.File.ReadAllText(report));
+        Press(KeyCode.F8);
+        Assert.False((bool)visible.GetValue(view));
     }
 }
