@@ -165,4 +165,88 @@ public class J35SpouseTimeOffTests
         Press(KeyCode.F8);
         Assert.False((bool)visible.GetValue(view));
     }
+
+    [Fact]
+    public void AfterANightTogetherAtHerHomeSheWalksBackToHerPlaceWhenThePlayerGetsUp()
+    {
+        DayOff(out NPCAI lynn, out _);
+        Player player = Player.Instance;
+        new GameObject("Body").AddComponent<PlayerAnimationLayers>().transform.SetParent(player.transform, false);
+        // In the evening the player goes to the house's double bed and sleeps with her.
+        DayCycle.Instance.Time = new DateTime(1, 1, 4, 21, 0, 0);
+        var bed = new GameObject("Bed").AddComponent<Bed>();
+        bed.id = 1200; bed.size = new Vector2Int(20, 12); bed.IsPrePlaced = true;
+        bed.transform.position = new Vector3(Spot.x + 3, Spot.y + 3, 0);
+        player.transform.position = new Vector3(Spot.x + 2, Spot.y + 3, 0);
+        player.Interactions.AddInteractable(bed);
+        Run(3);
+        Press(KeyCode.F); Run(0.5f);
+        Press(KeyCode.DownArrow); Press(KeyCode.F); Run(1);
+        Press(KeyCode.F); Press(KeyCode.F); Run(4);
+        Assert.True(player.Sleeping);
+        // In the morning the player gets up and walks off; she gets up too and walks back to her place.
+        UIHandler.Instance.CompleteOvernightUI();
+        Run(1);
+        player.transform.position = new Vector3(Spot.x - 2, Spot.y, 0);
+        NPCAI shown = GameObject.Find("MelveLin Goodnight Lynn").GetComponent<NPCAI>();
+        Assert.True(Vector2.Distance(shown.transform.position, Spot) > 3f);
+        Vector2 last = shown.transform.position;
+        for (int i = 0; i < 600 && shown != null; i++) { last = shown.transform.position; StandIn.Step(); }
+        // At her place she is herself again: the bedside copy is gone.
+        Assert.True(shown == null);
+        Assert.True(Vector2.Distance(last, Spot) < 0.3f, last.ToString());
+    }
+
+    [Fact]
+    public void AskedAtNightOrWithNoHomeRoutineTheSpousePlanIsRefusedWithItsReason()
+    {
+        NPCAI lynn = Ready();
+        AssignHome(lynn);
+        DayCycle.Instance.Time = new DateTime(1, 1, 2, 1, 0, 0);
+        RightClick();
+        Assert.Contains("Properties: Choose the spouse plan after waking up.", Notices());
+        // By day, but her early-morning schedule no longer ends in a house.
+        DayCycle.Instance.Time = new DateTime(1, 1, 2, 9, 0, 0);
+        lynn.GetComponent<NPCWalkCycle>().npcPaths[0].paths[0].path[0].sceneToLoadString = "Town1";
+        RightClick();
+        Assert.Contains("Properties: Currently unsupported: this spouse's home routine.", Notices());
+        Assert.Equal(new[] { "Talk", "Spend time off" }, lynn.InteractionPoint.interactionText);
+    }
+
+    [Fact]
+    public void APlanTakesEffectTheNextDayAndTheBookRefusesBadDaysAndData()
+    {
+        var book = new SpouseTimeOffBook();
+        var plan = new SpouseTimeOffPlan { Owner = Guid.NewGuid().ToString("N"), Spouse = "Lynn", Home = Guid.NewGuid().ToString("N") };
+        book.Choose(plan, 3, true);
+        Assert.Equal("Work tomorrow", plan.Label);
+        Assert.False(book.Advance(3));
+        Assert.False(plan.Active);
+        Assert.True(book.Advance(4));
+        Assert.True(SpouseTimeOffBook.Decode(book.Encode()).For(plan.Owner).Active);
+        Assert.Throws<System.IO.InvalidDataException>(() => book.Choose(plan, 0, false));
+        Assert.Throws<System.IO.InvalidDataException>(() => SpouseTimeOffBook.Decode(book.Encode().Append((byte)0).ToArray()));
+    }
+
+    [Fact]
+    public void IndoorWalksAdvanceAlongTheRouteAndFurnitureIsJoinedByAFixedRoll()
+    {
+        // Two units at speed 2 take one second; the half second left over is handed back.
+        var walk = new NpcReturnState { Phase = NpcReturnPhase.Walking, Home = new Vector2(2, 0), Route = new[] { new Vector2(2, 0) } };
+        Assert.Equal(0.5, walk.Advance(1.5), 3);
+        Assert.Equal(NpcReturnPhase.Arrived, walk.Phase);
+        // Height counts 1/1.3; a talker holds her still.
+        var up = new NpcReturnState { Phase = NpcReturnPhase.Walking, Speed = 1, Home = new Vector2(0, 1.3f), Route = new[] { new Vector2(0, 1.3f) } };
+        up.Talker = Guid.NewGuid().ToString("N");
+        Assert.Equal(0, up.Advance(1));
+        up.Talker = "";
+        Assert.Equal(0, up.Advance(1), 3);
+        Assert.Equal(NpcReturnPhase.Arrived, up.Phase);
+        // Choice 1 on day 4 rolls 5 (joins alone); on day 2 it rolls 71 (joins only her spouse).
+        Assert.True(NpcFurniture.TryJoin(1, 4, false, false));
+        Assert.False(NpcFurniture.TryJoin(1, 2, false, true));
+        Assert.True(NpcFurniture.TryJoin(1, 2, true, false));
+        Assert.True(NpcIndoorLayout.Contains(Spot));
+        Assert.False(NpcIndoorLayout.Contains(new Vector2(100, 61.5f)));
+    }
 }
