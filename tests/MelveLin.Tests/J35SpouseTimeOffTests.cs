@@ -21,7 +21,7 @@ public class J35SpouseTimeOffTests
     static readonly Vector2 Spot = new Vector2(104.5f, 61.51829f);
 
     // Married to Lynn, on a morning, with Lynn beside the player.
-    static NPCAI Ready()
+    internal static NPCAI Ready()
     {
         PluginStartTests.Start();
         RuntimeHost.GetSettings(null).StartupMenuHandled = true;

@@ -99,9 +99,11 @@ namespace Wish
             _bust = Child("Bust", _dialoguePanel.transform).AddComponent<Image>();
             _bustEmoteImage = Child("BustEmote", _bust.transform).AddComponent<Image>();
             _datingButton = Child("DatingButton", _dialoguePanel.transform);
-            _optionPrefab = Child("OptionPrefab", transform);
+            // A prefab lies outside the scene: it is active itself, kept under a holder that shows nothing.
+            GameObject prefabs = Child("Prefabs", transform);
+            prefabs.SetActive(false);
+            _optionPrefab = Child("OptionPrefab", prefabs.transform);
             _optionPrefab.AddComponent<TextMeshProUGUI>();
-            _optionPrefab.SetActive(false);
         }
 
         void OnDestroy() { if (Instance == this) Instance = null; }
@@ -286,7 +288,8 @@ namespace Wish
         public bool readyToTurnInQuest;
         public UnityAction OnEnd;
 
-        public LocalizedDialogueTree(NPCAI npc = null) { this.npc = npc; }
+        // Ending the tree's dialogue ends the NPC's talk.
+        public LocalizedDialogueTree(NPCAI npc = null) { this.npc = npc; OnEnd = () => { if (this.npc != null) this.npc.EndInteract(0); }; }
 
         public DialogueNode this[string key]
         {
@@ -316,11 +319,7 @@ namespace Wish
             controller.PushDialogue(node, () => { onComplete?.Invoke(); End(); }, ignoreDialogueOnGoing, false);
         }
 
-        void End()
-        {
-            OnEnd?.Invoke();
-            if (npc != null) npc.EndInteract(0);
-        }
+        void End() { OnEnd?.Invoke(); }
 
         public void CompleteQuest(Quest quest)
         {
