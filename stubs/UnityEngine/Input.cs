@@ -1,7 +1,6 @@
 // Stand-in for the game engine's Input, KeyCode and Time; not the engine's code.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 
 namespace UnityEngine
 {
@@ -81,7 +80,6 @@ namespace UnityEngine
 
     public static class Time
     {
-        static readonly Stopwatch s_clock = Stopwatch.StartNew();
         static float s_time, s_unscaled, s_dt, s_udt;
         static int s_frames;
         public static float time => s_time;
@@ -92,7 +90,8 @@ namespace UnityEngine
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount => s_frames;
-        public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
+        // Real time passes with the frame step here, as the unscaled time does.
+        public static float realtimeSinceStartup => s_unscaled;
         public static double unscaledTimeAsDouble => s_unscaled;
 
         internal static void Advance(float dt)
@@ -104,7 +103,6 @@ namespace UnityEngine
         internal static void Reset()
         {
             s_time = s_unscaled = s_dt = s_udt = 0f; s_frames = 0; timeScale = 1f; fixedDeltaTime = 0.02f;
-            s_clock.Restart();
         }
     }
 }

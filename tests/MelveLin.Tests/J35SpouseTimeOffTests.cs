@@ -166,10 +166,11 @@ public class J35SpouseTimeOffTests
         Assert.False((bool)visible.GetValue(view));
     }
 
-    [Fact]
-    public void AfterANightTogetherAtHerHomeSheWalksBackToHerPlaceWhenThePlayerGetsUp()
+    // On her day off the player sleeps with her in the house's double bed; in the morning the player
+    // gets up and walks off. Returns her bedside copy, still at the bed.
+    static NPCAI NightAtHome()
     {
-        DayOff(out NPCAI lynn, out _);
+        DayOff(out _, out _);
         Player player = Player.Instance;
         new GameObject("Body").AddComponent<PlayerAnimationLayers>().transform.SetParent(player.transform, false);
         // In the evening the player goes to the house's double bed and sleeps with her.
@@ -184,17 +185,39 @@ public class J35SpouseTimeOffTests
         Press(KeyCode.DownArrow); Press(KeyCode.F); Run(1);
         Press(KeyCode.F); Press(KeyCode.F); Run(4);
         Assert.True(player.Sleeping);
-        // In the morning the player gets up and walks off; she gets up too and walks back to her place.
+        // In the morning the player gets up and walks off.
         UIHandler.Instance.CompleteOvernightUI();
         Run(1);
         player.transform.position = new Vector3(Spot.x - 2, Spot.y, 0);
         NPCAI shown = GameObject.Find("MelveLin Goodnight Lynn").GetComponent<NPCAI>();
         Assert.True(Vector2.Distance(shown.transform.position, Spot) > 3f);
+        return shown;
+    }
+
+    [Fact]
+    public void AfterANightTogetherAtHerHomeSheWalksBackToHerPlaceWhenThePlayerGetsUp()
+    {
+        NPCAI shown = NightAtHome();
         Vector2 last = shown.transform.position;
         for (int i = 0; i < 600 && shown != null; i++) { last = shown.transform.position; StandIn.Step(); }
         // At her place she is herself again: the bedside copy is gone.
         Assert.True(shown == null);
-        Assert.True(Vector2.Distance(last, Spot) < 0.3f, last.ToString());
+        Assert.True(Vector2.Distance(last, Spot) < 0.3f);
+    }
+
+    [Fact]
+    public void WhenThePlayerLeavesTheHouseMidWalkSheKeepsWalkingWhileItIsUnloaded()
+    {
+        NPCAI shown = NightAtHome();
+        Run(3);
+        // On her way the player walks out of the house.
+        ScenePortalManager.Instance.ChangeScene(Vector2.zero, "Farm", null, null, null);
+        Run(1);
+        Assert.Equal("Farm", ScenePortalManager.ActiveSceneName);
+        Assert.True(shown != null);
+        // She arrives at her place while the house is unloaded.
+        Run(6);
+        Assert.True(shown == null);
     }
 
     [Fact]

@@ -325,7 +325,8 @@ namespace Wish
 
     public class PlaySettings
     {
-        public float daySpeed = 1f;
+        // Game seconds per real second: 60, the rate the stand-in clock runs at (DayCycle: a game minute a second).
+        public float daySpeed = 60f;
     }
 
     public static class PlaySettingsManager
