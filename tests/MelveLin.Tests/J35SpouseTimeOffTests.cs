@@ -153,6 +153,7 @@ public class J35SpouseTimeOffTests
     {
         NPCAI shown = DayOff(out _, out _);
         Run(8);
+        // She is on her way to the couch; her walk has its diagnostics view.
         var view = shown.GetComponent<SpouseWalkDebugView>();
         FieldInfo visible = typeof(SpouseWalkDebugView).GetField("_visible", BindingFlags.NonPublic | BindingFlags.Instance);
         Assert.False((bool)visible.GetValue(view));
