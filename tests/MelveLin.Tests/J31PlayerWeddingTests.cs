@@ -110,7 +110,7 @@ public class J31PlayerWeddingTests
             Engage(bob);
             Assert.Contains("You are now engaged to Bob! Meet Bernard at the dragon statue tomorrow for your wedding.", Notices());
             Assert.Equal(0, ann.PlayerInventory.Items[3].amount);
-            QuestTrackingDescription task = quests.GetComponentsInChildren<QuestTrackingDescription>(true).Single(d => d.name == "MelveLin Wedding Task");
+            QuestTrackingDescription task = quests.GetComponentsInChildren<QuestTrackingDescription>().Single(d => d.name == "MelveLin Wedding Task");
             Assert.Equal("Wedding with Bob", task.questName.text);
             Assert.Equal("- Meet Bernard at the dragon statue tomorrow.", task.questDescription.text);
 

@@ -90,9 +90,10 @@ namespace Wish
             GameObject panel = new GameObject("QuestTrackingPanel", typeof(RectTransform));
             panel.transform.SetParent(transform, false);
             questTrackingPanel = (RectTransform)panel.transform;
+            // The description prefab is an active asset outside the panel: here it sits under a hidden holder.
+            GameObject holder = new GameObject("Prefabs"); holder.transform.SetParent(transform, false); holder.SetActive(false);
             GameObject prefab = new GameObject("QuestTrackingDescription", typeof(RectTransform));
-            prefab.transform.SetParent(transform, false);
-            prefab.SetActive(false);
+            prefab.transform.SetParent(holder.transform, false);
             questTrackingDescriptionPrefab = prefab.AddComponent<QuestTrackingDescription>();
             GameObject title = new GameObject("Name", typeof(RectTransform)); title.transform.SetParent(prefab.transform, false);
             questTrackingDescriptionPrefab.questName = title.AddComponent<TextMeshProUGUI>();
@@ -145,7 +146,6 @@ namespace Wish
             foreach (Quest q in questLog)
             {
                 QuestTrackingDescription d = Instantiate(questTrackingDescriptionPrefab, questTrackingPanel);
-                d.gameObject.SetActive(true);
                 d.questName.text = q.name;
                 _descriptions.Add(d);
             }
