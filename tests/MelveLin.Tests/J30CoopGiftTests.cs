@@ -23,6 +23,7 @@ public class J30CoopGiftTests
         internal string Owner = Guid.NewGuid().ToString("N");
         internal readonly List<BedPacket> Got = new List<BedPacket>();
         internal int Caps;
+        internal int? Area; // the scene Bob is in; by default the host's
         float _next;
 
         internal void Hello()
@@ -36,7 +37,7 @@ public class J30CoopGiftTests
             var profile = new MemoryStream();
             using (var w = new BinaryWriter(profile)) { w.Write((byte)1); w.Write(""); w.Write(false); }
             Conn.SendAsPeer(new BedPacket { Kind = 1, Id = Owner, Name = "0.0.152", Flag = true, Slots = Caps, Data = profile.ToArray(),
-                Extra = Encoding.ASCII.GetBytes(Owner), Source = new AutomationAnchor { Scene = ScenePortalManager.ActiveSceneIndex } });
+                Extra = Encoding.ASCII.GetBytes(Owner), Source = new AutomationAnchor { Scene = Area ?? ScenePortalManager.ActiveSceneIndex } });
         }
         internal void Send(BedPacket p) => Conn.SendAsPeer(p);
     }
@@ -54,6 +55,13 @@ public class J30CoopGiftTests
         _ = ann.Interactions;
         new GameObject("Dialogue").AddComponent<DialogueController>();
         Inventory.CreateWithGrid<PlayerInventory>(ann.transform, "Inventory", 65);
+        return Open(caps, ann.transform.position + new Vector3(bobDistance, 0, 0));
+    }
+
+    // Ann, in her game, opens it to others; Bob joins, standing at the given spot.
+    internal static Peer Open(int caps, Vector3 bobAt)
+    {
+        Player ann = Player.Instance;
         GameManager.Multiplayer = true;
         NetworkServer.StartHost();
         new GameObject("Lobby").AddComponent<NetworkLobbyManager>();
@@ -61,7 +69,7 @@ public class J30CoopGiftTests
         NetworkGamePlayer annNet = ann.gameObject.AddComponent<NetworkGamePlayer>();
         annNet.playerName = "Ann"; annNet.scene = ScenePortalManager.ActiveSceneIndex;
         _peers.Clear();
-        Peer bob = Join("Bob", caps, ann.transform.position + new Vector3(bobDistance, 0, 0));
+        Peer bob = Join("Bob", caps, bobAt);
         Run(4);
         return bob;
     }

@@ -18,7 +18,7 @@ public class J35SpouseTimeOffTests
     static void RightClick() { StandIn.SetMouseButton(1, true); StandIn.Step(); StandIn.SetMouseButton(1, false); Run(1); }
 
     // Her place in the house: on its floor (NpcIndoorLayout).
-    static readonly Vector2 Spot = new Vector2(104.5f, 61.51829f);
+    internal static readonly Vector2 Spot = new Vector2(104.5f, 61.51829f);
 
     // Married to Lynn, on a morning, with Lynn beside the player.
     internal static NPCAI Ready()
@@ -118,7 +118,7 @@ public class J35SpouseTimeOffTests
 
     // Asked on day 3 to spend time off, on day 4 she keeps to her home; the player goes in by its
     // door, and a couch stands beside her place. Returns her copy shown in the house.
-    static NPCAI DayOff(out NPCAI lynn, out Decoration couch)
+    internal static NPCAI DayOff(out NPCAI lynn, out Decoration couch)
     {
         lynn = Ready();
         AssignHome(lynn);
@@ -169,9 +169,14 @@ public class J35SpouseTimeOffTests
 
     // On her day off the player sleeps with her in the house's double bed; in the morning the player
     // gets up and walks off. Returns her bedside copy, still at the bed.
-    static NPCAI NightAtHome()
+    internal static NPCAI NightAtHome()
     {
         DayOff(out _, out _);
+        return Night();
+    }
+
+    internal static NPCAI Night()
+    {
         Player player = Player.Instance;
         new GameObject("Body").AddComponent<PlayerAnimationLayers>().transform.SetParent(player.transform, false);
         // In the evening the player goes to the house's double bed and sleeps with her.
