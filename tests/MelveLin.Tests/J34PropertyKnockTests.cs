@@ -16,7 +16,7 @@ public class J34PropertyKnockTests
     static void Run(float seconds) => J30CoopGiftTests.Run(seconds);
     static void Press(KeyCode key) => J30CoopGiftTests.Press(key);
 
-    // Ann places a house where she stands and claims it at its door (F, then F on the confirming choice).
+    // Ann places a house where she stands; with privacy on, placing it makes it hers.
     internal static (PlayerHouse, ScenePortalSpot) ClaimHouse()
     {
         var prefab = new GameObject("House").AddComponent<PlayerHouse>();
@@ -25,12 +25,17 @@ public class J34PropertyKnockTests
         Vector3 at = Player.Instance.transform.position;
         var house = (PlayerHouse)GameManager.Instance.SetDecorationSubTile(new Vector3Int((int)(at.x * 6), (int)(at.y * 6 / 1.41421354f), 0), prefab, 0, out _);
         UnityEngine.Object.DestroyImmediate(prefab.gameObject);
-        ScenePortalSpot door = house.GetComponentInChildren<ScenePortalSpot>();
+        Run(2);
+        return (house, house.GetComponentInChildren<ScenePortalSpot>());
+    }
+
+    // At the door of a house nobody owns: F, then F on the confirming choice.
+    internal static void ClaimAtDoor(ScenePortalSpot door)
+    {
         Player.Instance.Interactions.AddInteractable(door);
         Press(KeyCode.F); Run(0.5f);
         Press(KeyCode.F); Run(2);
         Player.Instance.Interactions.RemoveInteractable(door);
-        return (house, door);
     }
 
     [Fact]
@@ -40,7 +45,7 @@ public class J34PropertyKnockTests
         try
         {
             BedRuntime runtime = BedRuntime.Instance;
-            // The host turns privacy on in the Properties tab and claims the house she stands at.
+            // The host turns privacy on in the Properties tab and places a house where she stands: it is hers.
             runtime.SetPropertyMode(true);
             Run(1);
             var (house, door) = ClaimHouse();

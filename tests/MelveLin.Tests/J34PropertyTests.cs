@@ -66,14 +66,18 @@ public class J34PropertyTests
         return reply.Kind == 56 ? "entered" : reply.Name;
     }
 
-    // Ann, the host, turns privacy on in the Properties tab, claims the house she stands at, and comes back to the tab.
+    // Ann, the host, has a house; she turns privacy on in the Properties tab, claims the house at its door, and comes
+    // back to the tab.
     static (PlayerHouse, Transform) AnnOwnsAHouse()
     {
+        var (house, door) = J34PropertyKnockTests.ClaimHouse();
         var (settings, tab) = OpenProperties();
         tab.GetComponentInChildren<Toggle>(true).isOn = true;
         Run(1);
         settings.gameObject.SetActive(false);
-        var (house, _) = J34PropertyKnockTests.ClaimHouse();
+        Assert.DoesNotContain(BedRuntime.Instance.GetPropertyUi().Homes, h => h.Owner != "");
+        J34PropertyKnockTests.ClaimAtDoor(door);
+        Assert.Equal("You now own Ann's House.", BedRuntime.Instance.GetPropertyUi().Status);
         settings.gameObject.SetActive(true);
         Run(0.5f);
         return (house, tab);

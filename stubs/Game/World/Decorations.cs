@@ -41,7 +41,6 @@ namespace Wish
             // Six sub-tiles to a tile; world y runs √2 longer than tile y; z is the height.
             transform.position = new Vector3(position.x / 6f, position.y / 6f * 1.41421354f, position.z / 6f);
             if (meta != null) ReceiveMeta(meta);
-            OnPlaced();
         }
 
         // Applies saved bytes to the object's own state; kinds with state override it.

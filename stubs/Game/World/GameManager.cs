@@ -85,6 +85,7 @@ namespace Wish
             foreach (Vector3Int cell in Cells(position, size)) _subTiles[cell] = placed;
             if (saveToWorld && GameSave.Instance != null)
                 GameSave.Instance.AddDecorationToSave(position, scene, placed.id, variation, placed.meta);
+            placed.OnPlaced();
             onDecorationCreated?.Invoke(position, size, (short)scene);
             return placed;
         }
@@ -163,6 +164,7 @@ namespace Wish
                 Decoration placed = Instantiate(prefab);
                 placed.PlaceAt(position, scene, data.variation, data.meta);
                 foreach (Vector3Int cell in Cells(position, placed.VariationSize(data.variation))) _subTiles[cell] = placed;
+                placed.OnPlaced();
             }
         }
     }
