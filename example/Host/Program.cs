@@ -41,6 +41,7 @@ public static class Program
         game.AddComponent<DayCycle>();
         game.AddComponent<TileManager>();
         game.AddComponent<ScenePortalManager>();
+        ScenePortalManager.SetActiveScene(1, "2playerfarm");
         game.AddComponent<NPCManager>();
         game.AddComponent<UIHandler>();
         game.AddComponent<NotificationStack>();

@@ -28,23 +28,15 @@ public class J33BirthdayTests
     // Ann, on her farm, is invited to Bob's party in the tavern and picks Join.
     static string Join(Peer bob)
     {
-        ScenePortalManager.SetActiveScene(1, "2playerfarm");
         string party = Open(bob, BirthdayNative.Scene);
         Assert.Equal("Bob invited you to their birthday party.", DialogueController.Instance.CurrentText);
         Press(KeyCode.F); Run(2);
         return party;
     }
 
-    // Ann hosts, Bob (far enough off that F is not for him) joins; the scene Ann's game names is put back at the end.
-    static short _scene;
-    static string _sceneName;
-    static Peer Coop()
-    {
-        Peer bob = J30CoopGiftTests.Coop(int.MaxValue, 10);
-        _scene = ScenePortalManager.ActiveSceneIndex; _sceneName = ScenePortalManager.ActiveSceneName;
-        return bob;
-    }
-    static void Leave() { J30CoopGiftTests.End(); ScenePortalManager.SetActiveScene(_scene, _sceneName); }
+    // Ann hosts, Bob (far enough off that F is not for him) joins.
+    static Peer Coop() => J30CoopGiftTests.Coop(int.MaxValue, 10);
+    static void Leave() => J30CoopGiftTests.End();
 
     [Fact]
     public void AnnJoinsBobsPartyIsTakenToTheTavernAndWatchesHisDialogueWithoutAnswering()
