@@ -5,6 +5,7 @@ using Mirror;
 using UnityEngine;
 using Wish;
 using Xunit;
+using static MelveLin.Tests.Play;
 
 namespace MelveLin.Tests;
 
@@ -17,8 +18,6 @@ public class J02VersionBannerTests
         FieldInfo field = owner.GetType().GetField(name, flags);
         return field != null ? field.GetValue(owner) : owner.GetType().GetProperty(name, flags).GetValue(owner);
     }
-
-    static void Run(float seconds) { for (int i = 0; i < seconds * 60; i++) StandIn.Step(); }
 
     [Fact]
     public void TheCardListsADifferentPeerVersionAndGotItHidesIt()

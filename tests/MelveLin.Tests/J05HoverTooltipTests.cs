@@ -5,6 +5,7 @@ using PSS;
 using UnityEngine;
 using Wish;
 using Xunit;
+using static MelveLin.Tests.Play;
 
 namespace MelveLin.Tests;
 
@@ -53,8 +54,6 @@ public class J05HoverTooltipTests
     internal static void PointAt(Vector3Int subTile) => PointAt(new Vector3(subTile.x / 6f, subTile.y / 6f + 0.75f, 0f));
 
     internal static void Frames(int count) { for (int i = 0; i < count; i++) StandIn.Step(); }
-
-    internal static void Press(KeyCode key) { StandIn.SetKey(key, true); StandIn.Step(); StandIn.SetKey(key, false); StandIn.Step(); }
 
     internal static string Chip(string field) => (string)typeof(HoverRuntime).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)
         .GetValue(Object.FindObjectOfType<HoverRuntime>());

@@ -4,6 +4,7 @@ using UnityEngine;
 using Wish;
 using Xunit;
 using static MelveLin.Tests.J05HoverTooltipTests;
+using static MelveLin.Tests.Play;
 
 namespace MelveLin.Tests;
 

@@ -2,6 +2,7 @@ using System.Linq;
 using UnityEngine;
 using Wish;
 using Xunit;
+using static MelveLin.Tests.Play;
 
 namespace MelveLin.Tests;
 
@@ -10,12 +11,6 @@ public class J09PlotPlannerTests
 {
     // The camera sits at the origin, 108 pixels a world unit; the game lowers the pointer by 0.75.
     private static void PointAt(int x, int y) => StandIn.MousePosition = new Vector3(960f + 108f * (x + 0.5f), 540f + 108f * (y + 1.25f), 0f);
-
-    private static void Press(KeyCode key)
-    {
-        StandIn.SetKey(key, true); StandIn.Step();
-        StandIn.SetKey(key, false); StandIn.Step();
-    }
 
     private static PlotPlannerRuntime StartWithSelectionPrefab(bool bindKeys)
     {

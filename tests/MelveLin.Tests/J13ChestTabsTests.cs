@@ -7,6 +7,7 @@ using UnityEngine.UI;
 using Wish;
 using Xunit;
 using Button = UnityEngine.UI.Button;
+using static MelveLin.Tests.Play;
 
 namespace MelveLin.Tests;
 
@@ -42,8 +43,6 @@ public class J13ChestTabsTests
         PSS.Database.Register(data);
         ItemInfoDatabase.Instance.allItemSellInfos[id] = new ItemSellInfo { name = name, stackSize = 999 };
     }
-
-    static void Press(KeyCode key) { StandIn.SetKey(key, true); StandIn.Step(); StandIn.SetKey(key, false); StandIn.Step(); }
 
     static T Part<T>(Component root, string name) where T : Component =>
         root.GetComponentsInChildren<T>(true).Last(part => part.name == name);

@@ -5,6 +5,7 @@ using Mirror;
 using UnityEngine;
 using Wish;
 using Xunit;
+using static MelveLin.Tests.Play;
 
 namespace MelveLin.Tests;
 
@@ -38,12 +39,6 @@ public class J25SittingTests : System.IDisposable
         mesh.sprite.name = art;
         mesh.Squares.Add(new Square { BotLeft = Vector3.zero, BotRight = new Vector3(width, 0, 0), TopLeft = new Vector3(0, 30, 30), TopRight = new Vector3(width, 30, 30) });
         return decoration;
-    }
-
-    static void Press(KeyCode key)
-    {
-        StandIn.SetKey(key, true); StandIn.Step();
-        StandIn.SetKey(key, false); StandIn.Step();
     }
 
     [Fact]

@@ -5,6 +5,7 @@ using Mirror;
 using UnityEngine;
 using Wish;
 using Xunit;
+using static MelveLin.Tests.Play;
 
 namespace MelveLin.Tests;
 
@@ -110,12 +111,6 @@ public class J26BedTests : System.IDisposable
         mesh.Squares.Add(new Square { BotLeft = Vector3.zero, BotRight = new Vector3(81, 0, 0), TopLeft = new Vector3(0, 38, 38), TopRight = new Vector3(81, 38, 38) });
         player.transform.position = new Vector3(5 + 40.5f / 24, 5, 0);
         return hammock;
-    }
-
-    static void Press(KeyCode key)
-    {
-        StandIn.SetKey(key, true); StandIn.Step();
-        StandIn.SetKey(key, false); StandIn.Step();
     }
 
     [Fact]

@@ -11,7 +11,6 @@ namespace MelveLin.Tests;
 // J32: a wedding ceremony with the NPC spouse; co-op guests are invited and watch.
 public class J32NpcWeddingTests
 {
-    static IEnumerable<string> Notices() => NotificationStack.Instance.Notifications.Where(n => n != null).Select(n => n.Text);
     static AutomationAnchor Here() => new AutomationAnchor { Scene = ScenePortalManager.ActiveSceneIndex };
     static List<string> Said(Peer bob, byte kind) => bob.Got.Where(p => p.Kind == kind).Select(p => p.Name).ToList();
 

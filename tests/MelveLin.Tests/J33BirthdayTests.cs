@@ -5,6 +5,7 @@ using UnityEngine;
 using Wish;
 using Xunit;
 using Peer = MelveLin.Tests.J30CoopGiftTests.Peer;
+using static MelveLin.Tests.Play;
 
 namespace MelveLin.Tests;
 
@@ -12,9 +13,7 @@ namespace MelveLin.Tests;
 public class J33BirthdayTests
 {
     static void Run(float seconds) => J30CoopGiftTests.Run(seconds);
-    static void Press(KeyCode key) => J30CoopGiftTests.Press(key);
     static AutomationAnchor Tavern => new AutomationAnchor { Scene = BirthdayNative.Scene };
-    static IEnumerable<string> Notices() => NotificationStack.Instance.Notifications.Where(n => n != null).Select(n => n.Text);
 
     // Bob, at the scene given, has his plug-in open a party (as it does when he picks "Invite players").
     static string Open(Peer bob, int scene)

@@ -7,6 +7,7 @@ using Mirror;
 using UnityEngine;
 using Wish;
 using Xunit;
+using static MelveLin.Tests.Play;
 
 namespace MelveLin.Tests;
 
@@ -14,7 +15,6 @@ namespace MelveLin.Tests;
 public class J34PropertyKnockTests
 {
     static void Run(float seconds) => J30CoopGiftTests.Run(seconds);
-    static void Press(KeyCode key) => J30CoopGiftTests.Press(key);
 
     // Ann places a house where she stands; with privacy on, placing it makes it hers.
     internal static (PlayerHouse, ScenePortalSpot) ClaimHouse()

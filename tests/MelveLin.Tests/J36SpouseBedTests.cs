@@ -5,15 +5,13 @@ using System.Reflection;
 using UnityEngine;
 using Wish;
 using Xunit;
+using static MelveLin.Tests.Play;
 
 namespace MelveLin.Tests;
 
 // J36: sleeping with the NPC spouse.
 public class J36SpouseBedTests
 {
-    static void Run(float seconds) { for (int i = 0; i < seconds * 60; i++) StandIn.Step(); }
-    static void Press(KeyCode key) { StandIn.SetKey(key, true); StandIn.Step(); StandIn.SetKey(key, false); StandIn.Step(); }
-    static IEnumerable<string> Notices() => NotificationStack.Instance.Notifications.Where(n => n != null).Select(n => n.Text);
 
     // Married to Lynn, at night, beside a double bed.
     static Player Ready(out Bed bed)

@@ -3,6 +3,7 @@ using System.Linq;
 using UnityEngine;
 using Wish;
 using Xunit;
+using static MelveLin.Tests.Play;
 
 namespace MelveLin.Tests;
 
@@ -38,9 +39,6 @@ public class J37SpouseDialogueTests
         DialogueController.Instance.CancelDialogue();
         Assert.Equal("Goodnight.", Bedtime("Anne"));
     }
-
-    static void Run(float seconds) { for (int i = 0; i < seconds * 60; i++) StandIn.Step(); }
-    static void Press(KeyCode key) { StandIn.SetKey(key, true); StandIn.Step(); StandIn.SetKey(key, false); StandIn.Step(); }
 
     // The game's dialogue for an NPC: a greeting "00" with its own reply.
     static void Greeting(NPCAI npc, string line)
@@ -132,7 +130,7 @@ public class J37SpouseDialogueTests
     static string[] Talk(NPCAI npc)
     {
         Player.Instance.Interactions.AddInteractable(npc);
-        J30CoopGiftTests.Press(KeyCode.F);
+        Press(KeyCode.F);
         J30CoopGiftTests.Run(1);
         Player.Instance.Interactions.RemoveInteractable(npc);
         return Options();
@@ -151,12 +149,12 @@ public class J37SpouseDialogueTests
             NPCAI lynn = Npc("Lynn", at + new Vector3(1, 0, 0)), anne = Npc("Anne", at + new Vector3(-1, 0, 0));
 
             Assert.Equal(new[] { "Goodbye.", "How's life with Bob?" }, Talk(lynn));
-            J30CoopGiftTests.Press(KeyCode.DownArrow);
-            J30CoopGiftTests.Press(KeyCode.F);
+            Press(KeyCode.DownArrow);
+            Press(KeyCode.F);
             J30CoopGiftTests.Run(1);
             Assert.Contains(DialogueController.Instance.CurrentText, LynnDialogueCatalog.Visitor.Select(l => l.Text.Replace("{spouseName}", "Bob")));
             Assert.Equal(new[] { "See you, Lynn.", "Let's talk about something else." }, Options());
-            J30CoopGiftTests.Press(KeyCode.F);
+            Press(KeyCode.F);
 
             Assert.Equal(new[] { "Goodbye." }, Talk(anne));
             Assert.Equal("Hello, farmer.", DialogueController.Instance.CurrentText);

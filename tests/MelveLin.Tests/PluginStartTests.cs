@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using HarmonyLib;
 using MelveLin;
 using UnityEngine;
+using Wish;
 using Xunit;
 
 // The engine and game stand-ins are process-wide, as the game is: tests run one at a time.
@@ -67,4 +69,12 @@ public class PluginStartTests
         foreach (string method in expected)
             Assert.Contains(method, patched);
     }
+}
+
+// The player's input and the passing of time, as the job tests give them.
+internal static class Play
+{
+    internal static void Run(float seconds) { for (int i = 0; i < seconds * 60; i++) StandIn.Step(); }
+    internal static void Press(KeyCode key) { StandIn.SetKey(key, true); StandIn.Step(); StandIn.SetKey(key, false); StandIn.Step(); }
+    internal static IEnumerable<string> Notices() => NotificationStack.Instance.Notifications.Where(n => n != null).Select(n => n.Text);
 }
