@@ -5,6 +5,7 @@ using UnityEngine;
 using Wish;
 using Xunit;
 using Peer = MelveLin.Tests.J30CoopGiftTests.Peer;
+using static MelveLin.Tests.Play;
 
 namespace MelveLin.Tests;
 
@@ -12,9 +13,7 @@ namespace MelveLin.Tests;
 public class J33BirthdayTests
 {
     static void Run(float seconds) => J30CoopGiftTests.Run(seconds);
-    static void Press(KeyCode key) => J30CoopGiftTests.Press(key);
     static AutomationAnchor Tavern => new AutomationAnchor { Scene = BirthdayNative.Scene };
-    static IEnumerable<string> Notices() => NotificationStack.Instance.Notifications.Where(n => n != null).Select(n => n.Text);
 
     // Bob, at the scene given, has his plug-in open a party (as it does when he picks "Invite players").
     static string Open(Peer bob, int scene)
@@ -28,23 +27,15 @@ public class J33BirthdayTests
     // Ann, on her farm, is invited to Bob's party in the tavern and picks Join.
     static string Join(Peer bob)
     {
-        ScenePortalManager.SetActiveScene(1, "2playerfarm");
         string party = Open(bob, BirthdayNative.Scene);
         Assert.Equal("Bob invited you to their birthday party.", DialogueController.Instance.CurrentText);
         Press(KeyCode.F); Run(2);
         return party;
     }
 
-    // Ann hosts, Bob (far enough off that F is not for him) joins; the scene Ann's game names is put back at the end.
-    static short _scene;
-    static string _sceneName;
-    static Peer Coop()
-    {
-        Peer bob = J30CoopGiftTests.Coop(int.MaxValue, 10);
-        _scene = ScenePortalManager.ActiveSceneIndex; _sceneName = ScenePortalManager.ActiveSceneName;
-        return bob;
-    }
-    static void Leave() { J30CoopGiftTests.End(); ScenePortalManager.SetActiveScene(_scene, _sceneName); }
+    // Ann hosts, Bob (far enough off that F is not for him) joins.
+    static Peer Coop() => J30CoopGiftTests.Coop(int.MaxValue, 10);
+    static void Leave() => J30CoopGiftTests.End();
 
     [Fact]
     public void AnnJoinsBobsPartyIsTakenToTheTavernAndWatchesHisDialogueWithoutAnswering()
