@@ -10,8 +10,9 @@ namespace MelveLin.Tests;
 // J35 in co-op: the host runs the spouse's day at her home and her walk back for every player.
 public class J35SpouseCoopTests
 {
-    // Bob's plug-in: beds for partners (8), indoor activity (245760), spouse plans (2048) and shared returns (4096).
-    const int Caps = 8 | 512 | 2048 | 4096 | 245760;
+    // What Bob's plug-in advertises in its hello: spouse plans (2048), shared walks back (4096) and indoor
+    // activity (245760). The host runs either only while every player has its bits.
+    const int Caps = 2048 | 4096 | 245760;
     static readonly Vector2 Spot = J35SpouseTimeOffTests.Spot;
 
     static NpcIndoorState Indoor(Peer bob) => bob.Got.Where(p => p.Kind == 213 && !p.Flag).Select(p => NpcIndoorState.Decode(p.Data)).LastOrDefault();
@@ -23,7 +24,7 @@ public class J35SpouseCoopTests
     public void AGuestEnteringHerHomeOnHerDayOffIsShownWhatTheHostHasHerDo()
     {
         J35SpouseTimeOffTests.DayOff(out _, out Decoration couch);
-        // Ann opens her game; Bob joins on the farm.
+        // Ann opens her game; Bob joins on the farm (scene 0; her house is scene 1).
         Peer bob = Open(Caps, Vector3.zero);
         bob.Area = 0;
         try
