@@ -169,7 +169,7 @@ public class J35SpouseTimeOffTests
 
     // On her day off the player sleeps with her in the house's double bed; in the morning the player
     // gets up and walks off. Returns her bedside copy, still at the bed.
-    internal static NPCAI NightAtHome()
+    static NPCAI NightAtHome()
     {
         DayOff(out _, out _);
         return Night();
