@@ -100,9 +100,10 @@ namespace UnityEngine
             s_udt = dt; s_unscaled += dt;
             s_dt = MathF.Min(dt, maximumDeltaTime) * timeScale; s_time += s_dt;
         }
+        // A new game in the same process: the clocks go on from where they were, as they do in one run of the engine.
         internal static void Reset()
         {
-            s_time = s_unscaled = s_dt = s_udt = 0f; s_frames = 0; timeScale = 1f; fixedDeltaTime = 0.02f;
+            s_dt = s_udt = 0f; timeScale = 1f; fixedDeltaTime = 0.02f;
         }
     }
 }

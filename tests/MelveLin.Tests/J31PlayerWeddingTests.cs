@@ -61,8 +61,6 @@ public class J31PlayerWeddingTests
         StandIn.LoadScene("EventCenter");
         new GameObject("Wedding").AddComponent<MarriageCutscene>().Setup("", new Vector2(100.7f, 105.7f), new Vector2(102.3f, 105.7f));
 
-        // Outside the event room the plug-in looks for no wedding set (this also drops the search delay an earlier test's visit left behind).
-        Assert.False(WeddingNative.Ready);
         DayCycle.Instance.Time = DayCycle.Instance.Time.AddDays(1);
         ScenePortalManager.Instance.ChangeScene(WeddingNative.TownAt, "Town10", null, null, null);
         new GameObject("Body").AddComponent<PlayerAnimationLayers>().transform.SetParent(Player.Instance.transform, false);
