@@ -5,16 +5,13 @@ using System.Reflection;
 using UnityEngine;
 using Wish;
 using Xunit;
+using static MelveLin.Tests.Play;
 
 namespace MelveLin.Tests;
 
 // J35: spouse days off at an assigned home.
 public class J35SpouseTimeOffTests
 {
-    static void Run(float seconds) { for (int i = 0; i < seconds * 60; i++) StandIn.Step(); }
-    static void Press(KeyCode key) { StandIn.SetKey(key, true); StandIn.Step(); StandIn.SetKey(key, false); StandIn.Step(); }
-    static IEnumerable<string> Notices() => NotificationStack.Instance.Notifications.Where(n => n != null).Select(n => n.Text);
-
     static void RightClick() { StandIn.SetMouseButton(1, true); StandIn.Step(); StandIn.SetMouseButton(1, false); Run(1); }
 
     // Her place in the house: on its floor (NpcIndoorLayout).
