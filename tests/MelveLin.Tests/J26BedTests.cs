@@ -1,10 +1,9 @@
 using System.Linq;
-using System.Collections.Generic;
 using MelveLin;
-using Mirror;
 using UnityEngine;
 using Wish;
 using Xunit;
+using Peer = MelveLin.Tests.J30CoopGiftTests.Peer;
 using static MelveLin.Tests.Play;
 
 namespace MelveLin.Tests;
@@ -12,39 +11,12 @@ namespace MelveLin.Tests;
 // J26-J28: the beach hammock, shared beds and AFK bed rest.
 public class J26BedTests : System.IDisposable
 {
-    public void Dispose() { NetworkServer.StopHost(); GameManager.Multiplayer = false; }
+    public void Dispose() => J30CoopGiftTests.End();
 
-    // Co-op: the host and one peer whose own plug-in answers through the packets it would send.
-    sealed class Peer
-    {
-        internal NetworkConnectionToClient Connection;
-        internal Player Player;
-        internal readonly List<BedPacket> Received = new List<BedPacket>();
-        internal string Session => Received.FindLast(p => p.Kind == 2).World;
-        internal void Hello() => Connection.SendAsPeer(new BedPacket { Kind = 1, Name = "0.0.152", Id = new string('a', 32), Flag = true, Slots = -1,
-            Source = new AutomationAnchor { Scene = ScenePortalManager.ActiveSceneIndex } });
-    }
+    // Co-op: the host opens her game and one peer, with every bed feature, joins beside her (J30's co-op setup).
+    static Peer CoOp(Player host) => J30CoopGiftTests.Open(-1, host.transform.position + new Vector3(1, 0, 0));
 
-    static Peer CoOp(Player host)
-    {
-        GameManager.Multiplayer = true;
-        NetworkServer.StartHost();
-        host.gameObject.AddComponent<NetworkGamePlayer>().scene = ScenePortalManager.ActiveSceneIndex;
-        NetworkServer.AddPlayerForConnection(NetworkServer.localConnection, host.gameObject);
-        var body = new GameObject("Peer");
-        var graphics = new GameObject("Graphics");
-        graphics.transform.SetParent(body.transform, false);
-        Player other = body.AddComponent<Player>();
-        other.IsOwner = false;
-        other.Graphics = graphics.transform;
-        body.AddComponent<NetworkGamePlayer>().scene = ScenePortalManager.ActiveSceneIndex;
-        var peer = new Peer { Connection = NetworkServer.AddRemoteConnection(), Player = other };
-        peer.Connection.RegisterPeerHandler<BedPacket>(p => peer.Received.Add(p));
-        NetworkServer.AddPlayerForConnection(peer.Connection, body);
-        // The host's own greeting goes round through the save; the peer greets every second.
-        for (int i = 0; i < 300; i++) { if (i % 60 == 0) peer.Hello(); StandIn.Step(); }
-        return peer;
-    }
+    static string Session(Peer peer) => peer.Got.FindLast(p => p.Kind == 2).World;
 
     static Player Ready()
     {
@@ -90,7 +62,7 @@ public class J26BedTests : System.IDisposable
         Assert.Equal(bed.SleepingSpot, player.transform.position);
         Assert.Equal(6, DayCycle.Instance.Time.Hour);
 
-        StandIn.SetKey(KeyCode.Escape, true); StandIn.Step(); StandIn.SetKey(KeyCode.Escape, false); StandIn.Step();
+        Press(KeyCode.Escape);
         Assert.False(player.pause || player.EyesClosed);
         Assert.Equal(new Vector3(3, 4, 0), player.transform.position);
     }
@@ -155,7 +127,7 @@ public class J26BedTests : System.IDisposable
         Assert.Equal(day, DayCycle.Day);
 
         // Moving gets up: Escape or moving is the way out of AFK rest in a hammock too.
-        StandIn.SetKey(KeyCode.Escape, true); StandIn.Step(); StandIn.SetKey(KeyCode.Escape, false); StandIn.Step();
+        Press(KeyCode.Escape);
         Assert.False(player.pause);
     }
 
@@ -167,6 +139,8 @@ public class J26BedTests : System.IDisposable
         Bed bed = BedBeside(host, true);
         DayCycle.Instance.Time = new System.DateTime(1, 1, 2, 1, 0, 0);
         Peer peer = CoOp(host);
+        peer.Player.Graphics = new GameObject("Graphics").transform;
+        peer.Player.Graphics.SetParent(peer.Player.transform, false);
         BedGeometry geometry = BedNative.Geometry(bed, true);
 
         // The host picks Sleep in the wide bed's Sleep Options from the right-hand side and takes the right pillow.
@@ -181,9 +155,9 @@ public class J26BedTests : System.IDisposable
 
         // The peer asks for the same pillow and is given the other; its sleeping avatar is pinned there and kept shown.
         peer.Player.transform.position = geometry.Spot(0) + new Vector3(.5f, 0, 0);
-        peer.Connection.SendAsPeer(new BedPacket { Kind = 3, World = peer.Session, Id = new string('b', 32), Source = BedNative.Anchor(bed),
+        peer.Send(new BedPacket { Kind = 3, World = Session(peer), Id = new string('b', 32), Source = BedNative.Anchor(bed),
             Slots = 1, Flag = true, Name = "", Data = geometry.Encode() });
-        BedPacket grant = peer.Received.FindLast(p => p.Kind == 4);
+        BedPacket grant = peer.Got.FindLast(p => p.Kind == 4);
         Assert.True(grant.Flag);
         Assert.Equal(0, grant.Slots);
         peer.Player.Sleeping = true;
@@ -210,14 +184,14 @@ public class J26BedTests : System.IDisposable
         peer.Player.Sleeping = true;
         peer.Player.GetComponent<NetworkGamePlayer>().sleeping = true;
         int day = DayCycle.Day;
-        for (int i = 0; i < 480; i++) { if (i % 60 == 0) peer.Hello(); StandIn.Step(); }
+        J30CoopGiftTests.Run(8);
         Assert.Equal(day + 1, DayCycle.Day);
         Assert.False(UIHandler.Instance.IsEndofDayScreenOpen);
         Assert.True(host.pause && host.EyesClosed && !host.Sleeping);
         Assert.Equal(bed.SleepingSpot, host.transform.position);
 
         // Moving gets up.
-        StandIn.SetKey(KeyCode.RightArrow, true); StandIn.Step(); StandIn.SetKey(KeyCode.RightArrow, false); StandIn.Step();
+        Press(KeyCode.RightArrow);
         Assert.False(host.pause || host.EyesClosed);
     }
 
@@ -236,9 +210,9 @@ public class J26BedTests : System.IDisposable
         BedGeometry geometry = BedNative.Geometry(bed, true);
         Assert.Equal(1, geometry.Spaces);
         peer.Player.transform.position = bed.SleepingSpot;
-        peer.Connection.SendAsPeer(new BedPacket { Kind = 3, World = peer.Session, Id = new string('b', 32), Source = BedNative.Anchor(bed),
+        peer.Send(new BedPacket { Kind = 3, World = Session(peer), Id = new string('b', 32), Source = BedNative.Anchor(bed),
             Slots = 0, Flag = true, Name = "", Data = geometry.Encode() });
-        BedPacket answer = peer.Received.FindLast(p => p.Kind == 4);
+        BedPacket answer = peer.Got.FindLast(p => p.Kind == 4);
         Assert.False(answer.Flag);
         Assert.Equal("This single bed is occupied. Use another bed.", answer.Name);
     }
