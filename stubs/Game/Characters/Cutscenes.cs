@@ -70,9 +70,7 @@ namespace Wish
         // The set, the cameras and the villagers standing in it are objects of the event room, there from its start.
         void Awake()
         {
-            weddingObjects = new GameObject("WeddingObjects"); weddingObjects.transform.SetParent(transform, false); weddingObjects.SetActive(false);
-            cinCam01 = MakeCamera("cinCam01");
-            cinCam02 = MakeCamera("cinCam02");
+            BuildSet();
             NPCAI[] villagers = GetComponentsInChildren<NPCAI>(true);
             villager1 = villagers.Length > 0 ? villagers[0] : null; villager2 = villagers.Length > 1 ? villagers[1] : null;
             villager3 = villagers.Length > 2 ? villagers[2] : null; villager4 = villagers.Length > 3 ? villagers[3] : null;
@@ -91,15 +89,21 @@ namespace Wish
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Initialize()
         {
-            if (weddingObjects == null) { weddingObjects = new GameObject("WeddingObjects"); weddingObjects.transform.SetParent(transform, false); }
-            if (cinCam01 == null) cinCam01 = MakeCamera("cinCam01");
-            if (cinCam02 == null) cinCam02 = MakeCamera("cinCam02");
+            if (weddingObjects == null) BuildSet();
             NPCManager manager = NPCManager.Instance;
             if (manager != null && npcToMarry != null) marriedNPC = manager.GetRealNPC(npcToMarry);
             if (manager != null) bernard = manager.GetRealNPC("Bernard");
             _guests.Clear();
             foreach (NPCAI guest in GetComponentsInChildren<NPCAI>(true)) if (guest != marriedNPC && guest != bernard) _guests.Add(guest);
             Begin();
+        }
+
+        // The set (shown while the ceremony plays) and its two cameras.
+        void BuildSet()
+        {
+            weddingObjects = new GameObject("WeddingObjects"); weddingObjects.transform.SetParent(transform, false); weddingObjects.SetActive(false);
+            cinCam01 = MakeCamera("cinCam01");
+            cinCam02 = MakeCamera("cinCam02");
         }
 
         CinematicCamera MakeCamera(string name)
