@@ -362,7 +362,7 @@ namespace MelveLin
                         }
                         // Standing up swallows the button and blocks sitting again for 0.3 s, so
                         // the same press can't sit the player straight back down.
-                        if (sit || use || move) { if (sit || use) _consumeFrame = Time.frameCount; Clear(); _retry = Time.unscaledTime + .3f; return; }
+                        if (sit || use || move || Input.GetKeyDown(KeyCode.Escape)) { if (sit || use) _consumeFrame = Time.frameCount; Clear(); _retry = Time.unscaledTime + .3f; return; }
                     }
                     // The stand-up prompt shows only for the first 2 s seated and never while a
                     // vendor is in reach. This matches the 2 s window in HideSittingPrompts.

@@ -60,6 +60,14 @@ public class J25SittingTests : System.IDisposable
         for (int i = 0; i < 20; i++) StandIn.Step();
         Press(KeyCode.F);
         Assert.False(player.pause);
+
+        // Escape stands up too, as the setting's text says.
+        for (int i = 0; i < 20; i++) StandIn.Step();
+        Press(KeyCode.F);
+        Assert.True(player.pause);
+        for (int i = 0; i < 20; i++) StandIn.Step();
+        Press(KeyCode.Escape);
+        Assert.False(player.pause);
     }
 
     [Fact]
