@@ -50,8 +50,8 @@ public class J05HoverTooltipTests
 
     internal static void PointAt(Vector3 world) => StandIn.MousePosition = Player.Instance.Camera.WorldToScreenPoint(world);
 
-    // The sub-tile the tooltip picks under the mouse (the pointer sits 0.75 above what it names).
-    internal static void PointAt(Vector3Int subTile) => PointAt(new Vector3(subTile.x / 6f, subTile.y / 6f + 0.75f, 0f));
+    // The sub-tile the tooltip picks under the mouse (six to a tile, a tile row √2 world units tall; the pointer sits 0.75 above what it names).
+    internal static void PointAt(Vector3Int subTile) => PointAt(new Vector3(subTile.x / 6f, subTile.y / 6f * 1.41421354f + 0.75f, 0f));
 
     internal static void Frames(int count) { for (int i = 0; i < count; i++) StandIn.Step(); }
 

@@ -31,6 +31,9 @@ public class J08FarmTileBorderTests
         return settings;
     }
 
+    // The centre of a tile (rows √2 world units apart), with the pointer 0.75 above it.
+    static void PointAtTile(int x, int y) => PointAt(new Vector3(x + 0.5f, (y + 0.5f) * 1.41421354f + 0.75f, 0f));
+
     static Transform Marker() => Object.FindObjectOfType<PlotBorderRuntime>().transform.Find("Brivaria QoL Native Plot Selection");
 
     // The marker the held tool draws at its target (a private field of the tool, as the plug-in reads it).
@@ -41,17 +44,17 @@ public class J08FarmTileBorderTests
     public void AFarmableTileFarFromThePlayerIsOutlinedAndTheToolMarkerTinted()
     {
         Farm();
-        GameManager.Instance.SetFarmable(new Vector2Int(6, 3), true);
-        PointAt(new Vector3(6.5f, 3.75f + 0.5f, 0f));
+        GameManager.Instance.SetFarmable(new Vector2Int(6, 2), true);
+        PointAtTile(6, 2);
         Frames(1);
         Transform marker = Marker();
         Assert.True(marker.gameObject.activeSelf);
-        Assert.Equal(new Vector3(6.5f, 3.5f * 1.41421354f - 0.25f, -0.25f), marker.position);
+        Assert.Equal(new Vector3(6.5f, 2.5f * 1.41421354f - 0.25f, -0.25f), marker.position);
         Assert.Equal(Color.red, marker.GetComponent<SpriteRenderer>().color);
         Assert.Equal(Color.red, ToolMarker().color);
 
         // Off the farm plot the marker goes; the tool keeps its tint.
-        PointAt(new Vector3(1.5f, 3.75f + 0.5f, 0f));
+        PointAtTile(1, 2);
         Frames(1);
         Assert.False(marker.gameObject.activeSelf);
         Assert.Equal(Color.red, ToolMarker().color);
@@ -62,7 +65,7 @@ public class J08FarmTileBorderTests
     {
         SettingsState settings = Farm();
         TileManager.Instance.SetTile(new Vector2Int(2, 1), 2);
-        PointAt(new Vector3(2.5f, 1.75f + 0.5f, 0f));
+        PointAtTile(2, 1);
         Frames(1);
         Assert.True(Marker().gameObject.activeSelf);
 

@@ -9,8 +9,9 @@ namespace MelveLin.Tests;
 // J9: the plot planner, and the plan it draws (PlotPlan).
 public class J09PlotPlannerTests
 {
-    // The camera sits at the origin, 108 pixels a world unit; the game lowers the pointer by 0.75.
-    private static void PointAt(int x, int y) => StandIn.MousePosition = new Vector3(960f + 108f * (x + 0.5f), 540f + 108f * (y + 1.25f), 0f);
+    // The centre of tile (x, y): the camera sits at the origin, 108 pixels a world unit; tile rows are √2 world units apart;
+    // the game lowers the pointer by 0.75.
+    private static void PointAt(int x, int y) => StandIn.MousePosition = new Vector3(960f + 108f * (x + 0.5f), 540f + 108f * ((y + 0.5f) * 1.41421354f + 0.75f), 0f);
 
     private static PlotPlannerRuntime StartWithSelectionPrefab(bool bindKeys)
     {

@@ -157,37 +157,38 @@ public class J10QuickActionTests
         Assert.DoesNotContain(ActionRuntime.StandaloneGuid, Chainloader.PluginInfos.Keys);
     }
 
-    // J11. The hoe is held on its shortcut with the cursor on farmable tile (6, 0), 6.5 units to the right.
-    private static (Player player, Func<Hoe> hoe) HoldHoeTowardTile(bool moveWhileActing)
+    // J11. The watering can is held on its shortcut with the cursor on farmable tile (5, -4): tile rows are √2 world units
+    // apart, so its centre is at (5.5, -3.5√2), and the cursor points 0.75 above what it names.
+    private static (Player player, Func<WateringCan> can) HoldCanTowardTile(bool moveWhileActing)
     {
-        Player player = StartWithInventory((20, 440, typeof(Hoe)));
-        Bind(HotkeyAction.Hoe, KeyCode.G);
+        Player player = StartWithInventory((20, 440, typeof(WateringCan)));
+        Bind(HotkeyAction.WateringCan, KeyCode.G);
         RuntimeHost.GetSettings(null).MoveWhileActing = moveWhileActing;
-        GameManager.Instance.SetFarmable(new Vector2Int(6, 0), true);
-        StandIn.MousePosition = new Vector3(960f + 108f * 6.5f, 540f + 108f * 1.25f, 0f);
+        GameManager.Instance.SetFarmable(new Vector2Int(5, -4), true);
+        StandIn.MousePosition = player.Camera.WorldToScreenPoint(new Vector3(5.5f, -3.5f * 1.41421354f + 0.75f, 0f));
         StandIn.SetKey(KeyCode.G, true);
-        return (player, () => player.UseItem as Hoe);
+        return (player, () => player.UseItem as WateringCan);
     }
 
     [Fact]
-    public void WithTheSettingOnThePlayerWalksTowardTheMouseAndTheHoeWaitsForItsTile()
+    public void WithTheSettingOnThePlayerWalksTowardTheMouseAndTheCanWaitsForItsTile()
     {
-        var (player, hoe) = HoldHoeTowardTile(true);
+        var (player, can) = HoldCanTowardTile(true);
         Frames(20);
         Assert.InRange(player.transform.position.x, 0.5f, 3f);
-        Assert.Equal(0, hoe().Uses);
+        Assert.Equal(0, can().Uses);
         Frames(120);
-        Assert.InRange(player.transform.position.x, 6f, 7f);
-        Assert.True(hoe().Uses > 0);
+        Assert.Equal(new Vector2Int(5, -4), new Vector2Int(Mathf.FloorToInt(player.transform.position.x), Mathf.FloorToInt(player.transform.position.y / 1.41421354f)));
+        Assert.True(can().Uses > 0);
         StandIn.SetKey(KeyCode.G, false);
     }
 
     [Fact]
-    public void WithTheSettingOffThePlayerStaysAndTheHoeSwingsAtOnce()
+    public void WithTheSettingOffThePlayerStaysAndTheCanWatersAtOnce()
     {
-        var (player, hoe) = HoldHoeTowardTile(false);
+        var (player, can) = HoldCanTowardTile(false);
         Frames(20);
-        Assert.True(hoe().Uses > 0);
+        Assert.True(can().Uses > 0);
         Assert.Equal(Vector3.zero, player.transform.position);
         StandIn.SetKey(KeyCode.G, false);
     }

@@ -39,7 +39,7 @@ public class J18StorageMoveTests
         chest.Interact(0);
         chest.sellingInventory.AddItem(3000, 7);
         chest.EndInteract(0);
-        StandIn.MousePosition = player.Camera.WorldToScreenPoint(new Vector3(2.02f, 1.8f, 0f));
+        StandIn.MousePosition = player.Camera.WorldToScreenPoint(new Vector3(2.02f, 2.2f, 0f));
         // The host's state follows its setting within a second.
         for (int i = 0; i < 70; i++) StandIn.Step();
         return chest;
@@ -82,12 +82,12 @@ public class J18StorageMoveTests
 
         // Select the carrier and left-click a free spot.
         ((PlayerInventory)inventory).SetIndex(slot);
-        StandIn.MousePosition = Player.Instance.Camera.WorldToScreenPoint(new Vector3(4.2f, 1.2f, 0f));
+        StandIn.MousePosition = Player.Instance.Camera.WorldToScreenPoint(new Vector3(4.1f, 1.5f, 0f));
         StandIn.Step();
         StandIn.SetMouseButton(0, true); StandIn.Step(); StandIn.SetMouseButton(0, false);
         for (int i = 0; i < 90; i++) StandIn.Step();
         Assert.Equal("Storage placed with all contents.", LastNotice());
-        Assert.Equal(7, Axes(new Vector3Int(4, 1, 0)));
+        Assert.Equal(7, Axes(new Vector3Int(24, 6, 0)));
         Assert.False(StoragePickupData.Reserved(inventory.Items[slot].id));
     }
 
@@ -95,19 +95,19 @@ public class J18StorageMoveTests
     public void RightClickThenLeftClickMovesTheChestAndEscapeLeavesItWhereItWas()
     {
         Scene();
-        Click(1, new Vector3(2.02f, 1.8f, 0f));
+        Click(1, new Vector3(2.02f, 2.2f, 0f));
         StandIn.SetKey(KeyCode.Escape, true); StandIn.Step(); StandIn.SetKey(KeyCode.Escape, false);
-        Click(0, new Vector3(4.2f, 1.2f, 0f));
+        Click(0, new Vector3(4.1f, 1.5f, 0f));
         Assert.Equal(7, Axes(new Vector3Int(12, 6, 0)));
-        Assert.Equal(-1, Axes(new Vector3Int(4, 1, 0)));
+        Assert.Equal(-1, Axes(new Vector3Int(24, 6, 0)));
 
-        Click(1, new Vector3(2.02f, 1.8f, 0f));
-        Click(0, new Vector3(4.2f, 1.2f, 0f));
+        Click(1, new Vector3(2.02f, 2.2f, 0f));
+        Click(0, new Vector3(4.1f, 1.5f, 0f));
         for (int i = 0; i < 60; i++) StandIn.Step();
         Assert.Equal("Storage moved with all contents.", LastNotice());
-        Assert.Equal(7, Axes(new Vector3Int(4, 1, 0)));
+        Assert.Equal(7, Axes(new Vector3Int(24, 6, 0)));
         Assert.Equal(-1, Axes(new Vector3Int(12, 6, 0)));
-        Assert.IsType<Chest>(GameManager.Instance.GetObjectSubTile(new Vector3Int(4, 1, 0)));
+        Assert.IsType<Chest>(GameManager.Instance.GetObjectSubTile(new Vector3Int(24, 6, 0)));
     }
 
     [Fact]

@@ -11,7 +11,7 @@ namespace MelveLin.Tests;
 public class J19AutomationTests
 {
     const int StationId = 1600, ChestId = 1601, Plank = 1602, Log = 1603;
-    internal static readonly Vector3 OverStation = new Vector3(2.02f, 1.8f, 0f), OverChest = new Vector3(4.02f, 1.8f, 0f);
+    internal static readonly Vector3 OverStation = new Vector3(2.02f, 2.2f, 0f), OverChest = new Vector3(4.02f, 2.2f, 0f);
 
     static T Place<T>(int id, string name, Vector3Int at) where T : Decoration
     {

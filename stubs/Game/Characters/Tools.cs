@@ -171,7 +171,7 @@ namespace Wish
         public void Loaded(Sprite sprite) { OnLoadedAsset?.Invoke(sprite); }
     }
 
-    // Places its Decoration at the tile under the mouse.
+    // Places its Decoration at the sub-tile under the mouse.
     public class Placeable : UseItem
     {
         public Decoration Decoration;
@@ -212,10 +212,12 @@ namespace Wish
         {
             Camera cam = Player != null && Player.Camera != null ? Player.Camera : Camera.main;
             Vector2 mouse = (Vector2)(cam != null ? cam.ScreenToWorldPoint(Input.mousePosition) : Input.mousePosition) + previewOffset;
-            roundedMousePos = new Vector2Int(Mathf.FloorToInt(mouse.x), Mathf.FloorToInt(mouse.y));
+            // The sub-tile under the mouse: six to a tile, a tile row √2 world units tall.
+            roundedMousePos = new Vector2Int(Mathf.FloorToInt(mouse.x * 6f), Mathf.FloorToInt(mouse.y / 1.41421354f * 6f));
+            Vector2 at = new Vector2(roundedMousePos.x / 6f, roundedMousePos.y / 6f * 1.41421354f);
             Vector2 from = Player != null ? Player.ExactPosition : (Vector2)transform.position;
-            canBePlaced = Decoration != null && (new Vector2(roundedMousePos.x, roundedMousePos.y) - from).magnitude <= range;
-            if (_preview != null) _preview.transform.position = new Vector3(roundedMousePos.x, roundedMousePos.y, 0f);
+            canBePlaced = Decoration != null && (at - from).magnitude <= range;
+            if (_preview != null) _preview.transform.position = at;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

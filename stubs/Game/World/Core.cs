@@ -92,11 +92,11 @@ namespace Wish
             return new Vector2(world.x, world.y - offset);
         }
 
-        // The pointer in world units, on the 1/6-unit grid that placement snaps to.
+        // The pointer in tiles (a tile row is √2 world units tall), on the 1/6-tile grid that placement snaps to.
         public static Vector2 MousePositionFloat(float offset)
         {
             Vector2 p = MousePositionExact(offset);
-            return new Vector2(Mathf.Round(p.x * 6f) / 6f, Mathf.Round(p.y * 6f) / 6f);
+            return new Vector2(Mathf.Round(p.x * 6f) / 6f, Mathf.Round(p.y / 1.41421354f * 6f) / 6f);
         }
     }
 }
