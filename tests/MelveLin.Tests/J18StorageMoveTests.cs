@@ -74,6 +74,10 @@ public class J18StorageMoveTests
     public void CtrlShiftPPacksTheChestIntoTheHotbarAndPlacingPutsItBackWithItsItems()
     {
         Scene();
+        // The game is saved and loaded again; the chest is not opened since.
+        GameSave.Instance.SaveGame();
+        GameSave.Instance.LoadCharacter(0);
+        GameSave.Instance.LoadGame();
         PressPack();
         Inventory inventory = Player.Instance.Inventory;
         Assert.Null(GameManager.Instance.GetObjectSubTile(new Vector3Int(12, 6, 0)));
@@ -88,6 +92,7 @@ public class J18StorageMoveTests
         for (int i = 0; i < 90; i++) StandIn.Step();
         Assert.Equal("Storage placed with all contents.", LastNotice());
         Assert.Equal(7, Axes(new Vector3Int(4, 1, 0)));
+        Assert.Equal(7, ((Chest)GameManager.Instance.GetObjectSubTile(new Vector3Int(4, 1, 0))).sellingInventory.GetAmount(3000));
         Assert.False(StoragePickupData.Reserved(inventory.Items[slot].id));
     }
 

@@ -119,6 +119,11 @@ public class J19AutomationTests
         Assert.Equal(1, Planks(chest));
         Assert.Equal(0, station.ReadyBubbles);
         Assert.Equal("Automation: x1 Plank to Wood Chest", LastNotice());
+        // A second craft joins the first in the chest, which was never opened.
+        CraftPlank(station);
+        Steps(240);
+        Assert.Equal(2, Planks(chest));
+        Assert.Equal(2, chest.sellingInventory.GetAmount(Plank));
     }
 
     [Fact]

@@ -205,7 +205,8 @@ namespace Wish
         {
             this.meta = meta;
             data = meta == null || meta.Length == 0 ? new ChestData() : MemoryPackSerializer.Deserialize<ChestData>(meta) ?? new ChestData();
-            if (interacting) LoadItems();
+            // The inventory holds the chest's items from then on, open or closed.
+            LoadItems();
         }
 
         internal override void ReceiveMeta(byte[] bytes) => ReceiveNewMeta(bytes);

@@ -97,34 +97,36 @@ namespace Wish
             return true;
         }
 
-        // Takes the ingredients and queues `amount` crafts once the output's definition is loaded.
+        // Takes each craft's ingredients and queues it once the output's definition is loaded: one callback a craft.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Craft(Recipe recipe, int amount)
         {
             if (!CanCraft(recipe, amount)) return;
-            var used = new List<ItemAmount>();
-            foreach (SerializedItemDataAmount cost in recipe.Input)
-            {
-                int need = recipe.ModifiedAmount(cost.amount, cost.id, recipe.output2.id, recipe.isFood) * amount;
-                foreach (Inventory inv in allInventories)
-                {
-                    if (need <= 0) break;
-                    List<ItemAmount> taken = inv.RemoveItem(cost.id, need);
-                    foreach (ItemAmount t in taken) need -= t.amount;
-                    used.AddRange(taken);
-                }
-            }
             float hours = recipe.GetHoursToCraft(CraftSpeedMultiplier);
-            PSS.Database.GetData<ItemData>(recipe.output2.id, data =>
+            for (int i = 0; i < amount; i++)
             {
-                if (craftingData.items.Count == 0) craftingData.timeStart = Now;
-                for (int i = 0; i < amount; i++)
+                var used = new List<ItemAmount>();
+                foreach (SerializedItemDataAmount cost in recipe.Input)
+                {
+                    int need = recipe.ModifiedAmount(cost.amount, cost.id, recipe.output2.id, recipe.isFood);
+                    foreach (Inventory inv in allInventories)
+                    {
+                        if (need <= 0) break;
+                        List<ItemAmount> taken = inv.RemoveItem(cost.id, need);
+                        foreach (ItemAmount t in taken) need -= t.amount;
+                        used.AddRange(taken);
+                    }
+                }
+                PSS.Database.GetData<ItemData>(recipe.output2.id, data =>
+                {
+                    if (craftingData.items.Count == 0) craftingData.timeStart = Now;
                     craftingData.items.Add(new ItemCraftInfo { item = data.GenerateItem(used), amount = recipe.output2.amount, craftTime = hours, input = used });
-                recipe.Craft();
-                SaveMeta();
-                SendNewMeta(meta);
-                SetCraftingQueueImages();
-            }, () => { foreach (ItemAmount back in used) Player.Instance?.Inventory?.AddItem(back.item, back.amount); });
+                    recipe.Craft();
+                    SaveMeta();
+                    SendNewMeta(meta);
+                    SetCraftingQueueImages();
+                }, () => { foreach (ItemAmount back in used) Player.Instance?.Inventory?.AddItem(back.item, back.amount); });
+            }
         }
 
         // Moves queued crafts whose time has passed to the finished list.
