@@ -49,6 +49,7 @@ public static class Program
         game.AddComponent<QuestTracker>();
         game.AddComponent<AudioManager>();
         game.AddComponent<ChatWindow>();
+        new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
         var camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
         camera.orthographic = true;
         var player = new GameObject("Player").AddComponent<Player>();

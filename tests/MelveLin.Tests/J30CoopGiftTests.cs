@@ -162,14 +162,32 @@ public class J30CoopGiftTests
     }
 
     [Fact]
-    public void GiveGoldIsOfferedInASplitMoneyGameAndNotWhereMoneyIsShared()
+    public void GiveGoldInASplitMoneyGamePaysBobFromAnnsPurseAndIsNotOfferedWhereMoneyIsShared()
     {
         LobbySettings.SharedMoney = false;
         Peer bob = Coop(32 | 64 | 8 | 512 | 262144);
         try
         {
             RuntimeHost.GetSettings(null).GoldGiftingEnabled = true;
+            GameSave.Instance.CurrentWorld.coins = 1500;
             Assert.Equal(new[] { "Give Gift", "Give Gold", "Close" }, MenuFor(bob));
+
+            // Give Gold (Enter picks it) opens the gold panel; Ann types 275 over the 1, reviews and says Yes.
+            Press(KeyCode.F); Run(0.5f); Press(KeyCode.DownArrow); Press(KeyCode.Return); Run(0.5f);
+            GameObject panel = GameObject.Find("MelveLin Give Gold");
+            UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(panel.GetComponentInChildren<PropertyNameField>().gameObject);
+            StandIn.TypeText("\b275"); Run(0.5f);
+            UnityEngine.UI.Button send = panel.GetComponentsInChildren<UnityEngine.UI.Button>().Single(b => b.name == "Review");
+            send.onClick.Invoke(); Run(0.5f);
+            send.onClick.Invoke(); Run(3);
+            // Bob's plug-in gets the 275 gold and reports it received; Ann's purse has paid it.
+            BedPacket delivery = bob.Got.Last(p => p.Kind == 94);
+            Assert.Equal(275, GiftParcel.Decode(delivery.Data).Gold);
+            bob.Send(new BedPacket { Kind = 95, World = delivery.World, Id = delivery.Id, Flag = true });
+            Run(3);
+            Assert.Contains("You gave Bob 275 gold.", Notices());
+            Assert.Equal(1225, GameSave.Coins);
+
             LobbySettings.SharedMoney = true;
             Run(2);
             Assert.Equal(new[] { "Give Gift", "Close" }, MenuFor(bob));

@@ -10,13 +10,16 @@ namespace MelveLin.Tests;
 // J37: the extra dialogue of the spouse the dialogue code names (Lynn).
 public class J37SpouseDialogueTests
 {
+    // A night in bed married to the spouse: what is said at bedtime; then the player gets up.
     static string Bedtime(string spouse)
     {
-        var night = new GameObject("Night").AddComponent<MarriageOvernightCutscene>();
-        night.SetSpouse(spouse);
-        night.Begin();
+        GameSave.Instance.SetProgressStringCharacter("MarriedWith", spouse);
+        new GameObject("Bed").AddComponent<Bed>().Interact(0);
         for (int i = 0; i < 120; i++) StandIn.Step();
-        return night.LastLine;
+        string line = DialogueController.Instance.CurrentText;
+        DialogueController.Instance.CancelDialogue();
+        Player.Instance.FinishSleeping();
+        return line;
     }
 
     [Fact]
@@ -30,13 +33,11 @@ public class J37SpouseDialogueTests
         save.SetProgressBoolCharacter("MarriedToLynn", true);
         for (int i = 0; i < 120; i++) StandIn.Step();
 
-        string line = Bedtime("Lynn"); 
+        string line = Bedtime("Lynn");
         // The night is remembered in the rotation, so the next nights move on through her lines.
         Assert.NotEmpty(save.GetProgressStringCharacter("MelveLin.Lynn.Dialogue.v1"));
-        Assert.Contains(line, LynnDialogueCatalog.Bedtime.Select(l => l.Text));
-        Assert.Equal(DialogueHelper.Replace(line), DialogueController.Instance.CurrentText);
+        Assert.Contains(line, LynnDialogueCatalog.Bedtime.Select(l => DialogueHelper.Replace(l.Text)));
 
-        DialogueController.Instance.CancelDialogue();
         Assert.Equal("Goodnight.", Bedtime("Anne"));
     }
 

@@ -163,10 +163,8 @@ namespace Wish
         private List<PathDescription> npcPath = new List<PathDescription>();
         private string spouseName;
 
-        public string LastLine { get; private set; }
-
-        // Host/test helper: whose night it is.
-        public void SetSpouse(string name) { spouseName = name; }
+        // Whose night it is (the bed sets it when a married player goes to sleep).
+        internal void SetSpouse(string name) { spouseName = name; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private string PickOneLiner()
@@ -180,9 +178,9 @@ namespace Wish
         {
             NPCAI spouse = NPCManager.Instance != null ? NPCManager.Instance.GetRealNPC(spouseName) : null;
             if (spouse != null && npcPath.Count > 0) spouse.SetFullPath(npcPath, null, 0f, false);
-            LastLine = PickOneLiner();
+            string line = PickOneLiner();
             if (DialogueController.Instance != null)
-                DialogueController.Instance.PushDialogue(new DialogueNode { dialogueText = new List<string> { LastLine } }, null, true, false);
+                DialogueController.Instance.PushDialogue(new DialogueNode { dialogueText = new List<string> { line } }, null, true, false);
             yield return null;
         }
     }

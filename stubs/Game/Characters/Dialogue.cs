@@ -90,10 +90,12 @@ namespace Wish
         void Awake()
         {
             Instance = this;
-            _dialoguePanel = Child("DialoguePanel", transform);
+            // The dialogue box is drawn on its own screen canvas.
+            _dialoguePanel = Child("DialoguePanel", Child("Canvas", transform).AddComponent<Canvas>().transform);
             _dialoguePanel.SetActive(false);
             _dialogueBox = Child("DialogueBox", _dialoguePanel.transform).AddComponent<Image>();
             _bustTMP = Child("Text", _dialoguePanel.transform).AddComponent<TextMeshProUGUI>();
+            _bustTMP.font = ScriptableObject.CreateInstance<TMP_FontAsset>();
             _namePlate = Child("NamePlate", _dialoguePanel.transform);
             _nameTMP = Child("Name", _namePlate.transform).AddComponent<TextMeshProUGUI>();
             _bust = Child("Bust", _dialoguePanel.transform).AddComponent<Image>();

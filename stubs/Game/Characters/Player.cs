@@ -168,6 +168,9 @@ namespace Wish
         {
             if (Sleeping || bed == null) return;
             ReadyToSleep = true;
+            // A married player going to bed gets the couple's bedtime scene.
+            GameSave save = GameSave.Instance;
+            if (save != null && save.GetProgressBoolCharacter("Married")) bed.StartMarriageOvernight(save.GetProgressStringCharacter("MarriedWith"));
             StartSleep(bed);
             onSleep?.Invoke();
         }

@@ -189,6 +189,14 @@ namespace Wish
         public void Target() { }
         public void UnTarget() { }
 
+        // A married player's night in this bed: its bedtime scene (made the first time) with the spouse.
+        internal void StartMarriageOvernight(string spouse)
+        {
+            if (marriageOvernightCutscene == null) marriageOvernightCutscene = gameObject.AddComponent<MarriageOvernightCutscene>();
+            marriageOvernightCutscene.SetSpouse(spouse);
+            marriageOvernightCutscene.Begin();
+        }
+
         private void OnTriggerEnter2D(Collider2D col) { _inRange = true; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

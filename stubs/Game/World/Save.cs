@@ -98,7 +98,6 @@ namespace Wish
 
         public string characterName = "";
         public byte characterIndex;
-        public int coins;
         public Dictionary<short, InventoryItemData> Items = new Dictionary<short, InventoryItemData>();
         public Dictionary<int, byte[]> Progress = new Dictionary<int, byte[]>();
         public Dictionary<ProfessionType, Profession> Professions = new Dictionary<ProfessionType, Profession>
@@ -229,15 +228,8 @@ namespace Wish
             return p;
         }
 
-        // Money: the world's when money is shared, else the character's.
-        public static int Coins
-        {
-            get
-            {
-                if (Instance == null) return 0;
-                return LobbySettings.SharedMoney ? Instance.CurrentWorld.coins : Instance.CurrentSave.characterData.coins;
-            }
-        }
+        // Money: the running save's world purse, shared or not (in a split-money game each player's save holds their own).
+        public static int Coins => Instance != null ? Instance.CurrentWorld.coins : 0;
 
         public Dictionary<int, ItemSellInfo> allItemSellInfos
             => ItemInfoDatabase.Instance != null ? ItemInfoDatabase.Instance.allItemSellInfos : _sellInfos;
@@ -245,8 +237,7 @@ namespace Wish
 
         public void AddCoins(int playerID, int amount, int currencyItem, int count, MoneySource source)
         {
-            if (LobbySettings.SharedMoney) CurrentWorld.coins += amount;
-            else CurrentSave.characterData.coins += amount;
+            CurrentWorld.coins += amount;
             GlobalEvents.OnCoinsChanged?.Invoke();
         }
 
