@@ -149,7 +149,10 @@ namespace Wish
         public void Complete()
         {
             Completed = true;
-            if (acceptedMarriage && npcToMarry != null && GameSave.Instance != null) GameSave.Instance.SetProgressStringCharacter("MarriedWith", npcToMarry);
+            if (acceptedMarriage && npcToMarry != null && GameSave.Instance != null) {
+                GameSave.Instance.SetProgressStringCharacter("MarriedWith", npcToMarry);
+                GameSave.Instance.SetProgressBoolCharacter("Married", true);
+            }
             if (weddingObjects != null) weddingObjects.SetActive(false);
             Active = false;
         }
