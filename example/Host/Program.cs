@@ -24,7 +24,7 @@ public static class Program
         return 0;
     }
 
-    /// <summary>The stand-in game as the plug-in finds it: a farm scene, the managers, a player and a camera.</summary>
+    /// <summary>The stand-in game as the plug-in finds it: a farm scene, the managers and prefabs, a whole player and a camera.</summary>
     public static Player StartGame(string folder)
     {
         StandIn.Reset();
@@ -49,6 +49,24 @@ public static class Program
         game.AddComponent<QuestTracker>();
         game.AddComponent<AudioManager>();
         game.AddComponent<ChatWindow>();
+        new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
+        game.AddComponent<SceneSettingsManager>();
+        game.AddComponent<DialogueController>();
+        // The prefabs lie outside the scene: each is active itself, kept under a holder that shows nothing.
+        var assets = new GameObject("Prefab assets");
+        assets.SetActive(false);
+        assets.transform.SetParent(game.transform, false);
+        var selection = new GameObject("Selection");
+        selection.transform.SetParent(assets.transform, false);
+        // The selection sprite's material carries the blend properties of the game's sprite material.
+        var material = new Material(Shader.Find("Sprites/Default"));
+        foreach (string property in new[] { "_SrcBlend", "_DstBlend", "_ZWrite" }) material.SetFloat(property, 1f);
+        selection.AddComponent<SpriteRenderer>().sharedMaterial = material;
+        var icon = new GameObject("ItemIcon");
+        icon.transform.SetParent(assets.transform, false);
+        var prefabs = game.AddComponent<Prefabs>();
+        prefabs.Selection = selection;
+        prefabs.ItemIcon = icon.AddComponent<ItemIcon>();
         var camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
         camera.orthographic = true;
         var player = new GameObject("Player").AddComponent<Player>();

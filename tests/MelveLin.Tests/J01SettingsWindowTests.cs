@@ -25,12 +25,10 @@ public class J01SettingsWindowTests
     }
 
     [Fact]
-    public void InsertOpensTheWindowAClickChangesASettingAndSaveWritesIt()
+    public void TheWindowOpensByItselfInAWorldAClickChangesASettingAndSaveWritesIt()
     {
-        PluginStartTests.Start();
+        PluginStartTests.Load(); // the window opened by itself on the world's first frame
         StandIn.SetScreen(1280, 720);
-        StandIn.SetKey(KeyCode.Insert, true); StandIn.Step();
-        StandIn.SetKey(KeyCode.Insert, false); StandIn.Step();
 
         Click(47, 120); // the "Remember last used settings" checkbox
         Assert.False(RuntimeHost.GetSettings(null).RememberMenuPosition);

@@ -135,7 +135,6 @@ public class J05HoverTooltipTests
         Visual("Planks", new Vector3(0f, -3f, 0f)).gameObject.AddComponent<Floor>();
         Visual("Oak Chair", new Vector3(2f, -3f, 0f));
         Visual("Waterfall", new Vector3(4f, -3f, 0f));
-        new GameObject("Scenes").AddComponent<SceneSettingsManager>();
         // The scene walk takes its next pass two seconds after the last one.
         Frames(200);
     }

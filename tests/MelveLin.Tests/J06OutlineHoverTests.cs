@@ -15,9 +15,8 @@ public class J06OutlineHoverTests
     static SettingsState Outlines()
     {
         StartFarm();
-        var interactions = Player.Instance.gameObject.AddComponent<PlayerInteractions>();
         typeof(PlayerInteractions).GetField("shader", BindingFlags.NonPublic | BindingFlags.Instance)
-            .SetValue(interactions, new Material(Shader.Find("Outline")));
+            .SetValue(Player.Instance.Interactions, new Material(Shader.Find("Outline")));
         SettingsState settings = RuntimeHost.GetSettings(null);
         settings.OutlineHoverEnabled = true;
         return settings;
@@ -94,9 +93,7 @@ public class J06OutlineHoverTests
         other.transform.position = new Vector3(3f, -2f, 0f);
         var remote = other.AddComponent<Player>();
         remote.IsOwner = false;
-        var layers = new GameObject("Layers");
-        layers.transform.SetParent(other.transform, false);
-        layers.AddComponent<PlayerAnimationLayers>();
+        GameObject layers = remote.AnimationLayers.gameObject;
         layers.AddComponent<SpriteRenderer>().sprite = Art();
         Mesh(layers.transform);
         var net = other.AddComponent<NetworkGamePlayer>();

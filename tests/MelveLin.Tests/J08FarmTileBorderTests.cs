@@ -17,9 +17,6 @@ public class J08FarmTileBorderTests
     static SettingsState Farm()
     {
         StartFarm();
-        var selection = new GameObject("Selection");
-        selection.AddComponent<SpriteRenderer>();
-        new GameObject("Prefabs").AddComponent<Prefabs>().Selection = selection;
         var hoe = ScriptableObject.CreateInstance<ItemData>();
         hoe.id = 3001; hoe.name = "Hoe"; hoe.useItem = new GameObject("Hoe").AddComponent<Hoe>();
         PSS.Database.Register(hoe);
@@ -47,7 +44,10 @@ public class J08FarmTileBorderTests
         Transform marker = Marker();
         Assert.True(marker.gameObject.activeSelf);
         Assert.Equal(new Vector3(6.5f, 3.5f * 1.41421354f - 0.25f, -0.25f), marker.position);
-        Assert.Equal(Color.red, marker.GetComponent<SpriteRenderer>().color);
+        // The game's selection material has a colour, so the marker is tinted through its renderer's property block.
+        var block = new MaterialPropertyBlock();
+        marker.GetComponent<SpriteRenderer>().GetPropertyBlock(block);
+        Assert.Equal(Color.red, block.GetColor(Shader.PropertyToID("_Color")));
         Assert.Equal(Color.red, ToolMarker().color);
 
         // Off the farm plot the marker goes; the tool keeps its tint.

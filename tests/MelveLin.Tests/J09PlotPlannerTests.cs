@@ -15,12 +15,6 @@ public class J09PlotPlannerTests
     private static PlotPlannerRuntime StartWithSelectionPrefab(bool bindKeys)
     {
         PluginStartTests.Start();
-        var selection = new GameObject("Selection");
-        // The game's selection sprite material carries the blend properties the planner fades with.
-        var material = new Material(Shader.Find("Sprites/Default"));
-        foreach (string property in new[] { "_SrcBlend", "_DstBlend", "_ZWrite" }) material.SetFloat(property, 1f);
-        selection.AddComponent<SpriteRenderer>().sharedMaterial = material;
-        new GameObject("Prefabs").AddComponent<Prefabs>().Selection = selection;
         SettingsState settings = RuntimeHost.GetSettings(null);
         if (bindKeys)
         {

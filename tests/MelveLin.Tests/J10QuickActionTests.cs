@@ -28,11 +28,12 @@ public class J10QuickActionTests
             Chainloader.PluginInfos[ActionRuntime.StandaloneGuid] = new PluginInfo(new BepInPlugin(ActionRuntime.StandaloneGuid, "Quick Actions", "1.0.0"), null, "QuickActions.dll");
             try { Host.Program.LoadPlugin(); }
             finally { Chainloader.PluginInfos.Remove(ActionRuntime.StandaloneGuid); }
+            // The settings window opens by itself in the world; the player closes it.
             StandIn.Step();
+            StandIn.SetKey(KeyCode.Insert, true); StandIn.Step(); StandIn.SetKey(KeyCode.Insert, false); StandIn.Step();
         }
-        new GameObject("Scene settings").AddComponent<SceneSettingsManager>();
         Player player = Player.Instance;
-        PlayerInventory inventory = player.gameObject.AddComponent<PlayerInventory>();
+        PlayerInventory inventory = player.PlayerInventory;
         Register(Wood, null);
         inventory.Items[0] = new SlotItemData(new NormalItem(Wood), 10, 0, null) { id = Wood };
         foreach (var (slot, id, tool) in tools)
@@ -43,9 +44,7 @@ public class J10QuickActionTests
         PlayerInventory.CurrentSlot = 0;
         player.SetUseItem(Wood, 0, true);
         StandIn.MousePosition = new Vector3(1000f, 600f, 0f);
-        // With an inventory in place the settings window opens once at start; the player closes it.
         StandIn.Step();
-        StandIn.SetKey(KeyCode.Insert, true); StandIn.Step(); StandIn.SetKey(KeyCode.Insert, false); StandIn.Step();
         return player;
     }
 

@@ -19,12 +19,9 @@ public class J12StackSplitterTests
         var data = ScriptableObject.CreateInstance<ItemData>();
         data.id = Stone; data.name = "Stone"; data.stackSize = 999;
         Database.Register(data);
-        new GameObject("Prefabs").AddComponent<Prefabs>().ItemIcon = new GameObject("ItemIcon prefab").AddComponent<ItemIcon>();
-        PlayerInventory bag = Inventory.CreateWithGrid<PlayerInventory>(Player.Instance.transform, "Bag", 65);
+        PlayerInventory bag = Player.Instance.PlayerInventory;
         bag.AddItemToSpecificSlot(new NormalItem(Stone), amount, 12);
-        // With a bag in place the settings window opens once at start; the player closes it, then opens the bag.
-        StandIn.Step();
-        StandIn.SetKey(KeyCode.Insert, true); StandIn.Step(); StandIn.SetKey(KeyCode.Insert, false); StandIn.Step();
+        // The player opens the bag.
         StandIn.SetKey(KeyCode.Tab, true); StandIn.Step(); StandIn.SetKey(KeyCode.Tab, false); StandIn.Step();
         Assert.True(UIHandler.InventoryOpen);
         return bag;

@@ -21,8 +21,6 @@ public class J13ChestTabsTests
     {
         PluginStartTests.Start();
         var player = Player.Instance;
-        Inventory.CreateWithGrid<PlayerInventory>(player.transform, "Backpack", 65);
-        player.gameObject.AddComponent<PlayerInteractions>();
         Item(Ore, "Copper Ore", ItemCategory.Resource);
         Item(Wood, "Oak Log", ItemCategory.Resource);
         var prefab = new GameObject("Chest prefab").AddComponent<Chest>();
@@ -31,8 +29,6 @@ public class J13ChestTabsTests
         var chest = (Chest)GameManager.Instance.SetDecorationSubTile(new Vector3Int(12, 12, 0), prefab, 0, out _);
         player.Interactions.AddInteractable(chest);
         for (int i = 0; i < 3; i++) StandIn.Step();
-        // The settings window may open at the start; it takes the navigation keys while open.
-        if (RuntimeHost.GetSettings(null).MenuWasOpen) Press(KeyCode.Insert);
         return chest;
     }
 

@@ -22,7 +22,6 @@ public class J18StorageMoveTests
         Player player = Player.Instance;
         player.Camera.transform.position = new Vector3(0, 0, -10);
         player.transform.position = new Vector3(2f, 0f, 0f);
-        Inventory.CreateWithGrid<PlayerInventory>(player.transform, "Inventory", 65).transform.SetParent(player.transform, false);
         var prefab = new GameObject("Chest").AddComponent<Chest>();
         prefab.id = ChestId;
         var placer = new GameObject("Chest placer").AddComponent<Placeable>();

@@ -28,11 +28,6 @@ public class J19AutomationTests
     static (CraftingTable, Chest) Scene()
     {
         PluginStartTests.Start();
-        Player player = Player.Instance;
-        Inventory.CreateWithGrid<PlayerInventory>(player.transform, "Inventory", 65).transform.SetParent(player.transform, false);
-        // The settings window that opened at start is closed.
-        var hover = Object.FindObjectOfType<HoverRuntime>();
-        ((SettingsPanel)typeof(HoverRuntime).GetField("_settingsPanel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(hover)).Close();
         return Stations();
     }
 

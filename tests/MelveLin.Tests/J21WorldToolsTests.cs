@@ -39,7 +39,7 @@ public class J21StoreSearchTests
     {
         PluginStartTests.Start();
         RuntimeHost.GetSettings(null).HardwareStoreSearchEnabled = true;
-        var events = new GameObject("EventSystem").AddComponent<EventSystem>();
+        EventSystem events = EventSystem.current;
         Shop shop = OpenHardwareStore("Oak Table", "Oak Chair", "Pine Bed");
         PropertyNameField search = shop.UI.GetComponentInChildren<PropertyNameField>();
 
@@ -223,7 +223,6 @@ public class J23BarnFlooringTests
         PluginStartTests.Start();
         RuntimeHost.GetSettings(null).BarnFlooringEnabled = true;
         Player player = Player.Instance;
-        new GameObject("Interactions").AddComponent<PlayerInteractions>().transform.SetParent(player.transform, false);
         var flooring = ScriptableObject.CreateInstance<FloorpaperData>();
         flooring.id = 9100; flooring.name = "Brick Flooring";
         flooring.floorpaperTier1 = Art(288, 144, new Color32(200, 30, 30, 255));

@@ -14,15 +14,12 @@ public class J25SittingTests : System.IDisposable
 {
     public void Dispose() { NetworkServer.StopHost(); GameManager.Multiplayer = false; }
 
-    // The host's player made whole (interactions, body layers) and sitting switched on, as the settings menu does.
+    // The host's player with sitting switched on, as the settings menu does.
     static Player Ready()
     {
         PluginStartTests.Start();
         RuntimeHost.GetSettings(null).AllowSitting = true;
-        Player player = Player.Instance;
-        new GameObject("Interactions").AddComponent<PlayerInteractions>().transform.SetParent(player.transform, false);
-        new GameObject("Body").AddComponent<PlayerAnimationLayers>().transform.SetParent(player.transform, false);
-        return player;
+        return Player.Instance;
     }
 
     // A placed decoration: a collider and a 24-pixel wide mesh of one square.
@@ -108,7 +105,6 @@ public class J25SittingTests : System.IDisposable
     public void UnlistedFurnitureOffersNoSeatASeatedPlayerEatsAndMovingStandsUp()
     {
         Player player = Ready();
-        new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
         Furniture(99999, new Vector3(5, 5, 0));
         player.transform.position = new Vector3(5.5f, 5, 0);
         for (int i = 0; i < 10; i++) StandIn.Step();

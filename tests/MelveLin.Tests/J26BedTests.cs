@@ -21,11 +21,7 @@ public class J26BedTests : System.IDisposable
     static Player Ready()
     {
         PluginStartTests.Start();
-        Player player = Player.Instance;
-        new GameObject("Interactions").AddComponent<PlayerInteractions>().transform.SetParent(player.transform, false);
-        new GameObject("Body").AddComponent<PlayerAnimationLayers>().transform.SetParent(player.transform, false);
-        new GameObject("Dialogue").AddComponent<DialogueController>();
-        return player;
+        return Player.Instance;
     }
 
     // A bed in the house; the player stands beside it, so the game lists it among the player's interactables.

@@ -39,10 +39,6 @@ public class J29PartnerTests : System.IDisposable
         PluginStartTests.Start();
         Received.Clear();
         Player host = Player.Instance;
-        new GameObject("Interactions").AddComponent<PlayerInteractions>().transform.SetParent(host.transform, false);
-        new GameObject("Body").AddComponent<PlayerAnimationLayers>().transform.SetParent(host.transform, false);
-        new GameObject("Dialogue").AddComponent<DialogueController>();
-        new GameObject("EventSystem").AddComponent<EventSystem>();
         GameManager.Multiplayer = true;
         NetworkServer.StartHost();
         var own = host.gameObject.AddComponent<NetworkGamePlayer>();

@@ -49,13 +49,7 @@ public class J30CoopGiftTests
     internal static Peer Coop(int caps = 32 | 64 | 8 | 512, float bobDistance = 1)
     {
         PluginStartTests.Start();
-        Player ann = Player.Instance;
-        RuntimeHost.GetSettings(null).StartupMenuHandled = true; // the settings window stays closed
-        new GameObject("Interactions").AddComponent<PlayerInteractions>().transform.SetParent(ann.transform, false);
-        _ = ann.Interactions;
-        new GameObject("Dialogue").AddComponent<DialogueController>();
-        Inventory.CreateWithGrid<PlayerInventory>(ann.transform, "Inventory", 65);
-        return Open(caps, ann.transform.position + new Vector3(bobDistance, 0, 0));
+        return Open(caps, Player.Instance.transform.position + new Vector3(bobDistance, 0, 0));
     }
 
     // Ann, in her game, opens it to others; Bob joins, standing at the given spot.
@@ -136,7 +130,7 @@ public class J30CoopGiftTests
     public void AFullInventoryGetsTheGiftAsALetterAndAParcelOfTwoItemTypesIsRefused()
     {
         PluginStartTests.Start();
-        var inventory = Inventory.CreateWithGrid<PlayerInventory>(Player.Instance.transform, "Inventory", 65);
+        var inventory = Player.Instance.PlayerInventory;
         for (int i = 0; i < 50; i++) inventory.AddItemToSpecificSlot(new NormalItem(4000 + i), 1, i);
         new GameObject("Mail").AddComponent<MailManager>();
         var parcel = new GiftParcel { Id = Guid.NewGuid().ToString("N"), FromName = "Bob",

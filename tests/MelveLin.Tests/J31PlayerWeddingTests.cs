@@ -47,26 +47,24 @@ public class J31PlayerWeddingTests
         Run(3);
     }
 
-    // The game around a wedding: its scene list, Bernard among the NPCs, the event room with the wedding set, bodies for
-    // the players. The next day Ann is at the dragon statue, the others nearby.
+    // The game around a wedding: its scene list, Bernard among the NPCs, the event room with the wedding set. The next
+    // day Ann is at the dragon statue, the others nearby.
     static void Venue(params Peer[] others)
     {
-        var scenes = new GameObject("Scenes").AddComponent<SceneSettingsManager>();
+        SceneSettingsManager scenes = SceneSettingsManager.Instance;
         string[] build = { "MainMenu", "2playerfarm", "Town10", "Townhall", "EventCenter", "BirthdayTavern", "Tier3House" };
         for (int i = 0; i < build.Length; i++) scenes.sceneDictionary[i] = new SceneSettings { sceneName = build[i] };
         var bernard = new GameObject("Bernard").AddComponent<NPCAI>(); bernard.NPCName = "Bernard";
         NPCManager.Instance.AddPrefab(bernard);
         new GameObject("Particles").AddComponent<ParticleManager>();
-        new GameObject("Prefabs").AddComponent<Prefabs>().WeddingHeart = new GameObject("Heart");
+        Prefabs.Instance.WeddingHeart = new GameObject("Heart");
         StandIn.LoadScene("EventCenter");
         new GameObject("Wedding").AddComponent<MarriageCutscene>().Setup("", new Vector2(100.7f, 105.7f), new Vector2(102.3f, 105.7f));
 
         DayCycle.Instance.Time = DayCycle.Instance.Time.AddDays(1);
         ScenePortalManager.Instance.ChangeScene(WeddingNative.TownAt, "Town10", null, null, null);
-        new GameObject("Body").AddComponent<PlayerAnimationLayers>().transform.SetParent(Player.Instance.transform, false);
         for (int i = 0; i < others.Length; i++)
         {
-            new GameObject("Body").AddComponent<PlayerAnimationLayers>().transform.SetParent(others[i].Player.transform, false);
             others[i].Player.transform.position = WeddingNative.TownAt + new Vector3(3 + i, 0, 0);
         }
         Run(3);

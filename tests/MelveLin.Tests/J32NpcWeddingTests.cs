@@ -19,18 +19,15 @@ public class J32NpcWeddingTests
     static Peer Ready(out MarriageCutscene cutscene)
     {
         Peer bob = Coop(32 | 64 | 8 | 512 | 256);
-        foreach (Player body in new[] { Player.Instance, bob.Player })
-            new GameObject("Body").AddComponent<PlayerAnimationLayers>().transform.SetParent(body.transform, false);
         new GameObject("Quests").AddComponent<QuestList>().transform.SetParent(Player.Instance.transform, false);
         GameSave.Instance.SetProgressBoolCharacter("Married", true);
         GameSave.Instance.SetProgressStringCharacter("MarriedWith", "Lynn");
-        var scenes = new GameObject("Scenes").AddComponent<SceneSettingsManager>();
+        SceneSettingsManager scenes = SceneSettingsManager.Instance;
         scenes.sceneDictionary[WeddingNative.TownScene] = new SceneSettings { sceneName = "Town10" };
         scenes.sceneDictionary[WeddingNative.HallScene] = new SceneSettings { sceneName = "Townhall" };
         scenes.sceneDictionary[WeddingNative.Scene] = new SceneSettings { sceneName = "EventCenter" };
-        var effects = new GameObject("Effects");
-        effects.AddComponent<ParticleManager>();
-        effects.AddComponent<Prefabs>().WeddingHeart = new GameObject("Heart");
+        new GameObject("Effects").AddComponent<ParticleManager>();
+        Prefabs.Instance.WeddingHeart = new GameObject("Heart");
         StandIn.LoadScene("EventCenter");
         var set = new GameObject("Wedding");
         var lynn = new GameObject("Lynn").AddComponent<NPCAI>(); lynn.NPCName = lynn.OriginalName = "Lynn";

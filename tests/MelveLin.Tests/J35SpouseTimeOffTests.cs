@@ -21,11 +21,8 @@ public class J35SpouseTimeOffTests
     internal static NPCAI Ready()
     {
         PluginStartTests.Start();
-        RuntimeHost.GetSettings(null).StartupMenuHandled = true;
         RuntimeHost.GetSettings(null).NpcSettingsEnabled = true;
         Player player = Player.Instance;
-        new GameObject("Interactions").AddComponent<PlayerInteractions>().transform.SetParent(player.transform, false);
-        new GameObject("Dialogue").AddComponent<DialogueController>();
         GameSave.Instance.SetProgressBoolCharacter("Married", true);
         GameSave.Instance.SetProgressStringCharacter("MarriedWith", "Lynn");
         DayCycle.Instance.Time = new DateTime(1, 1, 1, 9, 0, 0);
@@ -92,7 +89,7 @@ public class J35SpouseTimeOffTests
     static void EnterHome()
     {
         StandIn.SetBuildScenes("Farm", "Tier3House0");
-        (SceneSettingsManager.Instance ?? new GameObject("Scenes").AddComponent<SceneSettingsManager>()).sceneDictionary[1] = new SceneSettings { sceneName = "Tier3House0" };
+        SceneSettingsManager.Instance.sceneDictionary[1] = new SceneSettings { sceneName = "Tier3House0" };
         ScenePortalSpot door = UnityEngine.Object.FindObjectOfType<ScenePortalSpot>();
         door.targetScene = "Tier3House0"; door.targetPosition = Spot + new Vector2(0, -2);
         PlayerInteractions hands = Player.Instance.Interactions;
@@ -175,7 +172,6 @@ public class J35SpouseTimeOffTests
     internal static NPCAI Night()
     {
         Player player = Player.Instance;
-        new GameObject("Body").AddComponent<PlayerAnimationLayers>().transform.SetParent(player.transform, false);
         // In the evening the player goes to the house's double bed and sleeps with her.
         DayCycle.Instance.Time = new DateTime(1, 1, 4, 21, 0, 0);
         var bed = new GameObject("Bed").AddComponent<Bed>();

@@ -17,11 +17,7 @@ public class J36SpouseBedTests
     static Player Ready(out Bed bed)
     {
         PluginStartTests.Start();
-        RuntimeHost.GetSettings(null).StartupMenuHandled = true;
         Player player = Player.Instance;
-        new GameObject("Interactions").AddComponent<PlayerInteractions>().transform.SetParent(player.transform, false);
-        new GameObject("Body").AddComponent<PlayerAnimationLayers>().transform.SetParent(player.transform, false);
-        new GameObject("Dialogue").AddComponent<DialogueController>();
         GameSave.Instance.SetProgressBoolCharacter("Married", true);
         GameSave.Instance.SetProgressStringCharacter("MarriedWith", "Lynn");
         DayCycle.Instance.Time = new DateTime(1, 1, 1, 21, 0, 0);

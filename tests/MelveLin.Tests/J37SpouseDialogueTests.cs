@@ -23,7 +23,6 @@ public class J37SpouseDialogueTests
     public void MarriedToLynnBedtimeGivesHerExtraOneLinersAndOtherSpousesKeepTheirs()
     {
         PluginStartTests.Start();
-        new GameObject("Dialogue").AddComponent<DialogueController>();
         GameSave save = GameSave.Instance;
         save.SetProgressBoolCharacter("Married", true);
         save.SetProgressStringCharacter("MarriedWith", "Lynn");
@@ -59,7 +58,6 @@ public class J37SpouseDialogueTests
         Player player = Player.Instance;
         GameSave.Instance.SetProgressBoolCharacter("MarriedToLynn", true);
         Greeting(lynn, "Hi, love.");
-        Inventory.CreateWithGrid<PlayerInventory>(player.transform, "Inventory", 65);
         new GameObject("QuestLog").AddComponent<QuestList>().transform.SetParent(player.transform, false);
         var quests = new GameObject("Quests").AddComponent<QuestManager>();
         for (int n = 1; n <= 4; n++)

@@ -16,13 +16,17 @@ namespace MelveLin.Tests;
 // The start: Plugin.Awake, as the loader runs it, brings up every feature and its patches.
 public class PluginStartTests
 {
-    internal static void Start()
+    // A world as the loader leaves it after one frame: the settings window has opened by itself.
+    internal static void Load()
     {
         string folder = Path.Combine(Path.GetTempPath(), "melvelin-tests-" + Guid.NewGuid().ToString("N"));
         Host.Program.StartGame(folder);
         Host.Program.LoadPlugin();
         StandIn.Step();
     }
+
+    // ...and the player has closed it.
+    internal static void Start() { Load(); Play.Press(KeyCode.Insert); }
 
     [Fact]
     public void AwakeStartsEveryFeatureAndInstallsItsPatches()

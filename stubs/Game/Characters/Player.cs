@@ -71,6 +71,10 @@ namespace Wish
             if (Instance == null) Instance = this;
             if (Graphics == null) Graphics = transform;
             if (Camera == null) Camera = Camera.main;
+            // Every player comes with its parts: interactions, body layers, and the hotbar and backpack in one inventory.
+            new GameObject("Interactions").AddComponent<PlayerInteractions>().transform.SetParent(transform, false);
+            new GameObject("Body").AddComponent<PlayerAnimationLayers>().transform.SetParent(transform, false);
+            Inventory.CreateWithGrid<PlayerInventory>(transform, "Inventory", 65);
         }
 
         // A remote player made before the local one gives Instance back once its flags are set.

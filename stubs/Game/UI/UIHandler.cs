@@ -87,7 +87,7 @@ namespace Wish
             return o;
         }
 
-        void OnDestroy() { if (Instance == this) { Instance = null; InventoryOpen = false; } }
+        void OnDestroy() { if (Instance == this) { Instance = null; InventoryOpen = UIWasOpenThisFrame = false; } }
 
         void Update()
         {
