@@ -53,6 +53,9 @@ public class J05HoverTooltipTests
     // The sub-tile the tooltip picks under the mouse (six to a tile, a tile row √2 world units tall; the pointer sits 0.75 above what it names).
     internal static void PointAt(Vector3Int subTile) => PointAt(new Vector3(subTile.x / 6f, subTile.y / 6f * 1.41421354f + 0.75f, 0f));
 
+    // The centre of a tile (rows √2 world units apart), with the pointer 0.75 above it.
+    internal static void PointAtTile(int x, int y) => PointAt(new Vector3(x + 0.5f, (y + 0.5f) * 1.41421354f + 0.75f, 0f));
+
     internal static void Frames(int count) { for (int i = 0; i < count; i++) StandIn.Step(); }
 
     internal static string Chip(string field) => (string)typeof(HoverRuntime).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)

@@ -28,9 +28,6 @@ public class J08FarmTileBorderTests
         return settings;
     }
 
-    // The centre of a tile (rows √2 world units apart), with the pointer 0.75 above it.
-    static void PointAtTile(int x, int y) => PointAt(new Vector3(x + 0.5f, (y + 0.5f) * 1.41421354f + 0.75f, 0f));
-
     static Transform Marker() => Object.FindObjectOfType<PlotBorderRuntime>().transform.Find("Brivaria QoL Native Plot Selection");
 
     // The marker the held tool draws at its target (a private field of the tool, as the plug-in reads it).

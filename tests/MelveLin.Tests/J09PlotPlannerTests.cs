@@ -2,6 +2,7 @@ using System.Linq;
 using UnityEngine;
 using Wish;
 using Xunit;
+using static MelveLin.Tests.J05HoverTooltipTests;
 using static MelveLin.Tests.Play;
 
 namespace MelveLin.Tests;
@@ -9,10 +10,6 @@ namespace MelveLin.Tests;
 // J9: the plot planner, and the plan it draws (PlotPlan).
 public class J09PlotPlannerTests
 {
-    // The centre of tile (x, y): the camera sits at the origin, 108 pixels a world unit; tile rows are √2 world units apart;
-    // the game lowers the pointer by 0.75.
-    private static void PointAt(int x, int y) => StandIn.MousePosition = new Vector3(960f + 108f * (x + 0.5f), 540f + 108f * ((y + 0.5f) * 1.41421354f + 0.75f), 0f);
-
     private static PlotPlannerRuntime StartWithSelectionPrefab(bool bindKeys)
     {
         PluginStartTests.Start();
@@ -32,7 +29,7 @@ public class J09PlotPlannerTests
     public void CornersAndTheRepeatedLastPointShowMarkersAndAChipThenClearResets()
     {
         PlotPlannerRuntime planner = StartWithSelectionPrefab(true);
-        foreach (var (x, y) in new[] { (0, 0), (2, 0), (2, 1), (2, 1) }) { PointAt(x, y); Press(KeyCode.P); }
+        foreach (var (x, y) in new[] { (0, 0), (2, 0), (2, 1), (2, 1) }) { PointAtTile(x, y); Press(KeyCode.P); }
 
         Assert.True(planner.Finished);
         Assert.Equal("Plot Planner - Finished", planner.Title);
@@ -50,12 +47,12 @@ public class J09PlotPlannerTests
     public void UnboundKeysOrTheFeatureTurnedOffDrawNothing()
     {
         PlotPlannerRuntime planner = StartWithSelectionPrefab(false);
-        PointAt(0, 0); Press(KeyCode.P); Press(KeyCode.Mouse0);
+        PointAtTile(0, 0); Press(KeyCode.P); Press(KeyCode.Mouse0);
         Assert.False(planner.HasOverlay);
 
         planner = StartWithSelectionPrefab(true);
         RuntimeHost.GetSettings(null).PlannerEnabled = false;
-        PointAt(0, 0); Press(KeyCode.P);
+        PointAtTile(0, 0); Press(KeyCode.P);
         Assert.False(planner.HasOverlay);
         Assert.Equal(0, Markers(planner));
     }

@@ -6,6 +6,7 @@ using PSS;
 using UnityEngine;
 using Wish;
 using Xunit;
+using static MelveLin.Tests.Play;
 
 namespace MelveLin.Tests;
 
@@ -30,7 +31,7 @@ public class J10QuickActionTests
             finally { Chainloader.PluginInfos.Remove(ActionRuntime.StandaloneGuid); }
             // The settings window opens by itself in the world; the player closes it.
             StandIn.Step();
-            StandIn.SetKey(KeyCode.Insert, true); StandIn.Step(); StandIn.SetKey(KeyCode.Insert, false); StandIn.Step();
+            Press(KeyCode.Insert);
         }
         Player player = Player.Instance;
         PlayerInventory inventory = player.PlayerInventory;
@@ -79,8 +80,6 @@ public class J10QuickActionTests
         Assert.Null(player.UseItem);
     }
 
-    private static void Tap(KeyCode key) { StandIn.SetKey(key, true); StandIn.Step(); StandIn.SetKey(key, false); StandIn.Step(); }
-
     [Fact]
     public void AttackRepeatsWhileHeldWithTheSwordFromTheHotbarAndStopsOnRelease()
     {
@@ -109,7 +108,7 @@ public class J10QuickActionTests
         Assert.True(player.IsFishing);
         Assert.Same(rod, player.UseItem);
 
-        Tap(KeyCode.K); Frames(60);
+        Press(KeyCode.K); Frames(60);
         Assert.False(player.IsFishing);
         Assert.Equal((Wood, 0), (player.Item, player.ItemIndex));
     }
@@ -126,10 +125,10 @@ public class J10QuickActionTests
         player.PlayerInventory.Items[12] = new SlotItemData(new NormalItem(430), 1, 12, null) { id = 430 };
         Bind(HotkeyAction.Mount, KeyCode.H);
 
-        Tap(KeyCode.H); Frames(5);
+        Press(KeyCode.H); Frames(5);
         Assert.True(player.Mounted);
         Assert.Equal((Wood, 0), (player.Item, player.ItemIndex));
-        Tap(KeyCode.H); Frames(5);
+        Press(KeyCode.H); Frames(5);
         Assert.False(player.Mounted);
     }
 
@@ -151,20 +150,19 @@ public class J10QuickActionTests
     {
         Player player = StartWithInventory(true, (20, 400, typeof(Pickaxe)));
         Bind(HotkeyAction.Mine, KeyCode.M);
-        Tap(KeyCode.M); Frames(5);
+        Press(KeyCode.M); Frames(5);
         Assert.Equal((Wood, 0), (player.Item, player.ItemIndex));
         Assert.DoesNotContain(ActionRuntime.StandaloneGuid, Chainloader.PluginInfos.Keys);
     }
 
-    // J11. The watering can is held on its shortcut with the cursor on farmable tile (5, -4): tile rows are √2 world units
-    // apart, so its centre is at (5.5, -3.5√2), and the cursor points 0.75 above what it names.
+    // J11. The watering can is held on its shortcut with the cursor on farmable tile (5, -4), several tile rows below the player.
     private static (Player player, Func<WateringCan> can) HoldCanTowardTile(bool moveWhileActing)
     {
         Player player = StartWithInventory((20, 440, typeof(WateringCan)));
         Bind(HotkeyAction.WateringCan, KeyCode.G);
         RuntimeHost.GetSettings(null).MoveWhileActing = moveWhileActing;
         GameManager.Instance.SetFarmable(new Vector2Int(5, -4), true);
-        StandIn.MousePosition = player.Camera.WorldToScreenPoint(new Vector3(5.5f, -3.5f * 1.41421354f + 0.75f, 0f));
+        J05HoverTooltipTests.PointAtTile(5, -4);
         StandIn.SetKey(KeyCode.G, true);
         return (player, () => player.UseItem as WateringCan);
     }
