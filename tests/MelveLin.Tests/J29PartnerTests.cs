@@ -154,7 +154,8 @@ public class J29PartnerTests : System.IDisposable
         host.transform.position = new Vector3(3, 4, 0);
         other.transform.position = new Vector3(9, 4, 0);
         DayCycle.Instance.Time = new System.DateTime(1, 1, 1, 21, 0, 0);
-        for (int i = 0; i < 10; i++) StandIn.Step();
+        // The partner's player menu leaves the host's interactions once out of reach (checked every 0.2 s).
+        for (int i = 0; i < 20; i++) StandIn.Step();
         host.Interactions.AddInteractable(bed);
         StandIn.SetKey(KeyCode.F, true); StandIn.Step(); StandIn.SetKey(KeyCode.F, false); StandIn.Step();
         var labels = DialogueController.Instance.CurrentNode.responses.Values.Where(r => r.enabled).Select(r => r.responseText()).ToArray();
