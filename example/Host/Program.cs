@@ -24,7 +24,7 @@ public static class Program
         return 0;
     }
 
-    /// <summary>The stand-in game as the plug-in finds it: a farm scene, the managers and prefabs, a whole player and a camera.</summary>
+    /// <summary>The stand-in game as the plug-in finds it: a farm scene, the managers (effects, mail, quests and the overnight updater among them) and prefabs, a whole player and a camera.</summary>
     public static Player StartGame(string folder)
     {
         StandIn.Reset();
@@ -52,6 +52,10 @@ public static class Program
         new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
         game.AddComponent<SceneSettingsManager>();
         game.AddComponent<DialogueController>();
+        game.AddComponent<ParticleManager>();
+        game.AddComponent<MailManager>();
+        game.AddComponent<QuestManager>();
+        game.AddComponent<DecorationUpdater>();
         // The prefabs lie outside the scene: each is active itself, kept under a holder that shows nothing.
         var assets = new GameObject("Prefab assets");
         assets.SetActive(false);

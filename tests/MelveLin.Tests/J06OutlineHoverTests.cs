@@ -11,12 +11,10 @@ namespace MelveLin.Tests;
 // J6: the hovered object or NPC gets the game's outline.
 public class J06OutlineHoverTests
 {
-    // The player's interactions with the game's outline material, and Outline Hover switched on.
+    // Outline Hover switched on.
     static SettingsState Outlines()
     {
         StartFarm();
-        typeof(PlayerInteractions).GetField("shader", BindingFlags.NonPublic | BindingFlags.Instance)
-            .SetValue(Player.Instance.Interactions, new Material(Shader.Find("Outline")));
         SettingsState settings = RuntimeHost.GetSettings(null);
         settings.OutlineHoverEnabled = true;
         return settings;

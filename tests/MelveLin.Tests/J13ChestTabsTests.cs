@@ -209,7 +209,6 @@ public class J13ChestTabsTests
         Press(KeyCode.F);
         GiveAffinity(collector, 2, "Ores");
         Press(KeyCode.Escape);
-        new GameObject("Updater").AddComponent<DecorationUpdater>();
         DecorationUpdater.AddProduce(ScenePortalManager.ActiveSceneIndex, new NormalItem(Ore), 305);
         DayCycle.Instance.EndDay();
         StandIn.Step();

@@ -132,7 +132,6 @@ public class J30CoopGiftTests
         PluginStartTests.Start();
         var inventory = Player.Instance.PlayerInventory;
         for (int i = 0; i < 50; i++) inventory.AddItemToSpecificSlot(new NormalItem(4000 + i), 1, i);
-        new GameObject("Mail").AddComponent<MailManager>();
         var parcel = new GiftParcel { Id = Guid.NewGuid().ToString("N"), FromName = "Bob",
             Items = AutomationNative.Items(new List<ItemAmount> { new ItemAmount { item = new FishItem(FishId), amount = 2 } }) };
         bool saved = false;
@@ -141,7 +140,9 @@ public class J30CoopGiftTests
         Assert.True(saved);
         string letter = GameSave.CurrentCharacter.Mail.Keys.Single(k => k.Contains(parcel.Id));
         Assert.Equal(2, GameSave.CurrentCharacter.Mail[letter].items[0].amount);
-        Assert.Equal("Bob", MailManager.Instance.GetMail(letter).senderName);
+        MailAsset shown = MailManager.Instance.GetMail(letter);
+        Assert.Equal("Bob", shown.senderName);
+        Assert.StartsWith("A gift from Bob.", shown.message);
 
         byte[] two = AutomationNative.Items(new List<ItemAmount> { new ItemAmount { item = new FishItem(FishId), amount = 1 }, new ItemAmount { item = new NormalItem(4000), amount = 1 } });
         Assert.Equal("Choose one item type and a valid quantity.", Assert.Throws<InvalidOperationException>(() => GiftNative.Read(two)).Message);

@@ -56,7 +56,6 @@ public class J31PlayerWeddingTests
         for (int i = 0; i < build.Length; i++) scenes.sceneDictionary[i] = new SceneSettings { sceneName = build[i] };
         var bernard = new GameObject("Bernard").AddComponent<NPCAI>(); bernard.NPCName = "Bernard";
         NPCManager.Instance.AddPrefab(bernard);
-        new GameObject("Particles").AddComponent<ParticleManager>();
         Prefabs.Instance.WeddingHeart = new GameObject("Heart");
         StandIn.LoadScene("EventCenter");
         new GameObject("Wedding").AddComponent<MarriageCutscene>().Setup("", new Vector2(100.7f, 105.7f), new Vector2(102.3f, 105.7f));
@@ -100,13 +99,11 @@ public class J31PlayerWeddingTests
         try
         {
             Player ann = Player.Instance;
-            var quests = new GameObject("Quests").AddComponent<QuestList>();
-            quests.transform.SetParent(ann.transform, false);
             ItemInfoDatabase.Instance.allItemSellInfos[6116] = new ItemSellInfo { name = "Diamond Ring", stackSize = 1 };
             Engage(bob);
             Assert.Contains("You are now engaged to Bob! Meet Bernard at the dragon statue tomorrow for your wedding.", Notices());
             Assert.Equal(0, ann.PlayerInventory.Items[3].amount);
-            QuestTrackingDescription task = quests.GetComponentsInChildren<QuestTrackingDescription>().Single(d => d.name == "MelveLin Wedding Task");
+            QuestTrackingDescription task = ann.QuestList.GetComponentsInChildren<QuestTrackingDescription>().Single(d => d.name == "MelveLin Wedding Task");
             Assert.Equal("Wedding with Bob", task.questName.text);
             Assert.Equal("- Meet Bernard at the dragon statue tomorrow.", task.questDescription.text);
 

@@ -19,14 +19,12 @@ public class J32NpcWeddingTests
     static Peer Ready(out MarriageCutscene cutscene)
     {
         Peer bob = Coop(32 | 64 | 8 | 512 | 256);
-        new GameObject("Quests").AddComponent<QuestList>().transform.SetParent(Player.Instance.transform, false);
         GameSave.Instance.SetProgressBoolCharacter("Married", true);
         GameSave.Instance.SetProgressStringCharacter("MarriedWith", "Lynn");
         SceneSettingsManager scenes = SceneSettingsManager.Instance;
         scenes.sceneDictionary[WeddingNative.TownScene] = new SceneSettings { sceneName = "Town10" };
         scenes.sceneDictionary[WeddingNative.HallScene] = new SceneSettings { sceneName = "Townhall" };
         scenes.sceneDictionary[WeddingNative.Scene] = new SceneSettings { sceneName = "EventCenter" };
-        new GameObject("Effects").AddComponent<ParticleManager>();
         Prefabs.Instance.WeddingHeart = new GameObject("Heart");
         StandIn.LoadScene("EventCenter");
         var set = new GameObject("Wedding");

@@ -148,7 +148,6 @@ public class J33BirthdayTests
             var home = new Vector3(3, 4, 0);
             Player.Instance.transform.position = home;
             Join(bob);
-            Player.Instance.gameObject.AddComponent<BoxCollider2D>(); Player.Instance.gameObject.AddComponent<Rigidbody2D>();
             var exit = new GameObject("Exit");
             exit.AddComponent<BoxCollider2D>().isTrigger = true;
             exit.transform.position = Player.Instance.transform.position;

@@ -56,11 +56,9 @@ public class J37SpouseDialogueTests
     static NPCAI MarriedToLynn()
     {
         NPCAI lynn = J35SpouseTimeOffTests.Ready();
-        Player player = Player.Instance;
         GameSave.Instance.SetProgressBoolCharacter("MarriedToLynn", true);
         Greeting(lynn, "Hi, love.");
-        new GameObject("QuestLog").AddComponent<QuestList>().transform.SetParent(player.transform, false);
-        var quests = new GameObject("Quests").AddComponent<QuestManager>();
+        QuestManager quests = QuestManager.Instance;
         for (int n = 1; n <= 4; n++)
         {
             var gift = ScriptableObject.CreateInstance<QuestAsset>();

@@ -71,10 +71,14 @@ namespace Wish
             if (Instance == null) Instance = this;
             if (Graphics == null) Graphics = transform;
             if (Camera == null) Camera = Camera.main;
-            // Every player comes with its parts: interactions, body layers, and the hotbar and backpack in one inventory.
+            // Every player comes with its parts: interactions, body layers, the hotbar and backpack in one inventory,
+            // its quest log, and a physics body.
             new GameObject("Interactions").AddComponent<PlayerInteractions>().transform.SetParent(transform, false);
             new GameObject("Body").AddComponent<PlayerAnimationLayers>().transform.SetParent(transform, false);
             Inventory.CreateWithGrid<PlayerInventory>(transform, "Inventory", 65);
+            new GameObject("Quests").AddComponent<QuestList>().transform.SetParent(transform, false);
+            gameObject.AddComponent<Rigidbody2D>();
+            gameObject.AddComponent<BoxCollider2D>();
         }
 
         // A remote player made before the local one gives Instance back once its flags are set.
@@ -273,6 +277,8 @@ namespace Wish
 
         void Awake()
         {
+            // The outline material, as the game's prefab holds it.
+            shader = new Material(Shader.Find("Outline"));
             GameObject o = new GameObject("Outline");
             o.transform.SetParent(transform, false);
             outline = o.AddComponent<MeshGenerator>();
