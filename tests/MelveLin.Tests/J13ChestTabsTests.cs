@@ -43,7 +43,7 @@ public class J13ChestTabsTests
     static T Part<T>(Component root, string name) where T : Component =>
         root.GetComponentsInChildren<T>(true).Last(part => part.name == name);
 
-    static void Click(Component target)
+    internal static void Click(Component target)
     {
         var click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
         foreach (var handler in target.GetComponents<IPointerClickHandler>()) handler.OnPointerClick(click);
@@ -237,9 +237,15 @@ public class J13ChestTabsTests
     public void J16CraftingCountsAndTakesItemsInATabOnlyWhenItsToggleAllowsIt()
     {
         var chest = PlacedChest();
+        // Two ore go into the first tab, then five into the second.
+        Player.Instance.PlayerInventory.AddItemToSpecificSlot(new NormalItem(Ore), 2, 12);
+        Press(KeyCode.F);
+        Click(Part<Button>(chest, "TransferAllToChestButton"));
+        Press(KeyCode.Escape);
         StoreOreInSecondTab(chest);
         var prefab = new GameObject("Table prefab").AddComponent<CraftingTable>();
         prefab.id = 1500;
+        GameManager.RegisterDecorationPrefab(1500, prefab);
         var table = (CraftingTable)GameManager.Instance.SetDecorationSubTile(new Vector3Int(18, 12, 0), prefab, 0, out _);
         var recipe = ScriptableObject.CreateInstance<Recipe>();
         recipe.Input.Add(new SerializedItemDataAmount { id = Ore, amount = 3 });
@@ -254,11 +260,19 @@ public class J13ChestTabsTests
         Click(Part<Button>(chest, "Save"));
         Press(KeyCode.Escape);
         Assert.True(table.CanCraft(recipe, 1));
+        // The closed chest gives the first tab's two ore and one from the second; the game is saved.
         table.Craft(recipe, 1);
         Assert.Equal(1, recipe.timesCrafted);
+        GameSave.Instance.SaveGame();
         Press(KeyCode.F);
+        Click(chest.GetComponentsInChildren<StashTabButton>(true)[0]);
+        Assert.Equal(0, ItemIcon.ExternalInventory.GetAmount(Ore));
         Click(chest.GetComponentsInChildren<StashTabButton>(true)[1]);
-        Assert.Equal(2, ItemIcon.ExternalInventory.GetAmount(Ore));
+        Assert.Equal(4, ItemIcon.ExternalInventory.GetAmount(Ore));
+        Press(KeyCode.Escape);
+        // The save holds the same.
+        Assert.Equal(4, LoadAndOpenSecondTab().GetAmount(Ore));
+        Assert.Equal(0, ((Chest)GameManager.Instance.GetObjectSubTile(new Vector3Int(12, 12, 0))).sellingInventory.GetAmount(Ore));
     }
 
     // Loads the save from disk as the game does, and opens the chest's second tab.

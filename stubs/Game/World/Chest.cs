@@ -136,7 +136,8 @@ namespace Wish
             // The window opens first: its inventory sets up its slots when it first becomes active.
             if (UIHandler.Instance != null) UIHandler.Instance.OpenUI(ui, null, true, true, this);
             else ui.SetActive(true);
-            LoadItems();
+            // It shows what the chest holds now (its inventory holds its items, open or closed).
+            sellingInventory.UpdateInventory();
             ItemIcon.PrimaryInventory = playerInventory;
             ItemIcon.ExternalInventory = sellingInventory;
             SendNewMeta(Serialize());

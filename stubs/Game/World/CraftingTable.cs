@@ -114,6 +114,8 @@ namespace Wish
                         if (need <= 0) break;
                         List<ItemAmount> taken = inv.RemoveItem(cost.id, need);
                         foreach (ItemAmount t in taken) need -= t.amount;
+                        // What is taken from a closed chest is taken from its saved data too (an open one saves when it closes).
+                        if (taken.Count > 0 && ChestManager.associatedChests.TryGetValue(inv, out Chest chest) && chest.InteractionPoint.canInteract) { chest.SaveMeta(); chest.SendNewMeta(chest.meta); }
                         used.AddRange(taken);
                     }
                 }
