@@ -72,18 +72,23 @@ public class J18StorageMoveTests
     [Fact]
     public void CtrlShiftPPacksTheChestIntoTheHotbarAndPlacingPutsItBackWithItsItems()
     {
-        Scene();
+        Chest chest = Scene();
+        // The player puts 4 more axes in its second tab and closes it.
+        chest.Interact(0);
+        J13ChestTabsTests.Click(chest.GetComponentsInChildren<StashTabButton>(true)[1]);
+        ItemIcon.ExternalInventory.AddItem(3000, 4);
+        chest.EndInteract(0);
+        StandIn.Step();
         // The game is saved and loaded again; the chest is not opened since.
-        GameSave.Instance.SaveGame();
-        GameSave.Instance.LoadCharacter(0);
-        GameSave.Instance.LoadGame();
+        SaveAndLoad();
         PressPack();
         Inventory inventory = Player.Instance.Inventory;
         Assert.Null(GameManager.Instance.GetObjectSubTile(new Vector3Int(12, 6, 0)));
         int slot = Enumerable.Range(0, 10).Single(i => StoragePickupData.Reserved(inventory.Items[i].id));
         Assert.Equal("Storage packed. Select its hotbar slot to place it.", LastNotice());
 
-        // Select the carrier and left-click a free spot.
+        // The carrier stays in the hotbar through a save and load; select it and left-click a free spot.
+        SaveAndLoad();
         ((PlayerInventory)inventory).SetIndex(slot);
         StandIn.MousePosition = Player.Instance.Camera.WorldToScreenPoint(new Vector3(4.1f, 1.5f, 0f));
         StandIn.Step();
@@ -91,8 +96,19 @@ public class J18StorageMoveTests
         for (int i = 0; i < 90; i++) StandIn.Step();
         Assert.Equal("Storage placed with all contents.", LastNotice());
         Assert.Equal(7, Axes(new Vector3Int(24, 6, 0)));
-        Assert.Equal(7, ((Chest)GameManager.Instance.GetObjectSubTile(new Vector3Int(24, 6, 0))).sellingInventory.GetAmount(3000));
+        chest = (Chest)GameManager.Instance.GetObjectSubTile(new Vector3Int(24, 6, 0));
+        Assert.Equal(7, chest.sellingInventory.GetAmount(3000));
         Assert.False(StoragePickupData.Reserved(inventory.Items[slot].id));
+        chest.Interact(0);
+        J13ChestTabsTests.Click(chest.GetComponentsInChildren<StashTabButton>(true)[1]);
+        Assert.Equal(4, ItemIcon.ExternalInventory.GetAmount(3000));
+    }
+
+    static void SaveAndLoad()
+    {
+        GameSave.Instance.SaveGame();
+        GameSave.Instance.LoadCharacter(0);
+        GameSave.Instance.LoadGame();
     }
 
     [Fact]

@@ -312,11 +312,12 @@ namespace Wish
             inventory.UpdateInventory();
         }
 
-        // Writing and reading the save files.
+        // Writing and reading the save files; a save keeps the player's inventory.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SaveGame()
         {
             CurrentSave.isFullSave = true;
+            if (Player.Instance != null && Player.Instance.PlayerInventory != null) SavePlayerInventory(Player.Instance.PlayerInventory.Items);
             SaveLoadingSystem.WriteCharacterToFile(CurrentSave, false);
         }
 
