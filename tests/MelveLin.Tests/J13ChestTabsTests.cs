@@ -212,7 +212,8 @@ public class J13ChestTabsTests
         DecorationUpdater.AddProduce(ScenePortalManager.ActiveSceneIndex, new NormalItem(Ore), 305);
         DayCycle.Instance.EndDay();
         StandIn.Step();
-        // Morning: the scene is built again from the save.
+        // Morning: the player closes the night's summary, and the scene is built again from the save.
+        Press(KeyCode.F);
         GameManager.Instance.LoadSceneDecorations(ScenePortalManager.ActiveSceneIndex);
         collector = (Chest)GameManager.Instance.GetObjectSubTile(new Vector3Int(30, 30, 0));
         Player.Instance.Interactions.AddInteractable(collector);

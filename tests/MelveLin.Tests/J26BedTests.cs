@@ -44,7 +44,7 @@ public class J26BedTests : System.IDisposable
     }
 
     [Fact]
-    public void RestAfkLiesThePlayerDownByDayAndEscapeGetsUp()
+    public void RestAfkLiesThePlayerDownByDayEscapeGetsUpAndFSleepsOneNight()
     {
         Player player = Ready();
         RuntimeHost.GetSettings(null).AfkBedRestEnabled = true;
@@ -61,6 +61,15 @@ public class J26BedTests : System.IDisposable
         Press(KeyCode.Escape);
         Assert.False(player.pause || player.EyesClosed);
         Assert.Equal(new Vector3(3, 4, 0), player.transform.position);
+
+        // At night F sleeps; in the morning F closes the summary, and only closes it: the player is up, one night later.
+        DayCycle.Instance.Time = new System.DateTime(1, 1, 1, 22, 0, 0);
+        int day = DayCycle.Day;
+        Press(KeyCode.F);
+        Assert.True(player.Sleeping && UIHandler.Instance.IsEndofDayScreenOpen);
+        Press(KeyCode.F);
+        Assert.False(player.Sleeping || UIHandler.Instance.IsEndofDayScreenOpen);
+        Assert.Equal(day + 1, DayCycle.Day);
     }
 
     // A beach hammock (20x6, its one 81-pixel square) with the player at its approach.

@@ -108,7 +108,7 @@ public class J30CoopGiftTests
             Press(KeyCode.Tab);
             Run(0.5f);
             Assert.Contains("to Bob?", DialogueController.Instance.CurrentText);
-            Press(KeyCode.F); Press(KeyCode.F);
+            Press(KeyCode.F);
             Run(1);
             Assert.Equal(0, ann.PlayerInventory.Items[64].amount);
             // Bob's plug-in gets the delivery and reports it received into his inventory.
@@ -167,8 +167,8 @@ public class J30CoopGiftTests
             GameSave.Instance.CurrentWorld.coins = 1500;
             Assert.Equal(new[] { "Give Gift", "Give Gold", "Close" }, MenuFor(bob));
 
-            // Give Gold (Enter picks it) opens the gold panel; Ann types 275 over the 1, reviews and says Yes.
-            Press(KeyCode.F); Run(0.5f); Press(KeyCode.DownArrow); Press(KeyCode.Return); Run(0.5f);
+            // Give Gold (F picks it) opens the gold panel; Ann types 275 over the 1, reviews and says Yes.
+            Press(KeyCode.F); Run(0.5f); Press(KeyCode.DownArrow); Press(KeyCode.F); Run(0.5f);
             GameObject panel = GameObject.Find("MelveLin Give Gold");
             UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(panel.GetComponentInChildren<PropertyNameField>().gameObject);
             StandIn.TypeText("\b275"); Run(0.5f);

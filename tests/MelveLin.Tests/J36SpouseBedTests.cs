@@ -61,7 +61,7 @@ public class J36SpouseBedTests
         Assert.True(DialogueController.Instance.DialogueOnGoing);
         Assert.StartsWith("Going to sleep used to be a little lonely", DialogueController.Instance.CurrentText);
 
-        Press(KeyCode.F); Press(KeyCode.F); Run(4);
+        Press(KeyCode.F); Run(4);
         Assert.True(player.Sleeping);
         Assert.True(spouse != null && (spouse.transform.position - bed.transform.position).magnitude < 1.5f);
     }

@@ -78,6 +78,7 @@ namespace Wish
         private DialogueNode _current;
         private UnityAction _onComplete;
         private int _page;
+        private int _shownFrame = -1;
         private bool _scrolling;
         private string _defaultName = "";
         private readonly Queue<(DialogueNode, UnityAction)> _queue = new Queue<(DialogueNode, UnityAction)>();
@@ -86,6 +87,8 @@ namespace Wish
         // Host/test helpers: what is shown.
         public DialogueNode CurrentNode => _current;
         public string CurrentText => _bustTMP != null ? _bustTMP.text : null;
+        // Whether the dialogue showed this frame, so it took the frame's keys.
+        internal bool ShownThisFrame => DialogueOnGoing || _shownFrame == Time.frameCount;
 
         void Awake()
         {
@@ -120,6 +123,7 @@ namespace Wish
         void Update()
         {
             if (!DialogueOnGoing) return;
+            _shownFrame = Time.frameCount;
             if (PlayerInput.GetButtonDown(Button.DpadUp, true)) Previous();
             else if (PlayerInput.GetButtonDown(Button.DpadDown, true)) Next();
             else if (PlayerInput.GetButtonDown(Button.Interact, true) || PlayerInput.GetButtonDown(Button.A, true) || PlayerInput.GetButtonDown(Button.Use, true)) Continue();

@@ -312,6 +312,8 @@ namespace Wish
             MeshGenerator source = info != null && info.transform != null ? info.transform.GetComponentInChildren<MeshGenerator>() : null;
             if (source != _cachedOutlineMesh) { _cachedOutlineMesh = source; if (outline != null && source != null) { outline.Squares = source.Squares; outline.flip = source.flip; } }
             if (info != null && !info.canInteract) return;
+            // A key that a window took this frame (the summary, the inventory, a dialogue) is not the player's too.
+            if (UIHandler.UIWasOpenThisFrame || DialogueController.Instance != null && DialogueController.Instance.ShownThisFrame) return;
             if (PlayerInput.GetButtonDown(Button.Interact, false)) first.Interact(0);
             else if (PlayerInput.GetButtonDown(Button.SecondaryInteract, false)) first.Interact(1);
         }

@@ -91,7 +91,7 @@ namespace Wish
 
         void Update()
         {
-            UIWasOpenThisFrame = InventoryOpen || AnotherUIOpen || _lastOpenFrame == Time.frameCount;
+            UIWasOpenThisFrame = InventoryOpen || AnotherUIOpen || IsEndofDayScreenOpen || _lastOpenFrame == Time.frameCount;
             if (IsEndofDayScreenOpen) HandleOvernightUI();
             else if (PlayerInput.GetButtonDown(Button.Inventory, false))
             {
