@@ -22,15 +22,23 @@ public class J37SpouseDialogueTests
         return line;
     }
 
+    // The player marries the NPC at the game's wedding, standing where they are: the vows are said and it completes.
+    static void Wed(string npc)
+    {
+        Vector2 at = Player.Instance.transform.position;
+        var wedding = new GameObject("Wedding").AddComponent<MarriageCutscene>();
+        wedding.Setup(npc, at, at + Vector2.right);
+        wedding.Initialize();
+        wedding.ContinueScene();
+        Run(2);
+    }
+
     [Fact]
     public void MarriedToLynnBedtimeGivesHerExtraOneLinersAndOtherSpousesKeepTheirs()
     {
         PluginStartTests.Start();
         GameSave save = GameSave.Instance;
-        save.SetProgressBoolCharacter("Married", true);
-        save.SetProgressStringCharacter("MarriedWith", "Lynn");
-        save.SetProgressBoolCharacter("MarriedToLynn", true);
-        for (int i = 0; i < 120; i++) StandIn.Step();
+        Wed("Lynn");
 
         string line = Bedtime("Lynn");
         // The night is remembered in the rotation, so the next nights move on through her lines.
@@ -56,7 +64,7 @@ public class J37SpouseDialogueTests
     static NPCAI MarriedToLynn()
     {
         NPCAI lynn = J35SpouseTimeOffTests.Ready();
-        GameSave.Instance.SetProgressBoolCharacter("MarriedToLynn", true);
+        Wed("Lynn");
         Greeting(lynn, "Hi, love.");
         QuestManager quests = QuestManager.Instance;
         for (int n = 1; n <= 4; n++)

@@ -152,6 +152,7 @@ namespace Wish
             if (acceptedMarriage && npcToMarry != null && GameSave.Instance != null) {
                 GameSave.Instance.SetProgressStringCharacter("MarriedWith", npcToMarry);
                 GameSave.Instance.SetProgressBoolCharacter("Married", true);
+                GameSave.Instance.SetProgressBoolCharacter("MarriedTo" + npcToMarry, true);
             }
             if (weddingObjects != null) weddingObjects.SetActive(false);
             Active = false;
