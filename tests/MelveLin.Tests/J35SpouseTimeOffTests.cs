@@ -179,14 +179,15 @@ public class J35SpouseTimeOffTests
         bed.transform.position = new Vector3(Spot.x + 3, Spot.y + 3, 0);
         player.transform.position = new Vector3(Spot.x + 2, Spot.y + 3, 0);
         player.Interactions.AddInteractable(bed);
-        Run(3);
-        Press(KeyCode.F); Run(0.5f);
-        Press(KeyCode.DownArrow); Press(KeyCode.F); Run(1);
-        Press(KeyCode.F); Press(KeyCode.F); Run(4);
+        // Time passes as J30's co-op run has it: a guest's plug-in, if one is there, goes on saying hello.
+        J30CoopGiftTests.Run(3);
+        Press(KeyCode.F); J30CoopGiftTests.Run(0.5f);
+        Press(KeyCode.DownArrow); Press(KeyCode.F); J30CoopGiftTests.Run(1);
+        Press(KeyCode.F); J30CoopGiftTests.Run(4);
         Assert.True(player.Sleeping);
         // In the morning the player gets up and walks off.
         UIHandler.Instance.CompleteOvernightUI();
-        Run(1);
+        J30CoopGiftTests.Run(1);
         player.transform.position = new Vector3(Spot.x - 2, Spot.y, 0);
         NPCAI shown = GameObject.Find("MelveLin Goodnight Lynn").GetComponent<NPCAI>();
         Assert.True(Vector2.Distance(shown.transform.position, Spot) > 3f);
