@@ -209,7 +209,7 @@ namespace MelveLin
                     if (kv.Value.identity == null) continue;
                     // A greeting counts only if it names the current host nonce, the same version
                     // and the netId in its own key.
-                    string[] parts = save.GetProgressStringWorld(Greeting + "." + kv.Value.identity.netId)
+                    string[] parts = (save.GetProgressStringWorld(Greeting + "." + kv.Value.identity.netId) ?? "")
                         .Split('|');
                     if (parts.Length != 5 || parts[0] != _hostNonce || parts[1] != "0.0.152" ||
                         !uint.TryParse(parts[2], out uint actor) || actor != kv.Value.identity.netId) continue;
@@ -233,7 +233,7 @@ namespace MelveLin
             if (NetworkServer.active && save.GetProgressStringWorld(Advert) != "0.0.152" + "|" + _hostNonce)
                 save.SetProgressStringWorld(Advert, "0.0.152" + "|" + _hostNonce, true);
             string advert = save.GetProgressStringWorld(Advert);
-            string[] host = advert.Split('|');
+            string[] host = (advert ?? "").Split('|');
             if (host.Length != 2 || host[0] != "0.0.152" || NetworkClient.localPlayer == null)
             {
                 Ready = false;

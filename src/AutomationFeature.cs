@@ -207,7 +207,7 @@ namespace MelveLin
                     // The client's greeting has five fields: host nonce, version, netId, owner and
                     // client nonce. It is accepted only for the current host nonce and only when
                     // the netId matches this connection's identity.
-                    string[] pending = save.GetProgressStringWorld(Greeting + "." + pair.Value.identity.netId).Split('|');
+                    string[] pending = (save.GetProgressStringWorld(Greeting + "." + pair.Value.identity.netId) ?? "").Split('|');
                     uint claimed;
                     if (pending.Length != 5 || pending[0] != _hostNonce || pending[1] != "0.0.152" || !uint.TryParse(pending[2], out claimed) || claimed != pair.Value.identity.netId) continue;
                     // The acceptance is keyed by owner and echoes the client nonce, so a client
@@ -216,7 +216,7 @@ namespace MelveLin
                     if (save.GetProgressStringWorld(key) != value) save.SetProgressStringWorld(key, value, true);
                 }
             if (NetworkServer.active && save.GetProgressStringWorld(Advert) != "0.0.152|" + _hostNonce) save.SetProgressStringWorld(Advert, "0.0.152|" + _hostNonce, true);
-            string[] host = save.GetProgressStringWorld(Advert).Split('|');
+            string[] host = (save.GetProgressStringWorld(Advert) ?? "").Split('|');
             if (host.Length != 2 || host[0] != "0.0.152" || NetworkClient.localPlayer == null) { Ready = false; return; }
             string acceptedValue = host[1] + "|" + _clientNonce;
             if (save.GetProgressStringWorld(Accepted + Owner) != acceptedValue)
