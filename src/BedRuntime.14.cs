@@ -368,14 +368,14 @@ namespace MelveLin
                     var plan = host.Plan;
                     if (packet.Kind == 132 && plan.Phase == 0 && host.Invited.Contains(owner) && !host.Answered.Contains(owner))
                     {
+                        if (packet.Flag && plan.Role(owner) != WeddingRole.Guest)
+                        {
+                            if (plan.Repeat) ValidateWeddingPartner(actor);
+                            else ValidateWeddingTown(actor);
+                        }
                         host.Answered.Add(owner);
                         if (packet.Flag)
                         {
-                            if (plan.Role(owner) != WeddingRole.Guest)
-                            {
-                                if (plan.Repeat) ValidateWeddingPartner(actor);
-                                else ValidateWeddingTown(actor);
-                            }
                             host.Accepted.Add(owner);
                             // Members stay capped at 32. Someone who is already a member is not
                             // added twice.

@@ -113,6 +113,12 @@ public class J31PlayerWeddingTests
             BedPacket invite = AskBernard(bob, "Yes");
             Assert.Contains("Wedding: invitations sent to 1 guest. Waiting for Join / Decline responses.", Notices());
             Assert.Contains(cara.Got, p => p.Kind == 131 && p.Id == invite.Id);
+            // Bob, starting it away from the statue, is told to come back; once there, his start counts.
+            Vector3 venue = bob.Player.transform.position;
+            bob.Player.transform.position += new Vector3(20, 0, 0);
+            Answer(bob, invite, 132); Run(1);
+            Assert.Contains(bob.Got, p => p.Kind == 137 && p.Name == "Both partners must stand near Bernard at the dragon statue.");
+            bob.Player.transform.position = venue;
             Arrive(invite, bob, cara);
             Assert.StartsWith("Today we celebrate Ann and Bob", DialogueController.Instance.CurrentText);
             Assert.Equal("- Celebrate your wedding with your partner.", task.questDescription.text);
