@@ -366,7 +366,7 @@ namespace MelveLin
                 _lifePair = LifePair.Load(save.GetProgressStringCharacter(LifeKey));
                 // Never borrow another character's saved association even if
                 // it contains this in-game name.
-                if (_lifePair != null && _lifePair.Role(_wire.Owner) == 0) throw new InvalidDataException("Partnership belongs to another character.");
+                if (_lifePair != null && _lifePair.Role(_wire.Owner) == 0) { _lifePair = null; throw new InvalidDataException("Partnership belongs to another character."); }
                 _lifeEndings = LifeEnding.Load(save.GetProgressStringCharacter(LifeEndedKey));
                 foreach (LifeEnding ending in _lifeEndings) {
                     if (!ending.Includes(_wire.Owner)) throw new InvalidDataException("Ended partnership belongs to another character.");
