@@ -171,6 +171,10 @@ namespace MelveLin
                 case GiftSkill.Fishing: return ProfessionType.Fisher;
                 case GiftSkill.Farming: return ProfessionType.Farmer;
                 case GiftSkill.Mining: return ProfessionType.Miner;
+                case GiftSkill.Combat:
+                    foreach (ProfessionType t in Enum.GetValues(typeof(ProfessionType)))
+                        if (t != ProfessionType.None && FromNative(t) == GiftSkill.Combat) return t;
+                    return ProfessionType.None;
                 default: return ProfessionType.None;
             }
         }
