@@ -159,7 +159,7 @@ namespace MelveLin
                         if (horizontal != (c.Y == d.Y)) continue;
                         int start = horizontal ? Math.Max(Math.Min(a.X, b.X), Math.Min(c.X, d.X)) : Math.Max(Math.Min(a.Y, b.Y), Math.Min(c.Y, d.Y));
                         int end = horizontal ? Math.Min(Math.Max(a.X, b.X), Math.Max(c.X, d.X)) : Math.Min(Math.Max(a.Y, b.Y), Math.Max(c.Y, d.Y));
-                        if (start != end) continue;
+                        if (start == end) continue;
                     }
                     error = "Sides cannot cross, overlap or touch another side."; return false;
                 }

@@ -90,5 +90,12 @@ public class J09PlotPlannerTests
         Assert.False(plan.Add(new PlotPoint(2, 300), out error));
         Assert.Equal("Plot limit: 256 tiles along each axis.", error);
         Assert.Equal(4, plan.PointCount);
+
+        // A corner may sit on a straight side, but the next side may not double back along it.
+        plan.Clear();
+        plan.Add(new PlotPoint(0, 0), out _); plan.Add(new PlotPoint(2, 0), out _);
+        Assert.True(plan.Add(new PlotPoint(4, 0), out _));
+        Assert.False(plan.Add(new PlotPoint(3, 0), out error));
+        Assert.Equal("Sides cannot cross, overlap or touch another side.", error);
     }
 }
