@@ -942,6 +942,7 @@ internal sealed class SpouseReturnWalk : IDisposable
         if (_disposed) return;
         _disposed = true;
         Stop();
+        if (_offscreen && _body != null) _body.simulated = true;
         BedCollisions(false);
         foreach (KeyValuePair<Collider2D, bool> pair in _playerCollisions)
             if (_box != null && pair.Key != null) Physics2D.IgnoreCollision(_box, pair.Key, pair.Value);
