@@ -229,7 +229,7 @@ namespace MelveLin
                     else source.PickupCopyOfIcon(take);
                     // Claims the icon that the pickup just put on the cursor.
                     s.ClaimGesture(Inventory.CurrentItemIcon);
-                    native?.Invoke(source.slot, source.slotIndex);
+                    native?.Invoke(sourceSlot, index);
                 }
                 // A repeat is armed only if the source is still in its slot with items left. A
                 // whole-stack pickup moves the source itself to the cursor. The 0.5 timer delays
