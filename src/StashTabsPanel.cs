@@ -1235,12 +1235,15 @@ namespace MelveLin
             _savingShield.gameObject.SetActive(true);
             _savingRow.gameObject.SetActive(true);
 
-            _savingGroup = _chestUi.GetComponent<CanvasGroup>();
-            // Remembers whether the group was added here, so only a group this panel created is
-            // destroyed afterwards.
-            _ownsSavingGroup = _savingGroup == null;
-            if (_ownsSavingGroup) _savingGroup = _chestUi.AddComponent<CanvasGroup>();
-            _previousInteractable = _savingGroup.interactable;
+            if (_savingGroup == null)
+            {
+                _savingGroup = _chestUi.GetComponent<CanvasGroup>();
+                // Remembers whether the group was added here, so only a group this panel created is
+                // destroyed afterwards.
+                _ownsSavingGroup = _savingGroup == null;
+                if (_ownsSavingGroup) _savingGroup = _chestUi.AddComponent<CanvasGroup>();
+                _previousInteractable = _savingGroup.interactable;
+            }
             _savingGroup.interactable = false;
 
             var current = EventSystem.current;
