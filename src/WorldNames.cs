@@ -48,7 +48,7 @@ internal static class WorldNames
             @"^(?:barrels?\s*(?:destruction|detruction|destructible|breakable)|(?:destructible|breakable)\s*barrels?)(?:[\s-]*\d+|\s*\(\d+\))*$",
             RegexOptions.CultureInvariant))
             return "Destructible Barrels";
-        return NamePatterns.Replace(name, @"\s+", " ", RegexOptions.None).Trim();
+        return NamePatterns.Replace(value, @"\s+", " ", RegexOptions.None).Trim();
     }
 
     internal static bool IsNumberedFoliage(string formatted)
