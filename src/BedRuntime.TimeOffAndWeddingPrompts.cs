@@ -368,6 +368,6 @@ namespace MelveLin
         }
     }
 
-    // Capability bits of BedWire; 2048 is set while spouse time off installed (BedRuntime.2.cs).
+    // Capability bits of BedWire; 2048 is set while spouse time off installed (BedRuntime.Lifecycle.cs).
     internal static class GameplayFeatures { internal const int SpouseTimeOff = 2048; }
 }
