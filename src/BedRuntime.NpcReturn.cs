@@ -23,7 +23,7 @@ namespace MelveLin
             var view=new ReturnView{State=state,Day=TimeOffDay,PendingUntil=NetworkTime.time+5d};
             view.Native=new NpcReturnNative(state,npc,talk=>RequestReturnTalk(state.Id,talk),false);
             _returnViews.Add(state.Id,view);
-            _wire.Request(new BedPacket{Kind=200,World=_session,Id=state.Id,Data=state.Encode()});
+            _wire.Request(new BedPacket{Kind=ReturnStart,World=_session,Id=state.Id,Data=state.Encode()});
             return true;
         }
         void PublishReturn(ReturnSession session,int? actor=null,bool change=true)
@@ -33,7 +33,7 @@ namespace MelveLin
             // already have it ignore it.
             if(change){session.State.Revision=checked(session.State.Revision+1);session.State.Sent=NetworkTime.time;}
             session.Broadcast=NetworkTime.time;
-            var p=new BedPacket{Kind=203,World=_session,Id=session.State.Id,Data=session.State.Encode()};
+            var p=new BedPacket{Kind=ReturnState,World=_session,Id=session.State.Id,Data=session.State.Encode()};
             if(actor!=null) _wire.Send(actor.Value,p); else _wire.Broadcast(p);
         }
         void ReturnHello(int actor,string known=null,byte[] nonce=null,int area=-1)
@@ -69,15 +69,15 @@ namespace MelveLin
         }
         bool ServerNpcReturn(int actor,BedPacket p)
         {
-            if(p.Kind<200||p.Kind>206)return false;
+            if(p.Kind<ReturnStart||p.Kind>ReturnTalk)return false;
             if(!NpcSettingsActive)return true;
             if(!_wire.ActorFeatures(actor,NpcReturnFeature))return true;
             try{
-                if(p.Kind==204){ReturnHello(actor);return true;}
+                if(p.Kind==ReturnSync){ReturnHello(actor);return true;}
                 // 203 travels from host to client only.
-                if(p.Kind==203)return true;
+                if(p.Kind==ReturnState)return true;
                 ReturnSession session;
-                if(p.Kind==200)
+                if(p.Kind==ReturnStart)
                 {
                     // A repeated start only resends the current state to that player.
                     if(_returns.TryGetValue(p.Id,out session)){PublishReturn(session,actor,false);return true;}
@@ -101,13 +101,13 @@ namespace MelveLin
                     return true;
                 }
                 if(!_returns.TryGetValue(p.Id,out session)||session.State.Finished)return true;
-                if(p.Kind==205){
+                if(p.Kind==ReturnReady){
                     // Readiness counts only while the player is in the NPC's scene.
                     if(p.Flag&&_wire.InReportedArea(actor,session.State.Scene)){session.Ready[actor]=NetworkTime.time;}else session.Ready.Remove(actor);
                     if(session.Actor==int.MinValue)SelectReturnDriver(session);
                     return true;
                 }
-                if(p.Kind==206)
+                if(p.Kind==ReturnTalk)
                 {
                     // Only the current talker can end the talk.
                     if(!p.Flag){if(session.TalkActor==actor){session.TalkActor=int.MinValue;session.State.Talker="";session.TalkUntil=0;PublishReturn(session);}return true;}
@@ -124,7 +124,7 @@ namespace MelveLin
                 }
                 // Only the current driver's 201 and 202 packets are applied; anything else is
                 // ignored but counted as handled.
-                if(p.Kind!=201&&p.Kind!=202||session.Actor!=actor)return true;
+                if(p.Kind!=ReturnFrame&&p.Kind!=ReturnYield||session.Actor!=actor)return true;
                 NpcReturnState incoming=NpcReturnState.Decode(p.Data);
                 // Drops stale epochs and duplicate or reordered packets.
                 if(incoming.Id!=session.State.Id||incoming.Epoch!=session.State.Epoch||incoming.Sequence<=session.State.Sequence)return true;
@@ -139,16 +139,16 @@ namespace MelveLin
                 // 202 is a hand-off: the final position is applied, then the driver is cleared.
                 // Publishing happens before reselection, so clients see the driverless epoch
                 // first.
-                if(p.Kind==202){session.Ready.Remove(actor);session.Actor=int.MinValue;session.State.Driver="";session.State.Epoch++;session.State.Sequence=0;}
-                PublishReturn(session);if(p.Kind==202)SelectReturnDriver(session);
-            }catch(Exception e){Debug.LogWarning("Shared NPC return: "+e.Message);if(p.Kind==200){_wire.Send(actor,new BedPacket{Kind=203,World=_session,Id=p.Id,Flag=true});PropertyTell(actor,e.Message);}}
+                if(p.Kind==ReturnYield){session.Ready.Remove(actor);session.Actor=int.MinValue;session.State.Driver="";session.State.Epoch++;session.State.Sequence=0;}
+                PublishReturn(session);if(p.Kind==ReturnYield)SelectReturnDriver(session);
+            }catch(Exception e){Debug.LogWarning("Shared NPC return: "+e.Message);if(p.Kind==ReturnStart){_wire.Send(actor,new BedPacket{Kind=ReturnState,World=_session,Id=p.Id,Flag=true});PropertyTell(actor,e.Message);}}
             return true;
         }
         bool ClientNpcReturn(BedPacket p)
         {
-            if(p.Kind<200||p.Kind>206)return false;
+            if(p.Kind<ReturnStart||p.Kind>ReturnTalk)return false;
             if(!NpcSettingsActive)return true;
-            if(p.Kind!=203)return true;
+            if(p.Kind!=ReturnState)return true;
             try{
                 ReturnView view;
                 if(p.Flag){if(_returnViews.TryGetValue(p.Id,out view)){if(view.Native!=null)view.Native.Dispose();_returnViews.Remove(p.Id);}return true;}
@@ -177,7 +177,7 @@ namespace MelveLin
             }catch(Exception e){Debug.LogWarning("Shared NPC snapshot ignored: "+e.Message);}
             return true;
         }
-        void RequestReturnTalk(string id,bool begin){_wire.Request(new BedPacket{Kind=206,World=_session,Id=id,Flag=begin});}
+        void RequestReturnTalk(string id,bool begin){_wire.Request(new BedPacket{Kind=ReturnTalk,World=_session,Id=id,Flag=begin});}
         void TickNpcReturnSafe()
         {
             try{TickNpcReturn();}
@@ -226,21 +226,21 @@ namespace MelveLin
                 bool ready=view.Native!=null&&NpcReturnNative.Ready(state);
                 // The presence heartbeat is sent on a change or every 0.5 s, which keeps the
                 // host's 2 s readiness window fresh.
-                if(ready!=view.Ready||now>=view.Presence){view.Ready=ready;view.Presence=now+.5;_wire.Request(new BedPacket{Kind=205,World=_session,Id=state.Id,Flag=ready});}
+                if(ready!=view.Ready||now>=view.Presence){view.Ready=ready;view.Presence=now+.5;_wire.Request(new BedPacket{Kind=ReturnReady,World=_session,Id=state.Id,Flag=ready});}
                 if(view.Native==null)continue;
                 // The driver sends an estimate 10 times a second while walking and twice a second
                 // while waiting. Once it is no longer ready it sends a single 202 and stays
                 // yielded until a new epoch.
                 if(state.Driver==_wire.Owner&&!view.Yielded&&(!ready||now>=view.Pulse)){
                     NpcReturnState estimate=view.Native.Capture(state);estimate.Sequence=++view.Sequence;view.Pulse=now+(estimate.Phase==NpcReturnPhase.Waiting?.5:.1);
-                    _wire.Request(new BedPacket{Kind=ready?(byte)201:(byte)202,World=_session,Id=state.Id,Data=estimate.Encode()});
+                    _wire.Request(new BedPacket{Kind=ready?ReturnFrame:ReturnYield,World=_session,Id=state.Id,Data=estimate.Encode()});
                     if(!ready){view.Yielded=true;view.Native.StopDriving();}
                 }
                 view.Native.Tick(now,_wire.Owner);
                 bool talking=view.Native.Talking;
                 // Repeats the talk state every 0.5 s, inside the host's 3 s lease.
                 if(state.Talker==_wire.Owner&&(talking!=view.WasTalking||now>=view.TalkPulse)){view.TalkPulse=now+.5;view.WasTalking=talking;RequestReturnTalk(state.Id,talking);}
-                }catch(Exception e){if(view.Native!=null)view.Native.Dispose();view.Native=null;view.Ready=false;view.Yielded=true;view.Failures++;view.RetryAt=view.Failures>=3?double.MaxValue:now+5;_wire.Request(new BedPacket{Kind=205,World=_session,Id=state.Id,Flag=false});Debug.LogWarning("Shared NPC presentation paused: "+e);}
+                }catch(Exception e){if(view.Native!=null)view.Native.Dispose();view.Native=null;view.Ready=false;view.Yielded=true;view.Failures++;view.RetryAt=view.Failures>=3?double.MaxValue:now+5;_wire.Request(new BedPacket{Kind=ReturnReady,World=_session,Id=state.Id,Flag=false});Debug.LogWarning("Shared NPC presentation paused: "+e);}
             }
         }
         void ResetNpcReturn()
@@ -286,7 +286,7 @@ namespace MelveLin
                 _npcWeddingPrompt=null;
                 // The guest chooser's check re-tests that the spouse is still pending and the
                 // player is near town. A request lives for 120 s of unscaled time.
-                if(choice==0)ChooseWeddingGuests(guests=>{SendNpcProfile();_npcWeddingRequested=Guid.NewGuid().ToString("N");_npcWeddingRequestUntil=Time.unscaledTime+120;NpcRequestPacket(171,_npcWeddingRequested,spouse,true,guests?1:0);},()=>NpcWeddingNative.PendingSpouse()==spouse&&WeddingNative.NearTown(Player.Instance));
+                if(choice==0)ChooseWeddingGuests(guests=>{SendNpcProfile();_npcWeddingRequested=Guid.NewGuid().ToString("N");_npcWeddingRequestUntil=Time.unscaledTime+120;NpcRequestPacket(NpcRequest,_npcWeddingRequested,spouse,true,guests?1:0);},()=>NpcWeddingNative.PendingSpouse()==spouse&&WeddingNative.NearTown(Player.Instance));
             },null,1);return true;
         }
         internal void MeetCeremonyBernard(Action conversation=null)
@@ -319,7 +319,7 @@ namespace MelveLin
                 // The spouse is checked again because it may change while the prompt is open.
                 if(choice==0&&NpcWeddingAvailable&&NpcWeddingNative.Spouse()==spouse)
                 {
-                    ChooseWeddingGuests(guests=>{SendNpcProfile();_npcWeddingRequested=Guid.NewGuid().ToString("N");_npcWeddingRequestUntil=Time.unscaledTime+120;NpcRequestPacket(171,_npcWeddingRequested,spouse,false,guests?1:0);},()=>NpcWeddingAvailable&&NpcWeddingNative.Spouse()==spouse&&WeddingNative.NearHall(Player.Instance));
+                    ChooseWeddingGuests(guests=>{SendNpcProfile();_npcWeddingRequested=Guid.NewGuid().ToString("N");_npcWeddingRequestUntil=Time.unscaledTime+120;NpcRequestPacket(NpcRequest,_npcWeddingRequested,spouse,false,guests?1:0);},()=>NpcWeddingAvailable&&NpcWeddingNative.Spouse()==spouse&&WeddingNative.NearHall(Player.Instance));
                 }
                 else if(choice==1&&conversation!=null)conversation();
             },null,conversation==null?1:2);
@@ -335,7 +335,7 @@ namespace MelveLin
             string spouse=NpcWeddingNative.Spouse();string offered=NpcWeddingNative.PendingSpouse();
             _npcWeddingReported=(_session??"")+"|"+_wire.Owner+"|"+spouse+"|"+offered;_npcWeddingProfileAt=Time.unscaledTime+2;
             // ASCII encoding turns any non-ASCII character into "?".
-            NpcRequestPacket(170,null,spouse,false,0,System.Text.Encoding.ASCII.GetBytes(offered));
+            NpcRequestPacket(NpcProfile,null,spouse,false,0,System.Text.Encoding.ASCII.GetBytes(offered));
         }
         int NpcActor(string owner){return GameManager.Multiplayer||owner!=_wire.Owner?GiftActor(owner):-1;}
         bool NpcActorLive(int actor){return actor!=-1?_wire.PlayerFor(actor)!=null:!GameManager.Multiplayer&&Player.Instance!=null;}
@@ -348,21 +348,21 @@ namespace MelveLin
         }
         void PublishNpcWedding(int? actor=null)
         {
-            var p=new BedPacket{Kind=179,World=_session,Data=_npcWeddingHost==null?null:_npcWeddingHost.Plan.Encode()};
+            var p=new BedPacket{Kind=NpcRegistry,World=_session,Data=_npcWeddingHost==null?null:_npcWeddingHost.Plan.Encode()};
             if(actor!=null)_wire.Send(actor.Value,p);else _wire.Broadcast(p);
         }
         void CloseNpcWedding(string reason,bool completed=false)
         {
             NpcWeddingHost host=_npcWeddingHost;if(host==null)return;_npcWeddingHost=null;_npcWeddingClosed.Add(host.Plan.Id);
             // Players who declined are not told; those who accepted or never answered are.
-            foreach(string owner in host.Invited)if(!host.Answered.Contains(owner)||host.Accepted.Contains(owner))NpcSend(NpcActor(owner),178,host.Plan,reason,completed);
+            foreach(string owner in host.Invited)if(!host.Answered.Contains(owner)||host.Accepted.Contains(owner))NpcSend(NpcActor(owner),NpcStop,host.Plan,reason,completed);
             PublishNpcWedding();
         }
         void SetNpcPhase(int phase)
         {
             // Phase 1 runs for 60 s and other phases for 600 s.
-            NpcWeddingHost host=_npcWeddingHost;host.Plan.Phase=phase;host.Until=Time.unscaledTime+(phase==1?60:600);
-            foreach(WeddingMember member in host.Plan.Members)NpcSend(NpcActor(member.Owner),phase==1?(byte)174:(byte)176,host.Plan);
+            NpcWeddingHost host=_npcWeddingHost;host.Plan.Phase=phase;host.Until=Time.unscaledTime+(phase==NpcWeddingPhase.Arriving?60:600);
+            foreach(WeddingMember member in host.Plan.Members)NpcSend(NpcActor(member.Owner),phase==NpcWeddingPhase.Arriving?NpcVisit:NpcStart,host.Plan);
             PublishNpcWedding();
         }
     }
