@@ -14,14 +14,14 @@ namespace MelveLin
         {
             // Kinds 150 to 152 are housing packets; returning false lets other handlers see the
             // rest. Kind 151 is a client-bound snapshot, so the server ignores it.
-            if (packet.Kind < 150 || packet.Kind > 152) return false;
-            if (packet.Kind == 151) return true;
+            if (packet.Kind < HousingProfile || packet.Kind > HousingChoose) return false;
+            if (packet.Kind == HousingState) return true;
             try
             {
                 if (!PropertyHousingActive || !_wire.AllReady) return true;
                 var owner = _wire.PeerOwner(actor);
                 if (!LifePair.GuidId(owner)) return true;
-                if (packet.Kind == 150)
+                if (packet.Kind == HousingProfile)
                 {
                     if (!PropertyHousingBook.SpouseName(packet.Name)) return true;
                     // Only players who already have a housing entry or own a home may store a
@@ -56,8 +56,8 @@ namespace MelveLin
 
         private bool ClientHousing(BedPacket packet)
         {
-            if (packet.Kind < 150 || packet.Kind > 152) return false;
-            if (packet.Kind == 151)
+            if (packet.Kind < HousingProfile || packet.Kind > HousingChoose) return false;
+            if (packet.Kind == HousingState)
             {
                 try
                 {
@@ -103,7 +103,7 @@ namespace MelveLin
 
         internal void ChooseNpcSpouseHome(string id)
         {
-            if (_wire != null && _wire.Ready) RequestProperty(new BedPacket { Kind = 152, World = _session, Id = id });
+            if (_wire != null && _wire.Ready) RequestProperty(new BedPacket { Kind = HousingChoose, World = _session, Id = id });
         }
 
         /// <summary>
@@ -140,7 +140,7 @@ namespace MelveLin
                     {
                         _housingLastProfile = profile;
                         _housingNextProfile = Time.unscaledTime + 2f;
-                        RequestProperty(new BedPacket { Kind = 150, World = _session, Name = PropertyHousingNative.LocalSpouse() });
+                        RequestProperty(new BedPacket { Kind = HousingProfile, World = _session, Name = PropertyHousingNative.LocalSpouse() });
                     }
                 }
                 if (Time.unscaledTime >= _housingNextVisual)
@@ -238,7 +238,7 @@ namespace MelveLin
             send.Homes.Add(home);
             // Only this home and its passes are sent, never the whole book.
             send.Passes.AddRange(_properties.Passes.FindAll(p => p.Home == home.Id));
-            var packet = new BedPacket { Kind = 50, World = _session, Data = send.Encode() };
+            var packet = new BedPacket { Kind = PropertyState, World = _session, Data = send.Encode() };
             if (actor.HasValue) _wire.Send(actor.Value, packet); else _wire.Broadcast(packet);
         }
         void PropertyHello(int actor, string known, byte[] nonce)
@@ -254,7 +254,7 @@ namespace MelveLin
         }
         void PublishPropertyMode(int? actor = null)
         {
-            var packet = new BedPacket { Kind = 60, World = _session, Flag = _properties.Enabled };
+            var packet = new BedPacket { Kind = PropertyMode, World = _session, Flag = _properties.Enabled };
             if (actor.HasValue) _wire.Send(actor.Value, packet); else _wire.Broadcast(packet);
         }
         /// <summary>
@@ -288,7 +288,7 @@ namespace MelveLin
         }
         void PropertyTell(int actor, string text, string request = null)
         {
-            _wire.Send(actor, new BedPacket { Kind = 58, World = _session, Id = request, Name = text });
+            _wire.Send(actor, new BedPacket { Kind = PropertyNotice, World = _session, Id = request, Name = text });
         }
         static void PropertyDoorLabel(ScenePortalSpot __instance, InteractionInfo __result)
         {
@@ -331,7 +331,7 @@ namespace MelveLin
             {
                 var portal = PropertyNative.Portal(__instance);
                 var door = PropertyNative.Door(portal);
-                if (door != null && owner._wire.Ready) owner.RequestProperty(new BedPacket { Kind = 51, World = owner._session, Id = Guid.NewGuid().ToString("N"), Source = door.Record.Source, Flag = true });
+                if (door != null && owner._wire.Ready) owner.RequestProperty(new BedPacket { Kind = PropertyClaim, World = owner._session, Id = Guid.NewGuid().ToString("N"), Source = door.Record.Source, Flag = true });
             }
             catch (Exception ex) { owner.PropertyMessage("Placement ownership pending: " + ex.Message); }
         }
@@ -350,12 +350,12 @@ namespace MelveLin
                     new[] { "Claim ownership", "Cancel" }, choice =>
                     {
                         _propertyPrompt = null;
-                        if (choice == 0) RequestPropertyDoor(door, 51);
+                        if (choice == 0) RequestPropertyDoor(door, PropertyClaim);
                     }, null, -1, null);
                 return;
             }
             // 55 requests entry when access is allowed; otherwise 52 knocks.
-            RequestPropertyDoor(door, _propertyView.CanEnter(home, _wire.Owner, PropertyDay) ? (byte)55 : (byte)52);
+            RequestPropertyDoor(door, _propertyView.CanEnter(home, _wire.Owner, PropertyDay) ? PropertyEnter : PropertyKnock);
         }
         void RequestProperty(BedPacket packet)
         {
@@ -382,7 +382,7 @@ namespace MelveLin
             Mirror.NetworkConnectionToClient connection;
             if (!Mirror.NetworkServer.connections.TryGetValue(actor, out connection)) return 0UL;
             if (ReferenceEquals(connection, Mirror.NetworkServer.localConnection)) return LobbySettings.MyID;
-            ulong id; return ulong.TryParse(((Mirror.NetworkConnection)connection).address, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out id) ? id : 0UL;
+            ulong id; return ulong.TryParse(connection.address, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out id) ? id : 0UL;
         }
         string PropertyActorName(int actor)
         {
@@ -414,7 +414,7 @@ namespace MelveLin
                     var actorPlayer = actor == -1 ? Player.Instance : participant == null ? null : participant.player;
                     // A claim made from placement (kind 51 with Flag) allows 12 units, because the
                     // placer may not be standing at the door. Every other request needs 3.
-                    if (door == null || !_wire.InReportedArea(actor, packet.Source.Scene) || !PropertyNative.Near(actorPlayer, door.At, packet.Kind == 51 && packet.Flag ? 12 : 3))
+                    if (door == null || !_wire.InReportedArea(actor, packet.Source.Scene) || !PropertyNative.Near(actorPlayer, door.At, packet.Kind == PropertyClaim && packet.Flag ? 12 : 3))
                         throw new InvalidOperationException("Move close to the property's front door and try again.");
                     var home = _properties.At(packet.Source);
                     // A record at this source with a different kind or number is stale. It is
