@@ -19,7 +19,7 @@ namespace MelveLin
         /// </summary>
         private bool ServerProperty(int actor, BedPacket packet)
         {
-            if (packet.Kind < 50 || packet.Kind > 61) return false;
+            if (packet.Kind < PropertyState || packet.Kind > PropertyConfigure) return false;
             // After TickProperties has stored an error, every property packet is answered with
             // that error and nothing else runs.
             if (_propertyError != null) { PropertyTell(actor, _propertyError, packet.Id); return true; }
@@ -29,7 +29,7 @@ namespace MelveLin
             if (owner == null || actor != -1 && _wire.PlayerFor(actor) == null) return true;
             try
             {
-                if (packet.Kind == 61)
+                if (packet.Kind == PropertyConfigure)
                 {
                     NetworkConnectionToClient connection;
                     // Only the host may toggle the mode: either the local actor (-1) or a
@@ -45,13 +45,13 @@ namespace MelveLin
                     return true;
                 }
                 if (!_properties.Enabled) throw new InvalidOperationException("Privacy and Ownership Mode is disabled by the host.");
-                if (packet.Kind == 51 || packet.Kind == 52 || packet.Kind == 55)
+                if (packet.Kind == PropertyClaim || packet.Kind == PropertyKnock || packet.Kind == PropertyEnter)
                 {
                     int requester = actor;
                     BedPacket request = packet;
                     PropertyRead(requester, request, delegate (PropertyRecord home, PropertyDoor door)
                     {
-                        if (request.Kind == 51)
+                        if (request.Kind == PropertyClaim)
                         {
                             if (home.Owner != "")
                             {
@@ -69,7 +69,7 @@ namespace MelveLin
                             // A claim made at the door (Flag false) answers with Slots 1. The
                             // client then arms approval and follows up with a kind 55 entry
                             // request.
-                            if (!request.Flag) _wire.Send(requester, new BedPacket { Kind = 56, World = _session, Id = request.Id, Source = home.Source, Slots = 1 });
+                            if (!request.Flag) _wire.Send(requester, new BedPacket { Kind = PropertyGrant, World = _session, Id = request.Id, Source = home.Source, Slots = 1 });
                             return;
                         }
                         PublishProperty(home, requester);
@@ -77,7 +77,7 @@ namespace MelveLin
                         Permit permit = _permits.Find(p => p.Guest == owner && p.Home == home.Id && p.Until >= Time.unscaledTime);
                         // Kind 55 always enters this branch, so a follow-up without access fails
                         // with the locked message instead of starting a knock.
-                        if (request.Kind == 55 || _properties.CanEnter(home, owner, PropertyDay) || permit != null)
+                        if (request.Kind == PropertyEnter || _properties.CanEnter(home, owner, PropertyDay) || permit != null)
                         {
                             if (!_properties.CanEnter(home, owner, PropertyDay) && permit == null) throw new InvalidOperationException("This door is locked. Knock to request entry.");
                             // Keyed by requester and request Id and kept for 35 seconds. A
@@ -88,7 +88,7 @@ namespace MelveLin
                             _propertyEntries[entryKey] = Time.unscaledTime + 35f;
                             // A one-time permit is consumed by the first entry it allows.
                             if (permit != null) _permits.Remove(permit);
-                            _wire.Send(requester, new BedPacket { Kind = 56, World = _session, Id = request.Id, Source = home.Source, Slots = 2 });
+                            _wire.Send(requester, new BedPacket { Kind = PropertyGrant, World = _session, Id = request.Id, Source = home.Source, Slots = 2 });
                             return;
                         }
                         // Each requester must wait 5 seconds between knocks.
@@ -103,12 +103,12 @@ namespace MelveLin
                         // the sweep removes it sooner.
                         Knock knock = new Knock { Id = request.Id, Guest = requester, Host = host.Value, GuestOwner = owner, Home = home.Id, Until = Time.unscaledTime + 30f };
                         _knocks.Add(knock.Id, knock); _knockCooldown[requester] = Time.unscaledTime + 5f;
-                        _wire.Send(host.Value, new BedPacket { Kind = 53, World = _session, Id = knock.Id, Source = home.Source, Name = PropertyActorName(requester) + " is knocking at " + home.Label + ". Allow entry?" });
+                        _wire.Send(host.Value, new BedPacket { Kind = PropertyOffer, World = _session, Id = knock.Id, Source = home.Source, Name = PropertyActorName(requester) + " is knocking at " + home.Label + ". Allow entry?" });
                         PropertyTell(requester, "Knocked at " + home.Label + ". Waiting for the owner.", null);
                     });
                     return true;
                 }
-                if (packet.Kind == 54)
+                if (packet.Kind == PropertyAnswer)
                 {
                     Knock knock;
                     // Only the host the knock was sent to can answer it. Replies from anyone else
@@ -133,10 +133,10 @@ namespace MelveLin
                     else _permits.Add(new Permit { Guest = knock.GuestOwner, Home = home.Id, Until = Time.unscaledTime + 15f });
                     // Slots 1 makes the guest client arm approval. Its follow-up kind 55 request
                     // then finds the permit or the day pass.
-                    _wire.Send(knock.Guest, new BedPacket { Kind = 56, World = _session, Id = knock.Id, Source = home.Source, Slots = 1, Name = packet.Slots == 2 ? "Day pass granted." : "Entry allowed once." });
+                    _wire.Send(knock.Guest, new BedPacket { Kind = PropertyGrant, World = _session, Id = knock.Id, Source = home.Source, Slots = 1, Name = packet.Slots == 2 ? "Day pass granted." : "Entry allowed once." });
                     return true;
                 }
-                if (packet.Kind == 57)
+                if (packet.Kind == PropertyEdit)
                 {
                     PropertyRecord home = _properties.Find(packet.Id);
                     if (home == null || !home.Owns(owner)) throw new InvalidOperationException("Only this property's owner can change its settings.");
@@ -168,11 +168,11 @@ namespace MelveLin
         }
         private bool ClientProperty(BedPacket packet)
         {
-            if (packet.Kind < 50 || packet.Kind > 61) return false;
+            if (packet.Kind < PropertyState || packet.Kind > PropertyConfigure) return false;
             // Kind 60 mirrors the host's mode. Turning it off also cancels any pending door
             // request.
-            if (packet.Kind == 60) { _propertyView.Enabled = packet.Flag; InvalidateHousing(); if (!packet.Flag) CancelPropertyDoor(); }
-            else if (packet.Kind == 50)
+            if (packet.Kind == PropertyMode) { _propertyView.Enabled = packet.Flag; InvalidateHousing(); if (!packet.Flag) CancelPropertyDoor(); }
+            else if (packet.Kind == PropertyState)
             {
                 PropertyBook book = PropertyBook.Decode(packet.Data);
                 // Each kind 50 page carries exactly one home. It replaces any view entry with the
@@ -185,21 +185,21 @@ namespace MelveLin
                 _propertyView.Passes.AddRange(book.Passes);
                 InvalidateHousing();
             }
-            else if (packet.Kind == 59)
+            else if (packet.Kind == PropertyRemove)
             {
                 _propertyView.Homes.RemoveAll(p => p.Id == packet.Id);
                 _propertyView.Expire(PropertyDay);
                 InvalidateHousing();
             }
-            else if (packet.Kind == 53)
+            else if (packet.Kind == PropertyOffer)
             {
                 // Only one knock prompt is held at a time. Later knocks arriving while one is
                 // pending are ignored here.
                 if (PropertyModeActive && _propertyOffer == null) { _propertyOffer = packet; PropertyMessage(packet.Name); }
             }
-            else if (packet.Kind == 56 && PropertyModeActive && packet.Id == _propertyRequest && _propertyDoor != null && packet.Source.Equals(_propertyDoor.Record.Source))
+            else if (packet.Kind == PropertyGrant && PropertyModeActive && packet.Id == _propertyRequest && _propertyDoor != null && packet.Source.Equals(_propertyDoor.Record.Source))
             { if (!string.IsNullOrEmpty(packet.Name)) PropertyMessage(packet.Name); if (packet.Slots == 1) _propertyApprovalReady = true; else if (packet.Slots == 2) _propertyEnterReady = true; }
-            else if (packet.Kind == 58)
+            else if (packet.Kind == PropertyNotice)
             {
                 PropertyMessage(packet.Name);
                 // A kind 58 for this client's own request cancels the pending door. One for the
@@ -235,7 +235,7 @@ namespace MelveLin
                 {
                     BedPacket offer = _propertyOffer.Value;
                     _propertyOffer = null;
-                    RequestProperty(new BedPacket { Kind = 54, World = _session, Id = offer.Id, Slots = 1 });
+                    RequestProperty(new BedPacket { Kind = PropertyAnswer, World = _session, Id = offer.Id, Slots = 1 });
                 }
             }
             // Host-side housekeeping runs at most every 0.5 seconds.
@@ -247,7 +247,7 @@ namespace MelveLin
                 // Iterates over a copy because removal happens inside the loop. Homes whose saved
                 // source no longer exists are deleted and announced with kind 59.
                 foreach (PropertyRecord home in _properties.Homes.ToArray())
-                    if (AutomationNative.Saved(home.Source) == null) { _properties.Homes.Remove(home); _properties.Expire(PropertyDay); SaveProperties(); _wire.Broadcast(new BedPacket { Kind = 59, World = _session, Id = home.Id }); }
+                    if (AutomationNative.Saved(home.Source) == null) { _properties.Homes.Remove(home); _properties.Expire(PropertyDay); SaveProperties(); _wire.Broadcast(new BedPacket { Kind = PropertyRemove, World = _session, Id = home.Id }); }
                 if (_properties.Expire(PropertyDay)) { SaveProperties(); foreach (PropertyRecord home in _properties.Homes) PublishProperty(home); }
                 // A knock also ends when the guest's connection changed owner, or when the host's
                 // connection no longer owns the home. A deleted home compares as a null owner.
@@ -267,7 +267,7 @@ namespace MelveLin
                     _propertyApprovalReady = false;
                     PropertyDoor door = _propertyDoor;
                     if (door != null && door.Record.Source.Scene == ScenePortalManager.ActiveSceneIndex && PropertyNative.Near(Player.Instance, door.At))
-                    { _propertyRequest = null; RequestPropertyDoor(door, 55); }
+                    { _propertyRequest = null; RequestPropertyDoor(door, PropertyEnter); }
                     else { _propertyRequest = null; _propertyDoor = null; PropertyMessage("Entry approved. Return to the door to enter."); }
                 }
             }
@@ -294,7 +294,7 @@ namespace MelveLin
                 // Answer indexes match reply Slots: 0 allow once, 1 decline, 2 day pass. A
                 // negative answer is sent as a decline.
                 _propertyPrompt = new GoodnightPrompt(offer.Name, new[] { "Allow once", "Decline", "Day pass until morning" }, answer =>
-                { _propertyPrompt = null; _propertyOffer = null; RequestProperty(new BedPacket { Kind = 54, World = _session, Id = offer.Id, Slots = answer < 0 ? 1 : answer }); });
+                { _propertyPrompt = null; _propertyOffer = null; RequestProperty(new BedPacket { Kind = PropertyAnswer, World = _session, Id = offer.Id, Slots = answer < 0 ? 1 : answer }); });
             }
         }
         private void SuspendPropertyPrompt()
@@ -334,11 +334,11 @@ namespace MelveLin
         }
         internal void EditProperty(string id, int action, string value = null, bool flag = false)
         {
-            if (_wire != null && _wire.Ready) RequestProperty(new BedPacket { Kind = 57, World = _session, Id = id, Slots = action, Name = value, Flag = flag });
+            if (_wire != null && _wire.Ready) RequestProperty(new BedPacket { Kind = PropertyEdit, World = _session, Id = id, Slots = action, Name = value, Flag = flag });
         }
         internal void SetPropertyMode(bool enabled)
         {
-            if (_wire != null && _wire.Ready) RequestProperty(new BedPacket { Kind = 61, World = _session, Flag = enabled });
+            if (_wire != null && _wire.Ready) RequestProperty(new BedPacket { Kind = PropertyConfigure, World = _session, Flag = enabled });
         }
         private bool SpouseStaging { get { return _spouseStage != null; } }
         private void RequestSpouse(GoodnightNative layout, string spouse)
@@ -421,9 +421,9 @@ namespace MelveLin
 
         private void ClearSpouseStay()
         {
-            SpouseBedStay pose = _spouseStay;
+            SpouseBedStay stay = _spouseStay;
             _spouseStay = null;
-            if (pose != null) pose.Dispose();
+            if (stay != null) stay.Dispose();
         }
 
         private void TickSpouseStay()
@@ -492,7 +492,7 @@ namespace MelveLin
         {
             // Clients are told the feature is usable only with no error and only when every peer
             // reports feature bit 2048.
-            BedPacket packet = new BedPacket { Kind = 191, World = _session, Flag = _timeOffError == null && _wire.AllFeatures(2048), Data = _timeOff.Encode() };
+            BedPacket packet = new BedPacket { Kind = TimeOffState, World = _session, Flag = _timeOffError == null && _wire.AllFeatures(GameplayFeatures.SpouseTimeOff), Data = _timeOff.Encode() };
             if (actor == null) _wire.Broadcast(packet); else _wire.Send(actor.Value, packet);
         }
         private void TimeOffHello(int actor, string known, byte[] nonce)
