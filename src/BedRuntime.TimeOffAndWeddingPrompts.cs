@@ -27,21 +27,21 @@ namespace MelveLin
             // Choosing the same spouse and home while a plan is already queued for next day sends
             // Flag=false, which switches back to normal work.
             bool enabled=old==null || old.Spouse!=name || old.Home!=entry.Home || !old.Next;
-            _wire.Request(new BedPacket{Kind=190,World=_session,Name=name,Id=entry.Home,Slots=old==null?0:old.Revision,Flag=enabled});
+            _wire.Request(new BedPacket{Kind=TimeOffChoose,World=_session,Name=name,Id=entry.Home,Slots=old==null?0:old.Revision,Flag=enabled});
         }
         private bool ServerTimeOff(int actor,BedPacket packet){
             // Kind 191 is host-to-client and is claimed here without action. A false return leaves
             // other kinds to other handlers.
-            if (packet.Kind!=190 && packet.Kind!=191 && packet.Kind!=192) return false;
-            if (packet.Kind==191) return true;
-            if (packet.Kind==192) { if(_wire.ActorFeatures(actor,GameplayFeatures.SpouseTimeOff)) PublishTimeOff(actor); return true; }
+            if (packet.Kind!=TimeOffChoose && packet.Kind!=TimeOffState && packet.Kind!=TimeOffSync) return false;
+            if (packet.Kind==TimeOffState) return true;
+            if (packet.Kind==TimeOffSync) { if(_wire.ActorFeatures(actor,GameplayFeatures.SpouseTimeOff)) PublishTimeOff(actor); return true; }
             try {
                 if (!NpcSettingsActive) throw new InvalidOperationException("NPC Settings are disabled or waiting for compatible players.");
                 if (_timeOffError!=null || !_wire.AllFeatures(GameplayFeatures.SpouseTimeOff)) throw new InvalidOperationException("Spouse plans are waiting for compatible players.");
                 Wish.DayCycle day=Wish.SingletonBehaviour<Wish.DayCycle>.Instance;
                 // Plans can only change once the day has started, at hour 6 or later and outside a
                 // day transition.
-                if ((UnityEngine.Object)day==null || day.TransitioningDays || day.MiddleOfNight || day.Time.Hour<6) throw new InvalidOperationException("Choose the spouse plan after waking up.");
+                if (day==null || day.TransitioningDays || day.MiddleOfNight || day.Time.Hour<6) throw new InvalidOperationException("Choose the spouse plan after waking up.");
                 // The book is rolled forward to the current day before the old plan is read, so
                 // the checks below run against today's state.
                 if (_timeOff.Advance(TimeOffDay)) { SaveTimeOff(); PublishTimeOff(); }
@@ -71,7 +71,7 @@ namespace MelveLin
             return true;
         }
         private bool ClientTimeOff(BedPacket packet){
-            if (packet.Kind!=191 && packet.Kind!=190) return false; if(packet.Kind==190) return true;
+            if (packet.Kind!=TimeOffState && packet.Kind!=TimeOffChoose) return false; if(packet.Kind==TimeOffChoose) return true;
             // Books older than the current view are ignored, and an equal revision is still
             // accepted. Resetting _timeOffNext makes the next tick apply the book at once.
             try { SpouseTimeOffBook book=SpouseTimeOffBook.Decode(packet.Data); if(book.Revision<_timeOffView.Revision) return true; _timeOffView=book; _timeOffReady=packet.Flag; _timeOffNext=0f; }
@@ -93,7 +93,7 @@ namespace MelveLin
                 // follows the Flag on the book.
                 if (_wire.IsHost&&ready!=_timeOffLastReady){_timeOffLastReady=ready;PublishTimeOff();}
                 // Until a ready book arrives, a client asks again every 2 seconds with kind 192.
-                if (!_wire.IsHost&&_wire.Ready&&!_timeOffReady&&Time.unscaledTime>=_timeOffSyncAt){_timeOffSyncAt=Time.unscaledTime+2f;_wire.Request(new BedPacket{Kind=192,World=_session});}
+                if (!_wire.IsHost&&_wire.Ready&&!_timeOffReady&&Time.unscaledTime>=_timeOffSyncAt){_timeOffSyncAt=Time.unscaledTime+2f;_wire.Request(new BedPacket{Kind=TimeOffSync,World=_session});}
                 if(!(_timeOffError==null && _wire.Ready && PropertyHousingActive && (_wire.IsHost?ready:_timeOffReady))) { if(TimeOffNative!=null)TimeOffNative.Dispose(true);TimeOffNative=null; return; }
                 if(_timeOffView.Plans.Count==0)return;
                 Dictionary<string,string> beds=new Dictionary<string,string>();
@@ -203,7 +203,7 @@ namespace MelveLin
                 // for player weddings, 178 for NPC weddings.
                 if(Time.unscaledTime>=_weddingTravelUntil){
                     _weddingTravelPending=null;
-                    WeddingClientRequest(137,plan,0,false);
+                    WeddingClientRequest(WeddingStop,plan,0,false);
                     GiftNative.Notice("Wedding entry expired. Close menus and ask Bernard to try again.",0);
                 } else if(WeddingCanPrompt()) {
                     _weddingTravelPending=null;
@@ -214,7 +214,7 @@ namespace MelveLin
                 NpcWeddingPlan plan=_npcTravelPending;
                 if(Time.unscaledTime>=_npcTravelUntil) {
                     _npcTravelPending=null;
-                    NpcRequestPacket(178,plan.Id,null,false,0,null);
+                    NpcRequestPacket(NpcStop,plan.Id,null,false,0,null);
                     GiftNative.Notice("Wedding entry expired. Close menus and ask Bernard to try again.",0);
                 } else if(WeddingCanPrompt()) {
                     _npcTravelPending=null;
@@ -234,7 +234,7 @@ namespace MelveLin
             string message=!requested?"Wedding: starting a private ceremony.":!shared?"Wedding: the host has disabled guest invitations. Starting privately.":count==0?"Wedding: no compatible guests are connected. Starting privately.":"Wedding: invitations sent to "+count+" guest"+(count==1?".":"s.")+" Waiting for Join / Decline responses.";
             // An NPC wedding sends kind 179 with the NPC host plan, otherwise kind 138. The
             // matching host must be set.
-            _wire.Send(actor,new BedPacket{Kind=npc?(byte)179:(byte)138,World=_session,Data=npc?_npcWeddingHost.Plan.Encode():_weddingHost.Plan.Encode(),Name=message});
+            _wire.Send(actor,new BedPacket{Kind=npc?NpcRegistry:WeddingMembers,World=_session,Data=npc?_npcWeddingHost.Plan.Encode():_weddingHost.Plan.Encode(),Name=message});
         }
         internal bool InPlayerWedding { get { return _weddingTrip!=null && !_weddingTrip.Returning && !_weddingTrip.ReturnPending && WeddingWorld(_weddingTrip); } }
         internal bool LiteralWeddingDialogue { get { return _weddingStage!=null && _weddingStage.LiteralDialogue; } }
@@ -307,7 +307,7 @@ namespace MelveLin
             // The reward is resent on each call until that owner's ack, keyed by record id plus
             // owner, is recorded.
             foreach (string owner in new[]{grant.Record.Pair.Wife,grant.Record.Pair.Husband})
-                if(!_weddingAcks.Contains(grant.Record.Id+owner)) MarriageSend(139,grant.Record,owner,grant.WeddingId);
+                if(!_weddingAcks.Contains(grant.Record.Id+owner)) MarriageSend(WeddingReward,grant.Record,owner,grant.WeddingId);
         }
         /// <summary>
         /// GiftDay must be later than the acceptance day, so a first ceremony cannot start on the
@@ -321,7 +321,7 @@ namespace MelveLin
             string[] choices=nativeConversation==null?new[]{"Request Wedding Ceremony","Not now"}:new[]{"Request Wedding Ceremony","Talk to Bernard","Leave"};
             // Flag=true marks a repeat ceremony. Slots is 1 when guests are wanted and 0 for a
             // private one.
-            _weddingPrompt=new GoodnightPrompt("Bernard: Would you and "+record.Pair.NameFor(record.Pair.Other(_wire.Owner))+" like a wedding ceremony now?",choices,delegate(int choice){_weddingPrompt=null;if(choice==0 && WeddingRepeatAvailable)ChooseWeddingGuests(delegate(bool guests){_wire.Request(new BedPacket{Kind=130,World=_session,Id=record.Id,Data=record.Encode(),Flag=true,Slots=guests?1:0});},()=>WeddingRepeatAvailable && _marriage.Engaged.Same(record) && WeddingNative.NearHall(Wish.Player.Instance));else if(choice==1&&nativeConversation!=null)nativeConversation();},null,nativeConversation==null?1:2,null);
+            _weddingPrompt=new GoodnightPrompt("Bernard: Would you and "+record.Pair.NameFor(record.Pair.Other(_wire.Owner))+" like a wedding ceremony now?",choices,delegate(int choice){_weddingPrompt=null;if(choice==0 && WeddingRepeatAvailable)ChooseWeddingGuests(delegate(bool guests){_wire.Request(new BedPacket{Kind=WeddingRequest,World=_session,Id=record.Id,Data=record.Encode(),Flag=true,Slots=guests?1:0});},()=>WeddingRepeatAvailable && _marriage.Engaged.Same(record) && WeddingNative.NearHall(Wish.Player.Instance));else if(choice==1&&nativeConversation!=null)nativeConversation();},null,nativeConversation==null?1:2,null);
         }
         internal void MeetWeddingBernard() {
             if (!WeddingAvailable || ChoosingWeddingGuests || _weddingTrip!=null ||
@@ -330,7 +330,7 @@ namespace MelveLin
             Engagement record=_marriage.Engaged;
             _weddingPrompt = new GoodnightPrompt("Bernard: Are you and "+record.Pair.NameFor(record.Pair.Other(_wire.Owner))+" ready for your wedding?\nYour partner must be here in the town square too.",new[]{"Start our wedding","Not yet"},delegate(int choice){
                 _weddingPrompt=null;
-                if(choice==0 && WeddingAvailable) ChooseWeddingGuests(delegate(bool guests){_wire.Request(new BedPacket{Kind=130,World=_session,Id=record.Id,Data=record.Encode(),Slots=guests?1:0});},()=>WeddingAvailable && _marriage.Engaged.Same(record) && WeddingNative.NearTown(Wish.Player.Instance));
+                if(choice==0 && WeddingAvailable) ChooseWeddingGuests(delegate(bool guests){_wire.Request(new BedPacket{Kind=WeddingRequest,World=_session,Id=record.Id,Data=record.Encode(),Slots=guests?1:0});},()=>WeddingAvailable && _marriage.Engaged.Same(record) && WeddingNative.NearTown(Wish.Player.Instance));
             },null,1,null);
         }
         private void WeddingSend(int actor,byte kind,WeddingPlan plan,string message=null) {
@@ -344,7 +344,7 @@ namespace MelveLin
             PublishWeddingMembers();
         }
         private void PublishWeddingMembers(int? actor=null) {
-            BedPacket packet=new BedPacket{Kind=138,World=_session,Data=_weddingHost==null?null:_weddingHost.Plan.Encode()};
+            BedPacket packet=new BedPacket{Kind=WeddingMembers,World=_session,Data=_weddingHost==null?null:_weddingHost.Plan.Encode()};
             if(actor.HasValue)_wire.Send(actor.Value,packet); else _wire.Broadcast(packet);
         }
         private void CloseWeddingHost(string message) {
@@ -354,7 +354,7 @@ namespace MelveLin
             _weddingHost=null;
             // Invited players who declined as guests are not sent the cancel. Everyone else who
             // was invited is.
-            foreach(string owner in host.Invited)if(!host.Answered.Contains(owner)||host.Accepted.Contains(owner)||host.Plan.Role(owner)!=WeddingRole.Guest)WeddingSend(GiftActor(owner),137,host.Plan,message);
+            foreach(string owner in host.Invited)if(!host.Answered.Contains(owner)||host.Accepted.Contains(owner)||host.Plan.Role(owner)!=WeddingRole.Guest)WeddingSend(GiftActor(owner),WeddingStop,host.Plan,message);
             PublishWeddingMembers();
         }
         private void SetWeddingPhase(int phase) {
@@ -364,7 +364,7 @@ namespace MelveLin
             host.Plan.Phase=phase; host.Plan.At=NetworkTime.time+.5; host.Ready.Clear();
             // Phase 1 allows 60 seconds and is announced as 133. Other phases allow 300 seconds
             // and are announced as 136.
-            host.Until=Time.unscaledTime+(phase==1?60f:300f); WeddingPublish(phase==1?(byte)133:(byte)136);
+            host.Until=Time.unscaledTime+(phase==1?60f:300f); WeddingPublish(phase==1?WeddingVisit:WeddingView);
         }
     }
 
