@@ -27,11 +27,11 @@ namespace MelveLin
                     {
                         // Invitees who already declined know they are out. Only those who never
                         // answered or who accepted get the 137 notice.
-                        if (!host.Answered.Contains(owner) || host.Accepted.Contains(owner)) WeddingSend(GiftActor(owner), 137, plan, "The host disabled wedding spectators.");
+                        if (!host.Answered.Contains(owner) || host.Accepted.Contains(owner)) WeddingSend(GiftActor(owner), WeddingStop, plan, "The host disabled wedding spectators.");
                         host.Invited.Remove(owner); host.Answered.Remove(owner); host.Accepted.Remove(owner); host.Arrived.Remove(owner);
                         var guest = plan.For(owner); if (guest != null) plan.Members.Remove(guest);
                     }
-                if (plan.Phase > 0) WeddingPublish(136);
+                if (plan.Phase > 0) WeddingPublish(WeddingView);
             }
             foreach (var member in new List<WeddingMember>(plan.Members))
             {
@@ -62,7 +62,7 @@ namespace MelveLin
                     host.Next = Time.unscaledTime + 2f;
                     // Unanswered invitations are resent every 2 seconds. Clients that already
                     // answered ignore the repeat or resend their acceptance.
-                    foreach (var owner in host.Invited) if (!host.Answered.Contains(owner)) WeddingSend(GiftActor(owner), 131, plan, null);
+                    foreach (var owner in host.Invited) if (!host.Answered.Contains(owner)) WeddingSend(GiftActor(owner), WeddingOffer, plan, null);
                 }
             }
             else if (plan.Phase == 1)
@@ -75,7 +75,7 @@ namespace MelveLin
                 {
                     foreach (var member in new List<WeddingMember>(plan.Members))
                         if (!host.Arrived.Contains(member.Owner))
-                        { WeddingSend(GiftActor(member.Owner), 137, plan, "The wedding started before you arrived."); plan.Members.Remove(member); }
+                        { WeddingSend(GiftActor(member.Owner), WeddingStop, plan, "The wedding started before you arrived."); plan.Members.Remove(member); }
                     SetWeddingPhase(2);
                 }
             }
@@ -97,7 +97,7 @@ namespace MelveLin
                     SaveMarriageBook();
                 }
                 plan.Phase = 7;
-                WeddingPublish(136);
+                WeddingPublish(WeddingView);
                 if (!plan.Repeat) SendWeddingRewards(grant);
                 _weddingHost = null;
                 PublishWeddingMembers();
@@ -105,7 +105,7 @@ namespace MelveLin
             else if (Time.unscaledTime >= host.Until)
             { CloseWeddingHost("The wedding paused for too long. Talk to Bernard to try again."); return; }
             if (_weddingHost != null && plan.Phase > 0 && Time.unscaledTime >= host.Next)
-            { host.Next = Time.unscaledTime + 2f; WeddingPublish((byte)(plan.Phase == 1 ? 133 : 136)); }
+            { host.Next = Time.unscaledTime + 2f; WeddingPublish(plan.Phase == 1 ? WeddingVisit : WeddingView); }
         }
 
         private void EndWeddingVisit(string message)
@@ -161,7 +161,7 @@ namespace MelveLin
                 // The host cancels for everyone, and a visiting client tells the host and goes
                 // home.
                 if (_weddingHost != null) CloseWeddingHost("The wedding could not continue. Your relationship is unchanged.");
-                if (_weddingTrip != null) { WeddingClientRequest(137, _weddingTrip.Plan); EndWeddingVisit("Wedding interrupted. Your relationship is unchanged; try again with Bernard."); }
+                if (_weddingTrip != null) { WeddingClientRequest(WeddingStop, _weddingTrip.Plan); EndWeddingVisit("Wedding interrupted. Your relationship is unchanged; try again with Bernard."); }
             }
         }
 
@@ -204,7 +204,7 @@ namespace MelveLin
                 // The client gives up after 85 seconds, before the host's 90-second window.
                 // Closing the prompt without a choice also counts as a decline.
                 if (Time.unscaledTime >= _weddingOfferUntil || (_weddingPrompt != null && !_weddingPrompt.Open))
-                { ClearWeddingPrompt(); _weddingOffer = null; _weddingDeclined.Add(offer.Id); WeddingClientRequest(132, offer); }
+                { ClearWeddingPrompt(); _weddingOffer = null; _weddingDeclined.Add(offer.Id); WeddingClientRequest(WeddingReply, offer); }
                 else if (_weddingPrompt == null && WeddingCanPrompt() && _birthdayTrip == null && !ChoosingWeddingGuests)
                     _weddingPrompt = new GoodnightPrompt(
                         spouse ? "Bernard is ready to marry you and " + offer.Engagement.Pair.NameFor(offer.Engagement.Pair.Other(_wire.Owner)) + ". Start your wedding?" : offer.Engagement.Pair.WifeName + " and " + offer.Engagement.Pair.HusbandName + " invite you to their wedding. Attend as a spectator?",
@@ -216,7 +216,7 @@ namespace MelveLin
                                 _weddingDeclined.Add(offer.Id);
                             }
                             else _weddingAccepted.Add(offer.Id);
-                            WeddingClientRequest(132, offer, 0, choice == 0);
+                            WeddingClientRequest(WeddingReply, offer, 0, choice == 0);
                         });
             }
             var trip = _weddingTrip;
@@ -227,39 +227,38 @@ namespace MelveLin
                 if (!WeddingWorld(trip))
                 { ClearWeddingExit(); if (_weddingStage != null) _weddingStage.Dispose(); _weddingStage = null; _weddingTrip = null; return; }
                 else if (trip.ReturnPending) { ReturnWeddingVisit(); return; }
-                else if (!_wire.Connected || Player.Instance.Dying || Player.Instance.PassedOut) { WeddingClientRequest(137, trip.Plan); EndWeddingVisit("You left the wedding."); return; }
+                else if (!_wire.Connected || Player.Instance.Dying || Player.Instance.PassedOut) { WeddingClientRequest(WeddingStop, trip.Plan); EndWeddingVisit("You left the wedding."); return; }
                 else
                 {
-                    string id = trip.Plan.Id;
                     bool allow = false, spouse = trip.Plan.Role(_wire.Owner) != WeddingRole.Guest;
-                    TickWeddingExit(id, allow, spouse, () => { WeddingClientRequest(137, trip.Plan); EndWeddingVisit("You left the wedding."); });
+                    TickWeddingExit(trip.Plan.Id, allow, spouse, () => { WeddingClientRequest(WeddingStop, trip.Plan); EndWeddingVisit("You left the wedding."); });
                     // The exit callback may have ended or replaced the trip.
                     if (_weddingTrip != trip || trip.ReturnPending) return;
                     // Until starts at 90 seconds and is pushed to 320 seconds by every matching
                     // 133 or 136 from the host. Silence past it ends the visit.
-                    if (Time.unscaledTime >= trip.Until) { WeddingClientRequest(137, trip.Plan); EndWeddingVisit("Wedding connection timed out. Your relationship is unchanged."); return; }
+                    if (Time.unscaledTime >= trip.Until) { WeddingClientRequest(WeddingStop, trip.Plan); EndWeddingVisit("Wedding connection timed out. Your relationship is unchanged."); return; }
                     if (!GameManager.SceneTransitioning && WeddingNative.Here && WeddingNative.CanStage(trip.Plan))
                     {
                         // Each phase is answered at most once, and _weddingAnswered is reset to -1
                         // when a visit begins. A negative phase from the stage means postponement.
-                        if (_weddingStage == null) _weddingStage = new WeddingStage(trip.Plan, _wire.Owner, phase => { if (_weddingTrip == trip && _weddingAnswered != phase) { if (phase < 0) { WeddingClientRequest(137, trip.Plan); EndWeddingVisit("Wedding postponed. You can try again with Bernard."); } else { _weddingAnswered = phase; WeddingClientRequest(135, trip.Plan, phase, true); } } });
+                        if (_weddingStage == null) _weddingStage = new WeddingStage(trip.Plan, _wire.Owner, phase => { if (_weddingTrip == trip && _weddingAnswered != phase) { if (phase < 0) { WeddingClientRequest(WeddingStop, trip.Plan); EndWeddingVisit("Wedding postponed. You can try again with Bernard."); } else { _weddingAnswered = phase; WeddingClientRequest(WeddingStep, trip.Plan, phase, true); } } });
                         _weddingStage.Tick(trip.Plan);
-                        if (!_weddingStage.Available) { WeddingClientRequest(137, trip.Plan); EndWeddingVisit("The native wedding scene was interrupted."); return; }
+                        if (!_weddingStage.Available) { WeddingClientRequest(WeddingStop, trip.Plan); EndWeddingVisit("The native wedding scene was interrupted."); return; }
                         // Arrival is re-reported every 2 seconds. The host records it only when
                         // the reported scene matches the venue.
-                        if (!trip.Arrived || Time.unscaledTime >= trip.Next) { trip.Arrived = true; trip.Next = Time.unscaledTime + 2f; WeddingClientRequest(134, trip.Plan); }
+                        if (!trip.Arrived || Time.unscaledTime >= trip.Next) { trip.Arrived = true; trip.Next = Time.unscaledTime + 2f; WeddingClientRequest(WeddingArrived, trip.Plan); }
                     }
-                    else if (trip.Arrived && !GameManager.SceneTransitioning) { WeddingClientRequest(137, trip.Plan); EndWeddingVisit(null); return; }
+                    else if (trip.Arrived && !GameManager.SceneTransitioning) { WeddingClientRequest(WeddingStop, trip.Plan); EndWeddingVisit(null); return; }
                 }
             }
             if (_weddingReward.HasValue && _weddingTrip == null && GiftNative.CanReceive)
             {
-                var r = _weddingReward.Value; var ad = Engagement.Read(r.Data);
+                var reward = _weddingReward.Value; var engagement = Engagement.Read(reward.Data);
                 // The reward must match the current engagement and carry a GUID id; otherwise it
                 // is thrown away.
-                if (_marriage.Engaged == null || !_marriage.Engaged.Same(ad) || !LifePair.GuidId(r.Name))
+                if (_marriage.Engaged == null || !_marriage.Engaged.Same(engagement) || !LifePair.GuidId(reward.Name))
                 { _weddingReward = null; return; }
-                if (_marriage.WeddingId != "" && _marriage.WeddingId != r.Name) { _weddingReward = null; return; }
+                if (_marriage.WeddingId != "" && _marriage.WeddingId != reward.Name) { _weddingReward = null; return; }
                 if (!_marriage.CeremonyComplete)
                 {
                     // Saved is snapshotted so a failing delivery or save rolls the in-memory
@@ -268,25 +267,25 @@ namespace MelveLin
                     var restore = _marriage.Saved; bool mail = false; bool first = _marriage.WeddingId == "";
                     try
                     {
-                        _marriage.WeddingId = r.Name;
-                        _marriage.CompletedEngagementId = ad.Id;
+                        _marriage.WeddingId = reward.Name;
+                        _marriage.CompletedEngagementId = engagement.Id;
                         if (first)
                         {
-                            var gift = new GiftParcel { Id = r.Name, World = _giftWorld, From = ad.Pair.Other(_wire.Owner), To = _wire.Owner, FromName = "Bernard", ToName = ad.Pair.NameFor(_wire.Owner), Day = GiftDay, Scene = WeddingNative.Scene, Items = WeddingNative.RingItems() };
+                            var gift = new GiftParcel { Id = reward.Name, World = _giftWorld, From = engagement.Pair.Other(_wire.Owner), To = _wire.Owner, FromName = "Bernard", ToName = engagement.Pair.NameFor(_wire.Owner), Day = GiftDay, Scene = WeddingNative.Scene, Items = WeddingNative.RingItems() };
                             mail = GiftNative.Deliver(gift, SaveMarriage, false);
                         }
                         else SaveMarriage();
                     }
                     catch { _marriage = MarriageState.Load(restore); throw; }
                     GiftNative.Notice(first
-                        ? "You are now married to " + ad.Pair.NameFor(ad.Pair.Other(_wire.Owner)) + "! " + (mail ? "Your Diamond Ring is in your mailbox." : "You received a Diamond Ring.")
-                        : "Your wedding ceremony with " + ad.Pair.NameFor(ad.Pair.Other(_wire.Owner)) + " is complete.",
+                        ? "You are now married to " + engagement.Pair.NameFor(engagement.Pair.Other(_wire.Owner)) + "! " + (mail ? "Your Diamond Ring is in your mailbox." : "You received a Diamond Ring.")
+                        : "Your wedding ceremony with " + engagement.Pair.NameFor(engagement.Pair.Other(_wire.Owner)) + " is complete.",
                         first ? 6116 : 0);
                 }
                 // Only the _weddingReward reset belongs to no condition, so the packet is always
                 // consumed. The 140 acknowledgement goes only when the stored wedding id equals
                 // this reward's id.
-                if (_marriage.WeddingId == r.Name) MarriageRequest(140, ad, false); _weddingReward = null;
+                if (_marriage.WeddingId == reward.Name) MarriageRequest(WeddingRewardAck, engagement, false); _weddingReward = null;
             }
         }
 
@@ -311,32 +310,32 @@ namespace MelveLin
         {
             // Kinds outside 130–140 return false so other handlers see them. Any error below is
             // sent back to the sender as 137.
-            if (packet.Kind < 130 || packet.Kind > 140) return false;
+            if (packet.Kind < WeddingRequest || packet.Kind > WeddingRewardAck) return false;
             try
             {
                 if (_wire.PlayerFor(actor) == null) return true;
                 string owner = _wire.PeerOwner(actor);
-                if (packet.Kind == 140) // committed ceremony completion
+                if (packet.Kind == WeddingRewardAck) // committed ceremony completion
                 {
-                    var ad = Engagement.Read(packet.Data);
-                    var grant = _marriageBook.For(ad.Pair.Id);
-                    if (grant != null && grant.CeremonyComplete && grant.Record.Same(ad) && ad.Pair.Role(owner) != WeddingRole.Guest)
-                        _weddingAcks.Add(ad.Id + owner);
+                    var engagement = Engagement.Read(packet.Data);
+                    var grant = _marriageBook.For(engagement.Pair.Id);
+                    if (grant != null && grant.CeremonyComplete && grant.Record.Same(engagement) && engagement.Pair.Role(owner) != WeddingRole.Guest)
+                        _weddingAcks.Add(engagement.Id + owner);
                     return true;
                 }
-                if (packet.Kind == 130)
+                if (packet.Kind == WeddingRequest)
                 {
                     if (_weddingDisabled || _marriageError || packet.Slots < 0 || packet.Slots > 1) throw new InvalidOperationException("Player weddings are unavailable.");
-                    var plan = Engagement.Read(packet.Data); var grant = _marriageBook.For(plan.Pair.Id); var life = _lifeBook.For(owner);
+                    var engagement = Engagement.Read(packet.Data); var grant = _marriageBook.For(engagement.Pair.Id); var life = _lifeBook.For(owner);
                     // Flag asks for a repeat ceremony and must match whether the ceremony was
                     // already completed. The engagement must also still equal the committed
                     // record.
-                    if (plan.Id != packet.Id || plan.Pair.Role(owner) == WeddingRole.Guest || life == null || !life.Same(plan.Pair) || _lifeBook.IsEnded(plan.Pair) || grant == null || !grant.Committed || !grant.Record.Same(plan) || grant.CeremonyComplete != packet.Flag) throw new InvalidOperationException("Visit Bernard with a valid engagement or completed marriage.");
+                    if (engagement.Id != packet.Id || engagement.Pair.Role(owner) == WeddingRole.Guest || life == null || !life.Same(engagement.Pair) || _lifeBook.IsEnded(engagement.Pair) || grant == null || !grant.Committed || !grant.Record.Same(engagement) || grant.CeremonyComplete != packet.Flag) throw new InvalidOperationException("Visit Bernard with a valid engagement or completed marriage.");
                     // Uses the same day rule the quest text shows: a first wedding is possible
                     // from the day after acceptance.
                     if (!packet.Flag && GiftDay <= grant.AcceptedDay) throw new InvalidOperationException("Bernard will be ready the day after your proposal is accepted.");
                     if (_weddingHost != null || _npcWeddingHost != null) throw new InvalidOperationException("A wedding is already waiting or in progress.");
-                    int target = GiftActor(plan.Pair.Other(owner));
+                    int target = GiftActor(engagement.Pair.Other(owner));
                     ValidateWeddingPartner(actor); ValidateWeddingPartner(target);
                     if (packet.Flag)
                     {
@@ -348,8 +347,8 @@ namespace MelveLin
                     // Every request gets a fresh 32-hex-digit id. Stale packets with another id
                     // are ignored below.
                     var next = new WeddingPlan { Id = Guid.NewGuid().ToString("N"), Engagement = grant.Record, Repeat = packet.Flag };
-                    foreach (var wire in new[] { plan.Pair.Wife, plan.Pair.Husband })
-                        next.Members.Add(new WeddingMember { Owner = wire, Player = _wire.PlayerFor(GiftActor(wire)).netId });
+                    foreach (var partner in new[] { engagement.Pair.Wife, engagement.Pair.Husband })
+                        next.Members.Add(new WeddingMember { Owner = partner, Player = _wire.PlayerFor(GiftActor(partner)).netId });
                     var host = new WeddingHost { Plan = next, Until = Time.unscaledTime + 90f, Shared = packet.Slots == 1 && _settings.OnlineEventsSyncEnabled && _settings.WeddingEventsEnabled };
                     foreach (var member in next.Members) host.Invited.Add(member.Owner);
                     // The requester counts as answered and accepted; only the partner still has to
@@ -366,7 +365,7 @@ namespace MelveLin
                 {
                     var host = _weddingHost; if (host == null || host.Plan.Id != packet.Id) return true;
                     var plan = host.Plan;
-                    if (packet.Kind == 132 && plan.Phase == 0 && host.Invited.Contains(owner) && !host.Answered.Contains(owner))
+                    if (packet.Kind == WeddingReply && plan.Phase == 0 && host.Invited.Contains(owner) && !host.Answered.Contains(owner))
                     {
                         if (packet.Flag && plan.Role(owner) != WeddingRole.Guest)
                         {
@@ -387,15 +386,15 @@ namespace MelveLin
                     }
                     else if (plan.For(owner) != null)
                     {
-                        if (packet.Kind == 137)
+                        if (packet.Kind == WeddingStop)
                         {
                             // A partner leaving cancels the wedding; a guest leaving only drops
                             // that guest.
                             if (plan.Role(owner) != WeddingRole.Guest) CloseWeddingHost("The wedding was cancelled. Your relationship is unchanged; try again with Bernard.");
-                            else { plan.Members.Remove(plan.For(owner)); WeddingSend(actor, 137, plan, "You left the wedding."); PublishWeddingMembers(); }
+                            else { plan.Members.Remove(plan.For(owner)); WeddingSend(actor, WeddingStop, plan, "You left the wedding."); PublishWeddingMembers(); }
                         }
-                        else if (packet.Kind == 134 && _wire.InReportedArea(actor, WeddingNative.Scene) && packet.Source.Scene == WeddingNative.Scene) host.Arrived.Add(owner);
-                        else if (packet.Kind == 135 && packet.Flag && host.Arrived.Contains(owner) && _wire.InReportedArea(actor, WeddingNative.Scene) && plan.CanAnswer(owner, packet.Slots))
+                        else if (packet.Kind == WeddingArrived && _wire.InReportedArea(actor, WeddingNative.Scene) && packet.Source.Scene == WeddingNative.Scene) host.Arrived.Add(owner);
+                        else if (packet.Kind == WeddingStep && packet.Flag && host.Arrived.Contains(owner) && _wire.InReportedArea(actor, WeddingNative.Scene) && plan.CanAnswer(owner, packet.Slots))
                         {
                             host.Ready.Add(owner);
                             // Phases 3 and 4 advance on any one valid answer. Every other phase
@@ -406,26 +405,26 @@ namespace MelveLin
                     }
                 }
             }
-            catch (Exception ex) { _wire.Send(actor, new BedPacket { Kind = 137, World = _session, Id = packet.Id, Name = ex.Message }); Debug.LogWarning("Player wedding request: " + ex.Message); }
+            catch (Exception ex) { _wire.Send(actor, new BedPacket { Kind = WeddingStop, World = _session, Id = packet.Id, Name = ex.Message }); Debug.LogWarning("Player wedding request: " + ex.Message); }
             return true;
         }
 
         private bool ClientWedding(BedPacket packet)
         {
-            if (packet.Kind < 130 || packet.Kind > 140) return false;
+            if (packet.Kind < WeddingRequest || packet.Kind > WeddingRewardAck) return false;
             try
             {
-                if (packet.Kind == 139) // bound to a committed, still-correct engagement
+                if (packet.Kind == WeddingReward) // bound to a committed, still-correct engagement
                 {
-                    var ad = Engagement.Read(packet.Data);
+                    var engagement = Engagement.Read(packet.Data);
                     // The reward is only stored here and applied later in TickWedding, once no
                     // trip is active.
-                    if (_marriage.Engaged != null && _marriage.Engaged.Same(ad) && LifePair.GuidId(packet.Name)) _weddingReward = packet;
+                    if (_marriage.Engaged != null && _marriage.Engaged.Same(engagement) && LifePair.GuidId(packet.Name)) _weddingReward = packet;
                     return true;
                 }
                 // Empty data clears the registry.
-                if (packet.Kind == 138) { _weddingRegistry = packet.Data == null || packet.Data.Length == 0 ? null : WeddingPlan.Read(packet.Data); if (!string.IsNullOrEmpty(packet.Name)) GiftNative.Notice(packet.Name); return true; }
-                if (packet.Kind == 137)
+                if (packet.Kind == WeddingMembers) { _weddingRegistry = packet.Data == null || packet.Data.Length == 0 ? null : WeddingPlan.Read(packet.Data); if (!string.IsNullOrEmpty(packet.Name)) GiftNative.Notice(packet.Name); return true; }
+                if (packet.Kind == WeddingStop)
                 {
                     if (_weddingTravelPending != null && _weddingTravelPending.Id == packet.Id) _weddingTravelPending = null;
                     if (_weddingOffer != null && _weddingOffer.Id == packet.Id) { ClearWeddingPrompt(); _weddingOffer = null; _weddingDeclined.Add(packet.Id); }
@@ -434,31 +433,31 @@ namespace MelveLin
                     return true;
                 }
                 var plan = WeddingPlan.Read(packet.Data); if (plan.Id != packet.Id) return true;
-                if (packet.Kind == 131)
+                if (packet.Kind == WeddingOffer)
                 {
                     if (_weddingDisabled || _weddingTrip != null || _weddingDeclined.Contains(plan.Id)) return true;
                     // A repeated invitation after accepting means the answer may have been lost,
                     // so it is sent again. The host ignores answers it already has.
-                    if (_weddingAccepted.Contains(plan.Id)) { WeddingClientRequest(132, plan, 0, true); return true; }
+                    if (_weddingAccepted.Contains(plan.Id)) { WeddingClientRequest(WeddingReply, plan, 0, true); return true; }
                     // A partner who can no longer hold this wedding declines at once, which closes
                     // the host.
                     if (plan.Role(_wire.Owner) != WeddingRole.Guest &&
                         (_marriage.Engaged == null || !_marriage.Engaged.Same(plan.Engagement) || !(plan.Repeat ? WeddingRepeatAvailable : WeddingAvailable)))
-                    { WeddingClientRequest(132, plan); return true; }
+                    { WeddingClientRequest(WeddingReply, plan); return true; }
                     // Only one offer is held at a time.
                     if (_weddingOffer == null) { _weddingOffer = plan; _weddingOfferUntil = Time.unscaledTime + 85f; GiftNative.Notice("Wedding invitation received. Close menus to answer Join / Decline."); }
                 }
                 else if (plan.For(_wire.Owner) != null)
                 {
-                    if (packet.Kind == 133 && _weddingTrip == null)
+                    if (packet.Kind == WeddingVisit && _weddingTrip == null)
                     {
                         if (_weddingDeclined.Contains(plan.Id)) return true;
-                        if (plan.Role(_wire.Owner) == WeddingRole.Guest && !_weddingAccepted.Contains(plan.Id)) { WeddingClientRequest(137, plan); return true; }
-                        if (_weddingDisabled || GuardNpcWedding || _birthdayTrip != null) { WeddingClientRequest(137, plan); return true; }
+                        if (plan.Role(_wire.Owner) == WeddingRole.Guest && !_weddingAccepted.Contains(plan.Id)) { WeddingClientRequest(WeddingStop, plan); return true; }
+                        if (_weddingDisabled || GuardNpcWedding || _birthdayTrip != null) { WeddingClientRequest(WeddingStop, plan); return true; }
                         ClearWeddingPrompt(); _weddingOffer = null;
                         if (_weddingTravelPending == null) { _weddingTravelPending = plan; _weddingTravelUntil = Time.unscaledTime + 55f; }
                     }
-                    else if ((packet.Kind == 136 || packet.Kind == 133) && _weddingTrip != null && _weddingTrip.Plan.SameCouple(plan) && !_weddingTrip.ReturnPending && !_weddingTrip.Returning && plan.Phase >= _weddingTrip.Plan.Phase)
+                    else if ((packet.Kind == WeddingView || packet.Kind == WeddingVisit) && _weddingTrip != null && _weddingTrip.Plan.SameCouple(plan) && !_weddingTrip.ReturnPending && !_weddingTrip.Returning && plan.Phase >= _weddingTrip.Plan.Phase)
                     {
                         _weddingTrip.Plan = plan; _weddingTrip.Until = Time.unscaledTime + 320f;
                         // Partners get their message from the reward instead, so only guests see
@@ -474,14 +473,14 @@ namespace MelveLin
         private void BeginWeddingVisit(WeddingPlan plan)
         {
             if (_weddingTrip != null || GuardNpcWedding) return;
-            if (plan.Role(_wire.Owner) != WeddingRole.Guest && (_marriage.Engaged == null || !_marriage.Engaged.Same(plan.Engagement))) { WeddingClientRequest(137, plan); return; }
+            if (plan.Role(_wire.Owner) != WeddingRole.Guest && (_marriage.Engaged == null || !_marriage.Engaged.Same(plan.Engagement))) { WeddingClientRequest(WeddingStop, plan); return; }
             // The current room and position are saved before traveling so the player can be
             // returned there.
             _weddingTrip = new WeddingTrip { Plan = plan, Room = ScenePortalManager.ActiveSceneName, At = Player.Instance.transform.position, World = _world, Character = _character, Until = Time.unscaledTime + 90f };
             _weddingAnswered = -1;
             // If travel fails, the trip is undone and the host told before rethrowing.
-            try { WeddingNative.Travel("EventCenter", WeddingNative.Arrival(plan, _wire.Owner), () => { }); }
-            catch { _weddingTrip = null; WeddingClientRequest(137, plan); throw; }
+            try { WeddingNative.Travel(WeddingNative.Room, WeddingNative.Arrival(plan, _wire.Owner), () => { }); }
+            catch { _weddingTrip = null; WeddingClientRequest(WeddingStop, plan); throw; }
         }
 
         internal bool WeddingVisibility(uint player, out bool visible)
@@ -507,7 +506,7 @@ namespace MelveLin
             catch (Exception ex)
             {
                 Debug.LogWarning("Wedding graphics interrupted: " + ex.Message);
-                if (_weddingTrip != null) WeddingClientRequest(137, _weddingTrip.Plan);
+                if (_weddingTrip != null) WeddingClientRequest(WeddingStop, _weddingTrip.Plan);
                 EndWeddingVisit("The wedding was interrupted. Talk to Bernard to try again.");
             }
         }
