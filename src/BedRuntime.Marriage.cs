@@ -53,7 +53,7 @@ ResetWedding();
         }
         internal void ProposeToPlayer(uint id) {
             if (!CanProposePlayer(id) || !PreviewCanControl()) return;
-            if (!MarriageNative.HasRing) { GiftNative.Notice("Carry a vanilla Engagement Ring to propose to your partner.", 6107); return; }
+            if (!MarriageNative.HasRing) { GiftNative.Notice("Carry a vanilla Engagement Ring to propose to your partner.", MarriageNative.Ring); return; }
             string previous = _marriage.Saved;
             try {
                 _marriage.Intent = new Engagement { Id = Guid.NewGuid().ToString("N"), World = _giftWorld,
@@ -61,7 +61,7 @@ ResetWedding();
                     Scene = ScenePortalManager.ActiveSceneIndex };
                 // Zeroing _nextMarriage lets the next tick send the intent at once.
                 SaveMarriage(); _nextMarriage = 0;
-                GiftNative.Notice("Proposal sent to " + _lifePair.NameFor(_lifePair.Other(_wire.Owner)) + ".", 6107);
+                GiftNative.Notice("Proposal sent to " + _lifePair.NameFor(_lifePair.Other(_wire.Owner)) + ".", MarriageNative.Ring);
             } catch (Exception e) { _marriage = MarriageState.Load(previous); GiftNative.Notice("Proposal could not be saved: " + e.Message, 0); }
         }
         void MarriageRequest(byte kind, Engagement record, bool flag = false) {
@@ -81,7 +81,7 @@ ResetWedding();
             string previous = _marriage.Saved;
             try {
                 if (yes) { _marriage.Consent = record; SaveMarriage(); }
-                MarriageRequest(112, record, yes);
+                MarriageRequest(ProposeAnswer, record, yes);
                 if (!yes) _marriageClosed.Add(record.Id);
                 if (_marriagePrompt != null) _marriagePrompt.Dispose();
                 _marriagePrompt = null; _marriageOffer = null;
@@ -99,8 +99,8 @@ ResetWedding();
         }
         void StopProposal(Proposal pending, string message) {
             _proposals.Remove(pending.Record.Id); _marriageClosed.Add(pending.Record.Id);
-            MarriageSend(116, pending.Record, pending.Record.Proposer, message);
-            MarriageSend(116, pending.Record, pending.Record.Recipient, message);
+            MarriageSend(ProposeNotice, pending.Record, pending.Record.Proposer, message);
+            MarriageSend(ProposeNotice, pending.Record, pending.Record.Recipient, message);
         }
         void TickMarriageSafe() {
             if (_marriageError) return;
@@ -110,7 +110,7 @@ ResetWedding();
                     foreach (var pending in new List<Proposal>(_proposals.Values)) {
                         if (Time.unscaledTime > pending.Until || GiftActor(pending.Record.Proposer) == int.MinValue || GiftActor(pending.Record.Recipient) == int.MinValue)
                             StopProposal(pending, "Proposal expired. The Engagement Ring was not used.");
-                        else if (Time.unscaledTime >= pending.Next) { pending.Next = Time.unscaledTime + 2; MarriageSend(111, pending.Record, pending.Record.Recipient); }
+                        else if (Time.unscaledTime >= pending.Next) { pending.Next = Time.unscaledTime + 2; MarriageSend(ProposeOffer, pending.Record, pending.Record.Recipient); }
                     }
                 }
                 if (_marriageOffer != null) {
@@ -124,19 +124,19 @@ ResetWedding();
                 if (_wire.IsHost) foreach (MarriageGrant grant in _marriageBook.Grants) if (!_lifeBook.IsEnded(grant.Record.Pair)) {
                     // Uncommitted grants keep asking the proposer to consume the ring; committed
                     // ones resend 115 to each partner until that partner's 117 is recorded.
-                    if (!grant.Committed) MarriageSend(113, grant.Record, grant.Record.Proposer);
+                    if (!grant.Committed) MarriageSend(ProposeTake, grant.Record, grant.Record.Proposer);
                     else foreach (string owner in new [] { grant.Record.Proposer, grant.Record.Recipient })
-                        if (!_marriageAcks.Contains(grant.Record.Id + owner)) MarriageSend(115, grant.Record, owner);
+                        if (!_marriageAcks.Contains(grant.Record.Id + owner)) MarriageSend(ProposeCommit, grant.Record, owner);
                     if (grant.WeddingId != "") SendWeddingRewards(grant);
                 }
                 if (!_wire.Connected) return;
                 // Pending takes priority over Intent; these requests repeat every 2 seconds so a
                 // lost packet is retried.
-                if (_marriage.Pending != null && _marriage.Pending.World == _giftWorld) MarriageRequest(114, _marriage.Pending);
-                else if (_marriage.Intent != null && _marriage.Intent.World == _giftWorld) MarriageRequest(110, _marriage.Intent);
-                if (_marriage.Consent != null && _marriage.Consent.World == _giftWorld) MarriageRequest(112, _marriage.Consent, true);
+                if (_marriage.Pending != null && _marriage.Pending.World == _giftWorld) MarriageRequest(ProposeTaken, _marriage.Pending);
+                else if (_marriage.Intent != null && _marriage.Intent.World == _giftWorld) MarriageRequest(ProposeRequest, _marriage.Intent);
+                if (_marriage.Consent != null && _marriage.Consent.World == _giftWorld) MarriageRequest(ProposeAnswer, _marriage.Consent, true);
                 if (_marriage.Engaged != null) _wire.Request(new BedPacket {
-                    Kind = 118, World = _session, Id = _marriage.Engaged.Id, Data = _marriage.Engaged.Encode(),
+                    Kind = ProposeProfile, World = _session, Id = _marriage.Engaged.Id, Data = _marriage.Engaged.Encode(),
                     Name = _marriage.WeddingId, Extra = WeddingProfileBytes()
                 });
             } catch (Exception e) { Debug.LogWarning("Player proposal waiting safely: " + e.Message); _nextMarriage = Time.unscaledTime + 3; }
@@ -144,7 +144,7 @@ ResetWedding();
         bool ServerMarriage(int actor, BedPacket packet) {
             // Kinds outside 110–118 return false so other handlers can take the packet; every kind
             // in range returns true even when it is ignored.
-            if (packet.Kind < 110 || packet.Kind > 118) return false;
+            if (packet.Kind < ProposeRequest || packet.Kind > ProposeProfile) return false;
             Engagement incoming = null;
             try {
                 if (_marriageError || _wire.PlayerFor(actor) == null) return true;
@@ -155,11 +155,11 @@ ResetWedding();
                 if (incoming.Id != packet.Id || incoming.Pair.Role(owner) == 0) return true;
                 if (_lifeBook.IsEnded(incoming.Pair)) return true;
                 MarriageGrant old = _marriageBook.For(incoming.Pair.Id);
-                if (packet.Kind == 117) {
+                if (packet.Kind == ProposeAck) {
                     if (old != null && old.Committed && old.Record.Same(incoming)) _marriageAcks.Add(incoming.Id + owner);
                     return true;
                 }
-                if (packet.Kind == 118) {
+                if (packet.Kind == ProposeProfile) {
                     LifePair world = _lifeBook.For(owner);
                     if (world == null || !world.Same(incoming.Pair)) return true;
                     _marriageProfiles[owner] = incoming; ReadWeddingProfile(owner, incoming, packet);
@@ -171,12 +171,12 @@ ResetWedding();
                     RestoreWeddingMarriage(incoming); return true;
                 }
                 if (incoming.World != _giftWorld) return true;
-                if (packet.Kind == 110) {
+                if (packet.Kind == ProposeRequest) {
                     if (owner != incoming.Proposer) return true;
                     if (old != null) {
                         // A repeated intent is answered with the current state (115 if committed,
                         // 113 if not) instead of being treated as new.
-                        if (old.Record.Same(incoming)) { MarriageSend(old.Committed ? (byte)115 : (byte)113, incoming, owner); return true; }
+                        if (old.Record.Same(incoming)) { MarriageSend(old.Committed ? ProposeCommit : ProposeTake, incoming, owner); return true; }
                         if (!old.CeremonyComplete) throw new InvalidOperationException("You already have an engagement or accepted proposal.");
                     }
                     if (_marriageClosed.Contains(incoming.Id)) throw new InvalidOperationException("Proposal is closed. Try proposing again.");
@@ -191,10 +191,10 @@ ResetWedding();
                     incoming.Pair = LifePair.Load(_lifeBook.For(incoming.Proposer).Saved);
                     // Each waiting proposal lives for 60 seconds of unscaled time.
                     _proposals[incoming.Id] = new Proposal { Record = incoming, Until = Time.unscaledTime + 60 };
-                } else if (packet.Kind == 112) {
+                } else if (packet.Kind == ProposeAnswer) {
                     if (owner != incoming.Recipient) return true;
                     if (old != null) {
-                        if (old.Record.Same(incoming)) { if (old.Committed) MarriageSend(115, incoming, owner); return true; }
+                        if (old.Record.Same(incoming)) { if (old.Committed) MarriageSend(ProposeCommit, incoming, owner); return true; }
                         if (!old.CeremonyComplete) return true;
                     }
                     Proposal pending;
@@ -208,57 +208,57 @@ ResetWedding();
                     // The ledger is saved before the proposal is dropped, so a failed save leaves
                     // the proposal waiting for a retry.
                     SaveMarriageBook(); _proposals.Remove(incoming.Id);
-                } else if (packet.Kind == 114) {
+                } else if (packet.Kind == ProposeTaken) {
                     if (owner == incoming.Proposer && old != null && old.Record.Same(incoming)) {
                         if (!old.Committed) {
                             // Committing is done once; repeated 114s only resend 115 to both
                             // partners.
                             old.Committed = true; old.AcceptedDay = GiftDay; old.Previous = null; old.PreviousAcceptedDay = 0; SaveMarriageBook();
                         }
-                        MarriageSend(115, incoming, incoming.Proposer); MarriageSend(115, incoming, incoming.Recipient);
+                        MarriageSend(ProposeCommit, incoming, incoming.Proposer); MarriageSend(ProposeCommit, incoming, incoming.Recipient);
                     }
-                } else if (packet.Kind == 116 && owner == incoming.Proposer && old != null && !old.Committed && old.Record.Same(incoming)) {
+                } else if (packet.Kind == ProposeNotice && owner == incoming.Proposer && old != null && !old.Committed && old.Record.Same(incoming)) {
                     if (old.Previous == null) _marriageBook.Grants.Remove(old);
                     else { old.Record = old.Previous; old.AcceptedDay = old.PreviousAcceptedDay; old.Committed = true; old.Previous = null; old.PreviousAcceptedDay = 0; }
                     SaveMarriageBook(); _marriageClosed.Add(incoming.Id);
-                    MarriageSend(116, incoming, incoming.Proposer, "Proposal cancelled: no Engagement Ring available.");
-                    MarriageSend(116, incoming, incoming.Recipient, "Proposal cancelled: no Engagement Ring available.");
+                    MarriageSend(ProposeNotice, incoming, incoming.Proposer, "Proposal cancelled: no Engagement Ring available.");
+                    MarriageSend(ProposeNotice, incoming, incoming.Recipient, "Proposal cancelled: no Engagement Ring available.");
                 }
-            } catch (Exception e) { if (incoming != null && packet.Kind == 110) MarriageSend(116, incoming, incoming.Proposer, e.Message); else Debug.LogWarning("Proposal will retry: " + e.Message); }
+            } catch (Exception e) { if (incoming != null && packet.Kind == ProposeRequest) MarriageSend(ProposeNotice, incoming, incoming.Proposer, e.Message); else Debug.LogWarning("Proposal will retry: " + e.Message); }
             return true;
         }
         bool ClientMarriage(BedPacket packet) {
-            if (packet.Kind < 110 || packet.Kind > 118) return false;
+            if (packet.Kind < ProposeRequest || packet.Kind > ProposeProfile) return false;
             try {
                 if (_marriageError) return true;
                 Engagement incoming = Engagement.Read(packet.Data);
                 if (incoming.Id != packet.Id || incoming.Pair.Role(_wire.Owner) == 0 || _lifePair == null || !_lifePair.Same(incoming.Pair)) return true;
-                if (packet.Kind == 111 && incoming.Recipient == _wire.Owner) {
+                if (packet.Kind == ProposeOffer && incoming.Recipient == _wire.Owner) {
                     // Busy or disabled recipients decline automatically; an offer already
                     // consented to is answered yes again, and only one offer is held at a time.
-                    if (_marriage.Engaged != null && !_marriage.CeremonyComplete || _marriage.Intent != null || _marriage.Pending != null || _weddingTrip != null || _weddingOffer != null || _marriageClosed.Contains(incoming.Id) || !_settings.PlayerInteractionEnabled || !_settings.PlayerMarriageEnabled) MarriageRequest(112, incoming, false);
-                    else if (_marriage.Consent != null && _marriage.Consent.Same(incoming)) MarriageRequest(112, incoming, true);
+                    if (_marriage.Engaged != null && !_marriage.CeremonyComplete || _marriage.Intent != null || _marriage.Pending != null || _weddingTrip != null || _weddingOffer != null || _marriageClosed.Contains(incoming.Id) || !_settings.PlayerInteractionEnabled || !_settings.PlayerMarriageEnabled) MarriageRequest(ProposeAnswer, incoming, false);
+                    else if (_marriage.Consent != null && _marriage.Consent.Same(incoming)) MarriageRequest(ProposeAnswer, incoming, true);
                     else if (_marriageOffer == null) {
                         _marriageOffer = incoming; _marriageOfferUntil = Time.unscaledTime + 60;
                     }
-                } else if (packet.Kind == 113 && incoming.Proposer == _wire.Owner) {
+                } else if (packet.Kind == ProposeTake && incoming.Proposer == _wire.Owner) {
                     // With the ring already consumed, a repeated 113 only re-reports 114.
-                    if (_marriage.Pending != null) { if (_marriage.Pending.Same(incoming)) MarriageRequest(114, incoming); return true; }
+                    if (_marriage.Pending != null) { if (_marriage.Pending.Same(incoming)) MarriageRequest(ProposeTaken, incoming); return true; }
                     if (_marriage.Intent == null || !_marriage.Intent.Same(incoming)) return true;
                     // Returns without answering so the host's next 113 retries once the player can
                     // receive.
                     if (!GiftNative.CanReceive) return true;
-                    if (!MarriageNative.HasRing) { MarriageRequest(116, incoming, false); return true; }
+                    if (!MarriageNative.HasRing) { MarriageRequest(ProposeNotice, incoming, false); return true; }
                     string previous = _marriage.Saved;
                     // Pending is set before the ring is consumed so the save callback stores
                     // Pending; if consuming or saving throws, the earlier state is reloaded.
                     try { _marriage.Pending = incoming; _marriage.Intent = null; MarriageNative.ConsumeRing(SaveMarriage); }
                     catch { _marriage = MarriageState.Load(previous); throw; }
-                    MarriageRequest(114, incoming);
-                } else if (packet.Kind == 115) {
+                    MarriageRequest(ProposeTaken, incoming);
+                } else if (packet.Kind == ProposeCommit) {
                     // A repeat for the current engagement is just acknowledged again; a different
                     // one is ignored until the ceremony is complete.
-                    if (_marriage.Engaged != null) { if (_marriage.Engaged.Same(incoming)) { MarriageRequest(117, incoming); return true; } if (!_marriage.CeremonyComplete) return true; }
+                    if (_marriage.Engaged != null) { if (_marriage.Engaged.Same(incoming)) { MarriageRequest(ProposeAck, incoming); return true; } if (!_marriage.CeremonyComplete) return true; }
                     if (incoming.Proposer == _wire.Owner ? _marriage.Pending == null || !_marriage.Pending.Same(incoming) :
                         _marriage.Consent == null || !_marriage.Consent.Same(incoming)) return true;
                     string previous = _marriage.Saved;
@@ -270,9 +270,9 @@ ResetWedding();
                     catch { _marriage = MarriageState.Load(previous); throw; }
                     if (_marriagePrompt != null) _marriagePrompt.Dispose();
                     _marriagePrompt = null; _marriageOffer = null;
-                    MarriageRequest(117, incoming);
-                    GiftNative.Notice((_marriage.WeddingId == "" ? "You are now engaged to " : "Proposal accepted by ") + incoming.Pair.NameFor(incoming.Pair.Other(_wire.Owner)) + "! Meet Bernard at the dragon statue tomorrow for your wedding.", 6107);
-                } else if (packet.Kind == 116 && _marriage.Pending == null) {
+                    MarriageRequest(ProposeAck, incoming);
+                    GiftNative.Notice((_marriage.WeddingId == "" ? "You are now engaged to " : "Proposal accepted by ") + incoming.Pair.NameFor(incoming.Pair.Other(_wire.Owner)) + "! Meet Bernard at the dragon statue tomorrow for your wedding.", MarriageNative.Ring);
+                } else if (packet.Kind == ProposeNotice && _marriage.Pending == null) {
                     if (_marriage.Engaged != null && _marriage.Engaged.Id == incoming.Id) return true;
                     string previous = _marriage.Saved;
                     try { bool changed = false; if (_marriage.Intent != null && _marriage.Intent.Id == incoming.Id) { _marriage.Intent = null; changed = true; }
