@@ -21,50 +21,50 @@ namespace MelveLin
         /// false for any other kind. Only request failures are reported, and only to the requester.
         /// </summary>
         bool ServerGoodnight(int actor, BedPacket packet) {
-            if (packet.Kind < 10 || packet.Kind > 16) return false;
-            if (packet.Kind == 14) {
+            if (packet.Kind < PreviewRequest || packet.Kind > PreviewKiss) return false;
+            if (packet.Kind == PreviewStop) {
                 if (_previewHost != null && _previewHost.Id == packet.Id && (actor == _previewHost.First || actor == _previewHost.Second))
                     StopPreviewHost("Preview finished or cancelled.", false);
                 return true;
             }
-            if (packet.Kind == 12) {
-                PreviewHost h = _previewHost;
-                if (h == null || h.Id != packet.Id || (actor != h.First && actor != h.Second)
-                    || h.Scene.KissStarts > 0 || packet.Slots != (h.Started ? 1 : 0)) return true;
+            if (packet.Kind == PreviewReady) {
+                PreviewHost host = _previewHost;
+                if (host == null || host.Id != packet.Id || (actor != host.First && actor != host.Second)
+                    || host.Scene.KissStarts > 0 || packet.Slots != (host.Started ? 1 : 0)) return true;
                 if (!packet.Flag) { StopPreviewHost("Preview declined.", false); return true; }
                 // Ready is a bitmask: the first player sets 1, the second sets 2, and 3 means both
                 // agreed. A repeated answer from the same player changes nothing.
-                h.Ready |= actor == h.First ? 1 : 2;
-                if (h.Ready == 3) {
-                    if (!PreviewPeersReady(h)) { StopPreviewHost("Partner is no longer available near the bed.", false); return true; }
-                    if (!h.Started) {
-                        h.Started = true;
+                host.Ready |= actor == host.First ? 1 : 2;
+                if (host.Ready == 3) {
+                    if (!PreviewPeersReady(host)) { StopPreviewHost("Partner is no longer available near the bed.", false); return true; }
+                    if (!host.Started) {
+                        host.Started = true;
                         // Ready is cleared so the arrival round needs both players to confirm
                         // again.
-                        h.Ready = 0;
+                        host.Ready = 0;
                         // The start is 0.6 s ahead in network time, which falls inside the
                         // client's accepted window of 1 s back to 3 s ahead. For example, at time
                         // 100 the scene starts at 100.6 and expires at 130.6.
-                        h.Scene.Starts = NetworkTime.time + 0.6;
-                        h.Until = h.Scene.Starts + 30;
-                        BedPacket begin = new BedPacket{Kind = 13, World = _session, Id = h.Id, Data = h.Scene.Encode()};
-                        _wire.Send(h.First, begin); _wire.Send(h.Second, begin);
-                    } else if (NetworkTime.time >= h.Scene.Starts + 0.5) {
-                        h.Scene.KissStarts = NetworkTime.time + 0.3;
+                        host.Scene.Starts = NetworkTime.time + 0.6;
+                        host.Until = host.Scene.Starts + 30;
+                        BedPacket begin = new BedPacket{Kind = PreviewStart, World = _session, Id = host.Id, Data = host.Scene.Encode()};
+                        _wire.Send(host.First, begin); _wire.Send(host.Second, begin);
+                    } else if (NetworkTime.time >= host.Scene.Starts + 0.5) {
+                        host.Scene.KissStarts = NetworkTime.time + 0.3;
                         // The sleep scene (mode 1) gets 10 s after the kiss and the others get 3.5
                         // s. For example, at time 200 the kiss starts at 200.3 and the sleep scene
                         // ends at 210.3.
-                        h.Until = h.Scene.KissStarts + (h.Scene.Mode == 1 ? 10 : 3.5);
+                        host.Until = host.Scene.KissStarts + (host.Scene.Mode == 1 ? 10 : 3.5);
                         // Claimed collects the two LifeSleep bed claims, which arrive as bits 1
                         // and 2 in LifeBedClaimed.
-                        h.Claimed = 0;
-                        BedPacket arrived = new BedPacket{Kind = 16, World = _session, Id = h.Id, Data = h.Scene.Encode()};
-                        _wire.Send(h.First, arrived); _wire.Send(h.Second, arrived);
+                        host.Claimed = 0;
+                        BedPacket arrived = new BedPacket{Kind = PreviewKiss, World = _session, Id = host.Id, Data = host.Scene.Encode()};
+                        _wire.Send(host.First, arrived); _wire.Send(host.Second, arrived);
                     }
                 }
                 return true;
             }
-            if (packet.Kind != 10) return true;
+            if (packet.Kind != PreviewRequest) return true;
             try {
                 Guid id;
                 // The id must be a 32-digit hex Guid. Ids of finished previews are never reopened.
@@ -112,8 +112,8 @@ namespace MelveLin
                         || (requestedScene.Mode == 1 && !BedNative.Night()))
                         throw new InvalidOperationException("Your saved partner and the requested sleep time must match.");
                 }
-                if (requestedScene.Mode != 0) foreach (var host in _slots.Occupants) if (host.Bed.SamePlace(requestedScene.Bed)
-                    || host.Actor == actor || host.Actor == second) throw new InvalidOperationException("The double bed or one of the players is already resting.");
+                if (requestedScene.Mode != 0) foreach (var occupant in _slots.Occupants) if (occupant.Bed.SamePlace(requestedScene.Bed)
+                    || occupant.Actor == actor || occupant.Actor == second) throw new InvalidOperationException("The double bed or one of the players is already resting.");
                 // The client supplies the layout but never the timings. The host sets Starts and
                 // KissStarts itself.
                 if (requestedScene.Area != packet.Source.Scene || requestedScene.Wife != wife.netId || requestedScene.Husband != husband.netId
@@ -122,35 +122,35 @@ namespace MelveLin
                 // The native bed scene can only be looked up when the host is in that area.
                 if (requestedScene.Area == ScenePortalManager.ActiveSceneIndex && GoodnightNative.Find(requestedScene) == null)
                     throw new InvalidOperationException("This bed's native spouse scene is unavailable.");
-                var host2 = new PreviewHost{
+                var host = new PreviewHost{
                     Id = packet.Id, First = actor, Second = second, FirstPlayer = first, SecondPlayer = secondPlayer,
                     Scene = requestedScene,
                     Until = NetworkTime.time + 30,
                     Description = PreviewName(first) + (requestedScene.Mode == 1 ? " requests to spend Goodnight with you and sleep." : requestedScene.Mode == 2 ? " requests to Cuddle with you.\nKiss only; no day skip." : " requests a kiss preview with you.\nNo day skip.") + "\nWife: " + PreviewName(wife) + "\nHusband: " + PreviewName(husband)
                 };
-                if (!PreviewPeersReady(host2)) throw new InvalidOperationException("Both players must stand near the same double bed.");
+                if (!PreviewPeersReady(host)) throw new InvalidOperationException("Both players must stand near the same double bed.");
                 // The preview is reserved only after every check passes, so a failure leaves
                 // nothing held.
-                _previewHost = host2;
+                _previewHost = host;
                 BedPacket request = new BedPacket{
-                    Kind = 11, World = _session, Id = packet.Id, Name = host2.Description,
+                    Kind = PreviewOffer, World = _session, Id = packet.Id, Name = host.Description,
                     Data = requestedScene.Encode()
                 };
                 _wire.Send(actor, request); _wire.Send(second, request);
             } catch (Exception exception) {
-                _wire.Send(actor, new BedPacket{Kind = 15, World = _session, Id = packet.Id, Name = exception.Message});
+                _wire.Send(actor, new BedPacket{Kind = PreviewNotice, World = _session, Id = packet.Id, Name = exception.Message});
             }
             return true;
         }
 
         bool ClientGoodnight(BedPacket packet) {
-            if (packet.Kind < 10 || packet.Kind > 16) return false;
-            if (packet.Kind == 15) {
+            if (packet.Kind < PreviewRequest || packet.Kind > PreviewKiss) return false;
+            if (packet.Kind == PreviewNotice) {
                 if (_previewId == packet.Id) ClearGoodnight();
                 PreviewMessage(packet.Name);
                 return true;
             }
-            if (packet.Kind == 14) {
+            if (packet.Kind == PreviewStop) {
                 if (_previewId == packet.Id) {
                     ClearGoodnight();
                     if (!string.IsNullOrEmpty(packet.Name)) PreviewMessage(packet.Name);
@@ -163,7 +163,7 @@ namespace MelveLin
                 }
                 return true;
             }
-            if (packet.Kind == 11) {
+            if (packet.Kind == PreviewOffer) {
                 // Late delivery must never recreate a finished scene or ready state.
                 if (_previewFinished.Contains(packet.Id) || _previewId == packet.Id && _previewScene != null) return true;
                 GoodnightScene proposed = GoodnightScene.Decode(packet.Data);
@@ -176,7 +176,7 @@ namespace MelveLin
                     || proposed.Mode == 0 && !_settings!.GoodnightPreviewEnabled || !AcceptLifeScene(proposed) || !PreviewWorld() || _own != null || _pending != null || Player.Instance!.Sleeping || Player.Instance.Dying || Player.Instance.PassedOut || !Player.Instance.ReadyToSleep
                     || (_previewId != null && !sameOffer) || (localId != proposed.Wife && localId != proposed.Husband)
                     || proposed.Area != ScenePortalManager.ActiveSceneIndex) {
-                    _wire.Request(new BedPacket{Kind = 12, World = _session, Id = packet.Id, Flag = false});
+                    _wire.Request(new BedPacket{Kind = PreviewReady, World = _session, Id = packet.Id, Flag = false});
                     return true;
                 }
                 _previewId = packet.Id;
@@ -194,7 +194,7 @@ namespace MelveLin
             }
             // Beginning the scene needs an accepted and acknowledged offer with no pose yet, so a
             // duplicate begin packet does nothing.
-            if (packet.Kind == 13 && packet.Id == _previewId && _previewAccepted && _previewAck && _previewPose == null) {
+            if (packet.Kind == PreviewStart && packet.Id == _previewId && _previewAccepted && _previewAck && _previewPose == null) {
                 GoodnightScene accepted = GoodnightScene.Decode(packet.Data);
                 GoodnightNative nativeBed;
                 if (_previewScene == null || !AcceptLifeScene(accepted) || !_previewScene.SameLayout(accepted) || accepted.KissStarts != 0
@@ -207,7 +207,7 @@ namespace MelveLin
                     _previewScene = accepted;
                     _previewStage = new GoodnightStage(accepted, nativeBed, Player.Instance!, (accepted.Mode == 2 ? "I love you, " : "Goodnight, ")
                         + PreviewName(NetworkClient.spawned[NetworkClient.localPlayer.netId == accepted.Wife ? accepted.Husband : accepted.Wife].GetComponent<NetworkGamePlayer>()) + ".",
-                        new Action(AdvanceGoodnight), null, null);
+                        AdvanceGoodnight, null, null);
                     _previewPose = new GoodnightPose(accepted, VisiblePreviewPlayer(accepted.Wife), VisiblePreviewPlayer(accepted.Husband), Player.Instance);
                     // This mirrors the host's 30 s limit from the scene start.
                     _previewUntil = accepted.Starts + 30;
@@ -217,7 +217,7 @@ namespace MelveLin
             }
             // A KissStarts of 0 means the kiss is not scheduled yet, so the arrival packet is
             // applied only once.
-            if (packet.Kind == 16 && packet.Id == _previewId && _previewPose != null && _previewScene.KissStarts == 0) {
+            if (packet.Kind == PreviewKiss && packet.Id == _previewId && _previewPose != null && _previewScene.KissStarts == 0) {
                 GoodnightScene arrival = GoodnightScene.Decode(packet.Data);
                 if (!_previewScene.SameLayout(arrival) || arrival.Starts != _previewScene.Starts
                     || arrival.KissStarts < NetworkTime.time - 1 || arrival.KissStarts > NetworkTime.time + 3) {
@@ -301,7 +301,7 @@ namespace MelveLin
             // Any mode other than sleep, or a bed that is gone or unsupported, ends the host
             // session with a cancel.
             if (scene.Mode != 1 || layout == null || !BedNative.Supported(layout.Bed) || !AcceptLifeScene(scene)) {
-                _wire.Request(new BedPacket{Kind = 14, World = _session, Id = token});
+                _wire.Request(new BedPacket{Kind = PreviewStop, World = _session, Id = token});
                 return;
             }
             int slot = _lifePair!.Role(_wire.Owner) == 1 ? 1 : 0;
@@ -473,7 +473,7 @@ namespace MelveLin
                 SaveLifeCharacter(LifeConsentKey, id);
                 _lifeConsent = id; _lifeRequest = id; _lifeUntil = Time.unscaledTime + 60;
                 _lifeStatus = "Waiting for your partner to accept.";
-                _wire.Request(new BedPacket{Kind = 41, World = _session, Id = id, Name = target, Slots = role});
+                _wire.Request(new BedPacket{Kind = LifeRequest, World = _session, Id = id, Name = target, Slots = role});
             } catch (Exception exception) { _lifeStatus = "Could not save the request: " + exception.Message; }
         }
 
@@ -484,14 +484,14 @@ namespace MelveLin
                 // Accepting while already paired returns without answering.
                 if (accept) { if (_lifePair != null) return; SaveLifeCharacter(LifeConsentKey, offer.Id); _lifeConsent = offer.Id; }
                 GoodnightPrompt prompt = _lifePrompt; _lifePrompt = null; if (prompt != null) prompt.Dispose();
-                _wire.Request(new BedPacket{Kind = 43, World = _session, Id = offer.Id, Flag = accept});
+                _wire.Request(new BedPacket{Kind = LifeAnswer, World = _session, Id = offer.Id, Flag = accept});
                 if (!accept) { CloseLifeToken(offer.Id); _lifeOffer = null; _lifeRequest = null; _lifeStatus = "Partnership request declined."; }
             } catch (Exception exception) { _lifeStatus = "Could not save acceptance: " + exception.Message; }
         }
 
         void LifeHello(int actor, byte[] data) {
             // A rejected profile is reported back to its sender as kind 45.
-            try { ReadLifeHello(actor, data); } catch (Exception exception) { _wire.Send(actor, new BedPacket { Kind = 45, World = _session, Name = "Partnership profile was rejected: " + exception.Message }); }
+            try { ReadLifeHello(actor, data); } catch (Exception exception) { _wire.Send(actor, new BedPacket { Kind = LifeNotice, World = _session, Name = "Partnership profile was rejected: " + exception.Message }); }
         }
     }
 }
