@@ -95,7 +95,7 @@ internal sealed class BedWire : IDisposable
         // that Hello is under 8 seconds old. Hello repeats every 1.25 seconds, so a few missed
         // beats drop the player.
         if (!NetworkServer.connections.TryGetValue(actor, out NetworkConnectionToClient connection)
-            || !connection.isAuthenticated || (UnityEngine.Object)connection.identity == null
+            || !connection.isAuthenticated || connection.identity == null
             || !_peers.TryGetValue(actor, out Peer peer) || !ReferenceEquals(connection, peer.Connection)
             || !ReferenceEquals(connection.identity, peer.Identity) || !peer.Healthy
             || Time.unscaledTime - peer.Seen > 8)
@@ -178,7 +178,7 @@ internal sealed class BedWire : IDisposable
                     // the connection's own identity.
                     var hello = save.GetProgressStringWorld(Greeting + "." + item.Value.identity.netId).Split('|');
                     if (hello.Length == 5 && hello[0] == _hostNonce && hello[1] == Version
-                        && uint.TryParse(hello[2], out uint sn) && sn == item.Value.identity.netId)
+                        && uint.TryParse(hello[2], out uint netId) && netId == item.Value.identity.netId)
                     {
                         // The acceptance echoes the client's nonce so the client knows it answers
                         // its own greeting. It is written only when changed.
@@ -234,7 +234,7 @@ internal sealed class BedWire : IDisposable
                 // The owner must be 32 characters, and the area must run from -1 (none) to
                 // short.MaxValue.
                 if (p.Name != Version || p.Id == null || p.Id.Length != 32 || !conn.isAuthenticated
-                    || (UnityEngine.Object)conn.identity == null || p.Source.Scene < -1 || p.Source.Scene > short.MaxValue) return;
+                    || conn.identity == null || p.Source.Scene < -1 || p.Source.Scene > short.MaxValue) return;
                 foreach (var old in _peers)
                     if (old.Key != conn.connectionId && PeerOwner(old.Key) != null && old.Value.Owner == p.Id) return;
                 _peers[conn.connectionId] = new Peer { Owner = p.Id, Seen = Time.unscaledTime,
