@@ -55,12 +55,12 @@ sealed class SittingNetwork {
     }
   }
   bool Present(SittingClaim claim) {
-    NetworkGamePlayer actor = claim.Actor == -1 ? null : _wire.PlayerFor(claim.Actor);
-    Player player = claim.Actor == -1 ? Player.Instance : actor == null ? null : actor.player;
+    NetworkGamePlayer sender = claim.Actor == -1 ? null : _wire.PlayerFor(claim.Actor);
+    Player player = claim.Actor == -1 ? Player.Instance : sender == null ? null : sender.player;
     // A claim dies once its actor number maps to a different peer or network player than the one
     // that claimed it.
     if (claim.Owner != null && _wire.PeerOwner(claim.Actor) != claim.Owner) return false;
-    if (claim.Player != 0 && (actor == null || actor.netId != claim.Player)) return false;
+    if (claim.Player != 0 && (sender == null || sender.netId != claim.Player)) return false;
     if (!_wire.ActorFeatures(claim.Actor, Capability) || !_wire.InReportedArea(claim.Actor, claim.Seat.Source.Scene) || player == null || player.Sleeping) return false;
     // The player must stay within .7 units (sqrt .49) of the root sent with the claim.
     if ((player.transform.position - claim.Root).sqrMagnitude >= .49f) return false;
@@ -95,7 +95,7 @@ sealed class SittingNetwork {
     if (!_wire.IsHost) return;
     // Kind 1 asks for the current state and is answered to that actor alone, before the session
     // check.
-    if (packet.Kind == 1) { Publish(actor); return; }
+    if (packet.Kind == BedWire.Hello) { Publish(actor); return; }
     // A snapshot may arrive after its sender has already changed maps.
     if (packet.World != _session) return;
     if (packet.Kind == Release) { if (_slots.Release(actor, packet.Id)) Publish(); return; }
