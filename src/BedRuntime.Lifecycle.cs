@@ -120,10 +120,10 @@ namespace MelveLin {
         }
         void TickRestOvernight() {
             if (OwnRest()) { _player.EyesClosed = true; _player.LeftBed = false; }
-            DayCycle save = SingletonBehaviour<DayCycle>.Instance;
+            DayCycle cycle = SingletonBehaviour<DayCycle>.Instance;
             // Fallback for a day that ends without the native night starting from the vote: sleep
             // is forced at midnight. 0.25 squared means within 0.5 units of the spot.
-            if (_restMidnight && !_restNativeNight && save != null && save.DayEnding && RestCanCarry() && !_player.Sleeping && _player.ReadyToSleep &&
+            if (_restMidnight && !_restNativeNight && cycle != null && cycle.DayEnding && RestCanCarry() && !_player.Sleeping && _player.ReadyToSleep &&
                 (_player.transform.position - _own.Spot).sqrMagnitude <= 0.25f) CarryRestAtMidnight();
             if (_wire.IsHost && Time.unscaledTime >= _nextRestVote) {
                 _nextRestVote = Time.unscaledTime + .5f;
@@ -138,8 +138,8 @@ namespace MelveLin {
                     else if (reservation != null && reservation.Afk) {
                         // The feature bit checked matches the capability mask in Update: 1024 is
                         // sent when sitting is allowed, 2 when AFK bed rest is enabled.
-                        int bed = reservation.Bed.Item == 50436 ? 1 << 10 : 1 << 1;
-                        if (!_wire.ActorFeatures(actor, bed) || reservation.Until < Time.unscaledTime || !_wire.InReportedArea(actor, reservation.Bed.Scene) ||
+                        int feature = reservation.Bed.Item == 50436 ? 1 << 10 : 1 << 1;
+                        if (!_wire.ActorFeatures(actor, feature) || reservation.Until < Time.unscaledTime || !_wire.InReportedArea(actor, reservation.Bed.Scene) ||
                             peer.player == null || peer.player.PassedOut || peer.player.Dying || (peer.player.transform.position - reservation.Spot).sqrMagnitude > .25f) all = false;
                     } else if (peer.sleeping) sleeping = true;
                     else all = false;
@@ -180,11 +180,11 @@ namespace MelveLin {
             return true;
         }
         void CancelRestVote() {
-            DayCycle save = SingletonBehaviour<DayCycle>.Instance;
+            DayCycle cycle = SingletonBehaviour<DayCycle>.Instance;
             // Once the night is native, carried at midnight, or the day is already transitioning,
             // it is too late to withdraw. When there is no DayCycle, only the vote flags are
             // checked.
-            if (!_restSleepVote || _restNativeNight || _restMidnight || save != null && (save.TransitioningDays || save.DayEnding)) return;
+            if (!_restSleepVote || _restNativeNight || _restMidnight || cycle != null && (cycle.TransitioningDays || cycle.DayEnding)) return;
             if (_player != null) _player.Sleeping = false; _restSleepVote = false;
         }
         /// <summary>
