@@ -148,7 +148,7 @@ namespace MelveLin {
                 // non-AFK peer actually asleep, so a group that is all AFK never starts the night.
                 // A false flag cancels any pending vote.
                 foreach (BedReservation reservation in _slots.Occupants) if (reservation.Afk) _wire.Send(reservation.Actor, new BedPacket {
-                    Kind = 7, World = _session, Id = reservation.Token, Source = reservation.Bed, Name = RestDate(), Flag = all && sleeping
+                    Kind = RestSleep, World = _session, Id = reservation.Token, Source = reservation.Bed, Name = RestDate(), Flag = all && sleeping
                 });
             }
             // After the delay the summary is completed by code. If resting can no longer carry on,
@@ -167,7 +167,7 @@ namespace MelveLin {
             // Kind 7 packets are always consumed, even when ignored. A packet counts only if its
             // token, bed and in-game date all match the local AFK reservation, so a packet from an
             // earlier rest or day does nothing.
-            if (packet.Kind != 7) return false; if (!OwnRest() || packet.Id != _own.Token || !packet.Source.Equals(_own.Bed) || packet.Name != RestDate()) return true;
+            if (packet.Kind != RestSleep) return false; if (!OwnRest() || packet.Id != _own.Token || !packet.Source.Equals(_own.Bed) || packet.Name != RestDate()) return true;
             if (!packet.Flag) CancelRestVote();
             else if (!_restSleepVote && RestCanCarry() && BedNative.Night() && _wire.Ready && _player.ReadyToSleep && !_player.Sleeping && !GameManager.SceneTransitioning && (_player.transform.position - _own.Spot).sqrMagnitude <= .25f) {
                 _restSleepVote = true;
@@ -310,7 +310,7 @@ namespace MelveLin {
             ClearSpouseStay(); _bed=bed; _player=player; _requestedAt=player.transform.position; _pending=token??Guid.NewGuid().ToString("N"); _pendingUntil=Time.unscaledTime+5f; _pendingRest=rest; _pendingLife=life; _pendingLifeKind=kind;
             // The slot defaults to the bed half nearest the player: left of or at the centre picks
             // 0, otherwise 1.
-            _wire.Request(new BedPacket {Kind=3,World=_session,Id=_pending,Source=BedNative.Anchor(bed),Slots=preferred>=0?preferred:player.transform.position.x<=geometry.Center.x?0:1,Flag=bed.IsPrePlaced,
+            _wire.Request(new BedPacket {Kind=BedWire.Claim,World=_session,Id=_pending,Source=BedNative.Anchor(bed),Slots=preferred>=0?preferred:player.transform.position.x<=geometry.Center.x?0:1,Flag=bed.IsPrePlaced,
                 Name=hammock?(rest?"HammockAFK":"HammockSleep"):life?kind:(rest?"AFK":""),Data=geometry.Encode(),Extra=kind=="LifeSpouse" ? Encoding.UTF8.GetBytes(_spouseName ?? "") : null});
         }
         void Update() {
@@ -335,7 +335,7 @@ namespace MelveLin {
                 // Capability bitmask sent to peers. Each bit is cleared when its feature failed to
                 // install or is turned off in settings.
                 _wire.Capabilities=(GoldGiftSupported?GoldGiftCapability:0)|(_indoorDisabled||_timeOffError!=null?0:IndoorFeature)|(_lynnUnavailable?0:LynnDialogueFeature)|
-                    NpcReturnFeature|(_timeOffError==null?2048:0)|(_settings.AllowSitting?1024:0)|512|8|
+                    NpcReturnFeature|(_timeOffError==null?GameplayFeatures.SpouseTimeOff:0)|(_settings.AllowSitting?1024:0)|SittingNetwork.Capability|8|
                     (_weddingDisabled?0:128)|(_npcWeddingDisabled?0:256)|
                     (_marriageError || !_settings.PlayerInteractionEnabled || !_settings.PlayerMarriageEnabled ? 0 : 64)|
                     (_giftDisabled || !_settings.PlayerInteractionEnabled || !_settings.PlayerGiftsEnabled ? 0 : 32)|
@@ -360,7 +360,7 @@ namespace MelveLin {
                 if (_pending!=null && (Time.unscaledTime>_pendingUntil || !BedNative.Supported(_bed) || _player!=player || BedNative.Anchor(_bed).Scene!=ScenePortalManager.ActiveSceneIndex ||
                     (player.transform.position-_requestedAt).sqrMagnitude>.25f || Input.GetKeyDown(KeyCode.Escape))) { int assetId=_bed==null?0:_bed.id; End(); BedNative.Message("Bed request cancelled. Try sleeping again.",assetId); }
                 if (_own!=null && (_player!=player || (!_own.Afk && !player.Sleeping && !SpouseStaging || (_own.Afk && RestShouldEnd(player)) || _bed==null || !_bed.gameObject.activeInHierarchy || _own.Bed.Scene!=ScenePortalManager.ActiveSceneIndex || (player.transform.position-(SpouseStaging?_requestedAt:_own.Spot)).sqrMagnitude>.25f))) EndBed(_spouseStay != null && (!player.Sleeping || _spouseStay.RetainForEvent));
-                else if (_own!=null && Time.unscaledTime>=_nextPulse) { _nextPulse=Time.unscaledTime+.75f; _wire.Request(new BedPacket{Kind=6,World=_session,Id=_own.Token}); }
+                else if (_own!=null && Time.unscaledTime>=_nextPulse) { _nextPulse=Time.unscaledTime+.75f; _wire.Request(new BedPacket{Kind=BedWire.Pulse,World=_session,Id=_own.Token}); }
             } catch (Exception error) { Fail(error); End(); }
         }
         void LateUpdate() {
