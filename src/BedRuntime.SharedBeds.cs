@@ -20,17 +20,17 @@ void Purge(){bool changed=false;foreach(var o in _slots.Occupants.ToArray()){var
 void Server(int actor,BedPacket p){if(!_wire.IsHost||_world==null)return;
 // The hello is handled before the session check so a joiner with an old session still receives the
 // current state.
-if(p.Kind==1){Publish(actor);LifeHello(actor,p.Data);PropertyHello(actor,p.World,p.Extra);HousingHello(actor,p.World,p.Extra);NpcMarriageHello(actor,p.Extra);TimeOffHello(actor,p.World,p.Extra);ReturnHello(actor,p.World,p.Extra,p.Source.Scene);PublishIndoor(actor,false);PublishBirthdayPolicy(actor);PublishBirthdayMembers(actor);PublishWeddingMembers(actor);PublishNpcWedding(actor);GiftHello(actor);SittingServer?.Invoke(actor,p);return;}
+if(p.Kind==BedWire.Hello){Publish(actor);LifeHello(actor,p.Data);PropertyHello(actor,p.World,p.Extra);HousingHello(actor,p.World,p.Extra);NpcMarriageHello(actor,p.Extra);TimeOffHello(actor,p.World,p.Extra);ReturnHello(actor,p.World,p.Extra,p.Source.Scene);PublishIndoor(actor,false);PublishBirthdayPolicy(actor);PublishBirthdayMembers(actor);PublishWeddingMembers(actor);PublishNpcWedding(actor);GiftHello(actor);SittingServer?.Invoke(actor,p);return;}
 if(p.World!=_session)return;
 // Sit-together packets are delegated before the legacy bed switch so native sit/sleep still has exactly one server story.
-if(p.Kind>=20&&p.Kind<=24){SittingServer?.Invoke(actor,p);return;}
+if(p.Kind>=SittingNetwork.Claim&&p.Kind<=SittingNetwork.Pulse){SittingServer?.Invoke(actor,p);return;}
 // The first feature handler that returns true owns the packet, so this order decides which one
 // sees shared kinds.
 if(ServerIndoor(actor,p)||ServerNpcMarriage(actor,p)||ServerNpcReturn(actor,p)||ServerTimeOff(actor,p)||ServerLife(actor,p)||ServerGoodnight(actor,p)||ServerHousing(actor,p)||ServerProperty(actor,p)||ServerBirthday(actor,p)||ServerGift(actor,p)||ServerMarriage(actor,p)||ServerWedding(actor,p)||ServerNpcWedding(actor,p))return;
-if(p.Kind==5){if(_slots.Release(actor,p.Id))Publish();return;}
+if(p.Kind==BedWire.Release){if(_slots.Release(actor,p.Id))Publish();return;}
 // Kind 6 is a keep-alive for the sender's own token. A pulse at time 100 keeps the spot until 106.
 // Every other kind except a claim (3) stops here.
-var existing=_slots.For(actor);if(p.Kind==6){if(existing!=null&&existing.Token==p.Id)existing.Until=Time.unscaledTime+6;return;}if(p.Kind!=3)return;
+var existing=_slots.For(actor);if(p.Kind==BedWire.Pulse){if(existing!=null&&existing.Token==p.Id)existing.Until=Time.unscaledTime+6;return;}if(p.Kind!=BedWire.Claim)return;
 // Every refusal throws, and the catch replies with a Kind 4 packet carrying only the message, so
 // the client ends its pending request with that text. Source item 50436 is treated as a hammock:
 // it must ask for HammockAFK or HammockSleep, its geometry must be exactly one space at 20 by 6,
@@ -39,25 +39,25 @@ var existing=_slots.For(actor);if(p.Kind==6){if(existing!=null&&existing.Token==
 try{bool housed=p.Source.Item==50436,life=LifeBedKind(p.Name),custom=p.Name=="AFK"||LifeBedRest(p.Name)||p.Name=="HammockAFK";if(housed&&((p.Name!="HammockAFK"&&p.Name!="HammockSleep")||!_wire.ActorFeatures(actor,1024)))throw new InvalidOperationException("This hammock is unavailable or occupied.");if(!housed&&(p.Name=="HammockAFK"||p.Name=="HammockSleep"))throw new InvalidOperationException("Use a Beach Hammock.");if(_failed||!_wire.AllReady||(!housed&&!life&&!custom&&!_wire.AllFeatures(1))||(!housed&&!life&&custom&&!_wire.ActorFeatures(actor,2))||(life&&(!_wire.ActorFeatures(actor,8)||(p.Name=="LifeAFK"&&!_wire.ActorFeatures(actor,2))))||!_wire.InReportedArea(actor,p.Source.Scene))throw new InvalidOperationException("Beds are waiting for compatible players.");var geometry=BedGeometry.Decode(p.Data);if(housed&&SittingOccupied!=null&&SittingOccupied(HammockSeat(p.Source,geometry)))throw new InvalidOperationException("This hammock is occupied.");if(housed&&(geometry.Spaces!=1||geometry.Width!=20||geometry.Height!=6))throw new InvalidOperationException("Hammock changed.");bool sleepPrepared=ValidateLifeBedClaim(actor,p,geometry);if((life||housed)&&!custom&&!BedNative.Night())throw new InvalidOperationException("Sleep is available at night.");if(life&&geometry.Spaces!=2)throw new InvalidOperationException("Use a double bed for Partners.");var decoration=BedNative.Find(p.Source);
 // Beds in the active scene are checked against the live decoration; unloaded beds must still exist in the save.
 if(p.Source.Scene==ScenePortalManager.ActiveSceneIndex){if(!BedNative.Supported(decoration)||(housed&&HammockValid!=null&&!HammockValid(decoration))||!geometry.Same(BedNative.Geometry(decoration,life||_wire.AllFeatures(1))))throw new InvalidOperationException("Bed changed. Try again.");}
-else if(!p.Flag&&AutomationNative.Saved(p.Source)==null)throw new InvalidOperationException("Bed is no longer available.");var networkPlayer=Peer(actor);var player=actor==-1?Player.Instance:networkPlayer==null?null:networkPlayer.player;if(player==null||(player.transform.position-geometry.Center).sqrMagnitude>36)throw new InvalidOperationException("Move closer to the bed.");Purge();var reservation=_slots.Claim(actor,actor==-1?0U:networkPlayer.netId,p.Id,p.Source,geometry,p.Slots,Time.unscaledTime,custom,p.Name=="LifeSpouse");if(reservation==null)throw new InvalidOperationException(housed?"This hammock is occupied.":geometry.Spaces==2?"This bed is full (2 players). Use another bed.":"This single bed is occupied. Use another bed.");PermitNpcReturn(actor,p,reservation);Publish();_wire.Send(actor,new BedPacket{Kind=4,World=_session,Id=p.Id,Source=reservation.Bed,Slots=reservation.Slot,Flag=true,Name=housed||life?p.Name:reservation.Afk?"AFK":"",Data=reservation.Geometry.Encode()});if(sleepPrepared)LifeBedClaimed(actor,p.Id);}
-catch(Exception ex){_wire.Send(actor,new BedPacket{Kind=4,World=_session,Id=p.Id,Source=p.Source,Name=ex.Message});}}
+else if(!p.Flag&&AutomationNative.Saved(p.Source)==null)throw new InvalidOperationException("Bed is no longer available.");var networkPlayer=Peer(actor);var player=actor==-1?Player.Instance:networkPlayer==null?null:networkPlayer.player;if(player==null||(player.transform.position-geometry.Center).sqrMagnitude>36)throw new InvalidOperationException("Move closer to the bed.");Purge();var reservation=_slots.Claim(actor,actor==-1?0U:networkPlayer.netId,p.Id,p.Source,geometry,p.Slots,Time.unscaledTime,custom,p.Name=="LifeSpouse");if(reservation==null)throw new InvalidOperationException(housed?"This hammock is occupied.":geometry.Spaces==2?"This bed is full (2 players). Use another bed.":"This single bed is occupied. Use another bed.");PermitNpcReturn(actor,p,reservation);Publish();_wire.Send(actor,new BedPacket{Kind=BedWire.Answer,World=_session,Id=p.Id,Source=reservation.Bed,Slots=reservation.Slot,Flag=true,Name=housed||life?p.Name:reservation.Afk?"AFK":"",Data=reservation.Geometry.Encode()});if(sleepPrepared)LifeBedClaimed(actor,p.Id);}
+catch(Exception ex){_wire.Send(actor,new BedPacket{Kind=BedWire.Answer,World=_session,Id=p.Id,Source=p.Source,Name=ex.Message});}}
 /// <summary>
 /// Layout is count, then per occupant: player, anchor, slot, AFK flag and geometry. Client reads
 /// geometry as exactly 24 bytes, so Encode must stay that size. A null actor broadcasts.
 /// </summary>
-void Publish(int? actor=null){using(var mem=new MemoryStream())using(var w=new BinaryWriter(mem)){w.Write(_slots.Occupants.Count);foreach(var o in _slots.Occupants){w.Write(o.Player);o.Bed.Write(w);w.Write(o.Slot);w.Write(o.Afk);w.Write(o.Geometry.Encode());}var p=new BedPacket{Kind=2,World=_session,Id=_wire.Session,Slots=_wire.AllFeatures(1)?1:0,Flag=_wire.AllReady&&!_failed,Extra=NpcPolicyBytes(),Data=mem.ToArray()};if(actor.HasValue)_wire.Send(actor.Value,p);else _wire.Broadcast(p);}}
+void Publish(int? actor=null){using(var mem=new MemoryStream())using(var w=new BinaryWriter(mem)){w.Write(_slots.Occupants.Count);foreach(var o in _slots.Occupants){w.Write(o.Player);o.Bed.Write(w);w.Write(o.Slot);w.Write(o.Afk);w.Write(o.Geometry.Encode());}var p=new BedPacket{Kind=BedWire.State,World=_session,Id=_wire.Session,Slots=_wire.AllFeatures(1)?1:0,Flag=_wire.AllReady&&!_failed,Extra=NpcPolicyBytes(),Data=mem.ToArray()};if(actor.HasValue)_wire.Send(actor.Value,p);else _wire.Broadcast(p);}}
 /// <summary>
 /// A new session clears every per-session view before the new occupancy is read.
 /// </summary>
-void Client(BedPacket p){if(p.Kind==2){if(_session!=p.World){ResetNpcPolicy();ResetIndoor();ResetTimeOff(false);ResetNpcReturn();ResetGifts();ResetBirthday(false);End();_visible.Clear();_session=p.World;_housingView=new PropertyHousingBook();_housingLastProfile=null;InvalidateHousing();LoadGifts(SingletonBehaviour<GameSave>.Instance);_npcMarriageReady=false;_npcMarriageSent=null;_npcMarriageNext=0;}
+void Client(BedPacket p){if(p.Kind==BedWire.State){if(_session!=p.World){ResetNpcPolicy();ResetIndoor();ResetTimeOff(false);ResetNpcReturn();ResetGifts();ResetBirthday(false);End();_visible.Clear();_session=p.World;_housingView=new PropertyHousingBook();_housingLastProfile=null;InvalidateHousing();LoadGifts(SingletonBehaviour<GameSave>.Instance);_npcMarriageReady=false;_npcMarriageSent=null;_npcMarriageNext=0;}
 ReadNpcPolicy(p.Extra);
 // Occupancy is bounded to 0 to 64 entries, each slot must lie inside its bed, and trailing bytes
 // are rejected.
 _flags=p.Slots;_visible.Clear();using(var mem=new MemoryStream(p.Data))using(var r=new BinaryReader(mem)){int count=r.ReadInt32();if(count<0||count>64)throw new InvalidDataException("Invalid bed occupancy.");while(count-->0){var o=new BedReservation{Player=r.ReadUInt32(),Bed=AutomationAnchor.Read(r),Slot=r.ReadInt32(),Afk=r.ReadBoolean(),Geometry=BedGeometry.Decode(r.ReadBytes(24))};if(o.Slot<0||o.Slot>=o.Geometry.Spaces)throw new InvalidDataException("Invalid pillow position.");_visible.Add(o);}if(mem.Position!=mem.Length)throw new InvalidDataException("Unexpected bed occupancy.");}return;}
-if(p.World==_session&&p.Kind>=20&&p.Kind<=24){SittingClient?.Invoke(p);return;}
+if(p.World==_session&&p.Kind>=SittingNetwork.Claim&&p.Kind<=SittingNetwork.Pulse){SittingClient?.Invoke(p);return;}
 if(p.World==_session&&(ClientIndoor(p)||ClientNpcMarriage(p)||ClientNpcReturn(p)||ClientTimeOff(p)||ClientLife(p)||ClientGoodnight(p)||ClientRestOvernight(p)||ClientHousing(p)||ClientProperty(p)||ClientBirthday(p)||ClientGift(p)||ClientMarriage(p)||ClientWedding(p)||ClientNpcWedding(p)))return;
 // Only the reply to the request still pending is used; late replies to older tokens are ignored.
-if(p.Kind!=4||p.World!=_session||p.Id!=_pending)return;
+if(p.Kind!=BedWire.Answer||p.World!=_session||p.Id!=_pending)return;
 // A grant is not trusted blindly. Enforce the settings, local distance and native prerequisites again here.
 if(!p.Flag){int origin=_bed==null?0:_bed.id;End();global::MelveLin.BedNative.Message(p.Name,origin);return;}
 if(!SpouseGrantValid()){End();return;}
@@ -76,7 +76,7 @@ void End(){EndBed(false);}
 /// The token is captured before state is cleared so the release can still be sent. StopRest needs
 /// the reservation, so it runs before _own is cleared.
 /// </summary>
-void EndBed(bool keepSpouse){if(!keepSpouse)ClearSpouseStay();ClearSpouse();EndHammockSleep();string token=_pending??(_own==null?null:_own.Token);var own=_own;if(own!=null&&own.Afk)StopRest(_player,own);_pending=null;_own=null;_bed=null;_player=null;_pendingLife=_ownLife=false;_pendingLifeKind=null;if(token!=null&&_wire!=null&&_session!=null)_wire.Request(new BedPacket{Kind=5,World=_session,Id=token});}
+void EndBed(bool keepSpouse){if(!keepSpouse)ClearSpouseStay();ClearSpouse();EndHammockSleep();string token=_pending??(_own==null?null:_own.Token);var own=_own;if(own!=null&&own.Afk)StopRest(_player,own);_pending=null;_own=null;_bed=null;_player=null;_pendingLife=_ownLife=false;_pendingLifeKind=null;if(token!=null&&_wire!=null&&_session!=null)_wire.Request(new BedPacket{Kind=BedWire.Release,World=_session,Id=token});}
 internal void Shutdown(){if(_disposed)return;
 // Harmony patches are removed only when the last runtime shuts down.
 ResetIndoor();ResetTimeOff(true);ResetNpcReturn();RestoreHousing();ResetGifts();ResetBirthday(true);ResetProperties();ResetLife(true);CancelGoodnight();StopPreviewHost("Preview ended.",false);End();RestoreRemoteRest(null);_disposed=true;if(Instance==this)Instance=null;if(_hooked&&--_clients==0){LifeSettingsNative.Shutdown();Hooks.UnpatchSelf();}_wire?.Dispose();_slots.Occupants.Clear();_visible.Clear();}
@@ -105,7 +105,7 @@ bool BirthdayAllowed{get{var ui=GetOnlineEventsUi();return ui.Known&&ui.Enabled&
 /// <summary>
 /// Only a broadcast records the published value; replies to a single joiner do not.
 /// </summary>
-void PublishBirthdayPolicy(int? actor=null){if(!_wire.IsHost)return;int value=(_settings.OnlineEventsSyncEnabled?1:0)|(_settings.BirthdayEventsEnabled?2:0)|(_settings.WeddingEventsEnabled?4:0);var packet=new BedPacket{Kind=80,World=_session,Slots=value};if(actor.HasValue)_wire.Send(actor.Value,packet);else{_eventPolicyPublished=value;_wire.Broadcast(packet);}}
+void PublishBirthdayPolicy(int? actor=null){if(!_wire.IsHost)return;int value=(_settings.OnlineEventsSyncEnabled?1:0)|(_settings.BirthdayEventsEnabled?2:0)|(_settings.WeddingEventsEnabled?4:0);var packet=new BedPacket{Kind=BirthdayPolicy,World=_session,Slots=value};if(actor.HasValue)_wire.Send(actor.Value,packet);else{_eventPolicyPublished=value;_wire.Broadcast(packet);}}
 /// <summary>
 /// The intro continuation is held for up to 180 seconds. Returning false tells the caller to
 /// continue normally.
@@ -126,13 +126,13 @@ void SuspendBirthdayPrompt(){var ui=Wish.UIHandler.Instance;if(_birthdayPrompt!=
 /// <summary>
 /// An owner closes the party (77); a guest leaves it (76).
 /// </summary>
-void ResetBirthday(bool returnGuest){if(_birthdayHost!=null)CloseBirthdayHost("The party ended.");if(_birthdayId!=null)BirthdayRequest(_birthdayOwner?(byte)77:(byte)76);ClearBirthdayPrompt();ReleaseBirthdayIntro();_eventPolicyKnown=false;_eventPolicyPublished=-1;_birthdayOffer=_birthdayTravelPending=null;_birthdayIntro=_birthdaySeen=false;_birthdayOwner=false;_birthdayId=_birthdayRegistry=null;_birthdayMembers.Clear();_birthdaySequence=_birthdayReceived=_birthdayCinemaSequence=_birthdayCinemaReceived=0;
+void ResetBirthday(bool returnGuest){if(_birthdayHost!=null)CloseBirthdayHost("The party ended.");if(_birthdayId!=null)BirthdayRequest(_birthdayOwner?BirthdayClose:BirthdayLeave);ClearBirthdayPrompt();ReleaseBirthdayIntro();_eventPolicyKnown=false;_eventPolicyPublished=-1;_birthdayOffer=_birthdayTravelPending=null;_birthdayIntro=_birthdaySeen=false;_birthdayOwner=false;_birthdayId=_birthdayRegistry=null;_birthdayMembers.Clear();_birthdaySequence=_birthdayReceived=_birthdayCinemaSequence=_birthdayCinemaReceived=0;
 // Send a current guest back to the room they came from.
 if(returnGuest&&_birthdayTrip!=null&&BirthdayWorld()&&!Wish.GameManager.SceneTransitioning){var trip=_birthdayTrip;try{BirthdayNative.Travel(trip.Room,trip.At,delegate(){});}catch(Exception ex){BirthdayMessage(ex.Message);}}
 _birthdayTrip=null;BirthdayCinemaNative.Release();BirthdayNative.ReleaseGuest();}
-internal void BirthdayOwnerLeaving(){if(_birthdayOwner){ClearBirthdayPrompt();ReleaseBirthdayIntro();BirthdayRequest(77);_birthdayOwner=false;_birthdayId=null;_birthdayMembers.Clear();BirthdayCinemaNative.Release();BirthdayNative.ReleaseGuest();}}
+internal void BirthdayOwnerLeaving(){if(_birthdayOwner){ClearBirthdayPrompt();ReleaseBirthdayIntro();BirthdayRequest(BirthdayClose);_birthdayOwner=false;_birthdayId=null;_birthdayMembers.Clear();BirthdayCinemaNative.Release();BirthdayNative.ReleaseGuest();}}
 internal void BirthdayLeavePrompt(){if(!IsBirthdayGuest||_birthdayPrompt!=null||!BirthdayCanPrompt())return;_birthdayPrompt=new GoodnightPrompt("Leave "+_birthdayTrip.Name+"'s birthday party?",new[]{"Leave party","Stay"},delegate(int choice){_birthdayPrompt=null;if(choice==0)LeaveBirthday();},null,1);}
-void LeaveBirthday(){if(_birthdayTrip==null)return;BirthdayCinemaNative.Release();BirthdayRequest(76);ClearBirthdayPrompt();_birthdayTrip.ReturnPending=true;_birthdayTrip.Until=Time.unscaledTime;ReturnBirthdayGuest();}
+void LeaveBirthday(){if(_birthdayTrip==null)return;BirthdayCinemaNative.Release();BirthdayRequest(BirthdayLeave);ClearBirthdayPrompt();_birthdayTrip.ReturnPending=true;_birthdayTrip.Until=Time.unscaledTime;ReturnBirthdayGuest();}
 /// <summary>
 /// Returning blocks a second trip. The arrival callback ignores a trip that was replaced, and a
 /// failed trip retries after 3 seconds.
