@@ -38,7 +38,7 @@ namespace MelveLin
                     _birthdayOffer = null;
                     // Flag is left unset, so the pending offer is declined before the party state
                     // is dropped.
-                    _wire.Request(new BedPacket { Kind = 72, World = _session, Id = offer.Id });
+                    _wire.Request(new BedPacket { Kind = BirthdayReply, World = _session, Id = offer.Id });
                 }
                 ClearBirthdayPrompt();
                 ReleaseBirthdayIntro();
@@ -53,7 +53,7 @@ namespace MelveLin
                 }
                 else if (_birthdayId != null)
                 {
-                    BirthdayRequest(76, false);
+                    BirthdayRequest(BirthdayLeave, false);
                     _birthdayId = null;
                 }
                 return;
@@ -99,7 +99,7 @@ namespace MelveLin
                         _nextBirthdayHeartbeat = _nextBirthdayFrame = _nextBirthdayCinema = 0;
                         // Flag tells the host to hold the intro (WaitingIntro) until guests have
                         // answered or joined.
-                        BirthdayRequest(70, _birthdayContinue != null);
+                        BirthdayRequest(BirthdayCreate, _birthdayContinue != null);
                     }, null, 1, null);
             }
             // A non-owner who has seen the prompt has nothing to wait for, so the held intro is
@@ -114,7 +114,7 @@ namespace MelveLin
                     new[] { "Start party now" }, choice =>
                     {
                         _birthdayPrompt = null;
-                        BirthdayRequest(82, false);
+                        BirthdayRequest(BirthdayStart, false);
                         ReleaseBirthdayIntro();
                     }, null, 0, null);
             if (_birthdayOffer.HasValue)
@@ -124,7 +124,7 @@ namespace MelveLin
                     BedPacket expired = _birthdayOffer.Value;
                     ClearBirthdayPrompt();
                     _birthdayOffer = null;
-                    _wire.Request(new BedPacket { Kind = 72, World = _session, Id = expired.Id });
+                    _wire.Request(new BedPacket { Kind = BirthdayReply, World = _session, Id = expired.Id });
                 }
                 else if (_birthdayPrompt == null && BirthdayCanPrompt())
                 {
@@ -149,7 +149,7 @@ namespace MelveLin
                             else choice = 1;
                             _wire.Request(new BedPacket
                             {
-                                Kind = 72, World = _session, Id = offer.Id, Flag = choice == 0
+                                Kind = BirthdayReply, World = _session, Id = offer.Id, Flag = choice == 0
                             });
                         }, null, 1, null);
                 }
@@ -159,7 +159,7 @@ namespace MelveLin
                 if (UnityEngine.Time.unscaledTime >= _birthdayTravelUntil)
                 {
                     _birthdayTravelPending = null;
-                    BirthdayRequest(76, false);
+                    BirthdayRequest(BirthdayLeave, false);
                     _birthdayId = null;
                     BirthdayMessage("Entry expired. Close menus and ask for another invitation.");
                 }
@@ -177,7 +177,7 @@ namespace MelveLin
                 if (UnityEngine.Time.unscaledTime >= _nextBirthdayHeartbeat)
                 {
                     _nextBirthdayHeartbeat = UnityEngine.Time.unscaledTime + 1f;
-                    BirthdayRequest(74, false);
+                    BirthdayRequest(BirthdayJoined, false);
                 }
                 if (!BirthdayNative.Here && !Wish.GameManager.SceneTransitioning)
                     BirthdayOwnerLeaving();
@@ -189,7 +189,7 @@ namespace MelveLin
                     if (frame != null)
                         _wire.Request(new BedPacket
                         {
-                            Kind = 75,
+                            Kind = BirthdaySnapshot,
                             World = _session,
                             Id = _birthdayId,
                             Slots = ++_birthdaySequence,
@@ -205,7 +205,7 @@ namespace MelveLin
                     if (cinema != null)
                         _wire.Request(new BedPacket
                         {
-                            Kind = 81,
+                            Kind = BirthdayView,
                             World = _session,
                             Id = _birthdayId,
                             Slots = ++_birthdayCinemaSequence,
@@ -229,7 +229,7 @@ namespace MelveLin
                 }
                 else if (trip.Arrived && !BirthdayNative.Here && !Wish.GameManager.SceneTransitioning)
                 {
-                    BirthdayRequest(76, false);
+                    BirthdayRequest(BirthdayLeave, false);
                     _birthdayTrip = null;
                     _birthdayId = null;
                     BirthdayCinemaNative.Release();
@@ -238,12 +238,12 @@ namespace MelveLin
                 else if (trip.Arrived && UnityEngine.Time.unscaledTime >= _nextBirthdayPulse)
                 {
                     _nextBirthdayPulse = UnityEngine.Time.unscaledTime + 1f;
-                    BirthdayRequest(74, false);
+                    BirthdayRequest(BirthdayJoined, false);
                 }
             }
             else if (_birthdayId != null && UnityEngine.Time.unscaledTime > _birthdayUntil)
             {
-                BirthdayRequest(76, false);
+                BirthdayRequest(BirthdayLeave, false);
                 _birthdayId = null;
                 BirthdayMessage("The invitation is no longer available.");
             }
@@ -279,7 +279,7 @@ namespace MelveLin
                     // guests.
                     if (guest.Accepted) _wire.Send(guest.Actor, new BedPacket
                     {
-                        Kind = 77, World = _session, Id = party.Id,
+                        Kind = BirthdayClose, World = _session, Id = party.Id,
                         Name = "The invitation or party connection expired."
                     });
                     party.Guests.RemoveAt(i);
@@ -301,7 +301,7 @@ namespace MelveLin
             party.IntroStarted = true;
             _wire.Send(party.Actor, new BedPacket
             {
-                Kind = 82, World = _session, Id = party.Id
+                Kind = BirthdayStart, World = _session, Id = party.Id
             });
         }
         private void PublishBirthdayMembers(int? recipient = null)
@@ -323,7 +323,7 @@ namespace MelveLin
                     if (guest.Joined) writer.Write(guest.Player);
                 BedPacket packet = new BedPacket
                 {
-                    Kind = 79,
+                    Kind = BirthdayMembers,
                     World = _session,
                     Id = party.Id,
                     Name = party.Name,
@@ -340,21 +340,21 @@ namespace MelveLin
             if (party == null) return;
             // The field is cleared before broadcasting, so a second close is a no-op.
             _birthdayHost = null;
-            _wire.Broadcast(new BedPacket { Kind = 77, World = _session, Id = party.Id, Name = reason });
+            _wire.Broadcast(new BedPacket { Kind = BirthdayClose, World = _session, Id = party.Id, Name = reason });
         }
         private bool ServerBirthday(int actor, BedPacket p)
         {
             // Returning false leaves other kinds to other handlers. Every birthday kind is
             // consumed, even when ignored.
-            if (p.Kind < 70 || p.Kind > 82) return false;
+            if (p.Kind < BirthdayCreate || p.Kind > BirthdayStart) return false;
             try
             {
                 // Kind 80 carries the policy and flows host to client only, so it is ignored from
                 // clients.
-                if (p.Kind == 80) return true;
+                if (p.Kind == BirthdayPolicy) return true;
                 if (_birthdayDisabled || !Wish.GameManager.Multiplayer ||
                     _wire.PlayerFor(actor) == null || !LifePair.GuidId(p.Id)) return true;
-                if (p.Kind == 70)
+                if (p.Kind == BirthdayCreate)
                 {
                     if (!BirthdayAllowed || !_wire.ActorFeatures(actor, 16))
                         throw new InvalidOperationException("Birthday sharing is disabled by the host.");
@@ -397,14 +397,14 @@ namespace MelveLin
                         });
                         _wire.Send(other, new BedPacket
                         {
-                            Kind = 71, World = _session, Id = party.Id, Name = party.Name,
+                            Kind = BirthdayOffer, World = _session, Id = party.Id, Name = party.Name,
                             Source = new AutomationAnchor { Scene = party.Scene }
                         });
                     }
                     PublishBirthdayMembers();
                     _wire.Send(actor, new BedPacket
                     {
-                        Kind = 78, World = _session, Id = party.Id,
+                        Kind = BirthdayNotice, World = _session, Id = party.Id,
                         Name = "Invitations sent to " + party.Guests.Count + " player(s)."
                     });
                     return true;
@@ -420,11 +420,11 @@ namespace MelveLin
                 // another connection does not count.
                 if (actor == current.Actor && _wire.PeerOwner(actor) == current.Owner)
                 {
-                    if (p.Kind == 74 && p.Source.Scene == current.Scene)
+                    if (p.Kind == BirthdayJoined && p.Source.Scene == current.Scene)
                         current.Until = UnityEngine.Time.unscaledTime + 12f;
-                    else if (p.Kind == 82) StartBirthdayIntro(true);
-                    else if (p.Kind == 77) CloseBirthdayHost("The birthday party ended.");
-                    else if (p.Kind == 81 && BirthdayAllowed && _wire.ActorFeatures(actor, 16) &&
+                    else if (p.Kind == BirthdayStart) StartBirthdayIntro(true);
+                    else if (p.Kind == BirthdayClose) CloseBirthdayHost("The birthday party ended.");
+                    else if (p.Kind == BirthdayView && BirthdayAllowed && _wire.ActorFeatures(actor, 16) &&
                         p.Source.Scene == current.Scene && p.Slots > current.CinemaSequence)
                     {
                         // The decoded result is discarded. Decode only validates the payload, and
@@ -437,7 +437,7 @@ namespace MelveLin
                         foreach (BirthdayAttendee guest in current.Guests)
                             if (guest.Joined) _wire.Send(guest.Actor, p);
                     }
-                    else if (p.Kind == 75 && BirthdayAllowed && _wire.ActorFeatures(actor, 16) &&
+                    else if (p.Kind == BirthdaySnapshot && BirthdayAllowed && _wire.ActorFeatures(actor, 16) &&
                         p.Source.Scene == current.Scene && p.Slots > current.Sequence)
                     {
                         // Decode here only validates. The raw bytes are stored and relayed, so a
@@ -459,14 +459,14 @@ namespace MelveLin
                 if (g == null) return true;
                 // A guest answers once, within its window. Without the feature, an acceptance
                 // becomes a decline.
-                if (p.Kind == 72 && !g.Answered && UnityEngine.Time.unscaledTime <= g.Until)
+                if (p.Kind == BirthdayReply && !g.Answered && UnityEngine.Time.unscaledTime <= g.Until)
                 {
                     if (!BirthdayAllowed || !_wire.ActorFeatures(actor, 16)) p.Flag = false;
                     g.Answered = true;
                     g.Accepted = p.Flag;
                     _wire.Send(current.Actor, new BedPacket
                     {
-                        Kind = 78, World = _session, Id = current.Id,
+                        Kind = BirthdayNotice, World = _session, Id = current.Id,
                         Name = g.Name + (p.Flag ? " is joining your party." : " declined the invitation.")
                     });
                     if (p.Flag)
@@ -474,13 +474,13 @@ namespace MelveLin
                         g.Until = UnityEngine.Time.unscaledTime + 60f;
                         _wire.Send(actor, new BedPacket
                         {
-                            Kind = 73, World = _session, Id = current.Id, Name = current.Name,
+                            Kind = BirthdayVisit, World = _session, Id = current.Id, Name = current.Name,
                             Source = new AutomationAnchor { Scene = current.Scene },
                             Slots = current.Guests.IndexOf(g)
                         });
                     }
                 }
-                else if (p.Kind == 74 && BirthdayAllowed && g.Accepted && _wire.ActorFeatures(actor, 16) &&
+                else if (p.Kind == BirthdayJoined && BirthdayAllowed && g.Accepted && _wire.ActorFeatures(actor, 16) &&
                     UnityEngine.Time.unscaledTime <= g.Until && p.Source.Scene == current.Scene)
                 {
                     g.Until = UnityEngine.Time.unscaledTime + 12f;
@@ -493,20 +493,20 @@ namespace MelveLin
                         if (current.Frame != null)
                             _wire.Send(actor, new BedPacket
                             {
-                                Kind = 75, World = _session, Id = current.Id,
+                                Kind = BirthdaySnapshot, World = _session, Id = current.Id,
                                 Source = new AutomationAnchor { Scene = current.Scene },
                                 Slots = current.Sequence, Data = current.Frame
                             });
                         if (current.Cinema != null)
                             _wire.Send(actor, new BedPacket
                             {
-                                Kind = 81, World = _session, Id = current.Id,
+                                Kind = BirthdayView, World = _session, Id = current.Id,
                                 Source = new AutomationAnchor { Scene = current.Scene },
                                 Slots = current.CinemaSequence, Data = current.Cinema
                             });
                     }
                 }
-                else if (p.Kind == 76)
+                else if (p.Kind == BirthdayLeave)
                 {
                     // A leave request removes the guest whatever its state.
                     current.Guests.Remove(g);
@@ -516,16 +516,16 @@ namespace MelveLin
             }
             catch (Exception e)
             {
-                _wire.Send(actor, new BedPacket { Kind = 77, World = _session, Id = p.Id, Name = e.Message });
+                _wire.Send(actor, new BedPacket { Kind = BirthdayClose, World = _session, Id = p.Id, Name = e.Message });
             }
             return true;
         }
         private bool ClientBirthday(BedPacket p)
         {
-            if (p.Kind < 70 || p.Kind > 82) return false;
+            if (p.Kind < BirthdayCreate || p.Kind > BirthdayStart) return false;
             try
             {
-                if (p.Kind == 80)
+                if (p.Kind == BirthdayPolicy)
                 {
                     // Values with unknown bits are ignored and the previously known policy stays
                     // in force.
@@ -536,13 +536,13 @@ namespace MelveLin
                     }
                     return true;
                 }
-                if (p.Kind == 82 && _birthdayOwner && p.Id == _birthdayId)
+                if (p.Kind == BirthdayStart && _birthdayOwner && p.Id == _birthdayId)
                 {
                     ClearBirthdayPrompt();
                     ReleaseBirthdayIntro();
                     return true;
                 }
-                if (p.Kind == 71)
+                if (p.Kind == BirthdayOffer)
                 {
                     // A repeated invite for the offer or party already held is ignored. Answering
                     // it with Kind 72 would decline the party this player is handling.
@@ -552,7 +552,7 @@ namespace MelveLin
                     if (!BirthdayAllowed || _birthdayOffer.HasValue || _birthdayId != null ||
                         !LifePair.GuidId(p.Id) || p.Source.Scene != BirthdayNative.Scene)
                     {
-                        _wire.Request(new BedPacket { Kind = 72, World = _session, Id = p.Id });
+                        _wire.Request(new BedPacket { Kind = BirthdayReply, World = _session, Id = p.Id });
                         return true;
                     }
                     _birthdayOffer = p;
@@ -561,13 +561,13 @@ namespace MelveLin
                     _birthdayUntil = UnityEngine.Time.unscaledTime + 85f;
                     BirthdayMessage("Party invitation received. Close menus to answer Join / Decline.");
                 }
-                else if (p.Kind == 73 && p.Id == _birthdayId && _birthdayTrip == null && !_birthdayOwner &&
+                else if (p.Kind == BirthdayVisit && p.Id == _birthdayId && _birthdayTrip == null && !_birthdayOwner &&
                     UnityEngine.Time.unscaledTime < _birthdayUntil)
                 {
                     if (!BirthdayAllowed || p.Source.Scene != BirthdayNative.Scene ||
                         p.Slots < 0 || p.Slots >= 15 || BirthdayNative.Here)
                     {
-                        BirthdayRequest(76, false);
+                        BirthdayRequest(BirthdayLeave, false);
                         _birthdayId = null;
                         return true;
                     }
@@ -579,7 +579,7 @@ namespace MelveLin
                         _birthdayTravelUntil = UnityEngine.Time.unscaledTime + 55f;
                     }
                 }
-                else if (p.Kind == 79)
+                else if (p.Kind == BirthdayMembers)
                 {
                     // 80 bytes covers the largest legal list (8 + 4 * 15 = 68). Anything that
                     // fails to parse throws into the catch below, which also drops this player's
@@ -612,7 +612,7 @@ namespace MelveLin
                     _birthdayMembers.Clear();
                     foreach (uint member in members) _birthdayMembers.Add(member);
                 }
-                else if (p.Kind == 75 && BirthdayAllowed && _birthdayTrip != null &&
+                else if (p.Kind == BirthdaySnapshot && BirthdayAllowed && _birthdayTrip != null &&
                     _birthdayTrip.Id == p.Id && _birthdayTrip.Arrived && !_birthdayTrip.ReturnPending &&
                     p.Source.Scene == BirthdayNative.Scene && p.Slots > _birthdayReceived)
                 {
@@ -621,14 +621,14 @@ namespace MelveLin
                     _birthdayReceived = p.Slots;
                     _birthdayTrip.Until = UnityEngine.Time.unscaledTime + 12f;
                 }
-                else if (p.Kind == 81 && BirthdayAllowed && _birthdayTrip != null &&
+                else if (p.Kind == BirthdayView && BirthdayAllowed && _birthdayTrip != null &&
                     _birthdayTrip.Id == p.Id && _birthdayTrip.Arrived && !_birthdayTrip.ReturnPending &&
                     p.Source.Scene == BirthdayNative.Scene && p.Slots > _birthdayCinemaReceived)
                 {
                     BirthdayCinemaNative.Apply(BirthdayCinema.Decode(p.Data));
                     _birthdayCinemaReceived = p.Slots;
                 }
-                else if (p.Kind == 77)
+                else if (p.Kind == BirthdayClose)
                 {
                     if (_birthdayRegistry == p.Id)
                     {
@@ -651,7 +651,7 @@ namespace MelveLin
                         else _birthdayId = null;
                     }
                 }
-                else if (p.Kind == 78 && p.Id == _birthdayId)
+                else if (p.Kind == BirthdayNotice && p.Id == _birthdayId)
                     BirthdayMessage(p.Name);
             }
             catch (Exception e)
@@ -695,7 +695,7 @@ namespace MelveLin
                     trip.Until = UnityEngine.Time.unscaledTime + 12f;
                     // A return requested during travel runs as soon as arrival completes.
                     if (trip.ReturnPending) ReturnBirthdayGuest();
-                    else BirthdayRequest(74, false);
+                    else BirthdayRequest(BirthdayJoined, false);
                 });
             }
             catch (Exception e)
@@ -786,7 +786,7 @@ namespace MelveLin
             bool gold = GoldGiftSupported && _wire.ActorFeatures(actor, GoldGiftCapability);
             _wire.Send(actor, new BedPacket
             {
-                Kind = 90, World = _session, Name = _giftWorld, Flag = gold,
+                Kind = GiftWelcome, World = _session, Name = _giftWorld, Flag = gold,
                 Data = gold ? GoldGiftPeers() : null
             });
         }
