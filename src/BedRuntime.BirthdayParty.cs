@@ -687,7 +687,7 @@ namespace MelveLin
             _birthdayReceived = _birthdayCinemaReceived = 0;
             try
             {
-                BirthdayNative.Travel("BirthdayTavern", BirthdayNative.Arrival(p.Slots), delegate
+                BirthdayNative.Travel(BirthdayNative.Room, BirthdayNative.Arrival(p.Slots), delegate
                 {
                     // Ignores a late arrival callback after the trip was replaced or cleared.
                     if (_birthdayTrip != trip || !BirthdayWorld()) return;
@@ -724,7 +724,7 @@ namespace MelveLin
             try
             {
                 string saved = _giftBook.Saved;
-                SaveLifeCharacter("MelveLin.PlayerGifts.Limits.v1." + _giftWorld, saved);
+                SaveLifeCharacter(GiftBookKey + "." + _giftWorld, saved);
                 save.SetProgressStringWorld(GiftBookKey, saved, true);
                 _giftBookSaved = saved;
             }
@@ -759,7 +759,7 @@ namespace MelveLin
                         save.SetProgressStringWorld(GiftWorldKey, _giftWorld, true);
                     }
                     string limits = save.GetProgressStringCharacter(
-                        "MelveLin.PlayerGifts.Limits.v1." + _giftWorld);
+                        GiftBookKey + "." + _giftWorld);
                     // The per-world character copy wins, and the world value is used only when
                     // that copy is empty.
                     _giftBook = GiftLedger.Load(string.IsNullOrEmpty(limits)
