@@ -367,13 +367,13 @@ namespace MelveLin
                     }
                     if (p.Source.Scene != BirthdayNative.Scene)
                         throw new InvalidOperationException("Enter your birthday party first.");
-                    Wish.NetworkGamePlayer host = _wire.PlayerFor(actor);
+                    Wish.NetworkGamePlayer celebrant = _wire.PlayerFor(actor);
                     BirthdayParty party = new BirthdayParty
                     {
                         Id = p.Id,
                         Actor = actor,
                         Owner = _wire.PeerOwner(actor),
-                        Player = host.netId,
+                        Player = celebrant.netId,
                         Name = PropertyActorName(actor),
                         Scene = p.Source.Scene,
                         Until = UnityEngine.Time.unscaledTime + 12f,
