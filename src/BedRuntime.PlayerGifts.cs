@@ -155,7 +155,7 @@ public sealed partial class BedRuntime : MonoBehaviour
             // The job's state picks the route. A job that is not yet taken goes to the sender as
             // 92, a grant. A taken job goes to the recipient as 94, a delivery. A done job goes to
             // the sender as 96, with the flag set only when the gift was accepted.
-            GiftSend(GiftActor(job.Done?job.Parcel.From:job.Taken?job.Parcel.To:job.Parcel.From),job.Done?(byte)96:job.Taken?(byte)94:(byte)92,job.Parcel,job.Done&&!job.Rejected,job.Mail?"mail":"inventory");
+            GiftSend(GiftActor(job.Done?job.Parcel.From:job.Taken?job.Parcel.To:job.Parcel.From),job.Done?GiftDone:job.Taken?GiftDelivery:GiftTake,job.Parcel,job.Done&&!job.Rejected,job.Mail?"mail":"inventory");
         }
         SocialTargets();
         TickGoldGiftPrompt();
@@ -209,13 +209,13 @@ public sealed partial class BedRuntime : MonoBehaviour
         // While a gift is pending, its confirmation is resent first. A new draft is not requested
         // until nothing is pending.
         if(_gifts.Pending!=null&&_gifts.Pending.World==_giftWorld)
-            GiftRequest(93,_gifts.Pending);
+            GiftRequest(GiftTaken,_gifts.Pending);
         else if(GoldGiftSupported&&_goldGifts.Pending!=null&&_goldGifts.Pending.World==_giftWorld)
-            GiftRequest(93,_goldGifts.Pending);
+            GiftRequest(GiftTaken,_goldGifts.Pending);
         else if(_giftWaiting&&_giftDraft!=null)
         {
             if(_giftDraft.IsGold&&!CanFundGold(_giftDraft))CancelGoldDraft("Gold gift cancelled. Check your balance and stay near the recipient.");
-            else GiftRequest(91,_giftDraft);
+            else GiftRequest(GiftOffer,_giftDraft);
         }
         // Incoming deliveries wait in _giftIncoming until the game can receive items.
         if(!GiftNative.CanReceive)return;
@@ -240,28 +240,28 @@ public sealed partial class BedRuntime : MonoBehaviour
                 GiftLedger.Remember(_gifts.Seen,parcel.SeenKey,parcel);
                 bool mail=GiftNative.Deliver(parcel,SaveGifts,false);
                 GiftNative.Notice("Received "+GiftNative.Description(parcel.Items)+" from "+parcel.FromName+(mail?". Sent to your mailbox.":"."),GiftNative.Read(parcel.Items).item.ID());
-                _wire.Request(new BedPacket{Kind=95,World=_session,Id=parcel.Id,Flag=true,Name=mail?"mail":"inventory"});
+                _wire.Request(new BedPacket{Kind=GiftAck,World=_session,Id=parcel.Id,Flag=true,Name=mail?"mail":"inventory"});
                 _giftIncoming.Remove(parcel.Id);
             }
             catch{_gifts=GiftLedger.Load(saved);throw;}
         }
     }
-    private void GiftRequestAck(GiftParcel p,bool success)=>_wire.Request(new BedPacket{Kind=95,World=_session,Id=p.Id,Flag=success});
+    private void GiftRequestAck(GiftParcel p,bool success)=>_wire.Request(new BedPacket{Kind=GiftAck,World=_session,Id=p.Id,Flag=success});
     private bool ServerGift(int actor,BedPacket p)
     {
         // Kinds outside 90–98 return false so other handlers can take them. Every gift kind
         // returns true, even when it is ignored.
-        if(p.Kind<90||p.Kind>98)return false;
+        if(p.Kind<GiftWelcome||p.Kind>GiftFinal)return false;
         try
         {
             if(_giftDisabled||_wire.PlayerFor(actor)==null)return true;
-            if(p.Kind==98)
+            if(p.Kind==GiftFinal)
             {
                 // Only the original sender may close a finished job.
                 if(_giftJobs.TryGetValue(p.Id??"",out GiftJob done)&&done.Done&&_wire.PeerOwner(actor)==done.Parcel.From)_giftJobs.Remove(p.Id);
                 return true;
             }
-            if(p.Kind==95)
+            if(p.Kind==GiftAck)
             {
                 // Only the named recipient may acknowledge a taken job.
                 if(!_giftJobs.TryGetValue(p.Id??"",out GiftJob accepted)||!accepted.Taken||_wire.PeerOwner(actor)!=accepted.Parcel.To)return true;
@@ -271,7 +271,7 @@ public sealed partial class BedRuntime : MonoBehaviour
                 accepted.Done=true;accepted.Mail=p.Name=="mail";accepted.Rejected=!p.Flag;accepted.Next=0;
                 return true;
             }
-            if(p.Kind!=91&&p.Kind!=93)return true;
+            if(p.Kind!=GiftOffer&&p.Kind!=GiftTaken)return true;
             GiftParcel parcel=GiftParcel.Decode(p.Data);
             if(parcel.IsGold)
             {
@@ -286,9 +286,9 @@ public sealed partial class BedRuntime : MonoBehaviour
                 if(job.Parcel.From!=parcel.From||job.Parcel.To!=parcel.To||job.Parcel.Hash!=parcel.Hash)throw new InvalidOperationException("Gift contents changed.");
                 // An existing job is never rebuilt. A 93 marks it taken, and any repeat clears
                 // Next so the next tick resends at once.
-                if(p.Kind==93)job.Taken=true;job.Next=0;return true;
+                if(p.Kind==GiftTaken)job.Taken=true;job.Next=0;return true;
             }
-            if(p.Kind==91)
+            if(p.Kind==GiftOffer)
             {
                 int recipient=GiftActor(parcel.To);
                 NetworkGamePlayer self=_wire.PlayerFor(actor),other=recipient==int.MinValue?null:_wire.PlayerFor(recipient);
@@ -310,7 +310,7 @@ public sealed partial class BedRuntime : MonoBehaviour
             bool settled=holder.Sent.TryGetValue(pair,out GiftStamp receipt);
             // After a host restart the job list is empty, so a 93 may rebuild a job only from a
             // grant saved in the book with the same id, hash and day.
-            if(p.Kind==93&&(!settled||receipt.Id!=parcel.Id||receipt.Hash!=parcel.Hash||receipt.Day!=parcel.Day))
+            if(p.Kind==GiftTaken&&(!settled||receipt.Id!=parcel.Id||receipt.Hash!=parcel.Hash||receipt.Day!=parcel.Day))
                 throw new InvalidOperationException("No saved host grant matches this gift.");
             // No more than 128 host jobs may be open at once.
             if(_giftJobs.Count>=128)throw new InvalidOperationException("Other gifts are finishing. Try again shortly.");
@@ -327,33 +327,33 @@ public sealed partial class BedRuntime : MonoBehaviour
                 // holds if the host stops mid-transfer.
                 GiftLedger.Remember(_giftBook.Sent,pair,parcel);SaveGiftBook();
             }
-            _giftJobs[parcel.Id]=new GiftJob{Parcel=parcel,Taken=p.Kind==93,Until=Time.unscaledTime+120};
+            _giftJobs[parcel.Id]=new GiftJob{Parcel=parcel,Taken=p.Kind==GiftTaken,Until=Time.unscaledTime+120};
         }
         catch(Exception exception)
         {
             // Only a fresh request (91) gets an error reply. Failures on other kinds are only
             // logged, and the client's retry tries again.
-            if(p.Kind==91)_wire.Send(actor,new BedPacket{Kind=97,World=_session,Id=p.Id,Name=exception.Message});
+            if(p.Kind==GiftOffer)_wire.Send(actor,new BedPacket{Kind=GiftReject,World=_session,Id=p.Id,Name=exception.Message});
             else Debug.LogWarning("Gift transfer waiting: "+exception.Message);
         }
         return true;
     }
     private bool ClientGift(BedPacket p)
     {
-        if(p.Kind<90||p.Kind>98)return false;
+        if(p.Kind<GiftWelcome||p.Kind>GiftFinal)return false;
         try
         {
             // The world id is taken only when the name parses as a Guid.
-            if(p.Kind==90){if(GiftParcel.GuidValue(p.Name)){_giftWorld=p.Name;ReadGoldGiftPeers(p);}return true;}
+            if(p.Kind==GiftWelcome){if(GiftParcel.GuidValue(p.Name)){_giftWorld=p.Name;ReadGoldGiftPeers(p);}return true;}
             if(_giftDisabled)return true;
             // An error reply is honoured only while the draft is not yet pending. Once it is
             // pending, the items have already been taken.
-            if(p.Kind==97&&_giftDraft!=null&&p.Id==_giftDraft.Id&&(_giftDraft.IsGold?_goldGifts.Pending:_gifts.Pending)==null)
+            if(p.Kind==GiftReject&&_giftDraft!=null&&p.Id==_giftDraft.Id&&(_giftDraft.IsGold?_goldGifts.Pending:_gifts.Pending)==null)
             {
                 if(_giftDraft.IsGold)CancelGoldDraft(p.Name);else ReturnGiftSelection(p.Name);
                 return true;
             }
-            if(p.Kind!=92&&p.Kind!=94&&p.Kind!=96)return true;
+            if(p.Kind!=GiftTake&&p.Kind!=GiftDelivery&&p.Kind!=GiftDone)return true;
             GiftParcel parcel=GiftParcel.Decode(p.Data);
             // Parcels for another world or with a mismatched id are ignored.
             if(parcel.Id!=p.Id||parcel.World!=_giftWorld)return true;
@@ -363,11 +363,11 @@ public sealed partial class BedRuntime : MonoBehaviour
                 return true;
             }
             GiftNative.Read(parcel.Items);
-            if(p.Kind==92&&parcel.From==_wire.Owner)
+            if(p.Kind==GiftTake&&parcel.From==_wire.Owner)
             {
                 if(_gifts.Pending!=null)
                 {
-                    if(_gifts.Pending.Id==parcel.Id)GiftRequest(93,_gifts.Pending);
+                    if(_gifts.Pending.Id==parcel.Id)GiftRequest(GiftTaken,_gifts.Pending);
                     return true;
                 }
                 // A grant is acted on only for the draft this client is waiting on, matching in
@@ -382,17 +382,17 @@ public sealed partial class BedRuntime : MonoBehaviour
                     GiftLedger.Remember(_gifts.Sent,parcel.SentKey,parcel);GiftNative.Take(parcel.Items,SaveGifts);
                 }
                 catch{_gifts=GiftLedger.Load(saved);throw;}
-                _giftDraft=null;_giftWaiting=false;GiftRequest(93,parcel);
+                _giftDraft=null;_giftWaiting=false;GiftRequest(GiftTaken,parcel);
             }
-            else if(p.Kind==94&&parcel.To==_wire.Owner)
+            else if(p.Kind==GiftDelivery&&parcel.To==_wire.Owner)
             {if(_giftIncoming.Count<32||_giftIncoming.ContainsKey(parcel.Id))_giftIncoming[parcel.Id]=parcel;}
-            else if(p.Kind==96&&parcel.From==_wire.Owner)
+            else if(p.Kind==GiftDone&&parcel.From==_wire.Owner)
             {
                 if(_gifts.Pending==null)
                 {
                     // A repeat of 96 after the gift is settled is acknowledged again, so the host
                     // can drop the job.
-                    if(_gifts.Sent.TryGetValue(parcel.SentKey,out GiftStamp settled)&&settled.Id==parcel.Id)GiftRequest(98,parcel);
+                    if(_gifts.Sent.TryGetValue(parcel.SentKey,out GiftStamp settled)&&settled.Id==parcel.Id)GiftRequest(GiftFinal,parcel);
                     return true;
                 }
                 if(_gifts.Pending.Id!=parcel.Id||_gifts.Pending.Hash!=parcel.Hash)return true;
@@ -413,7 +413,7 @@ public sealed partial class BedRuntime : MonoBehaviour
                     }
                 }
                 catch{_gifts=GiftLedger.Load(saved);throw;}
-                GiftRequest(98,parcel);
+                GiftRequest(GiftFinal,parcel);
                 GiftNative.Notice(p.Flag?"You have given "+parcel.ToName+" "+GiftNative.Description(parcel.Items)+(p.Name=="mail"?". Delivered by mail.":".")+(xp>0?" +"+xp+" "+info.Skill+" XP.":""):"Gift returned: this player has already received your daily gift.",GiftNative.Read(parcel.Items).item.ID());
             }
         }
@@ -474,12 +474,12 @@ public sealed partial class BedRuntime : MonoBehaviour
     }
     private void ClientGoldGift(BedPacket packet,GiftParcel parcel)
     {
-        if(packet.Kind==92&&parcel.From==_wire.Owner)
+        if(packet.Kind==GiftTake&&parcel.From==_wire.Owner)
         {
             GiftParcel pending=_goldGifts.Pending;
             if(pending!=null)
             {
-                if(pending.Id==parcel.Id&&pending.Hash==parcel.Hash)GiftRequest(93,pending);
+                if(pending.Id==parcel.Id&&pending.Hash==parcel.Hash)GiftRequest(GiftTaken,pending);
                 return;
             }
             if(!_giftWaiting||_giftDraft==null||!_giftDraft.IsGold||_giftDraft.Id!=parcel.Id||_giftDraft.Hash!=parcel.Hash||_giftDraft.To!=parcel.To||_giftDraft.World!=parcel.World)
@@ -496,13 +496,13 @@ public sealed partial class BedRuntime : MonoBehaviour
             }
             catch{_goldGifts=GiftLedger.Load(saved);throw;}
             _giftDraft=null;_giftWaiting=false;
-            GiftRequest(93,parcel);
+            GiftRequest(GiftTaken,parcel);
         }
-        else if(packet.Kind==94&&parcel.To==_wire.Owner)
+        else if(packet.Kind==GiftDelivery&&parcel.To==_wire.Owner)
         {
             if(_giftIncoming.Count<32||_giftIncoming.ContainsKey(parcel.Id))_giftIncoming[parcel.Id]=parcel;
         }
-        else if(packet.Kind==96&&packet.Flag&&parcel.From==_wire.Owner)
+        else if(packet.Kind==GiftDone&&packet.Flag&&parcel.From==_wire.Owner)
         {
             // Only a completion that matches the saved stamp's hash and day is handled.
             if(!_goldGifts.Sent.TryGetValue(parcel.SentKey,out GiftStamp settled)||settled.Hash!=parcel.Hash||settled.Day!=parcel.Day)return;
@@ -518,7 +518,7 @@ public sealed partial class BedRuntime : MonoBehaviour
             }
             // The final acknowledgement is sent even when pending was already cleared, so repeats
             // of 96 end.
-            GiftRequest(98,parcel);
+            GiftRequest(GiftFinal,parcel);
         }
     }
     private void ReceiveGoldGift(GiftParcel parcel)
