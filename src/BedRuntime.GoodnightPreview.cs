@@ -144,8 +144,7 @@ namespace MelveLin
             if (instance != null && !instance._disposed && !instance._failed && instance._lifeLoaded &&
                 BedNative.Supported(__instance) && BedNative.Geometry(__instance, true).Spaces == 2 && __result != null)
             {
-                InteractionInfo result = __result;
-                result.interactionText = new List<string> { "Sleep Options", "AFK Rest" };
+                __result.interactionText = new List<string> { "Sleep Options", "AFK Rest" };
                 return;
             }
             if (instance == null || instance._disposed || instance._failed || instance._settings == null || !instance._settings.GoodnightPreviewEnabled ||
