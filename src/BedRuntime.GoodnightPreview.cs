@@ -337,7 +337,7 @@ namespace MelveLin
             _previewUntil = NetworkTime.time + 30; _previewAccepted = true;
             // The partner's net id travels as an invariant-culture string, and Slots carries the
             // sender's role.
-            _wire.Request(new BedPacket { Kind = 10, World = _session, Id = _previewId, Name = partner.ToString(CultureInfo.InvariantCulture),
+            _wire.Request(new BedPacket { Kind = PreviewRequest, World = _session, Id = _previewId, Name = partner.ToString(CultureInfo.InvariantCulture),
                 Slots = role, Source = scene.Bed, Data = scene.Encode() });
         }
         internal void AcceptGoodnight()
@@ -351,14 +351,14 @@ namespace MelveLin
         {
             // The advance request is sent only while the kiss has not started.
             if (_previewId != null && _previewScene != null && _previewScene.KissStarts == 0)
-                _wire.Request(new BedPacket { Kind = 12, World = _session, Id = _previewId, Flag = true, Slots = 1 });
+                _wire.Request(new BedPacket { Kind = PreviewReady, World = _session, Id = _previewId, Flag = true, Slots = 1 });
         }
         internal void CancelGoodnight()
         {
             // The id is read before clearing so the cancel packet can still name the invite.
             string id = _previewId; ClearGoodnight();
             if (id != null && _wire != null && _session != null)
-                _wire.Request(new BedPacket { Kind = 14, World = _session, Id = id });
+                _wire.Request(new BedPacket { Kind = PreviewStop, World = _session, Id = id });
         }
         private void ClearGoodnight()
         {
@@ -376,7 +376,7 @@ namespace MelveLin
             // The host entry is cleared before sending, so a second call does nothing.
             PreviewHost host = _previewHost; if (host == null) return; _previewHost = null;
             _previewFinished.Enqueue(host.Id); while (_previewFinished.Count > 32) _previewFinished.Dequeue();
-            var packet = new BedPacket { Kind = 14, World = _session, Id = host.Id, Name = reason, Flag = completed };
+            var packet = new BedPacket { Kind = PreviewStop, World = _session, Id = host.Id, Name = reason, Flag = completed };
             _wire.Send(host.First, packet); _wire.Send(host.Second, packet);
         }
 
@@ -446,7 +446,7 @@ namespace MelveLin
             if (_previewAccepted && !_previewAck && PreviewCanControl())
             {
                 _previewAck = true;
-                _wire.Request(new BedPacket { Kind = 12, World = _session, Id = _previewId, Flag = true });
+                _wire.Request(new BedPacket { Kind = PreviewReady, World = _session, Id = _previewId, Flag = true });
             }
         }
         private bool PreviewPeersReady(PreviewHost p)
