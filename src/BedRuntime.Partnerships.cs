@@ -57,7 +57,7 @@ namespace MelveLin
             }
             if (!_lifeBook.Add(profile.Pair))
             {
-               _wire.Send(actor, new BedPacket { Kind = 45, World = _session, Name = "This world's partnership record conflicts with this character." });
+               _wire.Send(actor, new BedPacket { Kind = LifeNotice, World = _session, Name = "This world's partnership record conflicts with this character." });
                return;
             }
             SaveLifeBook();
@@ -72,7 +72,7 @@ namespace MelveLin
          // The character consented but has no saved pair while the world has one. Resending the
          // start packet lets the client save it.
          if (existing != null && profile.Pair == null && profile.Consent == existing.Id)
-            _wire.Send(actor, new BedPacket { Kind = 44, World = _session, Id = existing.Id, Data = existing.Encode() });
+            _wire.Send(actor, new BedPacket { Kind = LifeCommit, World = _session, Id = existing.Id, Data = existing.Encode() });
          PublishLife(actor);
       }
 
@@ -121,7 +121,7 @@ namespace MelveLin
          // one goes only to the given recipient, so a new hello still receives it.
          bool changed = _lifeRosterCache == null || !SameBytes(_lifeRosterCache, bytes);
          _lifeRosterCache = bytes;
-         var packet = new BedPacket { Kind = 40, World = _session, Data = bytes };
+         var packet = new BedPacket { Kind = LifeRoster, World = _session, Data = bytes };
          if (changed) _wire.Broadcast(packet);
          else if (recipient.HasValue) _wire.Send(recipient.Value, packet);
       }
@@ -144,17 +144,17 @@ namespace MelveLin
       {
          CloseLifeToken(pending.Pair.Id);
          _lifeRequests.Remove(pending.Pair.Id);
-         var stop = new BedPacket { Kind = 45, World = _session, Id = pending.Pair.Id, Name = message };
+         var stop = new BedPacket { Kind = LifeNotice, World = _session, Id = pending.Pair.Id, Name = message };
          _wire.Send(pending.First, stop);
          _wire.Send(pending.Second, stop);
          PublishLife();
       }
 
       private bool ServerLife(int actor, BedPacket packet) {
-         if (packet.Kind < 40 || packet.Kind > 47) return false;
+         if (packet.Kind < LifeRoster || packet.Kind > LifeEnded) return false;
          try {
             if (_lifeError != null) throw new InvalidOperationException(_lifeError);
-            if (packet.Kind == 46)
+            if (packet.Kind == LifeEnd)
             {
                LifeEnding ending = ReadLifeEnding(packet);
                string owner = _wire.PeerOwner(actor);
@@ -163,12 +163,12 @@ namespace MelveLin
                SendLifeEnding(actor, ending);
                PublishLife();
             }
-            else if (packet.Kind == 41) {
+            else if (packet.Kind == LifeRequest) {
                // A retry by the same requester with the same id gets the original offer again
                // instead of an error.
                if (_lifeRequests.TryGetValue(packet.Id, out LifePending existing) && existing.First == actor)
                {
-                  var resend = new BedPacket { Kind = 42, World = _session, Id = packet.Id, Data = existing.Pair.Encode() };
+                  var resend = new BedPacket { Kind = LifeOffer, World = _session, Id = packet.Id, Data = existing.Pair.Encode() };
                   _wire.Send(actor, resend);
                   return true;
                }
@@ -200,10 +200,10 @@ namespace MelveLin
                   HusbandName = LifeName((packet.Slots == 1 ? other : one).playerName)
                };
                _lifeRequests.Add(pair.Id, new LifePending { First = actor, Second = second, Pair = pair, Until = Time.unscaledTime + 60f });
-               var offer = new BedPacket { Kind = 42, World = _session, Id = pair.Id, Data = pair.Encode() };
+               var offer = new BedPacket { Kind = LifeOffer, World = _session, Id = pair.Id, Data = pair.Encode() };
                _wire.Send(actor, offer); _wire.Send(second, offer); PublishLife();
             }
-            else if (packet.Kind == 43)
+            else if (packet.Kind == LifeAnswer)
             {
                // The second player may accept or decline. The requester may only withdraw, so an
                // accept flag from the requester is ignored.
@@ -223,23 +223,23 @@ namespace MelveLin
                SaveLifeBook();
                _lifeRequests.Remove(pending.Pair.Id);
                CloseLifeToken(pending.Pair.Id);
-               var start = new BedPacket { Kind = 44, World = _session, Id = pending.Pair.Id, Data = pending.Pair.Encode() };
+               var start = new BedPacket { Kind = LifeCommit, World = _session, Id = pending.Pair.Id, Data = pending.Pair.Encode() };
                _wire.Send(pending.First, start); _wire.Send(pending.Second, start); PublishLife();
             }
          } catch (Exception e) {
-            _wire.Send(actor, new BedPacket { Kind = 45, World = _session, Id = packet.Id, Name = e.Message });
+            _wire.Send(actor, new BedPacket { Kind = LifeNotice, World = _session, Id = packet.Id, Name = e.Message });
          }
          return true;
       }
 
       private bool ClientLife(BedPacket packet) {
-         if (packet.Kind < 40 || packet.Kind > 47) return false;
-         if (packet.Kind == 47) {
+         if (packet.Kind < LifeRoster || packet.Kind > LifeEnded) return false;
+         if (packet.Kind == LifeEnded) {
             LifeEnding ending = ReadLifeEnding(packet);
             if (!ending.Includes(_wire.Owner) || _lifeError != null) return true;
             if (_marriageError) { _lifeStatus = "Player marriage data needs attention before ending this partnership."; return true; }
             try { ApplyLifeEnding(ending); } catch (Exception e) { _lifeStatus = "Could not save ended partnership: " + e.Message; }
-         } else if (packet.Kind == 40) {
+         } else if (packet.Kind == LifeRoster) {
             using MemoryStream stream = new MemoryStream(packet.Data);
             using BinaryReader reader = new BinaryReader(stream, Encoding.UTF8);
             int count = reader.ReadInt32();
@@ -258,7 +258,7 @@ namespace MelveLin
             }
             if (stream.Position != stream.Length) throw new InvalidDataException("Unexpected partnership roster.");
             _lifeRoster.Clear(); _lifeRoster.AddRange(rows);
-         } else if (packet.Kind == 42) {
+         } else if (packet.Kind == LifeOffer) {
             LifePair pair = LifePair.Decode(packet.Data);
             if (pair.Id != packet.Id || _lifeClosed.Contains(pair.Id) ||
                 _lifeEndings.Exists(end => end.Id == pair.Id) || pair.Role(_wire.Owner) == 0 ||
@@ -269,7 +269,7 @@ namespace MelveLin
             _lifeOffer = pair; _lifeUntil = Time.unscaledTime + 60f;
             // No notice is shown when the player has already consented to this id.
             if (_lifeConsent != pair.Id) PreviewMessage("Partners: partner request from " + pair.NameFor(pair.Other(_wire.Owner)) + ". Open Settings > Partners or close menus to respond.");
-         } else if (packet.Kind == 44) {
+         } else if (packet.Kind == LifeCommit) {
             LifePair pair = LifePair.Decode(packet.Data);
             if (pair.Id != packet.Id || pair.Role(_wire.Owner) == 0 || _lifeError != null ||
                 (_lifePair != null && !_lifePair.Same(pair))) return true;
@@ -295,12 +295,12 @@ namespace MelveLin
                if (_lifeStatus == null || !_lifeStatus.StartsWith("Saving")) PreviewMessage("Partners: saving partnership will retry.");
                _lifeStatus = "Saving partnership: " + e.Message;
             }
-         } else if (packet.Kind == 45 && (_lifeRequest == packet.Id ||
+         } else if (packet.Kind == LifeNotice && (_lifeRequest == packet.Id ||
                     (_lifeOffer != null && _lifeOffer.Id == packet.Id))) {
             CloseLifeToken(packet.Id);
             if (_lifePrompt != null) _lifePrompt.Dispose(); _lifePrompt = null; _lifeOffer = null; _lifeRequest = null;
             _lifeStatus = packet.Name; PreviewMessage("Partners: " + packet.Name);
-         } else if (packet.Kind == 45) { _lifeStatus = packet.Name; PreviewMessage("Partners: " + packet.Name); }
+         } else if (packet.Kind == LifeNotice) { _lifeStatus = packet.Name; PreviewMessage("Partners: " + packet.Name); }
          return true;
       }
 
@@ -330,7 +330,7 @@ namespace MelveLin
             ApplyLifeEnding(ending);
             if (_wire.IsHost) { EndLifeOnHost(ending, _wire.Owner); PublishLife(); }
             else if (_wire.Connected)
-               _wire.Request(new BedPacket { Kind = 46, World = _session, Id = ending.Id, Data = LifeEndingBytes(ending) });
+               _wire.Request(new BedPacket { Kind = LifeEnd, World = _session, Id = ending.Id, Data = LifeEndingBytes(ending) });
          }
          catch (Exception e) { _lifeStatus = "Could not end partnership: " + e.Message; }
       }
@@ -354,7 +354,7 @@ namespace MelveLin
       }
 
       private void SendLifeEnding(int actor, LifeEnding ending) => _wire.Send(actor,
-         new BedPacket { Kind = 47, World = _session, Id = ending.Id, Data = LifeEndingBytes(ending) });
+         new BedPacket { Kind = LifeEnded, World = _session, Id = ending.Id, Data = LifeEndingBytes(ending) });
 
       private void EndLifeOnHost(LifeEnding ending, string owner) {
          if (!ending.Includes(owner)) throw new InvalidDataException("Only a partner can end this partnership.");
@@ -437,7 +437,7 @@ namespace MelveLin
          if (!PreviewOnly || _lifeBedOption) CancelGoodnight();
          if (_weddingTrip != null && ending.Matches(_weddingTrip.Plan.Engagement.Pair))
          {
-            WeddingClientRequest(137, _weddingTrip.Plan, 0, false);
+            WeddingClientRequest(WeddingStop, _weddingTrip.Plan, 0, false);
             EndWeddingVisit("Partnership ended.");
          }
          if (_weddingOffer != null && ending.Matches(_weddingOffer.Engagement.Pair))
@@ -492,7 +492,7 @@ namespace MelveLin
       private void PublishNpcMarriages(int? actor = null)
       {
          if (_lynnUnavailable) return;
-         var packet = new BedPacket { Kind = 208, World = _session, Data = _npcMarriages.Encode() };
+         var packet = new BedPacket { Kind = NpcMarriageDirectoryMessage, World = _session, Data = _npcMarriages.Encode() };
          if (actor.HasValue)
          {
             if (_wire.ActorFeatures(actor.Value, LynnDialogueFeature))
@@ -514,9 +514,9 @@ namespace MelveLin
 
       private bool ServerNpcMarriage(int actor, BedPacket packet)
       {
-         if (packet.Kind != 207 && packet.Kind != 208) return false;
+         if (packet.Kind != NpcMarriageProfileMessage && packet.Kind != NpcMarriageDirectoryMessage) return false;
          // Kind 208 only travels from host to client, so one received from a client is ignored.
-         if (packet.Kind == 208 || _lynnUnavailable || !_wire.ActorFeatures(actor, LynnDialogueFeature)) return true;
+         if (packet.Kind == NpcMarriageDirectoryMessage || _lynnUnavailable || !_wire.ActorFeatures(actor, LynnDialogueFeature)) return true;
          try
          {
             string owner = _wire.PeerOwner(actor);
@@ -555,8 +555,8 @@ namespace MelveLin
 
       private bool ClientNpcMarriage(BedPacket packet)
       {
-         if (packet.Kind != 208 && packet.Kind != 207) return false;
-         if (packet.Kind == 208)
+         if (packet.Kind != NpcMarriageDirectoryMessage && packet.Kind != NpcMarriageProfileMessage) return false;
+         if (packet.Kind == NpcMarriageDirectoryMessage)
          {
             try
             {
@@ -595,7 +595,7 @@ namespace MelveLin
             // changed.
             if (key == _npcMarriageSent && _npcMarriageReady) return;
             _npcMarriageSent = key;
-            _wire.Request(new BedPacket { Kind = 207, World = _session, Name = spouse });
+            _wire.Request(new BedPacket { Kind = NpcMarriageProfileMessage, World = _session, Name = spouse });
          }
          catch (Exception error) 
          {
