@@ -82,7 +82,7 @@ namespace MelveLin
                     && state.Move.Talker == "" && view.Native.CanStand(state))
                     _wire.Request(new BedPacket
                     {
-                        Kind = 218, World = _session, Id = state.Move.Id,
+                        Kind = IndoorFurniture, World = _session, Id = state.Move.Id,
                         Slots = state.Move.Epoch, Flag = true, Name = valid ? "stand" : "invalid"
                     });
                 return;
@@ -98,7 +98,7 @@ namespace MelveLin
                 : null;
             _wire.Request(new BedPacket
             {
-                Kind = 218, World = _session, Id = state.Move.Id,
+                Kind = IndoorFurniture, World = _session, Id = state.Move.Id,
                 Slots = state.Move.Epoch, Data = furniture == null ? null : furniture.Encode()
             });
         }
@@ -152,7 +152,7 @@ namespace MelveLin
             }
             BedPacket packet = new BedPacket
             {
-                Kind = 213, World = _session, Name = session.State.Move.Name,
+                Kind = IndoorState, World = _session, Name = session.State.Move.Name,
                 Id = session.State.Move.Id, Data = session.State.Encode()
             };
             if (actor.HasValue) _wire.Send(actor.Value, packet);
@@ -170,7 +170,7 @@ namespace MelveLin
             if (!_indoors.TryGetValue(name, out IndoorSession session)) return;
             BedPacket packet = new BedPacket
             {
-                Kind = 213, World = _session, Name = name,
+                Kind = IndoorState, World = _session, Name = name,
                 Id = session.State.Move.Id, Flag = true, Slots = ++_indoorRevision
             };
             _indoors.Remove(name);
@@ -226,24 +226,24 @@ namespace MelveLin
         {
             // Kinds outside 210–218 are left for other handlers. Every kind in that range is
             // consumed, even when it is rejected or throws.
-            if (p.Kind < 210 || p.Kind > 218) return false;
+            if (p.Kind < IndoorStart || p.Kind > IndoorFurniture) return false;
             if (!NpcSettingsActive || !_wire.ActorFeatures(actor, IndoorFeature)) return true;
             double now = NetworkTime.time;
             try
             {
                 // Kind 213 is a snapshot from host to client and is never accepted from a peer.
-                if (p.Kind == 213) return true;
-                if (p.Kind == 218)
+                if (p.Kind == IndoorState) return true;
+                if (p.Kind == IndoorFurniture)
                 {
                     ServerIndoorFurniture(actor, p, now);
                     return true;
                 }
-                if (p.Kind == 214)
+                if (p.Kind == IndoorSync)
                 {
                     PublishIndoor(actor, false);
                     return true;
                 }
-                if (p.Kind == 217)
+                if (p.Kind == IndoorOwner)
                 {
                     string owner = _wire.PeerOwner(actor);
                     SpouseTimeOffPlan plan = _timeOff.For(owner);
@@ -255,7 +255,7 @@ namespace MelveLin
                     if (p.Flag) { presence.Free = now + 2; CancelIndoorNpc(plan.Spouse); }
                     return true;
                 }
-                if (p.Kind == 210)
+                if (p.Kind == IndoorStart)
                 {
                     DayCycle local = DayCycle.Instance;
                     if (local == null || local.TransitioningDays || local.MiddleOfNight
@@ -308,7 +308,7 @@ namespace MelveLin
                 if (active == null) return true;
                 NpcIndoorState state = active.State;
                 NpcReturnState current = state.Move;
-                if (p.Kind == 215)
+                if (p.Kind == IndoorReady)
                 {
                     if (p.Flag && _wire.InReportedArea(actor, current.Scene))
                         active.Ready[actor] = now;
@@ -316,7 +316,7 @@ namespace MelveLin
                     if (active.Actor == int.MinValue) ChooseIndoorDriver(active, now);
                     return true;
                 }
-                if (p.Kind == 216)
+                if (p.Kind == IndoorTalk)
                 {
                     if (!p.Flag)
                     {
@@ -347,7 +347,7 @@ namespace MelveLin
                     PublishIndoorSession(active);
                     return true;
                 }
-                if (p.Kind != 211 && p.Kind != 212 || actor != active.Actor) return true;
+                if (p.Kind != IndoorFrame && p.Kind != IndoorYield || actor != active.Actor) return true;
                 NpcReturnState candidate = NpcReturnState.Decode(p.Data);
                 if (candidate.Id != current.Id || candidate.Name != current.Name
                     || candidate.Owner != current.Owner || candidate.Scene != current.Scene
@@ -392,7 +392,7 @@ namespace MelveLin
                 else if (current.Phase == NpcReturnPhase.Waiting) state.Next = Math.Min(state.Next, now + 2);
                 // Kind 212 is the driver handing off control. Its last movement is applied and
                 // published before a new driver is chosen under a fresh epoch.
-                if (p.Kind == 212)
+                if (p.Kind == IndoorYield)
                 {
                     active.Ready.Remove(actor);
                     active.Actor = int.MinValue;
@@ -401,7 +401,7 @@ namespace MelveLin
                     current.Sequence = 0;
                 }
                 PublishIndoorSession(active);
-                if (p.Kind == 212) ChooseIndoorDriver(active, now);
+                if (p.Kind == IndoorYield) ChooseIndoorDriver(active, now);
             }
             catch (Exception ex) { Debug.LogWarning("Indoor activity packet rejected: " + ex.Message); }
             return true;
@@ -409,7 +409,7 @@ namespace MelveLin
 
         private bool ClientIndoor(BedPacket p)
         {
-            if (p.Kind < 210 || p.Kind > 218) return false;
+            if (p.Kind < IndoorStart || p.Kind > IndoorFurniture) return false;
             try
             {
                 return ClientIndoorState(p);
@@ -423,7 +423,7 @@ namespace MelveLin
 
         private bool ClientIndoorState(BedPacket p)
         {
-            if (!NpcSettingsActive || p.Kind != 213 || !NpcWeddingPlan.Supported(p.Name)) return true;
+            if (!NpcSettingsActive || p.Kind != IndoorState || !NpcWeddingPlan.Supported(p.Name)) return true;
             _indoorSeen.TryGetValue(p.Name, out int seen);
             if (p.Flag)
             {
@@ -464,7 +464,7 @@ namespace MelveLin
         private void IndoorTalkRequest(string name, bool begin)
         {
             if (_indoorViews.TryGetValue(name, out IndoorView view))
-                _wire.Request(new BedPacket { Kind = 216, World = _session, Id = view.State.Move.Id, Flag = begin });
+                _wire.Request(new BedPacket { Kind = IndoorTalk, World = _session, Id = view.State.Move.Id, Flag = begin });
         }
 
         private void TickIndoorSafe()
@@ -570,7 +570,7 @@ namespace MelveLin
             {
                 view.Ready = ready;
                 view.Presence = now + 0.5;
-                _wire.Request(new BedPacket { Kind = 215, World = _session, Id = current.Move.Id, Flag = ready });
+                _wire.Request(new BedPacket { Kind = IndoorReady, World = _session, Id = current.Move.Id, Flag = ready });
             }
             if (view.Native == null) return;
             // The first report after losing readiness is sent at once, without waiting for the
@@ -582,7 +582,7 @@ namespace MelveLin
                 // The driver reports every 0.1 s while walking, or every 0.5 s while idle or
                 // waiting.
                 view.Pulse = now + (current.Idle || captured.Phase == NpcReturnPhase.Waiting ? 0.5 : 0.1);
-                _wire.Request(new BedPacket { Kind = ready ? (byte)211 : (byte)212,
+                _wire.Request(new BedPacket { Kind = ready ? IndoorFrame : IndoorYield,
                     World = _session, Id = current.Move.Id, Data = captured.Encode() });
                 // Losing readiness sends one final 212 and stops driving until a new epoch
                 // arrives.
@@ -618,7 +618,7 @@ namespace MelveLin
                 _indoorOwnerPulse = now + 0.5;
                 SpouseTimeOffPlan mine = _timeOffView.For(_wire.Owner);
                 if (mine != null && mine.Active && NpcWeddingPlan.Supported(mine.Spouse))
-                    _wire.Request(new BedPacket { Kind = 217, World = _session,
+                    _wire.Request(new BedPacket { Kind = IndoorOwner, World = _session,
                         Flag = !daytime || _spouseStay != null || _spouseStage != null
                             || NpcIndoorNative.Busy(mine.Spouse) });
             }
@@ -652,7 +652,7 @@ namespace MelveLin
                             At = start, Home = start, Facing = facing, Phase = NpcReturnPhase.Arrived
                         }
                     };
-                    _wire.Request(new BedPacket { Kind = 210, World = _session,
+                    _wire.Request(new BedPacket { Kind = IndoorStart, World = _session,
                         Id = snapshot.Move.Id, Data = snapshot.Encode() });
                 }
             }
@@ -670,7 +670,7 @@ namespace MelveLin
                     // starts and views until reset. The host is also told this client is not
                     // ready.
                     _indoorUnavailable.Add(view.State.Move.Name);
-                    _wire.Request(new BedPacket { Kind = 215, World = _session, Id = view.State.Move.Id, Flag = false });
+                    _wire.Request(new BedPacket { Kind = IndoorReady, World = _session, Id = view.State.Move.Id, Flag = false });
                     Debug.LogWarning("Indoor presentation currently unsupported for " + view.State.Move.Name + ": " + ex);
                 }
         }
