@@ -260,7 +260,7 @@ namespace MelveLin
                     DayCycle local = DayCycle.Instance;
                     if (local == null || local.TransitioningDays || local.MiddleOfNight
                         || local.Time.Hour < 6 || _indoorDisabled
-                        || !_wire.AllFeatures(IndoorFeature | 2048)) return true;
+                        || !_wire.AllFeatures(IndoorFeature | GameplayFeatures.SpouseTimeOff)) return true;
                     NpcIndoorState snapshot = NpcIndoorState.Decode(p.Data);
                     NpcReturnState move = snapshot.Move;
                     if (_indoors.TryGetValue(move.Name, out IndoorSession existing))
@@ -271,7 +271,7 @@ namespace MelveLin
                         return true;
                     }
                     // At most 8 sessions may exist, with one per home and one per owner.
-                    if (_indoors.Count >= 8 || IndoorReturnBusy(move.Name)) return true;
+                    if (_indoors.Count >= IndoorLimit || IndoorReturnBusy(move.Name)) return true;
                     foreach (IndoorSession other in _indoors.Values)
                         if (other.State.Home == snapshot.Home || other.State.Move.Owner == move.Owner)
                             return true;
@@ -441,7 +441,7 @@ namespace MelveLin
             if (!_indoorViews.TryGetValue(p.Name, out IndoorView view) || view.State.Move.Id != p.Id)
             {
                 // A client keeps at most 8 views, but it can still replace an existing one.
-                if (view == null && _indoorViews.Count >= 8) return true;
+                if (view == null && _indoorViews.Count >= IndoorLimit) return true;
                 StopIndoorNative(view);
                 view = new IndoorView();
                 _indoorViews[p.Name] = view;
