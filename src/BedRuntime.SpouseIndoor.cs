@@ -638,8 +638,8 @@ namespace MelveLin
                     if (!_indoorViews.ContainsKey(plan.Spouse) && !_indoorUnavailable.Contains(plan.Spouse)
                         && IndoorPlan(plan.Owner, plan.Spouse, plan.Home, false))
                 {
-                    PropertyRecord host = TimeOffHome(plan.Owner, plan.Spouse, plan.Home, false);
-                    string sceneName = "Tier3House" + host.Number;
+                    PropertyRecord home = TimeOffHome(plan.Owner, plan.Spouse, plan.Home, false);
+                    string sceneName = "Tier3House" + home.Number;
                     if (!NpcIndoorNative.Start(plan.Spouse, sceneName, out Vector2 start, out byte facing)) continue;
                     NpcIndoorState snapshot = new NpcIndoorState
                     {
