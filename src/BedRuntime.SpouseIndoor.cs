@@ -340,7 +340,7 @@ namespace MelveLin
                         || active.TalkActor != int.MinValue && active.TalkActor != actor) return true;
                     active.TalkActor = actor;
                     current.Talker = _wire.PeerOwner(actor);
-                    current.Look = (Vector2)visitor.transform.position;
+                    current.Look = visitor.transform.position;
                     // A talk lasts 3 s unless it is renewed, and clients renew it every 0.5 s
                     // while talking.
                     active.TalkUntil = now + 3;
