@@ -707,7 +707,7 @@ namespace MelveLin
                 LeaveBirthday();
             }
         }
-        private static long GiftDay
+        private static long GameDay
         {
             get
             {

@@ -77,7 +77,7 @@ namespace MelveLin
             {
                 Id = Guid.NewGuid().ToString("N"), World = _giftWorld, From = _wire.Owner, To = recipient.Owner,
                 FromName = GiftNative.Clean(GameSave.CurrentCharacter.characterName), ToName = GiftNative.Clean(recipient.Name),
-                Scene = ScenePortalManager.ActiveSceneIndex, Day = GiftDay, Gold = amount
+                Scene = ScenePortalManager.ActiveSceneIndex, Day = GameDay, Gold = amount
             };
             // Records which draft this panel started, so CancelGoldDraft writes status only to the
             // panel that owns the draft.

@@ -57,7 +57,7 @@ ResetWedding();
             string previous = _marriage.Saved;
             try {
                 _marriage.Intent = new Engagement { Id = Guid.NewGuid().ToString("N"), World = _giftWorld,
-                    Proposer = _wire.Owner, Pair = LifePair.Load(_lifePair.Saved), Day = GiftDay,
+                    Proposer = _wire.Owner, Pair = LifePair.Load(_lifePair.Saved), Day = GameDay,
                     Scene = ScenePortalManager.ActiveSceneIndex };
                 // Zeroing _nextMarriage lets the next tick send the intent at once.
                 SaveMarriage(); _nextMarriage = 0;
@@ -184,7 +184,7 @@ ResetWedding();
                     ProposalNear(actor, incoming);
                     // Proposals are accepted only on the day they were made, with at most 32
                     // waiting on the host.
-                    if (incoming.Day != GiftDay || _proposals.Count >= 32) throw new InvalidOperationException("Proposal expired or unavailable.");
+                    if (incoming.Day != GameDay || _proposals.Count >= 32) throw new InvalidOperationException("Proposal expired or unavailable.");
                     foreach (Proposal other in _proposals.Values) if (other.Record.Pair.Id == incoming.Pair.Id) throw new InvalidOperationException("A proposal is already waiting for this couple.");
                     // Replaces the client-supplied pair with the host's own copy so the stored
                     // record uses the host's partnership data.
@@ -213,7 +213,7 @@ ResetWedding();
                         if (!old.Committed) {
                             // Committing is done once; repeated 114s only resend 115 to both
                             // partners.
-                            old.Committed = true; old.AcceptedDay = GiftDay; old.Previous = null; old.PreviousAcceptedDay = 0; SaveMarriageBook();
+                            old.Committed = true; old.AcceptedDay = GameDay; old.Previous = null; old.PreviousAcceptedDay = 0; SaveMarriageBook();
                         }
                         MarriageSend(115, incoming, incoming.Proposer); MarriageSend(115, incoming, incoming.Recipient);
                     }

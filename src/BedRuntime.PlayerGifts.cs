@@ -104,7 +104,7 @@ public sealed partial class BedRuntime : MonoBehaviour
                 {
                     Id=Guid.NewGuid().ToString("N"),World=_giftWorld??Guid.NewGuid().ToString("N"),
                     From=_wire.Owner,To=Guid.NewGuid().ToString("N"),FromName="Your returned gift",ToName="You",
-                    Scene=ScenePortalManager.ActiveSceneIndex,Day=GiftDay,Items=owned
+                    Scene=ScenePortalManager.ActiveSceneIndex,Day=GameDay,Items=owned
                 };
                 // The mailbox note is added only when Deliver returns true.
                 if(GiftNative.Deliver(parcel,SaveGifts,true))message+=" Your items are in your mailbox.";
@@ -174,7 +174,7 @@ public sealed partial class BedRuntime : MonoBehaviour
             if(row==null)return;
             // This is a client-side early check; the host checks the daily limit again on its own
             // book.
-            if(GiftLedger.Used(_gifts.Sent,_giftWorld+row.Owner,GiftDay)){GiftNative.Notice("You have already given this player a gift today.");return;}
+            if(GiftLedger.Used(_gifts.Sent,_giftWorld+row.Owner,GameDay)){GiftNative.Notice("You have already given this player a gift today.");return;}
             if(!GiftNative.CanPick){GiftNative.Notice("Close the current inventory activity before choosing a gift.");return;}
             _gifts.Picker=row.Owner;_gifts.PickerWorld=_giftWorld;_gifts.PickerName=GiftNative.Clean(row.Name);
             SaveGifts();_giftPicking=true;
@@ -192,7 +192,7 @@ public sealed partial class BedRuntime : MonoBehaviour
             {
                 Id=Guid.NewGuid().ToString("N"),World=_gifts.PickerWorld,From=_wire.Owner,
                 To=_gifts.Picker,FromName=GiftNative.Clean(GameSave.CurrentCharacter.characterName),ToName=_gifts.PickerName,
-                Scene=ScenePortalManager.ActiveSceneIndex,Day=GiftDay,Items=selected
+                Scene=ScenePortalManager.ActiveSceneIndex,Day=GameDay,Items=selected
             };
             _giftPrompt=new GoodnightPrompt("Give "+GiftNative.Description(selected)+" to "+_giftDraft.ToName+"?\nOne gift per recipient per day.",
                 new[]{"Give gift","Keep items"},choice=>
@@ -297,10 +297,10 @@ public sealed partial class BedRuntime : MonoBehaviour
                 // value allowed.
                 if(!_wire.ActorFeatures(actor,required)||recipient==int.MinValue||other==null||!_wire.ActorFeatures(recipient,required)||self.player==null||other.player==null||!_wire.InReportedArea(actor,parcel.Scene)||!_wire.InReportedArea(recipient,parcel.Scene)||(self.player.transform.position-other.player.transform.position).sqrMagnitude>2.5f*2.5f)
                     throw new InvalidOperationException("Approach an available player in the same area to give a gift.");
-                if(!parcel.IsGold&&GiftLedger.Used(_giftBook.Sent,parcel.From+parcel.To,GiftDay))
+                if(!parcel.IsGold&&GiftLedger.Used(_giftBook.Sent,parcel.From+parcel.To,GameDay))
                     throw new InvalidOperationException("You have already given this player a gift today.");
                 // Day and both names are set by the host and replace whatever the client sent.
-                parcel.Day=GiftDay;
+                parcel.Day=GameDay;
                 parcel.FromName=GiftNative.Clean(PropertyActorName(actor));parcel.ToName=GiftNative.Clean(PropertyActorName(recipient));
             }
             // Item gifts are keyed by sender plus recipient, which gives one per pair per day.

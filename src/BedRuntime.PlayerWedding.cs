@@ -182,7 +182,7 @@ namespace MelveLin
                 text = "- Celebrate your wedding with your partner.";
             else if (mine)
                 text = _weddingOffer != null ? "- Answer Bernard's wedding invitation." : "- Wait for your partner and invited guests.";
-            else text = GiftDay > _marriage.AcceptedDay ? "- Meet Bernard at the dragon statue in Sun Haven town square." : "- Meet Bernard at the dragon statue tomorrow.";
+            else text = GameDay > _marriage.AcceptedDay ? "- Meet Bernard at the dragon statue in Sun Haven town square." : "- Meet Bernard at the dragon statue tomorrow.";
             return true;
         }
 
@@ -272,7 +272,7 @@ namespace MelveLin
                         _marriage.CompletedEngagementId = ad.Id;
                         if (first)
                         {
-                            var gift = new GiftParcel { Id = r.Name, World = _giftWorld, From = ad.Pair.Other(_wire.Owner), To = _wire.Owner, FromName = "Bernard", ToName = ad.Pair.NameFor(_wire.Owner), Day = GiftDay, Scene = WeddingNative.Scene, Items = WeddingNative.RingItems() };
+                            var gift = new GiftParcel { Id = r.Name, World = _giftWorld, From = ad.Pair.Other(_wire.Owner), To = _wire.Owner, FromName = "Bernard", ToName = ad.Pair.NameFor(_wire.Owner), Day = GameDay, Scene = WeddingNative.Scene, Items = WeddingNative.RingItems() };
                             mail = GiftNative.Deliver(gift, SaveMarriage, false);
                         }
                         else SaveMarriage();
@@ -334,7 +334,7 @@ namespace MelveLin
                     if (plan.Id != packet.Id || plan.Pair.Role(owner) == WeddingRole.Guest || life == null || !life.Same(plan.Pair) || _lifeBook.IsEnded(plan.Pair) || grant == null || !grant.Committed || !grant.Record.Same(plan) || grant.CeremonyComplete != packet.Flag) throw new InvalidOperationException("Visit Bernard with a valid engagement or completed marriage.");
                     // Uses the same day rule the quest text shows: a first wedding is possible
                     // from the day after acceptance.
-                    if (!packet.Flag && GiftDay <= grant.AcceptedDay) throw new InvalidOperationException("Bernard will be ready the day after your proposal is accepted.");
+                    if (!packet.Flag && GameDay <= grant.AcceptedDay) throw new InvalidOperationException("Bernard will be ready the day after your proposal is accepted.");
                     if (_weddingHost != null || _npcWeddingHost != null) throw new InvalidOperationException("A wedding is already waiting or in progress.");
                     int target = GiftActor(plan.Pair.Other(owner));
                     ValidateWeddingPartner(actor); ValidateWeddingPartner(target);

@@ -310,10 +310,10 @@ namespace MelveLin
                 if(!_weddingAcks.Contains(grant.Record.Id+owner)) MarriageSend(139,grant.Record,owner,grant.WeddingId);
         }
         /// <summary>
-        /// GiftDay must be later than the acceptance day, so a first ceremony cannot start on the
+        /// GameDay must be later than the acceptance day, so a first ceremony cannot start on the
         /// day the engagement was accepted.
         /// </summary>
-        internal bool WeddingAvailable { get { return !_weddingDisabled && !_marriageError && _wire!=null && _wire.Connected && _settings.PlayerInteractionEnabled && _settings.PlayerMarriageEnabled && _marriage.Engaged!=null && !_marriage.CeremonyComplete && _marriage.Intent==null && _marriage.Pending==null && _marriage.Consent==null && GiftDay>_marriage.AcceptedDay; } }
+        internal bool WeddingAvailable { get { return !_weddingDisabled && !_marriageError && _wire!=null && _wire.Connected && _settings.PlayerInteractionEnabled && _settings.PlayerMarriageEnabled && _marriage.Engaged!=null && !_marriage.CeremonyComplete && _marriage.Intent==null && _marriage.Pending==null && _marriage.Consent==null && GameDay>_marriage.AcceptedDay; } }
         internal bool WeddingRepeatAvailable { get { return !_weddingDisabled && !_marriageError && _wire!=null && _wire.Connected && _settings.PlayerInteractionEnabled && _settings.PlayerMarriageEnabled && _marriage.Engaged!=null && _marriage.CeremonyComplete && _marriage.Intent==null && _marriage.Pending==null && _marriage.Consent==null; } }
         internal void RequestWeddingCeremony(Action nativeConversation=null) {
             if (!WeddingRepeatAvailable || !WeddingNative.NearHall(Wish.Player.Instance) || !WeddingCanPrompt() || ChoosingWeddingGuests || _weddingTrip!=null || _weddingOffer!=null || _weddingPrompt!=null) return;
