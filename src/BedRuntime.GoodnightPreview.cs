@@ -77,7 +77,7 @@ namespace MelveLin
             {
                 Id = Guid.NewGuid().ToString("N"), World = _giftWorld, From = _wire.Owner, To = recipient.Owner,
                 FromName = GiftNative.Clean(GameSave.CurrentCharacter.characterName), ToName = GiftNative.Clean(recipient.Name),
-                Scene = ScenePortalManager.ActiveSceneIndex, Day = GiftDay, Gold = amount
+                Scene = ScenePortalManager.ActiveSceneIndex, Day = GameDay, Gold = amount
             };
             // Records which draft this panel started, so CancelGoldDraft writes status only to the
             // panel that owns the draft.
@@ -144,8 +144,7 @@ namespace MelveLin
             if (instance != null && !instance._disposed && !instance._failed && instance._lifeLoaded &&
                 BedNative.Supported(__instance) && BedNative.Geometry(__instance, true).Spaces == 2 && __result != null)
             {
-                InteractionInfo result = __result;
-                result.interactionText = new List<string> { "Sleep Options", "AFK Rest" };
+                __result.interactionText = new List<string> { "Sleep Options", "AFK Rest" };
                 return;
             }
             if (instance == null || instance._disposed || instance._failed || instance._settings == null || !instance._settings.GoodnightPreviewEnabled ||
@@ -338,7 +337,7 @@ namespace MelveLin
             _previewUntil = NetworkTime.time + 30; _previewAccepted = true;
             // The partner's net id travels as an invariant-culture string, and Slots carries the
             // sender's role.
-            _wire.Request(new BedPacket { Kind = 10, World = _session, Id = _previewId, Name = partner.ToString(CultureInfo.InvariantCulture),
+            _wire.Request(new BedPacket { Kind = PreviewRequest, World = _session, Id = _previewId, Name = partner.ToString(CultureInfo.InvariantCulture),
                 Slots = role, Source = scene.Bed, Data = scene.Encode() });
         }
         internal void AcceptGoodnight()
@@ -352,14 +351,14 @@ namespace MelveLin
         {
             // The advance request is sent only while the kiss has not started.
             if (_previewId != null && _previewScene != null && _previewScene.KissStarts == 0)
-                _wire.Request(new BedPacket { Kind = 12, World = _session, Id = _previewId, Flag = true, Slots = 1 });
+                _wire.Request(new BedPacket { Kind = PreviewReady, World = _session, Id = _previewId, Flag = true, Slots = 1 });
         }
         internal void CancelGoodnight()
         {
             // The id is read before clearing so the cancel packet can still name the invite.
             string id = _previewId; ClearGoodnight();
             if (id != null && _wire != null && _session != null)
-                _wire.Request(new BedPacket { Kind = 14, World = _session, Id = id });
+                _wire.Request(new BedPacket { Kind = PreviewStop, World = _session, Id = id });
         }
         private void ClearGoodnight()
         {
@@ -377,7 +376,7 @@ namespace MelveLin
             // The host entry is cleared before sending, so a second call does nothing.
             PreviewHost host = _previewHost; if (host == null) return; _previewHost = null;
             _previewFinished.Enqueue(host.Id); while (_previewFinished.Count > 32) _previewFinished.Dequeue();
-            var packet = new BedPacket { Kind = 14, World = _session, Id = host.Id, Name = reason, Flag = completed };
+            var packet = new BedPacket { Kind = PreviewStop, World = _session, Id = host.Id, Name = reason, Flag = completed };
             _wire.Send(host.First, packet); _wire.Send(host.Second, packet);
         }
 
@@ -447,7 +446,7 @@ namespace MelveLin
             if (_previewAccepted && !_previewAck && PreviewCanControl())
             {
                 _previewAck = true;
-                _wire.Request(new BedPacket { Kind = 12, World = _session, Id = _previewId, Flag = true });
+                _wire.Request(new BedPacket { Kind = PreviewReady, World = _session, Id = _previewId, Flag = true });
             }
         }
         private bool PreviewPeersReady(PreviewHost p)
