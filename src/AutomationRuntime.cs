@@ -608,7 +608,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             _bindUntil=Time.unscaledTime+5;
             _wire.Request(new AutomationPacket
             {
-                Kind=3,
+                Kind=AutomationWire.Bind,
                 Id=_bindId,
                 World=_view.World,
                 Source=AutomationNative.Anchor(_selected),
@@ -645,7 +645,7 @@ public sealed class AutomationRuntime:MonoBehaviour
         }
         _wire.Request(new AutomationPacket
         {
-            Kind=4,
+            Kind=AutomationWire.Unlink,
             World=_view.World,
             Source=AutomationNative.Anchor(_hover),
         });
@@ -664,7 +664,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             return;
         _wire.Request(new AutomationPacket
         {
-            Kind=16,
+            Kind=AutomationWire.Mode,
             World=_view.World,
             Source=source,
             Flag=!link.Manual,
@@ -756,7 +756,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             {
                 _wire.Request(new AutomationPacket
                 {
-                    Kind=4,
+                    Kind=AutomationWire.Unlink,
                     World=_view.World,
                     Source=link.Source,
                 });
@@ -836,7 +836,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                     continue;
                 _wire.Request(new AutomationPacket
                 {
-                    Kind=17,
+                    Kind=AutomationWire.StorageRules,
                     World=_view.World,
                     Source=link.Source,
                     Target=link.Target,
@@ -904,7 +904,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 _preparationRetry.Remove(link.Source);
                 AutomationPacket packet=new AutomationPacket
                 {
-                    Kind=5,
+                    Kind=AutomationWire.Prepare,
                     World=_view.World,
                     Source=link.Source,
                     Target=link.Target,
@@ -961,7 +961,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 _pendingCursor=(index+1)%count;
                 Request(new AutomationPacket
                 {
-                    Kind=5,
+                    Kind=AutomationWire.Prepare,
                     Id=job.Id,
                     Source=job.Source,
                     Target=job.Target,
@@ -1177,7 +1177,7 @@ public sealed class AutomationRuntime:MonoBehaviour
     {
         return new AutomationPacket
         {
-            Kind=2,
+            Kind=AutomationWire.State,
             World=_data.World,
             Id=_wire.Session,
             Data=_data.Encode(false),
@@ -1217,7 +1217,7 @@ public sealed class AutomationRuntime:MonoBehaviour
     {
         _wire.Send(actor,new AutomationPacket
         {
-            Kind=13,
+            Kind=AutomationWire.Notice,
             World=_data.World,
             Name=text,
             Flag=notify,
@@ -1229,7 +1229,7 @@ public sealed class AutomationRuntime:MonoBehaviour
     {
         AutomationPacket packet=new AutomationPacket
         {
-            Kind=14,
+            Kind=AutomationWire.Meta,
             World=_data.World,
             Source=a,
             Data=bytes,
@@ -1275,7 +1275,7 @@ public sealed class AutomationRuntime:MonoBehaviour
         _active=null;
         _wire.Broadcast(new AutomationPacket
         {
-            Kind=12,
+            Kind=AutomationWire.Release,
             World=_data.World,
             Id=token,
         });
@@ -1287,7 +1287,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             return;
         try
         {
-            if(p.Kind==1)
+            if(p.Kind==AutomationWire.Hello)
             {
                 AutomationPacket state=State();
                 // A requester already on this world gets no data payload, and the client keeps its
@@ -1310,22 +1310,22 @@ public sealed class AutomationRuntime:MonoBehaviour
                 ReceiveStash(actor,owner,p);
                 return;
             }
-            if(p.Kind==18)
+            if(p.Kind==AutomationWire.Attribution)
             {
                 RecordOrigin(actor,owner,p);
                 return;
             }
-            if(p.Kind==9)
+            if(p.Kind==AutomationWire.Result)
             {
                 CaptureResult(actor,owner,p);
                 return;
             }
-            if(p.Kind==10)
+            if(p.Kind==AutomationWire.Delivery)
             {
                 Delivery(actor,owner,p);
                 return;
             }
-            if(p.Kind==7)
+            if(p.Kind==AutomationWire.Ack)
             {
                 if(_active==null||_active.Token!=p.Id)
                     return;
@@ -1422,7 +1422,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                     Grant();
                 return;
             }
-            if(p.Kind==3&&
+            if(p.Kind==AutomationWire.Bind&&
                 _settings.AutomationHostOnlyLinks&&
                 !_wire.IsHostActor(actor))
             {
@@ -1433,12 +1433,12 @@ public sealed class AutomationRuntime:MonoBehaviour
             {
                 Notice(actor,
                     "Waiting for the same Brivaria QoL on every player.",
-                    p.Kind==3||p.Kind==4,p.Source,p.Id);
+                    p.Kind==AutomationWire.Bind||p.Kind==AutomationWire.Unlink,p.Source,p.Id);
                 return;
             }
             // These kinds need the sender in the station's area, where its view of the objects
             // counts.
-            if((p.Kind==3||p.Kind==16||p.Kind==17)&&
+            if((p.Kind==AutomationWire.Bind||p.Kind==AutomationWire.Mode||p.Kind==AutomationWire.StorageRules)&&
                 !_wire.InArea(actor,p.Source.Scene))
             {
                 NetworkGamePlayer areaPlayer=_wire.PlayerFor(actor);
@@ -1449,7 +1449,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 throw new InvalidOperationException(
                     "Stay in the station's area to manage automation.");
             }
-            if(p.Kind==17)
+            if(p.Kind==AutomationWire.StorageRules)
             {
                 AutomationLink rulesLink=_data.Link(p.Source);
                 // Rule edits are ignored during an operation and from anyone but the link owner.
@@ -1476,7 +1476,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 Publish();
                 return;
             }
-            if(p.Kind==16)
+            if(p.Kind==AutomationWire.Mode)
             {
                 AutomationLink modeLink=_data.Link(p.Source);
                 if(modeLink==null)
@@ -1506,7 +1506,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                     true,p.Source);
                 return;
             }
-            if(p.Kind==3)
+            if(p.Kind==AutomationWire.Bind)
             {
                 if(_active!=null)
                     throw new InvalidOperationException(
@@ -1562,7 +1562,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                     3,current.Target);
                 return;
             }
-            if(p.Kind==4)
+            if(p.Kind==AutomationWire.Unlink)
             {
                 AutomationLink current=_data.Link(p.Source);
                 if(current==null)
@@ -1591,7 +1591,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 Notice(actor,"Station unlinked.",true,p.Source);
                 return;
             }
-            if(p.Kind!=5||_active!=null)
+            if(p.Kind!=AutomationWire.Prepare||_active!=null)
                 return;
             AutomationLink link=_data.Link(p.Source);
             if(link==null||link.Owner!=owner||!link.Target.Equals(p.Target))
@@ -1639,7 +1639,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 _active.Waiting.Add(id);
             _wire.Broadcast(new AutomationPacket
             {
-                Kind=6,
+                Kind=AutomationWire.Lock,
                 World=_data.World,
                 Id=_active.Token,
                 Name=owner,
@@ -1654,10 +1654,10 @@ public sealed class AutomationRuntime:MonoBehaviour
         catch(Exception error)
         {
             Notice(actor,error.Message,
-                p.Kind==3||p.Kind==4,p.Source,p.Id);
+                p.Kind==AutomationWire.Bind||p.Kind==AutomationWire.Unlink,p.Source,p.Id);
             // A failure ends the operation only if it came from the requester or from a readiness
             // reply.
-            if(_active!=null&&(_active.Actor==actor||p.Kind==7))
+            if(_active!=null&&(_active.Actor==actor||p.Kind==AutomationWire.Ack))
                 Release();
         }
     }
@@ -1767,7 +1767,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             byte[] committedSource=AutomationNative.CraftBytes(accepted);
             AutomationPacket intent=new AutomationPacket
             {
-                Kind=8,
+                Kind=AutomationWire.Grant,
                 World=_data.World,
                 Id=operation.Token,
                 Name=job.Id,
@@ -1838,7 +1838,7 @@ public sealed class AutomationRuntime:MonoBehaviour
         operation.Expires=Time.unscaledTime+30;
         _wire.Send(operation.Actor,new AutomationPacket
         {
-            Kind=8,
+            Kind=AutomationWire.Grant,
             World=_data.World,
             Id=operation.Token,
             Name=job.Id,
@@ -1860,7 +1860,7 @@ public sealed class AutomationRuntime:MonoBehaviour
         {
             _wire.Send(actor,new AutomationPacket
             {
-                Kind=11,
+                Kind=AutomationWire.Receipt,
                 World=_data.World,
                 Id=p.Id,
             });
@@ -1895,7 +1895,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             }
             _wire.Send(actor,new AutomationPacket
             {
-                Kind=11,
+                Kind=AutomationWire.Receipt,
                 World=_data.World,
                 Id=job.Id,
             });
@@ -1937,7 +1937,7 @@ public sealed class AutomationRuntime:MonoBehaviour
         }
         _wire.Send(actor,new AutomationPacket
         {
-            Kind=11,
+            Kind=AutomationWire.Receipt,
             World=_data.World,
             Id=job.Id,
         });
@@ -2026,7 +2026,7 @@ public sealed class AutomationRuntime:MonoBehaviour
         byte[] nextPending=AutomationNative.Items(remaining);
         AutomationPacket applyPacket=new AutomationPacket
         {
-            Kind=14,
+            Kind=AutomationWire.Meta,
             Data=p.Data,
         };
         applyPacket.Encode();
@@ -2132,7 +2132,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                         remainingAmount-=amount;
                         _wire.Send(recipient.Value,new AutomationPacket
                         {
-                            Kind=15,
+                            Kind=AutomationWire.TransferNotice,
                             World=_data.World,
                             Id=operation.Token+":"+maker.Key+":"+pair.Key+":"+(lot++),
                             Target=job.Target,
@@ -2232,7 +2232,7 @@ public sealed class AutomationRuntime:MonoBehaviour
 
     private void Client(AutomationPacket p)
     {
-        if(p.Kind==2)
+        if(p.Kind==AutomationWire.State)
         {
             // A new host session clears all locks and the feedback state from the old one.
             if(_epoch!=p.Id)
@@ -2272,12 +2272,12 @@ public sealed class AutomationRuntime:MonoBehaviour
             ReceiveStashView(p);
             return;
         }
-        if(p.Kind==15)
+        if(p.Kind==AutomationWire.TransferNotice)
         {
             QueueFeedback(p);
             return;
         }
-        if(p.Kind==13)
+        if(p.Kind==AutomationWire.Notice)
         {
             if(_bindId!=null&&p.Id==_bindId)
             {
@@ -2290,7 +2290,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 linked?AutomationNative.Live(p.Target) as Wish.Chest:null);
             return;
         }
-        if(p.Kind==14)
+        if(p.Kind==AutomationWire.Meta)
         {
             // The host has already applied these bytes itself.
             if(!_wire.IsHost)
@@ -2299,14 +2299,14 @@ public sealed class AutomationRuntime:MonoBehaviour
                     p.Source.Scene,p.Data);
             return;
         }
-        if(p.Kind==12)
+        if(p.Kind==AutomationWire.Release)
         {
             _locks.Remove(p.Id);
             _lockUntil.Remove(p.Id);
             _requestUntil=0;
             return;
         }
-        if(p.Kind==6)
+        if(p.Kind==AutomationWire.Lock)
         {
             // The lock is held 45 seconds locally, longer than the host's 30-second grant, so it
             // normally ends by the host's Kind 12 release.
@@ -2422,7 +2422,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             }
             _wire.Request(new AutomationPacket
             {
-                Kind=7,
+                Kind=AutomationWire.Ack,
                 World=p.World,
                 Id=p.Id,
                 Flag=ready,
@@ -2433,13 +2433,13 @@ public sealed class AutomationRuntime:MonoBehaviour
             });
             return;
         }
-        if(p.Kind==11)
+        if(p.Kind==AutomationWire.Receipt)
         {
             WriteOutbox(p.World,p.Id,null,GameSave.CurrentCharacter);
             _runs.Remove(p.Id);
             return;
         }
-        if(p.Kind!=8)
+        if(p.Kind!=AutomationWire.Grant)
             return;
         try
         {
@@ -2447,7 +2447,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             {
                 _wire.Request(new AutomationPacket
                 {
-                    Kind=7,
+                    Kind=AutomationWire.Ack,
                     World=p.World,
                     Id=p.Id,
                     Flag=false,
@@ -2503,7 +2503,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                             "Storage full — output waiting for space.");
                     _wire.Request(new AutomationPacket
                     {
-                        Kind=7,
+                        Kind=AutomationWire.Ack,
                         World=p.World,
                         Id=p.Id,
                         Flag=false,
@@ -2517,7 +2517,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                     _deliveryStatus[p.Name]=waiting;
                 _wire.Request(new AutomationPacket
                 {
-                    Kind=10,
+                    Kind=AutomationWire.Delivery,
                     World=p.World,
                     Id=p.Id,
                     Name=p.Name,
@@ -2554,7 +2554,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                         _nextWork=Time.unscaledTime+3;
                         _wire.Request(new AutomationPacket
                         {
-                            Kind=7,
+                            Kind=AutomationWire.Ack,
                             World=p.World,
                             Id=p.Id,
                             Flag=false,
@@ -2586,7 +2586,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             // a record to replay.
             AutomationPacket pending=new AutomationPacket
             {
-                Kind=9,
+                Kind=AutomationWire.Result,
                 World=p.World,
                 Id=p.Name,
                 Flag=false,
@@ -2600,7 +2600,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 {
                     AutomationPacket reported=new AutomationPacket
                     {
-                        Kind=9,
+                        Kind=AutomationWire.Result,
                         World=p.World,
                         Id=p.Name,
                         Flag=false,
@@ -2613,7 +2613,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 {
                     AutomationPacket result=new AutomationPacket
                     {
-                        Kind=9,
+                        Kind=AutomationWire.Result,
                         World=p.World,
                         Id=p.Name,
                         Flag=!r.Failed,
@@ -2646,7 +2646,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             _nextWork=Time.unscaledTime+3;
             _wire.Request(new AutomationPacket
             {
-                Kind=7,
+                Kind=AutomationWire.Ack,
                 World=p.World,
                 Id=p.Id,
                 Flag=false,
@@ -2756,7 +2756,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             return;
         _wire.Request(new AutomationPacket
         {
-            Kind=18,
+            Kind=AutomationWire.Attribution,
             World=_view.World,
             Id=Guid.NewGuid().ToString("N"),
             Source=source,
@@ -2833,7 +2833,7 @@ public sealed class AutomationRuntime:MonoBehaviour
     private static bool IsStashPacket(byte kind)
     {
         // Kinds 19 to 37 belong to the shared chest protocol.
-        return kind>=19&&kind<=37;
+        return kind>=AutomationWire.StashOpen&&kind<=AutomationWire.StashNativeSnapshot;
     }
 
     internal event Action<AutomationPacket> StashMessage;
@@ -2908,7 +2908,7 @@ public sealed class AutomationRuntime:MonoBehaviour
     {
         // Native close and result packets go through the native connection only while it serves
         // this world.
-        if(packet.Kind==36||packet.Kind==37)
+        if(packet.Kind==AutomationWire.StashNativeCancel||packet.Kind==AutomationWire.StashNativeSnapshot)
         {
             packet.World=StashWorld;
             if(CanFinishNativeStash(packet.World))
@@ -2970,7 +2970,7 @@ public sealed class AutomationRuntime:MonoBehaviour
     {
         return new AutomationPacket
         {
-            Kind=26,
+            Kind=AutomationWire.StashRecord,
             World=_data.World,
             Target=target,
             Data=Encoding.ASCII.GetBytes(record),
@@ -2983,7 +2983,7 @@ public sealed class AutomationRuntime:MonoBehaviour
     {
         _wire.Send(actor,new AutomationPacket
         {
-            Kind=24,
+            Kind=AutomationWire.StashOutcome,
             World=_data.World,
             Id=request.Id,
             Target=request.Target,
@@ -3005,7 +3005,7 @@ public sealed class AutomationRuntime:MonoBehaviour
         {
             BroadcastStash(new AutomationPacket
             {
-                Kind=25,
+                Kind=AutomationWire.StashRelease,
                 World=_data.World,
                 Id=lease.Request.Id,
                 Target=lease.Request.Target,
@@ -3024,7 +3024,7 @@ public sealed class AutomationRuntime:MonoBehaviour
         if(!Guid.TryParseExact(request.Id,"N",out ignoredId))
             return;
         GameSave save=GameSave.Instance;
-        if(request.Kind==31||request.Kind==33)
+        if(request.Kind==AutomationWire.StashCraftPrepare||request.Kind==AutomationWire.StashCraftCommit)
         {
             ReceiveStashCraft(actor,owner,request,save);
             return;
@@ -3038,7 +3038,7 @@ public sealed class AutomationRuntime:MonoBehaviour
         // Kinds 29 and 23 are answered from a receipt first, so a commit retried after it
         // succeeded still gets a success outcome. No success is sent while that same commit is
         // still saving.
-        if(request.Kind==29||request.Kind==23)
+        if(request.Kind==AutomationWire.StashRecover||request.Kind==AutomationWire.StashCommit)
         {
             AutomationPacket memory;
             bool remembered=_stashMemoryReceipts.TryGetValue(owner,out memory)&&
@@ -3065,10 +3065,10 @@ public sealed class AutomationRuntime:MonoBehaviour
                 return;
             }
             // Kind 29 only asks for the outcome, which has been sent by now.
-            if(request.Kind==29)
+            if(request.Kind==AutomationWire.StashRecover)
                 return;
         }
-        if(request.Kind==19)
+        if(request.Kind==AutomationWire.StashOpen)
         {
             try
             {
@@ -3086,7 +3086,7 @@ public sealed class AutomationRuntime:MonoBehaviour
         }
         if(!current)
             return;
-        if(request.Kind==21)
+        if(request.Kind==AutomationWire.StashCheck)
         {
             // Slots must match the current phase: 0 for the first check, 1 for a refresh. This
             // stops a late first-phase reply from counting as a refresh reply.
@@ -3129,17 +3129,17 @@ public sealed class AutomationRuntime:MonoBehaviour
         }
         if(lease.Actor!=actor||lease.Owner!=owner)
             return;
-        if(request.Kind==27&&lease.Granted&&_wire.InArea(actor,target.Scene))
+        if(request.Kind==AutomationWire.StashKeepAlive&&lease.Granted&&_wire.InArea(actor,target.Scene))
         {
             lease.Expires=Time.unscaledTime+15;
             return;
         }
-        if(request.Kind==28)
+        if(request.Kind==AutomationWire.StashAbandon)
         {
             FinishStash(lease,false,null);
             return;
         }
-        if(request.Kind==23)
+        if(request.Kind==AutomationWire.StashCommit)
             CommitStash(lease,request,save);
     }
 
@@ -3264,7 +3264,7 @@ public sealed class AutomationRuntime:MonoBehaviour
         {
             _wire.Send(actor,new AutomationPacket
             {
-                Kind=20,
+                Kind=AutomationWire.StashLock,
                 World=_data.World,
                 Id=request.Id,
                 Target=target,
@@ -3333,7 +3333,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             {
                 _wire.Send(actor,new AutomationPacket
                 {
-                    Kind=30,
+                    Kind=AutomationWire.StashRefresh,
                     World=_data.World,
                     Id=lease.Request.Id,
                     Target=target,
@@ -3347,7 +3347,7 @@ public sealed class AutomationRuntime:MonoBehaviour
         lease.Granted=true;
         _wire.Send(lease.Actor,new AutomationPacket
         {
-            Kind=22,
+            Kind=AutomationWire.StashGrant,
             World=_data.World,
             Id=lease.Request.Id,
             Target=target,
@@ -3455,7 +3455,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             // chest is untouched.
             AutomationPacket meta=new AutomationPacket
             {
-                Kind=14,
+                Kind=AutomationWire.Meta,
                 World=_data.World,
                 Source=target,
                 Data=filled,
@@ -3464,7 +3464,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 meta.Encode();
             AutomationPacket recordPacket=new AutomationPacket
             {
-                Kind=26,
+                Kind=AutomationWire.StashRecord,
                 World=_data.World,
                 Target=target,
                 Data=request.Extra,
@@ -3649,7 +3649,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             if(!_wire.IsHostActor(actor))
                 _wire.Send(actor,new AutomationPacket
                 {
-                    Kind=14,
+                    Kind=AutomationWire.Meta,
                     World=_data.World,
                     Source=target,
                     Data=close,
@@ -3667,16 +3667,16 @@ public sealed class AutomationRuntime:MonoBehaviour
         AutomationPacket packet)
     {
         // Kinds below 34 belong to the lease protocol, not to native edits.
-        if(packet.Kind<34)return false;
+        if(packet.Kind<AutomationWire.StashNativeOpen)return false;
         AutomationAnchor target=packet.Target;
         NativeStashOwner held;
         _nativeStashOwners.TryGetValue(target,out held);
-        if(packet.Kind==34)
+        if(packet.Kind==AutomationWire.StashNativeOpen)
         {
             bool granted=ReserveNativeStash(actor,owner,target,
                 packet.Id,packet.Slots);
             _wire.Send(actor,new AutomationPacket
-            {Kind=35,World=packet.World,Target=target,Id=packet.Id,
+            {Kind=AutomationWire.StashNativeReady,World=packet.World,Target=target,Id=packet.Id,
                 Flag=granted,Name=granted?null:StashBusyNotice});
             return true;
         }
@@ -3684,10 +3684,10 @@ public sealed class AutomationRuntime:MonoBehaviour
         if(held==null||held.Actor!=actor||held.Owner!=owner||
             held.Token!=packet.Id)
             return true;
-        if(packet.Kind==36)
+        if(packet.Kind==AutomationWire.StashNativeCancel)
             CancelNativeStash(target,held,false);
         StashNativeSnapshot snapshot;
-        if(packet.Kind==37&&StashNativeSnapshot.TryRead(packet.Data,out snapshot)&&
+        if(packet.Kind==AutomationWire.StashNativeSnapshot&&StashNativeSnapshot.TryRead(packet.Data,out snapshot)&&
             AcceptNativeStash(target,snapshot))
         {
             if(StashMessage!=null)
@@ -3707,12 +3707,12 @@ public sealed class AutomationRuntime:MonoBehaviour
 
     private bool ReceiveNativeStashView(AutomationPacket packet)
     {
-        if(packet.Kind==35)
+        if(packet.Kind==AutomationWire.StashNativeReady)
         {
             if(StashMessage!=null)StashMessage(packet);
             return true;
         }
-        if(packet.Kind!=37)return false;
+        if(packet.Kind!=AutomationWire.StashNativeSnapshot)return false;
         StashNativeSnapshot snapshot;
         if(StashNativeSnapshot.TryRead(packet.Data,out snapshot)&&
             AcceptNativeStash(packet.Target,snapshot))
@@ -3755,9 +3755,9 @@ public sealed class AutomationRuntime:MonoBehaviour
     {
         if(ReceiveNativeStashView(packet))return;
         AutomationAnchor target=packet.Target;
-        if(packet.Kind==20||packet.Kind==30)
+        if(packet.Kind==AutomationWire.StashLock||packet.Kind==AutomationWire.StashRefresh)
         {
-            bool refreshing=packet.Kind==30;
+            bool refreshing=packet.Kind==AutomationWire.StashRefresh;
             bool openingLock=!refreshing&&
                 packet.Name==StashOpeningLock;
             // A refresh is accepted only under the lease id held here; a first check only when no
@@ -3804,7 +3804,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 return;
             RequestStash(new AutomationPacket
             {
-                Kind=21,
+                Kind=AutomationWire.StashCheck,
                 Id=packet.Id,
                 Target=target,
                 Flag=ready,
@@ -3813,13 +3813,13 @@ public sealed class AutomationRuntime:MonoBehaviour
             });
             return;
         }
-        if(packet.Kind==25)
+        if(packet.Kind==AutomationWire.StashRelease)
         {
             if(StashLeaseHeld(target,packet.Id))
                 _stashLocks.Remove(target);
             return;
         }
-        if(packet.Kind==26)
+        if(packet.Kind==AutomationWire.StashRecord)
         {
             if(!_wire.IsHost&&AutomationNative.Saved(target)!=null)
             {
@@ -3894,7 +3894,7 @@ public sealed class AutomationRuntime:MonoBehaviour
         AutomationAnchor target=request.Target;
         // A commit retried after it succeeded is answered as success, from either the disk receipt
         // or the memory receipt.
-        if(request.Kind==33&&(save.GetProgressStringWorld(
+        if(request.Kind==AutomationWire.StashCraftCommit&&(save.GetProgressStringWorld(
             StashReceipt(owner))==request.Id||
             _stashMemoryReceipts.TryGetValue(owner,out AutomationPacket memory)&&
             memory.Id==request.Id&&memory.Target.Equals(target)))
@@ -3912,7 +3912,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 StashUnavailable(target)||Collecting(_data,target))
                 throw new AutomationWaitException(
                     "The crafting station is busy. Try again.");
-            if(request.Kind==31)
+            if(request.Kind==AutomationWire.StashCraftPrepare)
             {
                 if(string.IsNullOrEmpty(save.GetProgressStringWorld(
                     "MelveLin.AutomationChest.v1")))
@@ -3997,7 +3997,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             grant.Request.Id!=request.Id||grant.Actor!=actor||
             Time.unscaledTime>grant.Expires)
         {
-            request.Kind=32;
+            request.Kind=AutomationWire.StashCraftGrant;
             request.Name=Guid.NewGuid().ToString("N");
             grant=new StashCraftGrant{Actor=actor,Request=request,
                 Expires=Time.unscaledTime+12};
@@ -4234,7 +4234,7 @@ public sealed class AutomationRuntime:MonoBehaviour
     {
         return new AutomationPacket
         {
-            Kind=14,
+            Kind=AutomationWire.Meta,
             World=_data.World,
             Source=source,
             Data=data,
