@@ -1183,8 +1183,8 @@ public sealed class AutomationRuntime:MonoBehaviour
             Data=_data.Encode(false),
             Flag=_wire.AllReady&&!_failed,
             Slots=(_settings.AutomationHostOnlyLinks?1:0)|
-                (CanHostStash?1026:0)|(CanHostStashCraft?4:0)|
-                (CanHostNativeStash?8:0),
+                (CanHostStash?AutomationWire.StashReadyFlag|AutomationWire.StashTabSettingsReadyFlag:0)|(CanHostStashCraft?AutomationWire.StashCraftReadyFlag:0)|
+                (CanHostNativeStash?AutomationWire.StashNativeReadyFlag:0),
         };
     }
 
@@ -2245,11 +2245,11 @@ public sealed class AutomationRuntime:MonoBehaviour
                 _epoch=p.Id;
             }
             _hostOnlyLinks=(p.Slots&1)!=0;
-            _stashSortReady=(p.Slots&1024)!=0;
+            _stashSortReady=(p.Slots&AutomationWire.StashTabSettingsReadyFlag)!=0;
             // Tab support needs both bits 2 and 1024.
-            _stashReady=(p.Slots&2)!=0&&_stashSortReady;
-            _stashCraftReady=(p.Slots&4)!=0;
-            _nativeStashReady=(p.Slots&8)!=0;
+            _stashReady=(p.Slots&AutomationWire.StashReadyFlag)!=0&&_stashSortReady;
+            _stashCraftReady=(p.Slots&AutomationWire.StashCraftReadyFlag)!=0;
+            _nativeStashReady=(p.Slots&AutomationWire.StashNativeReadyFlag)!=0;
             if(p.Data!=null&&p.Data.Length>0)
             {
                 _view=AutomationData.Decode(p.Data,false);
