@@ -354,7 +354,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                     gameSave.SetProgressStringCharacter("MelveLin.Automation.Owner",owner);
                 }
                 _wire.Owner=owner;
-                string raw=gameSave.GetProgressStringWorld("MelveLin.AutomationChest.v1");
+                string raw=gameSave.GetProgressStringWorld(AutomationData.ProgressKey);
                 // Decode uses the same flag as Save's Encode(true). State packets use the false
                 // form on both sides.
                 _data=string.IsNullOrEmpty(raw)? new AutomationData():
@@ -885,7 +885,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 }
                 // Stations with more than 4096 finished entries are left for manual collection.
                 // The same limit is checked by the host and in Client.
-                if(output.completeItems.Count>4096)
+                if(output.completeItems.Count>AutomationData.MaxCompletedEntries)
                 {
                     _status[link.Source]=
                         "Completed backlog exceeds the automation safety limit. Collect some output manually.";
@@ -1167,7 +1167,7 @@ public sealed class AutomationRuntime:MonoBehaviour
 
     private void Save()
     {
-        GameSave.Instance.SetProgressStringWorld("MelveLin.AutomationChest.v1",
+        GameSave.Instance.SetProgressStringWorld(AutomationData.ProgressKey,
             Convert.ToBase64String(_data.Encode(true)),false);
     }
 
@@ -1528,7 +1528,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 if(current==null)
                 {
                     // Limit of 128 links per world.
-                    if(_data.Links.Count>=128)
+                    if(_data.Links.Count>=AutomationData.MaxLinks)
                         throw new InvalidOperationException(
                             "Automation link limit reached (128).");
                     current=new AutomationLink
@@ -1702,7 +1702,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             _data.Job(operation.Job);
         if(job==null)
         {
-            if(_data.Jobs.Count>=128)
+            if(_data.Jobs.Count>=AutomationData.MaxJobs)
                 throw new InvalidOperationException(
                     "Too many pending automation collections.");
             AutomationLink current2=_data.Link(operation.Request.Source);
@@ -1743,7 +1743,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             }
             if(finished==null||finished.completeItems==null||
                 finished.completeItems.Count==0||
-                finished.completeItems.Count>4096)
+                finished.completeItems.Count>AutomationData.MaxCompletedEntries)
                 throw new InvalidOperationException(
                     "Station output changed. Retrying.");
             CraftingTableData accepted;
@@ -2396,7 +2396,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                             if(currentLink.Manual||!_settings.AutomationEnabled||
                                 output.completeItems==null||
                                 output.completeItems.Count==0||
-                                output.completeItems.Count>4096)
+                                output.completeItems.Count>AutomationData.MaxCompletedEntries)
                                 ready=false;
                             else
                             {
@@ -2803,7 +2803,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 origin.Sync(after);
             if(previous!=null)
                 _data.Origins.Remove(previous);
-            else if(_data.Origins.Count>=128)
+            else if(_data.Origins.Count>=AutomationData.MaxLinks)
                 _data.Origins.RemoveAt(0);
             _data.Origins.Add(origin);
             try
@@ -3241,7 +3241,7 @@ public sealed class AutomationRuntime:MonoBehaviour
         // A world with no stored automation data gets one saved and written to disk before the
         // first shared chest edit.
         if(string.IsNullOrEmpty(save.GetProgressStringWorld(
-            "MelveLin.AutomationChest.v1")))
+            AutomationData.ProgressKey)))
         {
             Save();
             save.WriteCharacterToFile(false);
@@ -3915,7 +3915,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             if(request.Kind==AutomationWire.StashCraftPrepare)
             {
                 if(string.IsNullOrEmpty(save.GetProgressStringWorld(
-                    "MelveLin.AutomationChest.v1")))
+                    AutomationData.ProgressKey)))
                 {
                     Save();
                     CheckpointGuestCraft(save);
