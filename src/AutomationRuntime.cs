@@ -122,7 +122,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             _mouse=new MouseActionInput(delegate
             {
                 return CanUse() && ((_selected!=null||_cancelMouse) &&
-                    HotkeyInput.MouseHeldOrReleased(324)||
+                    HotkeyInput.MouseHeldOrReleased((int)KeyCode.Mouse1)||
                     _settings.AutomationEnabled &&
                     HotkeyInput.MouseHeldOrReleased(
                         _settings.KeyFor(HotkeyAction.AutomationLink)) ||
@@ -398,7 +398,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 }
             }
             _cancelMouse=_cancelMouse&&
-                HotkeyInput.MouseHeldOrReleased(324);
+                HotkeyInput.MouseHeldOrReleased((int)KeyCode.Mouse1);
             if(!_settings.AutomationEnabled||
                 _selectionCharacter!=null&&
                     (!object.ReferenceEquals(_selectionCharacter,
@@ -433,7 +433,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 HotkeyInput.Pressed(_settings.KeyFor(HotkeyAction.AutomationLink));
             bool startUnlink=HotkeyInput.Pressed(
                 _settings.KeyFor(HotkeyAction.AutomationUnlink));
-            bool pick=HotkeyInput.Pressed(324);
+            bool pick=HotkeyInput.Pressed((int)KeyCode.Mouse1);
             if(startLink||startUnlink||_selected!=null||_view.Links.Count>0||
                 Time.unscaledTime<_messageUntil)
             {
