@@ -218,11 +218,11 @@ public sealed class AutomationRuntime:MonoBehaviour
 
     internal static bool StorageInUse(AutomationAnchor a)
     {
-        AutomationRuntime i=Instance;
+        AutomationRuntime runtime=Instance;
         // Storage counts as in use while the runtime is missing, not loaded or failed.
-        return i==null||!i._loaded||i._failed||
-            i.StashUnavailable(a)||i._view.HasPending(a)||
-            i._view.Links.Exists(delegate(AutomationLink l)
+        return runtime==null||!runtime._loaded||runtime._failed||
+            runtime.StashUnavailable(a)||runtime._view.HasPending(a)||
+            runtime._view.Links.Exists(delegate(AutomationLink l)
                 { return l.Target.Equals(a)||l.Source.Equals(a); });
     }
 
@@ -255,53 +255,53 @@ public sealed class AutomationRuntime:MonoBehaviour
     /// </summary>
     private static bool GuardDelete(Vector3Int __0,Vector2Int __1,int __2)
     {
-        var i=Instance;
-        if(i==null||i._wire==null||!i._loaded||i._failed)
+        var runtime=Instance;
+        if(runtime==null||runtime._wire==null||!runtime._loaded||runtime._failed)
             return true;
         Predicate<AutomationAnchor> hit=delegate(AutomationAnchor a)
         {
             return a.Scene==__2&&a.X>=__0.x&&a.X<__0.x+__1.x&&
                 a.Y>=__0.y&&a.Y<__0.y+__1.y;
         };
-        foreach(AutomationJob job in i._view.Jobs)
+        foreach(AutomationJob job in runtime._view.Jobs)
         {
             if(hit(job.Source)||hit(job.Target))
             {
-                i.Tell("Collected output is waiting. Deliver or relink it before removing this object.");
+                runtime.Tell("Collected output is waiting. Deliver or relink it before removing this object.");
                 return false;
             }
         }
-        foreach(AutomationPacket p in i._locks.Values)
+        foreach(AutomationPacket p in runtime._locks.Values)
         {
             if(hit(p.Source)||hit(p.Target))
                 return false;
         }
-        foreach(AutomationAnchor key in i._stashLocks.Keys)
+        foreach(AutomationAnchor key in runtime._stashLocks.Keys)
         {
             if(hit(key))
                 return false;
         }
-        foreach(AutomationAnchor key in i._stashLeases.Keys)
+        foreach(AutomationAnchor key in runtime._stashLeases.Keys)
         {
             if(hit(key))
                 return false;
         }
         // Only the host drops links and origins for removed objects; guests just allow the delete.
-        if(i._wire.IsHost)
+        if(runtime._wire.IsHost)
         {
-            int removed=i._data.Links.RemoveAll(delegate(AutomationLink l)
+            int removed=runtime._data.Links.RemoveAll(delegate(AutomationLink l)
             {
                 return hit(l.Source)||hit(l.Target);
             });
-            i._data.Origins.RemoveAll(delegate(AutomationOrigin o)
+            runtime._data.Origins.RemoveAll(delegate(AutomationOrigin o)
             {
-                return hit(o.Source)||i._data.Link(o.Source)==null;
+                return hit(o.Source)||runtime._data.Link(o.Source)==null;
             });
             // A save and publish happen only when a link was removed.
             if(removed>0)
             {
-                i.Save();
-                i.Publish(true);
+                runtime.Save();
+                runtime.Publish(true);
             }
         }
         return true;
@@ -849,15 +849,15 @@ public sealed class AutomationRuntime:MonoBehaviour
         // Each call flips which goes first, deliveries of existing jobs or starting a new
         // collection. Over two ticks neither can starve the other, and at most one request is sent
         // per call.
-        bool retry=_pendingFirst;
+        bool pendingFirst=_pendingFirst;
         _pendingFirst=!_pendingFirst;
-        if(retry&&WorkPending())
+        if(pendingFirst&&WorkPending())
             return;
         // With automation paused, existing jobs still get delivered, just no new output is
         // collected.
         if(!_settings.AutomationEnabled)
         {
-            if(!retry)
+            if(!pendingFirst)
                 WorkPending();
             return;
         }
@@ -930,7 +930,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 return;
             }
         }
-        if(!retry)
+        if(!pendingFirst)
             WorkPending();
     }
 
@@ -1154,7 +1154,7 @@ public sealed class AutomationRuntime:MonoBehaviour
         if(AutomationNative.Storage(target)!=null&&
             AutomationNative.Storage(target).inUse)
             return "Storage in use";
-        string link2=!_wire.Ready? "Waiting for compatible players":
+        string status=!_wire.Ready? "Waiting for compatible players":
             !_settings.AutomationEnabled? "Paused":
             link.Owner!=_wire.Owner? "Managed by linking player":
             job!=null? job.Captured?
@@ -1162,7 +1162,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 "Collection pending — bonuses will not reroll":
             "Active";
         string waiting=WaitingStatus(link);
-        return waiting??link2;
+        return waiting??status;
     }
 
     private void Save()
@@ -1351,16 +1351,16 @@ public sealed class AutomationRuntime:MonoBehaviour
                 {
                     // Bit 2 of the reply's Slots means the replier has the chest loaded. It only
                     // counts as a live view when the replier is also in the chest's area.
-                    bool moving=(p.Slots&2)!=0&&
+                    bool chestLoaded=(p.Slots&2)!=0&&
                         _wire.InArea(actor,_active.Request.Target.Scene);
                     // A snapshot from a peer without the chest loaded is used only when it comes
                     // from the requester; other peers' saved-copy snapshots are dropped.
-                    if(!moving&&actor!=_active.Actor)
+                    if(!chestLoaded&&actor!=_active.Actor)
                         hasSnapshot=false;
                     // A background operation was prepared from the saved chest bytes taken when it
                     // started. A non-live snapshot that differs from those bytes means the chest
                     // was edited in between.
-                    if(hasSnapshot&&!moving&&_active.Background&&
+                    if(hasSnapshot&&!chestLoaded&&_active.Background&&
                         !AutomationNative.Equal(p.Extra,_active.SavedBefore))
                     {
                         Notice(_active.Actor,
@@ -1373,7 +1373,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                     if(hasSnapshot&&_active.StorageSnapshot!=null&&
                         _active.StorageLive)
                     {
-                        if(moving&&
+                        if(chestLoaded&&
                             !AutomationNative.Equal(
                                 _active.StorageSnapshot,p.Extra))
                         {
@@ -1387,11 +1387,11 @@ public sealed class AutomationRuntime:MonoBehaviour
                     {
                         // The first snapshot is kept, but a live one always replaces a saved-copy
                         // one. The live flag then records which kind is held.
-                        if(_active.StorageSnapshot==null||moving||
+                        if(_active.StorageSnapshot==null||chestLoaded||
                             !_active.StorageLive)
                         {
                             _active.StorageSnapshot=p.Extra;
-                            _active.StorageLive=moving;
+                            _active.StorageLive=chestLoaded;
                         }
                     }
                 }
@@ -1705,12 +1705,12 @@ public sealed class AutomationRuntime:MonoBehaviour
             if(_data.Jobs.Count>=AutomationData.MaxJobs)
                 throw new InvalidOperationException(
                     "Too many pending automation collections.");
-            AutomationLink current2=_data.Link(operation.Request.Source);
+            AutomationLink link=_data.Link(operation.Request.Source);
             // A new job needs the link to still be on Auto and the station's saved bytes to be
             // unchanged since the operation began; otherwise the station was used in between.
-            if(current2==null||current2.Manual||
+            if(link==null||link.Manual||
                 !AutomationNative.Equal(
-                    AutomationNative.Saved(current2.Source).meta,
+                    AutomationNative.Saved(link.Source).meta,
                     operation.SourceBefore))
             {
                 Release();
@@ -1733,7 +1733,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 if(order!="P0"&&order!="P1")
                     throw new InvalidOperationException(
                         "Missing background collection policy.");
-                order=SelectOutput(current2,finished,
+                order=SelectOutput(link,finished,
                     current.meta,order=="P1");
                 if(order.Length==0)
                 {
@@ -1757,10 +1757,10 @@ public sealed class AutomationRuntime:MonoBehaviour
             job=new AutomationJob
             {
                 Id=Guid.NewGuid().ToString("N"),
-                Owner=current2.Owner,
-                Source=current2.Source,
-                Target=current2.Target,
-                Slots=current2.Slots,
+                Owner=link.Owner,
+                Source=link.Source,
+                Target=link.Target,
+                Slots=link.Slots,
                 Before=AutomationNative.CraftBytes(remaining),
                 Pending=pending,
             };
@@ -1780,7 +1780,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             // Encoding before any state changes lets an oversized intent throw while nothing has
             // been written yet.
             intent.Encode();
-            AutomationOrigin origin=_data.Origin(current2.Source);
+            AutomationOrigin origin=_data.Origin(link.Source);
             AutomationOrigin previousOrigin=origin.Clone();
             string[] makers;
             try
@@ -1803,7 +1803,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 for(int index=0;index<makers.Length;++index)
                 {
                     if(string.IsNullOrEmpty(makers[index]))
-                        makers[index]=current2.Owner;
+                        makers[index]=link.Owner;
                 }
             }
             job.Makers=makers;
@@ -1977,22 +1977,22 @@ public sealed class AutomationRuntime:MonoBehaviour
         AutomationLink link=_data.Link(job.Source);
         AutomationStashDestination stash=
             link==null?null:StashDestination(link,operation.Before);
-        int[] accepted;
+        int[] remainingByRow;
         List<Wish.ItemAmount> remaining;
-        GameSave stashGame=GameSave.Instance;
+        GameSave save=GameSave.Instance;
         if(stash!=null)
         {
             stash.Plan(pending);
             // With chest tabs, the host replans the same pending list. The client's result must
             // match exactly, and the tab record must still be the one the plan was built from.
             if(!stash.Moved||!AutomationNative.Equal(stash.After,p.Data)||
-                stashGame.GetProgressStringWorld(stash.Key)!=
+                save.GetProgressStringWorld(stash.Key)!=
                     stash.OriginalRecord)
             {
                 Release();
                 return;
             }
-            accepted=stash.RemainingByRow;
+            remainingByRow=stash.RemainingByRow;
             remaining=stash.Remaining;
         }
         else
@@ -2010,17 +2010,17 @@ public sealed class AutomationRuntime:MonoBehaviour
                 }
             }
             remaining=AutomationNative.ValidateDelivery(operation.Before,
-                p.Data,pending,job.Slots,out accepted);
+                p.Data,pending,job.Slots,out remainingByRow);
         }
         string[] makers=job.Makers;
         List<string> remainingMakers=new List<string>();
-        // accepted[i] holds the amount of pending row i that stays pending. Rows with a positive
+        // remainingByRow[i] holds the amount of pending row i that stays pending. Rows with a positive
         // value keep their maker, which keeps Makers aligned with the shrunken pending list.
-        for(int index=0;index<accepted.Length;++index)
+        for(int index=0;index<remainingByRow.Length;++index)
         {
-            if(accepted[index]>0)
+            if(remainingByRow[index]>0)
                 remainingMakers.Add(makers!=null&&
-                    makers.Length==accepted.Length?makers[index]:null);
+                    makers.Length==remainingByRow.Length?makers[index]:null);
         }
         byte[] previousPending=job.Pending;
         byte[] nextPending=AutomationNative.Items(remaining);
@@ -2043,7 +2043,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             if(stash!=null&&stash.UpdatedRecord!=null)
             {
                 changedStash=true;
-                stashGame.SetProgressStringWorld(
+                save.SetProgressStringWorld(
                     stash.Key,stash.UpdatedRecord,false);
             }
             job.Pending=nextPending;job.Makers=remainingMakers.ToArray();
@@ -2063,7 +2063,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             try
             {
                 if(changedStash)
-                    stashGame.SetProgressStringWorld(
+                    save.SetProgressStringWorld(
                         stash.Key,stash.OriginalRecord,false);
             }
             finally
@@ -2101,7 +2101,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 counts.TryGetValue(item,out existing);
                 // Delivered amount per row is amount minus what stays pending. Example: row of 10
                 // with 3 left adds 7 to that maker's count.
-                counts[item]=existing+pending[index].amount-accepted[index];
+                counts[item]=existing+pending[index].amount-remainingByRow[index];
             }
             ChestData finishedChest=
                 AutomationNative.ChestBytes(p.Data);
@@ -2144,9 +2144,9 @@ public sealed class AutomationRuntime:MonoBehaviour
                 }
             }
         }
-        catch(Exception analytics)
+        catch(Exception error)
         {
-            Trace("Delivery feedback unavailable: "+analytics.Message);
+            Trace("Delivery feedback unavailable: "+error.Message);
         }
     }
 
@@ -2315,7 +2315,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             bool ready=true;
             // The host sends station bytes only for background operations, so this flag also means
             // "background".
-            bool hasRules=p.Data!=null&&p.Data.Length>0;
+            bool background=p.Data!=null&&p.Data.Length>0;
             Wish.Chest chest=AutomationNative.Live(p.Target)
                 as Wish.Chest;
             Wish.CraftingTable station=AutomationNative.Live(p.Source)
@@ -2352,7 +2352,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                     sourceSnapshot=AutomationNative.CraftBytes(
                         AutomationNative.Crafting(station));
                 }
-                if(hasRules&&chest!=null)
+                if(background&&chest!=null)
                 {
                     if(currentLink==null||
                         !AutomationNative.Equal(
@@ -2370,7 +2370,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                     {
                         if(storageSnapshot==null)
                         {
-                            if(hasRules)
+                            if(background)
                             {
                                 AutomationSlots.Read(
                                     currentLink.Rules,p.Slots);
@@ -2379,7 +2379,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                         }
                         if(sourceSnapshot==null)
                         {
-                            if(hasRules)
+                            if(background)
                                 sourceSnapshot=
                                 AutomationNative.CraftBytes(
                                 AutomationNative.Advance(p.Data,
@@ -2406,7 +2406,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                                 ready=order.Length>0;
                                 // For background work only the policy is sent; the host redoes the
                                 // selection against its saved bytes.
-                                if(ready&&hasRules)
+                                if(ready&&background)
                                     order=_settings.AutomationAllowStations?
                                         "P1":"P0";
                             }
@@ -3564,12 +3564,12 @@ public sealed class AutomationRuntime:MonoBehaviour
     private bool ReserveNativeStash(int actor,string owner,
         AutomationAnchor target,string token,int slots)
     {
-        Guid ignoredToken;
+        Guid tokenGuid;
         // A native edit needs a non-empty GUID token, the sender in the chest's area and 1 to 512
         // slots. The chest must also have no other lock or edit in progress.
         if(!CanHostNativeStash||
-            owner==null||!Guid.TryParseExact(token,"N",out ignoredToken)||
-            ignoredToken==Guid.Empty||
+            owner==null||!Guid.TryParseExact(token,"N",out tokenGuid)||
+            tokenGuid==Guid.Empty||
             !_wire.InArea(actor,target.Scene)||
             slots<1||slots>512||AutomationNative.Saved(target)==null||
             StashUnavailable(target)||
@@ -3823,12 +3823,12 @@ public sealed class AutomationRuntime:MonoBehaviour
         {
             if(!_wire.IsHost&&AutomationNative.Saved(target)!=null)
             {
-                StashTabsData ignoredTabs;
+                StashTabsData tabs;
                 string record=StashCoopStock.ReadRecord(packet.Data,
-                    packet.Slots,out ignoredTabs);
+                    packet.Slots,out tabs);
                 GameSave.Instance.SetProgressStringWorld(
                     StashTabsData.Key(target),record,false);
-                RememberStash(target,packet.Slots,record,ignoredTabs);
+                RememberStash(target,packet.Slots,record,tabs);
             }
             return;
         }
@@ -3847,11 +3847,11 @@ public sealed class AutomationRuntime:MonoBehaviour
             AutomationNative.Saved(packet.Target);
         if(saved==null||chest.sellingInventory.Items.Count!=slots)
             throw new AutomationWaitException("The shared chest is unavailable.");
-        ChestData petition=StashCoopStock.CheckBase(packet.Data,slots);
+        ChestData requested=StashCoopStock.CheckBase(packet.Data,slots);
         ChestData nativeCurrent=StashCoopStock.CheckBase(current,slots);
         ChestData closedSaved=
             StashCoopStock.ReadClosedSaved(saved.meta,slots);
-        if(!StashCoopStock.CanRefresh(nativeCurrent,petition,
+        if(!StashCoopStock.CanRefresh(nativeCurrent,requested,
             AutomationNative.Storage(chest),closedSaved,slots,packet.Name))
             throw new AutomationWaitException(
                 StashCoopStock.SyncProblem(
@@ -3920,9 +3920,9 @@ public sealed class AutomationRuntime:MonoBehaviour
                     Save();
                     CheckpointGuestCraft(save);
                 }
-                Wish.Decoration target2=
+                Wish.Decoration live=
                     AutomationNative.Live(target);
-                if(target2 is Wish.CraftingTable)
+                if(live is Wish.CraftingTable)
                     SendCraftGrant(actor,owner,request);
                 else
                 {
