@@ -211,7 +211,7 @@ namespace MelveLin
                     // and the netId in its own key.
                     string[] parts = (save.GetProgressStringWorld(Greeting + "." + kv.Value.identity.netId) ?? "")
                         .Split('|');
-                    if (parts.Length != 5 || parts[0] != _hostNonce || parts[1] != "0.0.152" ||
+                    if (parts.Length != 5 || parts[0] != _hostNonce || parts[1] != Plugin.Version ||
                         !uint.TryParse(parts[2], out uint actor) || actor != kv.Value.identity.netId) continue;
                     string acceptedKey = Accepted + parts[3], accepted = _hostNonce + "|" + parts[4];
                     if (save.GetProgressStringWorld(acceptedKey) != accepted)
@@ -230,11 +230,11 @@ namespace MelveLin
             // "version|hostNonce". The client answers with a greeting under its netId. The host
             // then confirms under Accepted plus owner with "hostNonce|clientNonce". Only after
             // that confirmation does the client send Hello packets.
-            if (NetworkServer.active && save.GetProgressStringWorld(Advert) != "0.0.152" + "|" + _hostNonce)
-                save.SetProgressStringWorld(Advert, "0.0.152" + "|" + _hostNonce, true);
+            if (NetworkServer.active && save.GetProgressStringWorld(Advert) != Plugin.Version + "|" + _hostNonce)
+                save.SetProgressStringWorld(Advert, Plugin.Version + "|" + _hostNonce, true);
             string advert = save.GetProgressStringWorld(Advert);
             string[] host = (advert ?? "").Split('|');
-            if (host.Length != 2 || host[0] != "0.0.152" || NetworkClient.localPlayer == null)
+            if (host.Length != 2 || host[0] != Plugin.Version || NetworkClient.localPlayer == null)
             {
                 Ready = false;
                 return;
@@ -246,7 +246,7 @@ namespace MelveLin
             {
                 Ready = false;
                 save.SetProgressStringWorld(Greeting + "." + NetworkClient.localPlayer.netId,
-                    host[1] + "|" + "0.0.152" + "|" + NetworkClient.localPlayer.netId + "|" + Owner + "|" +
+                    host[1] + "|" + Plugin.Version + "|" + NetworkClient.localPlayer.netId + "|" + Owner + "|" +
                     _clientNonce, true);
                 return;
             }
@@ -254,7 +254,7 @@ namespace MelveLin
             // for more than 8 seconds as gone.
             NetworkClient.Send(new AutomationPacket
             {
-                Kind = Hello, World = _knownWorld, Id = Owner, Name = "0.0.152",
+                Kind = Hello, World = _knownWorld, Id = Owner, Name = Plugin.Version,
                 Flag = Healthy, Slots = _supportsStash
                     ? StashCapability | StashRefreshCapability | StashScheduleCapability | StashCraftCapability |
                       StashNativeCapability | StashTabSettingsCapability : 0,
@@ -271,7 +271,7 @@ namespace MelveLin
                     // Hello is checked before any peer state changes. It needs the same version,
                     // an owner id of exactly 32 characters, an authenticated connection with a
                     // player object, and a scene from -1 to 32767.
-                    if (p.Name != "0.0.152" || p.Id == null || p.Id.Length != 32 ||
+                    if (p.Name != Plugin.Version || p.Id == null || p.Id.Length != 32 ||
                         !conn.isAuthenticated || conn.identity == null ||
                         p.Source.Scene < -1 || p.Source.Scene > 32767) return;
                     // An owner already held by another live connection is refused, so one owner
