@@ -212,7 +212,7 @@ namespace MelveLin
                     string[] parts = (save.GetProgressStringWorld(Greeting + "." + kv.Value.identity.netId) ?? "")
                         .Split('|');
                     if (parts.Length != 5 || parts[0] != _hostNonce || parts[1] != Plugin.Version ||
-                        !uint.TryParse(parts[2], out uint actor) || actor != kv.Value.identity.netId) continue;
+                        !uint.TryParse(parts[2], out uint netId) || netId != kv.Value.identity.netId) continue;
                     string acceptedKey = Accepted + parts[3], accepted = _hostNonce + "|" + parts[4];
                     if (save.GetProgressStringWorld(acceptedKey) != accepted)
                         save.SetProgressStringWorld(acceptedKey, accepted, true);
@@ -349,7 +349,7 @@ namespace MelveLin
             // The key includes the sender as well as the message id, so two senders reusing an id
             // never mix chunks.
             string key = sender + "|" + p.Id;
-            if (!_parts.TryGetValue(key, out Parts x))
+            if (!_parts.TryGetValue(key, out Parts pending))
             {
                 // Entries older than 15 seconds are dropped only when a new message starts. At
                 // most 32 messages can be pending at once.
@@ -357,19 +357,19 @@ namespace MelveLin
                 foreach (var kv in _parts) if (Time.unscaledTime - kv.Value.Started > 15f) expired.Add(kv.Key);
                 foreach (string old in expired) _parts.Remove(old);
                 if (_parts.Count >= 32) throw new InvalidDataException("Too many pending automation messages.");
-                x = new Parts { Chunks = new byte[p.Slots][], Started = Time.unscaledTime }; _parts.Add(key, x);
+                pending = new Parts { Chunks = new byte[p.Slots][], Started = Time.unscaledTime }; _parts.Add(key, pending);
             }
-            if (x.Chunks.Length != p.Slots) throw new InvalidDataException("Automation segment count changed.");
+            if (pending.Chunks.Length != p.Slots) throw new InvalidDataException("Automation segment count changed.");
             // A repeated chunk is ignored, neither overwriting the first copy nor adding to the
             // byte total.
-            if (x.Chunks[i] != null) return null;
-            x.Chunks[i] = p.Data; x.Bytes += p.Data.Length;
-            if (x.Bytes > 4 * 1024 * 1024) throw new InvalidDataException("Automation message too large.");
+            if (pending.Chunks[i] != null) return null;
+            pending.Chunks[i] = p.Data; pending.Bytes += p.Data.Length;
+            if (pending.Bytes > 4 * 1024 * 1024) throw new InvalidDataException("Automation message too large.");
             // Nothing is decoded until every index has arrived. Chunks are joined in index order,
             // not arrival order.
-            foreach (byte[] item in x.Chunks) if (item == null) return null;
-            byte[] data = new byte[x.Bytes]; int offset = 0;
-            foreach (byte[] item in x.Chunks) { Buffer.BlockCopy(item, 0, data, offset, item.Length); offset += item.Length; }
+            foreach (byte[] item in pending.Chunks) if (item == null) return null;
+            byte[] data = new byte[pending.Bytes]; int offset = 0;
+            foreach (byte[] item in pending.Chunks) { Buffer.BlockCopy(item, 0, data, offset, item.Length); offset += item.Length; }
             _parts.Remove(key);
             return AutomationPacket.Decode(data);
         }
