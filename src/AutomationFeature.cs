@@ -209,20 +209,20 @@ namespace MelveLin
                     // the netId matches this connection's identity.
                     string[] pending = (save.GetProgressStringWorld(Greeting + "." + pair.Value.identity.netId) ?? "").Split('|');
                     uint claimed;
-                    if (pending.Length != 5 || pending[0] != _hostNonce || pending[1] != "0.0.152" || !uint.TryParse(pending[2], out claimed) || claimed != pair.Value.identity.netId) continue;
+                    if (pending.Length != 5 || pending[0] != _hostNonce || pending[1] != Plugin.Version || !uint.TryParse(pending[2], out claimed) || claimed != pair.Value.identity.netId) continue;
                     // The acceptance is keyed by owner and echoes the client nonce, so a client
                     // becomes Ready only against this host session.
                     string key = Accepted + pending[3], value = _hostNonce + "|" + pending[4];
                     if (save.GetProgressStringWorld(key) != value) save.SetProgressStringWorld(key, value, true);
                 }
-            if (NetworkServer.active && save.GetProgressStringWorld(Advert) != "0.0.152|" + _hostNonce) save.SetProgressStringWorld(Advert, "0.0.152|" + _hostNonce, true);
+            if (NetworkServer.active && save.GetProgressStringWorld(Advert) != Plugin.Version + "|" + _hostNonce) save.SetProgressStringWorld(Advert, Plugin.Version + "|" + _hostNonce, true);
             string[] host = (save.GetProgressStringWorld(Advert) ?? "").Split('|');
-            if (host.Length != 2 || host[0] != "0.0.152" || NetworkClient.localPlayer == null) { Ready = false; return; }
+            if (host.Length != 2 || host[0] != Plugin.Version || NetworkClient.localPlayer == null) { Ready = false; return; }
             string acceptedValue = host[1] + "|" + _clientNonce;
             if (save.GetProgressStringWorld(Accepted + Owner) != acceptedValue)
             {
                 Ready = false;
-                save.SetProgressStringWorld(Greeting + "." + NetworkClient.localPlayer.netId, host[1] + "|0.0.152|" + NetworkClient.localPlayer.netId + "|" + Owner + "|" + _clientNonce, true);
+                save.SetProgressStringWorld(Greeting + "." + NetworkClient.localPlayer.netId, host[1] + "|" + Plugin.Version + "|" + NetworkClient.localPlayer.netId + "|" + Owner + "|" + _clientNonce, true);
                 return;
             }
             NetworkClient.Send(new StoragePacket { Kind = Hello, World = _knownWorld, Id = Owner, Name = ProtocolVersion, Flag = Healthy, Extra = Encoding.ASCII.GetBytes(_clientNonce), Source = new AutomationAnchor { Scene = area } });
