@@ -54,7 +54,7 @@ namespace MelveLin {
         GameSave save=SingletonBehaviour<GameSave>.Instance;
         // A world change resets all per-world state and reloads the record from the world save.
         // The host recovers interrupted moves and saves at once, so recovered phases persist.
-        if(!ReferenceEquals(_world,save.CurrentWorld)){CancelWorldMove();_world=save.CurrentWorld;_operation=null;_lock=null;_applying=null;_releaseAfterApply=false;_sent.Clear();_view=null;_requestUntil=0;_rightGesture=false;_wire.Owner=StoragePickupNative.Owner(save);string encoded=save.GetProgressStringWorld("MelveLin.StoragePickup.v1");_book=string.IsNullOrEmpty(encoded)?new StoragePickupData():StoragePickupData.Decode(Convert.FromBase64String(encoded));if(_wire.IsHost){Recover();Save();}_next=0;_lastReady=false;RequestReconcile();}
+        if(!ReferenceEquals(_world,save.CurrentWorld)){CancelWorldMove();_world=save.CurrentWorld;_operation=null;_lock=null;_applying=null;_releaseAfterApply=false;_sent.Clear();_view=null;_requestUntil=0;_rightGesture=false;_wire.Owner=StoragePickupNative.Owner(save);string encoded=save.GetProgressStringWorld(StoragePickupData.Key);_book=string.IsNullOrEmpty(encoded)?new StoragePickupData():StoragePickupData.Decode(Convert.FromBase64String(encoded));if(_wire.IsHost){Recover();Save();}_next=0;_lastReady=false;RequestReconcile();}
         _wire.Tick(save);
         // Once a second the host republishes only when state is missing, readiness changed or the
         // setting changed. Uncommitted operations abort after 8 seconds or when a peer stops being
@@ -80,7 +80,7 @@ namespace MelveLin {
       if(_view.Carried(_wire.Owner)!=null){Tell("Place your packed storage first.");return;}
       if(StoragePickupNative.EmptyHotbar()<0){Tell("Free one hotbar slot before picking up storage.");return;}
       try{byte[] contents=StoragePickupNative.Snapshot(c);AutomationAnchor source=AutomationNative.Anchor(c);if(!StoragePickupNative.Near(source,Player.Instance.transform.position)){Tell("Move closer to the storage.");return;}if(AutomationRuntime.StorageInUse(source)){Tell("Unlink automation and finish pending transfers before moving storage.");return;}
-        _requestUntil=Time.unscaledTime+8;string token=Guid.NewGuid().ToString("N");_wire.Request(new StoragePacket{Kind=3,World=_view.World,Id=token,Source=source,Slots=_view.Revision,Data=contents,Name=ObjectNames.Get(c)});
+        _requestUntil=Time.unscaledTime+8;string token=Guid.NewGuid().ToString("N");_wire.Request(new StoragePacket{Kind=StorageWire.Pack,World=_view.World,Id=token,Source=source,Slots=_view.Revision,Data=contents,Name=ObjectNames.Get(c)});
       }catch(Exception e){Tell(e.Message);}
     }
     internal void Place(int carrier,Placeable placeable,Vector3Int position,byte variation) {
@@ -92,47 +92,47 @@ namespace MelveLin {
       bool valid=false;SingletonBehaviour<GameManager>.Instance.InvalidDecorationPlacement(ref position,placeable.Decoration,variation,false,false,ref valid,true);if(!valid)return;
       var target=new AutomationAnchor{Scene=ScenePortalManager.ActiveSceneIndex,X=position.x,Y=position.y,Z=position.z,Item=country.Source.Item};
       if(!StoragePickupNative.Near(target,Player.Instance.transform.position))return;
-      _requestUntil=Time.unscaledTime+8;_wire.Request(new StoragePacket{Kind=4,World=_view.World,Id=country.Token,Target=target,Slots=_view.Revision,Data=new[]{variation}});
+      _requestUntil=Time.unscaledTime+8;_wire.Request(new StoragePacket{Kind=StorageWire.Place,World=_view.World,Id=country.Token,Target=target,Slots=_view.Revision,Data=new[]{variation}});
     }
     void Server(int actor,StoragePacket p) {
       if(!_wire.IsHost||_book==null||_failed)return;
       // Kind 1 is a state poll. A state is only resent to an actor when revision, readiness,
       // setting or request id changed. Publish clears this cache so the next poll resends.
-      if(p.Kind==1){string key=_book.Revision+"|"+_wire.AllReady+"|"+_settings.StoragePickupEnabled+"|"+p.Id+"|"+Convert.ToBase64String(p.Extra??new byte[0]),old;if(!_sent.TryGetValue(actor,out old)||old!=key){_sent[actor]=key;_wire.Send(actor,State());}return;}
+      if(p.Kind==StorageWire.Hello){string key=_book.Revision+"|"+_wire.AllReady+"|"+_settings.StoragePickupEnabled+"|"+p.Id+"|"+Convert.ToBase64String(p.Extra??new byte[0]),old;if(!_sent.TryGetValue(actor,out old)||old!=key){_sent[actor]=key;_wire.Send(actor,State());}return;}
       string owner=_wire.PeerOwner(actor);if(owner==null||p.World!=_book.World)return;
-      if(p.Kind==10){_wire.Send(actor,State());return;}
-      if(p.Kind==6){Ack(actor,p);return;}
-      if((p.Kind!=3&&p.Kind!=4&&p.Kind!=11)||!_wire.AllReady)return;
+      if(p.Kind==StorageWire.Refresh){_wire.Send(actor,State());return;}
+      if(p.Kind==StorageWire.Ack){Ack(actor,p);return;}
+      if((p.Kind!=StorageWire.Pack&&p.Kind!=StorageWire.Place&&p.Kind!=StorageWire.Move)||!_wire.AllReady)return;
       if(_operation!=null){Notice(actor,"Another storage move is finishing. Try again.");return;}
       // A stale revision means the requester's view is outdated, so it gets fresh state instead of
       // an operation.
       if(p.Slots!=_book.Revision){_wire.Send(actor,State());Notice(actor,"Storage changed; please try again.");return;}
       // The area is the target for placement and the source otherwise. World moves need the same
       // scene but skip the distance check.
-      AutomationAnchor area=p.Kind==4?p.Target:p.Source;if(!_wire.InArea(actor,area.Scene)||(p.Kind!=11&&!ActorNear(actor,area))){Notice(actor,"Stay in the storage area; inventory pickup also requires being nearby.");return;}
-      if(p.Kind==3&&(!_settings.StoragePickupEnabled||_book.Carried(owner)!=null)){Notice(actor,"Enable storage pickup and place any packed storage first.");return;}
+      AutomationAnchor area=p.Kind==StorageWire.Place?p.Target:p.Source;if(!_wire.InArea(actor,area.Scene)||(p.Kind!=StorageWire.Move&&!ActorNear(actor,area))){Notice(actor,"Stay in the storage area; inventory pickup also requires being nearby.");return;}
+      if(p.Kind==StorageWire.Pack&&(!_settings.StoragePickupEnabled||_book.Carried(owner)!=null)){Notice(actor,"Enable storage pickup and place any packed storage first.");return;}
       // The variation byte must be 0 to 3, and the target must be the same scene and the same item
       // as the source.
-      if(p.Kind==11&&(!_settings.StoragePickupEnabled||p.Target.Scene!=area.Scene||p.Target.Item!=area.Item||p.Extra==null||p.Extra.Length!=1||p.Extra[0]>3)){Notice(actor,"Move storage within the same area and enable storage moving.");return;}
-      StorageParcel existing=p.Kind==4?_book.Find(p.Id):null;
+      if(p.Kind==StorageWire.Move&&(!_settings.StoragePickupEnabled||p.Target.Scene!=area.Scene||p.Target.Item!=area.Item||p.Extra==null||p.Extra.Length!=1||p.Extra[0]>3)){Notice(actor,"Move storage within the same area and enable storage moving.");return;}
+      StorageParcel existing=p.Kind==StorageWire.Place?_book.Find(p.Id):null;
       // Placement must come from the owner of a Packed parcel for the same item, with a variation
       // of 0 to 3.
-      if(p.Kind==4&&(existing==null||existing.Owner!=owner||existing.Phase!=StoragePhase.Packed||area.Item!=existing.Source.Item||p.Data==null||p.Data.Length!=1||p.Data[0]>3))return;
+      if(p.Kind==StorageWire.Place&&(existing==null||existing.Owner!=owner||existing.Phase!=StoragePhase.Packed||area.Item!=existing.Source.Item||p.Data==null||p.Data.Length!=1||p.Data[0]>3))return;
       int revision=_book.Revision;WorldData world=_world;
       // Preload may finish later. Drop the request silently if the world, revision, operation,
       // readiness or the actor's owner changed in the meantime.
       StoragePickupNative.Preload(area.Item,(prefab,placeable)=>{if(_failed||!ReferenceEquals(world,_world)||revision!=_book.Revision||_operation!=null||!_wire.AllReady||_wire.PeerOwner(actor)!=owner)return;try{StorageParcel op;byte[] saved=null;
         // The token must be a 32-digit hex GUID not already in the record. World moves get carrier
         // 0 because they never become an inventory item.
-        if(p.Kind==3 || p.Kind==11){DecorationPositionData source=AutomationNative.Saved(area);if(source==null||AutomationRuntime.StorageInUse(area))throw new InvalidOperationException("Storage changed or is linked to automation. Close and unlink it first.");StoragePickupNative.ValidateContents(p.Data);saved=source.meta==null?null:(byte[])source.meta.Clone();Guid id;if(!Guid.TryParseExact(p.Id,"N",out id)||_book.Find(p.Id)!=null)return;var size=prefab.VariationSize(source.variation);op=new StorageParcel{Token=p.Id,World=_book.World,Owner=owner,Carrier=p.Kind==11?0:StoragePickupNative.Catalog.NewId(PSS.Database.ValidID),Name=p.Name??"Storage",Source=area,Width=size.x,Height=size.y,Variation=source.variation,Contents=(byte[])p.Data.Clone(),Phase=StoragePhase.Packing};op.Tabs=StoragePickupTabs.Read(area);StoragePickupNative.ValidateTabs(op.Tabs,op.Contents);
+        if(p.Kind==StorageWire.Pack || p.Kind==StorageWire.Move){DecorationPositionData source=AutomationNative.Saved(area);if(source==null||AutomationRuntime.StorageInUse(area))throw new InvalidOperationException("Storage changed or is linked to automation. Close and unlink it first.");StoragePickupNative.ValidateContents(p.Data);saved=source.meta==null?null:(byte[])source.meta.Clone();Guid id;if(!Guid.TryParseExact(p.Id,"N",out id)||_book.Find(p.Id)!=null)return;var size=prefab.VariationSize(source.variation);op=new StorageParcel{Token=p.Id,World=_book.World,Owner=owner,Carrier=p.Kind==StorageWire.Move?0:StoragePickupNative.Catalog.NewId(PSS.Database.ValidID),Name=p.Name??"Storage",Source=area,Width=size.x,Height=size.y,Variation=source.variation,Contents=(byte[])p.Data.Clone(),Phase=StoragePhase.Packing};op.Tabs=StoragePickupTabs.Read(area);StoragePickupNative.ValidateTabs(op.Tabs,op.Contents);
           // A world move keeps the source footprint in SourceWidth/SourceHeight and the target
           // footprint in Width/Height, and skips the Packed phase.
           if(op.WorldMove){op.SourceWidth=size.x;op.SourceHeight=size.y;op.Target=p.Target;op.Variation=p.Extra[0];size=prefab.VariationSize(op.Variation);op.Width=size.x;op.Height=size.y;op.Phase=StoragePhase.Placing;}
         } else {op=existing.Copy();op.Target=area;op.Variation=p.Data[0];var size=prefab.VariationSize(op.Variation);op.Width=size.x;op.Height=size.y;op.Phase=StoragePhase.Placing;}
         // Parcels for world moves have no carrier, so they stay out of the catalog.
         op.Validate();if(!op.WorldMove)StoragePickupNative.Catalog.Register(op);if(op.Phase==StoragePhase.Placing)StoragePickupTabs.CheckDestination(op,false);
-        var operation=new Operation{Parcel=op,Actor=actor,Place=p.Kind==4,Saved=saved,Until=Time.unscaledTime+8};foreach(int peer in _wire.Actors())operation.Waiting.Add(peer);_operation=operation;
-        _wire.Broadcast(new StoragePacket{Kind=5,World=_book.World,Id=op.Token,Data=op.Encode(),Flag=operation.Place});
+        var operation=new Operation{Parcel=op,Actor=actor,Place=p.Kind==StorageWire.Place,Saved=saved,Until=Time.unscaledTime+8};foreach(int peer in _wire.Actors())operation.Waiting.Add(peer);_operation=operation;
+        _wire.Broadcast(new StoragePacket{Kind=StorageWire.Lock,World=_book.World,Id=op.Token,Data=op.Encode(),Flag=operation.Place});
       }catch(Exception e){Notice(actor,e.Message);}},()=>Notice(actor,"Currently unsupported storage type."));
     }
     bool ActorNear(int actor,AutomationAnchor a) { if(actor==-1||_wire.IsHostActor(actor))return StoragePickupNative.Near(a,Player.Instance.transform.position);NetworkGamePlayer p=_wire.PlayerFor(actor);return p!=null&&p.player!=null&&StoragePickupNative.Near(a,p.player.transform.position); }
@@ -182,16 +182,16 @@ namespace MelveLin {
     /// need to restore the destination. Only the host's saved copy drops it. Kind 8 after Kind 7
     /// releases peer locks.
     /// </summary>
-    void Finish(Operation op) { byte[] record=op.Parcel.Encode();if(op.Parcel.Phase==StoragePhase.Placed)op.Parcel.Tabs="";Save();_wire.Broadcast(new StoragePacket{Kind=7,World=_book.World,Id=op.Parcel.Token,Slots=_book.Revision,Flag=op.Place,Data=record});_wire.Broadcast(new StoragePacket{Kind=8,World=_book.World,Id=op.Parcel.Token});_operation=null;_lock=null;Publish();Notice(op.Actor,op.Parcel.WorldMove?"Storage moved with all contents.":op.Place?"Storage placed with all contents.":"Storage packed. Select its hotbar slot to place it."); }
+    void Finish(Operation op) { byte[] record=op.Parcel.Encode();if(op.Parcel.Phase==StoragePhase.Placed)op.Parcel.Tabs="";Save();_wire.Broadcast(new StoragePacket{Kind=StorageWire.Apply,World=_book.World,Id=op.Parcel.Token,Slots=_book.Revision,Flag=op.Place,Data=record});_wire.Broadcast(new StoragePacket{Kind=StorageWire.Release,World=_book.World,Id=op.Parcel.Token});_operation=null;_lock=null;Publish();Notice(op.Actor,op.Parcel.WorldMove?"Storage moved with all contents.":op.Place?"Storage placed with all contents.":"Storage packed. Select its hotbar slot to place it."); }
     /// <summary>
     /// Once committing, only Finish or Fail ends the operation, because the world may already be
     /// partly changed.
     /// </summary>
-    void Abort(string reason) { Operation op=_operation;if(op==null||op.Committing)return;_operation=null;_wire.Broadcast(new StoragePacket{Kind=8,World=_book.World,Id=op.Parcel.Token});_lock=null;Notice(op.Actor,reason); }
-    void Notice(int actor,string text) { _wire.Send(actor,new StoragePacket{Kind=9,World=_book.World,Name=text}); }
-    StoragePacket State() { return new StoragePacket{Kind=2,World=_book.World,Flag=_wire.AllReady&&!_failed,Name=_settings.StoragePickupEnabled?"1":"0",Data=_book.Encode(false),Slots=_book.Revision}; }
+    void Abort(string reason) { Operation op=_operation;if(op==null||op.Committing)return;_operation=null;_wire.Broadcast(new StoragePacket{Kind=StorageWire.Release,World=_book.World,Id=op.Parcel.Token});_lock=null;Notice(op.Actor,reason); }
+    void Notice(int actor,string text) { _wire.Send(actor,new StoragePacket{Kind=StorageWire.Notice,World=_book.World,Name=text}); }
+    StoragePacket State() { return new StoragePacket{Kind=StorageWire.State,World=_book.World,Flag=_wire.AllReady&&!_failed,Name=_settings.StoragePickupEnabled?"1":"0",Data=_book.Encode(false),Slots=_book.Revision}; }
     void Publish() { _sent.Clear();_wire.Broadcast(State()); }
-    void Save() { SingletonBehaviour<GameSave>.Instance.SetProgressStringWorld("MelveLin.StoragePickup.v1",Convert.ToBase64String(_book.Encode(true)),false); }
+    void Save() { SingletonBehaviour<GameSave>.Instance.SetProgressStringWorld(StoragePickupData.Key,Convert.ToBase64String(_book.Encode(true)),false); }
     void Recover() { foreach(StorageParcel p in _book.Parcels.ToArray()){if(p.WorldMove){if(p.Phase==StoragePhase.Placing)RecoverWorldMove(p);continue;}
         // Packing with the source still saved means the pickup never removed it, so the record is
         // dropped. Otherwise the pickup is completed and the parcel becomes Packed.
@@ -202,24 +202,24 @@ namespace MelveLin {
       if(_failed||!Context())return;
       // State is accepted only if its decoded world and revision match the packet header. An older
       // revision for the same world is ignored, and an equal one replaces the view.
-      if(p.Kind==2){StoragePickupData incoming=StoragePickupData.Decode(p.Data);if(incoming.World!=p.World||incoming.Revision!=p.Slots)return;if(_view!=null&&_view.World==incoming.World&&incoming.Revision<_view.Revision)return;foreach(StorageParcel parcel in incoming.Parcels)if(!parcel.WorldMove)StoragePickupNative.Catalog.Register(parcel);_view=incoming;_hostEnabled=p.Name=="1";StorageParcel moving=_moveToken==null?null:incoming.Find(_moveToken);if(moving!=null&&moving.WorldMove&&moving.Phase==StoragePhase.Placed)CancelWorldMove();RequestReconcile();TryReconcile();return;}
+      if(p.Kind==StorageWire.State){StoragePickupData incoming=StoragePickupData.Decode(p.Data);if(incoming.World!=p.World||incoming.Revision!=p.Slots)return;if(_view!=null&&_view.World==incoming.World&&incoming.Revision<_view.Revision)return;foreach(StorageParcel parcel in incoming.Parcels)if(!parcel.WorldMove)StoragePickupNative.Catalog.Register(parcel);_view=incoming;_hostEnabled=p.Name=="1";StorageParcel moving=_moveToken==null?null:incoming.Find(_moveToken);if(moving!=null&&moving.WorldMove&&moving.Phase==StoragePhase.Placed)CancelWorldMove();RequestReconcile();TryReconcile();return;}
       if(_view==null||p.World!=_view.World)return;
-      if(p.Kind==9){_requestUntil=0;_movePending=false;Tell(p.Name);return;}
+      if(p.Kind==StorageWire.Notice){_requestUntil=0;_movePending=false;Tell(p.Name);return;}
       // If this token is still being applied, the lock is released after the apply ends rather
       // than now.
-      if(p.Kind==8){if(_applying==p.Id)_releaseAfterApply=true;else if(_lock!=null&&_lock.Token==p.Id)_lock=null;return;}
-      if(p.Kind==5){StorageParcel parcel=StorageParcel.Decode(p.Data);if(parcel.World!=p.World||parcel.Token!=p.Id)return;_lock=parcel;_lockUntil=Time.unscaledTime+12;StoragePickupNative.Preload(parcel.Source.Item,(prefab,placeable)=>{if(_lock!=parcel||_view==null||_view.World!=parcel.World)return;
+      if(p.Kind==StorageWire.Release){if(_applying==p.Id)_releaseAfterApply=true;else if(_lock!=null&&_lock.Token==p.Id)_lock=null;return;}
+      if(p.Kind==StorageWire.Lock){StorageParcel parcel=StorageParcel.Decode(p.Data);if(parcel.World!=p.World||parcel.Token!=p.Id)return;_lock=parcel;_lockUntil=Time.unscaledTime+12;StoragePickupNative.Preload(parcel.Source.Item,(prefab,placeable)=>{if(_lock!=parcel||_view==null||_view.World!=parcel.World)return;
         try{byte[] saved=null;AutomationAnchor position=p.Flag?parcel.Target:parcel.Source;if(!p.Flag&&AutomationRuntime.StorageInUse(position))throw new InvalidOperationException("Unlink automation and finish pending transfers first.");
           // The placement check must report the spot usable and leave the probed position unmoved.
           // Otherwise the target is treated as blocked.
           if(position.Scene==ScenePortalManager.ActiveSceneIndex){if(GameManager.SceneTransitioning)throw new InvalidOperationException("Wait for scene loading to finish.");if(p.Flag){Vector3Int probe=AutomationNative.Position(position);bool blocked=false;SingletonBehaviour<GameManager>.Instance.InvalidDecorationPlacement(ref probe,prefab,parcel.Variation,false,false,ref blocked,true);if(!blocked||probe!=AutomationNative.Position(position))throw new InvalidOperationException("That storage location is blocked.");}else{saved=StoragePickupNative.Snapshot(AutomationNative.Live(position)as Chest);if(StoragePickupTabs.Read(position)!=parcel.Tabs)throw new InvalidOperationException("Chest tabs are still synchronizing. Try moving it again.");}if(parcel.WorldMove){Vector3Int destination=AutomationNative.Position(parcel.Target);bool blocked=false;SingletonBehaviour<GameManager>.Instance.InvalidDecorationPlacement(ref destination,prefab,parcel.Variation,false,false,ref blocked,true);if(!blocked||destination!=AutomationNative.Position(parcel.Target))throw new InvalidOperationException("That storage location is blocked.");}}
           if(p.Flag || parcel.WorldMove)StoragePickupTabs.CheckDestination(parcel,false);if(!parcel.WorldMove&&!p.Flag&&parcel.Owner==_wire.Owner&&StoragePickupNative.EmptyHotbar()<0)throw new InvalidOperationException("Free one hotbar slot before moving storage.");
-          if(!parcel.WorldMove)StoragePickupNative.Catalog.Register(parcel);_wire.Request(new StoragePacket{Kind=6,World=p.World,Id=p.Id,Flag=true,Data=saved});
-        }catch(Exception e){_wire.Request(new StoragePacket{Kind=6,World=p.World,Id=p.Id,Flag=false,Name=e.Message});}
-      },()=>_wire.Request(new StoragePacket{Kind=6,World=p.World,Id=p.Id,Flag=false,Name="Currently unsupported storage type."}));return;}
+          if(!parcel.WorldMove)StoragePickupNative.Catalog.Register(parcel);_wire.Request(new StoragePacket{Kind=StorageWire.Ack,World=p.World,Id=p.Id,Flag=true,Data=saved});
+        }catch(Exception e){_wire.Request(new StoragePacket{Kind=StorageWire.Ack,World=p.World,Id=p.Id,Flag=false,Name=e.Message});}
+      },()=>_wire.Request(new StoragePacket{Kind=StorageWire.Ack,World=p.World,Id=p.Id,Flag=false,Name="Currently unsupported storage type."}));return;}
       // Only strictly newer revisions are applied, and one token is never applied twice at once.
       // The host skips the world change because it already made it.
-      if(p.Kind==7){if(p.Slots<=_view.Revision||_applying==p.Id)return;StorageParcel parcel=StorageParcel.Decode(p.Data);if(parcel.World!=p.World||parcel.Token!=p.Id)return;WorldData loadedWorld=_world;_applying=p.Id;_releaseAfterApply=false;_lock=parcel;StoragePickupNative.Preload(parcel.Source.Item,(prefab,placeable)=>{
+      if(p.Kind==StorageWire.Apply){if(p.Slots<=_view.Revision||_applying==p.Id)return;StorageParcel parcel=StorageParcel.Decode(p.Data);if(parcel.World!=p.World||parcel.Token!=p.Id)return;WorldData loadedWorld=_world;_applying=p.Id;_releaseAfterApply=false;_lock=parcel;StoragePickupNative.Preload(parcel.Source.Item,(prefab,placeable)=>{
         if(!ReferenceEquals(_world,loadedWorld)||_failed)return;
         if(!_wire.IsHost)WithMutation(()=>{if(parcel.WorldMove)ApplyWorldMove(parcel);else if(p.Flag)ApplyPlacement(parcel);else StoragePickupTabs.RemoveSource(parcel);});
         _applying=null;if(_releaseAfterApply)_lock=null;TryReconcile();
@@ -276,7 +276,7 @@ namespace MelveLin {
     }
     void ConfirmWorldMove(Vector3Int position,byte variation) {
       if(!Ready()||_moveToken==null||_movePending)return;
-      try{var target=new AutomationAnchor{Scene=_moveSource.Scene,Item=_moveSource.Item,X=position.x,Y=position.y,Z=position.z};Chest live=AutomationNative.Live(_moveSource)as Chest;byte[] contents=StoragePickupNative.Snapshot(live);_movePending=true;_requestUntil=Time.unscaledTime+8;_wire.Request(new StoragePacket{Kind=11,World=_view.World,Id=_moveToken,Source=_moveSource,Target=target,Slots=_view.Revision,Data=contents,Extra=new[]{variation},Name=ObjectNames.Get(live)});
+      try{var target=new AutomationAnchor{Scene=_moveSource.Scene,Item=_moveSource.Item,X=position.x,Y=position.y,Z=position.z};Chest live=AutomationNative.Live(_moveSource)as Chest;byte[] contents=StoragePickupNative.Snapshot(live);_movePending=true;_requestUntil=Time.unscaledTime+8;_wire.Request(new StoragePacket{Kind=StorageWire.Move,World=_view.World,Id=_moveToken,Source=_moveSource,Target=target,Slots=_view.Revision,Data=contents,Extra=new[]{variation},Name=ObjectNames.Get(live)});
       }catch(Exception e){CancelWorldMove();Tell(e.Message);}
     }
     void CancelWorldMove() { _moveToken=null;_movePending=false;StorageMovePreview preview=_movePreview;_movePreview=null;if(preview!=null)preview.Dispose(); }
