@@ -85,14 +85,14 @@ namespace MelveLin {
     }
     internal void Place(int carrier,Placeable placeable,Vector3Int position,byte variation) {
       if(!Ready()||_blocked()||!GameplayGate.CanControl(Player.Instance,false))return;
-      StorageCatalogEntry entry;StorageParcel country=_view.Carried(_wire.Owner);
-      if(!StoragePickupNative.Catalog.Entries.TryGetValue(carrier,out entry)||country==null||country.Phase!=StoragePhase.Packed||country.Carrier!=carrier||!entry.Matches(country)){Tell("This packed storage belongs to another world or is already placed.");return;}
+      StorageCatalogEntry entry;StorageParcel carried=_view.Carried(_wire.Owner);
+      if(!StoragePickupNative.Catalog.Entries.TryGetValue(carrier,out entry)||carried==null||carried.Phase!=StoragePhase.Packed||carried.Carrier!=carrier||!entry.Matches(carried)){Tell("This packed storage belongs to another world or is already placed.");return;}
       // The placement check may shift the position, and the shifted position is what gets
       // requested.
       bool valid=false;SingletonBehaviour<GameManager>.Instance.InvalidDecorationPlacement(ref position,placeable.Decoration,variation,false,false,ref valid,true);if(!valid)return;
-      var target=new AutomationAnchor{Scene=ScenePortalManager.ActiveSceneIndex,X=position.x,Y=position.y,Z=position.z,Item=country.Source.Item};
+      var target=new AutomationAnchor{Scene=ScenePortalManager.ActiveSceneIndex,X=position.x,Y=position.y,Z=position.z,Item=carried.Source.Item};
       if(!StoragePickupNative.Near(target,Player.Instance.transform.position))return;
-      _requestUntil=Time.unscaledTime+8;_wire.Request(new StoragePacket{Kind=StorageWire.Place,World=_view.World,Id=country.Token,Target=target,Slots=_view.Revision,Data=new[]{variation}});
+      _requestUntil=Time.unscaledTime+8;_wire.Request(new StoragePacket{Kind=StorageWire.Place,World=_view.World,Id=carried.Token,Target=target,Slots=_view.Revision,Data=new[]{variation}});
     }
     void Server(int actor,StoragePacket p) {
       if(!_wire.IsHost||_book==null||_failed)return;
@@ -260,7 +260,7 @@ namespace MelveLin {
       if(!Ready())return;
       if(!_hostEnabled){Tell("The host must enable storage moving in Miscellaneous.");return;}
       try{StoragePickupNative.Snapshot(chest);AutomationAnchor source=AutomationNative.Anchor(chest);if(AutomationRuntime.StorageInUse(source)){Tell("Unlink automation and finish pending transfers before moving storage.");return;}
-        DecorationPositionData data=AutomationNative.Saved(source);if(data==null)return;_moveToken=Guid.NewGuid().ToString("N");_moveSource=source;_movePending=false;string token=_moveToken;WorldData world=_world;byte variation=data.variation;StoragePickupNative.Preload(source.Item,(prefab,tool)=>{if(_moveToken!=token||!ReferenceEquals(_world,world))return;if(GameManager.SceneTransitioning||_blocked()||!GameplayGate.CanControl(Player.Instance,false)||ScenePortalManager.ActiveSceneIndex!=source.Scene){CancelWorldMove();return;}try{_movePreview=new StorageMovePreview(tool,variation);}catch(Exception e){CancelWorldMove();Tell(e.Message);}},()=>{if(_moveToken==token){CancelWorldMove();Tell("Currently unsupported storage preview.");}});
+        DecorationPositionData data=AutomationNative.Saved(source);if(data==null)return;_moveToken=Guid.NewGuid().ToString("N");_moveSource=source;_movePending=false;string token=_moveToken;WorldData world=_world;byte variation=data.variation;StoragePickupNative.Preload(source.Item,(prefab,placeable)=>{if(_moveToken!=token||!ReferenceEquals(_world,world))return;if(GameManager.SceneTransitioning||_blocked()||!GameplayGate.CanControl(Player.Instance,false)||ScenePortalManager.ActiveSceneIndex!=source.Scene){CancelWorldMove();return;}try{_movePreview=new StorageMovePreview(placeable,variation);}catch(Exception e){CancelWorldMove();Tell(e.Message);}},()=>{if(_moveToken==token){CancelWorldMove();Tell("Currently unsupported storage preview.");}});
       }catch(Exception e){CancelWorldMove();Tell(e.Message);}
     }
     bool UpdateWorldMove() {
