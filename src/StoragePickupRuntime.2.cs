@@ -35,7 +35,7 @@ namespace MelveLin {
       _wire = new StorageWire(Server, Client, Fail);
       // The mouse stays reserved while a move preview exists or a right-click gesture is still
       // held.
-      _mouse=new MouseActionInput(()=>!_blocked() && GameplayGate.CanControl(Player.Instance,false) && (_moveToken!=null || (_rightGesture && HotkeyInput.MouseHeldOrReleased(324))));
+      _mouse=new MouseActionInput(()=>!_blocked() && GameplayGate.CanControl(Player.Instance,false) && (_moveToken!=null || (_rightGesture && HotkeyInput.MouseHeldOrReleased((int)KeyCode.Mouse1))));
     }
     void Fail(Exception e) {
       // Fail runs once, and later calls do nothing.
@@ -61,7 +61,7 @@ namespace MelveLin {
         // ready. A client lock expires after 12 seconds unless an apply is running.
         if(Time.unscaledTime>=_next){_next=Time.unscaledTime+1;if(_wire.IsHost){bool ready=_wire.AllReady;if(_view==null||ready!=_lastReady||_hostEnabled!=_settings.StoragePickupEnabled){_lastReady=ready;Publish();}if(_operation!=null&&!_operation.Committing&&(Time.unscaledTime>_operation.Until||!ready))Abort("Storage move cancelled while waiting for players.");}if(_lock!=null&&_applying==null&&Time.unscaledTime>_lockUntil)_lock=null;}
         TryReconcile();
-        _rightGesture=_rightGesture && HotkeyInput.MouseHeldOrReleased(324);
+        _rightGesture=_rightGesture && HotkeyInput.MouseHeldOrReleased((int)KeyCode.Mouse1);
         if(UpdateWorldMove())return;
         if(_settings.StoragePickupEnabled&&!_blocked()&&Input.GetMouseButtonDown(1)&&!Input.GetMouseButton(0)&&GameplayGate.CanControl(Player.Instance,false)&&!_mouse.ReservedByOther())RightClick();
         if(_settings.StoragePickupEnabled&&!_blocked()&&Input.GetKeyDown(KeyCode.P)&&(Input.GetKey(KeyCode.LeftShift)||Input.GetKey(KeyCode.RightShift))&&(Input.GetKey(KeyCode.LeftControl)||Input.GetKey(KeyCode.RightControl))&&GameplayGate.CanAct(Player.Instance,KeyCode.None,false))Pack();
