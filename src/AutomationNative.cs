@@ -277,24 +277,24 @@ namespace MelveLin
             var left = new List<ItemAmount>();
             foreach (ItemAmount stack in pending) left.Add(new ItemAmount { item = Utilities.DeepCloneItem(stack.item), amount = stack.amount });
             bool changed = false;
-            var ids = new HashSet<short>(a.items.Keys);
-            ids.UnionWith(b.items.Keys);
-            foreach (short id in ids)
+            var slotIndexes = new HashSet<short>(a.items.Keys);
+            slotIndexes.UnionWith(b.items.Keys);
+            foreach (short slot in slotIndexes)
             {
-                InventoryItemData ad, bd;
-                a.items.TryGetValue(id, out ad);
-                b.items.TryGetValue(id, out bd);
-                int beforeAmount = ad == null || ad.Item == null || ad.Item.ID() == 0 ? 0 : ad.Amount;
-                int afterAmount = bd == null || bd.Item == null || bd.Item.ID() == 0 ? 0 : bd.Amount;
+                InventoryItemData beforeSlot, afterSlot;
+                a.items.TryGetValue(slot, out beforeSlot);
+                b.items.TryGetValue(slot, out afterSlot);
+                int beforeAmount = beforeSlot == null || beforeSlot.Item == null || beforeSlot.Item.ID() == 0 ? 0 : beforeSlot.Amount;
+                int afterAmount = afterSlot == null || afterSlot.Item == null || afterSlot.Item.ID() == 0 ? 0 : afterSlot.Amount;
                 // An unchanged amount with an unchanged item is skipped. Empty slots, missing
                 // slots and ID 0 all count as 0, so a cleared slot data entry is not treated as a
                 // change.
-                if (beforeAmount == afterAmount && (beforeAmount == 0 || ItemKey(ad.Item) == ItemKey(bd.Item)))
+                if (beforeAmount == afterAmount && (beforeAmount == 0 || ItemKey(beforeSlot.Item) == ItemKey(afterSlot.Item)))
                     continue;
-                if (id < 0 || id >= slots || afterAmount <= beforeAmount || afterAmount > StackLimit(bd.Item) || (beforeAmount > 0 && ItemKey(ad.Item) != ItemKey(bd.Item)))
+                if (slot < 0 || slot >= slots || afterAmount <= beforeAmount || afterAmount > StackLimit(afterSlot.Item) || (beforeAmount > 0 && ItemKey(beforeSlot.Item) != ItemKey(afterSlot.Item)))
                     throw new InvalidDataException("Storage update replaces or overfills a stack.");
                 int delta = afterAmount - beforeAmount;
-                string key = ItemKey(bd.Item);
+                string key = ItemKey(afterSlot.Item);
                 // Growth is charged against pending entries in list order. A slot receiving 7 when
                 // pending holds 5 and 4 of that key leaves 0 and 2.
                 foreach (ItemAmount stack in left)
