@@ -463,7 +463,7 @@ namespace MelveLin
                     // Reset on every call because limits and edits are reused across calls. Slots
                     // past nativeSlots take the plain stack limit instead of the capacity
                     // callback.
-                    limits[n] = n < nativeSlots ? capacity((int)n, stack.item) : overflowLimit;
+                    limits[n] = n < nativeSlots ? capacity(n, stack.item) : overflowLimit;
                     open |= limits[n] > 0;
                 }
                 if (!open)
