@@ -13,15 +13,15 @@ namespace MelveLin
 
         internal AutomationOrigin Origin(AutomationAnchor source)
         {
-            var r = Origins.Find(o => o.Source.Equals(source));
-            if (r == null)
+            var origin = Origins.Find(o => o.Source.Equals(source));
+            if (origin == null)
             {
                 // Evicts the oldest entry at MaxLinks, so the saved count stays within what Decode
                 // accepts for origins.
                 if (Origins.Count >= MaxLinks) Origins.RemoveAt(0);
-                Origins.Add(r = new AutomationOrigin { Source = source });
+                Origins.Add(origin = new AutomationOrigin { Source = source });
             }
-            return r;
+            return origin;
         }
 
         internal AutomationLink Link(AutomationAnchor source) { return Links.Find(l => l.Source.Equals(source)); }
@@ -44,7 +44,7 @@ namespace MelveLin
                 // Reserve four bytes for the origin count and write it later at the end, because
                 // origins that would exceed MaxBlob are dropped and the final count is not known
                 // yet.
-                long count = ms.Position; w.Write(0);
+                long countPosition = ms.Position; w.Write(0);
                 int written = 0;
                 if (ms.Length > MaxBlob) throw new InvalidDataException("Automation data is too large.");
                 if (full) foreach (var o in Origins) using (var one = new MemoryStream())
@@ -56,7 +56,7 @@ namespace MelveLin
                     if (ms.Length + one.Length > MaxBlob) continue;
                     w.Write(one.ToArray()); written++;
                 }
-                long end = ms.Position; ms.Position = count; w.Write(written); ms.Position = end;
+                long end = ms.Position; ms.Position = countPosition; w.Write(written); ms.Position = end;
                 return ms.ToArray();
             }
         }
