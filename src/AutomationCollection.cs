@@ -193,7 +193,7 @@ namespace MelveLin
         /// </summary>
         internal string Selection(IList<ItemAmount> items, bool allowPlaceables, Func<ItemAmount, int> fit = null)
         {
-            if (items == null || items.Count > 4096)
+            if (items == null || items.Count > AutomationData.MaxCompletedEntries)
                 throw new AutomationWaitException("Completed backlog exceeds the automation safety limit. Collect some output manually.");
             SelectionNotice = null;
             List<string> result = new List<string>(); bool loading = false, placeable = false, storageFull = false;
@@ -224,7 +224,7 @@ namespace MelveLin
                     if (placement == 2) { if (deferred == null) deferred = name; continue; }
                     if (placement == 1) { storageFull = true; continue; }
                     result.Add(i.ToString(System.Globalization.CultureInfo.InvariantCulture));
-                    if (result.Count == 32) break;
+                    if (result.Count == AutomationData.MaxCollectionEntries) break;
                 }
                 catch (Exception exception)
                 {
@@ -281,7 +281,7 @@ namespace MelveLin
         {
             if (_disposed) throw new ObjectDisposedException("AutomationCollection");
             // A batch must hold 1 to 32 complete items and have its data ready.
-            if (before == null || before.completeItems == null || before.completeItems.Count < 1 || before.completeItems.Count > 32)
+            if (before == null || before.completeItems == null || before.completeItems.Count < 1 || before.completeItems.Count > AutomationData.MaxCollectionEntries)
                 throw new InvalidOperationException("Invalid automation collection batch.");
             if (!Ready(before.completeItems)) throw new InvalidOperationException("Native item data is still loading.");
             // RequiredItems is a separate list, so later edits to before.completeItems do not
