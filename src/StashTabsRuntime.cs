@@ -485,9 +485,9 @@ internal sealed class StashTabsRuntime : MonoBehaviour
             request.Chest.SetupIconEvent();
         }
         // The record read here is compared again when the grant arrives to detect drift.
-        var session_tabs = _automation.ReadStashTabs(request.Target, request.Slots, request.Record);
+        var tabs = _automation.ReadStashTabs(request.Target, request.Slots, request.Record);
         _session = new StashTabsSession(
-            request.Chest, ui, save, _settings, _report, session_tabs);
+            request.Chest, ui, save, _settings, _report, tabs);
     }
 
     void SendSharedOpen(SharedAccess request)
@@ -670,15 +670,15 @@ internal sealed class StashTabsRuntime : MonoBehaviour
                 throw new AutomationWaitException("Open the storage again when it is available.");
             string record = StashCoopStock.RecordText(
                 packet.Extra, packet.Slots);
-            bool moves = !StashCoopStock.SameBase(
+            bool baseDrifted = !StashCoopStock.SameBase(
                 packet.Data, request.OpenSnapshot, request.Slots);
             // A differing tab record counts as drift as well as differing base bytes.
-            bool records = request.Record != record;
+            bool recordDrifted = request.Record != record;
             var save = SingletonBehaviour<GameSave>.Instance;
             string key = StashTabsData.Key(request.Target);
             // Tabs are re-read only when the host's base or record drifted from what the
             // optimistic view was built on.
-            StashTabsData tabs = moves || records
+            StashTabsData tabs = baseDrifted || recordDrifted
                 ? _automation.ReadStashTabs(request.Target, request.Slots, record)
                 : null;
             // If the optimistic view, current native storage, base or
@@ -688,7 +688,7 @@ internal sealed class StashTabsRuntime : MonoBehaviour
                 // After abandoning, apply the host's base and record so the next open starts from
                 // host state rather than from the cancelled view.
                 AbandonSharedOpen();
-                if (moves)
+                if (baseDrifted)
                     AutomationRuntime.ApplyStashOpenBase(
                         request.Target, packet.Data, chest, false);
                 save.SetProgressStringWorld(key, record, false);
@@ -708,7 +708,7 @@ internal sealed class StashTabsRuntime : MonoBehaviour
                 var ui = session.Ui;
                 // The old session is disposed before the storage is replaced under it.
                 Release();
-                if (moves)
+                if (baseDrifted)
                     AutomationRuntime.ApplyStashOpenBase(
                         request.Target, packet.Data, chest, true);
                 save.SetProgressStringWorld(key, record, false);
@@ -809,13 +809,13 @@ internal sealed class StashTabsRuntime : MonoBehaviour
             var journal = StashCoopEscrow.Capture(request.World, request.Token,
                 request.Target, request.Backpack,
                 request.Chest.playerInventory.Items, true);
-            bool same_base = StashCoopStock.SameBase(request.Snapshot, close,
+            bool sameBase = StashCoopStock.SameBase(request.Snapshot, close,
                 request.Slots);
             // Only a close with no backpack change, no tab change and an identical base skips the
             // commit. Edits confined to the chest base still fall through and commit.
             if (!journal.Changed && record == request.Record)
             {
-                if (same_base)
+                if (sameBase)
                 {
                     // Marking this request as settling makes a reopen wait until the host has
                     // processed the cancel and released the lease.
@@ -853,17 +853,17 @@ internal sealed class StashTabsRuntime : MonoBehaviour
             // for a guest whose chest stock changed.
             bool write = !request.Scheduled ||
                 (!_automation.StashIsHost && journal.StockChanged);
-            var close_completion = new SharedClose
-            { Commit = commit, Journal = journal, SameBase = same_base,
+            var pendingClose = new SharedClose
+            { Commit = commit, Journal = journal, SameBase = sameBase,
               WriteNow = write, StartFrame = Time.frameCount };
             // With a visible saving state the submit waits one frame in TickCoop; otherwise it is
             // submitted now.
             if (showSaving && write)
             {
                 session.SetSaving(true);
-                _savingClose = close_completion;
+                _savingClose = pendingClose;
             }
-            else SubmitSharedClose(request, close_completion, save);
+            else SubmitSharedClose(request, pendingClose, save);
         }
         catch (Exception error)
         {
@@ -917,8 +917,8 @@ internal sealed class StashTabsRuntime : MonoBehaviour
         // Ask native code to build the final metadata, but do not call
         // SendNewMeta, and restore the editor state afterwards.
         var editor = AutomationNative.Storage(chest);
-        var editor_meta = chest.meta;
-        bool was_in_use = editor.inUse;
+        var editorMeta = chest.meta;
+        bool wasInUse = editor.inUse;
         _capturingSharedMeta = chest;
         try
         {
@@ -928,9 +928,9 @@ internal sealed class StashTabsRuntime : MonoBehaviour
         }
         finally
         {
-            editor.inUse = was_in_use;
+            editor.inUse = wasInUse;
             AutomationNative.SetStorageData(chest, editor);
-            chest.meta = editor_meta;
+            chest.meta = editorMeta;
             _capturingSharedMeta = null;
         }
     }
@@ -1550,13 +1550,13 @@ internal sealed class StashTabsRuntime : MonoBehaviour
     {
         GuestCraftChest stock;
         if (chests.TryGetValue(chest, out stock)) return stock;
-        var bytes = new StashGuestCraftStock
+        var chestStock = new StashGuestCraftStock
         { Chest = AutomationNative.Anchor(chest), Slots = chest.sellingInventory.Items.Count,
           Before = AutomationNative.StashStorageSnapshot(chest, false) };
-        bytes.Record = save.GetProgressStringWorld(StashTabsData.Key(bytes.Chest));
-        stock = new GuestCraftChest { Stock = bytes,
-            Base = StashCoopStock.CheckBase(bytes.Before, bytes.Slots),
-            Tabs = StashTabsData.Decode(bytes.Record, bytes.Slots) };
+        chestStock.Record = save.GetProgressStringWorld(StashTabsData.Key(chestStock.Chest));
+        stock = new GuestCraftChest { Stock = chestStock,
+            Base = StashCoopStock.CheckBase(chestStock.Before, chestStock.Slots),
+            Tabs = StashTabsData.Decode(chestStock.Record, chestStock.Slots) };
         chests.Add(chest, stock);
         return stock;
     }
@@ -1697,15 +1697,15 @@ internal sealed class StashTabsRuntime : MonoBehaviour
         foreach (var stock in chests.Values)
         {
             if (!stock.BaseChanged && !stock.TabsChanged) continue;
-            var bytes = stock.Stock;
-            bytes.After = stock.BaseChanged
+            var chestStock = stock.Stock;
+            chestStock.After = stock.BaseChanged
                 ? AutomationNative.ChestBytes(stock.Base)
-                : bytes.Before;
-            bytes.Updated = stock.TabsChanged
-                ? stock.Tabs.Encode(bytes.Slots)
-                : bytes.Record;
+                : chestStock.Before;
+            chestStock.Updated = stock.TabsChanged
+                ? stock.Tabs.Encode(chestStock.Slots)
+                : chestStock.Record;
             changedTabs |= stock.TabsChanged;
-            stocks.Add(bytes);
+            stocks.Add(chestStock);
         }
         // A craft that changes no extra tab should have taken the native path.
         if (!changedTabs || journal == null)
@@ -2132,19 +2132,19 @@ internal sealed class StashTabsRuntime : MonoBehaviour
         var request = runtime._shared;
         if (GameManager.Multiplayer)
         {
-            var native_ui = ChestUi.GetValue(__instance) as GameObject;
+            var nativeUi = ChestUi.GetValue(__instance) as GameObject;
             if (request == null)
             {
-                if (__instance.Placed && !__instance.IsPrePlaced && native_ui != null &&
-                    native_ui.activeInHierarchy &&
+                if (__instance.Placed && !__instance.IsPrePlaced && nativeUi != null &&
+                    nativeUi.activeInHierarchy &&
                     ItemIcon.ExternalInventory == __instance.sellingInventory &&
                     ItemIcon.PrimaryInventory == __instance.playerInventory)
                 {
-                    var native_save = SingletonBehaviour<GameSave>.Instance;
+                    var nativeSave = SingletonBehaviour<GameSave>.Instance;
                     try
                     {
-                        if (native_save != null && native_save.CurrentWorld != null)
-                            runtime.BeginNativeChest(__instance, native_ui, native_save);
+                        if (nativeSave != null && nativeSave.CurrentWorld != null)
+                            runtime.BeginNativeChest(__instance, nativeUi, nativeSave);
                     }
                     catch (Exception error)
                     {
@@ -2156,10 +2156,10 @@ internal sealed class StashTabsRuntime : MonoBehaviour
             }
             // Started guards against beginning the same request twice.
             if (request.Chest != __instance || request.Started) return;
-            if (native_ui == null || !native_ui.activeInHierarchy ||
+            if (nativeUi == null || !nativeUi.activeInHierarchy ||
                 ItemIcon.ExternalInventory != __instance.sellingInventory)
             { runtime._shared = null; return; }
-            try { runtime.BeginSharedOpen(request, native_ui); }
+            try { runtime.BeginSharedOpen(request, nativeUi); }
             catch (Exception error)
             { runtime.AbandonSharedOpen(); runtime._report(error); Notice(error.GetBaseException().Message); }
             return;
@@ -2233,9 +2233,9 @@ internal sealed class StashTabsRuntime : MonoBehaviour
     // submitted the edited tabs.
     static bool BeforeChestMeta(Chest __instance)
     {
-        var native_edit = _instance == null ? null : _instance._nativeEdit;
-        if (native_edit != null && ReferenceEquals(native_edit.Chest, __instance))
-            return native_edit.Prepared;
+        var nativeEdit = _instance == null ? null : _instance._nativeEdit;
+        if (nativeEdit != null && ReferenceEquals(nativeEdit.Chest, __instance))
+            return nativeEdit.Prepared;
         var request = _instance == null ? null : _instance._shared;
         if (request != null && ReferenceEquals(request.Chest, __instance))
         {
@@ -2321,21 +2321,21 @@ internal sealed class StashTabsRuntime : MonoBehaviour
         var template = prefab == null ? null : prefab.ItemIcon;
         if (template == null) return;
         icon.transform.localScale = template.transform.localScale;
-        var source_art = ItemArt == null ? null : ItemArt.GetValue(template) as UnityEngine.UI.Image;
-        var target_art = source_art == null ? null : ItemArt.GetValue(icon) as UnityEngine.UI.Image;
-        if (target_art != null)
+        var sourceArt = ItemArt == null ? null : ItemArt.GetValue(template) as UnityEngine.UI.Image;
+        var targetArt = sourceArt == null ? null : ItemArt.GetValue(icon) as UnityEngine.UI.Image;
+        if (targetArt != null)
         {
-            var source = source_art.rectTransform;
-            target_art.rectTransform.sizeDelta = source.sizeDelta +
+            var source = sourceArt.rectTransform;
+            targetArt.rectTransform.sizeDelta = source.sizeDelta +
                 (expanded ? source.rect.size * 0.125f : Vector2.zero);
         }
-        var source_text = StackAmount == null ? null : StackAmount.GetValue(template) as TextMeshProUGUI;
-        var text = source_text == null ? null : StackAmount.GetValue(icon) as TextMeshProUGUI;
+        var sourceText = StackAmount == null ? null : StackAmount.GetValue(template) as TextMeshProUGUI;
+        var text = sourceText == null ? null : StackAmount.GetValue(icon) as TextMeshProUGUI;
         if (text == null) return;
         // Apply a 25% multiplier while the item is in the expanded grid.
         float scale = expanded ? ExpandedAmountScale : 1f;
-        text.fontSizeMax = source_text.fontSizeMax * scale;
-        text.fontSize = source_text.fontSize * scale;
+        text.fontSizeMax = sourceText.fontSizeMax * scale;
+        text.fontSize = sourceText.fontSize * scale;
     }
 
     static bool CloseUi(GameObject __0)
