@@ -1079,7 +1079,7 @@ internal sealed class StashTabsRuntime : MonoBehaviour
         try
         {
             var current = StashCoopEscrow.Decode(
-                save.GetProgressStringCharacter("MelveLin.StashCoop.Backpack.v1"));
+                save.GetProgressStringCharacter(StashCoopEscrow.Key));
             if (current == null || current.Token != request.Token) return;
             if (close.LiveReserved)
                 save.SavePlayerInventory(Player.Instance.PlayerInventory.Items);
@@ -1333,7 +1333,7 @@ internal sealed class StashTabsRuntime : MonoBehaviour
             try
             {
                 _escrow = StashCoopEscrow.Decode(
-                    save.GetProgressStringCharacter("MelveLin.StashCoop.Backpack.v1"));
+                    save.GetProgressStringCharacter(StashCoopEscrow.Key));
                 _escrowPersisted = _escrow != null;
             }
             catch (Exception error) { _badEscrow = true; _report(error); }
