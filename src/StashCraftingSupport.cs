@@ -80,14 +80,14 @@ namespace MelveLin
             remaining = original;
             for (int slot = Math.Max(0, firstSlot); slot < capacity && amount > 0; slot++)
             {
-                short id = (short)slot;
-                if (!original.TryGetValue(id, out InventoryItemData data) || !matches(data.Item))
+                short key = (short)slot;
+                if (!original.TryGetValue(key, out InventoryItemData data) || !matches(data.Item))
                     continue;
                 if (ReferenceEquals(remaining, original))
                     remaining = new Dictionary<short, InventoryItemData>(original);
                 int take = Math.Min(amount, data.Amount);
-                if (take == data.Amount) remaining.Remove(id);
-                else remaining[id] = new InventoryItemData { Item = data.Item, Amount = data.Amount - take };
+                if (take == data.Amount) remaining.Remove(key);
+                else remaining[key] = new InventoryItemData { Item = data.Item, Amount = data.Amount - take };
                 result.Add(new ItemAmount { item = data.Item, amount = take });
                 amount -= take;
             }
@@ -354,8 +354,8 @@ namespace MelveLin
 
             StashTabsData before = StashTabsData.Decode(Record, Slots);
             StashTabsData after = StashTabsData.Decode(Updated, Slots);
-            bool sortedVault = beforeChest.name != null && beforeChest.name.EndsWith("\u2063\u2063\u2063", StringComparison.Ordinal);
-            CheckDebit(beforeChest.items, afterChest.items, before.AllowsCrafting(0, sortedVault), ingredients);
+            bool legacyExcluded = beforeChest.name != null && beforeChest.name.EndsWith("\u2063\u2063\u2063", StringComparison.Ordinal);
+            CheckDebit(beforeChest.items, afterChest.items, before.AllowsCrafting(0, legacyExcluded), ingredients);
             if (before.Tabs.Count != after.Tabs.Count)
                 throw new InvalidDataException("Crafting cannot change chest settings.");
             bool changed = false;
@@ -364,7 +364,7 @@ namespace MelveLin
                 StashTab old = before.Tabs[i];
                 StashTab updated = after.Tabs[i];
                 changed |= CheckDebit(old.Items, updated.Items,
-                    before.AllowsCrafting(i, sortedVault), ingredients);
+                    before.AllowsCrafting(i, legacyExcluded), ingredients);
                 // Copies the old items into the updated tab so the Encode comparison below sees
                 // only settings. This changes the decoded after value, not Updated.
                 updated.Items = old.Items;
