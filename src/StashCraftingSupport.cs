@@ -187,9 +187,9 @@ namespace MelveLin
 
             // 240 slots use 16 columns and any other capacity 12. Both use 15 rows, so 12 columns
             // hold up to 180.
-            bool wide = capacity == 240;
-            int columns = wide ? 16 : 12;
-            int rows = wide ? 15 : 15;
+            bool wide = capacity == StashTabsData.LegacyExpandedCapacity;
+            int columns = wide ? StashTabsData.LegacyExpandedColumns : StashTabsData.ExpandedColumns;
+            int rows = wide ? StashTabsData.LegacyExpandedRows : StashTabsData.ExpandedRows;
             Slot[] slots = grid.GetComponentsInChildren<Slot>(true);
             RectTransform template = (RectTransform)slots[0].transform;
             // Only the first slot is kept as the template to clone from. The layout group is
