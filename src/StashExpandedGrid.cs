@@ -86,9 +86,9 @@ namespace MelveLin {
                 _anchors.width <= 0f || _anchors.height <= 0f) throw new InvalidOperationException("This chest's slot layout could not be expanded.");
             // 16 × 15 = 240 slots for a capacity of 240; any other capacity gets 12 columns, which
             // fills 180 slots.
-            bool large = capacity == 240;
-            int expandedColumns = large ? 16 : 12;
-            int rows = 15;
+            bool large = capacity == StashTabsData.LegacyExpandedCapacity;
+            int expandedColumns = large ? StashTabsData.LegacyExpandedColumns : StashTabsData.ExpandedColumns;
+            int rows = StashTabsData.ExpandedRows;
             Slot[] slots = grid.GetComponentsInChildren<Slot>(true);
             RectTransform template = (RectTransform)slots[0].transform;
             // Only the first slot survives as the template; the rest are removed at once so they
