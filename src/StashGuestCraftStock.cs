@@ -67,15 +67,15 @@ namespace MelveLin {
             if (original.name != result.name || original.color != result.color)
                 throw new InvalidDataException("Crafting cannot change chest settings.");
             StashTabsData beforeData = StashTabsData.Decode(Record, Slots), afterData = StashTabsData.Decode(Updated, Slots);
-            // The private flag comes from the name ending in three U+2063 characters.
-            bool privateChest = original.name != null && original.name.EndsWith("\u2063\u2063\u2063", StringComparison.Ordinal);
+            // The legacyExcluded flag comes from the name ending in three U+2063 characters.
+            bool legacyExcluded = original.name != null && original.name.EndsWith("\u2063\u2063\u2063", StringComparison.Ordinal);
             // The main chest items use the crafting permission of index 0.
-            CheckDebit(original.items, result.items, beforeData.AllowsCrafting(0, privateChest), ingredients);
+            CheckDebit(original.items, result.items, beforeData.AllowsCrafting(0, legacyExcluded), ingredients);
             if (beforeData.Tabs.Count != afterData.Tabs.Count) throw new InvalidDataException("Crafting cannot change chest settings.");
             bool changed = false;
             for (int number = 0; number < beforeData.Tabs.Count; number++) {
                 StashTab tab = beforeData.Tabs[number], changedTab = afterData.Tabs[number];
-                changed |= CheckDebit(tab.Items, changedTab.Items, beforeData.AllowsCrafting(number, privateChest), ingredients);
+                changed |= CheckDebit(tab.Items, changedTab.Items, beforeData.AllowsCrafting(number, legacyExcluded), ingredients);
                 // Copies the before items into the after tab, so the encoding comparison below
                 // sees only non-item differences.
                 changedTab.Items = tab.Items;
