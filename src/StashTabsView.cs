@@ -45,7 +45,7 @@ namespace MelveLin
         /// Four tabs, the add button and four gaps share the width. Example: 300 gives (300 - 18 -
         /// 12)/4 = 67.5 wide and 67.5×22/69 ≈ 21.5 high.
         /// </summary>
-        internal static float TabWidth(float width) { return (width - AddWidth - Gap * 4) / 4f; }
+        internal static float TabWidth(float width) { return (width - AddWidth - Gap * Columns) / Columns; }
         internal static float TabHeight(float width) { return TabWidth(width) * ArtworkHeight / ArtworkWidth; }
         /// <summary>
         /// A second row appears only above four tabs; eight tabs need at most two rows.
