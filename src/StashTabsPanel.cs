@@ -142,7 +142,7 @@ namespace MelveLin
             // exception is then rethrown.
             try
             {
-                for (int i = 0; i < 8; i++)
+                for (int i = 0; i < StashTabsData.MaxCount; i++)
                 {
                     // Copied so each click handler selects its own tab, not the final loop value.
                     int index = i;
@@ -281,7 +281,7 @@ namespace MelveLin
             bool missing = false;
             for (int i = 0; i < ColorNodes.Length; i++)
             {
-                if (i == 8) continue;
+                if (i == StashTabsData.WhiteColor) continue;
                 Transform node = ui.transform.Find("ChestColorButtons/" + ColorNodes[i]);
                 Image image = node == null ? null : node.GetComponent<Image>();
                 sprites[i] = image == null ? null : image.sprite;
@@ -296,7 +296,7 @@ namespace MelveLin
                 int index;
                 // The suffix must parse to a valid slot other than 8. An earlier find is never
                 // overwritten.
-                if (!int.TryParse(art.name.Substring("colors_positioned_".Length), out index) || index < 0 || index >= sprites.Length || index == 8) continue;
+                if (!int.TryParse(art.name.Substring("colors_positioned_".Length), out index) || index < 0 || index >= sprites.Length || index == StashTabsData.WhiteColor) continue;
                 if (sprites[index] == null) sprites[index] = art;
             }
             return sprites;
@@ -381,7 +381,7 @@ namespace MelveLin
             RefreshTabFaces();
             // 8 matches the number of tab buttons built in the constructor. Tabs beyond
             // Data.Tabs.Count are hidden.
-            _add.interactable = count < 8;
+            _add.interactable = count < StashTabsData.MaxCount;
             UpdateDeleteButton();
         }
 
@@ -536,7 +536,7 @@ namespace MelveLin
             PutLabel(form, "Name", 14f, 27f, 40f, FooterHeight, 10f, TextAlignmentOptions.MidlineLeft);
             RectTransform nameField = Child(form, "Tab name");
             Place(nameField, 54f, 27f, editorWidth - 68f, FooterHeight);
-            _name = MakeInput(nameField, 24);
+            _name = MakeInput(nameField, StashTabsData.MaxName);
 
             TMP_Dropdown nativeDropdown = FindDropdown();
             List<string> affinityLabels = new List<string> { "None" };
@@ -577,7 +577,7 @@ namespace MelveLin
             // slot counts only the swatches actually placed, so skipping 8 leaves no gap.
             for (int i = 0, slot = 0; i < TabColors.Length; i++)
             {
-                if (i == 8) continue;
+                if (i == StashTabsData.WhiteColor) continue;
                 int index = i;
                 TextMeshProUGUI unusedLabel;
                 // Uses the chest's palette sprite when found. Otherwise it uses button art with
