@@ -154,7 +154,7 @@ namespace MelveLin
                     Image face = AddColor(Child(rect, "Tab face")), faceEdge = AddColor(Child(rect, "Tab face edges"));
                     face.transform.SetAsFirstSibling();
                     faceEdge.transform.SetAsFirstSibling();
-                    RectTransform content = Child((RectTransform)button.transform, "Tab content");
+                    RectTransform content = Child(rect, "Tab content");
                     Stretch(content);
                     label.rectTransform.SetParent(content, false);
                     Image icon = Child(content, "Affinity icon").gameObject.AddComponent<Image>();
