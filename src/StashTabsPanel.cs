@@ -168,8 +168,8 @@ namespace MelveLin
                     button.SetMapStates(face.rectTransform, faceEdge.rectTransform, content, _pressed);
                     _tabs.Add(new TabButton { Button = button, Label = label, Face = face, FaceEdge = faceEdge, AffinityIcon = icon });
                 }
-                _add = MakeButton(_root, "+", _secondary, 11f, _session.Add, out TextMeshProUGUI plus, false);
-                _settings = MakeButton(_root, "Tab Settings", _secondary, FooterFont, ShowEditor, out TextMeshProUGUI gear, false);
+                _add = MakeButton(_root, "+", _secondary, 11f, _session.Add, out _, false);
+                _settings = MakeButton(_root, "Tab Settings", _secondary, FooterFont, ShowEditor, out _, false);
                 _settings.image.type = Image.Type.Simple;
                 float settingsWidth = FooterButtonWidth(_settings);
                 PlaceFooter((RectTransform)_settings.transform, 13f, settingsWidth, FooterHeight);
@@ -579,11 +579,10 @@ namespace MelveLin
             {
                 if (i == StashTabsData.WhiteColor) continue;
                 int index = i;
-                TextMeshProUGUI unusedLabel;
                 // Uses the chest's palette sprite when found. Otherwise it uses button art with
                 // the colour inset by 3.
                 Button swatch = MakeButton(form, "", _palette[i] ?? _secondary,
-                    8f, () => { _draftColor = index; UpdateDraft(); }, out unusedLabel, false);
+                    8f, () => { _draftColor = index; UpdateDraft(); }, out _, false);
                 if (_palette[i] != null) swatch.image.type = Image.Type.Simple;
                 else
                 {
@@ -601,9 +600,9 @@ namespace MelveLin
             _expansionToggle.interactable = _session.CanExpand;
             _autoSortToggle = BuildToggle(form, "Auto Sort", EditorAutoSortTop, nativeCrafting);
             _autoSortToggle.interactable = _session.CanConfigureSort;
-            Button cancel = MakeButton(form, "Cancel", _secondary, 10.5f, HideEditor, out TextMeshProUGUI cancelLabel, false);
-            Button save = MakeButton(form, "Save", _primary, 10.5f, SaveEditor, out TextMeshProUGUI saveLabel, false);
-            _delete = MakeButton(form, "Delete Tab", _secondary, 10.5f, DeleteTab, out TextMeshProUGUI deleteLabel, false);
+            Button cancel = MakeButton(form, "Cancel", _secondary, 10.5f, HideEditor, out _, false);
+            Button save = MakeButton(form, "Save", _primary, 10.5f, SaveEditor, out _, false);
+            _delete = MakeButton(form, "Delete Tab", _secondary, 10.5f, DeleteTab, out _, false);
             // Three buttons share the width left after 14 margins on each side and two 4 gaps,
             // which adds up to 36.
             float buttonWidth = (editorWidth - 36f) / 3f;
@@ -801,7 +800,7 @@ namespace MelveLin
                         UpdateDraft();
                         if (EventSystem.current != null)
                             EventSystem.current.SetSelectedGameObject(dropdown.gameObject);
-                    }, out TextMeshProUGUI label, false);
+                    }, out _, false);
                 Place(option, 0f, i * 16f, width, 16f);
             }
         }
@@ -848,7 +847,7 @@ namespace MelveLin
                 });
                 _affinityChoices[i] = choice;
             }
-            Button done = MakeButton(form, "Done", _primary, 10.5f, () => { _affinityPicker.gameObject.SetActive(false); UpdateDraft(); }, out TextMeshProUGUI unusedDone, false);
+            Button done = MakeButton(form, "Done", _primary, 10.5f, () => { _affinityPicker.gameObject.SetActive(false); UpdateDraft(); }, out _, false);
             Place(done, (formWidth - 76f) * .5f, formHeight, 76f, FooterHeight);
         }
 
