@@ -282,17 +282,17 @@ internal sealed class StashTabsSession : IDisposable {
 	}
 	internal bool Edit(string name, int color, StashAffinity affinities, StashSort sort, bool crafting, bool expanded, bool autoSort) {
 		if (!Available()) return false;
-		return Run(() => { var tab = Data.Tabs[Selected]; var former = Mount(Selected); var oldPage = _copies[Selected]; var inventory = Visible; var pageForDestruction = oldPage;
+		return Run(() => { var tab = Data.Tabs[Selected]; var former = Mount(Selected); var oldPage = _copies[Selected]; var inventory = Visible; var newPage = oldPage;
 			bool gridChanged = tab.Expanded != expanded;
 			if (gridChanged) {
 				if (expanded && !CanExpand) throw new InvalidOperationException("This chest cannot be expanded.");
 				// Collapsing is refused while any item sits beyond the base capacity.
 				var stock = CaptureItems(Visible, 0); if (!expanded && !StashTabsData.CanCompact(stock, _capacity)) throw new InvalidOperationException("Move items out of the extra slots first.");
-				if (Selected == 0 && !expanded) { inventory = _baseInventory; pageForDestruction = null; }
-				else inventory = BuildPage(Selected, expanded, stock, out pageForDestruction);
+				if (Selected == 0 && !expanded) { inventory = _baseInventory; newPage = null; }
+				else inventory = BuildPage(Selected, expanded, stock, out newPage);
 			}
 			try { Data.Edit(Selected, name, color, affinities); }
-			catch { if (pageForDestruction != null && pageForDestruction != oldPage) StashExpandedGrid.RemoveClone(pageForDestruction.gameObject); throw; }
+			catch { if (newPage != null && newPage != oldPage) StashExpandedGrid.RemoveClone(newPage.gameObject); throw; }
 			// The crafting flag is only stored when it differs from the current effective value.
 			if (crafting != AllowsCrafting) tab.Crafting = crafting;
 			if (CanConfigureSort) {
@@ -304,7 +304,7 @@ internal sealed class StashTabsSession : IDisposable {
 				// Tab 0 syncs its base slots first, then stores only the slots past _capacity,
 				// because the chest inventory holds the rest.
 				if (Selected == 0) SyncBaseSlots(); tab.Expanded = expanded; tab.Items = CaptureItems(inventory, Selected == 0 ? _capacity : 0);
-				_pages[Selected] = inventory; _copies[Selected] = pageForDestruction; ShowPage(Selected, former);
+				_pages[Selected] = inventory; _copies[Selected] = newPage; ShowPage(Selected, former);
 				if (oldPage != null) StashExpandedGrid.RemoveClone(oldPage.gameObject);
 			} else { WatchAddedOrder(); _panel.Refresh(); } });
 	}
@@ -531,7 +531,7 @@ internal sealed class StashTabsSession : IDisposable {
 		native();
 	}
 	private void MoveSharedStacks(Inventory source, Inventory destination, int firstSlot, bool similar, Dictionary<short, InventoryItemData> stock) {
-		var affinities = similar ? new List<InventoryItemData>(stock.Values) : null;
+		var similarStacks = similar ? new List<InventoryItemData>(stock.Values) : null;
 		bool changed = false;
 		// Walks from the last slot down to firstSlot.
 		for (int i = Math.Min(source.maxSlots, source.Items.Count) - 1; i >= firstSlot; i--) {
@@ -539,7 +539,7 @@ internal sealed class StashTabsSession : IDisposable {
 			if (!TransferableSharedItem(stack)) continue;
 			// In a similar transfer, only items that already have a destination among the target's
 			// stacks are moved.
-			if (affinities != null && StashStackTransfer.Destination(stack.item, -1, 0, affinities) < 0) continue;
+			if (similarStacks != null && StashStackTransfer.Destination(stack.item, -1, 0, similarStacks) < 0) continue;
 			changed |= MoveSharedStack(source, destination, stack, stock);
 		}
 		if (changed) { source.UpdateInventory(); destination.UpdateInventory(); }
