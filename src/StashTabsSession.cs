@@ -34,8 +34,8 @@ internal sealed class StashTabsSession : IDisposable {
 	/// <summary>
 	/// At most eight pages. _matchingTabs and _pendingAutoSort use one bit per tab index.
 	/// </summary>
-	private readonly Inventory[] _pages = new Inventory[8];
-	private readonly RectTransform[] _copies = new RectTransform[8];
+	private readonly Inventory[] _pages = new Inventory[StashTabsData.MaxCount];
+	private readonly RectTransform[] _copies = new RectTransform[StashTabsData.MaxCount];
 	private readonly StashSearchDimming _searchDimming = new StashSearchDimming();
 	private readonly Dictionary<long, bool> _itemMatches = [];
 	private ConditionalWeakTable<Item, SearchItem> _searchItems;
