@@ -35,16 +35,16 @@ namespace MelveLin {
             return AutomationNative.ChestBytes(data);
         }
         /// <summary>
-        /// savedDecoration lets a saved copy still flagged as open pass; all other checks apply
+        /// allowOpen lets a saved copy still flagged as open pass; all other checks apply
         /// either way.
         /// </summary>
-        private static ChestData ReadBase(byte[] bytes, int slots, bool savedDecoration) {
+        private static ChestData ReadBase(byte[] bytes, int slots, bool allowOpen) {
             if (slots < 1 || slots > 512)
                 throw new InvalidDataException("Shared chest has an unsupported slot count.");
             ChestData chest = AutomationNative.ChestBytes(bytes);
             if (chest == null || chest.items == null)
                 throw new InvalidDataException("Shared chest is missing its saved inventory.");
-            if (chest.inUse && !savedDecoration)
+            if (chest.inUse && !allowOpen)
                 throw new InvalidDataException("Shared chest sync still marks this chest as open.");
             if (chest.items.Count > slots)
                 throw new InvalidDataException("Shared chest has more saved slots than its current layout.");
