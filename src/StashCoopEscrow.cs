@@ -170,13 +170,13 @@ namespace MelveLin
                 if (value == null || value.Amount <= 0)
                     continue;
                 string key = AutomationNative.StoredItemKey(value.Item);
-                ItemBalance item;
+                ItemBalance tally;
                 // A missing key yields a zeroed ItemBalance. Since it is a struct copy, it must be
                 // written back.
-                balance.TryGetValue(key, out item);
-                item.Id = value.Item.ID();
-                item.Amount += sign * value.Amount;
-                balance[key] = item;
+                balance.TryGetValue(key, out tally);
+                tally.Id = value.Item.ID();
+                tally.Amount += sign * value.Amount;
+                balance[key] = tally;
             }
         }
 
