@@ -103,11 +103,11 @@ namespace MelveLin
 
         private static void AfterLoad(GameSave __instance)
         {
-            GameSaveData immutable = __instance.CurrentSave;
+            GameSaveData save = __instance.CurrentSave;
             // Only full saves with world data are tracked; partial saves are ignored.
-            if (immutable == null || immutable.worldData == null || !immutable.isFullSave)
+            if (save == null || save.worldData == null || !save.isFullSave)
                 return;
-            try { Initialize(immutable, _directory, Report); }
+            try { Initialize(save, _directory, Report); }
             catch (Exception caught) { Report(caught.GetBaseException().Message); }
         }
 
