@@ -259,7 +259,7 @@ namespace MelveLin
             }
             // Sorting gives a stable order, so Same can compare the entries pairwise.
             copy.Chests.Sort((a, b) => CompareChests(a.Chest, b.Chest));
-            string packed = Read(save.worldData.Progress, "MelveLin.StoragePickup.v1");
+            string packed = Read(save.worldData.Progress, StoragePickupData.Key);
             if (packed.Length != 0)
             {
                 StoragePickupData transactions = StoragePickupData.Decode(Convert.FromBase64String(packed));
@@ -419,14 +419,14 @@ namespace MelveLin
         private static bool TryRestorePacked(GameSaveData save, StashRecoveryCopy copy, Dictionary<int, byte[]> changes, ref int conflicts)
         {
             if (copy.Packed.Length == 0) return false;
-            int hash = Utilities.GetStableHashCode("MelveLin.StoragePickup.v1");
+            int hash = Utilities.GetStableHashCode(StoragePickupData.Key);
             string currentOwner = Read(save.characterData.Progress, OwnerKey);
             // Owners conflict only when both are non-empty and differ; an empty owner on either
             // side is accepted.
             if (copy.Owner.Length != 0 && currentOwner.Length != 0 && currentOwner != copy.Owner) { conflicts++; return false; }
             if (save.worldData.Progress.ContainsKey(hash))
             {
-                if (Read(save.worldData.Progress, "MelveLin.StoragePickup.v1") != copy.Packed) { conflicts++; return false; }
+                if (Read(save.worldData.Progress, StoragePickupData.Key) != copy.Packed) { conflicts++; return false; }
                 return true;
             }
             try
