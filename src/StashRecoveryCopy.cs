@@ -62,12 +62,12 @@ namespace MelveLin {
                 int receipts = reader.ReadInt32();
                 if (receipts < 0 || receipts > MaxReceipts) throw new InvalidDataException("Invalid Chest Tabs settlement count.");
                 for (int number = 0; number < receipts; number++) {
-                    int co_op = reader.ReadInt32(); string token = reader.ReadString();
-                    Guid checked_token;
-                    if (!Guid.TryParseExact(token, "N", out checked_token)) throw new InvalidDataException("Invalid Chest Tabs settlement token.");
+                    int key = reader.ReadInt32(); string token = reader.ReadString();
+                    Guid checkedToken;
+                    if (!Guid.TryParseExact(token, "N", out checkedToken)) throw new InvalidDataException("Invalid Chest Tabs settlement token.");
                     // A repeated key makes SortedDictionary.Add throw ArgumentException, not
                     // InvalidDataException.
-                    copy.SettlementTokens.Add(co_op, token);
+                    copy.SettlementTokens.Add(key, token);
                 }
                 // Owner may be empty; otherwise it must be an "N"-form GUID.
                 if (stream.Position != stream.Length || (copy.Owner.Length > 0 && !Guid.TryParseExact(copy.Owner, "N", out Guid _)))
