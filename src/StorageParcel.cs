@@ -71,7 +71,7 @@ namespace MelveLin
             // The contents cap of 262144 bytes equals StoragePickupData.MaxContents.
             if (!Guid.TryParseExact(Token, "N", out parsed) || !Guid.TryParseExact(World, "N", out parsed) || !Guid.TryParseExact(Owner, "N", out parsed) ||
                 Name == null || Name.Length > 160 || (!WorldMove && !StoragePickupData.Reserved(Carrier)) || Width < 1 || Height < 1 || Width > 96 || Height > 96 ||
-                Variation > 3 || (byte)Phase > 3 || Contents == null || Contents.Length == 0 || Contents.Length > 262144 || Source.Item <= 0 || Source.Item > 65535 || Source.Scene < 0 || Source.Scene > short.MaxValue)
+                Variation > 3 || (byte)Phase > 3 || Contents == null || Contents.Length == 0 || Contents.Length > StoragePickupData.MaxContents || Source.Item <= 0 || Source.Item > 65535 || Source.Scene < 0 || Source.Scene > short.MaxValue)
                 throw new InvalidDataException("Currently unsupported storage data.");
             // A world move must be placing or placed and must stay in one scene. Its target
             // footprint must not overlap its source footprint.
@@ -88,7 +88,7 @@ namespace MelveLin
                 if (Target.Item != Source.Item || Target.Scene < 0 || Target.Scene > short.MaxValue || Target.X < 0 || Target.Y < 0 || Target.X > 65535 - Width || Target.Y > 65535 - Height || Target.Z < -1 || Target.Z > 1)
                     throw new InvalidDataException("Invalid storage destination.");
             }
-            if (Tabs.Length > 2820778)
+            if (Tabs.Length > StashTabsData.MaxRecordChars)
                 throw new InvalidDataException("Storage tabs are too large.");
         }
         internal static bool Overlaps(AutomationAnchor a, int aw, int ah, AutomationAnchor b, int bw, int bh)
