@@ -418,7 +418,7 @@ namespace MelveLin
 
         private static byte[] Canonical(byte[] bytes, bool ignoreEmpty, bool allowSavedUseFlag)
         {
-            if (bytes == null || bytes.Length == 0 || bytes.Length > 262144) throw new InvalidDataException("Currently unsupported storage data size.");
+            if (bytes == null || bytes.Length == 0 || bytes.Length > StoragePickupData.MaxContents) throw new InvalidDataException("Currently unsupported storage data size.");
             var loaded = AutomationStorage.Read(bytes);
             if (loaded == null || loaded.items == null || loaded.items.Count > 512 || loaded.inUse && !allowSavedUseFlag) throw new InvalidOperationException("Close storage before moving it.");
             var safe = new ChestData
@@ -448,7 +448,7 @@ namespace MelveLin
             var output = ZeroFormatterSerializer.Serialize(safe);
             // Rewriting items can grow the data, so the 256 KiB limit is checked again on the
             // output.
-            if (output.Length > 262144) throw new InvalidDataException("Currently unsupported storage data size.");
+            if (output.Length > StoragePickupData.MaxContents) throw new InvalidDataException("Currently unsupported storage data size.");
             return output;
         }
 
