@@ -25,9 +25,9 @@ namespace MelveLin
     {
         private static readonly BindingFlags Hidden = BindingFlags.Instance | BindingFlags.NonPublic;
         private static readonly MethodInfo Make = typeof(Placeable).GetMethod("MakeDecorationPreview", Hidden);
-        private static readonly MethodInfo Update = typeof(Placeable).GetMethod("LateUpdate", Hidden);
+        private static readonly MethodInfo LateUpdateMethod = typeof(Placeable).GetMethod("LateUpdate", Hidden);
         private static readonly FieldInfo Spot = typeof(Placeable).GetField("roundedMousePos", Hidden);
-        private static readonly FieldInfo Rotation = typeof(Placeable).GetField("variation", Hidden);
+        private static readonly FieldInfo VariationField = typeof(Placeable).GetField("variation", Hidden);
         private static readonly FieldInfo Allowed = typeof(Placeable).GetField("canBePlaced", Hidden);
         private static readonly PropertyInfo Artwork = typeof(Placeable).GetProperty("PreviewSprite", Hidden);
         private readonly Player _player;
@@ -43,7 +43,7 @@ namespace MelveLin
 
         internal StorageMovePreview(Placeable prefab, byte variation)
         {
-            if (Make == null || Update == null || Spot == null || Rotation == null || Allowed == null || Artwork == null)
+            if (Make == null || LateUpdateMethod == null || Spot == null || VariationField == null || Allowed == null || Artwork == null)
                 throw new MissingMethodException("Currently unsupported native placement preview.");
             _variation = variation;
             _player = Player.Instance;
@@ -61,7 +61,7 @@ namespace MelveLin
                 _tool.SetPlayer(_player);
                 // Targeting is not limited by the tool's normal reach.
                 _tool.range = float.MaxValue;
-                Rotation.SetValue(_tool, variation);
+                VariationField.SetValue(_tool, variation);
                 _loader = _tool.GetComponent<PlaceableSpriteLoader>();
                 // Artwork may load after construction. CreatePreview does nothing while the sprite
                 // is missing, and this handler retries it once the sprite arrives.
@@ -91,7 +91,7 @@ namespace MelveLin
         {
             if (_visible || _tool == null || (Sprite)Artwork.GetValue(_tool, null) == null) return;
             Make.Invoke(_tool, new object[] { _variation });
-            Update.Invoke(_tool, null);
+            LateUpdateMethod.Invoke(_tool, null);
             _visible = true;
         }
 
@@ -109,10 +109,10 @@ namespace MelveLin
             if (!Current || !_visible) return false;
             // LateUpdate refreshes the private position, rotation and placement flags before they
             // are read.
-            Update.Invoke(_tool, null);
+            LateUpdateMethod.Invoke(_tool, null);
             var spot = (Vector2Int)Spot.GetValue(_tool);
             position = new Vector3Int(spot.x, spot.y, 0);
-            variation = (byte)Rotation.GetValue(_tool);
+            variation = (byte)VariationField.GetValue(_tool);
             return (bool)Allowed.GetValue(_tool);
         }
 
