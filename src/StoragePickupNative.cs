@@ -25,7 +25,7 @@ namespace MelveLin
         static readonly Harmony Hooks = new Harmony("local.welmebex.sunhaven.melvelin.storage-pickup");
         static readonly FieldInfo DatabaseTypes = typeof(PSS.Database).GetField("types", BindingFlags.Static | BindingFlags.NonPublic);
         static readonly FieldInfo Spot = typeof(Placeable).GetField("roundedMousePos", BindingFlags.Instance | BindingFlags.NonPublic);
-        static readonly FieldInfo Rotation = typeof(Placeable).GetField("variation", BindingFlags.Instance | BindingFlags.NonPublic);
+        static readonly FieldInfo VariationField = typeof(Placeable).GetField("variation", BindingFlags.Instance | BindingFlags.NonPublic);
         static readonly FieldInfo CanPlace = typeof(Placeable).GetField("canBePlaced", BindingFlags.Instance | BindingFlags.NonPublic);
         static readonly HashSet<int> Loading = new HashSet<int>();
         static StorageParcel _removing;
@@ -58,7 +58,7 @@ namespace MelveLin
                 Patch(typeof(NetworkWorld).GetMethod("DeleteDecoration", BindingFlags.Instance | BindingFlags.NonPublic, null, new Type[] { typeof(Vector3Int), typeof(Vector2Int), typeof(short) }, null), "NetworkDelete");
                 Patch(typeof(GameManager).GetMethod("SetDecorationSubTile", new Type[] { typeof(Vector3Int), typeof(Decoration), typeof(byte), typeof(int).MakeByRefType(), typeof(bool), typeof(bool), typeof(bool), typeof(bool) }), "PlaceWorld");
                 foreach (string name in new string[] { "SellPrice", "OrbSellPrice", "TicketSellPrice" }) Patch(typeof(NormalItem).GetMethod(name), "Price");
-                if (Spot == null || Rotation == null || CanPlace == null) throw new MissingFieldException("Native placement fields.");
+                if (Spot == null || VariationField == null || CanPlace == null) throw new MissingFieldException("Native placement fields.");
             }
             catch (Exception ex) { Error = "Currently unsupported storage pickup: " + ex.Message; throw; }
         }
@@ -110,7 +110,7 @@ namespace MelveLin
             Vector2Int spot = (Vector2Int)Spot.GetValue(__instance);
             // The runtime is called only where the game allows placement, always at z 0. The
             // game's own placement is skipped either way.
-            if ((bool)CanPlace.GetValue(__instance)) r.Place(id, __instance, new Vector3Int(spot.x, spot.y, 0), (byte)Rotation.GetValue(__instance));
+            if ((bool)CanPlace.GetValue(__instance)) r.Place(id, __instance, new Vector3Int(spot.x, spot.y, 0), (byte)VariationField.GetValue(__instance));
             return false;
         }
         static bool IconMove(ItemIcon __instance) { if (!Packed(__instance.item)) return true; Tell("Select the packed storage's hotbar slot and place it first."); return false; }
