@@ -122,7 +122,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             _mouse=new MouseActionInput(delegate
             {
                 return CanUse() && ((_selected!=null||_cancelMouse) &&
-                    HotkeyInput.MouseHeldOrReleased(324)||
+                    HotkeyInput.MouseHeldOrReleased((int)KeyCode.Mouse1)||
                     _settings.AutomationEnabled &&
                     HotkeyInput.MouseHeldOrReleased(
                         _settings.KeyFor(HotkeyAction.AutomationLink)) ||
@@ -218,11 +218,11 @@ public sealed class AutomationRuntime:MonoBehaviour
 
     internal static bool StorageInUse(AutomationAnchor a)
     {
-        AutomationRuntime i=Instance;
+        AutomationRuntime runtime=Instance;
         // Storage counts as in use while the runtime is missing, not loaded or failed.
-        return i==null||!i._loaded||i._failed||
-            i.StashUnavailable(a)||i._view.HasPending(a)||
-            i._view.Links.Exists(delegate(AutomationLink l)
+        return runtime==null||!runtime._loaded||runtime._failed||
+            runtime.StashUnavailable(a)||runtime._view.HasPending(a)||
+            runtime._view.Links.Exists(delegate(AutomationLink l)
                 { return l.Target.Equals(a)||l.Source.Equals(a); });
     }
 
@@ -255,53 +255,53 @@ public sealed class AutomationRuntime:MonoBehaviour
     /// </summary>
     private static bool GuardDelete(Vector3Int __0,Vector2Int __1,int __2)
     {
-        var i=Instance;
-        if(i==null||i._wire==null||!i._loaded||i._failed)
+        var runtime=Instance;
+        if(runtime==null||runtime._wire==null||!runtime._loaded||runtime._failed)
             return true;
         Predicate<AutomationAnchor> hit=delegate(AutomationAnchor a)
         {
             return a.Scene==__2&&a.X>=__0.x&&a.X<__0.x+__1.x&&
                 a.Y>=__0.y&&a.Y<__0.y+__1.y;
         };
-        foreach(AutomationJob job in i._view.Jobs)
+        foreach(AutomationJob job in runtime._view.Jobs)
         {
             if(hit(job.Source)||hit(job.Target))
             {
-                i.Tell("Collected output is waiting. Deliver or relink it before removing this object.");
+                runtime.Tell("Collected output is waiting. Deliver or relink it before removing this object.");
                 return false;
             }
         }
-        foreach(AutomationPacket p in i._locks.Values)
+        foreach(AutomationPacket p in runtime._locks.Values)
         {
             if(hit(p.Source)||hit(p.Target))
                 return false;
         }
-        foreach(AutomationAnchor key in i._stashLocks.Keys)
+        foreach(AutomationAnchor key in runtime._stashLocks.Keys)
         {
             if(hit(key))
                 return false;
         }
-        foreach(AutomationAnchor key in i._stashLeases.Keys)
+        foreach(AutomationAnchor key in runtime._stashLeases.Keys)
         {
             if(hit(key))
                 return false;
         }
         // Only the host drops links and origins for removed objects; guests just allow the delete.
-        if(i._wire.IsHost)
+        if(runtime._wire.IsHost)
         {
-            int removed=i._data.Links.RemoveAll(delegate(AutomationLink l)
+            int removed=runtime._data.Links.RemoveAll(delegate(AutomationLink l)
             {
                 return hit(l.Source)||hit(l.Target);
             });
-            i._data.Origins.RemoveAll(delegate(AutomationOrigin o)
+            runtime._data.Origins.RemoveAll(delegate(AutomationOrigin o)
             {
-                return hit(o.Source)||i._data.Link(o.Source)==null;
+                return hit(o.Source)||runtime._data.Link(o.Source)==null;
             });
             // A save and publish happen only when a link was removed.
             if(removed>0)
             {
-                i.Save();
-                i.Publish(true);
+                runtime.Save();
+                runtime.Publish(true);
             }
         }
         return true;
@@ -354,7 +354,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                     gameSave.SetProgressStringCharacter("MelveLin.Automation.Owner",owner);
                 }
                 _wire.Owner=owner;
-                string raw=gameSave.GetProgressStringWorld("MelveLin.AutomationChest.v1");
+                string raw=gameSave.GetProgressStringWorld(AutomationData.ProgressKey);
                 // Decode uses the same flag as Save's Encode(true). State packets use the false
                 // form on both sides.
                 _data=string.IsNullOrEmpty(raw)? new AutomationData():
@@ -398,7 +398,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 }
             }
             _cancelMouse=_cancelMouse&&
-                HotkeyInput.MouseHeldOrReleased(324);
+                HotkeyInput.MouseHeldOrReleased((int)KeyCode.Mouse1);
             if(!_settings.AutomationEnabled||
                 _selectionCharacter!=null&&
                     (!object.ReferenceEquals(_selectionCharacter,
@@ -433,7 +433,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 HotkeyInput.Pressed(_settings.KeyFor(HotkeyAction.AutomationLink));
             bool startUnlink=HotkeyInput.Pressed(
                 _settings.KeyFor(HotkeyAction.AutomationUnlink));
-            bool pick=HotkeyInput.Pressed(324);
+            bool pick=HotkeyInput.Pressed((int)KeyCode.Mouse1);
             if(startLink||startUnlink||_selected!=null||_view.Links.Count>0||
                 Time.unscaledTime<_messageUntil)
             {
@@ -608,7 +608,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             _bindUntil=Time.unscaledTime+5;
             _wire.Request(new AutomationPacket
             {
-                Kind=3,
+                Kind=AutomationWire.Bind,
                 Id=_bindId,
                 World=_view.World,
                 Source=AutomationNative.Anchor(_selected),
@@ -645,7 +645,7 @@ public sealed class AutomationRuntime:MonoBehaviour
         }
         _wire.Request(new AutomationPacket
         {
-            Kind=4,
+            Kind=AutomationWire.Unlink,
             World=_view.World,
             Source=AutomationNative.Anchor(_hover),
         });
@@ -664,7 +664,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             return;
         _wire.Request(new AutomationPacket
         {
-            Kind=16,
+            Kind=AutomationWire.Mode,
             World=_view.World,
             Source=source,
             Flag=!link.Manual,
@@ -756,7 +756,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             {
                 _wire.Request(new AutomationPacket
                 {
-                    Kind=4,
+                    Kind=AutomationWire.Unlink,
                     World=_view.World,
                     Source=link.Source,
                 });
@@ -836,7 +836,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                     continue;
                 _wire.Request(new AutomationPacket
                 {
-                    Kind=17,
+                    Kind=AutomationWire.StorageRules,
                     World=_view.World,
                     Source=link.Source,
                     Target=link.Target,
@@ -849,15 +849,15 @@ public sealed class AutomationRuntime:MonoBehaviour
         // Each call flips which goes first, deliveries of existing jobs or starting a new
         // collection. Over two ticks neither can starve the other, and at most one request is sent
         // per call.
-        bool retry=_pendingFirst;
+        bool pendingFirst=_pendingFirst;
         _pendingFirst=!_pendingFirst;
-        if(retry&&WorkPending())
+        if(pendingFirst&&WorkPending())
             return;
         // With automation paused, existing jobs still get delivered, just no new output is
         // collected.
         if(!_settings.AutomationEnabled)
         {
-            if(!retry)
+            if(!pendingFirst)
                 WorkPending();
             return;
         }
@@ -885,7 +885,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 }
                 // Stations with more than 4096 finished entries are left for manual collection.
                 // The same limit is checked by the host and in Client.
-                if(output.completeItems.Count>4096)
+                if(output.completeItems.Count>AutomationData.MaxCompletedEntries)
                 {
                     _status[link.Source]=
                         "Completed backlog exceeds the automation safety limit. Collect some output manually.";
@@ -904,7 +904,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 _preparationRetry.Remove(link.Source);
                 AutomationPacket packet=new AutomationPacket
                 {
-                    Kind=5,
+                    Kind=AutomationWire.Prepare,
                     World=_view.World,
                     Source=link.Source,
                     Target=link.Target,
@@ -930,7 +930,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 return;
             }
         }
-        if(!retry)
+        if(!pendingFirst)
             WorkPending();
     }
 
@@ -961,7 +961,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 _pendingCursor=(index+1)%count;
                 Request(new AutomationPacket
                 {
-                    Kind=5,
+                    Kind=AutomationWire.Prepare,
                     Id=job.Id,
                     Source=job.Source,
                     Target=job.Target,
@@ -1154,7 +1154,7 @@ public sealed class AutomationRuntime:MonoBehaviour
         if(AutomationNative.Storage(target)!=null&&
             AutomationNative.Storage(target).inUse)
             return "Storage in use";
-        string link2=!_wire.Ready? "Waiting for compatible players":
+        string status=!_wire.Ready? "Waiting for compatible players":
             !_settings.AutomationEnabled? "Paused":
             link.Owner!=_wire.Owner? "Managed by linking player":
             job!=null? job.Captured?
@@ -1162,12 +1162,12 @@ public sealed class AutomationRuntime:MonoBehaviour
                 "Collection pending — bonuses will not reroll":
             "Active";
         string waiting=WaitingStatus(link);
-        return waiting??link2;
+        return waiting??status;
     }
 
     private void Save()
     {
-        GameSave.Instance.SetProgressStringWorld("MelveLin.AutomationChest.v1",
+        GameSave.Instance.SetProgressStringWorld(AutomationData.ProgressKey,
             Convert.ToBase64String(_data.Encode(true)),false);
     }
 
@@ -1177,14 +1177,14 @@ public sealed class AutomationRuntime:MonoBehaviour
     {
         return new AutomationPacket
         {
-            Kind=2,
+            Kind=AutomationWire.State,
             World=_data.World,
             Id=_wire.Session,
             Data=_data.Encode(false),
             Flag=_wire.AllReady&&!_failed,
             Slots=(_settings.AutomationHostOnlyLinks?1:0)|
-                (CanHostStash?1026:0)|(CanHostStashCraft?4:0)|
-                (CanHostNativeStash?8:0),
+                (CanHostStash?AutomationWire.StashReadyFlag|AutomationWire.StashTabSettingsReadyFlag:0)|(CanHostStashCraft?AutomationWire.StashCraftReadyFlag:0)|
+                (CanHostNativeStash?AutomationWire.StashNativeReadyFlag:0),
         };
     }
 
@@ -1217,7 +1217,7 @@ public sealed class AutomationRuntime:MonoBehaviour
     {
         _wire.Send(actor,new AutomationPacket
         {
-            Kind=13,
+            Kind=AutomationWire.Notice,
             World=_data.World,
             Name=text,
             Flag=notify,
@@ -1229,7 +1229,7 @@ public sealed class AutomationRuntime:MonoBehaviour
     {
         AutomationPacket packet=new AutomationPacket
         {
-            Kind=14,
+            Kind=AutomationWire.Meta,
             World=_data.World,
             Source=a,
             Data=bytes,
@@ -1275,7 +1275,7 @@ public sealed class AutomationRuntime:MonoBehaviour
         _active=null;
         _wire.Broadcast(new AutomationPacket
         {
-            Kind=12,
+            Kind=AutomationWire.Release,
             World=_data.World,
             Id=token,
         });
@@ -1287,7 +1287,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             return;
         try
         {
-            if(p.Kind==1)
+            if(p.Kind==AutomationWire.Hello)
             {
                 AutomationPacket state=State();
                 // A requester already on this world gets no data payload, and the client keeps its
@@ -1310,22 +1310,22 @@ public sealed class AutomationRuntime:MonoBehaviour
                 ReceiveStash(actor,owner,p);
                 return;
             }
-            if(p.Kind==18)
+            if(p.Kind==AutomationWire.Attribution)
             {
                 RecordOrigin(actor,owner,p);
                 return;
             }
-            if(p.Kind==9)
+            if(p.Kind==AutomationWire.Result)
             {
                 CaptureResult(actor,owner,p);
                 return;
             }
-            if(p.Kind==10)
+            if(p.Kind==AutomationWire.Delivery)
             {
                 Delivery(actor,owner,p);
                 return;
             }
-            if(p.Kind==7)
+            if(p.Kind==AutomationWire.Ack)
             {
                 if(_active==null||_active.Token!=p.Id)
                     return;
@@ -1351,16 +1351,16 @@ public sealed class AutomationRuntime:MonoBehaviour
                 {
                     // Bit 2 of the reply's Slots means the replier has the chest loaded. It only
                     // counts as a live view when the replier is also in the chest's area.
-                    bool moving=(p.Slots&2)!=0&&
+                    bool chestLoaded=(p.Slots&2)!=0&&
                         _wire.InArea(actor,_active.Request.Target.Scene);
                     // A snapshot from a peer without the chest loaded is used only when it comes
                     // from the requester; other peers' saved-copy snapshots are dropped.
-                    if(!moving&&actor!=_active.Actor)
+                    if(!chestLoaded&&actor!=_active.Actor)
                         hasSnapshot=false;
                     // A background operation was prepared from the saved chest bytes taken when it
                     // started. A non-live snapshot that differs from those bytes means the chest
                     // was edited in between.
-                    if(hasSnapshot&&!moving&&_active.Background&&
+                    if(hasSnapshot&&!chestLoaded&&_active.Background&&
                         !AutomationNative.Equal(p.Extra,_active.SavedBefore))
                     {
                         Notice(_active.Actor,
@@ -1373,7 +1373,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                     if(hasSnapshot&&_active.StorageSnapshot!=null&&
                         _active.StorageLive)
                     {
-                        if(moving&&
+                        if(chestLoaded&&
                             !AutomationNative.Equal(
                                 _active.StorageSnapshot,p.Extra))
                         {
@@ -1387,11 +1387,11 @@ public sealed class AutomationRuntime:MonoBehaviour
                     {
                         // The first snapshot is kept, but a live one always replaces a saved-copy
                         // one. The live flag then records which kind is held.
-                        if(_active.StorageSnapshot==null||moving||
+                        if(_active.StorageSnapshot==null||chestLoaded||
                             !_active.StorageLive)
                         {
                             _active.StorageSnapshot=p.Extra;
-                            _active.StorageLive=moving;
+                            _active.StorageLive=chestLoaded;
                         }
                     }
                 }
@@ -1422,7 +1422,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                     Grant();
                 return;
             }
-            if(p.Kind==3&&
+            if(p.Kind==AutomationWire.Bind&&
                 _settings.AutomationHostOnlyLinks&&
                 !_wire.IsHostActor(actor))
             {
@@ -1433,12 +1433,12 @@ public sealed class AutomationRuntime:MonoBehaviour
             {
                 Notice(actor,
                     "Waiting for the same Brivaria QoL on every player.",
-                    p.Kind==3||p.Kind==4,p.Source,p.Id);
+                    p.Kind==AutomationWire.Bind||p.Kind==AutomationWire.Unlink,p.Source,p.Id);
                 return;
             }
             // These kinds need the sender in the station's area, where its view of the objects
             // counts.
-            if((p.Kind==3||p.Kind==16||p.Kind==17)&&
+            if((p.Kind==AutomationWire.Bind||p.Kind==AutomationWire.Mode||p.Kind==AutomationWire.StorageRules)&&
                 !_wire.InArea(actor,p.Source.Scene))
             {
                 NetworkGamePlayer areaPlayer=_wire.PlayerFor(actor);
@@ -1449,7 +1449,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 throw new InvalidOperationException(
                     "Stay in the station's area to manage automation.");
             }
-            if(p.Kind==17)
+            if(p.Kind==AutomationWire.StorageRules)
             {
                 AutomationLink rulesLink=_data.Link(p.Source);
                 // Rule edits are ignored during an operation and from anyone but the link owner.
@@ -1476,7 +1476,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 Publish();
                 return;
             }
-            if(p.Kind==16)
+            if(p.Kind==AutomationWire.Mode)
             {
                 AutomationLink modeLink=_data.Link(p.Source);
                 if(modeLink==null)
@@ -1506,7 +1506,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                     true,p.Source);
                 return;
             }
-            if(p.Kind==3)
+            if(p.Kind==AutomationWire.Bind)
             {
                 if(_active!=null)
                     throw new InvalidOperationException(
@@ -1528,7 +1528,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 if(current==null)
                 {
                     // Limit of 128 links per world.
-                    if(_data.Links.Count>=128)
+                    if(_data.Links.Count>=AutomationData.MaxLinks)
                         throw new InvalidOperationException(
                             "Automation link limit reached (128).");
                     current=new AutomationLink
@@ -1562,7 +1562,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                     3,current.Target);
                 return;
             }
-            if(p.Kind==4)
+            if(p.Kind==AutomationWire.Unlink)
             {
                 AutomationLink current=_data.Link(p.Source);
                 if(current==null)
@@ -1591,7 +1591,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 Notice(actor,"Station unlinked.",true,p.Source);
                 return;
             }
-            if(p.Kind!=5||_active!=null)
+            if(p.Kind!=AutomationWire.Prepare||_active!=null)
                 return;
             AutomationLink link=_data.Link(p.Source);
             if(link==null||link.Owner!=owner||!link.Target.Equals(p.Target))
@@ -1639,7 +1639,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 _active.Waiting.Add(id);
             _wire.Broadcast(new AutomationPacket
             {
-                Kind=6,
+                Kind=AutomationWire.Lock,
                 World=_data.World,
                 Id=_active.Token,
                 Name=owner,
@@ -1654,10 +1654,10 @@ public sealed class AutomationRuntime:MonoBehaviour
         catch(Exception error)
         {
             Notice(actor,error.Message,
-                p.Kind==3||p.Kind==4,p.Source,p.Id);
+                p.Kind==AutomationWire.Bind||p.Kind==AutomationWire.Unlink,p.Source,p.Id);
             // A failure ends the operation only if it came from the requester or from a readiness
             // reply.
-            if(_active!=null&&(_active.Actor==actor||p.Kind==7))
+            if(_active!=null&&(_active.Actor==actor||p.Kind==AutomationWire.Ack))
                 Release();
         }
     }
@@ -1702,15 +1702,15 @@ public sealed class AutomationRuntime:MonoBehaviour
             _data.Job(operation.Job);
         if(job==null)
         {
-            if(_data.Jobs.Count>=128)
+            if(_data.Jobs.Count>=AutomationData.MaxJobs)
                 throw new InvalidOperationException(
                     "Too many pending automation collections.");
-            AutomationLink current2=_data.Link(operation.Request.Source);
+            AutomationLink link=_data.Link(operation.Request.Source);
             // A new job needs the link to still be on Auto and the station's saved bytes to be
             // unchanged since the operation began; otherwise the station was used in between.
-            if(current2==null||current2.Manual||
+            if(link==null||link.Manual||
                 !AutomationNative.Equal(
-                    AutomationNative.Saved(current2.Source).meta,
+                    AutomationNative.Saved(link.Source).meta,
                     operation.SourceBefore))
             {
                 Release();
@@ -1733,7 +1733,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 if(order!="P0"&&order!="P1")
                     throw new InvalidOperationException(
                         "Missing background collection policy.");
-                order=SelectOutput(current2,finished,
+                order=SelectOutput(link,finished,
                     current.meta,order=="P1");
                 if(order.Length==0)
                 {
@@ -1743,7 +1743,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             }
             if(finished==null||finished.completeItems==null||
                 finished.completeItems.Count==0||
-                finished.completeItems.Count>4096)
+                finished.completeItems.Count>AutomationData.MaxCompletedEntries)
                 throw new InvalidOperationException(
                     "Station output changed. Retrying.");
             CraftingTableData accepted;
@@ -1757,17 +1757,17 @@ public sealed class AutomationRuntime:MonoBehaviour
             job=new AutomationJob
             {
                 Id=Guid.NewGuid().ToString("N"),
-                Owner=current2.Owner,
-                Source=current2.Source,
-                Target=current2.Target,
-                Slots=current2.Slots,
+                Owner=link.Owner,
+                Source=link.Source,
+                Target=link.Target,
+                Slots=link.Slots,
                 Before=AutomationNative.CraftBytes(remaining),
                 Pending=pending,
             };
             byte[] committedSource=AutomationNative.CraftBytes(accepted);
             AutomationPacket intent=new AutomationPacket
             {
-                Kind=8,
+                Kind=AutomationWire.Grant,
                 World=_data.World,
                 Id=operation.Token,
                 Name=job.Id,
@@ -1780,7 +1780,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             // Encoding before any state changes lets an oversized intent throw while nothing has
             // been written yet.
             intent.Encode();
-            AutomationOrigin origin=_data.Origin(current2.Source);
+            AutomationOrigin origin=_data.Origin(link.Source);
             AutomationOrigin previousOrigin=origin.Clone();
             string[] makers;
             try
@@ -1803,7 +1803,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 for(int index=0;index<makers.Length;++index)
                 {
                     if(string.IsNullOrEmpty(makers[index]))
-                        makers[index]=current2.Owner;
+                        makers[index]=link.Owner;
                 }
             }
             job.Makers=makers;
@@ -1838,7 +1838,7 @@ public sealed class AutomationRuntime:MonoBehaviour
         operation.Expires=Time.unscaledTime+30;
         _wire.Send(operation.Actor,new AutomationPacket
         {
-            Kind=8,
+            Kind=AutomationWire.Grant,
             World=_data.World,
             Id=operation.Token,
             Name=job.Id,
@@ -1860,7 +1860,7 @@ public sealed class AutomationRuntime:MonoBehaviour
         {
             _wire.Send(actor,new AutomationPacket
             {
-                Kind=11,
+                Kind=AutomationWire.Receipt,
                 World=_data.World,
                 Id=p.Id,
             });
@@ -1895,7 +1895,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             }
             _wire.Send(actor,new AutomationPacket
             {
-                Kind=11,
+                Kind=AutomationWire.Receipt,
                 World=_data.World,
                 Id=job.Id,
             });
@@ -1937,7 +1937,7 @@ public sealed class AutomationRuntime:MonoBehaviour
         }
         _wire.Send(actor,new AutomationPacket
         {
-            Kind=11,
+            Kind=AutomationWire.Receipt,
             World=_data.World,
             Id=job.Id,
         });
@@ -1977,22 +1977,22 @@ public sealed class AutomationRuntime:MonoBehaviour
         AutomationLink link=_data.Link(job.Source);
         AutomationStashDestination stash=
             link==null?null:StashDestination(link,operation.Before);
-        int[] accepted;
+        int[] remainingByRow;
         List<Wish.ItemAmount> remaining;
-        GameSave stashGame=GameSave.Instance;
+        GameSave save=GameSave.Instance;
         if(stash!=null)
         {
             stash.Plan(pending);
             // With chest tabs, the host replans the same pending list. The client's result must
             // match exactly, and the tab record must still be the one the plan was built from.
             if(!stash.Moved||!AutomationNative.Equal(stash.After,p.Data)||
-                stashGame.GetProgressStringWorld(stash.Key)!=
+                save.GetProgressStringWorld(stash.Key)!=
                     stash.OriginalRecord)
             {
                 Release();
                 return;
             }
-            accepted=stash.RemainingByRow;
+            remainingByRow=stash.RemainingByRow;
             remaining=stash.Remaining;
         }
         else
@@ -2010,23 +2010,23 @@ public sealed class AutomationRuntime:MonoBehaviour
                 }
             }
             remaining=AutomationNative.ValidateDelivery(operation.Before,
-                p.Data,pending,job.Slots,out accepted);
+                p.Data,pending,job.Slots,out remainingByRow);
         }
         string[] makers=job.Makers;
         List<string> remainingMakers=new List<string>();
-        // accepted[i] holds the amount of pending row i that stays pending. Rows with a positive
+        // remainingByRow[i] holds the amount of pending row i that stays pending. Rows with a positive
         // value keep their maker, which keeps Makers aligned with the shrunken pending list.
-        for(int index=0;index<accepted.Length;++index)
+        for(int index=0;index<remainingByRow.Length;++index)
         {
-            if(accepted[index]>0)
+            if(remainingByRow[index]>0)
                 remainingMakers.Add(makers!=null&&
-                    makers.Length==accepted.Length?makers[index]:null);
+                    makers.Length==remainingByRow.Length?makers[index]:null);
         }
         byte[] previousPending=job.Pending;
         byte[] nextPending=AutomationNative.Items(remaining);
         AutomationPacket applyPacket=new AutomationPacket
         {
-            Kind=14,
+            Kind=AutomationWire.Meta,
             Data=p.Data,
         };
         applyPacket.Encode();
@@ -2043,7 +2043,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             if(stash!=null&&stash.UpdatedRecord!=null)
             {
                 changedStash=true;
-                stashGame.SetProgressStringWorld(
+                save.SetProgressStringWorld(
                     stash.Key,stash.UpdatedRecord,false);
             }
             job.Pending=nextPending;job.Makers=remainingMakers.ToArray();
@@ -2063,7 +2063,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             try
             {
                 if(changedStash)
-                    stashGame.SetProgressStringWorld(
+                    save.SetProgressStringWorld(
                         stash.Key,stash.OriginalRecord,false);
             }
             finally
@@ -2101,7 +2101,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 counts.TryGetValue(item,out existing);
                 // Delivered amount per row is amount minus what stays pending. Example: row of 10
                 // with 3 left adds 7 to that maker's count.
-                counts[item]=existing+pending[index].amount-accepted[index];
+                counts[item]=existing+pending[index].amount-remainingByRow[index];
             }
             ChestData finishedChest=
                 AutomationNative.ChestBytes(p.Data);
@@ -2132,7 +2132,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                         remainingAmount-=amount;
                         _wire.Send(recipient.Value,new AutomationPacket
                         {
-                            Kind=15,
+                            Kind=AutomationWire.TransferNotice,
                             World=_data.World,
                             Id=operation.Token+":"+maker.Key+":"+pair.Key+":"+(lot++),
                             Target=job.Target,
@@ -2144,9 +2144,9 @@ public sealed class AutomationRuntime:MonoBehaviour
                 }
             }
         }
-        catch(Exception analytics)
+        catch(Exception error)
         {
-            Trace("Delivery feedback unavailable: "+analytics.Message);
+            Trace("Delivery feedback unavailable: "+error.Message);
         }
     }
 
@@ -2232,7 +2232,7 @@ public sealed class AutomationRuntime:MonoBehaviour
 
     private void Client(AutomationPacket p)
     {
-        if(p.Kind==2)
+        if(p.Kind==AutomationWire.State)
         {
             // A new host session clears all locks and the feedback state from the old one.
             if(_epoch!=p.Id)
@@ -2245,11 +2245,11 @@ public sealed class AutomationRuntime:MonoBehaviour
                 _epoch=p.Id;
             }
             _hostOnlyLinks=(p.Slots&1)!=0;
-            _stashSortReady=(p.Slots&1024)!=0;
+            _stashSortReady=(p.Slots&AutomationWire.StashTabSettingsReadyFlag)!=0;
             // Tab support needs both bits 2 and 1024.
-            _stashReady=(p.Slots&2)!=0&&_stashSortReady;
-            _stashCraftReady=(p.Slots&4)!=0;
-            _nativeStashReady=(p.Slots&8)!=0;
+            _stashReady=(p.Slots&AutomationWire.StashReadyFlag)!=0&&_stashSortReady;
+            _stashCraftReady=(p.Slots&AutomationWire.StashCraftReadyFlag)!=0;
+            _nativeStashReady=(p.Slots&AutomationWire.StashNativeReadyFlag)!=0;
             if(p.Data!=null&&p.Data.Length>0)
             {
                 _view=AutomationData.Decode(p.Data,false);
@@ -2272,12 +2272,12 @@ public sealed class AutomationRuntime:MonoBehaviour
             ReceiveStashView(p);
             return;
         }
-        if(p.Kind==15)
+        if(p.Kind==AutomationWire.TransferNotice)
         {
             QueueFeedback(p);
             return;
         }
-        if(p.Kind==13)
+        if(p.Kind==AutomationWire.Notice)
         {
             if(_bindId!=null&&p.Id==_bindId)
             {
@@ -2290,7 +2290,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 linked?AutomationNative.Live(p.Target) as Wish.Chest:null);
             return;
         }
-        if(p.Kind==14)
+        if(p.Kind==AutomationWire.Meta)
         {
             // The host has already applied these bytes itself.
             if(!_wire.IsHost)
@@ -2299,14 +2299,14 @@ public sealed class AutomationRuntime:MonoBehaviour
                     p.Source.Scene,p.Data);
             return;
         }
-        if(p.Kind==12)
+        if(p.Kind==AutomationWire.Release)
         {
             _locks.Remove(p.Id);
             _lockUntil.Remove(p.Id);
             _requestUntil=0;
             return;
         }
-        if(p.Kind==6)
+        if(p.Kind==AutomationWire.Lock)
         {
             // The lock is held 45 seconds locally, longer than the host's 30-second grant, so it
             // normally ends by the host's Kind 12 release.
@@ -2315,7 +2315,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             bool ready=true;
             // The host sends station bytes only for background operations, so this flag also means
             // "background".
-            bool hasRules=p.Data!=null&&p.Data.Length>0;
+            bool background=p.Data!=null&&p.Data.Length>0;
             Wish.Chest chest=AutomationNative.Live(p.Target)
                 as Wish.Chest;
             Wish.CraftingTable station=AutomationNative.Live(p.Source)
@@ -2352,7 +2352,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                     sourceSnapshot=AutomationNative.CraftBytes(
                         AutomationNative.Crafting(station));
                 }
-                if(hasRules&&chest!=null)
+                if(background&&chest!=null)
                 {
                     if(currentLink==null||
                         !AutomationNative.Equal(
@@ -2370,7 +2370,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                     {
                         if(storageSnapshot==null)
                         {
-                            if(hasRules)
+                            if(background)
                             {
                                 AutomationSlots.Read(
                                     currentLink.Rules,p.Slots);
@@ -2379,7 +2379,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                         }
                         if(sourceSnapshot==null)
                         {
-                            if(hasRules)
+                            if(background)
                                 sourceSnapshot=
                                 AutomationNative.CraftBytes(
                                 AutomationNative.Advance(p.Data,
@@ -2396,7 +2396,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                             if(currentLink.Manual||!_settings.AutomationEnabled||
                                 output.completeItems==null||
                                 output.completeItems.Count==0||
-                                output.completeItems.Count>4096)
+                                output.completeItems.Count>AutomationData.MaxCompletedEntries)
                                 ready=false;
                             else
                             {
@@ -2406,7 +2406,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                                 ready=order.Length>0;
                                 // For background work only the policy is sent; the host redoes the
                                 // selection against its saved bytes.
-                                if(ready&&hasRules)
+                                if(ready&&background)
                                     order=_settings.AutomationAllowStations?
                                         "P1":"P0";
                             }
@@ -2422,7 +2422,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             }
             _wire.Request(new AutomationPacket
             {
-                Kind=7,
+                Kind=AutomationWire.Ack,
                 World=p.World,
                 Id=p.Id,
                 Flag=ready,
@@ -2433,13 +2433,13 @@ public sealed class AutomationRuntime:MonoBehaviour
             });
             return;
         }
-        if(p.Kind==11)
+        if(p.Kind==AutomationWire.Receipt)
         {
             WriteOutbox(p.World,p.Id,null,GameSave.CurrentCharacter);
             _runs.Remove(p.Id);
             return;
         }
-        if(p.Kind!=8)
+        if(p.Kind!=AutomationWire.Grant)
             return;
         try
         {
@@ -2447,7 +2447,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             {
                 _wire.Request(new AutomationPacket
                 {
-                    Kind=7,
+                    Kind=AutomationWire.Ack,
                     World=p.World,
                     Id=p.Id,
                     Flag=false,
@@ -2503,7 +2503,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                             "Storage full — output waiting for space.");
                     _wire.Request(new AutomationPacket
                     {
-                        Kind=7,
+                        Kind=AutomationWire.Ack,
                         World=p.World,
                         Id=p.Id,
                         Flag=false,
@@ -2517,7 +2517,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                     _deliveryStatus[p.Name]=waiting;
                 _wire.Request(new AutomationPacket
                 {
-                    Kind=10,
+                    Kind=AutomationWire.Delivery,
                     World=p.World,
                     Id=p.Id,
                     Name=p.Name,
@@ -2554,7 +2554,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                         _nextWork=Time.unscaledTime+3;
                         _wire.Request(new AutomationPacket
                         {
-                            Kind=7,
+                            Kind=AutomationWire.Ack,
                             World=p.World,
                             Id=p.Id,
                             Flag=false,
@@ -2586,7 +2586,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             // a record to replay.
             AutomationPacket pending=new AutomationPacket
             {
-                Kind=9,
+                Kind=AutomationWire.Result,
                 World=p.World,
                 Id=p.Name,
                 Flag=false,
@@ -2600,7 +2600,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 {
                     AutomationPacket reported=new AutomationPacket
                     {
-                        Kind=9,
+                        Kind=AutomationWire.Result,
                         World=p.World,
                         Id=p.Name,
                         Flag=false,
@@ -2613,7 +2613,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 {
                     AutomationPacket result=new AutomationPacket
                     {
-                        Kind=9,
+                        Kind=AutomationWire.Result,
                         World=p.World,
                         Id=p.Name,
                         Flag=!r.Failed,
@@ -2646,7 +2646,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             _nextWork=Time.unscaledTime+3;
             _wire.Request(new AutomationPacket
             {
-                Kind=7,
+                Kind=AutomationWire.Ack,
                 World=p.World,
                 Id=p.Id,
                 Flag=false,
@@ -2756,7 +2756,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             return;
         _wire.Request(new AutomationPacket
         {
-            Kind=18,
+            Kind=AutomationWire.Attribution,
             World=_view.World,
             Id=Guid.NewGuid().ToString("N"),
             Source=source,
@@ -2803,7 +2803,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 origin.Sync(after);
             if(previous!=null)
                 _data.Origins.Remove(previous);
-            else if(_data.Origins.Count>=128)
+            else if(_data.Origins.Count>=AutomationData.MaxLinks)
                 _data.Origins.RemoveAt(0);
             _data.Origins.Add(origin);
             try
@@ -2833,7 +2833,7 @@ public sealed class AutomationRuntime:MonoBehaviour
     private static bool IsStashPacket(byte kind)
     {
         // Kinds 19 to 37 belong to the shared chest protocol.
-        return kind>=19&&kind<=37;
+        return kind>=AutomationWire.StashOpen&&kind<=AutomationWire.StashNativeSnapshot;
     }
 
     internal event Action<AutomationPacket> StashMessage;
@@ -2908,7 +2908,7 @@ public sealed class AutomationRuntime:MonoBehaviour
     {
         // Native close and result packets go through the native connection only while it serves
         // this world.
-        if(packet.Kind==36||packet.Kind==37)
+        if(packet.Kind==AutomationWire.StashNativeCancel||packet.Kind==AutomationWire.StashNativeSnapshot)
         {
             packet.World=StashWorld;
             if(CanFinishNativeStash(packet.World))
@@ -2970,7 +2970,7 @@ public sealed class AutomationRuntime:MonoBehaviour
     {
         return new AutomationPacket
         {
-            Kind=26,
+            Kind=AutomationWire.StashRecord,
             World=_data.World,
             Target=target,
             Data=Encoding.ASCII.GetBytes(record),
@@ -2983,7 +2983,7 @@ public sealed class AutomationRuntime:MonoBehaviour
     {
         _wire.Send(actor,new AutomationPacket
         {
-            Kind=24,
+            Kind=AutomationWire.StashOutcome,
             World=_data.World,
             Id=request.Id,
             Target=request.Target,
@@ -3005,7 +3005,7 @@ public sealed class AutomationRuntime:MonoBehaviour
         {
             BroadcastStash(new AutomationPacket
             {
-                Kind=25,
+                Kind=AutomationWire.StashRelease,
                 World=_data.World,
                 Id=lease.Request.Id,
                 Target=lease.Request.Target,
@@ -3024,7 +3024,7 @@ public sealed class AutomationRuntime:MonoBehaviour
         if(!Guid.TryParseExact(request.Id,"N",out ignoredId))
             return;
         GameSave save=GameSave.Instance;
-        if(request.Kind==31||request.Kind==33)
+        if(request.Kind==AutomationWire.StashCraftPrepare||request.Kind==AutomationWire.StashCraftCommit)
         {
             ReceiveStashCraft(actor,owner,request,save);
             return;
@@ -3038,7 +3038,7 @@ public sealed class AutomationRuntime:MonoBehaviour
         // Kinds 29 and 23 are answered from a receipt first, so a commit retried after it
         // succeeded still gets a success outcome. No success is sent while that same commit is
         // still saving.
-        if(request.Kind==29||request.Kind==23)
+        if(request.Kind==AutomationWire.StashRecover||request.Kind==AutomationWire.StashCommit)
         {
             AutomationPacket memory;
             bool remembered=_stashMemoryReceipts.TryGetValue(owner,out memory)&&
@@ -3065,10 +3065,10 @@ public sealed class AutomationRuntime:MonoBehaviour
                 return;
             }
             // Kind 29 only asks for the outcome, which has been sent by now.
-            if(request.Kind==29)
+            if(request.Kind==AutomationWire.StashRecover)
                 return;
         }
-        if(request.Kind==19)
+        if(request.Kind==AutomationWire.StashOpen)
         {
             try
             {
@@ -3086,7 +3086,7 @@ public sealed class AutomationRuntime:MonoBehaviour
         }
         if(!current)
             return;
-        if(request.Kind==21)
+        if(request.Kind==AutomationWire.StashCheck)
         {
             // Slots must match the current phase: 0 for the first check, 1 for a refresh. This
             // stops a late first-phase reply from counting as a refresh reply.
@@ -3129,17 +3129,17 @@ public sealed class AutomationRuntime:MonoBehaviour
         }
         if(lease.Actor!=actor||lease.Owner!=owner)
             return;
-        if(request.Kind==27&&lease.Granted&&_wire.InArea(actor,target.Scene))
+        if(request.Kind==AutomationWire.StashKeepAlive&&lease.Granted&&_wire.InArea(actor,target.Scene))
         {
             lease.Expires=Time.unscaledTime+15;
             return;
         }
-        if(request.Kind==28)
+        if(request.Kind==AutomationWire.StashAbandon)
         {
             FinishStash(lease,false,null);
             return;
         }
-        if(request.Kind==23)
+        if(request.Kind==AutomationWire.StashCommit)
             CommitStash(lease,request,save);
     }
 
@@ -3241,7 +3241,7 @@ public sealed class AutomationRuntime:MonoBehaviour
         // A world with no stored automation data gets one saved and written to disk before the
         // first shared chest edit.
         if(string.IsNullOrEmpty(save.GetProgressStringWorld(
-            "MelveLin.AutomationChest.v1")))
+            AutomationData.ProgressKey)))
         {
             Save();
             save.WriteCharacterToFile(false);
@@ -3264,7 +3264,7 @@ public sealed class AutomationRuntime:MonoBehaviour
         {
             _wire.Send(actor,new AutomationPacket
             {
-                Kind=20,
+                Kind=AutomationWire.StashLock,
                 World=_data.World,
                 Id=request.Id,
                 Target=target,
@@ -3333,7 +3333,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             {
                 _wire.Send(actor,new AutomationPacket
                 {
-                    Kind=30,
+                    Kind=AutomationWire.StashRefresh,
                     World=_data.World,
                     Id=lease.Request.Id,
                     Target=target,
@@ -3347,7 +3347,7 @@ public sealed class AutomationRuntime:MonoBehaviour
         lease.Granted=true;
         _wire.Send(lease.Actor,new AutomationPacket
         {
-            Kind=22,
+            Kind=AutomationWire.StashGrant,
             World=_data.World,
             Id=lease.Request.Id,
             Target=target,
@@ -3455,7 +3455,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             // chest is untouched.
             AutomationPacket meta=new AutomationPacket
             {
-                Kind=14,
+                Kind=AutomationWire.Meta,
                 World=_data.World,
                 Source=target,
                 Data=filled,
@@ -3464,7 +3464,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 meta.Encode();
             AutomationPacket recordPacket=new AutomationPacket
             {
-                Kind=26,
+                Kind=AutomationWire.StashRecord,
                 World=_data.World,
                 Target=target,
                 Data=request.Extra,
@@ -3564,12 +3564,12 @@ public sealed class AutomationRuntime:MonoBehaviour
     private bool ReserveNativeStash(int actor,string owner,
         AutomationAnchor target,string token,int slots)
     {
-        Guid ignoredToken;
+        Guid tokenGuid;
         // A native edit needs a non-empty GUID token, the sender in the chest's area and 1 to 512
         // slots. The chest must also have no other lock or edit in progress.
         if(!CanHostNativeStash||
-            owner==null||!Guid.TryParseExact(token,"N",out ignoredToken)||
-            ignoredToken==Guid.Empty||
+            owner==null||!Guid.TryParseExact(token,"N",out tokenGuid)||
+            tokenGuid==Guid.Empty||
             !_wire.InArea(actor,target.Scene)||
             slots<1||slots>512||AutomationNative.Saved(target)==null||
             StashUnavailable(target)||
@@ -3649,7 +3649,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             if(!_wire.IsHostActor(actor))
                 _wire.Send(actor,new AutomationPacket
                 {
-                    Kind=14,
+                    Kind=AutomationWire.Meta,
                     World=_data.World,
                     Source=target,
                     Data=close,
@@ -3667,16 +3667,16 @@ public sealed class AutomationRuntime:MonoBehaviour
         AutomationPacket packet)
     {
         // Kinds below 34 belong to the lease protocol, not to native edits.
-        if(packet.Kind<34)return false;
+        if(packet.Kind<AutomationWire.StashNativeOpen)return false;
         AutomationAnchor target=packet.Target;
         NativeStashOwner held;
         _nativeStashOwners.TryGetValue(target,out held);
-        if(packet.Kind==34)
+        if(packet.Kind==AutomationWire.StashNativeOpen)
         {
             bool granted=ReserveNativeStash(actor,owner,target,
                 packet.Id,packet.Slots);
             _wire.Send(actor,new AutomationPacket
-            {Kind=35,World=packet.World,Target=target,Id=packet.Id,
+            {Kind=AutomationWire.StashNativeReady,World=packet.World,Target=target,Id=packet.Id,
                 Flag=granted,Name=granted?null:StashBusyNotice});
             return true;
         }
@@ -3684,10 +3684,10 @@ public sealed class AutomationRuntime:MonoBehaviour
         if(held==null||held.Actor!=actor||held.Owner!=owner||
             held.Token!=packet.Id)
             return true;
-        if(packet.Kind==36)
+        if(packet.Kind==AutomationWire.StashNativeCancel)
             CancelNativeStash(target,held,false);
         StashNativeSnapshot snapshot;
-        if(packet.Kind==37&&StashNativeSnapshot.TryRead(packet.Data,out snapshot)&&
+        if(packet.Kind==AutomationWire.StashNativeSnapshot&&StashNativeSnapshot.TryRead(packet.Data,out snapshot)&&
             AcceptNativeStash(target,snapshot))
         {
             if(StashMessage!=null)
@@ -3707,12 +3707,12 @@ public sealed class AutomationRuntime:MonoBehaviour
 
     private bool ReceiveNativeStashView(AutomationPacket packet)
     {
-        if(packet.Kind==35)
+        if(packet.Kind==AutomationWire.StashNativeReady)
         {
             if(StashMessage!=null)StashMessage(packet);
             return true;
         }
-        if(packet.Kind!=37)return false;
+        if(packet.Kind!=AutomationWire.StashNativeSnapshot)return false;
         StashNativeSnapshot snapshot;
         if(StashNativeSnapshot.TryRead(packet.Data,out snapshot)&&
             AcceptNativeStash(packet.Target,snapshot))
@@ -3755,9 +3755,9 @@ public sealed class AutomationRuntime:MonoBehaviour
     {
         if(ReceiveNativeStashView(packet))return;
         AutomationAnchor target=packet.Target;
-        if(packet.Kind==20||packet.Kind==30)
+        if(packet.Kind==AutomationWire.StashLock||packet.Kind==AutomationWire.StashRefresh)
         {
-            bool refreshing=packet.Kind==30;
+            bool refreshing=packet.Kind==AutomationWire.StashRefresh;
             bool openingLock=!refreshing&&
                 packet.Name==StashOpeningLock;
             // A refresh is accepted only under the lease id held here; a first check only when no
@@ -3804,7 +3804,7 @@ public sealed class AutomationRuntime:MonoBehaviour
                 return;
             RequestStash(new AutomationPacket
             {
-                Kind=21,
+                Kind=AutomationWire.StashCheck,
                 Id=packet.Id,
                 Target=target,
                 Flag=ready,
@@ -3813,22 +3813,22 @@ public sealed class AutomationRuntime:MonoBehaviour
             });
             return;
         }
-        if(packet.Kind==25)
+        if(packet.Kind==AutomationWire.StashRelease)
         {
             if(StashLeaseHeld(target,packet.Id))
                 _stashLocks.Remove(target);
             return;
         }
-        if(packet.Kind==26)
+        if(packet.Kind==AutomationWire.StashRecord)
         {
             if(!_wire.IsHost&&AutomationNative.Saved(target)!=null)
             {
-                StashTabsData ignoredTabs;
+                StashTabsData tabs;
                 string record=StashCoopStock.ReadRecord(packet.Data,
-                    packet.Slots,out ignoredTabs);
+                    packet.Slots,out tabs);
                 GameSave.Instance.SetProgressStringWorld(
                     StashTabsData.Key(target),record,false);
-                RememberStash(target,packet.Slots,record,ignoredTabs);
+                RememberStash(target,packet.Slots,record,tabs);
             }
             return;
         }
@@ -3847,11 +3847,11 @@ public sealed class AutomationRuntime:MonoBehaviour
             AutomationNative.Saved(packet.Target);
         if(saved==null||chest.sellingInventory.Items.Count!=slots)
             throw new AutomationWaitException("The shared chest is unavailable.");
-        ChestData petition=StashCoopStock.CheckBase(packet.Data,slots);
+        ChestData requested=StashCoopStock.CheckBase(packet.Data,slots);
         ChestData nativeCurrent=StashCoopStock.CheckBase(current,slots);
         ChestData closedSaved=
             StashCoopStock.ReadClosedSaved(saved.meta,slots);
-        if(!StashCoopStock.CanRefresh(nativeCurrent,petition,
+        if(!StashCoopStock.CanRefresh(nativeCurrent,requested,
             AutomationNative.Storage(chest),closedSaved,slots,packet.Name))
             throw new AutomationWaitException(
                 StashCoopStock.SyncProblem(
@@ -3894,7 +3894,7 @@ public sealed class AutomationRuntime:MonoBehaviour
         AutomationAnchor target=request.Target;
         // A commit retried after it succeeded is answered as success, from either the disk receipt
         // or the memory receipt.
-        if(request.Kind==33&&(save.GetProgressStringWorld(
+        if(request.Kind==AutomationWire.StashCraftCommit&&(save.GetProgressStringWorld(
             StashReceipt(owner))==request.Id||
             _stashMemoryReceipts.TryGetValue(owner,out AutomationPacket memory)&&
             memory.Id==request.Id&&memory.Target.Equals(target)))
@@ -3912,17 +3912,17 @@ public sealed class AutomationRuntime:MonoBehaviour
                 StashUnavailable(target)||Collecting(_data,target))
                 throw new AutomationWaitException(
                     "The crafting station is busy. Try again.");
-            if(request.Kind==31)
+            if(request.Kind==AutomationWire.StashCraftPrepare)
             {
                 if(string.IsNullOrEmpty(save.GetProgressStringWorld(
-                    "MelveLin.AutomationChest.v1")))
+                    AutomationData.ProgressKey)))
                 {
                     Save();
                     CheckpointGuestCraft(save);
                 }
-                Wish.Decoration target2=
+                Wish.Decoration live=
                     AutomationNative.Live(target);
-                if(target2 is Wish.CraftingTable)
+                if(live is Wish.CraftingTable)
                     SendCraftGrant(actor,owner,request);
                 else
                 {
@@ -3997,7 +3997,7 @@ public sealed class AutomationRuntime:MonoBehaviour
             grant.Request.Id!=request.Id||grant.Actor!=actor||
             Time.unscaledTime>grant.Expires)
         {
-            request.Kind=32;
+            request.Kind=AutomationWire.StashCraftGrant;
             request.Name=Guid.NewGuid().ToString("N");
             grant=new StashCraftGrant{Actor=actor,Request=request,
                 Expires=Time.unscaledTime+12};
@@ -4234,7 +4234,7 @@ public sealed class AutomationRuntime:MonoBehaviour
     {
         return new AutomationPacket
         {
-            Kind=14,
+            Kind=AutomationWire.Meta,
             World=_data.World,
             Source=source,
             Data=data,

@@ -142,7 +142,7 @@ namespace MelveLin
             // exception is then rethrown.
             try
             {
-                for (int i = 0; i < 8; i++)
+                for (int i = 0; i < StashTabsData.MaxCount; i++)
                 {
                     // Copied so each click handler selects its own tab, not the final loop value.
                     int index = i;
@@ -154,7 +154,7 @@ namespace MelveLin
                     Image face = AddColor(Child(rect, "Tab face")), faceEdge = AddColor(Child(rect, "Tab face edges"));
                     face.transform.SetAsFirstSibling();
                     faceEdge.transform.SetAsFirstSibling();
-                    RectTransform content = Child((RectTransform)button.transform, "Tab content");
+                    RectTransform content = Child(rect, "Tab content");
                     Stretch(content);
                     label.rectTransform.SetParent(content, false);
                     Image icon = Child(content, "Affinity icon").gameObject.AddComponent<Image>();
@@ -168,8 +168,8 @@ namespace MelveLin
                     button.SetMapStates(face.rectTransform, faceEdge.rectTransform, content, _pressed);
                     _tabs.Add(new TabButton { Button = button, Label = label, Face = face, FaceEdge = faceEdge, AffinityIcon = icon });
                 }
-                _add = MakeButton(_root, "+", _secondary, 11f, _session.Add, out TextMeshProUGUI plus, false);
-                _settings = MakeButton(_root, "Tab Settings", _secondary, FooterFont, ShowEditor, out TextMeshProUGUI gear, false);
+                _add = MakeButton(_root, "+", _secondary, 11f, _session.Add, out _, false);
+                _settings = MakeButton(_root, "Tab Settings", _secondary, FooterFont, ShowEditor, out _, false);
                 _settings.image.type = Image.Type.Simple;
                 float settingsWidth = FooterButtonWidth(_settings);
                 PlaceFooter((RectTransform)_settings.transform, 13f, settingsWidth, FooterHeight);
@@ -281,7 +281,7 @@ namespace MelveLin
             bool missing = false;
             for (int i = 0; i < ColorNodes.Length; i++)
             {
-                if (i == 8) continue;
+                if (i == StashTabsData.WhiteColor) continue;
                 Transform node = ui.transform.Find("ChestColorButtons/" + ColorNodes[i]);
                 Image image = node == null ? null : node.GetComponent<Image>();
                 sprites[i] = image == null ? null : image.sprite;
@@ -296,7 +296,7 @@ namespace MelveLin
                 int index;
                 // The suffix must parse to a valid slot other than 8. An earlier find is never
                 // overwritten.
-                if (!int.TryParse(art.name.Substring("colors_positioned_".Length), out index) || index < 0 || index >= sprites.Length || index == 8) continue;
+                if (!int.TryParse(art.name.Substring("colors_positioned_".Length), out index) || index < 0 || index >= sprites.Length || index == StashTabsData.WhiteColor) continue;
                 if (sprites[index] == null) sprites[index] = art;
             }
             return sprites;
@@ -381,7 +381,7 @@ namespace MelveLin
             RefreshTabFaces();
             // 8 matches the number of tab buttons built in the constructor. Tabs beyond
             // Data.Tabs.Count are hidden.
-            _add.interactable = count < 8;
+            _add.interactable = count < StashTabsData.MaxCount;
             UpdateDeleteButton();
         }
 
@@ -536,7 +536,7 @@ namespace MelveLin
             PutLabel(form, "Name", 14f, 27f, 40f, FooterHeight, 10f, TextAlignmentOptions.MidlineLeft);
             RectTransform nameField = Child(form, "Tab name");
             Place(nameField, 54f, 27f, editorWidth - 68f, FooterHeight);
-            _name = MakeInput(nameField, 24);
+            _name = MakeInput(nameField, StashTabsData.MaxName);
 
             TMP_Dropdown nativeDropdown = FindDropdown();
             List<string> affinityLabels = new List<string> { "None" };
@@ -577,13 +577,12 @@ namespace MelveLin
             // slot counts only the swatches actually placed, so skipping 8 leaves no gap.
             for (int i = 0, slot = 0; i < TabColors.Length; i++)
             {
-                if (i == 8) continue;
+                if (i == StashTabsData.WhiteColor) continue;
                 int index = i;
-                TextMeshProUGUI unusedLabel;
                 // Uses the chest's palette sprite when found. Otherwise it uses button art with
                 // the colour inset by 3.
                 Button swatch = MakeButton(form, "", _palette[i] ?? _secondary,
-                    8f, () => { _draftColor = index; UpdateDraft(); }, out unusedLabel, false);
+                    8f, () => { _draftColor = index; UpdateDraft(); }, out _, false);
                 if (_palette[i] != null) swatch.image.type = Image.Type.Simple;
                 else
                 {
@@ -601,9 +600,9 @@ namespace MelveLin
             _expansionToggle.interactable = _session.CanExpand;
             _autoSortToggle = BuildToggle(form, "Auto Sort", EditorAutoSortTop, nativeCrafting);
             _autoSortToggle.interactable = _session.CanConfigureSort;
-            Button cancel = MakeButton(form, "Cancel", _secondary, 10.5f, HideEditor, out TextMeshProUGUI cancelLabel, false);
-            Button save = MakeButton(form, "Save", _primary, 10.5f, SaveEditor, out TextMeshProUGUI saveLabel, false);
-            _delete = MakeButton(form, "Delete Tab", _secondary, 10.5f, DeleteTab, out TextMeshProUGUI deleteLabel, false);
+            Button cancel = MakeButton(form, "Cancel", _secondary, 10.5f, HideEditor, out _, false);
+            Button save = MakeButton(form, "Save", _primary, 10.5f, SaveEditor, out _, false);
+            _delete = MakeButton(form, "Delete Tab", _secondary, 10.5f, DeleteTab, out _, false);
             // Three buttons share the width left after 14 margins on each side and two 4 gaps,
             // which adds up to 36.
             float buttonWidth = (editorWidth - 36f) / 3f;
@@ -801,7 +800,7 @@ namespace MelveLin
                         UpdateDraft();
                         if (EventSystem.current != null)
                             EventSystem.current.SetSelectedGameObject(dropdown.gameObject);
-                    }, out TextMeshProUGUI label, false);
+                    }, out _, false);
                 Place(option, 0f, i * 16f, width, 16f);
             }
         }
@@ -848,7 +847,7 @@ namespace MelveLin
                 });
                 _affinityChoices[i] = choice;
             }
-            Button done = MakeButton(form, "Done", _primary, 10.5f, () => { _affinityPicker.gameObject.SetActive(false); UpdateDraft(); }, out TextMeshProUGUI unusedDone, false);
+            Button done = MakeButton(form, "Done", _primary, 10.5f, () => { _affinityPicker.gameObject.SetActive(false); UpdateDraft(); }, out _, false);
             Place(done, (formWidth - 76f) * .5f, formHeight, 76f, FooterHeight);
         }
 
