@@ -201,19 +201,19 @@ namespace MelveLin
                 return true;
             }
             // True only while the player is awake and it is neither night nor the day change.
-            bool sleepStarted = !_player.Sleeping && !cycle.MiddleOfNight &&
+            bool awakeByDay = !_player.Sleeping && !cycle.MiddleOfNight &&
                 !cycle.TransitioningDays;
-            _npc.Hold(_geometry.Spot(1), !sleepStarted);
-            _npc.Bedside(sleepStarted);
+            _npc.Hold(_geometry.Spot(1), !awakeByDay);
+            _npc.Bedside(awakeByDay);
             Vector3 offset = _player.transform.position - _bed.transform.position;
             // This is the bed's box widened by 2 units on each side. For Width 12 and Height 12, x
             // runs from -2 to 4 and y from -2 to about 4.83.
-            bool hidden = offset.x >= -2f && offset.x <= _geometry.Width / 6f + 2f &&
+            bool nearBed = offset.x >= -2f && offset.x <= _geometry.Width / 6f + 2f &&
                 offset.y >= -2f &&
                 offset.y <= _geometry.Height / 6f * 1.414214f + 2f;
             // The away time counts only while the player is outside that box, not talking, and the
             // game is running.
-            if (!sleepStarted || hidden || _npc.Talking ||
+            if (!awakeByDay || nearBed || _npc.Talking ||
                 Time.deltaTime <= 0f || !GameManager.Multiplayer && !Application.isFocused)
                 _awaySince = -1f;
             else if (_awaySince < 0f)
