@@ -33,9 +33,9 @@ namespace MelveLin {
             // The write order must stay in step with Read field for field.
             w.Write(Id); Source.Write(w); w.Write(Kind); w.Write(Number); w.Write(Placer);
             w.Write(Owner); w.Write(OwnerName); w.Write(Name); w.Write(Locked); w.Write(Allowed.Count);
-            foreach (PropertyPerson a in Allowed) {
-                w.Write(a.Owner);
-                w.Write(a.Name);
+            foreach (PropertyPerson person in Allowed) {
+                w.Write(person.Owner);
+                w.Write(person.Name);
             }
         }
         internal static PropertyRecord Read(BinaryReader r) {
@@ -109,8 +109,8 @@ namespace MelveLin {
             }
         }
         internal static PropertyBook Decode(byte[] bytes) {
-            PropertyBook a = new PropertyBook();
-            if (bytes == null || bytes.Length == 0) return a;
+            PropertyBook book = new PropertyBook();
+            if (bytes == null || bytes.Length == 0) return book;
             // The size is checked before any parsing.
             if (bytes.Length > 1048576) throw new InvalidDataException("Property data is too large.");
             using (MemoryStream stream = new MemoryStream(bytes)) using (BinaryReader r = new BinaryReader(stream, Encoding.UTF8)) {
@@ -118,28 +118,28 @@ namespace MelveLin {
                 if (version != 1 && version != 2) throw new InvalidDataException("Unsupported property data.");
                 // Version 1 data has no Enabled byte. The short-circuit reads that byte only for
                 // version 2, and version 1 books load with Enabled false.
-                a.Enabled = version == 2 && r.ReadBoolean();
+                book.Enabled = version == 2 && r.ReadBoolean();
                 int count = r.ReadInt32();
                 if (count < 0 || count > 128) throw new InvalidDataException("Too many properties.");
                 while (count-- > 0) {
                     PropertyRecord home = PropertyRecord.Read(r);
                     // Records must be unique both by Id and by anchor. At and Find return the
                     // first match, so a duplicate would be unreachable.
-                    if (a.Find(home.Id) != null || a.At(home.Source) != null) throw new InvalidDataException("Duplicate property.");
-                    a.Homes.Add(home);
+                    if (book.Find(home.Id) != null || book.At(home.Source) != null) throw new InvalidDataException("Duplicate property.");
+                    book.Homes.Add(home);
                 }
                 count = r.ReadInt32();
                 if (count < 0 || count > 256) throw new InvalidDataException("Too many day passes.");
                 HashSet<string> seenPasses = new HashSet<string>();
                 while (count-- > 0) {
                     PropertyPass pass = new PropertyPass { Home = r.ReadString(), Guest = r.ReadString(), Day = r.ReadInt64() };
-                    if (a.Find(pass.Home) == null || !LifePair.GuidId(pass.Guest) || pass.Day < 0 || !seenPasses.Add(pass.Home + ":" + pass.Guest)) throw new InvalidDataException("Invalid day pass.");
-                    a.Passes.Add(pass);
+                    if (book.Find(pass.Home) == null || !LifePair.GuidId(pass.Guest) || pass.Day < 0 || !seenPasses.Add(pass.Home + ":" + pass.Guest)) throw new InvalidDataException("Invalid day pass.");
+                    book.Passes.Add(pass);
                 }
                 // Trailing bytes mean the layout doesn't match, so the whole book is rejected
                 // rather than partly loaded.
                 if (stream.Position != stream.Length) throw new InvalidDataException("Unexpected property data.");
-                return a;
+                return book;
             }
         }
     }
@@ -283,9 +283,9 @@ namespace MelveLin {
         /// </summary>
         static bool Resident(ref string __result) {
             BedRuntime runtime = BedRuntime.Instance;
-            string owner;
-            if (runtime == null || !runtime.TryPropertyResident(ScenePortalManager.ActiveSceneName, out owner)) return true;
-            __result = owner;
+            string spouse;
+            if (runtime == null || !runtime.TryPropertyResident(ScenePortalManager.ActiveSceneName, out spouse)) return true;
+            __result = spouse;
             return false;
         }
         /// <summary>
@@ -295,9 +295,9 @@ namespace MelveLin {
         /// </summary>
         static bool NpcGraphics(NPCAI npc, string activeSceneName) {
             BedRuntime runtime = BedRuntime.Instance;
-            string local;
-            if (runtime == null || !runtime.TryPropertyResident(activeSceneName, out local) || !npc.Romanceable ||
-                PropertyHousingBook.HouseNumber(npc.Scene) < 0 || npc.OriginalName == local) return true;
+            string resident;
+            if (runtime == null || !runtime.TryPropertyResident(activeSceneName, out resident) || !npc.Romanceable ||
+                PropertyHousingBook.HouseNumber(npc.Scene) < 0 || npc.OriginalName == resident) return true;
             if (npc.Graphics != null) npc.Graphics.gameObject.SetActive(false);
             return false;
         }
