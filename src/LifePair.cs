@@ -116,9 +116,9 @@ internal sealed class LifeBook
         if (pair == null || !pair.Valid || Ended.Exists(e => e.Id == pair.Id)) return false;
         // If either owner is already paired, nothing is added. The result is true only when both
         // owners hold this very pair.
-        LifePair wife = For(pair.Wife), husband = For(pair.Husband);
-        if (wife != null || husband != null)
-            return wife != null && husband != null && wife.Same(pair) && husband.Same(pair);
+        LifePair wifePair = For(pair.Wife), husbandPair = For(pair.Husband);
+        if (wifePair != null || husbandPair != null)
+            return wifePair != null && husbandPair != null && wifePair.Same(pair) && husbandPair.Same(pair);
         if (Pairs.Count >= 256 || Pairs.Exists(existing => existing.Id == pair.Id)) return false;
         Pairs.Add(pair);
         return true;
