@@ -41,21 +41,21 @@ namespace MelveLin
                     button.GetComponent<Image>());
 
                 GameObject viewport = Box("Text Area", searchRect);
-                RectTransform text = (RectTransform)viewport.transform;
-                Place(text, Vector2.zero, Vector2.one,
+                RectTransform viewportRect = (RectTransform)viewport.transform;
+                Place(viewportRect, Vector2.zero, Vector2.one,
                     new Vector2(7f, 0f), new Vector2(-7f, 0f));
                 // Long input overflows its label, so the viewport clips it.
                 viewport.AddComponent<RectMask2D>();
-                TMP_Text entered = Label("Text", text, style, 14f);
+                TMP_Text entered = Label("Text", viewportRect, style, 14f);
                 entered.color = new Color(1f, 0.96f, 0.86f, 1f);
                 entered.overflowMode = TextOverflowModes.Overflow;
-                TMP_Text placeholder = Label("Placeholder", text, style, 14f);
+                TMP_Text placeholder = Label("Placeholder", viewportRect, style, 14f);
                 placeholder.text = "Search items...";
                 placeholder.color = new Color(1f, 0.96f, 0.86f, 0.85f);
                 // The field is added after its children exist so everything is assigned before
                 // Root activates.
                 Input = search.AddComponent<PropertyNameField>();
-                Input.textViewport = text;
+                Input.textViewport = viewportRect;
                 Input.textComponent = entered;
                 Input.placeholder = placeholder;
                 Input.targetGraphic = searchFrame;
