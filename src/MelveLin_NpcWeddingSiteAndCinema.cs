@@ -36,13 +36,13 @@ namespace MelveLin {
             Encoding.UTF8.GetByteCount(Name) > 160 || Phase < 0 || Phase > 2 ||
             Members.Count < 1 || Members.Count > 32 || Members[0] == null ||
             Members[0].Owner != Owner) return false;
-        var names = new HashSet<string>();
+        var owners = new HashSet<string>();
         var avatars = new HashSet<uint>();
         // Member owners and avatar ids must each be unique. Player 0 is allowed only when the
         // owner is the sole member.
         foreach (var member in Members) {
           if (member == null || !LifePair.GuidId(member.Owner) ||
-              !names.Add(member.Owner) || !avatars.Add(member.Player) ||
+              !owners.Add(member.Owner) || !avatars.Add(member.Player) ||
               member.Player == 0 && Members.Count != 1) return false;
         }
         return true;
@@ -121,7 +121,7 @@ namespace MelveLin {
       using (var stream = new MemoryStream()) using (var w = new BinaryWriter(
         stream)) {
         w.Write((byte)3);
-        var cast = Cinema.Encode(); w.Write(cast.Length); w.Write(cast);
+        var cinema = Cinema.Encode(); w.Write(cinema.Length); w.Write(cinema);
         Vector(w, NpcAt); Vector(w, PlayerAt); w.Write(Facing);
         w.Write(PlayerFacing); w.Write(Animation); w.Write(AnimationTime);
         w.Write(Hearts); w.Write(Guests); w.Write(Kiss); w.Write(NpcState);
@@ -140,10 +140,10 @@ namespace MelveLin {
         if (version < 1 || version > 3) throw new InvalidDataException(
           "Unknown NPC wedding view.");
         // The cinema block must be 1 to 6144 bytes.
-        var castSize = r.ReadInt32(); if (castSize < 1 || castSize > 6144)
+        var cinemaSize = r.ReadInt32(); if (cinemaSize < 1 || cinemaSize > 6144)
           throw new InvalidDataException("Invalid wedding cinema size.");
         var frame = new NpcWeddingFrame { Cinema = BirthdayCinema.Decode(
-          r.ReadBytes(castSize)), NpcAt = Vector(r), PlayerAt = Vector(r),
+          r.ReadBytes(cinemaSize)), NpcAt = Vector(r), PlayerAt = Vector(r),
           Facing = r.ReadByte(), PlayerFacing = r.ReadByte(),
           Animation = r.ReadInt32(), AnimationTime = r.ReadSingle(),
           Hearts = r.ReadInt32(), Guests = r.ReadUInt64() };
