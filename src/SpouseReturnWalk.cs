@@ -708,7 +708,7 @@ internal sealed class SpouseReturnWalk : IDisposable
         while (candidate < 4 && candidate + 1 < points.Length &&
             (points[candidate] - from).sqrMagnitude <= 2.25f && Clear(from, points[candidate + 1], false)) candidate++;
         if (candidate == 0) return points;
-        Vector2[] short_ = new Vector2[points.Length - candidate]; Array.Copy(points, candidate, short_, 0, short_.Length); return short_;
+        Vector2[] trimmed = new Vector2[points.Length - candidate]; Array.Copy(points, candidate, trimmed, 0, trimmed.Length); return trimmed;
     }
     private bool TurnCorner(Vector2 from, Vector2 to)
     {
@@ -996,11 +996,11 @@ internal sealed class SpouseReturnWalk : IDisposable
         _revision = _navigation == null ? 0 : _navigation.Revision;
         // Leaving the bed needs the bed for exit checks and bed-collision handling.
         if (_leavingBed && _bed == null) { Wait("Occupied bed is not available after driver handoff", default); return; }
-        int duplicate = _leavingBed && state.Route.Length > 0 ? 1 : 0;
-        _hasExit = duplicate == 1;
+        int exitCount = _leavingBed && state.Route.Length > 0 ? 1 : 0;
+        _hasExit = exitCount == 1;
         if (_hasExit) _exitTarget = state.Route[0];
-        _points = state.Route.Length > duplicate ? new Vector2[state.Route.Length - duplicate] : null;
-        if (_points != null) Array.Copy(state.Route, duplicate, _points, 0, _points.Length);
+        _points = state.Route.Length > exitCount ? new Vector2[state.Route.Length - exitCount] : null;
+        if (_points != null) Array.Copy(state.Route, exitCount, _points, 0, _points.Length);
         // A received route is checked again locally before it is walked.
         _index = _validated = 0;
         _retry = _resumeAt = 0;
