@@ -26,12 +26,12 @@ namespace MelveLin
                     Slot < (Kind == 2 ? 2 : 4) && Source.Scene >= 0 && Source.Scene <= 32767 &&
                     Source.Item > 0 && Geometry != null && Geometry.Length > 0 && Geometry.Length <= 512 &&
                     (Companion == "" || LifePair.GuidId(Companion)) &&
-                    Point(Approach.x) && Point(Approach.y) && Point(Visual.x) &&
-                    Point(Visual.y) && Point(Visual.z) &&
+                    Finite(Approach.x) && Finite(Approach.y) && Finite(Visual.x) &&
+                    Finite(Visual.y) && Finite(Visual.z) &&
                     ((Vector2)Visual - Approach).sqrMagnitude <= 100f;
             }
         }
-        private static bool Point(float v) { return !float.IsNaN(v) && !float.IsInfinity(v) && Math.Abs(v) < 1000f; }
+        private static bool Finite(float v) { return !float.IsNaN(v) && !float.IsInfinity(v) && Math.Abs(v) < 1000f; }
         /// <summary>
         /// Shallow copy: Geometry is the same array, so changing its bytes affects both objects.
         /// </summary>
