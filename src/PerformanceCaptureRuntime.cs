@@ -76,11 +76,11 @@ namespace MelveLin
                     if (wrote.Error != null) { _logger.LogWarning("Performance capture export: " + wrote.Error); Notice("Performance capture could not be saved. See the BepInEx log."); }
                     else { _logger.LogInfo("Performance capture saved: " + wrote.Path); Notice("Performance capture saved. Monitoring is off."); }
                 }
-                var key = Pressed();
+                var pressed = Pressed();
                 if (_capture == null)
                 {
                     // A new capture cannot start while the previous report is still being written.
-                    if (!key || _writing != null || Blocked() != null) return;
+                    if (!pressed || _writing != null || Blocked() != null) return;
                     // Refuses to start if any real action is bound to F10, since the same press
                     // would also fire that action.
                     foreach (HotkeyAction action in Enum.GetValues(typeof(HotkeyAction)))
@@ -94,7 +94,7 @@ namespace MelveLin
                 var reason = Blocked();
                 // A blocking reason outranks the key, so the report names the real cause when both
                 // happen in one frame.
-                if (reason == null && key) reason = "stopped by player";
+                if (reason == null && pressed) reason = "stopped by player";
                 // Frame time is passed in milliseconds: an unscaled delta of 0.016 s becomes 16.
                 _capture.Tick(PerformanceCapture.Seconds(), Time.frameCount, Time.unscaledDeltaTime * 1000d, reason);
                 // Export runs on the first frame Tick leaves the capture stopped.
