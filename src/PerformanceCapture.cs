@@ -168,7 +168,7 @@ namespace MelveLin
         }
 
         public void Dispose() { if (Running || ReferenceEquals(_active, this)) Finish("runtime disabled or game closed"); }
-        private static string N(double value) { return value.ToString("F3", CultureInfo.InvariantCulture); }
+        private static string Fixed3(double value) { return value.ToString("F3", CultureInfo.InvariantCulture); }
         private static double Percentile(double[] sorted, double fraction)
         {
             if (sorted.Length == 0) return 0.0;
@@ -194,8 +194,8 @@ namespace MelveLin
             // The thresholds are 1000/120, 1000/80 and 1000/60 ms.
             for (i = 0; i < _count; i++) { total += _frames[i]; if (_frames[i] > 8.333) over120++; if (_frames[i] > 12.5) over80++; if (_frames[i] > 16.667) over60++; }
             // For example, 900 frames totalling 15000 ms gives 60 FPS.
-            sb.AppendLine("Observed FPS (frames / elapsed frame time): " + N(_count * 1000.0 / total));
-            sb.AppendLine("Frame ms: average=" + N(total / _count) + "; median=" + N(Percentile(copy, .5)) + "; p95=" + N(Percentile(copy, .95)) + "; max=" + N(copy[_count - 1]));
+            sb.AppendLine("Observed FPS (frames / elapsed frame time): " + Fixed3(_count * 1000.0 / total));
+            sb.AppendLine("Frame ms: average=" + Fixed3(total / _count) + "; median=" + Fixed3(Percentile(copy, .5)) + "; p95=" + Fixed3(Percentile(copy, .95)) + "; max=" + Fixed3(copy[_count - 1]));
             sb.AppendLine("Frames over 8.333ms (~120 FPS): " + over120 + "; over 12.5ms (~80 FPS): " + over80 + "; over 16.667ms (~60 FPS): " + over60);
             sb.AppendLine("Managed heap delta bytes (not allocated bytes): " + (_heapEnd - _heapStart) + "; GC collections gen0/1/2: " + (_gcEnd[0] - _gcStart[0]) + "/" + (_gcEnd[1] - _gcStart[1]) + "/" + (_gcEnd[2] - _gcStart[2]) + ". No GC was forced.");
             sb.AppendLine("Method | calls | total ms | avg ms/frame | p95 ms/frame | max ms/frame | max ms/call");
@@ -207,7 +207,7 @@ namespace MelveLin
             {
                 for (i = 0; i < _count; i++) copy[i] = _methodFrames[i * _names.Length + index];
                 Array.Sort(copy);
-                sb.AppendLine(_names[index] + " | " + _calls[index] + " | " + N(_totals[index]) + " | " + N(_totals[index] / _count) + " | " + N(Percentile(copy, .95)) + " | " + N(copy[_count - 1]) + " | " + N(_maxCall[index]));
+                sb.AppendLine(_names[index] + " | " + _calls[index] + " | " + Fixed3(_totals[index]) + " | " + Fixed3(_totals[index] / _count) + " | " + Fixed3(Percentile(copy, .95)) + " | " + Fixed3(copy[_count - 1]) + " | " + Fixed3(_maxCall[index]));
             }
             System.Collections.Generic.List<int> frameOrder = new System.Collections.Generic.List<int>();
             for (i = 0; i < _count; i++) frameOrder.Add(i);
@@ -219,8 +219,8 @@ namespace MelveLin
                 // This re-sorts the same list for each frame. The method table has already been
                 // written, so its order is no longer needed.
                 order.Sort(delegate(int a, int b) { return _methodFrames[frameIndex * _names.Length + b].CompareTo(_methodFrames[frameIndex * _names.Length + a]); });
-                sb.Append("sample ").Append(frameIndex + 1).Append("; frame ms=").Append(N(_frames[frameIndex]));
-                for (int j = 0; j < Math.Min(4, order.Count); j++) sb.Append("; ").Append(_names[order[j]]).Append('=').Append(N(_methodFrames[frameIndex * _names.Length + order[j]]));
+                sb.Append("sample ").Append(frameIndex + 1).Append("; frame ms=").Append(Fixed3(_frames[frameIndex]));
+                for (int j = 0; j < Math.Min(4, order.Count); j++) sb.Append("; ").Append(_names[order[j]]).Append('=').Append(Fixed3(_methodFrames[frameIndex * _names.Length + order[j]]));
                 sb.AppendLine();
             }
             return sb.ToString();
