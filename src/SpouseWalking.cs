@@ -102,7 +102,7 @@ namespace MelveLin {
     private readonly System.Collections.Generic.Dictionary<Wish.NPCAI, Hold> _held = new System.Collections.Generic.Dictionary<Wish.NPCAI, Hold>();
     internal static void Install(Harmony hooks) {
       SpouseGoodnightNative.HomeAnchor = HeldAnchor;
-      var set = typeof(Wish.NPCManager).GetMethod("SetNPCPath", Fields, null,
+      var set = typeof(Wish.NPCManager).GetMethod("SetNPCPath", AnyInstance, null,
         new[]{typeof(Wish.NPCAI), typeof(Wish.NPCPathDescription), typeof(float)}, null);
       var interact = typeof(Wish.NPCAI).GetProperty("InteractionPoint").GetGetMethod();
       // Every reflected member is checked before the first Patch call, so a missing one throws
@@ -114,7 +114,7 @@ namespace MelveLin {
       hooks.Patch(set, prefix: new HarmonyMethod(typeof(SpouseTimeOffNative), "Schedule"));
       hooks.Patch(PropertyHousingMethods.FullPath, prefix: new HarmonyMethod(typeof(SpouseTimeOffNative), "FullPath"));
       hooks.Patch(PropertyHousingMethods.Graphics, postfix: new HarmonyMethod(typeof(SpouseTimeOffNative), "Graphics"));
-      hooks.Patch(typeof(Wish.AI).GetMethod("HandleAI", Fields), prefix: new HarmonyMethod(typeof(SpouseTimeOffNative), "Idle"));
+      hooks.Patch(typeof(Wish.AI).GetMethod("HandleAI", AnyInstance), prefix: new HarmonyMethod(typeof(SpouseTimeOffNative), "Idle"));
     }
     private static Vector2? HeldAnchor(string name) {
       var c = Controller;
@@ -248,10 +248,10 @@ namespace MelveLin {
         try { Release(npc, restore); } catch (System.Exception e) { Debug.LogWarning("Spouse time-off cleanup: " + e.Message); }
       _held.Clear();
     }
-    private static readonly System.Reflection.BindingFlags Fields =
+    private static readonly System.Reflection.BindingFlags AnyInstance =
       System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
-    private static readonly System.Reflection.FieldInfo Queued = typeof(Wish.AI).GetField("queuedPath", Fields);
-    private static readonly System.Reflection.FieldInfo QueuedDone = typeof(Wish.AI).GetField("onFinishedQueuedPath", Fields);
-    private static readonly System.Reflection.FieldInfo Current = typeof(Wish.AI).GetField("currentpath", Fields);
+    private static readonly System.Reflection.FieldInfo Queued = typeof(Wish.AI).GetField("queuedPath", AnyInstance);
+    private static readonly System.Reflection.FieldInfo QueuedDone = typeof(Wish.AI).GetField("onFinishedQueuedPath", AnyInstance);
+    private static readonly System.Reflection.FieldInfo Current = typeof(Wish.AI).GetField("currentpath", AnyInstance);
   }
 }
