@@ -1013,7 +1013,7 @@ internal sealed partial class SettingsMenu
     private static string KeyLabel(int key)
     {
         // Key code 92 gets an explicit label here instead of HotkeyInput's.
-        return key == 92 ? @"\ (Backslash)" : HotkeyInput.Label(key);
+        return key == (int)KeyCode.Backslash ? @"\ (Backslash)" : HotkeyInput.Label(key);
     }
 
     /// <summary>
