@@ -14,12 +14,11 @@ namespace MelveLin
 
         internal static Texture2D Create()
         {
-            Texture2D texture = new Texture2D(Width, Height, TextureFormat.RGBA32, false)
+            return new Texture2D(Width, Height, TextureFormat.RGBA32, false)
             {
                 hideFlags = HideFlags.HideAndDontSave, filterMode = FilterMode.Bilinear,
                 wrapMode = TextureWrapMode.Clamp
             };
-            return texture;
         }
 
         /// <summary>Keep the corners at native size while the middle stretches to the target size.</summary>
@@ -36,7 +35,7 @@ namespace MelveLin
                 {
                     float u = StretchCoordinate(x, Width, width);
                     float natural = Mathf.Clamp(((u + tail) / Mathf.Max(1f, width - 1f) - 0.65f) / 0.35f, 0f, 1f);
-                    float horizontalDistance = Mathf.Max(0f, Mathf.Max(CornerRadius - x - 0.5f, x + 0.5f - (Width - 6f)));
+                    float horizontalDistance = Mathf.Max(0f, Mathf.Max(CornerRadius - x - 0.5f, x + 0.5f - (Width - CornerRadius)));
                     float distance = Mathf.Sqrt(horizontalDistance * horizontalDistance + verticalDistance * verticalDistance);
                     // One pixel of anti-aliasing on the corner arc: 1 inside the radius, 0 from
                     // radius + 0.5 outward.
