@@ -59,23 +59,23 @@ namespace MelveLin {
           WeddingNative.Field("acceptedMarriage") == null) throw new
         MissingMemberException(
           "Native NPC ceremony sequence is unavailable.");
-      hooks.Patch((MethodBase)typeof(MarriageCutscene).GetMethod("Complete",
+      hooks.Patch(typeof(MarriageCutscene).GetMethod("Complete",
         Type.EmptyTypes), prefix: new HarmonyMethod(typeof(
         NpcWeddingNative), "Complete"));
-      hooks.Patch((MethodBase)OneLiners, prefix: new HarmonyMethod(typeof(
+      hooks.Patch(OneLiners, prefix: new HarmonyMethod(typeof(
         NpcWeddingNative), "GuestDialogue"));
-      hooks.Patch((MethodBase)typeof(ParticleManager).GetMethod(
+      hooks.Patch(typeof(ParticleManager).GetMethod(
         "InstantiateAnimation", new[] { typeof(GameObject), typeof(Vector3) }),
         prefix: new HarmonyMethod(typeof(NpcWeddingNative), "PlaceHeart"),
         postfix: new HarmonyMethod(typeof(NpcWeddingNative), "Heart"));
-      hooks.Patch((MethodBase)typeof(Player).GetMethod("Emote", new[] {
+      hooks.Patch(typeof(Player).GetMethod("Emote", new[] {
         typeof(byte) }), prefix: new HarmonyMethod(typeof(NpcWeddingNative),
         "KissEmote"));
-      hooks.Patch((MethodBase)typeof(SunHavenTownQuestManager).GetMethod(
+      hooks.Patch(typeof(SunHavenTownQuestManager).GetMethod(
         "SpawnBernardWedding", Hidden, null, new[] { typeof(int), typeof(int) },
         null), postfix: new HarmonyMethod(typeof(NpcWeddingNative),
         "StatueSpawned"));
-      hooks.Patch((MethodBase)typeof(NPCAI).GetMethod("Interact", new[] {
+      hooks.Patch(typeof(NPCAI).GetMethod("Interact", new[] {
         typeof(int) }), prefix: new HarmonyMethod(typeof(NpcWeddingNative),
         "StatueInteract"));
     }
