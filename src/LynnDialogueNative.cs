@@ -39,15 +39,15 @@ namespace MelveLin {
       get {
         var s = GameSave.Instance;
         // Requires the local spouse to be Lynn and this character's MarriedToLynn flag.
-        return (UnityEngine.Object)s != null && PropertyHousingNative.LocalSpouse() == "Lynn" && s.GetProgressBoolCharacter("MarriedToLynn");
+        return s != null && PropertyHousingNative.LocalSpouse() == "Lynn" && s.GetProgressBoolCharacter("MarriedToLynn");
       }
     }
 
     private static bool Ready() {
       var save = GameSave.Instance;
       var rt = BedRuntime.Instance;
-      if ((UnityEngine.Object)save == null || save.CurrentWorld == null || GameSave.CurrentCharacter == null ||
-        (UnityEngine.Object)rt == null || !rt.LynnDialogueReady || (UnityEngine.Object)Player.Instance == null || !Player.Instance.IsOwner)
+      if (save == null || save.CurrentWorld == null || GameSave.CurrentCharacter == null ||
+        rt == null || !rt.LynnDialogueReady || Player.Instance == null || !Player.Instance.IsOwner)
         return false;
       // A world or character switch is detected by reference. It drops the cached state, bedtime
       // text and warnings, then reloads from that character's save. A decode failure keeps Ready
@@ -107,15 +107,15 @@ namespace MelveLin {
     /// </summary>
     private static LynnDay Context() {
       var rt = BedRuntime.Instance;
-      if ((UnityEngine.Object)rt == null)
+      if (rt == null)
         return LynnDay.Unknown;
       var ordinary = rt.LynnCurrentDay();
       if (ordinary != LynnDay.Work)
         return ordinary;
       var manager = NPCManager.Instance;
-      var npc = (UnityEngine.Object)manager == null ? null : manager.GetRealNPC("Lynn");
-      var path = (UnityEngine.Object)npc == null ? null : npc.NPCPath;
-      if ((UnityEngine.Object)path == null || path.paths == null)
+      var npc = manager == null ? null : manager.GetRealNPC("Lynn");
+      var path = npc == null ? null : npc.NPCPath;
+      if (path == null || path.paths == null)
         return LynnDay.Unknown;
       foreach (var description in path.paths)
         if (description != null && description.path != null)
@@ -186,7 +186,7 @@ namespace MelveLin {
     /// reward lists and no item, progress or kill requirements. A null list counts as changed.
     /// </summary>
     private static void ValidateQuest(QuestAsset asset) {
-      if ((UnityEngine.Object)asset == null || !GiftName(asset.name) || asset.npcToTurnInTo != "Lynn" ||
+      if (asset == null || !GiftName(asset.name) || asset.npcToTurnInTo != "Lynn" ||
         asset.choiceRewards2 == null || asset.guaranteeRewards2 == null ||
         asset.choiceRewards2.Count != 0 || asset.guaranteeRewards2.Count != 0 ||
         asset.itemRequirements == null || asset.itemRequirements.Count != 0 ||
@@ -202,8 +202,8 @@ namespace MelveLin {
     /// </summary>
     private static bool Valid(LocalizedDialogueTree tree, string quest, WorldData world, CharacterData character) {
       var s = GameSave.Instance;
-      return (UnityEngine.Object)s != null && ReferenceEquals(world, s.CurrentWorld) && ReferenceEquals(character, GameSave.CurrentCharacter) &&
-        Owner && (UnityEngine.Object)Player.Instance != null && tree != null && (UnityEngine.Object)tree.npc != null &&
+      return s != null && ReferenceEquals(world, s.CurrentWorld) && ReferenceEquals(character, GameSave.CurrentCharacter) &&
+        Owner && Player.Instance != null && tree != null && tree.npc != null &&
         tree.npc.OriginalName == "Lynn" && tree.questToTurnIn == quest && Player.Instance.QuestList.HasQuest(quest);
     }
 
@@ -230,7 +230,7 @@ namespace MelveLin {
     /// </summary>
     private static bool Talk(LocalizedDialogueTree __instance, string key, UnityAction onComplete) {
       var npc = __instance.npc;
-      if (key != "00" || (UnityEngine.Object)npc == null || npc.temporary || npc.OriginalName != "Lynn" || !Owner ||
+      if (key != "00" || npc == null || npc.temporary || npc.OriginalName != "Lynn" || !Owner ||
         !GiftName(__instance.questToTurnIn) || !__instance.readyToTurnInQuest)
         return true;
       var questName = __instance.questToTurnIn;
@@ -349,14 +349,14 @@ namespace MelveLin {
         Unsupported(tree);
       } finally {
         quest.questAsset = original;
-        if ((UnityEngine.Object)clone != null) UnityEngine.Object.Destroy(clone);
+        if (clone != null) UnityEngine.Object.Destroy(clone);
       }
     }
 
     private static void VisitorChoice(LocalizedDialogueTree __instance) {
       try {
         var npc = __instance.npc;
-        if ((UnityEngine.Object)npc == null || npc.temporary || npc.OriginalName != "Lynn" || Cutscene.Active || !Ready() || !__instance.ContainsKey("00"))
+        if (npc == null || npc.temporary || npc.OriginalName != "Lynn" || Cutscene.Active || !Ready() || !__instance.ContainsKey("00"))
           return;
         var profile = BedRuntime.Instance.LynnVisitor();
         if (profile == null)
@@ -376,7 +376,7 @@ namespace MelveLin {
         var tree = __instance;
         responses.Add(slot, new Response{responseText = new StringFunction(() => "How's life with " + profile.Name + "?"), action = new UnityAction(delegate {
           var s = GameSave.Instance;
-          if ((UnityEngine.Object)s == null || !ReferenceEquals(world, s.CurrentWorld) || !ReferenceEquals(character, GameSave.CurrentCharacter) || !Ready())
+          if (s == null || !ReferenceEquals(world, s.CurrentWorld) || !ReferenceEquals(character, GameSave.CurrentCharacter) || !Ready())
             return;
           // The visitor is looked up again on click. If a different owner is visiting now, the
           // dialogue just ends.
