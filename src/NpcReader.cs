@@ -43,7 +43,7 @@ namespace MelveLin {
                     name = walker.LocalizedActualNPCName;
                 if (string.IsNullOrWhiteSpace(name)) name = walker.ActualNPCName;
             } else {
-                NPCInteractable npc = (NPCInteractable)(object)best;
+                NPCInteractable npc = (NPCInteractable)best;
                 name = LocalizeText.TranslateText(npc.KeyNPCName, npc.NPCName);
                 if (string.IsNullOrWhiteSpace(name)) name = npc.NPCName;
             }
