@@ -15,9 +15,9 @@ namespace MelveLin {
 
         internal static bool Supported(SittingSeat seat) {
             SittingProfile profile = SittingCatalog.Placed(seat.Source.Item, true, seat.Variation);
-            bool hermits = seat.Source.Item == 10420;
+            bool sideCouch = seat.Source.Item == 10420;
             return profile != null && !profile.North
-                && (hermits || profile.Layout == null);
+                && (sideCouch || profile.Layout == null);
         }
 
         private static NpcFurniture Seat(SittingTarget target, string companion,
@@ -34,7 +34,7 @@ namespace MelveLin {
                 : (byte)target.Facing;
             f.Approach = (Vector2)target.Reach + (target.Side == 0
                 ? new Vector2(0f, -0.9f)
-                : new Vector2((float)target.Side * 0.8f, -0.25f));
+                : new Vector2(target.Side * 0.8f, -0.25f));
             return f;
         }
 
@@ -47,11 +47,11 @@ namespace MelveLin {
             // preserving the model's real positions.
             float startX = Mathf.Min(geometry.Spot(0).x, geometry.Spot(1).x);
             float endX = Mathf.Max(geometry.Spot(0).x, geometry.Spot(1).x);
-            float bottom = ((Component)bed).transform.position.y;
+            float bottom = bed.transform.position.y;
             float top = visual.y;
             foreach (Collider2D collider in
-                    ((Component)bed).GetComponentsInChildren<Collider2D>()) {
-                if (!((Behaviour)collider).enabled || collider.isTrigger) continue;
+                    bed.GetComponentsInChildren<Collider2D>()) {
+                if (!collider.enabled || collider.isTrigger) continue;
                 startX = Mathf.Min(startX, collider.bounds.min.x);
                 endX = Mathf.Max(endX, collider.bounds.max.x);
                 bottom = Mathf.Min(bottom, collider.bounds.min.y);
@@ -162,7 +162,7 @@ namespace MelveLin {
                         !SittingNative.Valid(_seat) || !Supported(_seat.Seat))
                     return false;
                 NpcFurniture current = Seat(_seat, f.Companion,
-                    f.Visual + new Vector3((float)(f.Facing == 3 ? -1 : 1), 0f, 0f), npc);
+                    f.Visual + new Vector3(f.Facing == 3 ? -1 : 1, 0f, 0f), npc);
                 return current.Same(f);
             }
             if (_bed != null && BedNative.Supported(_bed) &&
