@@ -277,7 +277,7 @@ namespace MelveLin
                 frame.EmoteKey = PortraitKey(controller, frame.Emote);
                 System.Collections.IList options = Field<System.Collections.IList>(
                     controller, "_options");
-                if(options != null) foreach(object current in options as System.Collections.IEnumerable)
+                if(options != null) foreach(object current in options)
                 {
                     // At most eight options are sent.
                     if(frame.Options.Count >= 8) break;
