@@ -73,7 +73,7 @@ namespace MelveLin
         private static Boolean _awaitingArrival;
         private static BirthdayViewer _viewer;
         private static DialogueController _portraitsFor;
-        private static Single _nextPortraitIndex;
+        private static Single _nextPortraitRefresh;
         internal static Boolean Watching
         { get { return _viewer != null && _viewer.Watching; } }
         /// <summary>
@@ -181,12 +181,12 @@ namespace MelveLin
                 _portraitsFor = controller;
                 PortraitKeys.Clear();
                 PortraitReferences.Clear();
-                _nextPortraitIndex = 0;
+                _nextPortraitRefresh = 0;
             }
             // The index is rebuilt at most once per second of unscaled time. A new controller
             // resets the timer to zero, so its first lookup rebuilds at once.
-            if(Time.unscaledTime < _nextPortraitIndex) return;
-            _nextPortraitIndex = Time.unscaledTime + 1;
+            if(Time.unscaledTime < _nextPortraitRefresh) return;
+            _nextPortraitRefresh = Time.unscaledTime + 1;
             foreach(AssetReferenceSprite reference in Portraits(controller))
             {
                 // References are stored before they finish loading so the viewer can start a load
@@ -354,7 +354,7 @@ namespace MelveLin
             PortraitKeys.Clear();
             PortraitReferences.Clear();
             GlowParameters.Clear();
-            _nextPortraitIndex = 0;
+            _nextPortraitRefresh = 0;
         }
         /// <summary>
         /// Read-only replay built from a cloned dialogue panel, a fade overlay, its own camera and
@@ -368,7 +368,7 @@ namespace MelveLin
             private GameObject _nameplate;
             private Image _bust, _box, _emote, _fade;
             private Camera _camera, _playerCamera;
-            private Boolean _playerCameraEnabled, _hidUi, _input;
+            private Boolean _playerCameraEnabled, _hidUi, _watching;
             private Player _player;
             private UIHandler _ui;
             private WorldData _world;
@@ -377,7 +377,7 @@ namespace MelveLin
             private Vector3 _cameraFrom, _cameraTarget, _rotationFrom, _rotationTarget;
             private Single _zoomFrom, _zoomTarget, _viewAt, _nextSpriteScan;
             private Boolean _spritesScanned;
-            internal Boolean Watching { get { return _input; } }
+            internal Boolean Watching { get { return _watching; } }
             /// <summary>
             /// Finds the clone's counterpart of child by walking up to source and back down by
             /// sibling index. Returns null when child is not under source or the clone's shape
@@ -396,8 +396,8 @@ namespace MelveLin
                 where T : Component
             {
                 if(child == null) return null;
-                Transform span = Match(source.transform, child.transform, clone.transform);
-                return span == null ? null : span.GetComponent<T>();
+                Transform match = Match(source.transform, child.transform, clone.transform);
+                return match == null ? null : match.GetComponent<T>();
             }
             /// <summary>
             /// Keeps only what draws, lays out or masks the panel. Every other behaviour is
@@ -489,7 +489,7 @@ namespace MelveLin
             /// Shows the named sprite on image, and an empty name hides it. The portrait key is
             /// tried first, then a lookup by sprite name.
             /// </summary>
-            private void Image(Image image, String name, String key = "")
+            private void ShowSprite(Image image, String name, String key = "")
             {
                 if(image == null) return;
                 if(name.Length == 0)
@@ -543,7 +543,7 @@ namespace MelveLin
             private void Enter()
             {
                 // Repeated calls do nothing while already watching.
-                if(_input) return;
+                if(_watching) return;
                 _player = Player.Instance;
                 GameSave save = GameSave.Instance;
                 if(_player == null || _player.Camera == null || save == null)
@@ -560,7 +560,7 @@ namespace MelveLin
                 // stays inactive until input and UI are taken over.
                 _camera.CopyFrom(_playerCamera);
                 _camera.depth = _playerCamera.depth + 1;
-                _input = true;
+                _watching = true;
                 // Input and pause are both held under InputOwner, and Exit releases them under the
                 // same key.
                 PlayerInput.DisableInput(InputOwner);
@@ -579,8 +579,8 @@ namespace MelveLin
                 // once per Enter.
                 if(_panel != null) _panel.SetActive(false);
                 if(_fadeRoot != null) _fadeRoot.SetActive(false);
-                if(!_input) return;
-                _input = false;
+                if(!_watching) return;
+                _watching = false;
                 PlayerInput.EnableInput(InputOwner);
                 if(_player != null) _player.RemovePauseObject(InputOwner);
                 if(_camera != null) Object.Destroy(_camera.gameObject);
@@ -616,7 +616,7 @@ namespace MelveLin
                 Actors(frame);
                 // The first frame after entering snaps to the host pose. Later frames tween from
                 // wherever the camera is now.
-                Boolean entered = !_input;
+                Boolean entered = !_watching;
                 Enter();
                 if(_panel == null) CreatePanel();
                 _cameraFrom = entered ? frame.CameraAt : _camera.transform.position;
@@ -648,9 +648,9 @@ namespace MelveLin
                 foreach(String sprite in new[] { frame.Bust, frame.Box, frame.Emote })
                     if(sprite.Length > 0 && _spriteRequests.Count < 256)
                         _spriteRequests.Add(sprite);
-                Image(_bust, frame.Bust, frame.BustKey);
-                Image(_box, frame.Box);
-                Image(_emote, frame.Emote, frame.EmoteKey);
+                ShowSprite(_bust, frame.Bust, frame.BustKey);
+                ShowSprite(_box, frame.Box);
+                ShowSprite(_emote, frame.Emote, frame.EmoteKey);
                 if(_bust != null)
                 {
                     _bust.rectTransform.anchoredPosition = frame.BustAt;
@@ -701,7 +701,7 @@ namespace MelveLin
             }
             internal void Tick()
             {
-                if(!_input || _camera == null) return;
+                if(!_watching || _camera == null) return;
                 // The tween lasts 0.1 seconds of unscaled time. For example, 0.05 s after a frame
                 // the fraction is 0.5 and the camera is halfway.
                 Single fraction = Math.Max(0, Math.Min(1, (Time.unscaledTime - _viewAt) / .1f));
