@@ -128,7 +128,7 @@ namespace MelveLin
             var bed = BedRuntime.Instance;
             // The visitor delegate is cached so no new delegate is created every frame.
             if (_hammockVisitor == null)
-                _hammockVisitor = new Action<Player, AutomationAnchor, Vector3>(CollectHammock);
+                _hammockVisitor = CollectHammock;
             if (bed != null && save != null && save.CurrentWorld != null
                 && !GameManager.SceneTransitioning && !Cutscene.Active
                 && !Cutscene.WithinMultipartCutscene)
@@ -234,9 +234,9 @@ namespace MelveLin
                 _hooks = new Harmony("local.welmebex.sunhaven.croppeek.sitting");
                 _hooks.Patch(method, prefix: new HarmonyMethod(typeof(SittingRuntime), nameof(ConsumeButton)));
                 SittingActions.Install(_hooks);
-                var gameObject = new GameObject("MelveLin.SittingPrompt");
-                gameObject.transform.SetParent(transform, false);
-                _prompt = gameObject.AddComponent<SittingInteractable>();
+                var promptObject = new GameObject("MelveLin.SittingPrompt");
+                promptObject.transform.SetParent(transform, false);
+                _prompt = promptObject.AddComponent<SittingInteractable>();
                 _prompt.Runtime = this;
                 _late = base.gameObject.AddComponent<SittingLate>();
                 _late.Runtime = this;
