@@ -206,23 +206,23 @@ namespace MelveLin
             for (int i = 0; i < ui.panels.Length; i++)
                 if (ui.panels[i].name.IndexOf("Audio", StringComparison.OrdinalIgnoreCase) >= 0) audio = i;
             if (audio < 0) throw new InvalidOperationException("Native Audio tab was not found.");
-            Transform language = null, keybinds = null, stateVisual = null;
-            UnityEngine.UI.Button acceptButton = null;
+            Transform language = null, keybinds = null, toggleRow = null;
+            UnityEngine.UI.Button buttonTemplate = null;
             foreach (Transform page in ui.panels)
             {
                 foreach (RectTransform rect in page.GetComponentsInChildren<RectTransform>(true))
                 {
                     if (rect.name == "Setting_Language") language = rect;
                     else if (rect.name == "Setting_Keybinds") keybinds = rect;
-                    else if (rect.name == "Setting_Bosses") stateVisual = rect;
+                    else if (rect.name == "Setting_Bosses") toggleRow = rect;
                 }
                 // The first button found on any page becomes the template for every action button.
-                if (acceptButton == null) acceptButton = page.GetComponentInChildren<UnityEngine.UI.Button>(true);
+                if (buttonTemplate == null) buttonTemplate = page.GetComponentInChildren<UnityEngine.UI.Button>(true);
             }
             Transform prototypeDescription = language == null ? null : language.Find("DescriptionTMP");
             TMP_Text prototypeText = prototypeDescription == null ? null : prototypeDescription.GetComponent<TMP_Text>();
             Transform separator = language == null ? null : language.Find("SeparatorImage");
-            if (language == null || prototypeText == null || separator == null || acceptButton == null || keybinds == null || stateVisual == null)
+            if (language == null || prototypeText == null || separator == null || buttonTemplate == null || keybinds == null || toggleRow == null)
                 throw new InvalidOperationException("Native partner rows are unavailable.");
 
             _panel = new GameObject("Partners", typeof(RectTransform));
@@ -272,11 +272,11 @@ namespace MelveLin
                 if (life.CanAnswer) runtime.AnswerLife(true); else runtime.RequestLifePartner(_selected, _role);
                 Refresh();
             });
-            _decline = Button(acceptButton, "Decline", 245.3f, 90f, 100f, () => {
+            _decline = Button(buttonTemplate, "Decline", 245.3f, 90f, 100f, () => {
                 if (BedRuntime.Instance != null) BedRuntime.Instance.AnswerLife(false);
                 Refresh();
             });
-            _end = Button(acceptButton, "End partnership", 133.3f, 90f, 124f, () => {
+            _end = Button(buttonTemplate, "End partnership", 133.3f, 90f, 124f, () => {
                 BedRuntime runtime = BedRuntime.Instance;
                 if (runtime == null) return;
                 LifeUi life = runtime.GetLifeUi();
@@ -294,7 +294,7 @@ namespace MelveLin
                 else _endingPair = life.PairId;
                 Refresh();
             });
-            _keep = Button(acceptButton, "Keep partner", 269.3f, 90f, 100f, () => { _endingPair = null; Refresh(); });
+            _keep = Button(buttonTemplate, "Keep partner", 269.3f, 90f, 100f, () => { _endingPair = null; Refresh(); });
             // "End partnership" is longer than the other labels. It is kept on one line, stretched
             // across the button with a 4-unit inset, and cut with an ellipsis.
             foreach (TMP_Text text in _end.GetComponentsInChildren<TMP_Text>(true))
@@ -308,9 +308,9 @@ namespace MelveLin
                 rect.offsetMin = new Vector2(4f, 0f);
                 rect.offsetMax = new Vector2(-4f, 0f);
             }
-            _sharedBeds = BedToggle(stateVisual, "Shared beds", 42f, true);
-            _afkRest = BedToggle(stateVisual, "AFK bed rest", 66f, false);
-            _save = Button(acceptButton, "Save settings", 133.3f, 126f, 100f, () => SavePreferences(false));
+            _sharedBeds = BedToggle(toggleRow, "Shared beds", 42f, true);
+            _afkRest = BedToggle(toggleRow, "AFK bed rest", 66f, false);
+            _save = Button(buttonTemplate, "Save settings", 133.3f, 126f, 100f, () => SavePreferences(false));
 
             _tab = Clone(ui.buttons[audio].gameObject, ui.buttons[audio].transform.parent);
             _tab.name = "PartnersButton";
@@ -332,7 +332,7 @@ namespace MelveLin
             // lengths, so both are reset to this pair.
             Transform[] committedPanels = ui.panels;
             Image[] committedButtons = ui.buttons;
-            try { BuildProperties(ui, language, stateVisual, acceptButton, audio + 2); }
+            try { BuildProperties(ui, language, toggleRow, buttonTemplate, audio + 2); }
             catch (Exception error)
             {
                 ui.panels = committedPanels;
@@ -543,7 +543,7 @@ namespace MelveLin
                     // Blit with scale and offset copies only a 31×24 area, starting 5 pixels right
                     // of and 15 above the sprite's corner in the sheet, into the temporary target.
                     // Doing it on the GPU means the sheet need not be CPU-readable.
-                    Graphics.Blit(sheet, buffer, new Vector2(31f / sheet.width, 24f / sheet.height), new Vector2((r.x + 5f) / (float)sheet.width, (r.y + 15f) / sheet.height));
+                    Graphics.Blit(sheet, buffer, new Vector2(31f / sheet.width, 24f / sheet.height), new Vector2((r.x + 5f) / sheet.width, (r.y + 15f) / sheet.height));
                     RenderTexture.active = buffer;
                     _relationshipTexture = new Texture2D(31, 24, TextureFormat.RGBA32, false) { hideFlags = HideFlags.HideAndDontSave };
                     _relationshipTexture.ReadPixels(new Rect(0f, 0f, 31f, 24f), 0, 0);
@@ -733,7 +733,7 @@ namespace MelveLin
 
         private void OnDestroy() { Restore(); }
 
-        private void BuildProperties(SettingsUI ui, Transform language, Transform toggleSource, UnityEngine.UI.Button action, int index)
+        private void BuildProperties(SettingsUI ui, Transform language, Transform toggleSource, UnityEngine.UI.Button buttonTemplate, int index)
         {
             GameObject relationshipRoot = _panel;
             try
@@ -770,16 +770,16 @@ namespace MelveLin
             // Access option 0 is "Locked", so the last argument is true only for Locked.
             _propertyAccess.onValueChanged.AddListener(value => { BedRuntime runtime = BedRuntime.Instance; if (runtime != null) runtime.EditProperty(_selectedProperty, 1, null, value == 0); });
             GameObject nameForm = FormRow(language, "Name", 66f);
-            _propertyName = NativeNameInput.Create(nameForm.GetComponentInChildren<TMP_Dropdown>(true), action.GetComponent<Image>());
+            _propertyName = NativeNameInput.Create(nameForm.GetComponentInChildren<TMP_Dropdown>(true), buttonTemplate.GetComponent<Image>());
             Place(_propertyName.transform, _panel.transform, 133.3f, 66f, 320f, 22f);
             _propertyPlayers = Row(language, "Player", 114f);
             _propertyPlayers.onValueChanged.AddListener(choice => { _selectedPropertyPlayer = choice >= 0 && choice < _propertyPlayerIds.Count ? _propertyPlayerIds[choice] : null; RefreshProperties(); });
-            _propertyRename = Button(action, "Rename", 133.3f, 90f, 100f, () => { if (!_propertyRename.interactable) return; _propertyEditing = true; _propertySubmitted = null; NativeNameInput.BeginRename(_propertyName); });
-            _propertySaveName = Button(action, "Save name", 245.3f, 90f, 100f, () => SavePropertyName());
+            _propertyRename = Button(buttonTemplate, "Rename", 133.3f, 90f, 100f, () => { if (!_propertyRename.interactable) return; _propertyEditing = true; _propertySubmitted = null; NativeNameInput.BeginRename(_propertyName); });
+            _propertySaveName = Button(buttonTemplate, "Save name", 245.3f, 90f, 100f, () => SavePropertyName());
             // The same button grants or revokes. It passes 3 when the selected player already
             // holds a pass for this home and 2 otherwise, looking at a fresh property snapshot.
-            _propertyPermission = Button(action, "Grant access", 245.3f, 114f, 100f, () => { BedRuntime runtime = BedRuntime.Instance; if (runtime == null) return; PropertyRecord property = Array.Find(runtime.GetPropertyUi().Homes, p => p.Id == _selectedProperty); bool revoke = property != null && property.Allowed.Exists(p => p.Owner == _selectedPropertyPlayer); runtime.EditProperty(_selectedProperty, revoke ? 3 : 2, _selectedPropertyPlayer, false); });
-            _propertyClear = Button(action, "Clear passes", 353.3f, 114f, 100f, () => { if (BedRuntime.Instance != null) BedRuntime.Instance.EditProperty(_selectedProperty, 4, null, false); });
+            _propertyPermission = Button(buttonTemplate, "Grant access", 245.3f, 114f, 100f, () => { BedRuntime runtime = BedRuntime.Instance; if (runtime == null) return; PropertyRecord property = Array.Find(runtime.GetPropertyUi().Homes, p => p.Id == _selectedProperty); bool revoke = property != null && property.Allowed.Exists(p => p.Owner == _selectedPropertyPlayer); runtime.EditProperty(_selectedProperty, revoke ? 3 : 2, _selectedPropertyPlayer, false); });
+            _propertyClear = Button(buttonTemplate, "Clear passes", 353.3f, 114f, 100f, () => { if (BedRuntime.Instance != null) BedRuntime.Instance.EditProperty(_selectedProperty, 4, null, false); });
             _propertySpouseHome = Row(language, "NPC spouse home", 138f);
             _propertySpouseHome.onValueChanged.AddListener(choice => { if (BedRuntime.Instance != null && choice >= 0 && choice < _propertySpouseIds.Count) BedRuntime.Instance.ChooseNpcSpouseHome(_propertySpouseIds[choice]); });
             _propertyName.onSubmit.AddListener(_ => SavePropertyName());
