@@ -98,7 +98,7 @@ namespace MelveLin
                     s.Scene < 0 || s.Scene > 32767 || s.Bed.Scene != s.Scene ||
                     s.Epoch < 0 || s.Revision < 0 || s.Sequence < 0 || double.IsNaN(s.Sent) || double.IsInfinity(s.Sent) || s.Sent < 0 ||
                     !Finite(s.Speed) || s.Speed < 0f || s.Speed > 20f || s.Velocity.sqrMagnitude > 1600f ||
-                    s.Facing > 3 || (byte)s.Phase > (byte)NpcReturnPhase.NoRoute || count < 0 || count > MaxPoints)
+                    s.Facing > 3 || s.Phase > NpcReturnPhase.NoRoute || count < 0 || count > MaxPoints)
                     throw new InvalidDataException("Invalid shared return state.");
                 s.Route = new Vector2[count];
                 for (int i = 0; i < count; i++) s.Route[i] = Point(r);
@@ -151,24 +151,24 @@ namespace MelveLin
         internal static Vector2 Between(NpcReturnState a, NpcReturnState b, float amount)
         {
             amount = Math.Max(0f, Math.Min(1f, amount));
-            int await = 0;
-            if (a.Route.Length > 0 && b.Route.Length == 0 && b.Phase == NpcReturnPhase.Arrived) await = a.Route.Length;
+            int passedPoints = 0;
+            if (a.Route.Length > 0 && b.Route.Length == 0 && b.Phase == NpcReturnPhase.Arrived) passedPoints = a.Route.Length;
             else if (a.Route.Length > 0 && b.Route.Length > 0)
             {
-                while (await < a.Route.Length && (a.Route[await] - b.Route[0]).sqrMagnitude > 0.000001f) await++;
+                while (passedPoints < a.Route.Length && (a.Route[passedPoints] - b.Route[0]).sqrMagnitude > 0.000001f) passedPoints++;
                 // If b's next point is not in a's route at all, blend in a straight line from a.At
                 // to b.At.
-                if (await == a.Route.Length) await = 0;
+                if (passedPoints == a.Route.Length) passedPoints = 0;
             }
             float shared = 0f; Vector2 cur = a.At;
-            for (int i = 0; i < await; i++) { shared += (a.Route[i]-cur).magnitude; cur = a.Route[i]; }
+            for (int i = 0; i < passedPoints; i++) { shared += (a.Route[i]-cur).magnitude; cur = a.Route[i]; }
             shared += (b.At-cur).magnitude;
             // amount is a fraction of the total walked length, so 0.5 lands halfway along the
             // path, not halfway between the two ends.
             float left = shared * amount; cur = a.At;
-            for (int i = 0; i <= await; i++)
+            for (int i = 0; i <= passedPoints; i++)
             {
-                Vector2 t = i == await ? b.At : a.Route[i], d = t-cur; float l=d.magnitude;
+                Vector2 t = i == passedPoints ? b.At : a.Route[i], d = t-cur; float l=d.magnitude;
                 if (l > left) return cur + d*(left/l); left -= l; cur = t;
             }
             return b.At;
