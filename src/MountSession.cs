@@ -196,7 +196,7 @@ sealed class MountSession : IActionSession
 				PlayerItem.SetValue(_player, 0);
 				PlayerIndex.SetValue(_player, _slot);
 				PlayerData.SetValue(_player, null);
-				_player.onSetUseItem?.Invoke((ushort)0);
+				_player.onSetUseItem?.Invoke(0);
 			}
 		}
 		finally
