@@ -142,16 +142,16 @@ namespace MelveLin
             {
                 return false;
             }
-            UseItem busy = player.UseItem;
+            UseItem inHand = player.UseItem;
             // A tool still in use, or a weapon whose attack flag has not reset, blocks a new
             // session.
-            if (busy != null && (busy.Using || (busy is Weapon && !(bool)CanAttack.GetValue(busy))))
+            if (inHand != null && (inHand.Using || (inHand is Weapon && !(bool)CanAttack.GetValue(inHand))))
             {
                 return false;
             }
             // A fishing flow still active blocks too, as does a held rod when the fishing bindings
             // are missing.
-            if (busy is FishingRod && (!FishingFlow.BindingsAvailable || FishingFlow.IsActive((FishingRod)busy)))
+            if (inHand is FishingRod && (!FishingFlow.BindingsAvailable || FishingFlow.IsActive((FishingRod)inHand)))
             {
                 return false;
             }
@@ -159,7 +159,7 @@ namespace MelveLin
             // must agree with the slot.
             return held.item.ID() != 0
                 ? player.ItemIndex == slot && player.Item == held.item.ID()
-                : busy == null;
+                : inHand == null;
         }
 
         public int CandidateCount { get { return _candidates.Count; } }
@@ -318,13 +318,13 @@ namespace MelveLin
         /// </summary>
         private float MinimumDelay()
         {
-            float baseDelay = _tool.AttackSpeed();
-            if (baseDelay <= 0f || float.IsNaN(baseDelay) || float.IsInfinity(baseDelay))
+            float attackSpeed = _tool.AttackSpeed();
+            if (attackSpeed <= 0f || float.IsNaN(attackSpeed) || float.IsInfinity(attackSpeed))
             {
                 throw new InvalidOperationException("Invalid native tool speed.");
             }
-            float attemptInterval = _tool is Tool ? (float)ActionDelay.GetValue(_tool, null) / baseDelay : 0f;
-            float animationLockout = (float)AttackLockout.GetValue(_tool, null) / baseDelay;
+            float attemptInterval = _tool is Tool ? (float)ActionDelay.GetValue(_tool, null) / attackSpeed : 0f;
+            float animationLockout = (float)AttackLockout.GetValue(_tool, null) / attackSpeed;
             if (float.IsNaN(attemptInterval) || float.IsInfinity(attemptInterval)
                 || float.IsNaN(animationLockout) || float.IsInfinity(animationLockout))
             {
@@ -389,7 +389,7 @@ namespace MelveLin
                 PlayerData.SetValue(_player, null, null);
                 if (_player.onSetUseItem != null)
                 {
-                    _player.onSetUseItem((ushort)0);
+                    _player.onSetUseItem(0);
                 }
             }
         }
