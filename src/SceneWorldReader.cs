@@ -261,7 +261,7 @@ namespace MelveLin
                 return false;
 
             // Prefers the owner, then the source, then the renderer itself.
-            HoveredSource = (Component)selected.Owner ?? selected.Source ?? (Component)selected.Renderer;
+            HoveredSource = selected.Owner ?? selected.Source ?? selected.Renderer;
             // The checks below run in priority order: bee box, chest, flooring, wall, interior
             // art, building, decoration, environment, then scene name. Reordering them changes
             // which name wins.
