@@ -48,7 +48,7 @@ namespace MelveLin
         bool _readErrorLogged;
         GUIStyle _panelStyle;
         GUIStyle _nameStyle;
-        GUIStyle _timeStyle;
+        GUIStyle _detailsStyle;
         Texture2D _background;
         Color[] _backgroundPixels;
         float _backgroundWidth;
@@ -394,9 +394,9 @@ namespace MelveLin
                 found = ObjectReader.TryRead(_settings, out objectName, out details);
                 _totemRange.Show(totemRange ? ObjectReader.HoveredDecoration : null);
                 Player bedPlayer = outlineHover && _beds != null ? _beds.PlayerForOutline() : null;
-                // The cast gives both operands of ?? a common type. A bed player, when present,
-                // takes precedence over the hovered object for the outline.
-                _outlineHover.ShowTarget(outlineHover ? (Component)bedPlayer ?? ObjectReader.HoveredSource : null);
+                // A bed player, when present, takes precedence over the hovered object for the
+                // outline.
+                _outlineHover.ShowTarget(outlineHover ? bedPlayer ?? ObjectReader.HoveredSource : null);
                 if (found)
                 {
                     string bedTitle, bedDetails;
@@ -582,9 +582,9 @@ namespace MelveLin
             float nameHeight = _nameStyle.lineHeight;
             bool hasDetails = !string.IsNullOrEmpty(details);
             bool wrapDetails = interactionOverlay || (!plannerOverlay && _totemDetails);
-            _timeStyle.wordWrap = wrapDetails;
+            _detailsStyle.wordWrap = wrapDetails;
             GUIContent detailsContent = hasDetails ? new GUIContent(details) : GUIContent.none;
-            float detailWidth = hasDetails ? _timeStyle.CalcSize(detailsContent).x : 0.0f;
+            float detailWidth = hasDetails ? _detailsStyle.CalcSize(detailsContent).x : 0.0f;
             if (wrapDetails) detailWidth = Mathf.Min(detailWidth, 400.0f);
             float contentWidth = Mathf.Max(
                 _nameStyle.CalcSize(new GUIContent(title)).x,
@@ -597,7 +597,7 @@ namespace MelveLin
             float availableWidth = Mathf.Max(1.0f, scaledWidth - 16.0f);
             float clampedWidth = Mathf.Min(width, availableWidth);
             float detailsHeight = hasDetails
-                ? _timeStyle.CalcHeight(detailsContent, Mathf.Max(1.0f, clampedWidth - 24.0f))
+                ? _detailsStyle.CalcHeight(detailsContent, Mathf.Max(1.0f, clampedWidth - 24.0f))
                 : 0.0f;
             // The vertical padding is 10 above the name and a 4 gap before the details. It is 12
             // below the details, or 10 below the name when there are no details, giving 26 or 20.
@@ -656,7 +656,7 @@ namespace MelveLin
                     GUI.Label(
                         new Rect(x + 12.0f, y + 14.0f + nameHeight, clampedWidth - 24.0f, detailsHeight),
                         details,
-                        _timeStyle);
+                        _detailsStyle);
                 }
             }
             finally
@@ -673,8 +673,8 @@ namespace MelveLin
             if (_background == null)
             {
                 _background = TooltipBackground.Create();
-                // A single buffer of 128 × 64 = 8192 colors is reused for every background update.
-                _backgroundPixels = new Color[128 * 64];
+                // A single buffer of Width × Height = 8192 colors is reused for every background update.
+                _backgroundPixels = new Color[TooltipBackground.Width * TooltipBackground.Height];
                 _panelStyle = new GUIStyle(GUIStyle.none);
                 _panelStyle.normal.background = _background;
                 // The 6-unit border is left unstretched when the background is scaled to the
@@ -698,12 +698,12 @@ namespace MelveLin
             _nameStyle.padding = new RectOffset();
             _nameStyle.margin = new RectOffset();
 
-            _timeStyle = new GUIStyle(_nameStyle);
-            _timeStyle.fontStyle = FontStyle.Normal;
+            _detailsStyle = new GUIStyle(_nameStyle);
+            _detailsStyle.fontStyle = FontStyle.Normal;
             // Details are 2 points smaller but never below 11. For example 16 gives 14, and 12
             // gives 11.
-            _timeStyle.fontSize = Mathf.Max(11, _styledFontSize - 2);
-            _timeStyle.normal.textColor = new Color(0.88f, 0.89f, 0.94f);
+            _detailsStyle.fontSize = Mathf.Max(11, _styledFontSize - 2);
+            _detailsStyle.normal.textColor = new Color(0.88f, 0.89f, 0.94f);
         }
 
         /// <summary>
