@@ -90,11 +90,10 @@ namespace MelveLin
                 if (!GameplayGate.CanAct(Player.Instance, key, action == HotkeyAction.Fishing)) break;
                 try
                 {
-                    HotkeyAction selectedAction = action;
                     // Becomes false if the action's key is rebound, actions are disabled or the
                     // panel blocks input.
                     System.Func<bool> enabled = () => _inputActive && _settings.ActionsEnabled &&
-                        !_panel.BlocksActions && _settings.KeyFor(selectedAction) == binding;
+                        !_panel.BlocksActions && _settings.KeyFor(action) == binding;
                     if (action == HotkeyAction.Mount)
                     {
                         if (!MountSession.Ready(Player.Instance, key)) break;
