@@ -117,8 +117,7 @@ namespace MelveLin
             }
             if (data.Sprite == null) return;
             var image = Icon.GetValue(__instance) as Image;
-            var objectValue = IconObject.GetValue(__instance);
-            var gameObject = objectValue as GameObject;
+            var gameObject = IconObject.GetValue(__instance) as GameObject;
             if (image == null || gameObject == null) return;
             image.sprite = data.Sprite;
             image.preserveAspect = true;
