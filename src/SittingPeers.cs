@@ -37,9 +37,8 @@ namespace MelveLin
                 _bed = bed;
                 _world = save.CurrentWorld;
                 _character = GameSave.CurrentCharacter;
-                var wire = bed.SittingWire;
                 // A seat counts as blocked whenever its scene is not the active one.
-                Network = new SittingNetwork(wire, seat =>
+                Network = new SittingNetwork(bed.SittingWire, seat =>
                     seat.Source.Scene != ScenePortalManager.ActiveSceneIndex || SittingNative.Find(seat, 0, out _));
                 Network.ExternalReserved = bed.NpcSeatReserved;
                 bed.SittingReservations = () => Network.Reservations;
@@ -79,16 +78,16 @@ namespace MelveLin
                     // root, or its pose is dropped.
                     if ((player.transform.position - claim.Root).sqrMagnitude > .49f)
                         continue;
-                    Remote old;
+                    Remote remote;
                     // Any change of player object, token, slot or seat, or a target that has gone
                     // invalid, rebuilds the pose from scratch.
-                    if (_poses.TryGetValue(claim.Player, out old) &&
-                        (old.Player != player || old.Token != claim.Token || old.Slot != claim.Slot || !old.Target.Seat.Same(claim.Seat) || !SittingNative.Valid(old.Target)))
+                    if (_poses.TryGetValue(claim.Player, out remote) &&
+                        (remote.Player != player || remote.Token != claim.Token || remote.Slot != claim.Slot || !remote.Target.Seat.Same(claim.Seat) || !SittingNative.Valid(remote.Target)))
                     {
                         Remove(claim.Player);
-                        old = null;
+                        remote = null;
                     }
-                    if (old == null)
+                    if (remote == null)
                     {
                         float wait;
                         // A failed lookup waits 0.5 s of unscaled time before the next try, so
@@ -100,13 +99,13 @@ namespace MelveLin
                             _retry[claim.Player] = Time.unscaledTime + .5f;
                             continue;
                         }
-                        old = new Remote { Player = player, Pose = new SittingPose(player, target.Side, target.North), Target = target, Token = claim.Token, Slot = claim.Slot };
-                        _poses.Add(claim.Player, old);
+                        remote = new Remote { Player = player, Pose = new SittingPose(player, target.Side, target.North), Target = target, Token = claim.Token, Slot = claim.Slot };
+                        _poses.Add(claim.Player, remote);
                         _retry.Remove(claim.Player);
                     }
                     // Facing is forced every frame, because the game may turn the peer between
                     // frames.
-                    player.facingDirection = SittingActions.Facing(player, old.Target.Facing);
+                    player.facingDirection = SittingActions.Facing(player, remote.Target.Facing);
                     live.Add(claim.Player);
                 }
             // Keys are copied because Remove mutates the dictionary.
