@@ -50,11 +50,10 @@ namespace MelveLin {
 		private static bool PreferFootprint(Decoration candidate, Decoration current) {
 			if (current == null)
 				return true;
-			Vector2Int currentSize = candidate.VariationSize((int)candidate.variation);
-			Vector2Int bestSize = current.VariationSize((int)current.variation);
-			Vector3Int position = candidate.Position;
-			return HoverGeometry.Prefer(position.z, currentSize.x, currentSize.y,
-				current.Position.z, bestSize.x, bestSize.y);
+			Vector2Int candidateSize = candidate.VariationSize((int)candidate.variation);
+			Vector2Int currentSize = current.VariationSize((int)current.variation);
+			return HoverGeometry.Prefer(candidate.Position.z, candidateSize.x, candidateSize.y,
+				current.Position.z, currentSize.x, currentSize.y);
 		}
 
 		internal static bool IsUsable(Decoration candidate) {
