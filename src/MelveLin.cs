@@ -292,7 +292,7 @@ sealed class GiftLedger {
   }
 }
 
-sealed class GiftExperienceBudget { internal long Day; internal int Used; internal static bool Valid(long day, int used) { return day >= 0 && day <= DateTime.MaxValue.Ticks && day % TimeSpan.TicksPerDay == 0 && used >= 0 && used <= 25; } }
+sealed class GiftExperienceBudget { internal long Day; internal int Used; internal static bool Valid(long day, int used) { return day >= 0 && day <= DateTime.MaxValue.Ticks && day % TimeSpan.TicksPerDay == 0 && used >= 0 && used <= GiftExperience.DailyLimit; } }
 
 sealed class GiftExperienceInfo { internal GiftSkill Skill; internal int Base; internal int Rarity; }
 
