@@ -23,7 +23,7 @@ internal sealed class WeddingPlan
     {
         // The day must be a whole number of days in DateTime ticks, which is 864,000,000,000 ticks
         // per day.
-        return day >= 0 && day <= System.DateTime.MaxValue.Ticks && day % (24L * 60 * 60 * 10000000) == 0;
+        return day >= 0 && day <= System.DateTime.MaxValue.Ticks && day % System.TimeSpan.TicksPerDay == 0;
     }
 
     internal bool Valid
