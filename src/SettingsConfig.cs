@@ -71,7 +71,7 @@ namespace MelveLin
         {
             // The caller's auto-save setting is kept so every Bind and migration write below can
             // be collected into at most one file write.
-            _config = config; bool save = config.SaveOnConfigSet; bool migrated = false;
+            _config = config; bool autoSave = config.SaveOnConfigSet; bool migrated = false;
             try
             {
             // With auto-save on, each migration assignment would rewrite the file. The finally
@@ -84,7 +84,7 @@ namespace MelveLin
             _outlineHoverEnabled = config.Bind("Accessibility", "OutlineHover", false, "Show the native outline on compatible hovered world objects. Visual only; independent of name filters and Toggle Border. Hidden with the tooltip overlay.");
             _totemRangeEnabled = config.Bind("Accessibility", "ShowTotemRange", true, "Show the native placement range when hovering a placed totem or scarecrow. Independent of Toggle Border and name filters; hidden with the tooltip overlay.");
             _moveWhileActing = config.Bind("Accessibility", "MoveWhileActing", false, "Move toward the cursor while holding a supported normal primary/secondary action or Quick Actions shortcut. Excludes Fishing/Mount. Movement keys take priority; requires Enable Action.");
-            _movementActions = config.Bind("Accessibility", "MovementActions", 63, "Actions allowed to move toward the cursor: Mine=1, Axe=2, Hoe=4, WateringCan=8, Scythe=16, Attack=32. Add chosen values; all=63, none=0. Edit the checkboxes in Accessibility.");
+            _movementActions = config.Bind("Accessibility", "MovementActions", ActionCatalog.AllMovementActions, "Actions allowed to move toward the cursor: Mine=1, Axe=2, Hoe=4, WateringCan=8, Scythe=16, Attack=32. Add chosen values; all=63, none=0. Edit the checkboxes in Accessibility.");
             _toolBorderColor = config.Bind("Accessibility", "ToolBorderColor", "#FFFFFFFF", "Equipped tool border RGBA tint while Toggle Border is on. White preserves native colors.");
             // SettingsVersion 0 introduced customization; 1 migrates the original mistaken default only.
             var settingsVersion = config.Bind("Internal", "SettingsVersion", 0, "Settings migration marker. Leave this value unchanged.");
@@ -93,16 +93,16 @@ namespace MelveLin
             if (settingsVersion.Value < 1 && _toggleKey.Value == KeyCode.F8) _toggleKey.Value = KeyCode.Backslash;
             // Files below version 2 predate the Environment/Others split. The Objects alias and
             // the forced-off categories in the loop depend on this flag.
-            bool insertClosedOnce = settingsVersion.Value < 2;
+            bool predatesCategorySplit = settingsVersion.Value < 2;
             // Any file below version 5 gets stamped 5 at the end of the constructor and saved
             // once.
             migrated = settingsVersion.Value < 5;
             // Because of short-circuit evaluation, the legacy General key is bound only for files
             // below version 5. When it was false, only Interior stays enabled below.
-            bool migrateDominantCategory = settingsVersion.Value < 5 && !config.Bind("Category groups", "General", true, "Legacy General gate, migrated once to the independent category switches.").Value;
+            bool legacyGeneralOff = settingsVersion.Value < 5 && !config.Bind("Category groups", "General", true, "Legacy General gate, migrated once to the independent category switches.").Value;
             // For files at version 2 or later, this is true without binding the legacy Objects
             // key. Older files copy that key's value into both object categories.
-            bool migrateObjectAlias = !insertClosedOnce || config.Bind("Categories", "Objects", true, "Legacy setting used once to initialize the two object categories. Use their separate checkboxes now.").Value;
+            bool migrateObjectAlias = !predatesCategorySplit || config.Bind("Categories", "Objects", true, "Legacy setting used once to initialize the two object categories. Use their separate checkboxes now.").Value;
             _categories = new ConfigEntry<bool>[CategoryValues.Length];
             for (int i = 0; i < _categories.Length; i++)
             {
@@ -114,10 +114,10 @@ namespace MelveLin
                 if ((category & TooltipCategory.Objects) != 0) initial = migrateObjectAlias;
                 _categories[i] = config.Bind("Categories", CategoryLabels[i], initial, "Show " + CategoryLabels[i].ToLowerInvariant() + " tooltips.");
                 // Ever-present names under the old aggregate were both on; keep the renamed categories consistent.
-                if (insertClosedOnce && (category == TooltipCategory.Environment || category == TooltipCategory.Others)) _categories[i].Value = false;
+                if (predatesCategorySplit && (category == TooltipCategory.Environment || category == TooltipCategory.Others)) _categories[i].Value = false;
                 // This overrides saved values, not just defaults. A file with General off ends
                 // with every category except Interior switched off.
-                if (migrateDominantCategory && category != TooltipCategory.Interior) _categories[i].Value = false;
+                if (legacyGeneralOff && category != TooltipCategory.Interior) _categories[i].Value = false;
             }
             _walls = config.Bind("Interior", "Walls", true, "Show walls when Interior is enabled.");
             _floors = config.Bind("Interior", "Floors", true, "Show floors when Interior is enabled.");
@@ -204,10 +204,10 @@ namespace MelveLin
             // the version was already 5.
             if (!actionsImported.Value && legacyQuickActionsPath != null) { actionsImported.Value = true; migrated = true; }
             }
-            finally { config.SaveOnConfigSet = save; }
+            finally { config.SaveOnConfigSet = autoSave; }
             // The file is written only when the caller had auto-save on. Otherwise migrated values
             // stay in memory until the next explicit save.
-            if (save && migrated) config.Save();
+            if (autoSave && migrated) config.Save();
         }
 
         /// <summary>
@@ -269,7 +269,7 @@ namespace MelveLin
             state.MoveWhileActing = _moveWhileActing.Value;
             // Only the six documented bits are kept. For example, a saved 70 (64+6) loads as 6,
             // which is Axe plus Hoe.
-            state.MovementActions = _movementActions.Value & 63;
+            state.MovementActions = _movementActions.Value & ActionCatalog.AllMovementActions;
             state.MouseBorderTint = BorderTint.Parse(_mouseBorderColor.Value);
             state.ToolBorderTint = BorderTint.Parse(_toolBorderColor.Value);
             state.SplitterEnabled = _splitterEnabled.Value; state.SetSplitPercent(_splitPercent.Value);
@@ -318,7 +318,7 @@ namespace MelveLin
         /// Rejects None, undefined enum values and codes from 323 up, where Unity's mouse and
         /// joystick codes start. Only these keys may open the menu or toggle the tooltip.
         /// </summary>
-        internal static bool IsKeyboardKey(KeyCode key) { return key != KeyCode.None && (int)key < 323 && Enum.IsDefined(typeof(KeyCode), key); }
+        internal static bool IsKeyboardKey(KeyCode key) { return key != KeyCode.None && key < KeyCode.Mouse0 && Enum.IsDefined(typeof(KeyCode), key); }
 
         /// <summary>
         /// Persists only window position and open state, separately from feature settings. It does
@@ -336,7 +336,7 @@ namespace MelveLin
             }
             // The old values are captured before any assignment so a failed write can put the
             // entries back.
-            bool save = _config.SaveOnConfigSet, oldOpen = _menuWasOpen.Value; float ox = _menu[0].Value, oy = _menu[1].Value;
+            bool autoSave = _config.SaveOnConfigSet, oldOpen = _menuWasOpen.Value; float ox = _menu[0].Value, oy = _menu[1].Value;
             try
             {
                 // Auto-save is off, so the three assignments become one write. If the write
@@ -346,7 +346,7 @@ namespace MelveLin
                 state.MarkPositionSaved();
             }
             catch { _menu[0].Value = ox; _menu[1].Value = oy; _menuWasOpen.Value = oldOpen; throw; }
-            finally { _config.SaveOnConfigSet = save; }
+            finally { _config.SaveOnConfigSet = autoSave; }
         }
 
         /// <summary>
@@ -421,7 +421,7 @@ namespace MelveLin
             _plannerPointColor.Value = state.PlannerPointTint.Hex(); _plannerPreviewOpacity.Value = state.PlannerPreviewOpacity; _plannerEnabled.Value = state.PlannerEnabled; _plannerBorderColor.Value = state.PlannerBorderTint.Hex(); for (int i = 0; i < _plannerKeys.Length; i++) _plannerKeys[i].Value = (KeyCode)state.KeyFor(ActionCatalog.Planner[i]);
             // The movement mask is masked to 63 again on the way out, so bits above the six
             // actions are never stored. Tints are stored as hex strings through Hex().
-            _borderEnabled.Value = state.BorderEnabled; _totemRangeEnabled.Value = state.TotemRangeEnabled; _outlineHoverEnabled.Value = state.OutlineHoverEnabled; _moveWhileActing.Value = state.MoveWhileActing; _movementActions.Value = state.MovementActions & 63; _mouseBorderColor.Value = state.MouseBorderTint.Hex(); _toolBorderColor.Value = state.ToolBorderTint.Hex(); _splitterEnabled.Value = state.SplitterEnabled; _splitPercent.Value = state.SplitPercent; _splitMode.Value = state.SplitMode; _splitCount.Value = state.SplitCount;
+            _borderEnabled.Value = state.BorderEnabled; _totemRangeEnabled.Value = state.TotemRangeEnabled; _outlineHoverEnabled.Value = state.OutlineHoverEnabled; _moveWhileActing.Value = state.MoveWhileActing; _movementActions.Value = state.MovementActions & ActionCatalog.AllMovementActions; _mouseBorderColor.Value = state.MouseBorderTint.Hex(); _toolBorderColor.Value = state.ToolBorderTint.Hex(); _splitterEnabled.Value = state.SplitterEnabled; _splitPercent.Value = state.SplitPercent; _splitMode.Value = state.SplitMode; _splitCount.Value = state.SplitCount;
             for (int i = 0; i < _actionKeys.Length; i++) _actionKeys[i].Value = (KeyCode)state.KeyFor(ActionCatalog.All[i]);
             for (int i = 0; i < _categories.Length; i++) _categories[i].Value = state.Includes(CategoryValues[i]);
             _sceneGroups.Value = (int)state.SceneGroups; _theme.Value = state.Menu.Theme;
