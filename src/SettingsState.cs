@@ -118,7 +118,7 @@ namespace MelveLin
             int actions = enabled ? MovementActions | bit : MovementActions & ~bit;
             // Only the low six bits are kept. With all six set (63), clearing the bit value 4
             // leaves 59.
-            MovementActions = actions & 63;
+            MovementActions = actions & ActionCatalog.AllMovementActions;
         }
         internal int SplitPercent { get; private set; }
         internal StackSplitMode SplitMode { get; private set; }
@@ -139,7 +139,7 @@ namespace MelveLin
         internal BorderTint PlannerBorderTint = BorderTint.Native;
         internal BorderTint PlannerPointTint = DefaultPlannerPointTint;
         internal bool TotemRangeEnabled = true;
-        internal int MovementActions = 63;
+        internal int MovementActions = ActionCatalog.AllMovementActions;
         internal BorderTint MouseBorderTint = BorderTint.Native;
         internal BorderTint ToolBorderTint = BorderTint.Native;
         internal bool ChestTabsEnabled = true;
@@ -272,7 +272,7 @@ namespace MelveLin
         {
             int groups = enabled ? (int)SceneGroups | (int)group : (int)SceneGroups & ~(int)group;
             // Only the low ten bits are kept, so group bits above them are dropped.
-            SceneGroups = (SceneGroup)(groups & 0x3FF);
+            SceneGroups = (SceneGroup)(groups & (int)SceneGroup.All);
         }
 
         internal bool IncludesSceneGroup(SceneGroup group)
@@ -346,7 +346,7 @@ namespace MelveLin
                 ? (int)InteriorSections | (int)section
                 : (int)InteriorSections & ~(int)section;
             // Only the low three bits are kept.
-            InteriorSections = (InteriorSection)(sections & 7);
+            InteriorSections = (InteriorSection)(sections & (int)InteriorSection.All);
         }
 
         internal bool IncludesCrop(int seedId)
@@ -396,7 +396,7 @@ namespace MelveLin
         {
             int next = enabled ? (int)Categories | (int)category : (int)Categories & ~(int)category;
             // Only the low nine bits are kept.
-            Categories = (TooltipCategory)(next & 0x1FF);
+            Categories = (TooltipCategory)(next & (int)TooltipCategory.All);
         }
 
         internal void BeginCapture(HotkeyAction action)
