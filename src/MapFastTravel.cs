@@ -112,7 +112,7 @@ namespace MelveLin
             _ui.Button.interactable = _trip.CanGo(_place);
             // The checks run in a fixed order, so a place needing repair shows "Repair first" even
             // when it is also locked or the gold is short.
-            _ui.Price.text = _place == null ? "Unavailable" : _native.NeedsRepair(_place) ? "Repair first" : !_native.Allows(_place) ? "Locked" : _native.Gold < 500 ? "Need 500 gold" : "500 gold";
+            _ui.Price.text = _place == null ? "Unavailable" : _native.NeedsRepair(_place) ? "Repair first" : !_native.Allows(_place) ? "Locked" : _native.Gold < MapTravelTrip.Cost ? "Need 500 gold" : "500 gold";
         }
 
         private void Go()
@@ -153,17 +153,17 @@ namespace MelveLin
         {
             // If no spot is clear, x and y stay on the target and the method returns false.
             x = place.TargetX; y = place.TargetY; float best = float.MaxValue; bool found = false;
-            for (int block = -8; block <= 8; block++)
+            for (int column = -8; column <= 8; column++)
             {
                 for (int row = -8; row <= 8; row++)
                 {
                     // Distance counts grid steps, not world units. Because the comparison is
                     // strict, ties keep the first spot found: (-1,0) wins over (0,-1).
-                    float distance = block * block + row * row;
+                    float distance = column * column + row * row;
                     if (distance >= best) continue;
                     // The grid is 17 by 17. Rows are spaced 1.4142135 apart, so y can reach ±11.31
                     // from the target.
-                    float nextX = place.TargetX + block, nextY = place.TargetY + row * 1.4142135f;
+                    float nextX = place.TargetX + column, nextY = place.TargetY + row * 1.4142135f;
                     if (nextX < place.MinX || nextX > place.MaxX || nextY < place.MinY || nextY > place.MaxY || !clear(nextX, nextY)) continue;
                     found = true; best = distance; x = nextX; y = nextY;
                 }
