@@ -340,7 +340,7 @@ sealed class SettingsRenderer : IDisposable
                 for (int commandIndex = 0; commandIndex < list->Commands.Size; commandIndex++)
                 {
                     DearGui.DrawCommand command = commands[commandIndex];
-                    if (command.Callback != IntPtr.Zero || command.Texture != new IntPtr(1)) continue;
+                    if (command.Callback != IntPtr.Zero || command.Texture != DearGuiContext.FontTexture) continue;
                     // Clip rects are made screen-relative and clamped to the screen; empty results
                     // are skipped below.
                     float left = Mathf.Max(0f, command.Clip.X - data->DisplayPos.X), top = Mathf.Max(0f, command.Clip.Y - data->DisplayPos.Y);
