@@ -94,7 +94,7 @@ namespace MelveLin
             Transform layer = interior.transform.Find("PermanentObjects/floortier3/Graphics");
             floor = layer == null ? null : layer.GetComponent<MeshGenerator>();
             // The floor artwork is always taken from floortier3, whichever tier is active.
-            if (floor == null || !BarnFlooringNative.Size(floor.sprite, 792, 288)) { throw new InvalidOperationException("Unknown Sun Haven barn floor artwork."); }
+            if (floor == null || !BarnFlooringNative.Size(floor.sprite, BarnFlooringPixels.Width, BarnFlooringPixels.Height)) { throw new InvalidOperationException("Unknown Sun Haven barn floor artwork."); }
             // Clearing first restores the previous barn's floor and disposes its session before
             // rebinding.
             Clear(); _interior = interior; _number = number; _area = ScenePortalManager.ActiveSceneIndex;
@@ -232,7 +232,7 @@ namespace MelveLin
         { PSS.Database.GetData(item, delegate(FloorpaperData data) { _owner.Guard(delegate { if (data == null) { missing(); return; } ready(data); }); }, delegate { _owner.Guard(missing); }); }
         public bool Apply(object art)
         {
-            FloorpaperData data = art as FloorpaperData; if (!Alive || data == null || data.floorpaperTier1 == null || !Size(data.floorpaperTier1, 288, 144)) { return false; }
+            FloorpaperData data = art as FloorpaperData; if (!Alive || data == null || data.floorpaperTier1 == null || !Size(data.floorpaperTier1, BarnFlooringPixels.SourceWidth, BarnFlooringPixels.SourceHeight)) { return false; }
             // The mask is read once from the untouched original and reused, so later applications
             // never compose on top of earlier ones.
             if (_mask == null) { _mask = ReadSprite(_original); }
@@ -240,7 +240,7 @@ namespace MelveLin
             Texture2D texture = null; Sprite sprite = null;
             try
             {
-                texture = new Texture2D(792, 288, TextureFormat.RGBA32, false) { name = "MelveLin.BarnFloor", filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Clamp };
+                texture = new Texture2D(BarnFlooringPixels.Width, BarnFlooringPixels.Height, TextureFormat.RGBA32, false) { name = "MelveLin.BarnFloor", filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Clamp };
                 Color32[] converted = new Color32[pixels.Length];
                 for (int index = 0; index < pixels.Length; index++)
                 {
@@ -386,8 +386,8 @@ namespace MelveLin
             // first, and the same art always yields the same pattern.
             vectors.Sort(delegate(Shift a, Shift b)
             {
-                int inner = (a.X * a.X + a.Y * a.Y).CompareTo(b.X * b.X + b.Y * b.Y);
-                if (inner != 0) { return inner; } int result = a.X.CompareTo(b.X); return result == 0 ? a.Y.CompareTo(b.Y) : result;
+                int byLength = (a.X * a.X + a.Y * a.Y).CompareTo(b.X * b.X + b.Y * b.Y);
+                if (byLength != 0) { return byLength; } int result = a.X.CompareTo(b.X); return result == 0 ? a.Y.CompareTo(b.Y) : result;
             });
             for (int first = 0; first < vectors.Count; first++) { for (int second = first + 1; second < vectors.Count; second++) { if (Build(source, vectors[first], vectors[second], out pattern)) { return pattern; } } }
             return null;
