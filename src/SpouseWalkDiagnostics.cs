@@ -104,7 +104,7 @@ internal sealed class SpouseWalkDiagnostics
     private StringBuilder Header(Vector2 position, string motor)
     {
         var s = new StringBuilder();
-        s.AppendLine("Brivaria QoL spouse navigation diagnostic - 0.0.152");
+        s.AppendLine("Brivaria QoL spouse navigation diagnostic - " + Plugin.Version);
         s.AppendLine("Scene: " + Wish.ScenePortalManager.ActiveSceneName);
         s.AppendLine("Status: " + Status + "; last failure: " + Failure + "; waits: " + Failures);
         s.AppendLine("NPC: " + SpouseProbe.Point(position) + "; initial: " + SpouseProbe.Point(Start)
