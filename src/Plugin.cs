@@ -33,8 +33,8 @@ namespace MelveLin
             // exception goes to the debug log.
             try
             {
-                string farmDir = System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "MelveLin");
-                string pickupDir = System.IO.Path.Combine(farmDir, "storage-pickup");
+                string configDir = System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "MelveLin");
+                string pickupDir = System.IO.Path.Combine(configDir, "storage-pickup");
                 StoragePickupNative.Initialize(System.IO.Path.Combine(pickupDir, "catalog.bin"));
             }
             catch (System.Exception error)
