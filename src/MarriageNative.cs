@@ -15,8 +15,8 @@ namespace MelveLin
         PlayerInventory inv = Player.Instance == null ? null : Player.Instance.PlayerInventory;
         if (inv == null) return false;
         // Only the first 50 slots are scanned, bounded by maxSlots and the item count.
-        int start = Math.Min(50, Math.Min(inv.maxSlots, inv.Items.Count));
-        for (int i = 0; i < start; i++) { SlotItemData d = inv.Items[i]; if (d != null && d.item != null && d.item.ID() == Ring && d.amount > 0) return true; }
+        int limit = Math.Min(50, Math.Min(inv.maxSlots, inv.Items.Count));
+        for (int i = 0; i < limit; i++) { SlotItemData d = inv.Items[i]; if (d != null && d.item != null && d.item.ID() == Ring && d.amount > 0) return true; }
         return false;
       }
     }
@@ -24,8 +24,8 @@ namespace MelveLin
     internal static void ConsumeRing(Action persist) {
       // Assumes a player is present.
       PlayerInventory inv = Player.Instance.PlayerInventory;
-      int start = Math.Min(50, Math.Min(inv.maxSlots, inv.Items.Count));
-      for (short slot = 0; slot < start; slot++) {
+      int limit = Math.Min(50, Math.Min(inv.maxSlots, inv.Items.Count));
+      for (short slot = 0; slot < limit; slot++) {
         SlotItemData data = inv.Items[slot];
         if (data == null || data.item == null || data.item.ID() != Ring || data.amount < 1) continue;
         // A snapshot of the stack, restored if any step below throws.
