@@ -486,8 +486,8 @@ namespace MelveLin
     public sealed class CharacterInteractionOutline : MonoBehaviour
     {
         private const BindingFlags Hidden = BindingFlags.Instance | BindingFlags.NonPublic;
-        private static readonly FieldInfo Material = typeof(PlayerInteractions).GetField("shader", Hidden);
-        private static readonly FieldInfo Native = typeof(PlayerInteractions).GetField("outline", Hidden);
+        private static readonly FieldInfo MaterialField = typeof(PlayerInteractions).GetField("shader", Hidden);
+        private static readonly FieldInfo OutlineField = typeof(PlayerInteractions).GetField("outline", Hidden);
         private CharacterOutline _outline;
         private Component _target;
         private bool _failed;
@@ -515,11 +515,11 @@ namespace MelveLin
                 if (runtime != null && runtime.PlayerGiftUiOpen)
                 {
                     PlayerInteractions ui = local.Interactions;
-                    IInteractable visibleUi = ui == null ? null : ui.FirstInteractable;
-                    Transform shown = visibleUi == null ? null : visibleUi.InteractionPoint.transform;
-                    if (shown != null && shown.GetComponent<Player>() != null && Native != null)
+                    IInteractable shownInteractable = ui == null ? null : ui.FirstInteractable;
+                    Transform shown = shownInteractable == null ? null : shownInteractable.InteractionPoint.transform;
+                    if (shown != null && shown.GetComponent<Player>() != null && OutlineField != null)
                     {
-                        MeshGenerator generator = Native.GetValue(ui) as MeshGenerator;
+                        MeshGenerator generator = OutlineField.GetValue(ui) as MeshGenerator;
                         if (generator != null)
                         {
                             generator.gameObject.SetActive(false);
@@ -544,12 +544,12 @@ namespace MelveLin
                 Component target = player;
                 if (player == null && candidate != null)
                 {
-                    NPCAI bed = candidate.GetComponent<NPCAI>();
+                    NPCAI npc = candidate.GetComponent<NPCAI>();
                     // Besides other players, only temporary NPCAI objects with this exact name
                     // prefix are outlined.
-                    if (bed != null && bed.temporary && bed.name != null && bed.name.StartsWith("MelveLin Goodnight ", StringComparison.Ordinal))
+                    if (npc != null && npc.temporary && npc.name != null && npc.name.StartsWith("MelveLin Goodnight ", StringComparison.Ordinal))
                     {
-                        target = bed;
+                        target = npc;
                     }
                 }
                 // Never outlines the local player, or a player whose animation layers are missing.
@@ -560,7 +560,7 @@ namespace MelveLin
                 }
                 // Missing reflected fields make outlines impossible, so this throws once and
                 // disables the component.
-                if (Material == null || Native == null)
+                if (MaterialField == null || OutlineField == null)
                 {
                     throw new MissingFieldException("Native character outline bindings changed.");
                 }
@@ -569,13 +569,13 @@ namespace MelveLin
                     _outline = new CharacterOutline(transform);
                 }
                 _target = target;
-                MeshGenerator suppressed = Native.GetValue(interactions) as MeshGenerator;
+                MeshGenerator suppressed = OutlineField.GetValue(interactions) as MeshGenerator;
                 if (suppressed != null)
                 {
                     suppressed.gameObject.SetActive(false);
                 }
                 // Current names the target only for frames where an outline was actually drawn.
-                Current = _outline.Draw(target, Material.GetValue(interactions) as Material) ? target : null;
+                Current = _outline.Draw(target, MaterialField.GetValue(interactions) as Material) ? target : null;
             }
             catch (Exception exception)
             {
