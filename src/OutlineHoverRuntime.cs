@@ -74,8 +74,8 @@ namespace MelveLin
                 if (OverlaySceneGate.Hidden) { Clear(); return; }
                 if (_characterTarget != null)
                 {
-                    BedRuntime bed = BedRuntime.Instance;
-                    if (_characterTarget is Player && bed != null && bed.PlayerGiftUiOpen) { Clear(); return; }
+                    BedRuntime runtime = BedRuntime.Instance;
+                    if (_characterTarget is Player && runtime != null && runtime.PlayerGiftUiOpen) { Clear(); return; }
                     if (!_settings.OutlineHoverEnabled || _blocked() || player == null || player.IsMainMenuPlayer ||
                         !player.IsOwner || player.Dying || player.Sleeping || Cutscene.Active || Cutscene.WithinMultipartCutscene ||
                         GameManager.SceneTransitioning || MouseVisualManager.UsingController) { Clear(); return; }
