@@ -117,24 +117,24 @@ static class SittingNative {
       approachDepth -= SideCushionClearance(profile, mesh, x, deepZ) * PixelUnit;
     }
     Vector3 center = seat - new Vector3(0, .50086725f, -.50086725f) + new Vector3(0, approachDepth, approachDepth);
-    Vector3 player = source.transform.position;
-    Vector3 approach = new Vector3(seat.x, player.y, player.z);
+    Vector3 origin = source.transform.position;
+    Vector3 approach = new Vector3(seat.x, origin.y, origin.z);
     if (profile.North || profile.Layout != null && profile.Side == 0 && profile.ApproachY != 0) {
       Vector3 front = mesh.transform.TransformPoint(new Vector3(x / 24, profile.ApproachY, 0));
-      approach = new Vector3(front.x, front.y, player.z);
+      approach = new Vector3(front.x, front.y, origin.z);
     } else if (profile.Side != 0) {
       // Without a layout, the approach sits 4 pixels past the outer edge on the facing side. For
       // example, right = 81 gives 85 / 24 ≈ 3.54 units.
       float pushed = profile.Layout != null ? profile.Layout.ApproachX : (profile.Side > 0 ? right + 4 : left - 4) / 24;
       Vector3 side = mesh.transform.TransformPoint(new Vector3(pushed, 0, 0));
-      approach = new Vector3(side.x, seat.y, player.z);
+      approach = new Vector3(side.x, seat.y, origin.z);
     }
     // The source position is kept in thousandths, so x = 3.5 is stored as 3500. Find later matches
     // props against it within .01.
     SittingSeat identity = new SittingSeat {
       Source = new AutomationAnchor { Scene = ScenePortalManager.ActiveSceneIndex,
-        X = Mathf.RoundToInt(player.x * 1000), Y = Mathf.RoundToInt(player.y * 1000),
-        Z = Mathf.RoundToInt(player.z * 1000), Item = decoration == null ? 0 : decoration.id },
+        X = Mathf.RoundToInt(origin.x * 1000), Y = Mathf.RoundToInt(origin.y * 1000),
+        Z = Mathf.RoundToInt(origin.z * 1000), Item = decoration == null ? 0 : decoration.id },
       Art = mesh.sprite.name, Variation = decoration == null ? 0 : decoration.variation,
       Spaces = profile.Seats, Width = right - left, Center = center, Reach = approach
     };
