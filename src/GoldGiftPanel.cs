@@ -64,8 +64,8 @@ namespace MelveLin
         const int Width = 380;
         const int Height = 248;
 
-        static readonly FieldInfo Box = AccessTools.Field(typeof(DialogueController), "_dialogueBox");
-        static readonly FieldInfo Body = AccessTools.Field(typeof(DialogueController), "_bustTMP");
+        static readonly FieldInfo DialogueBoxField = AccessTools.Field(typeof(DialogueController), "_dialogueBox");
+        static readonly FieldInfo BustTextField = AccessTools.Field(typeof(DialogueController), "_bustTMP");
         static readonly FieldInfo MapFrame = AccessTools.Field(typeof(Map), "nelvariMapButton");
         static readonly FieldInfo ActionBar = AccessTools.Field(typeof(UIHandler), "_actionBar");
         static readonly Color Gold = Tint(0xf8ce77), Paper = Tint(0xffedcf), Muted = Tint(0xebbe9d), Rim = Tint(0xcd914e);
@@ -96,7 +96,7 @@ namespace MelveLin
         // Fail before pausing. A stale game assembly is unusable, not inert.
         internal static void CheckBindings()
         {
-            if (Box == null || Body == null) throw new MissingMemberException("Native gold gift UI styling is unavailable.");
+            if (DialogueBoxField == null || BustTextField == null) throw new MissingMemberException("Native gold gift UI styling is unavailable.");
         }
         internal bool Open => _root != null && _root.activeInHierarchy;
         internal bool Composing => _step == Step.Amount || _step == Step.Review;
@@ -105,11 +105,11 @@ namespace MelveLin
         internal GoldGiftPanel(string recipient, int balance, Func<int, string> confirm, Action close)
         {
             DialogueController dialogue = DialogueController.Instance;
-            Image ownerBox = dialogue == null ? null : Box.GetValue(dialogue) as Image;
-            _style = dialogue == null ? null : Body.GetValue(dialogue) as TMPro.TextMeshProUGUI;
-            Canvas owner = ownerBox == null ? null : ownerBox.GetComponentInParent<Canvas>(true);
+            Image dialogueBox = dialogue == null ? null : DialogueBoxField.GetValue(dialogue) as Image;
+            _style = dialogue == null ? null : BustTextField.GetValue(dialogue) as TMPro.TextMeshProUGUI;
+            Canvas dialogueCanvas = dialogueBox == null ? null : dialogueBox.GetComponentInParent<Canvas>(true);
             EventSystem events = EventSystem.current;
-            if (owner == null || _style == null || _style.font == null || events == null)
+            if (dialogueCanvas == null || _style == null || _style.font == null || events == null)
                 throw new InvalidOperationException("The native gold gift panel is unavailable.");
 
             _player = Player.Instance;
@@ -118,7 +118,7 @@ namespace MelveLin
             _close = close;
             // Remembered so Dispose can hand focus back.
             _selectionBefore = events.currentSelectedGameObject;
-            _canvasRect = (RectTransform)owner.rootCanvas.transform;
+            _canvasRect = (RectTransform)dialogueCanvas.rootCanvas.transform;
             UIHandler ui = UIHandler.Instance;
             _hud = HudRects(ui);
             _openedFrame = Time.frameCount;
@@ -135,7 +135,7 @@ namespace MelveLin
                 // Sorts on the dialogue canvas's layer but with its own order, independent of its
                 // parent canvas.
                 canvas.overrideSorting = true;
-                canvas.sortingLayerID = owner.sortingLayerID;
+                canvas.sortingLayerID = dialogueCanvas.sortingLayerID;
                 canvas.sortingOrder = 30010;
                 _root.AddComponent<GraphicRaycaster>();
                 // Near-transparent full-screen layer that catches raycasts, so clicks don't reach
@@ -191,10 +191,10 @@ namespace MelveLin
             // Prefers the map button's own sprite, and only if it carries the expected name.
             if (_redFrame == null && ui != null && ui.map != null && MapFrame != null)
             {
-                var owner = MapFrame.GetValue(ui.map) as Button;
-                Image owned = owner == null ? null : owner.GetComponent<Image>();
-                if (owned != null && owned.sprite != null && owned.sprite.name == RedFrameName)
-                    _redFrame = owned.sprite;
+                var mapButton = MapFrame.GetValue(ui.map) as Button;
+                Image mapButtonImage = mapButton == null ? null : mapButton.GetComponent<Image>();
+                if (mapButtonImage != null && mapButtonImage.sprite != null && mapButtonImage.sprite.name == RedFrameName)
+                    _redFrame = mapButtonImage.sprite;
             }
             if (_redFrame != null && _brownFrame != null) return;
             // Otherwise scans loaded sprites by exact name and size. The frames are cached
