@@ -69,11 +69,11 @@ namespace MelveLin
                 // Each triangle is cut into three height bands: up to 7, 7 to 17, and 17 up. This
                 // keeps the piecewise bend linear inside each piece, and the shared band edges let
                 // the pieces meet without gaps.
-                for (int edge = 0; edge < 3; edge++)
+                for (int band = 0; band < 3; band++)
                 {
                     List<Vertex> polygon = clipped;
-                    if (edge > 0) polygon = Clip(polygon, edge == 1 ? 7f : 17f, true);
-                    if (edge < 2) polygon = Clip(polygon, edge == 0 ? 7f : 17f, false);
+                    if (band > 0) polygon = Clip(polygon, band == 1 ? 7f : 17f, true);
+                    if (band < 2) polygon = Clip(polygon, band == 0 ? 7f : 17f, false);
                     int first = positions.Count;
                     foreach (Vertex vertex in polygon)
                     {
@@ -92,8 +92,8 @@ namespace MelveLin
                         // target - height. For example, height 7 with target 15 moves y up and z
                         // back by 8/33.94 each.
                         float depth = (target - height) * (1f / 33.941125f);
-                        positions.Add(vertex.P + new Vector3(push, depth, -depth));
-                        texture.Add(vertex.U);
+                        positions.Add(vertex.Position + new Vector3(push, depth, -depth));
+                        texture.Add(vertex.Uv);
                         normals.Add(new Vector3(0f, -1f, -1f));
                     }
                     // Clipping keeps each polygon convex and in order, so a fan from its first
@@ -131,7 +131,7 @@ namespace MelveLin
                 if (previousInside != inside)
                 {
                     float amount = (line - previous.Height) / (vertex.Height - previous.Height);
-                    output.Add(new Vertex(Vector3.Lerp(previous.P, vertex.P, amount), Vector2.Lerp(previous.U, vertex.U, amount)));
+                    output.Add(new Vertex(Vector3.Lerp(previous.Position, vertex.Position, amount), Vector2.Lerp(previous.Uv, vertex.Uv, amount)));
                 }
                 if (inside) output.Add(vertex);
                 previous = vertex;
@@ -142,10 +142,10 @@ namespace MelveLin
 
         private struct Vertex
         {
-            internal Vector3 P;
-            internal Vector2 U;
-            internal Vertex(Vector3 p, Vector2 u) { P = p; U = u; }
-            internal float Height { get { return (P.y - P.z) * 16.970562f; } }
+            internal Vector3 Position;
+            internal Vector2 Uv;
+            internal Vertex(Vector3 p, Vector2 u) { Position = p; Uv = u; }
+            internal float Height { get { return (Position.y - Position.z) * 16.970562f; } }
         }
     }
 }
