@@ -27,7 +27,7 @@ namespace MelveLin
         internal static readonly List<Wish.NPCAI> Walkers = new List<Wish.NPCAI>(32);
         internal static readonly List<Wish.NPCInteractable> Stationary = new List<Wish.NPCInteractable>(32);
 
-        private static int _root;
+        private static int _nextRoot;
         private static bool _running;
         private static float _nextPass;
         private static int _lastFrame = -1;
@@ -50,7 +50,7 @@ namespace MelveLin
             InteriorNames.InvalidateCache();
             InteriorContext.InvalidateCache();
             // A zero _nextPass lets the next Tick start a fresh pass at once.
-            _root = 0; _lastFrame = -1; _running = false; _nextPass = 0;
+            _nextRoot = 0; _lastFrame = -1; _running = false; _nextPass = 0;
             _pruneDecoration = _pruneProp = _pruneWalker = _pruneStationary = 0;
             LastStepCount = 0;
         }
@@ -85,7 +85,7 @@ namespace MelveLin
                 if (Roots.Capacity < scene.rootCount)
                     Roots.Capacity = scene.rootCount;
                 scene.GetRootGameObjects(Roots);
-                _root = 0; _running = true;
+                _nextRoot = 0; _running = true;
             }
 
             while (LastStepCount < MaxStepsPerFrame && Timer.Elapsed.TotalMilliseconds < BudgetMilliseconds)
@@ -109,10 +109,10 @@ namespace MelveLin
         {
             if (Stack.Count == 0)
             {
-                if (_root >= Roots.Count)
+                if (_nextRoot >= Roots.Count)
                     return false;
 
-                var root = Roots[_root++];
+                var root = Roots[_nextRoot++];
                 if (root != null)
                     Stack.Add(new Cursor(root.transform));
                 return true;
