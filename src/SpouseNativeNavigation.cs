@@ -112,7 +112,7 @@ internal sealed class SpouseNativeNavigation : IDisposable {
 		if (start == null) { Failure = "No clear start anchor near the NPC"; FailureProbe = startFailure; return null; }
 		if (end == null) { Failure = "No clear destination anchor near the captured home position"; return null; }
 		// One search over 4 ms refuses all later routes until a decoration change.
-		var stopwatch = Stopwatch.GetTimestamp(); Searches++; var route = _find(start.worldPosition, end.worldPosition); double elapsed = Elapsed(stopwatch); MaxSearchMilliseconds = Math.Max(MaxSearchMilliseconds, elapsed); if (elapsed > 4) _slow = true;
+		var searchStarted = Stopwatch.GetTimestamp(); Searches++; var route = _find(start.worldPosition, end.worldPosition); double elapsed = Elapsed(searchStarted); MaxSearchMilliseconds = Math.Max(MaxSearchMilliseconds, elapsed); if (elapsed > 4) _slow = true;
 		// An empty result only counts as a failure when the anchors are neither the same nor side
 		// by side.
 		if (route == null || route.Length == 0 && start != end && Math.Abs(start.gridX - end.gridX) + Math.Abs(start.gridY - end.gridY) > 1) {
@@ -160,15 +160,15 @@ internal sealed class SpouseNativeNavigation : IDisposable {
 	private bool ExpandDisconnected(Node start, Node end) {
 		// Edge bits are 1 left, 2 right, 4 down, 8 up. Edges both ends reach are tried before
 		// edges either end reaches.
-		int toward = ReachableEdges(_nodes, start); int away = ReachableEdges(_nodes, end);
-		if (ExpandEdges(toward & away) || ExpandEdges(toward | away)) return true;
+		int startEdges = ReachableEdges(_nodes, start); int endEdges = ReachableEdges(_nodes, end);
+		if (ExpandEdges(startEdges & endEdges) || ExpandEdges(startEdges | endEdges)) return true;
 		// Open edges with no room left to grow mean the map size, not the layout, stopped the
 		// search.
-		AreaLimited = (toward | away) != 0; return false;
+		AreaLimited = (startEdges | endEdges) != 0; return false;
 	}
 	private bool ExpandEdges(int edges) {
 		int attempted = 0;
-		for (int item = 0; item < 4; item++) {
+		for (int attempt = 0; attempt < 4; attempt++) {
 			int side = -1;
 			// Picks the untried side that has grown least so far.
 			for (int index = 0; index < 4; index++) if ((edges & 1 << index) != 0 && (attempted & 1 << index) == 0 && (side < 0 || _expandedSides[index] < _expandedSides[side])) side = index;
