@@ -30,15 +30,15 @@ static class NativeNameInput
 		try
 		{
 		// Copy the dropdown's layout so the field takes its exact place.
-		RectTransform r = (RectTransform)source.transform, rect = (RectTransform)go.transform;
-		rect.SetParent(r.parent, false);
-		rect.anchorMin = r.anchorMin;
-		rect.anchorMax = r.anchorMax;
-		rect.pivot = r.pivot;
-		rect.sizeDelta = r.sizeDelta;
-		rect.anchoredPosition = r.anchoredPosition;
-		rect.localScale = r.localScale;
-		rect.SetSiblingIndex(r.GetSiblingIndex()); // Preserve the property-list layout order.
+		RectTransform sourceRect = (RectTransform)source.transform, rect = (RectTransform)go.transform;
+		rect.SetParent(sourceRect.parent, false);
+		rect.anchorMin = sourceRect.anchorMin;
+		rect.anchorMax = sourceRect.anchorMax;
+		rect.pivot = sourceRect.pivot;
+		rect.sizeDelta = sourceRect.sizeDelta;
+		rect.anchoredPosition = sourceRect.anchoredPosition;
+		rect.localScale = sourceRect.localScale;
+		rect.SetSiblingIndex(sourceRect.GetSiblingIndex()); // Preserve the property-list layout order.
 		Image border = go.AddComponent<Image>();
 		border.sprite = frame.sprite;
 		// Sliced so the frame's borders keep their size when stretched.
