@@ -159,18 +159,18 @@ namespace MelveLin
             // fails here with nothing patched.
             if (Cake == null || Pinata == null || Scene < 0)
                 throw new MissingMemberException("The native birthday room or visuals are unavailable.");
-            var mi = typeof(PlayerBirthdayController).GetMethod("Initialize");
+            var initialize = typeof(PlayerBirthdayController).GetMethod("Initialize");
             // Harmony still runs the Arrived postfix when the InitializeGuest prefix skips
             // Initialize, so guests get the arrival notice as well.
-            hooks.Patch(mi, new HarmonyMethod(typeof(BirthdayNative), "InitializeGuest"),
+            hooks.Patch(initialize, new HarmonyMethod(typeof(BirthdayNative), "InitializeGuest"),
                 new HarmonyMethod(typeof(BirthdayNative), "Arrived"));
-            foreach (string m in new[] { "Update", "StartGame", "GivePresent" })
+            foreach (string name in new[] { "Update", "StartGame", "GivePresent" })
             {
-                MethodInfo n = typeof(PlayerBirthdayController).GetMethod(m, Fields | BindingFlags.Public);
-                if (n == null) throw new MissingMethodException("Native birthday method: " + m);
+                MethodInfo method = typeof(PlayerBirthdayController).GetMethod(name, Fields | BindingFlags.Public);
+                if (method == null) throw new MissingMethodException("Native birthday method: " + name);
                 // For a guest these methods are skipped entirely; the host's frames drive the
                 // scene instead.
-                hooks.Patch(n, new HarmonyMethod(typeof(BirthdayNative), "GuestActivity"));
+                hooks.Patch(method, new HarmonyMethod(typeof(BirthdayNative), "GuestActivity"));
             }
             hooks.Patch(typeof(Cutscene).GetMethod("Begin"), new HarmonyMethod(typeof(BirthdayNative), "GuestCutscene"));
             hooks.Patch(typeof(PlayerBirthdayExitEvent).GetMethod("OnTriggerEnter2D", Fields), new HarmonyMethod(typeof(BirthdayNative), "GuestExit"));
@@ -326,7 +326,7 @@ namespace MelveLin
         {
             Bind(c);
             foreach (NPCAI[] row in _actors)
-                foreach (NPCAI all in row) GuardNpc(all);
+                foreach (NPCAI npc in row) GuardNpc(npc);
             foreach (NPCAI npc in _singleActors) GuardNpc(npc);
         }
         internal static void Apply(BirthdayFrame frame)
