@@ -78,11 +78,11 @@ namespace MelveLin
             return Player.Instance != null && !GameManager.SceneTransitioning && !GameplayGate.GameUiOpen &&
                 !GameplayGate.TextInput && !Cutscene.Active && !Inventory.CurrentItemIcon; } }
         internal static bool CanPick { get {
-            PlayerInventory i = Player.Instance == null ? null : Player.Instance.PlayerInventory;
+            PlayerInventory inventory = Player.Instance == null ? null : Player.Instance.PlayerInventory;
             // Picking needs no picker already open, no gift mode in progress, and an empty slot 64
             // to drop the choice into.
-            return _picker == null && i != null && !i.GiftMode && i.Items != null && i.Items.Count > 64 && i.Items[64] != null &&
-                i.Items[64].slot != null && (i.Items[64].item == null || i.Items[64].item.ID() == 0 || i.Items[64].amount < 1); } }
+            return _picker == null && inventory != null && !inventory.GiftMode && inventory.Items != null && inventory.Items.Count > 64 && inventory.Items[64] != null &&
+                inventory.Items[64].slot != null && (inventory.Items[64].item == null || inventory.Items[64].item.ID() == 0 || inventory.Items[64].amount < 1); } }
         internal static void OpenPicker(Action closed)
         {
             PlayerInventory inventory = Player.Instance.PlayerInventory;
@@ -105,11 +105,11 @@ namespace MelveLin
         }
         internal static void ReleasePicker()
         {
-            PlayerInventory i = _picker; _picker = null; _closed = null;
+            PlayerInventory inventory = _picker; _picker = null; _closed = null;
             if (_slot != null) _slot.onlyAcceptSingleItem = _single; _slot = null;
             // A fresh delegate with the same target and method compares equal, so this removes a
             // GiveGift handler for this inventory already on OnInventoryClosed.
-            if (i != null) { UIHandler.OnInventoryClosed -= (UnityEngine.Events.UnityAction)Delegate.CreateDelegate(typeof(UnityEngine.Events.UnityAction), i, Give); i.SetGiftingMode(false, null); }
+            if (inventory != null) { UIHandler.OnInventoryClosed -= (UnityEngine.Events.UnityAction)Delegate.CreateDelegate(typeof(UnityEngine.Events.UnityAction), inventory, Give); inventory.SetGiftingMode(false, null); }
         }
         internal static string Description(byte[] bytes)
         {
@@ -188,7 +188,7 @@ namespace MelveLin
         {
             // Returns true when the gift went to the mailbox because it did not fit.
             ItemAmount gift = removePicker ? AutomationNative.Items(parcel.Items)[0] : Read(parcel.Items); Inventory inventory = Player.Instance.Inventory;
-            Dictionary<short, InventoryItemData> plan = Plan(gift); bool direct = plan == null; var original = new Dictionary<short, InventoryItemData>();
+            Dictionary<short, InventoryItemData> plan = Plan(gift); bool toMailbox = plan == null; var original = new Dictionary<short, InventoryItemData>();
             if (plan != null) foreach (KeyValuePair<short, InventoryItemData> p in plan) { SlotItemData s = inventory.Items[p.Key]; original[p.Key] = new InventoryItemData { Item = s.item, Amount = s.amount }; }
             if (removePicker) { SlotItemData s = inventory.Items[64]; original[64] = new InventoryItemData { Item = s.item, Amount = s.amount }; }
             string name = MailName(parcel.Id, parcel.FromName); var letters = GameSave.CurrentCharacter.Mail; MailData old; bool had = letters.TryGetValue(name, out old);
@@ -197,9 +197,9 @@ namespace MelveLin
                 if (removePicker) inventory.RemoveItemAt(64);
                 // An existing letter with this name is left as it is, so delivering the same
                 // parcel twice adds no second copy.
-                if (direct) { if (!had) letters[name] = new MailData { items = new List<ItemAmount> { gift } }; }
+                if (toMailbox) { if (!had) letters[name] = new MailData { items = new List<ItemAmount> { gift } }; }
                 else inventory.LoadInventory(plan);
-                inventory.NeedToRecalculateAmounts(gift.item.ID()); inventory.UpdateInventory(); persist(); return direct;
+                inventory.NeedToRecalculateAmounts(gift.item.ID()); inventory.UpdateInventory(); persist(); return toMailbox;
             }
             catch { inventory.LoadInventory(original); if (had) letters[name] = old; else letters.Remove(name); inventory.NeedToRecalculateAmounts(gift.item.ID()); inventory.UpdateInventory(); Player.Instance.PlayerInventory.SavePlayerInventory(); throw; }
         }
