@@ -51,11 +51,11 @@ internal sealed class GoodnightNative {
         if (!bed.isMarriageBed || string.IsNullOrEmpty(bed.NPC) ||
                 Cutscene == null || PlayerPath == null ||
                 NpcPath == null || CameraField == null) return null;
-        var o = Cutscene.GetValue(bed) as MarriageOvernightCutscene;
-        if (o == null) return null;
-        var husband = PlayerPath.GetValue(o) as IList;
-        var wife = NpcPath.GetValue(o) as IList;
-        var unityCamera = CameraField.GetValue(o) as Component;
+        var cutscene = Cutscene.GetValue(bed) as MarriageOvernightCutscene;
+        if (cutscene == null) return null;
+        var husband = PlayerPath.GetValue(cutscene) as IList;
+        var wife = NpcPath.GetValue(cutscene) as IList;
+        var unityCamera = CameraField.GetValue(cutscene) as Component;
         if (husband == null || husband.Count == 0 || wife == null ||
                 wife.Count == 0 || unityCamera == null) return null;
         var camera = unityCamera.GetComponent<Camera>();
@@ -282,23 +282,23 @@ internal sealed class GoodnightPose : IDisposable {
         _disposed = true;
         var save = GameSave.Instance;
         // Facing is restored only when the same world and character are still loaded.
-        var state = save != null && ReferenceEquals(
+        var sameSave = save != null && ReferenceEquals(
             save.CurrentWorld, _world) && ReferenceEquals(
             GameSave.CurrentCharacter, _character);
         // Heads go back before Restore resets the layer transforms.
         foreach (var head in _headBefore)
             if (head.Key != null) head.Key.localPosition = head.Value;
-        Restore(_wife, state); Restore(_husband, state);
+        Restore(_wife, sameSave); Restore(_husband, sameSave);
         if (_reaction && _husband.Player != null &&
                 _husband.Player.emote == 5) _husband.Player.emote = 0;
     }
 
-    private static void Restore(Actor actor, bool state) {
+    private static void Restore(Actor actor, bool sameSave) {
         if (actor == null || actor.Player == null) return;
         if (actor.Local) actor.Player.RemovePauseObject(Pause);
         if (actor.EyeChanged && actor.Player.EyesClosed)
             actor.Player.EyesClosed = false;
-        if (state) actor.Player.facingDirection = actor.Facing;
+        if (sameSave) actor.Player.facingDirection = actor.Facing;
         foreach (var entry in actor.Held)
             if (entry.Key != null) entry.Key.enabled = entry.Value;
         if (actor.Layers != null)
