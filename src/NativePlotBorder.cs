@@ -47,13 +47,13 @@ namespace MelveLin
 
             // Six subtiles per tile on each axis. For example, mouse (2.4, 1.1) gives subtile (14,
             // 6) inside tile (2, 1).
-            Vector3Int thirdTile = new Vector3Int(Mathf.FloorToInt(mouse.x * 6f),
+            Vector3Int subTile = new Vector3Int(Mathf.FloorToInt(mouse.x * 6f),
                 Mathf.FloorToInt(mouse.y * 6f), 0);
-            Decoration subtile = game.GetObjectSubTile(thirdTile);
-            if (subtile != null && !(subtile is Crop)) return false;
+            Decoration occupant = game.GetObjectSubTile(subTile);
+            if (occupant != null && !(occupant is Crop)) return false;
 
             return game.IsFarmableDataTile(tile) || tiles.IsFarmOrHoedOrWatered(tile) ||
-                   (subtile is Crop && subtile.gameObject.activeInHierarchy);
+                   (occupant is Crop && occupant.gameObject.activeInHierarchy);
         }
 
         internal static bool TryProjectTile(Player player, out Vector2Int tile)
