@@ -29,9 +29,9 @@ internal sealed class HardwareSearchFilter
         {
             bool hidden = _hidden.Contains(item);
             if (!item.Visible && !hidden) continue;
-            Total++; bool find = _query.Matches(item.Name);
+            Total++; bool matches = _query.Matches(item.Name);
             // An item is toggled only when its state actually changes.
-            if (find) { Shown++; if (hidden) { item.Show(true); _hidden.Remove(item); } }
+            if (matches) { Shown++; if (hidden) { item.Show(true); _hidden.Remove(item); } }
             else if (!hidden) { _hidden.Add(item); item.Show(false); }
         }
     }
@@ -66,7 +66,7 @@ internal sealed class HardwareStoreSearch : MonoBehaviour
     private readonly Dictionary<BuyableItem, Row> _items = new Dictionary<BuyableItem, Row>();
     private SettingsState _settings;
     private Action<Exception> _report;
-    private ShopUI _ui; private Shop _shop; private RectTransform _content, _scrollRect;
+    private ShopUI _ui; private Shop _shop; private RectTransform _content, _scrollTransform;
     private ScrollRect _scroll; private GridLayoutGroup _grid; private HardwareStoreSearchUi _view;
     private string _query = "";
     private Vector2 _scrollMin, _scrollMax, _nativeSize, _appliedSize;
@@ -201,11 +201,11 @@ internal sealed class HardwareStoreSearch : MonoBehaviour
         _scroll = _content.GetComponentInParent<ScrollRect>(); _grid = _content.GetComponent<GridLayoutGroup>();
         if (_scroll == null || _grid == null || _scroll.content != _content)
             throw new InvalidOperationException("Hardware Store scroll layout is unavailable.");
-        _scrollRect = (RectTransform)_scroll.transform; _scrollMin = _scrollRect.offsetMin; _scrollMax = _scrollRect.offsetMax;
+        _scrollTransform = (RectTransform)_scroll.transform; _scrollMin = _scrollTransform.offsetMin; _scrollMax = _scrollTransform.offsetMax;
         _view = new HardwareStoreSearchUi(_ui.transform, prefab.itemNameTMP, prefab.buyButton);
         // Shortens the scroll area by 38 to make room for the search bar. RemoveView restores the
         // recorded offsets.
-        _scrollRect.offsetMax = _scrollMax - new Vector2(0, 38f);
+        _scrollTransform.offsetMax = _scrollMax - new Vector2(0, 38f);
         _view.Input.onValueChanged.AddListener(text => { try { _query = text; Filter(true); } catch (Exception e) { Fail(e); } });
         _view.Clear.onClick.AddListener(() => { if (_view != null) { _view.Input.text = ""; _view.Input.DeactivateInputField(); } });
     }
@@ -259,9 +259,9 @@ internal sealed class HardwareStoreSearch : MonoBehaviour
     private void RemoveView()
     {
         RestoreItems();
-        if (_scrollRect != null) { _scrollRect.offsetMin = _scrollMin; _scrollRect.offsetMax = _scrollMax; }
+        if (_scrollTransform != null) { _scrollTransform.offsetMin = _scrollMin; _scrollTransform.offsetMax = _scrollMax; }
         if (_view != null) _view.Dispose();
-        _view = null; _content = null; _scroll = null; _scrollRect = null; _grid = null; _query = "";
+        _view = null; _content = null; _scroll = null; _scrollTransform = null; _grid = null; _query = "";
     }
 
     private void Close()
