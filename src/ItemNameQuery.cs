@@ -133,11 +133,11 @@ internal sealed class ItemNameQuery
                 index = end + 1;
                 continue;
             }
-            int word = index + 1;
-            while (word < query.Length && !char.IsWhiteSpace(query[word]))
-                word++;
-            _words.Add(new QueryWord(query.Substring(index, word - index), excluded));
-            index = word;
+            int wordEnd = index + 1;
+            while (wordEnd < query.Length && !char.IsWhiteSpace(query[wordEnd]))
+                wordEnd++;
+            _words.Add(new QueryWord(query.Substring(index, wordEnd - index), excluded));
+            index = wordEnd;
         }
     }
 
