@@ -14,7 +14,7 @@ namespace MelveLin;
 /// </summary>
 internal sealed class SettingsInputGuard : IDisposable {
     private const string Owner = "local.modauthor.melvelin.settings";
-    private static readonly Harmony Dispatch = new("local.modauthor.melvelin.settings.dispatch");
+    private static readonly Harmony Hooks = new("local.modauthor.melvelin.settings.dispatch");
     private static readonly HashSet<SettingsInputGuard> Holders = new();
     private static int _releaseFrame = -1, _keyReleaseFrame = -1;
     private Player _player;
@@ -44,20 +44,20 @@ internal sealed class SettingsInputGuard : IDisposable {
             try {
                 var dispatch = AccessTools.Method(typeof(EventSystem), "Update", Type.EmptyTypes) ??
                     throw new MissingMethodException("Native UI dispatch is unavailable.");
-                Dispatch.Patch(dispatch, new HarmonyMethod(typeof(SettingsInputGuard), nameof(BeforeDispatch)));
+                Hooks.Patch(dispatch, new HarmonyMethod(typeof(SettingsInputGuard), nameof(BeforeDispatch)));
                 foreach (var name in new[] { nameof(PlayerInput.GetButton), nameof(PlayerInput.GetButtonDown), nameof(PlayerInput.GetButtonUp) }) {
-                    Dispatch.Patch(AccessTools.Method(typeof(PlayerInput), name, new[] { typeof(Button), typeof(bool) }),
+                    Hooks.Patch(AccessTools.Method(typeof(PlayerInput), name, new[] { typeof(Button), typeof(bool) }),
                         postfix: new HarmonyMethod(typeof(SettingsInputGuard), nameof(FilterButton)));
-                    Dispatch.Patch(AccessTools.Method(typeof(PlayerInput), name, new[] { typeof(string) }),
+                    Hooks.Patch(AccessTools.Method(typeof(PlayerInput), name, new[] { typeof(string) }),
                         postfix: new HarmonyMethod(typeof(SettingsInputGuard), nameof(FilterButton)));
                 }
-                Dispatch.Patch(AccessTools.Method(typeof(PlayerInput), nameof(PlayerInput.GetAnyButtonDown), Type.EmptyTypes),
+                Hooks.Patch(AccessTools.Method(typeof(PlayerInput), nameof(PlayerInput.GetAnyButtonDown), Type.EmptyTypes),
                     postfix: new HarmonyMethod(typeof(SettingsInputGuard), nameof(FilterButton)));
-                Dispatch.Patch(AccessTools.Method(typeof(PlayerInput), nameof(PlayerInput.GetAxis), new[] { typeof(string), typeof(bool) }),
+                Hooks.Patch(AccessTools.Method(typeof(PlayerInput), nameof(PlayerInput.GetAxis), new[] { typeof(string), typeof(bool) }),
                     postfix: new HarmonyMethod(typeof(SettingsInputGuard), nameof(FilterAxis)));
                 _patched = true;
             } catch {
-                Dispatch.UnpatchSelf();
+                Hooks.UnpatchSelf();
                 throw;
             }
         }
@@ -108,7 +108,7 @@ internal sealed class SettingsInputGuard : IDisposable {
         // Patches stay until the last constructed guard is disposed, which also clears the release
         // frames.
         if (--_instances == 0 && _patched) {
-            Dispatch.UnpatchSelf();
+            Hooks.UnpatchSelf();
             _patched = false;
             _keyReleaseFrame = _releaseFrame = -1;
         }
