@@ -89,9 +89,9 @@ namespace MelveLin
             // slot at 180 or above, gives 16×15 = 240.
             return normal < ExpandedCapacity && CanCompact(items, ExpandedCapacity) ? ExpandedCapacity : LegacyExpandedCapacity;
         }
-        internal static bool CanCompact(Dictionary<short, InventoryItemData> items, int normal)
+        internal static bool CanCompact(Dictionary<short, InventoryItemData> items, int capacity)
         {
-            foreach (short slot in items.Keys) if (slot >= normal) return false;
+            foreach (short slot in items.Keys) if (slot >= capacity) return false;
             return true;
         }
         internal bool HasAffinities { get { return Tabs.Exists(tab => tab.Affinities != StashAffinity.None); } }
