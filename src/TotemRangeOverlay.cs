@@ -31,15 +31,15 @@ namespace MelveLin
             ItemData placed = ObjectNames.PlacedItem(target);
             if (placed != null && placed.id == target.id && placed.useItem != null)
             {
-                Placeable policy = placed.useItem as Placeable;
-                Scarecrow exemplar = policy == null ? null : policy.Decoration as Scarecrow;
+                Placeable placeable = placed.useItem as Placeable;
+                Scarecrow exemplar = placeable == null ? null : placeable.Decoration as Scarecrow;
                 if (exemplar == null || exemplar.range != target.range)
                 {
                     return null;
                 }
-                if (policy._secondaryPreviewSprite != null)
+                if (placeable._secondaryPreviewSprite != null)
                 {
-                    return policy;
+                    return placeable;
                 }
             }
             // Fallback when the placed item gave no usable preview; a range mismatch has already
