@@ -154,7 +154,7 @@ namespace MelveLin
         internal readonly GoodnightScene Scene;
         private readonly Player _player;
         private readonly PlayerAnimationLayers _layers;
-        private readonly Vector3 _before;
+        private readonly Vector3 _layersLocalPosition;
         private readonly Vector3 _playerAt;
         private readonly Vector3 _spouseAt;
         private readonly Direction _facing;
@@ -181,7 +181,7 @@ namespace MelveLin
             _layers = player.AnimationLayers;
             if (_layers == null)
                 throw new InvalidOperationException("Player appearance is unavailable.");
-            _before = _layers.transform.localPosition;
+            _layersLocalPosition = _layers.transform.localPosition;
             _facing = player.facingDirection;
             _world = SingletonBehaviour<GameSave>.Instance.CurrentWorld;
             _character = GameSave.CurrentCharacter;
@@ -337,7 +337,7 @@ namespace MelveLin
                     _player.emote = 0;
             }
             if (_layers != null)
-                _layers.transform.localPosition = _before;
+                _layers.transform.localPosition = _layersLocalPosition;
             foreach (KeyValuePair<Renderer, bool> held in _held)
                 if (held.Key != null) held.Key.enabled = held.Value;
         }
