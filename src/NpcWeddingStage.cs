@@ -49,7 +49,7 @@ namespace MelveLin {
 		readonly bool _cam2;
 		Coroutine _routine;
 		bool _started;
-		bool _input = true;
+		bool _inputDisabled = true;
 		bool _disposed;
 		NpcWeddingFrame _view;
 		float _kissAt = -1f;
@@ -158,7 +158,7 @@ namespace MelveLin {
 					_slotActors.Add(slot.GetValue(Source) as NPCAI);
 				_spouse.GetWeddingAnimator();
 				// Input and movement stay paused from construction. Start gives input back to the
-				// owner and clears _input so Dispose does not enable it twice.
+				// owner and clears _inputDisabled so Dispose does not enable it twice.
 				PlayerInput.DisableInput(Pause);
 				_local.AddPauseObject(Pause);
 				if (_uiVisible)
@@ -191,7 +191,7 @@ namespace MelveLin {
 			Cutscene.Active = true;
 			_local.HidePetGraphics();
 			PlayerInput.EnableInput(Pause);
-			_input = false;
+			_inputDisabled = false;
 			_routine = Source.StartCoroutine(RunRoutine((System.Collections.IEnumerator)NpcWeddingNative.Routine.Invoke(Source, null)));
 		}
 
@@ -346,7 +346,7 @@ namespace MelveLin {
 				NpcWeddingNative.Owner = null;
 			if (_routine != null && Source != null)
 				Source.StopCoroutine(_routine);
-			if (_input)
+			if (_inputDisabled)
 				PlayerInput.EnableInput(Pause);
 			if (_local != null)
 				_local.RemovePauseObject(Pause);
