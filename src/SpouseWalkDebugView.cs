@@ -138,15 +138,15 @@ internal sealed class SpouseWalkDebugView : MonoBehaviour
             var origin = navigation.Nodes[0, 0].worldPosition + _walk.Diagnostics.Offset;
             // Spacing is measured between neighbouring node centres. Node (1,0) is sampled only
             // after the whole first column, hence Built > height. Node (0,1) needs only Built > 1.
-            float cell = width > 1 && navigation.Built > height ? navigation.Nodes[1, 0].worldPosition.x - navigation.Nodes[0, 0].worldPosition.x : 0f;
-            float high = height > 1 && navigation.Built > 1 ? navigation.Nodes[0, 1].worldPosition.y - navigation.Nodes[0, 0].worldPosition.y : 0f;
+            float cellWidth = width > 1 && navigation.Built > height ? navigation.Nodes[1, 0].worldPosition.x - navigation.Nodes[0, 0].worldPosition.x : 0f;
+            float cellHeight = height > 1 && navigation.Built > 1 ? navigation.Nodes[0, 1].worldPosition.y - navigation.Nodes[0, 0].worldPosition.y : 0f;
             // If either spacing is unknown, the bounds stay zero and the map is not drawn.
-            if (cell > 0 && high > 0)
+            if (cellWidth > 0 && cellHeight > 0)
             {
                 // The bounds reach half a cell beyond the outer centres. With 0.5-unit cells and
                 // 10 columns, they span origin.x-0.25 to origin.x+4.75, which is ten full cells.
-                _minimum = origin - new Vector2(cell / 2, high / 2);
-                _maximum = origin + new Vector2(cell * (width - 0.5f), high * (height - 0.5f));
+                _minimum = origin - new Vector2(cellWidth / 2, cellHeight / 2);
+                _maximum = origin + new Vector2(cellWidth * (width - 0.5f), cellHeight * (height - 0.5f));
             }
         }
     }
