@@ -59,10 +59,10 @@ namespace MelveLin {
                 uint verifiedHost = ModVersionStatus.HostId(save.GetProgressStringWorld(ModVersionStatus.HostIdKey), nonce);
                 NetworkLobbyManager lobby = NetworkLobbyManager.Instance;
                 _peers.Clear();
-                if (lobby != null) foreach (NetworkGamePlayer game in lobby.GamePlayers.Values) {
-                    if (game == null || game.netId == 0) continue;
+                if (lobby != null) foreach (NetworkGamePlayer gamePlayer in lobby.GamePlayers.Values) {
+                    if (gamePlayer == null || gamePlayer.netId == 0) continue;
                     if (_peers.Count >= 8) break;
-                    _peers.Add(new VersionPeer { Id = game.netId, Name = game.playerName, Version = ModVersionStatus.PeerVersion(save.GetProgressStringWorld(ModVersionStatus.GreetingKey + "." + game.netId), nonce, game.netId) });
+                    _peers.Add(new VersionPeer { Id = gamePlayer.netId, Name = gamePlayer.playerName, Version = ModVersionStatus.PeerVersion(save.GetProgressStringWorld(ModVersionStatus.GreetingKey + "." + gamePlayer.netId), nonce, gamePlayer.netId) });
                 }
                 if (verifiedHost == 0 && !NetworkServer.active && _peers.Count == 2) foreach (VersionPeer peer in _peers) if (peer.Id != self) verifiedHost = peer.Id;
                 _status.Update("0.0.152", version, verifiedHost, self, _peers, Time.unscaledTime);
