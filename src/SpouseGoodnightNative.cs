@@ -114,10 +114,10 @@ internal sealed class SpouseGoodnightNative : IDisposable {
     internal void ShowShared(bool show) {
         if (show) {
             _npc.enabled = true;
-            Ground.Invoke(_npc, null);
+            UpdateDepth.Invoke(_npc, null);
             if (_travelMask != null) { _travelMask.Dispose(); _travelMask = null; }
             if (_npc.Graphics != null) _npc.Graphics.gameObject.SetActive(true);
-            Ground.Invoke(_npc, null);
+            UpdateDepth.Invoke(_npc, null);
             return;
         }
         RemovePrompt();
@@ -140,7 +140,7 @@ internal sealed class SpouseGoodnightNative : IDisposable {
         // The body is left unsimulated so physics does not pull the copy away from the received
         // position.
         if (_body != null) { _body.position = at; _body.simulated = false; }
-        Ground.Invoke(_npc, null);
+        UpdateDepth.Invoke(_npc, null);
         // Furniture wins over the received pose, so a seated copy stays on its seat.
         ApplyFurniturePose();
     }
@@ -190,19 +190,19 @@ internal sealed class SpouseGoodnightNative : IDisposable {
     /// These private members are looked up by name, so each can be null on a game build without
     /// them. Install refuses to patch in that case.
     /// </summary>
-    private static readonly MethodInfo SharedTurn = typeof(AI).GetMethod(
+    private static readonly MethodInfo UpdateFacing = typeof(AI).GetMethod(
         "UpdateFacingDirection", BindingFlags.NonPublic | BindingFlags.Instance,
         null, new[] { typeof(Vector2) }, null);
     private static readonly FieldInfo Prefabs = typeof(NPCManager)
         .GetField("_npcPrefabs", BindingFlags.Instance | BindingFlags.NonPublic);
     private static readonly HashSet<SpouseGoodnightNative> Active = new HashSet<
         SpouseGoodnightNative>();
-    private static readonly MethodInfo Graphics = typeof(NPCManager).GetMethod(
+    private static readonly MethodInfo ManageGraphics = typeof(NPCManager).GetMethod(
         "ManageGraphicsForNPC", BindingFlags.Instance | BindingFlags.NonPublic,
         null, new[] { typeof(NPCAI), typeof(string), typeof(string) }, null);
-    private static readonly MethodInfo Drive = typeof(AI).GetMethod(
+    private static readonly MethodInfo HandleAI = typeof(AI).GetMethod(
         "HandleAI", BindingFlags.Instance | BindingFlags.NonPublic);
-    private static readonly MethodInfo Ground = typeof(AI).GetMethod(
+    private static readonly MethodInfo UpdateDepth = typeof(AI).GetMethod(
         "UpdateDepth", BindingFlags.NonPublic | BindingFlags.Instance);
     /// <summary>
     /// Holds a frozen idle frame for Lynn only, and only on controllers whose idle clips match the
@@ -344,7 +344,7 @@ internal sealed class SpouseGoodnightNative : IDisposable {
         _furniture = null;
         _furnitureMesh = null;
         _furnitureController = null;
-        Ground.Invoke(_npc, null);
+        UpdateDepth.Invoke(_npc, null);
     }
     /// <summary>
     /// Without a registered anchor, the real NPC's current position is used as home.
@@ -375,11 +375,11 @@ internal sealed class SpouseGoodnightNative : IDisposable {
     /// absent.
     /// </summary>
     internal static void Install(Harmony hooks) {
-        if (Graphics == null || Drive == null || Ground == null || SharedTurn == null)
+        if (ManageGraphics == null || HandleAI == null || UpdateDepth == null || UpdateFacing == null)
             throw new MissingMethodException("Native NPC presentation is unavailable.");
-        hooks.Patch(Graphics, postfix: new HarmonyMethod(
+        hooks.Patch(ManageGraphics, postfix: new HarmonyMethod(
             typeof(SpouseGoodnightNative), "HideOriginal"));
-        hooks.Patch(Drive, new HarmonyMethod(
+        hooks.Patch(HandleAI, new HarmonyMethod(
             typeof(SpouseGoodnightNative), "DriveOwned"));
         hooks.Patch(typeof(NPCAI).GetMethod("Interact"),
             new HarmonyMethod(typeof(SpouseGoodnightNative), "Talk"));
@@ -465,7 +465,7 @@ internal sealed class SpouseGoodnightNative : IDisposable {
                 if (active._sharedWatching) {
                     __instance.targetVelocity = Vector2.zero;
                     __instance.OverrideFacingDirection = true;
-                    SharedTurn.Invoke(__instance, new object[] {
+                    UpdateFacing.Invoke(__instance, new object[] {
                         active._sharedLook - (Vector2)__instance.transform.position });
                     return false;
                 }
@@ -792,8 +792,8 @@ internal sealed class SpouseGoodnightNative : IDisposable {
             _npc.watchingPlayer = talk;
             UpdatePrompt();
             _walk.Tick(paused, talk);
-        } catch (Exception reset) {
-            _walk.RecordFault(reset);
+        } catch (Exception error) {
+            _walk.RecordFault(error);
             throw;
         }
     }
@@ -819,7 +819,7 @@ internal sealed class SpouseGoodnightNative : IDisposable {
     internal void EnterScene(Decoration bed) {
         if (!Offscreen) return;
         _walk.EnterScene(bed);
-        _npc.enabled = true; Ground.Invoke(_npc, null);
+        _npc.enabled = true; UpdateDepth.Invoke(_npc, null);
         if (_travelMask != null) { _travelMask.Dispose(); _travelMask = null; }
         Present();
     }
@@ -849,8 +849,8 @@ internal sealed class SpouseGoodnightNative : IDisposable {
             // In the same save, the game recomputes the real NPC's graphics. Otherwise its active
             // state from construction is restored.
             if (SameWorld && manager != null && manager.GetRealNPC(Name) == _real &&
-                Graphics != null)
-                Graphics.Invoke(manager, new object[] { _real, ScenePortalManager.ActiveSceneName,
+                ManageGraphics != null)
+                ManageGraphics.Invoke(manager, new object[] { _real, ScenePortalManager.ActiveSceneName,
                     HouseRomanceRooms.GetMarriedNPCFromHouse() });
             else _real.Graphics.gameObject.SetActive(_realActive);
         }
