@@ -219,9 +219,8 @@ namespace MelveLin
                 UnityAction<Slot, int> native = source.onPointerDown;
                 if (cursor != null)
                 {
-                    Slot pickupSlot = source.slot; int pickupIndex = source.slotIndex;
                     Merge(source, cursor, take);
-                    native?.Invoke(pickupSlot, pickupIndex);
+                    native?.Invoke(sourceSlot, index);
                 }
                 else
                 {
