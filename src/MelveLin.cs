@@ -363,8 +363,7 @@ static class GiftExperienceNative {
     } else if (kind == ItemType.Hoe) {
       result.Skill = GiftSkill.Mining; result.Base = 4;
     } else if (data is ToolData) {
-      var tool = ((ToolData)data);
-      result.Skill = FromNative(tool.profession); result.Base = 4;
+      result.Skill = FromNative(((ToolData)data).profession); result.Base = 4;
     } else if (data.isGem || symbol.EndsWith("Ore", StringComparison.Ordinal) || symbol.EndsWith("Bar", StringComparison.Ordinal) || symbol == "Stone" || symbol == "Heavystone" || symbol == "DeadStone" || symbol == "DeadHeavystone" || symbol == "ElvenStone" || symbol == "ElvenHeavystone" || symbol == "Coal" || symbol == "CrystalCluster" || symbol == "RefinedMetal" || symbol == "UnrefinedMetal") {
       result.Skill = GiftSkill.Mining; result.Base = symbol.EndsWith("Bar", StringComparison.Ordinal) ? 4 : 2;
     } else if (data.category == ItemCategory.Weapons) {
