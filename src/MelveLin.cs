@@ -292,7 +292,7 @@ sealed class GiftLedger {
   }
 }
 
-sealed class GiftExperienceBudget { internal long Day; internal int Used; internal static bool Valid(long day, int used) { return day >= 0 && day <= DateTime.MaxValue.Ticks && day % TimeSpan.TicksPerDay == 0 && used >= 0 && used <= 25; } }
+sealed class GiftExperienceBudget { internal long Day; internal int Used; internal static bool Valid(long day, int used) { return day >= 0 && day <= DateTime.MaxValue.Ticks && day % TimeSpan.TicksPerDay == 0 && used >= 0 && used <= GiftExperience.DailyLimit; } }
 
 sealed class GiftExperienceInfo { internal GiftSkill Skill; internal int Base; internal int Rarity; }
 
@@ -363,8 +363,7 @@ static class GiftExperienceNative {
     } else if (kind == ItemType.Hoe) {
       result.Skill = GiftSkill.Mining; result.Base = 4;
     } else if (data is ToolData) {
-      var tool = ((ToolData)data);
-      result.Skill = FromNative(tool.profession); result.Base = 4;
+      result.Skill = FromNative(((ToolData)data).profession); result.Base = 4;
     } else if (data.isGem || symbol.EndsWith("Ore", StringComparison.Ordinal) || symbol.EndsWith("Bar", StringComparison.Ordinal) || symbol == "Stone" || symbol == "Heavystone" || symbol == "DeadStone" || symbol == "DeadHeavystone" || symbol == "ElvenStone" || symbol == "ElvenHeavystone" || symbol == "Coal" || symbol == "CrystalCluster" || symbol == "RefinedMetal" || symbol == "UnrefinedMetal") {
       result.Skill = GiftSkill.Mining; result.Base = symbol.EndsWith("Bar", StringComparison.Ordinal) ? 4 : 2;
     } else if (data.category == ItemCategory.Weapons) {
