@@ -230,8 +230,8 @@ namespace MelveLin
                 else if (!_wire.Connected || Player.Instance.Dying || Player.Instance.PassedOut) { WeddingClientRequest(WeddingStop, trip.Plan); EndWeddingVisit("You left the wedding."); return; }
                 else
                 {
-                    bool allow = false, spouse = trip.Plan.Role(_wire.Owner) != WeddingRole.Guest;
-                    TickWeddingExit(trip.Plan.Id, allow, spouse, () => { WeddingClientRequest(WeddingStop, trip.Plan); EndWeddingVisit("You left the wedding."); });
+                    bool npc = false, spouse = trip.Plan.Role(_wire.Owner) != WeddingRole.Guest;
+                    TickWeddingExit(trip.Plan.Id, npc, spouse, () => { WeddingClientRequest(WeddingStop, trip.Plan); EndWeddingVisit("You left the wedding."); });
                     // The exit callback may have ended or replaced the trip.
                     if (_weddingTrip != trip || trip.ReturnPending) return;
                     // Until starts at 90 seconds and is pushed to 320 seconds by every matching
