@@ -82,6 +82,7 @@ namespace MelveLin
             var rule = _rules[index];
             if ((rule.Flags & 1) != 0) return 0;
             if ((rule.Flags & 4) != 0 && rule.Item != item.ID()) return 0;
+            if (((rule.Flags & 8) != 0 && item.Type != ItemType.Food) || ((rule.Flags & 16) != 0 && item.Type != ItemType.Equipment)) return 0;
             int stackLimit = AutomationNative.StackLimit(item);
             if ((rule.Flags & 2) != 0) return Math.Min(1, stackLimit);
             return (rule.Flags & 4) == 0 ? stackLimit : Math.Min(stackLimit, rule.Count);

@@ -89,7 +89,7 @@ public class J19AutomationTests
     }
 
     // The player crafts a plank from two logs; it is done at once.
-    internal static void CraftPlank(CraftingTable station)
+    internal static void CraftPlank(CraftingTable station, float hours = 0f)
     {
         var log = ScriptableObject.CreateInstance<ItemData>(); log.id = Log; log.name = "Log";
         var plank = ScriptableObject.CreateInstance<ItemData>(); plank.id = Plank; plank.name = "Plank";
@@ -99,7 +99,7 @@ public class J19AutomationTests
         var recipe = ScriptableObject.CreateInstance<Recipe>();
         recipe.Input.Add(new SerializedItemDataAmount { id = Log, amount = 2 });
         recipe.output2 = new SerializedItemDataAmount { id = Plank, amount = 1 };
-        recipe.hoursToCraft = 0f;
+        recipe.hoursToCraft = hours;
         station.Craft(recipe, 1);
     }
 
@@ -119,6 +119,26 @@ public class J19AutomationTests
         Steps(240);
         Assert.Equal(2, Planks(chest));
         Assert.Equal(2, chest.sellingInventory.GetAmount(Plank));
+    }
+
+    // The chest's first slot takes only food; a plank finished while the player is in town goes to the next slot.
+    [Fact]
+    public void AwayFromTheStationAFinishedCraftSkipsASlotThatTakesOnlyFood()
+    {
+        var (station, chest) = Scene();
+        chest.sellingInventory.Items[0].slot.requireFood = true;
+        chest.Interact(0); chest.EndInteract(0);
+        Press(KeyCode.L, OverStation);
+        Press(KeyCode.L, OverChest);
+        CraftPlank(station, 1f);
+        ScenePortalManager.Instance.ChangeScene(Vector2.zero, "Town10", null, null, null);
+        Steps(60);
+        DayCycle.Instance.Time = DayCycle.Instance.Time.AddHours(2);
+        Steps(240);
+        Assert.Equal(1, Planks(chest));
+        ChestData saved = MemoryPack.MemoryPackSerializer.Deserialize<ChestData>(AutomationNative.Saved(AutomationNative.Anchor(chest)).meta);
+        Assert.Equal(0, saved.items[0].Amount);
+        Assert.Equal(Plank, saved.items[1].Item.ID());
     }
 
     [Fact]
