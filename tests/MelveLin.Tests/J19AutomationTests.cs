@@ -88,7 +88,7 @@ public class J19AutomationTests
         return meta == null ? 0 : MemoryPack.MemoryPackSerializer.Deserialize<ChestData>(meta).items.Values.Where(d => d.Item.ID() == Plank).Sum(d => d.Amount);
     }
 
-    // The player crafts a plank from two logs; it is done at once.
+    // The player crafts a plank from two logs; with no hours given it is done at once.
     internal static void CraftPlank(CraftingTable station, float hours = 0f)
     {
         var log = ScriptableObject.CreateInstance<ItemData>(); log.id = Log; log.name = "Log";
